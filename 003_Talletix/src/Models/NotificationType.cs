@@ -1,0 +1,6 @@
+namespace Talletix.Models;
+
+/// <summary>
+/// Kinds of user notification.
+/// </summary>
+public enum NotificationType { Achievement, Suggestion, System }

@@ -1,0 +1,42 @@
+#nullable enable
+
+using System.Text.Json;
+using System.Security.Cryptography;
+using LiteDB;
+using Talletix.Runtime;
+using static Talletix.Data.DataServicesTemperatureControllerCatalogSupport;
+using static Talletix.Data.DataServicesTemperatureControllerEndpointSupport;
+using static Talletix.Data.DataServicesTemperatureControllerProfileSupport;
+using static Talletix.Data.DataServicesExtractionNormalizationSupport;
+using static Talletix.Data.DataServicesExtractorPipelineSupport;
+using static Talletix.Data.DataServicesOperationsSupport;
+using static Talletix.Data.DataServicesTemperatureControllerSettingMetadataSupport;
+using static Talletix.Data.DataServicesTemperatureControllerProductSupport;
+using static Talletix.Data.DataServicesWorkflowsSupport;
+
+namespace Talletix.Data;
+
+/// <summary>
+/// Only PipelineId and ExtractorId must be given. Every other member defaults to null, so null
+/// means "not supplied" rather than zero or false. Callers can therefore set just the limits,
+/// inputs or workflow-run options they need by name.
+/// </summary>
+public sealed record ExtractorPipelineExecutionPreviewRequest(
+    string PipelineId,
+    string ExtractorId,
+    string? DestinationKind = null,
+    string? DestinationCollection = null,
+    string? Mode = null,
+    int? TimeoutMs = null,
+    int? MaxItems = null,
+    int? MaxSamples = null,
+    int? MaxSampleBytes = null,
+    int? MaxEvidenceBytes = null,
+    int? MaxDiagnostics = null,
+    int? MaxPages = null,
+    int? MaxSections = null,
+    bool? RequireTraversalComplete = null,
+    JsonElement? Input = null,
+    JsonElement? Inputs = null,
+    string? WorkflowRunStrategy = null,
+    string? WorkflowRunId = null);

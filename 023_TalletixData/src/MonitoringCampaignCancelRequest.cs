@@ -1,0 +1,9 @@
+namespace Talletix.Data;
+
+/// <summary>
+/// Data-owned cancellation request for monitoring campaign cancellation flows.
+/// </summary>
+public sealed record MonitoringCampaignCancelRequest(
+    string CampaignId,
+    bool Confirm = false,
+    string PreviewHash = null);

@@ -1,0 +1,27 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Talletix.Actions;
+using NormalizedGuide;
+
+namespace Talletix.Data;
+
+public sealed partial class OperationsRepository : IOperationsRepository, IDisposable
+{
+    private sealed partial record AnomalyCacheKey(
+        string? ExtractorId,
+        string? ExtractorIds,
+        string? SourceKind,
+        string? PipelineId,
+        string? Mode,
+        string? InputSignature,
+        string? Severity,
+        string? PolicyJson);
+
+    /// <summary>
+    /// Cached result for one anomaly query: the group count is kept alongside the anomaly list, so
+    /// it can be returned without recomputing it.
+    /// </summary>
+    private sealed record AnomalyCacheEntry(
+        int GroupCount,
+        IReadOnlyList<ExtractorRunAnomaly> Anomalies);
+}

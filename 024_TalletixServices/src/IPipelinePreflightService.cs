@@ -1,0 +1,18 @@
+namespace Talletix.Services;
+
+using Talletix.Data;
+
+public interface IPipelinePreflightService
+{
+    PipelineManifestReadResult ReadCurrentWorkspace();
+    /// <summary>
+    /// Reload reads the manifest again. ReadCurrentWorkspace makes no such promise.
+    /// </summary>
+    PipelineManifestReadResult ReloadCurrentWorkspace();
+    /// <summary>
+    /// Returns null for an unknown id.
+    /// </summary>
+    PipelineRecord? GetPipeline(string id);
+    PipelineManifestValidationResult ValidateCurrentWorkspace(int take = 1000);
+    PipelinePreflightReport Preflight(string id);
+}

@@ -1,0 +1,11 @@
+#nullable enable
+
+namespace Talletix.Services;
+
+public interface IWorkflowMapService
+{
+    /// <summary>
+    /// Returns the current workflow map state.
+    /// </summary>
+    WorkflowMapState GetState();
+}

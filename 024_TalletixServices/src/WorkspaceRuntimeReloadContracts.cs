@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+
+namespace Talletix.Services
+{
+    /// <summary>
+    /// Reload outcome, dry run or applied. Record equality compares these lists by reference, not
+    /// by contents.
+    /// </summary>
+    public sealed record WorkspaceRuntimeReloadResult(
+        string WorkspaceName,
+        string WorkspacePath,
+        string ActiveWorkflowName,
+        string Scope,
+        string Path,
+        bool DryRun,
+        bool Applied,
+        IReadOnlyList<WorkspaceRuntimeReloadTarget> Targets,
+        IReadOnlyList<string> ChangedAreas,
+        IReadOnlyList<string> ClientInvalidations,
+        IReadOnlyList<string> Warnings,
+        IReadOnlyList<string> Errors);
+
+    /// <summary>
+    /// Status of one reload target, with its own warnings and errors.
+    /// </summary>
+    public sealed record WorkspaceRuntimeReloadTarget(
+        string Kind,
+        string Scope,
+        string WorkflowName,
+        string Path,
+        bool Exists,
+        bool Applied,
+        string Summary,
+        IReadOnlyList<string> Warnings,
+        IReadOnlyList<string> Errors);
+}

@@ -1,0 +1,90 @@
+using System.Linq;
+using Talletix.Services;
+using Talletix.Services.RemoteView;
+using Talletix.Scripting;
+
+namespace Talletix.Node;
+
+/// <summary>
+/// Builds a one-shot status snapshot by reading each node service once; values are not cached
+/// between calls.
+/// </summary>
+public sealed class NodeStatusService
+{
+    private readonly ITalletixHostInfoProvider _hostInfo;
+    private readonly WorkspaceServiceManager _workspaceServices;
+    private readonly QueueWorkerService _workerService;
+    private readonly ScriptTaskManager _taskManager;
+    private readonly IHostedApiRuntimeService _hostedApi;
+    private readonly IRemoteViewService _remoteView;
+    private readonly NodeBrowserSurfaceState _surfaceState;
+    private readonly NodeSettingsService _settings;
+    private readonly NodeActivityLogService _activity;
+
+    public NodeStatusService(
+        ITalletixHostInfoProvider hostInfo,
+        WorkspaceServiceManager workspaceServices,
+        QueueWorkerService workerService,
+        ScriptTaskManager taskManager,
+        IHostedApiRuntimeService hostedApi,
+        IRemoteViewService remoteView,
+        NodeBrowserSurfaceState surfaceState,
+        NodeSettingsService settings,
+        NodeActivityLogService activity)
+    {
+        _hostInfo = hostInfo;
+        _workspaceServices = workspaceServices;
+        _workerService = workerService;
+        _taskManager = taskManager;
+        _hostedApi = hostedApi;
+        _remoteView = remoteView;
+        _surfaceState = surfaceState;
+        _settings = settings;
+        _activity = activity;
+    }
+
+    public NodeStatusSnapshot GetSnapshot()
+    {
+        var host = _hostInfo.Current;
+        var workspace = _workspaceServices.CurrentWorkspace;
+        // Pool statuses from the normal mode; run-one activity is still summed separately from
+        // each pool's ActiveRunOneCount.
+        var workerStatuses = _workerService.GetStatus(runOneMode: false);
+        // Only tasks in the Queued state are counted, not running or finished ones.
+        var queuedTasks = _taskManager.GetTasks().Count(task => task.Status == ScriptTaskStatus.Queued);
+        var remote = _remoteView.GetStatus(null);
+        var settings = _settings.Load();
+        var hostedApi = _hostedApi.GetStatus();
+        // A host start error takes precedence over the activity log's last error, so a failed API
+        // start is shown even if later activity logged something else.
+        var lastError = hostedApi.LastStartError ?? _activity.LastError;
+        // While remote ops is enabled or running, the live endpoint from the hosted API is
+        // reported; otherwise the configured URL from settings is shown.
+        var remoteOpsUrl = hostedApi.RemoteOpsEnabled || hostedApi.Running ? hostedApi.Url : settings.RemoteOpsUrl;
+
+        return new NodeStatusSnapshot(
+            NodeName: settings.NodeName,
+            NodeRole: settings.NodeRole,
+            MachineName: settings.MachineName,
+            HostVersion: host.ApplicationVersion,
+            HostStartedAt: host.StartedAt,
+            OperationMode: host.Mode,
+            WorkspaceName: workspace?.Name,
+            WorkspaceRootPath: workspace?.RootPath,
+            ActiveWorkflowName: _workspaceServices.ActiveWorkflowName,
+            RemoteOpsEnabled: hostedApi.RemoteOpsEnabled,
+            RemoteOpsRunning: hostedApi.Running,
+            RemoteOpsUrl: remoteOpsUrl,
+            WorkerRunning: _workerService.IsRunning,
+            WorkersPaused: _workerService.IsPaused,
+            QueuedQueueTasks: queuedTasks,
+            PoolCount: workerStatuses.Count,
+            ActiveQueueWorkers: workerStatuses.Sum(status => status.ActiveWorkers),
+            ActiveRunOneQueueWorkers: workerStatuses.Sum(status => status.ActiveRunOneCount),
+            InFlightQueueItems: workerStatuses.Sum(status => status.InFlightItems),
+            ActiveRemoteViewSessions: remote.ActiveSessionCount,
+            BrowserVisible: _surfaceState.IsVisible,
+            HasActivity: !string.IsNullOrWhiteSpace(lastError),
+            LastActivityMessage: lastError);
+    }
+}
