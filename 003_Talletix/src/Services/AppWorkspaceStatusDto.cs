@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Talletix.Database.Entities;
-using Talletix.Models.Core;
 using Newtonsoft.Json.Linq;
 
 namespace Talletix.Services;

@@ -1,5 +1,3 @@
-using Talletix.Maui.Data;
-using Talletix.Services.Analysis;
 
 namespace Talletix.Services;
 

@@ -1,5 +1,4 @@
 using System;
-using Talletix.Utilities;
 
 namespace Talletix.Services;
 

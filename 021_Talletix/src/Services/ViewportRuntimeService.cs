@@ -41,7 +41,7 @@ public sealed class ViewportRuntimeService : IViewportRuntimeService
             $"{width}×{height}",
             width,
             height,
-            ViewportMode.ClampToViewport,
+            ViewportMode.DesktopFit,
             deviceScaleFactor: 1.0,
             mobile: false);
     }
@@ -93,7 +93,7 @@ public sealed class ViewportRuntimeService : IViewportRuntimeService
                 ScaleText: string.Empty);
         }
 
-        if (preset.Mode == ViewportMode.Emulated)
+        if (preset.Mode == ViewportMode.DeviceEmulation)
         {
             // Emulated mode only ever shrinks to fit: a 1920x1080 preset in a 960x540 pane gives
             // min(0.5, 0.5) = 0.5, but a bigger pane stays at 1.0.
@@ -109,7 +109,7 @@ public sealed class ViewportRuntimeService : IViewportRuntimeService
                 : $"Emulated {preset.Width}x{preset.Height} @{deviceScaleText}x";
 
             return new ViewportLayoutMetrics(
-                ViewportMode.Emulated,
+                ViewportMode.DeviceEmulation,
                 emulationScale,
                 preset.Width,
                 preset.Height,
@@ -127,7 +127,7 @@ public sealed class ViewportRuntimeService : IViewportRuntimeService
 
         // Example: a 1280x800 preset in a 640x800 pane scales to 0.5 and lays out at 1280x1600.
         return new ViewportLayoutMetrics(
-            ViewportMode.ClampToViewport,
+            ViewportMode.DesktopFit,
             fittedScale,
             containerWidth / fittedScale,
             containerHeight / fittedScale,

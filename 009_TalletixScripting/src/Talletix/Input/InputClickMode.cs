@@ -6,5 +6,9 @@ namespace Talletix.Input;
 public enum InputClickMode
 {
     Default = 0,
-    Human = 1
+    Human = 1,
+    // Older names for Default: a plain, direct click without human-like motion.
+    Real = Default,
+    Direct = Default,
+    Standard = Default
 }
