@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Talletix.Semantics.DataModel;
 using Talletix.Semantics.WorkspaceRevisions;
 
 namespace Talletix.Semantics.Execution;

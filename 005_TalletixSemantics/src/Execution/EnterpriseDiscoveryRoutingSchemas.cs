@@ -1,9 +1,6 @@
 using System.Text.Json.Serialization;
-using Talletix.Semantics.Apply;
 using Talletix.Semantics.Audit;
-using Talletix.Semantics.Governance;
 using Talletix.Semantics.WorkspaceRevisions;
-using Talletix.Semantics.Workspaces;
 
 namespace Talletix.Semantics.Execution;
 

@@ -1,4 +1,4 @@
-using System.Text.Json; using Talletix.Semantics.Catalog; using Talletix.Semantics.Sources; using Talletix.Semantics.WorkspaceRevisions;
+using System.Text.Json; using Talletix.Semantics.Catalog; using Talletix.Semantics.WorkspaceRevisions;
 namespace Talletix.Semantics.Execution;
 public sealed record EnterpriseDiscoveryConsumerGrant(string TenantId,string WorkspaceId,string ConsumerId,string EvaluationPolicySha256,string PolicySha256)
 {

@@ -1,4 +1,3 @@
-using Talletix.Semantics.Adapters;
 using System.Security.Cryptography;
 using System.Text.Json;
 

@@ -6,28 +6,11 @@ namespace Talletix.Semantics.Pipelines;
 /// Read-only access to one immutable revision's pipeline preflight snapshots produced by
 /// stage-boundary contract validation.
 /// </summary>
-public interface IPipelinePreflightRevisionCatalog
+public partial interface IPipelinePreflightRevisionCatalog
 {
     bool IsConfigured { get; }
 
     string UnavailableReason { get; }
-
-    /// <summary>
-    /// Returns null when the pipeline has no preflight snapshot in the revision.
-    /// </summary>
-    Task<PipelinePreflightRevisionRecord?> GetAsync(
-        WorkspaceRevisionKey key,
-        string pipelineId,
-        CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Pipeline ids absent from the result dictionary have no snapshot. Callers should keep each
-    /// batch at or below PipelinePreflightCatalogLimits.MaximumBatch, which is 100.
-    /// </summary>
-    Task<IReadOnlyDictionary<string, PipelinePreflightRevisionRecord>> GetManyAsync(
-        WorkspaceRevisionKey key,
-        IReadOnlyList<string> pipelineIds,
-        CancellationToken cancellationToken = default);
 }
 
 public static class PipelinePreflightCatalogLimits

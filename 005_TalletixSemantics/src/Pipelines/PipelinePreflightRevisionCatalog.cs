@@ -58,7 +58,7 @@ public sealed record PipelinePreflightRevisionRecord(
 /// <summary>
 /// Durable read-only storage seam for pinned workspace/document pipeline preflight evidence.
 /// </summary>
-public interface IPipelinePreflightRevisionCatalog
+public partial interface IPipelinePreflightRevisionCatalog
 {
     /// <summary>
     /// Loads current durable evidence for one exact workspace/document identity.
