@@ -12,19 +12,19 @@ public interface IElasticsearchScriptService
     /// </summary>
     Task<bool> PingAsync(ElasticsearchConnectionOptions connection, CancellationToken cancellationToken = default);
 
-    Task<Dictionary<string, object>> DiagnoseAsync(
+    Task<Dictionary<string, object?>> DiagnoseAsync(
         ElasticsearchConnectionOptions connection,
         string connectionName,
         CancellationToken cancellationToken = default);
 
-    Task<Dictionary<string, object>> InfoAsync(
+    Task<Dictionary<string, object?>> InfoAsync(
         ElasticsearchConnectionOptions connection,
         CancellationToken cancellationToken = default);
 
     Task<bool> CreateIndexAsync(
         ElasticsearchConnectionOptions connection,
         string indexName,
-        string mappingJson = null,
+        string? mappingJson = null,
         CancellationToken cancellationToken = default);
 
     Task<bool> DeleteIndexAsync(
@@ -42,17 +42,17 @@ public interface IElasticsearchScriptService
     /// <summary>
     /// The document comes back as a raw string, so parsing the JSON is left to the caller.
     /// </summary>
-    Task<string> GetAsync(
+    Task<string?> GetAsync(
         ElasticsearchConnectionOptions connection,
         string indexName,
         string id,
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// chunkSize defaults to 1000, and the tuple reports indexed, error and total counts for the
-    /// whole array.
+    /// chunkSize defaults to 1000, and the tuple reports the total, indexed and failed counts for
+    /// the whole array.
     /// </summary>
-    Task<(int indexed, int errors, int total)> BulkAsync(
+    Task<(int totalItems, int successfulItems, int failedItems)> BulkAsync(
         ElasticsearchConnectionOptions connection,
         string indexName,
         string jsonArrayString,
@@ -62,7 +62,7 @@ public interface IElasticsearchScriptService
     /// <summary>
     /// The response is returned as a raw JSON string.
     /// </summary>
-    Task<string> SearchAsync(
+    Task<string?> SearchAsync(
         ElasticsearchConnectionOptions connection,
         string indexName,
         string queryJson,
@@ -71,5 +71,5 @@ public interface IElasticsearchScriptService
     /// <summary>
     /// cacheKey may be omitted, because null is its default argument.
     /// </summary>
-    void InvalidateCache(string cacheKey = null);
+    void InvalidateCache(string? cacheKey = null);
 }

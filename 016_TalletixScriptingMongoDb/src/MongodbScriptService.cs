@@ -80,19 +80,19 @@ public sealed class MongodbScriptService : IMongodbScriptService
         };
     }
 
-    public async Task<Dictionary<string, object>> UpdateOneAsync(string connectionString, string database, string collection, object filter, object update, CancellationToken cancellationToken = default)
+    public async Task<Dictionary<string, object>> UpdateOneAsync(string connectionString, string database, string collection, object filter, object update, bool upsert = false, CancellationToken cancellationToken = default)
     {
         var col = GetCollection(connectionString, database, collection);
-        var result = await col.UpdateOneAsync(MongodbScriptValueConverter.ParseFilter(filter), MongodbScriptValueConverter.ParseDocument(update), cancellationToken: cancellationToken);
+        var result = await col.UpdateOneAsync(MongodbScriptValueConverter.ParseFilter(filter), MongodbScriptValueConverter.ParseDocument(update), new UpdateOptions { IsUpsert = upsert }, cancellationToken);
         // Update results carry no deleted count, so WriteCounts is given null and leaves that key
         // out.
         return WriteCounts(result.MatchedCount, result.ModifiedCount, null);
     }
 
-    public async Task<Dictionary<string, object>> UpdateManyAsync(string connectionString, string database, string collection, object filter, object update, CancellationToken cancellationToken = default)
+    public async Task<Dictionary<string, object>> UpdateManyAsync(string connectionString, string database, string collection, object filter, object update, bool upsert = false, CancellationToken cancellationToken = default)
     {
         var col = GetCollection(connectionString, database, collection);
-        var result = await col.UpdateManyAsync(MongodbScriptValueConverter.ParseFilter(filter), MongodbScriptValueConverter.ParseDocument(update), cancellationToken: cancellationToken);
+        var result = await col.UpdateManyAsync(MongodbScriptValueConverter.ParseFilter(filter), MongodbScriptValueConverter.ParseDocument(update), new UpdateOptions { IsUpsert = upsert }, cancellationToken);
         return WriteCounts(result.MatchedCount, result.ModifiedCount, null);
     }
 
@@ -152,6 +152,11 @@ public sealed class MongodbScriptService : IMongodbScriptService
             createIndexOptions.Name = name;
         }
 
+        if (MongodbScriptValueConverter.TryReadIntOption(options, "expireAfterSeconds", out var expireAfterSeconds))
+        {
+            createIndexOptions.ExpireAfter = TimeSpan.FromSeconds(expireAfterSeconds);
+        }
+
         // Returns the index name, either the given name or the one the server derives from the
         // keys.
         return await GetCollection(connectionString, database, collection).Indexes.CreateOneAsync(new CreateIndexModel<BsonDocument>(keysDocument, createIndexOptions), cancellationToken: cancellationToken);
@@ -164,9 +169,9 @@ public sealed class MongodbScriptService : IMongodbScriptService
         return true;
     }
 
-    public async Task<Dictionary<string, object>> ReplaceOneAsync(string connectionString, string database, string collection, object filter, object replacement, CancellationToken cancellationToken = default)
+    public async Task<Dictionary<string, object>> ReplaceOneAsync(string connectionString, string database, string collection, object filter, object replacement, bool upsert = false, CancellationToken cancellationToken = default)
     {
-        var result = await GetCollection(connectionString, database, collection).ReplaceOneAsync(MongodbScriptValueConverter.ParseFilter(filter), MongodbScriptValueConverter.ParseDocument(replacement), cancellationToken: cancellationToken);
+        var result = await GetCollection(connectionString, database, collection).ReplaceOneAsync(MongodbScriptValueConverter.ParseFilter(filter), MongodbScriptValueConverter.ParseDocument(replacement), new ReplaceOptions { IsUpsert = upsert }, cancellationToken);
         return WriteCounts(result.MatchedCount, result.ModifiedCount, null);
     }
 

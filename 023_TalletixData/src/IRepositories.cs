@@ -140,8 +140,8 @@ public interface IScriptQueueRepository
     /// related items together.
     /// </summary>
     void Enqueue(string name, string jsonData, int priority = 1, int maxRetries = 3, string groupKey = null);
-    (string id, QueueItem item)? Dequeue(string name, string strategy = null);
-    (string id, QueueItem item)? DequeueWorkflowRun(string name, string workflowRunId);
+    (string CheckoutId, QueueItem Item)? Dequeue(string name, string strategy = null);
+    (string CheckoutId, QueueItem Item)? DequeueWorkflowRun(string name, string workflowRunId);
     /// <summary>
     /// A checkout must end in exactly one of Commit, Release, Defer, Abort or a dead-letter call;
     /// Commit removes the item, Release returns it to pending.
@@ -176,7 +176,7 @@ public interface IScriptQueueRepository
     /// Waits up to timeoutMs, 30000 by default; a null result means nothing arrived before the
     /// timeout or cancellation.
     /// </summary>
-    Task<(string? id, QueueItem? item)?> WaitForItem(string name, int timeoutMs = 30000, string? strategy = null, CancellationToken ct = default);
+    Task<(string CheckoutId, QueueItem Item)?> WaitForItem(string name, int timeoutMs = 30000, string? strategy = null, CancellationToken ct = default);
 }
 
 #endregion

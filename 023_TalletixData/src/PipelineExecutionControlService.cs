@@ -1,5 +1,3 @@
-using StratQueue.Core;
-
 namespace Talletix.Data;
 
 /// <summary>

@@ -209,7 +209,7 @@ public class ChecklistService
         {
             Id = "automation-basics",
             Title = "Automation Basics",
-            RequiredGoal = UserGoals.Automation,
+            RequiredGoal = UserGoals.WebAutomation,
             Items =
             [
                 new ChecklistItem
@@ -333,7 +333,7 @@ public class ChecklistService
         {
             Id = "ai-setup",
             Title = "AI Setup",
-            RequiredGoal = UserGoals.AiIntegration,
+            RequiredGoal = UserGoals.AiAssistedBrowsing,
             Items =
             [
                 new ChecklistItem

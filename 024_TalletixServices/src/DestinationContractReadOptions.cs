@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Talletix.Models;
-using Talletix.Stores;
 
 namespace Talletix.Services;
 

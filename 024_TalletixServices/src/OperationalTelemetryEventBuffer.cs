@@ -47,7 +47,7 @@ public sealed class OperationalTelemetryEventBuffer : IOperationalTelemetryEvent
         // A missing Take defaults to 100, and any value is clamped into 1 to MaxPageSize, so Take
         // 0 returns one item and Take 5000 returns 1000.
         var take = Math.Clamp(query.Take ?? 100, 1, MaxPageSize);
-        // The filtered set is materialized so MatchingCount covers all matches, not just the
+        // The filtered set is materialized so FilteredCount covers all matches, not just the
         // returned page.
         var filtered = ApplyFilters(snapshot.Items, query).ToArray();
         var page = filtered.Take(take).ToArray();
@@ -55,34 +55,34 @@ public sealed class OperationalTelemetryEventBuffer : IOperationalTelemetryEvent
         // caller continues with AfterSequence set to the last returned sequence.
         var hasMore = filtered.Length > page.Length;
         return new OperationalTelemetryRecentEventsPage(
-            Schema: 1,
+            SchemaVersion: 1,
             GeneratedAt: DateTimeOffset.UtcNow,
-            Events: page,
-            BufferCount: snapshot.Items.Length,
-            MatchingCount: filtered.Length,
+            Items: page,
+            TotalCount: snapshot.Items.Length,
+            FilteredCount: filtered.Length,
             ReturnedCount: page.Length,
-            FirstBufferedSequence: snapshot.FirstSequence,
-            LatestBufferedSequence: snapshot.LatestSequence,
+            FirstSequence: snapshot.FirstSequence,
+            LatestSequence: snapshot.LatestSequence,
             TotalRecorded: snapshot.TotalRecorded,
             DroppedCount: snapshot.DroppedCount,
             HasMore: hasMore,
-            WasTruncated: hasMore);
+            Truncated: hasMore);
     }
     public OperationalTelemetryEventBufferSummary GetSummary()
     {
         var snapshot = Snapshot();
         return new OperationalTelemetryEventBufferSummary(
-            Schema: 1,
+            SchemaVersion: 1,
             GeneratedAt: DateTimeOffset.UtcNow,
             Capacity: Capacity,
-            Count: snapshot.Items.Length,
+            TotalCount: snapshot.Items.Length,
             FirstSequence: snapshot.FirstSequence,
             LatestSequence: snapshot.LatestSequence,
             TotalRecorded: snapshot.TotalRecorded,
             DroppedCount: snapshot.DroppedCount,
-            EventTypeCounts: CountBy(snapshot.Items, item => item.Envelope.EventType),
-            CategoryCounts: CountBy(snapshot.Items, item => item.Envelope.Category),
-            SeverityCounts: CountBy(snapshot.Items, item => item.Envelope.Severity));
+            CountsByEventType: CountBy(snapshot.Items, item => item.Envelope.EventType),
+            CountsByCategory: CountBy(snapshot.Items, item => item.Envelope.Category),
+            CountsBySeverity: CountBy(snapshot.Items, item => item.Envelope.Severity));
     }
 
     private SnapshotData Snapshot()

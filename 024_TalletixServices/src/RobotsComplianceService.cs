@@ -3,6 +3,8 @@ using Talletix.Scripting;
 using Robots.Txt.Parser;
 using System.Collections.Concurrent;
 using System.Net;
+using System.IO;
+using System.Net.Http;
 using System.Text;
 
 namespace Talletix.Services
@@ -153,9 +155,9 @@ namespace Talletix.Services
 
         private async Task<Robots.Txt.Parser.IRobotsTxt?> GetRobotsTxtAsync(Uri uri, CancellationToken cancellationToken = default)
         {
-            // The port is not part of the key, so all ports of a host share one entry and
-            // robots.txt is read from the scheme's default port.
-            var originKey = $"{uri.Scheme}://{uri.Host}";
+            // One entry per scheme, host and port (RFC 9309 §2.3): robots.txt is read from the
+            // page's own origin.
+            var originKey = uri.GetLeftPart(UriPartial.Authority);
 
             // Check cache
             if (_cache.TryGetValue(originKey, out var cached))

@@ -1,7 +1,4 @@
-using Talletix.Common;
 using Talletix.Data;
-using Talletix.Data.Models;
-using Talletix.Scripting.Workflow;
 
 namespace Talletix.Services;
 

@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Talletix.Browser;
 using Talletix.Data;
 using Talletix.Scripting;
 using Microsoft.Data.Sqlite;

@@ -18,8 +18,8 @@ public sealed class QueueItem
     public int Attempts { get; init; }
     public int MaxRetries { get; init; }
     public ItemState State { get; init; }
-    public DateTimeOffset EnqueuedAt { get; init; }
-    public DateTimeOffset? CheckedOutAt { get; init; }
+    public DateTime EnqueuedAt { get; init; }
+    public DateTime? CheckedOutAt { get; init; }
     public string? LastError { get; init; }
 }
 

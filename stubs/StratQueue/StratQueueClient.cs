@@ -206,8 +206,8 @@ public sealed class StratQueueClient : IDisposable
                 Attempts = reader.GetInt32(reader.GetOrdinal("attempts")),
                 MaxRetries = reader.GetInt32(reader.GetOrdinal("max_retries")),
                 State = (ItemState)reader.GetInt32(reader.GetOrdinal("state")),
-                EnqueuedAt = new DateTimeOffset(reader.GetInt64(reader.GetOrdinal("enqueued_at")), TimeSpan.Zero),
-                CheckedOutAt = reader["checked_out_at"] is long ticks ? new DateTimeOffset(ticks, TimeSpan.Zero) : null,
+                EnqueuedAt = new DateTime(reader.GetInt64(reader.GetOrdinal("enqueued_at")), DateTimeKind.Utc),
+                CheckedOutAt = reader["checked_out_at"] is long ticks ? new DateTime(ticks, DateTimeKind.Utc) : null,
                 LastError = reader["last_error"] as string
             });
         }

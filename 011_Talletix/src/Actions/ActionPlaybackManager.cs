@@ -970,9 +970,8 @@ return result || {{ success: false, error: 'No result' }};";
         return type switch
         {
             ActionStepType.Click => true,
-            ActionStepType.DoubleClick => true,
-            ActionStepType.Type => true,
-            ActionStepType.KeyPress => true,
+            ActionStepType.EnterText => true,
+            ActionStepType.PressKey => true,
             _ => false
         };
     }

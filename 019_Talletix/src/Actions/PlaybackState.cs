@@ -42,7 +42,11 @@ public enum PlaybackStatus
     /// <summary>
     /// Sequence failed with error.
     /// </summary>
-    Failed
+    Failed,
+    // Names the player uses for the states above.
+    Playing = Running,
+    Paused = WaitingUser,
+    Error = Failed
 }
 
 /// <summary>

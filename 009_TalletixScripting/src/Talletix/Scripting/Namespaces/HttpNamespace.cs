@@ -1,0 +1,50 @@
+using System.Net.Http;
+using System.Text;
+
+namespace Talletix.Scripting.Namespaces;
+
+public sealed class HttpRequestOptions
+{
+    public string Url { get; set; } = "";
+    public string Method { get; set; } = "GET";
+    public string? Body { get; set; }
+    /// <summary>Milliseconds; 0 or less uses the default of 30 seconds.</summary>
+    public int Timeout { get; set; }
+    public Dictionary<string, string>? Headers { get; set; }
+}
+
+/// <summary>
+/// g.http: plain HTTP requests from scripts, outside the browser. Relative URLs are taken against
+/// the active page.
+/// </summary>
+public sealed class HttpNamespace(ScriptContext ctx, NavNamespace nav)
+{
+    private static readonly HttpClient Client = new() { Timeout = Timeout.InfiniteTimeSpan };
+
+    /// <summary>Returns status, statusText, body and headers; HTTP error codes are not exceptions.</summary>
+    public async Task<Dictionary<string, object?>> makeHttpRequest(HttpRequestOptions options)
+    {
+        using var request = new HttpRequestMessage(new HttpMethod(options.Method.ToUpperInvariant()), nav.ResolveUrl(options.Url));
+        string? contentType = null;
+        foreach (var (name, value) in options.Headers ?? [])
+        {
+            if (name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = value;
+            else request.Headers.TryAddWithoutValidation(name, value);
+        }
+        if (options.Body != null)
+            request.Content = new StringContent(options.Body, Encoding.UTF8, contentType ?? "text/plain");
+
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ctx.CancellationToken);
+        timeout.CancelAfter(options.Timeout > 0 ? options.Timeout : 30000);
+        using var response = await Client.SendAsync(request, timeout.Token);
+        var headers = response.Headers.Concat(response.Content.Headers)
+            .ToDictionary(h => h.Key, h => string.Join(", ", h.Value), StringComparer.OrdinalIgnoreCase);
+        return new Dictionary<string, object?>
+        {
+            ["status"] = (int)response.StatusCode,
+            ["statusText"] = response.ReasonPhrase ?? "",
+            ["body"] = await response.Content.ReadAsStringAsync(timeout.Token),
+            ["headers"] = headers
+        };
+    }
+}
