@@ -56,6 +56,19 @@ public sealed class WorkspaceRevisionRootTrustStore
         _keys = canonical.ToDictionary(key => key.KeyId, key => key, StringComparer.Ordinal);
     }
 
+    /// <summary>
+    /// Reads a public trust document (JSON, unknown members rejected). A document that fails its
+    /// own validation throws InvalidDataException rather than yielding an unconfigured store.
+    /// </summary>
+    public static WorkspaceRevisionRootTrustStore Load(byte[] trustDocumentUtf8)
+    {
+        var document = System.Text.Json.JsonSerializer.Deserialize<WorkspaceRevisionTrustDocument>(trustDocumentUtf8,
+            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow });
+        if (document is null || document.Validate().Count > 0) throw new System.IO.InvalidDataException("The workspace-revision trust document is invalid.");
+        return new WorkspaceRevisionRootTrustStore(document.Keys);
+    }
+
+    public int TrustedKeyCount => _keys.Count;
     public bool IsConfigured => UnavailableReason is null;
     public string? UnavailableReason { get; }
 

@@ -31,3 +31,38 @@ public interface IEnterpriseNodeAccessTokenProvider
 {
     ValueTask<string> GetAccessTokenAsync(CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// Downloads signed revision roots, exact closures and immutable artifacts from the control plane
+/// (the HttpClient carries the base address and bearer token). Bytes are checked by the caller
+/// against the descriptors they were asked for.
+/// </summary>
+public sealed partial class EnterpriseNodeClient(HttpClient httpClient)
+{
+    /// <summary>Streams one artifact into destination and returns its byte count.</summary>
+    public async Task<long> DownloadArtifactAsync(Talletix.Semantics.Catalog.WorkspaceRevisionKey key, WorkspaceRevisionArtifactDescriptor descriptor,
+        Stream destination, CancellationToken cancellationToken = default)
+    {
+        using var response = await GetAsync(Revision(key) + "artifacts/" + descriptor.Kind.ToString() + "/" + descriptor.Sha256, cancellationToken).ConfigureAwait(false);
+        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        long before = destination.Position;
+        await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
+        return destination.Position - before;
+    }
+
+    private static string Revision(Talletix.Semantics.Catalog.WorkspaceRevisionKey key) =>
+        "api/enterprise/tenants/" + Uri.EscapeDataString(key.TenantId) + "/workspaces/" + Uri.EscapeDataString(key.WorkspaceId)
+        + "/revisions/" + Uri.EscapeDataString(key.RevisionId) + "/";
+
+    private async Task<HttpResponseMessage> GetAsync(string route, CancellationToken cancellationToken)
+    {
+        HttpResponseMessage response;
+        try { response = await httpClient.GetAsync(route, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false); }
+        catch (HttpRequestException exception) { throw new EnterpriseNodeClientException(null, "The workspace revision could not be downloaded.", exception); }
+        if (response.IsSuccessStatusCode) return response;
+        using (response)
+            throw response.StatusCode == System.Net.HttpStatusCode.Unauthorized
+                ? new EnterpriseNodeClientAuthenticationException("The control plane rejected the node's access token.")
+                : new EnterpriseNodeClientException(response.StatusCode, "The workspace revision download answered " + (int)response.StatusCode + ".");
+    }
+}

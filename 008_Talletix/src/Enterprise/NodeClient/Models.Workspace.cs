@@ -1,4 +1,5 @@
 using Talletix.Semantics;
+using Talletix.Semantics.Execution;
 using Talletix.Semantics.WorkspaceRevisions;
 using System;
 using System.Collections.Generic;
@@ -27,20 +28,20 @@ public sealed class EnterpriseWorkspaceRevisionCacheLease : IAsyncDisposable
     {
         Resolution = resolution;
         Closure = closure;
-        Artifacts = artifacts;
+        CachedArtifacts = artifacts;
         _release = release;
     }
 
     public EnterpriseLeaseWorkspaceRevisionResolution Resolution { get; }
     public WorkspaceRevisionExactClosure Closure { get; }
-    public IReadOnlyList<EnterpriseWorkspaceRevisionCachedArtifact> Artifacts { get; }
+    public IReadOnlyList<EnterpriseWorkspaceRevisionCachedArtifact> CachedArtifacts { get; }
 
     /// <summary>
     /// Single throws InvalidOperationException when no cached artifact matches the descriptor or
     /// more than one does.
     /// </summary>
     public string GetArtifactPath(WorkspaceRevisionArtifactDescriptor descriptor)
-        => Artifacts.Single(artifact => artifact.Descriptor == descriptor).FilePath;
+        => CachedArtifacts.Single(artifact => artifact.Descriptor == descriptor).FilePath;
 
     public ValueTask DisposeAsync()
     {
