@@ -59,6 +59,9 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
     /// <summary>Makes one revision artifact downloadable.</summary>
     public void PutArtifact(string tenantId, string workspaceId, string revisionId, string kind, byte[] bytes) =>
         _artifacts[ArtifactKey(tenantId, workspaceId, revisionId, kind, Convert.ToHexStringLower(SHA256.HashData(bytes)))] = bytes;
+    /// <summary>Serves bytes under a name that need not be their hash, to stand for a damaged store.</summary>
+    public void PutArtifactAs(string tenantId, string workspaceId, string revisionId, string kind, string sha256, byte[] bytes) =>
+        _artifacts[ArtifactKey(tenantId, workspaceId, revisionId, kind, sha256)] = bytes;
     public bool IsLeaseActive(string leaseId) { lock (_sync) return _active.ContainsKey(leaseId); }
     public IReadOnlyCollection<JsonObject> ReceivedFor(string leaseId) => Received.Where(pair => pair.Key.StartsWith(leaseId + "/", StringComparison.Ordinal)).Select(pair => pair.Value).ToArray();
 
