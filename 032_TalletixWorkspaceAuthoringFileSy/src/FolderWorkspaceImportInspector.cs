@@ -170,7 +170,7 @@ public sealed class FolderWorkspaceImportInspector
 
                 inference = inference with
                 {
-                    RequestedDisposition = WorkspaceAuthoredFileDisposition.Included,
+                    RequestedDisposition = WorkspaceAuthoredFileDisposition.Include,
                     DeployableKind = deployableKind,
                     WillMaterialize = true,
                 };
@@ -185,7 +185,7 @@ public sealed class FolderWorkspaceImportInspector
                 return;
             }
 
-            if (inference.RequestedDisposition != WorkspaceAuthoredFileDisposition.Included)
+            if (inference.RequestedDisposition != WorkspaceAuthoredFileDisposition.Include)
             {
                 accumulator.AddExcluded(inference.ExclusionCode ?? inference.Code, relative, length);
                 return;
@@ -639,7 +639,7 @@ public sealed class FolderWorkspaceImportInspector
             return new FolderImportPreview(
                 _root,
                 fingerprint,
-                CanImport: _blockedEntryCount == 0 && _unresolvedDependencyCount == 0 &&
+                CanApply: _blockedEntryCount == 0 && _unresolvedDependencyCount == 0 &&
                            _includedFileCount != 0,
                 _entryCount,
                 _fileCount,
