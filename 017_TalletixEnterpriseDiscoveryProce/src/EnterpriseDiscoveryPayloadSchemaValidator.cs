@@ -4,6 +4,7 @@ using Talletix.Semantics.Execution;
 using Talletix.Semantics.WorkspaceAuthoring;
 using Talletix.Semantics.WorkspaceRevisions;
 using Json.Schema;
+using Json.Schema.Keywords;
 
 namespace Talletix.Enterprise.DiscoveryProcessing;
 
@@ -54,7 +55,7 @@ public sealed class EnterpriseDiscoveryPayloadSchemaValidator
         {
             // Every $ref to an unregistered URI reaches Fetch, which throws, so the build fails
             // instead of going to the network.
-            var options = new BuildOptions { Dialect = Dialect.Draft202012.With(keywordHandlers: [new BoundedPatternKeyword()]), SchemaRegistry = new SchemaRegistry { Fetch = static (_, _) => throw new JsonSchemaException("External schema resolution is disabled.") } };
+            var options = new BuildOptions { Dialect = Dialect.Draft202012.With(add: [new BoundedPatternKeyword()]), SchemaRegistry = new SchemaRegistry { Fetch = static (_, _) => throw new JsonSchemaException("External schema resolution is disabled.") } };
             // The base URI embeds the content hash, so two different schema files never share an
             // identifier.
             validator = new(JsonSchema.FromText(items.GetRawText(), options, new Uri($"https://talletix.invalid/discovery/payload/{dependency.ContentSha256}")), minimum, maximum);
