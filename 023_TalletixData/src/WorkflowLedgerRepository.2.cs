@@ -393,10 +393,10 @@ public partial class WorkflowLedgerRepository : IWorkflowLedgerRepository, IDisp
         string eventType,
         string? stage,
         string? state,
-        string? message,
-        string? error,
-        string? idempotencyKey,
-        string? metadataJson)
+        string? message = null,
+        string? error = null,
+        string? idempotencyKey = null,
+        string? metadataJson = null)
     {
         var id = NewId();
         using var cmd = _db.CreateCommand(@"

@@ -3,10 +3,8 @@ using System.Data;
 using System.Text;
 using System.Text.Json;
 using Talletix.Models;
-using Talletix.Models.Messaging;
 using LiteDB;
 using Microsoft.Data.Sqlite;
-using StratQueue.Core;
 
 namespace Talletix.Data;
 

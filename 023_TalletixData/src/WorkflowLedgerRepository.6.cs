@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using Talletix.Database;
 
 namespace Talletix.Data;
 

@@ -302,14 +302,14 @@ public sealed class RemoteOpsRpcDispatcher
             method,
             CreateAuditParameterSummary(method, requestId, parameters, policyDecision),
             CreateAuditResultSummary(responseJson, responseBytes),
-            success: !hasError,
+            isError: hasError,
             errorMessage,
             durationMs,
             sessionId: _audit.SessionId,
             clientInfo: CreateAuditClientInfo(context),
-            remoteConnectionId: string.IsNullOrWhiteSpace(context.Connection.Id) ? null : context.Connection.Id,
-            requestId: null,
-            isTrustFailure: isTrustFailure,
+            connectionId: string.IsNullOrWhiteSpace(context.Connection.Id) ? null : context.Connection.Id,
+            taskId: null,
+            isDenied: isTrustFailure,
             CreateAuditContext(method));
     }
 
@@ -465,18 +465,18 @@ public sealed class RemoteOpsRpcDispatcher
                 [MethodNotFoundCode]);
 
         return new RemoteOpsAuditContext(
-            RemoteOperator: "remoteOps",
+            Source: "remoteOps",
             Method: method,
             Domain: descriptor.Domain,
             Kind: descriptor.Kind,
             Risk: descriptor.Risk,
             Effects: descriptor.Effects,
-            Mode: host.Mode.ToString(),
+            HostMode: host.Mode.ToString(),
             NodeId: identity?.NodeId,
             NodeName: identity?.NodeName,
             WorkspaceName: workspace?.Name,
             WorkspacePath: workspace?.RootPath,
-            WorkflowId: _workspaceServices.ActiveWorkflowName);
+            ActiveWorkflowName: _workspaceServices.ActiveWorkflowName);
     }
 
     private static string GetFallbackDomain(string method)

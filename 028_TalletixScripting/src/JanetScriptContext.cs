@@ -1,4 +1,5 @@
 using Talletix.Data;
+using Talletix.Services;
 using Talletix.Scripting.Contracts;
 using JanetSharp;
 using Newtonsoft.Json;
