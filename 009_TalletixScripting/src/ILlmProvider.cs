@@ -43,6 +43,11 @@ public interface ILlmProvider
         CancellationToken ct = default);
 
     /// <summary>
+    /// One chat turn (optional system prompt, then the user prompt); returns the reply text.
+    /// </summary>
+    Task<string> ChatAsync(Dtos.LocalLlmInferenceRequest request, CancellationToken ct = default);
+
+    /// <summary>
     /// Raised with LlmRequestInfo once a request has completed.
     /// </summary>
     event System.EventHandler<LlmRequestInfo> RequestCompleted;

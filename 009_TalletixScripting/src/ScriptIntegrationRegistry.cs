@@ -93,4 +93,6 @@ public static class ScriptIntegrationAvailabilityGuard
         throw new InvalidOperationException(
             $"{name} is not available on this host: {capability?.UnavailableReason ?? "no integration is registered."}");
     }
+
+    public static void EnsureAvailable(ScriptContext context, string id) => EnsureAvailable(context.ScriptIntegrations, id);
 }

@@ -449,6 +449,41 @@ public sealed class OllamaClientWrapper : ILlmProvider, ILlmGenerationOptionsPro
         }
     }
 
+    /// <summary>
+    /// Ollama's chat endpoint. The model defaults to the first installed one; a schema other than
+    /// "null" is passed as the response format.
+    /// </summary>
+    public async Task<string> ChatAsync(Talletix.Scripting.Dtos.LocalLlmInferenceRequest request, CancellationToken cancellationToken = default)
+    {
+        var model = request.Model ?? (await GetInstalledModelsAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault()?.Name
+            ?? throw new InvalidOperationException("No model given and none is installed.");
+        var messages = new List<OllamaSharp.Models.Chat.Message>();
+        if (!string.IsNullOrEmpty(request.SystemPrompt))
+            messages.Add(new OllamaSharp.Models.Chat.Message(OllamaSharp.Models.Chat.ChatRole.System, request.SystemPrompt));
+        messages.Add(new OllamaSharp.Models.Chat.Message(OllamaSharp.Models.Chat.ChatRole.User, request.Prompt));
+        var chat = new OllamaSharp.Models.Chat.ChatRequest
+        {
+            Model = model,
+            Messages = messages,
+            Stream = false,
+            KeepAlive = request.KeepAlive,
+            Format = request.OutputSchemaJson is "null" or "" ? null : System.Text.Json.JsonDocument.Parse(request.OutputSchemaJson).RootElement,
+            Options = new RequestOptions
+            {
+                TopK = request.TopK,
+                TopP = (float?)request.TopP,
+                MinP = (float?)request.MinP,
+                Seed = request.Seed,
+                Temperature = (float?)request.Temperature,
+                NumPredict = request.MaxTokens
+            }
+        };
+        var reply = new System.Text.StringBuilder();
+        await foreach (var chunk in _client.ChatAsync(chat, cancellationToken).ConfigureAwait(false))
+            reply.Append(chunk?.Message?.Content);
+        return reply.ToString();
+    }
+
     public void Dispose()
     {
         if (!_disposed)

@@ -1,4 +1,3 @@
-using Talletix.Actions.Data;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using StratQueue.Core;
 
 namespace Talletix.Data;
 

@@ -1,22 +1,11 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Talletix.Actions;
-using NormalizedGuide;
 
 namespace Talletix.Data;
 
 public sealed partial class OperationsRepository : IOperationsRepository, IDisposable
 {
-    private sealed partial record AnomalyCacheKey(
-        string? ExtractorId,
-        string? ExtractorIds,
-        string? SourceKind,
-        string? PipelineId,
-        string? Mode,
-        string? InputSignature,
-        string? Severity,
-        string? PolicyJson);
-
     /// <summary>
     /// Cached result for one anomaly query: the group count is kept alongside the anomaly list, so
     /// it can be returned without recomputing it.

@@ -189,7 +189,7 @@ namespace Talletix.Services
             _toolRegistry?.UnloadAll();
             // The strategy registry is cleared only on close; a workspace switch reloads tools but
             // leaves strategies in place.
-            _strategyRegistry?.Clear();
+            foreach (var name in _strategyRegistry?.Names ?? []) _strategyRegistry!.Unregister(name);
 
             WorkspaceServicesChanged?.Invoke();
             // Listeners hear a null active workflow after the services-changed event, matching the

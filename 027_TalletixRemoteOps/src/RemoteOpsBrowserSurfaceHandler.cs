@@ -1,5 +1,4 @@
 using Talletix.Data;
-using Talletix.Host;
 using Talletix.Scripting;
 using Talletix.Services;
 using Talletix.Services.RemoteView;
@@ -125,13 +124,13 @@ public sealed class RemoteOpsBrowserSurfaceHandler
         EnsureRemoteNavigationAllowed(url, "browser.navigate");
         EnsureTabExists(tabId);
 
-        // Passing null stealth options leaves stealth off; true maps to StealthOptions.All with no
-        // partial selection.
+        // Passing null stealth options leaves stealth off; true turns stealth on with the default
+        // delays.
         var result = await _browserAutomation.NavigateToUrlAsync(
             url,
             waitForLoad,
             tabId,
-            stealth ? StealthOptions.All : null,
+            stealth ? new StealthOptions { Enabled = true } : null,
             detectRedirects,
             cancellationToken);
 
@@ -419,9 +418,9 @@ public sealed class RemoteOpsBrowserSurfaceHandler
             tab.Id,
             tab.Name,
             tab.Url,
-            tab.PageTitle,
-            tab.IsActive,
-            tab.IsWebViewReady,
+            tab.Title,
+            tab.Active,
+            tab.Ready,
             tab.Origin);
     }
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Talletix.Browser;
 using Talletix.Data;
 using Microsoft.AspNetCore.Http;
 

@@ -1,5 +1,4 @@
 using Talletix.Data;
-using Talletix.Runtime;
 using Talletix.Services;
 using System.Reactive;
 using System.Text.Json;

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Talletix.Data;
-using Talletix.Host;
-using Talletix.Runtime;
-using Talletix.Runtime.Profiles;
 
 namespace Talletix.RemoteOps;
 

@@ -52,17 +52,17 @@ public sealed class RemoteOpsSystemHandler
         DashboardNodeIdentity identity = _dashboard.NodeIdentity;
         TalletixHostInfo host = _hostInfo.Current;
         return new RemoteOpsHealthResult(
-            OperationalCapability: true,
+            Ok: true,
             GeneratedAt: DateTimeOffset.UtcNow,
             RemoteOpsEnabled: IsRemoteOpsEnabled,
             RemoteOpsSchemaVersion: 3,
-            ProtocolVersion: "remote-ops.rpc.v1",
-            TalletixVersion: _dashboard.ApplicationVersion,
-            StartedAt: _dashboard.ApplicationStartedAt,
+            RemoteOpsProtocolVersion: "remote-ops.rpc.v1",
+            ApplicationVersion: _dashboard.ApplicationVersion,
+            ApplicationStartedAt: _dashboard.ApplicationStartedAt,
             Host: host,
-            Mode: host.Mode.ToString(),
-            Capabilities: host.Capabilities,
-            Node: identity,
+            HostMode: host.Mode.ToString(),
+            HostCapabilities: host.Capabilities,
+            NodeIdentity: identity,
             NodeId: identity.NodeId,
             NodeName: identity.NodeName,
             NodeRole: identity.NodeRole,
@@ -75,14 +75,14 @@ public sealed class RemoteOpsSystemHandler
         return new RemoteOpsCapabilitiesResult(
             RemoteOpsEnabled: IsRemoteOpsEnabled,
             RemoteOpsSchemaVersion: 3,
-            ProtocolVersion: "remote-ops.rpc.v1",
-            TalletixVersion: _dashboard.ApplicationVersion,
-            StartedAt: _dashboard.ApplicationStartedAt,
+            RemoteOpsProtocolVersion: "remote-ops.rpc.v1",
+            ApplicationVersion: _dashboard.ApplicationVersion,
+            ApplicationStartedAt: _dashboard.ApplicationStartedAt,
             Host: host,
-            Mode: host.Mode.ToString(),
-            Capabilities: host.Capabilities,
-            ScriptLanguageCapabilities: _engineRegistry.Capabilities,
-            ScriptIntegrationCapabilities: _scriptIntegrations.Capabilities,
+            HostMode: host.Mode.ToString(),
+            HostCapabilities: host.Capabilities,
+            ScriptEngines: _engineRegistry.Capabilities,
+            ScriptIntegrations: _scriptIntegrations.Capabilities,
             Methods: methods,
             Limits: GetLimits(),
             Policy: _policy.GetSnapshot(),
@@ -230,34 +230,33 @@ public sealed class RemoteOpsSystemHandler
     }
 
     /// <summary>
-    /// Page-size limits are read from the storage handler's public constants so the advertised
-    /// values match the enforced ones; MaxSearchSkip is a separate literal that equals the
-    /// handler's private skip cap.
+    /// Page-size limits are read from the handlers' public constants so the advertised values
+    /// match the enforced ones.
     /// </summary>
     public RemoteOpsLimits GetLimits()
         => new(
             DefaultTimeoutMs: RemoteOpsRuntimeLimits.GetDefaultTimeoutMs(_appSettings),
             MaxResponseBytes: RemoteOpsRuntimeLimits.GetMaxResponseBytes(_appSettings),
             MaxRequestBytes: RemoteOpsRuntimeLimits.GetMaxRequestBytes(_appSettings),
-            MaxLargePayloadTransportBytes: _workerQueue.MaxQueuePayloadBytes,
-            MaxScriptRunRunOutputChars: 1000,
-            MaxMemoryHistoryRows: 1000,
-            MaxListCapabilitySyncFeedItems: 1000,
+            MaxQueuePayloadBytes: _workerQueue.MaxQueuePayloadBytes,
+            MaxQueuePageSize: RemoteOpsWorkerQueueHandler.MaxPageSize,
+            MaxLedgerItemPageSize: RemoteOpsLedgerHandler.MaxItemPageSize,
+            MaxStorePageSize: RemoteOpsStorageSearchHandler.MaxStorePageSize,
             MaxSearchPageSize: RemoteOpsStorageSearchHandler.MaxSearchPageSize,
-            MaxStoreDocumentsPageSize: RemoteOpsStorageSearchHandler.MaxStorePageSize,
-            MaxStoreCollectionsPageSize: RemoteOpsStorageSearchHandler.MaxCollectionPageSize,
-            MaxSearchSkip: 1_000_000,
-            MaxUploadChunkBytes: 1024 * 1024,
-            MaxWorkerCommandSummaryChars: 5000,
-            MaxWorkerCommandArgumentCount: 200,
-            MaxWorkerInstructionChars: 5000,
-            MaxUploadMetadataJsonChars: 1000,
-            MaxUploadSha256Chars: 262144,
-            MinWorkerClaimMaxAttempts: 1,
-            MaxWorkerClaimMaxAttempts: 24,
-            MaxWorkerClaimDelay: 500,
-            MaxTelemetryBufferCapacity: _telemetryEvents.Capacity,
-            MaxTelemetryPageSize: _telemetryEvents.MaxPageSize);
+            MaxCollectionPageSize: RemoteOpsStorageSearchHandler.MaxCollectionPageSize,
+            MaxPageElementPageSize: RemoteOpsBrowserSurfaceHandler.MaxPageElementPageSize,
+            MaxPageContentChars: RemoteOpsBrowserSurfaceHandler.MaxPageContentChars,
+            MaxWorkspaceFileBytes: RemoteOpsWorkspaceFileHandler.MaxFileBytes,
+            MaxWorkspaceFileTreeEntries: RemoteOpsWorkspaceFileHandler.MaxTreeEntries,
+            MaxWorkspaceFileSearchResults: RemoteOpsWorkspaceFileHandler.MaxSearchResults,
+            MaxWorkspaceFileSearchScannedFiles: RemoteOpsWorkspaceFileHandler.MaxSearchScannedFiles,
+            MaxCapturedResultPageSize: RemoteOpsCapturedResultHandler.MaxResultPageSize,
+            MaxCapturedResultInlinePayloadBytes: Talletix.Semantics.Results.CapturedResultProjector.MaximumInlinePayloadBytes,
+            TelemetrySchemaVersion: OperationalTelemetryService.SchemaVersion,
+            MaxTelemetryDataFields: OperationalTelemetryService.MaxDataFields,
+            MaxPrometheusMetricSeries: OperationalTelemetryService.MaxPrometheusMetricSeries,
+            MaxTelemetryEventBufferSize: _telemetryEvents.Capacity,
+            MaxTelemetryEventPageSize: _telemetryEvents.MaxPageSize);
 
     private bool IsRemoteOpsEnabled => HostedApiEndpointResolver.IsRemoteOpsEnabled(_launchOptions, _appSettings);
 }

@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
 using Talletix.Data;
-using Talletix.Professions.Actions;
-using Talletix.Platform.Runtime;
 using Talletix.Scripting.Contracts;
 using LiteDB;
 

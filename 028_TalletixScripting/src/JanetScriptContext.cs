@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
+using HttpRequestOptions = Talletix.Scripting.Namespaces.HttpRequestOptions;
 
 namespace Talletix.Scripting;
 
@@ -1086,26 +1087,24 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             // Each filter position is used only when its value has the expected type. Passing nil
             // or a value of another type skips that filter, so a wrongly typed argument broadens
             // the search instead of failing.
-            var entries = capture.SearchNavigation(new NavigationEventFilter
-            {
-                UrlPattern = args.Length > 0 && args[0].Type == JanetType.String ? args[0].AsString() : null,
-                Method = args.Length > 1 && args[1].Type == JanetType.String ? args[1].AsString() : null,
-                StatusCode = args.Length > 2 && args[2].Type == JanetType.Number ? (int)args[2].AsNumber() : null,
-                TabId = args.Length > 3 && args[3].Type == JanetType.String ? args[3].AsString() : null,
-                Limit = args.Length > 4 && args[4].Type == JanetType.Number ? (int)args[4].AsNumber() : 50
-            });
+            // Navigations carry no method, so the method position (args[1]) filters nothing.
+            int? statusCode = args.Length > 2 && args[2].Type == JanetType.Number ? (int)args[2].AsNumber() : null;
+            var entries = capture.SearchNavigation(
+                args.Length > 0 && args[0].Type == JanetType.String ? args[0].AsString() : null,
+                args.Length > 3 && args[3].Type == JanetType.String ? args[3].AsString() : null,
+                args.Length > 4 && args[4].Type == JanetType.Number ? (int)args[4].AsNumber() : 50)
+                .Where(entry => statusCode == null || entry.HttpStatusCode == statusCode);
             return ConvertToJanetValue(entries.Select(entry => new Dictionary<string, object?>
             {
                 ["id"] = entry.Id,
                 ["url"] = entry.Url,
-                ["method"] = entry.Method,
-                ["statusCode"] = entry.StatusCode,
-                ["resourceType"] = entry.ResourceType,
+                ["title"] = entry.Title,
+                ["statusCode"] = entry.HttpStatusCode,
+                ["navigationType"] = entry.NavigationType.ToString(),
                 ["tabId"] = entry.TabId,
                 ["tabName"] = entry.TabName,
-                ["isRedirect"] = entry.IsRedirect,
                 ["timestamp"] = entry.Timestamp.ToString("o"),
-                ["reason"] = entry.Reason
+                ["referrer"] = entry.Referrer
             }).ToArray());
         }));
 
@@ -1174,7 +1173,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 throw new JanetException("require requires a string feature name");
             }
 
-            RequireHostFeaturePolicy().RequireFeature(args[0].AsString());
+            RequireHostFeaturePolicy().Require(args[0].AsString());
             return Janet.Nil;
         }));
 
@@ -1567,13 +1566,13 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
         _janet.Register("g.layout.horizontal", SafeJanet(args =>
         {
-            GetLayout().ApplyHorizontalSplit();
+            GetLayout().ApplyHorizontalLayout();
             return Janet.Nil;
         }));
 
         _janet.Register("g.layout.vertical", SafeJanet(args =>
         {
-            GetLayout().ApplyVerticalSplit();
+            GetLayout().ApplyVerticalLayout();
             return Janet.Nil;
         }));
 
@@ -1590,7 +1589,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             // service.
             int columns = (int)args[0].AsNumber();
             int rows = (int)args[1].AsNumber();
-            GetLayout().ApplyGridLayout(columns, rows);
+            GetLayout().ApplyGridLayout(rows, columns);
             return Janet.Nil;
         }));
 
@@ -1656,10 +1655,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("arrangeByPattern requires a pattern argument");
             var pattern = args[0].AsString()!;
-            var docId = GetLayout().GetActiveDocumentId();
-            if (docId == null)
-                throw new JanetException("No active document to use as filter source");
-            GetLayout().OpenAndArrangeLinked(docId, pattern);
+            GetLayout().ArrangeByPattern(pattern);
             return Janet.Nil;
         }));
 
@@ -2196,15 +2192,15 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Register("g.network.search", SafeJanet(args =>
         {
             var capture = GetNetworkCapture();
-            var entries = capture.SearchTraffic(new NetworkSearchFilter
-            {
-                UrlPattern = args.Length > 0 && args[0].Type == JanetType.String ? args[0].AsString() : null,
-                Method = args.Length > 1 && args[1].Type == JanetType.String ? args[1].AsString() : null,
-                StatusCode = args.Length > 2 && args[2].Type == JanetType.Number ? (int)args[2].AsNumber() : null,
-                ResourceType = args.Length > 3 && args[3].Type == JanetType.String ? args[3].AsString() : null,
-                TabId = args.Length > 4 && args[4].Type == JanetType.String ? args[4].AsString() : null,
-                Limit = args.Length > 5 && args[5].Type == JanetType.Number ? (int)args[5].AsNumber() : 50
-            });
+            int? statusCode = args.Length > 2 && args[2].Type == JanetType.Number ? (int)args[2].AsNumber() : null;
+            var resourceType = args.Length > 3 && args[3].Type == JanetType.String ? args[3].AsString() : null;
+            var entries = capture.SearchTraffic(
+                args.Length > 0 && args[0].Type == JanetType.String ? args[0].AsString() : null,
+                args.Length > 1 && args[1].Type == JanetType.String ? args[1].AsString() : null,
+                statusCode, statusCode,
+                args.Length > 4 && args[4].Type == JanetType.String ? args[4].AsString() : null,
+                args.Length > 5 && args[5].Type == JanetType.Number ? (int)args[5].AsNumber() : 50)
+                .Where(entry => resourceType == null || entry.ResourceType == resourceType).ToList();
             // Capacity only; entries are appended below.
             var array = JanetArray.Create(entries.Count);
             foreach (var entry in entries)
@@ -2311,7 +2307,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
             // Only requests captured after this point can match; traffic that arrived earlier is
             // not searched.
-            capture.RequestCaptured += Handler;
+            capture.TrafficCaptured += Handler;
 
             try
             {
@@ -2329,7 +2325,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             finally
             {
                 // Always unsubscribed, even on timeout, so handlers do not pile up across calls.
-                capture.RequestCaptured -= Handler;
+                capture.TrafficCaptured -= Handler;
             }
         }));
 
@@ -2984,9 +2980,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             var retriesVal = GetOpt(val, "maxRetries");
             if (retriesVal.Type == JanetType.Number) maxRetries = (int)retriesVal.AsNumber();
 
-            var receipt = GetQueueRepo().Enqueue(json, queueName, priority, group, maxRetries);
-
-            return QueueItemToJanetTable(receipt.Id, receipt.Item);
+            GetQueueRepo().Enqueue(queueName ?? DefaultQueueName, json, priority, maxRetries, group!);
+            return Janet.True;
         }));
         _janet.Eval("(put g/queue :enqueue g.queue.enqueue)");
 
@@ -2995,11 +2990,12 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? queueName = null;
             if (args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct)
                 queueName = GetStringOpt(args[0], "queue");
-            var item = GetQueueRepo().Dequeue(queueName);
-            if (item == null) return Janet.Nil;
+            if (GetQueueRepo().Dequeue(queueName ?? DefaultQueueName) is not { } item) return Janet.Nil;
             // The returned :id is the checkout id, which commit, abort, defer and deadLetter take
-            // back.
-            return QueueItemToJanetTable(item.CheckoutId, item.Item);
+            // back; :queue tells deadLetter where the item came from.
+            var checkedOut = QueueItemToJanetTable(item.CheckoutId, item.Item);
+            checkedOut[(Janet)"queue"] = Janet.From(queueName ?? DefaultQueueName);
+            return checkedOut;
         }));
         _janet.Eval("(put g/queue :dequeue g.queue.dequeue)");
 
@@ -3033,7 +3029,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 throw new JanetException("Expected checked-out item table");
             var t = args[0];
             var id = t[(Janet)"id"];
-            GetQueueRepo().Defer(id.AsString());
+            GetQueueRepo().Defer(id.AsString(), DateTimeOffset.UtcNow);
             return Janet.True;
         }));
         _janet.Eval("(put g/queue :defer g.queue.defer)");
@@ -3043,7 +3039,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? queueName = null;
             if (args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct)
                 queueName = GetStringOpt(args[0], "queue");
-            var item = GetQueueRepo().Peek(queueName);
+            var item = GetQueueRepo().Peek(queueName ?? DefaultQueueName);
             if (item == null) return Janet.Nil;
             // Peeked items have no checkout id, so the returned table has no :id and cannot be
             // committed.
@@ -3056,7 +3052,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? queueName = null;
             if (args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct)
                 queueName = GetStringOpt(args[0], "queue");
-            var count = GetQueueRepo().Count(queueName);
+            var count = GetQueueRepo().Count(queueName ?? DefaultQueueName);
             return Janet.From((double)count);
         }));
         _janet.Eval("(put g/queue :count g.queue.count)");
@@ -3066,25 +3062,17 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? queueName = null;
             if (args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct)
                 queueName = GetStringOpt(args[0], "queue");
-            var status = GetQueueRepo().GetSchedulingStatus(queueName);
+            var status = GetQueueRepo().GetSchedulingStatus(queueName ?? DefaultQueueName);
             var table = JanetTable.Create(0);
-            table[(Janet)"queue"] = Janet.From(status.QueueName);
-            table[(Janet)"totalItems"] = Janet.From(status.TotalItems);
-            table[(Janet)"readyCount"] = Janet.From(status.ReadyCount);
-            table[(Janet)"retryScheduledCount"] = Janet.From(status.RetryScheduledCount);
-            table[(Janet)"throttledCount"] = Janet.From(status.ThrottledCount);
-            table[(Janet)"checkedOutCount"] = Janet.From(status.CheckedOutCount);
-            table[(Janet)"deferredCount"] = Janet.From(status.DeferredCount);
-            table[(Janet)"deadLetterCount"] = Janet.From(status.DeadLetterCount);
-            table[(Janet)"oldestReadyEnqueuedAt"] = status.OldestReadyEnqueuedAt != null
-                ? Janet.From(status.OldestReadyEnqueuedAt.Value.ToString("o"))
+            table[(Janet)"queue"] = Janet.From(queueName ?? DefaultQueueName);
+            table[(Janet)"pendingCount"] = Janet.From(status.PendingCount);
+            table[(Janet)"eligibleCount"] = Janet.From(status.EligibleCount);
+            table[(Janet)"heldItemCount"] = Janet.From(status.HeldItemCount);
+            table[(Janet)"heldGroupCount"] = Janet.From(status.HeldGroupCount);
+            table[(Janet)"nextEligibleAt"] = status.NextEligibleAt != null
+                ? Janet.From(status.NextEligibleAt.Value.ToString("o"))
                 : Janet.Nil;
-            table[(Janet)"nextRetryEligibleAt"] = status.NextRetryEligibleAt != null
-                ? Janet.From(status.NextRetryEligibleAt.Value.ToString("o"))
-                : Janet.Nil;
-            table[(Janet)"nextThrottleEligibleAt"] = status.NextThrottleEligibleAt != null
-                ? Janet.From(status.NextThrottleEligibleAt.Value.ToString("o"))
-                : Janet.Nil;
+            table[(Janet)"reason"] = Janet.From(status.Reason);
             return table;
         }));
         _janet.Eval("(put g/queue :schedulingStatus g.queue.schedulingStatus)");
@@ -3094,7 +3082,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? queueName = null;
             if (args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct)
                 queueName = GetStringOpt(args[0], "queue");
-            GetQueueRepo().Clear(queueName);
+            GetQueueRepo().Clear(queueName ?? DefaultQueueName);
             return Janet.Nil;
         }));
         _janet.Eval("(put g/queue :clear g.queue.clear)");
@@ -3114,7 +3102,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 var takeVal = GetOpt(opts, "take");
                 if (takeVal.Type == JanetType.Number) take = (int)takeVal.AsNumber();
             }
-            var items = GetQueueRepo().List(skip, take, queueName);
+            var items = GetQueueRepo().GetDeadLetterItems(queueName ?? DefaultQueueName, skip, take);
             var array = JanetArray.Create(0);
             foreach (var dl in items)
             {
@@ -3145,7 +3133,14 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 ? args[1].AsString()!
                 : (t.ContainsKey((Janet)"lastError") && t[(Janet)"lastError"].Type == JanetType.String
                     ? t[(Janet)"lastError"].AsString()! : "dead-lettered by script");
-            GetQueueRepo().DeadLetter(id.AsString(), reason);
+            var item = new QueueItem
+            {
+                JsonData = JanetToJson(t[(Janet)"data"]),
+                Priority = t[(Janet)"priority"].Type == JanetType.Number ? (int)t[(Janet)"priority"].AsNumber() : 0,
+                GroupKey = GetStringOpt(t, "groupKey"),
+                MaxRetries = t[(Janet)"maxRetries"].Type == JanetType.Number ? (int)t[(Janet)"maxRetries"].AsNumber() : 0
+            };
+            GetQueueRepo().DeadLetterCheckedOutItem(GetStringOpt(t, "queue") ?? DefaultQueueName, id.AsString(), item, reason);
             return Janet.True;
         }));
         _janet.Eval("(put g/queue :deadLetter g.queue.deadLetter)");
@@ -3156,13 +3151,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 throw new JanetException("Expected dead letter item table");
             var t = args[0];
             var id = t[(Janet)"deadLetterId"];
-            // Takes the :deadLetterId from a table returned by list. Returns nil when the
-            // repository creates no new item.
-            var newId = GetQueueRepo().RetryDeadLetter(id.AsString());
-            if (newId == null) return Janet.Nil;
-            var table = JanetTable.Create(0);
-            table[(Janet)"id"] = Janet.From(newId);
-            return table;
+            // Takes the :deadLetterId from a table returned by list.
+            GetQueueRepo().RetryDeadLetterItem(id.AsString());
+            return Janet.True;
         }));
         _janet.Eval("(put g/queue :retry g.queue.retry)");
 
@@ -3175,9 +3166,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? queueName = args.Length > 1 && args[1].Type == JanetType.String
                 ? args[1].AsString()
                 : null;
-            var result = GetQueueRepo().WaitForItem(timeout, queueName);
-            if (result == null) return Janet.Nil;
-            return ConvertToJanetValue(result);
+            if (GetQueueRepo().WaitForItem(queueName ?? DefaultQueueName, timeout, ct: _cts?.Token ?? default).GetAwaiter().GetResult() is not { } item)
+                return Janet.Nil;
+            return QueueItemToJanetTable(item.CheckoutId, item.Item);
         }));
         _janet.Eval("(put g/queue :waitForItem g.queue.waitForItem)");
 
@@ -3192,7 +3183,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 ? args[1].AsString()!.ToLowerInvariant()
                 : "grouped";
 
-            var repo = GetQueueRepo();
+            var repo = _ctx.StrategyRegistry ?? throw new InvalidOperationException("g.queue.registerStrategy requires a strategy registry");
 
             switch (type)
             {
@@ -3207,17 +3198,17 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                         var dmVal = GetOpt(cfg, "defaultMax");
                         if (dmVal.Type == JanetType.Number) defaultMax = (int)dmVal.AsNumber();
                     }
-                    repo.RegisterGroupedStrategy(name, defaultMax);
-                    break;
+                    // The queue library has no per-group concurrency limit to register.
+                    throw new JanetException($"Grouped strategies (defaultMax {defaultMax}) are not supported by the workspace queue.");
                 }
                 case "fair":
                 {
-                    repo.RegisterFairStrategy(name);
+                    repo.RegisterInstance(name, new StratQueue.RoundRobinStrategy());
                     break;
                 }
                 case "priority":
                 {
-                    repo.RegisterPriorityStrategy(name);
+                    repo.RegisterInstance(name, new StratQueue.FifoStrategy());
                     break;
                 }
                 default:
@@ -3678,7 +3669,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 json = JanetToJson(val);
             }
 
-            GetStore().Set(collection, key!, json);
+            GetStore().Upsert(collection ?? DefaultStoreCollection, key!, json);
             return Janet.Nil;
         }));
         _janet.Eval("(put g/store :put g.store.put)");
@@ -3690,10 +3681,10 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? collection = args.Length > 1 && args[1].Type == JanetType.String
                 ? args[1].AsString() : null;
 
-            var doc = GetStore().Get(collection, key!);
+            var doc = GetStore().GetByKey(collection ?? DefaultStoreCollection, key!);
             // Returns the stored JSON text, not a parsed table; list and search return parsed
             // data.
-            return doc != null ? Janet.From(doc.Value) : Janet.Nil;
+            return doc != null ? Janet.From(StoreDocumentData.ToJson(doc.BsonData)) : Janet.Nil;
         }));
         _janet.Eval("(put g/store :get g.store.get)");
 
@@ -3712,7 +3703,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 if (takeVal.Type == JanetType.Number) take = (int)takeVal.AsNumber();
             }
 
-            var items = GetStore().List(collection, skip, take);
+            var items = GetStore().List(collection ?? DefaultStoreCollection, skip, take, "updatedAt", false);
             var array = JanetArray.Create(0);
             foreach (var doc in items)
                 array.Add(StoreDocToJanetTable(doc));
@@ -3753,7 +3744,14 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 if (takeVal.Type == JanetType.Number) take = (int)takeVal.AsNumber();
             }
 
-            var items = GetStore().Query(collection, json, skip, take);
+            // Each field of the filter must equal the document's value at that (dotted) path.
+            var filter = LiteDB.JsonSerializer.Deserialize(json).AsDocument;
+            var items = GetStore().Query(collection ?? DefaultStoreCollection, StoreDocumentQuery.Empty with
+            {
+                EqualsTo = filter.ToDictionary(field => field.Key, field => field.Value),
+                Skip = skip,
+                Take = take
+            });
             var array = JanetArray.Create(0);
             foreach (var doc in items)
                 array.Add(StoreDocToJanetTable(doc));
@@ -3768,7 +3766,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? collection = args.Length > 1 && args[1].Type == JanetType.String
                 ? args[1].AsString() : null;
 
-            var deleted = GetStore().Delete(collection, key!);
+            var deleted = GetStore().Delete(collection ?? DefaultStoreCollection, key!);
             return Janet.From(deleted);
         }));
         _janet.Eval("(put g/store :delete g.store.delete)");
@@ -3778,7 +3776,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? collection = args.Length > 0 && args[0].Type == JanetType.String
                 ? args[0].AsString() : null;
 
-            var count = GetStore().Count(collection);
+            var count = GetStore().Count(collection ?? DefaultStoreCollection);
             return Janet.From((double)count);
         }));
         _janet.Eval("(put g/store :count g.store.count)");
@@ -3788,7 +3786,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             string? collection = args.Length > 0 && args[0].Type == JanetType.String
                 ? args[0].AsString() : null;
 
-            GetStore().Clear(collection);
+            GetStore().Clear(collection ?? DefaultStoreCollection);
             return Janet.Nil;
         }));
         _janet.Eval("(put g/store :clear g.store.clear)");

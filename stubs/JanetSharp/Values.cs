@@ -46,6 +46,8 @@ public readonly struct Janet : IEquatable<Janet>
         _ => Nil
     };
 
+    public bool ContainsKey(Janet key) => Value is JanetDictionary d && d.ContainsKey(key);
+
     public bool Equals(Janet other) => Type == other.Type && (Value is null || Value is string or double or bool
         ? Equals(Value, other.Value) : ReferenceEquals(Value, other.Value));
     public override bool Equals(object? obj) => obj is Janet j && Equals(j);

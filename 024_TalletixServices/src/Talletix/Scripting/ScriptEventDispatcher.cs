@@ -338,7 +338,7 @@ public class ScriptEventDispatcher : IScriptEventDispatcher
             // briefly lack TriggerEvent.
             var taskId = _taskManager.StartAsync(scriptName, combinedSource, context,
                 timeoutMs: preprocessed.TimeoutMs, origin: ScriptTaskOrigin.Event,
-                requiresContext: preprocessed.RequiresContext, scriptPath: resolvedPath);
+                requiresContext: preprocessed.RequiresContext, sourceFilePath: resolvedPath);
             // Stamp origin metadata on the task for UI display
             var task = _taskManager.GetTask(taskId);
             // GetTask may return null if the task is already gone, so the stamp is skipped.
