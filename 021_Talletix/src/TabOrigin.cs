@@ -7,5 +7,8 @@ public enum TabOrigin
     /// </summary>
     User,
     Mcp,
-    Script
+    Script,
+    // The names the Janet engine (UserScript) and the enterprise node (Scripted) use for Script.
+    UserScript = Script,
+    Scripted = Script
 }

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Talletix.Capabilities;
-using Talletix.Policies;
 
 namespace Talletix.Data;
 

@@ -3,16 +3,6 @@
 using System.Text.Json;
 using System.Security.Cryptography;
 using LiteDB;
-using Talletix.Runtime;
-using static Talletix.Data.DataServicesTemperatureControllerCatalogSupport;
-using static Talletix.Data.DataServicesTemperatureControllerEndpointSupport;
-using static Talletix.Data.DataServicesTemperatureControllerProfileSupport;
-using static Talletix.Data.DataServicesExtractionNormalizationSupport;
-using static Talletix.Data.DataServicesExtractorPipelineSupport;
-using static Talletix.Data.DataServicesOperationsSupport;
-using static Talletix.Data.DataServicesTemperatureControllerSettingMetadataSupport;
-using static Talletix.Data.DataServicesTemperatureControllerProductSupport;
-using static Talletix.Data.DataServicesWorkflowsSupport;
 
 namespace Talletix.Data;
 

@@ -841,7 +841,7 @@ public sealed class OperationalDashboardSnapshotService : IOperationalDashboardS
         {
             // reconcileQueue: true asks the worker service to reconcile against the queue before
             // it reports. A null result is treated as no pools.
-            return _workerService.GetStatus(reconcileQueue: true) ?? new List<WorkerPoolStatus>();
+            return _workerService.GetStatus(includeQueueCounts: true) ?? new List<WorkerPoolStatus>();
         }
         catch (Exception ex)
         {

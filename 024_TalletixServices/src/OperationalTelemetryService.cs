@@ -172,8 +172,8 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
                 info?.ActiveRun?.Status ?? snapshot?.ActiveRun?.Status),
             new OperationalTelemetryHealthMetrics(Up: true, degraded, warnings),
             new OperationalTelemetryWorkerMetrics(
-                WorkersRunning: info?.WorkersRunning ?? snapshot?.WorkerPoolRunningCount > 0,
-                WorkersPaused: info?.WorkersPaused ?? snapshot?.WorkerPoolPausedCount > 0,
+                Running: info?.WorkersRunning ?? snapshot?.WorkerPoolRunningCount > 0,
+                Paused: info?.WorkersPaused ?? snapshot?.WorkerPoolPausedCount > 0,
                 TotalCount: snapshot?.TotalWorkerPoolCount ?? 0,
                 RunningCount: info?.WorkerRunningCount ?? snapshot?.WorkerPoolRunningCount ?? 0,
                 PausedCount: info?.WorkerPausedCount ?? snapshot?.WorkerPoolPausedCount ?? 0,
@@ -182,12 +182,12 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
                 StoppedCount: info?.WorkerStoppedCount ?? snapshot?.WorkerPoolStoppedCount ?? 0,
                 StalledCount: info?.WorkerStalledCount ?? snapshot?.WorkerPoolStalledCount ?? 0,
                 ActiveWorkerCount: snapshot?.WorkerPools.Sum(worker => worker.ActiveWorkers) ?? 0,
-                ActiveRunOneExecutionCount: snapshot?.WorkerPools.Sum(worker => worker.ActiveRunOneCount) ?? 0,
+                ActiveRunOneCount: snapshot?.WorkerPools.Sum(worker => worker.ActiveRunOneCount) ?? 0,
                 InFlightItemCount: snapshot?.WorkerPools.Sum(worker => worker.InFlightItems) ?? 0,
                 CountsByStatus: NormalizeCounts(workerCounters)),
             new OperationalTelemetryTaskMetrics(
                 RunningCount: info?.RunningTaskCount ?? CountByName(taskCounters, "Running"),
-                TotalCount: taskCounters.Values.Sum(),
+                TotalKnownCount: taskCounters.Values.Sum(),
                 CountsByStatus: NormalizeCounts(taskCounters)),
             CreateQueueMetrics(snapshot),
             CreateLedgerMetrics(snapshot),
@@ -416,9 +416,9 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
 
         try
         {
-            // All four counts share the remoteOps surface filter. Each `with` copy adds one
+            // All four counts share the remoteOps source filter. Each `with` copy adds one
             // narrowing flag to that filter.
-            var baseQuery = new McpAuditQuery(SurfaceFilter: "remoteOps");
+            var baseQuery = new McpAuditQuery(Source: "remoteOps");
             var totalCount = _auditRepository.Count(baseQuery);
             var errorCount = _auditRepository.Count(baseQuery with { ErrorsOnly = true });
             var deniedCount = _auditRepository.Count(baseQuery with { DeniedOnly = true });
@@ -450,7 +450,7 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
             CompletedCount: snapshot?.QueueCompletedCount ?? queues.Sum(queue => queue.CompletedCount),
             DeadLetterCount: snapshot?.QueueDeadLetterCount ?? queues.Sum(queue => queue.DeadLetterCount),
             Truncated: snapshot?.QueuesTruncated ?? false,
-            CountsByState: NormalizeCounts(snapshot?.QueueTotalsByState),
+            TotalsByState: NormalizeCounts(snapshot?.QueueTotalsByState),
             Items: queues.Select(queue => new OperationalTelemetryQueueItemMetrics(
                 QueueName: queue.Name,
                 PendingCount: queue.PendingCount,
@@ -467,7 +467,7 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
         if (ledger == null)
         {
             return new OperationalTelemetryLedgerMetrics(
-                WorkspaceOpen: false,
+                Available: false,
                 TotalRuns: 0,
                 TotalItems: 0,
                 RetryReadyCount: 0,
@@ -480,7 +480,7 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
         }
 
         return new OperationalTelemetryLedgerMetrics(
-            WorkspaceOpen: true,
+            Available: true,
             TotalRuns: ledger.TotalRuns,
             TotalItems: ledger.TotalItems,
             RetryReadyCount: ledger.RetryReadyCount,

@@ -11,7 +11,7 @@ internal static class RemoteOpsParameterReader
     /// Only JSON true or false are accepted; strings such as "true" and numbers are errors, not
     /// coerced.
     /// </summary>
-    public static bool GetBoolParam(JsonElement? parameters, string name, bool defaultValue)
+    public static bool GetBoolParam(JsonElement? parameters, string name, bool defaultValue = false)
     {
         var paramsObject = GetParamsObject(parameters);
 
@@ -205,7 +205,7 @@ internal static class RemoteOpsParameterReader
         return items.Distinct().OrderBy(number => number).ToArray();
     }
 
-    public static void RejectUnknownParams(JsonElement? parameters, IReadOnlyCollection<string> allowed)
+    public static void RejectUnknownParams(JsonElement? parameters, params IReadOnlyCollection<string> allowed)
     {
         var paramsObject = GetParamsObject(parameters);
 

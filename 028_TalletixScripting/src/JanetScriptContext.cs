@@ -594,7 +594,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
             // Blocks the Janet thread until the click, and any navigation it triggers, finishes or
             // times out.
-            var (success, error) = _ctx.Browser.ClickAsync(selector, options, _ctx.CancellationToken)
+            var (success, error) = BrowserInteraction.RunAsync(_ctx.Browser, selector, options, () => _ctx.Browser.ClickAsync(selector, cancellationToken: _ctx.CancellationToken), _ctx.CancellationToken)
                 .GetAwaiter().GetResult();
             // A failed interaction becomes a Janet error, so the script stops unless it wraps the
             // call in try.
@@ -619,7 +619,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 val = GetOpt(opts, "retries");
                 if (val.Type == JanetType.Number) options.Retries = (int)val.AsNumber();
             }
-            var (success, error) = _ctx.Browser.EnterTextAsync(selector, text, options, _ctx.CancellationToken)
+            var (success, error) = BrowserInteraction.RunAsync(_ctx.Browser, selector, options, () => _ctx.Browser.EnterTextAsync(selector, text), _ctx.CancellationToken)
                 .GetAwaiter().GetResult();
             if (!success)
                 throw new InvalidOperationException(error ?? $"Enter text into '{selector}' failed");
@@ -642,7 +642,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 val = GetOpt(opts, "retries");
                 if (val.Type == JanetType.Number) options.Retries = (int)val.AsNumber();
             }
-            var (success, error) = _ctx.Browser.SelectOptionAsync(selector, value, options, _ctx.CancellationToken)
+            var (success, error) = BrowserInteraction.RunAsync(_ctx.Browser, selector, options, () => _ctx.Browser.SelectOptionAsync(selector, value), _ctx.CancellationToken)
                 .GetAwaiter().GetResult();
             if (!success)
                 throw new InvalidOperationException(error ?? $"Select option on '{selector}' failed");
@@ -683,7 +683,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 var val = GetOpt(opts, "elementTimeout");
                 if (val.Type == JanetType.Number) options.ElementTimeout = (int)val.AsNumber();
             }
-            var (success, error) = _ctx.Browser.WaitForElementAsync(selector, options, _ctx.CancellationToken)
+            var (success, error) = _ctx.Browser.WaitForElementAsync(selector, options.ElementTimeout)
                 .GetAwaiter().GetResult();
             // A missing element is raised as a TimeoutException, but SafeJanet turns it into an
             // InvalidOperationException, so scripts see an ordinary error.
@@ -729,7 +729,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 val = GetOpt(opts, "quietPeriod");
                 quietPeriod = (int)(val.Type == JanetType.Number ? val.AsNumber() : quietPeriod);
             }
-            var (success, error) = _ctx.Browser.WaitForReadyAsync(null, timeout, quietPeriod, _ctx.CancellationToken).GetAwaiter().GetResult();
+            var (success, error) = _ctx.Browser.WaitForReadyAsync(null!, timeout, quietPeriod).GetAwaiter().GetResult();
             if (!success) throw new InvalidOperationException(error ?? "Wait for ready failed");
             return Janet.Nil;
         }));
@@ -802,14 +802,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
             (bool success, string? error) = (
                 _ctx.Browser
-                    .WaitForShadowReadyAsync(
-                        selector,
-                        documentSelector,
-                        documentFrameUrl,
-                        shadowPath,
-                        actionableValue.AsBoolean(),
-                        timeout,
-                        _ctx.CancellationToken)
+                    // The browser takes one path from the document's host through the shadow hops
+                    // to the element; the frame URL and actionable flag are validated above only.
+                    .WaitForShadowReadyAsync([documentSelector, .. shadowPath, selector], timeout)
                     .GetAwaiter()
                     .GetResult());
 
@@ -834,7 +829,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 var val = GetOpt(opts, "elementTimeout");
                 if (val.Type == JanetType.Number) options.ElementTimeout = (int)val.AsNumber();
             }
-            var (success, error) = _ctx.Browser.ScrollToAsync(selector, options, _ctx.CancellationToken)
+            var (success, error) = BrowserInteraction.RunAsync(_ctx.Browser, selector, options, () => _ctx.Browser.ScrollToAsync(selector), _ctx.CancellationToken)
                 .GetAwaiter().GetResult();
             if (!success) 
                 throw new InvalidOperationException(error ?? $"Scroll to '{selector}' failed");
@@ -846,7 +841,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("pressKey requires 1 argument: key");
             var key = args[0].AsString();
-            var (success, error) = _ctx.Browser.PressKeyAsync(key, _ctx.CancellationToken).GetAwaiter().GetResult();
+            var (success, error) = _ctx.Browser.PressKeyAsync(key).GetAwaiter().GetResult();
             if (!success) 
                 throw new InvalidOperationException(error ?? $"Press key '{key}' failed");
             return Janet.Nil;
@@ -876,11 +871,11 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("getElements requires 1 argument: selector");
             var selector = args[0].AsString();
-            var result = _ctx.Browser.GetElementsAsync(selector).GetAwaiter().GetResult();
+            var result = _ctx.Browser.GetElementsAsync(selector, "css", []).GetAwaiter().GetResult();
             
             // The capacity argument only reserves space; the array is still filled with Add, so it
             // starts empty.
-            var array = JanetArray.Create(result.Length);
+            var array = JanetArray.Create(result.Count);
             foreach (var dict in result)
             {
                 var table = JanetTable.Create(0);
@@ -912,10 +907,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 val = GetOpt(opts, "color");
                 if (val.Type == JanetType.String) color = val.AsString();
             }
-            var (success, error) = _ctx.Browser.HighlightElementAsync(selector, duration, color, _ctx.CancellationToken)
-                .GetAwaiter().GetResult();
-            if (!success)
-                throw new InvalidOperationException(error ?? $"Highlight of '{selector}' failed");
+            // The browser draws its own highlight colour, so :color is accepted but not applied.
+            _ctx.Browser.HighlightAsync(selector, duration).GetAwaiter().GetResult();
             return Janet.Nil;
         }));
         _janet.Eval("(put g/dom :highlight g.dom.highlight)");
@@ -1357,8 +1350,14 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 }
             }
 
-            var rule = _ctx.Interception.AddRule(pattern, scriptPath, options);
-            return Janet.From(rule.Id);
+            var ruleId = _ctx.Interception.AddRule(new InterceptionRule
+            {
+                UrlPattern = pattern,
+                ScriptPath = scriptPath,
+                Action = InterceptionAction.Script,
+                Method = options.GetValueOrDefault("method")
+            });
+            return Janet.From(ruleId);
         }));
 
         _janet.Register("g.intercept.removeRule", SafeJanet(args =>
@@ -1487,7 +1486,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (headersVal.Type == JanetType.Table || headersVal.Type == JanetType.Struct)
                 response.Headers = ParseStringDict(headersVal);
 
-            var signaled = _ctx.Interception.SignalRespond(taskId, response);
+            var headers = response.Headers ?? new Dictionary<string, string>();
+            if (response.ContentType != null) headers["Content-Type"] = response.ContentType;
+            var signaled = _ctx.Interception.SignalRespond(taskId, response.Status, headers, response.Body);
             if (!signaled)
                 throw new InvalidOperationException("No pending intercept request for this task");
             return Janet.True;
@@ -2139,8 +2140,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             // crawl delay, blocking the Janet thread for that long.
             var blockedReason = CheckRobotsAsync(url!).GetAwaiter().GetResult();
             if (blockedReason != null) throw new InvalidOperationException(blockedReason);
-            var result = _ctx.TabManager.NavigateToUrlAsync(url, null).GetAwaiter().GetResult();
-            return Janet.From(result);
+            var result = _ctx.Browser.NavigateToUrlAsync(url!, cancellationToken: _ctx.CancellationToken).GetAwaiter().GetResult();
+            return Janet.From(result.Success);
         }));
         _janet.Eval("(put g/nav :navigateToUrl g.nav.navigateToUrl)");
 
@@ -2401,51 +2402,35 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
         _janet.Register("g.page.getUrl", SafeJanet(args =>
         {
-            var url = _ctx.Browser.GetUrl();
+            var url = _ctx.Browser.GetUrlAsync().GetAwaiter().GetResult();
             return Janet.From(url);
         }));
 
         _janet.Register("g.page.getDom", SafeJanet(args =>
         {
-            var dom = _ctx.Browser.GetDomAsync(_ctx.Page.ShadowDom)
+            var dom = _ctx.Browser.GetDomAsync()
                 .GetAwaiter().GetResult();
             return Janet.From(dom);
         }));
 
         _janet.Register("g.page.getPageSource", SafeJanet(args =>
         {
-            var source = _ctx.Browser.GetPageSourceAsync(_ctx.CancellationToken)
+            var source = _ctx.Browser.GetPageSourceAsync()
                 .GetAwaiter().GetResult();
             return Janet.From(source);
         }));
 
         _janet.Register("g.page.getPageElements", SafeJanet(args =>
         {
-            // Try to parse table options if provided
-            ElementFilterOptions? filterOptions = null;
-            // Without arguments the browser's default filter (null) is used. With an options
-            // table, interactive defaults to true and every other category defaults to false.
-            if (args.Length > 0)
-            {
-                var opts = args[0];
-                filterOptions = new ElementFilterOptions
-                {
-                    Interactive = GetBoolOpt(opts, "interactive") ?? true,
-                    TextContent = GetBoolOpt(opts, "textContent") ?? false,
-                    Media = GetBoolOpt(opts, "media") ?? false,
-                    Structural = GetBoolOpt(opts, "structural") ?? false,
-                    Visibility = GetBoolOpt(opts, "visibility") ?? false
-                };
-            }
-            
-            var elements = _ctx.Browser.GetElementsAsync(filterOptions).GetAwaiter().GetResult();
+            // The browser's page scan returns every element it classifies; there are no filters.
+            var elements = _ctx.Browser.GetPageElementsAsync().GetAwaiter().GetResult();
             var array = JanetArray.Create(0);
             foreach (var dict in elements)
             {
                 var table = JanetTable.Create(0);
                 foreach (var kvp in dict)
                 {
-                    table[Janet.From(kvp.Key)] = Janet.From(kvp.Value);
+                    table[Janet.From(kvp.Key)] = ConvertToJanetValue(kvp.Value);
                 }
                 array.Add(table);
             }
@@ -2472,24 +2457,36 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
             var result = _ctx.Browser.ProfileDocumentAsync(options, _ctx.CancellationToken).GetAwaiter().GetResult();
             // Return as structured table
-            return ConvertToJanetValue(DocumentProfileScriptProjection.ToDictionary(result));
+            return ConvertToJanetValue(ToScriptValue(result));
         }));
 
-        _janet.Register("g.page.profileVisual", SafeJanet(States.VisualState.Acquire));
+        _janet.Register("g.page.profileVisual", SafeJanet(args =>
+        {
+            var opts = args.Length > 0 ? args[0] : Janet.Nil;
+            var options = new VisualProfileOptions
+            {
+                BrowserTabId = GetStringOpt(opts, "browserTabId"),
+                ExpectedNavigationId = GetStringOpt(opts, "expectedNavigationId") ?? "",
+                ExpectedViewportWidth = GetDocumentProfileInteger(opts, "expectedViewportWidth") ?? 0,
+                ExpectedViewportHeight = GetDocumentProfileInteger(opts, "expectedViewportHeight") ?? 0,
+                IncludeTiles = GetBoolOpt(opts, "includeTiles") ?? false
+            };
+            return ConvertToJanetValue(ToScriptValue(_ctx.Browser.ProfileVisualAsync(options, _ctx.CancellationToken).GetAwaiter().GetResult()));
+        }));
         _janet.Register("g.page.compareVisualProfiles", SafeJanet(args =>
         {
             if (args.Length < 2)
                 throw new ArgumentException("compareVisualProfiles requires two profiles.");
-            var left = VisualProfileScriptContract.Parse(ConvertJanetValueToObject(args[0]), "left");
-            var right = VisualProfileScriptContract.Parse(ConvertJanetValueToObject(args[1]), "right");
-            return ConvertToJanetValue(VisualProfileScriptContract.ToDictionary(_ctx.Browser.CompareVisualProfiles(left, right)));
+            var left = FromScriptValue<VisualProfileResult>(ConvertJanetValueToObject(args[0]), "left");
+            var right = FromScriptValue<VisualProfileResult>(ConvertJanetValueToObject(args[1]), "right");
+            return ConvertToJanetValue(ToScriptValue(_ctx.Browser.CompareVisualProfiles(left, right)));
         }));
 
         _janet.Register("g.page.executeJS", SafeJanet(args =>
         {
             if (args.Length < 1) throw new JanetException("executeJS requires 1 argument: script");
             var script = args[0].AsString();
-            var result = _ctx.Browser.ExecuteJavaScriptAsync(script!).GetAwaiter().GetResult();
+            var result = _ctx.Browser.ExecuteJsAsync(script!).GetAwaiter().GetResult();
             return Janet.From(result ?? "");
         }));
 
@@ -2576,7 +2573,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             // The availability check runs before the pane call. When the pane service is missing,
             // the call does nothing and returns nil.
             RequirePanes(paneName ?? "default");
-            (_ctx.Panes?.ShowPaneAsync(paneName ?? "default") ?? Task.CompletedTask).GetAwaiter().GetResult();
+            _ctx.Panes?.ShowPane(paneName ?? "default");
             return Janet.Nil;
         }));
 
@@ -2584,7 +2581,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             var paneName = args.Length > 0 ? args[0].AsString() : null;
             RequirePanes(paneName ?? "default");
-            (_ctx.Panes?.HidePaneAsync(paneName ?? "default") ?? Task.CompletedTask).GetAwaiter().GetResult();
+            _ctx.Panes?.HidePane(paneName ?? "default");
             return Janet.Nil;
         }));
 
@@ -2592,7 +2589,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             var paneName = args.Length > 0 ? args[0].AsString() : null;
             RequirePanes(paneName ?? "default");
-            (_ctx.Panes?.TogglePaneAsync(paneName ?? "default") ?? Task.CompletedTask).GetAwaiter().GetResult();
+            _ctx.Panes?.TogglePane(paneName ?? "default");
             return Janet.Nil;
         }));
 
@@ -2600,7 +2597,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             var paneName = args.Length > 0 ? args[0].AsString() : null;
             RequirePanes(paneName ?? "default");
-            (_ctx.Panes?.FocusPaneAsync(paneName ?? "default") ?? Task.CompletedTask).GetAwaiter().GetResult();
+            _ctx.Panes?.FocusPane(paneName ?? "default");
             return Janet.Nil;
         }));
 
@@ -3290,7 +3287,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (_robotsOverride is false)
                 return Janet.Nil;
             var ct = _cts?.Token ?? _ctx.CancellationToken;
-            var delay = robots.GetCrawlDelayAsync(url!, ct).GetAwaiter().GetResult();
+            var (_, delay) = robots.CheckAsync(url!, ct).GetAwaiter().GetResult();
             // The delay is returned in seconds, possibly fractional, or nil when no delay applies.
             return delay?.TotalSeconds is double seconds
                 ? Janet.From(seconds)
@@ -3456,35 +3453,18 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
         _janet.Register("g.screenshot.screenshot", SafeJanet(args =>
         {
-            ScreenshotOptions? options = null;
-            if (args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct)
-            {
-                var opts = args[0];
-                var quality = GetOpt(opts, "quality");
-                var format = GetStringOpt(opts, "format");
-                // Options are built only when quality or format is given. Otherwise null is passed
-                // and the browser's defaults apply. A partial setting fills in quality 80 or
-                // format jpeg.
-                if (quality.Type == JanetType.Number || format != null)
-                {
-                    options = new ScreenshotOptions
-                    {
-                        Quality = quality.Type == JanetType.Number ? (int)quality.AsNumber() : 80,
-                        Format = format ?? "jpeg"
-                    };
-                }
-            }
-            return Janet.From(_ctx.Browser.TakeScreenshotAsync(options).GetAwaiter().GetResult());
+            // The browser captures in its own format; :quality and :format are not applied.
+            return Janet.From(_ctx.Browser.ScreenshotAsync().GetAwaiter().GetResult());
         }));
 
         _janet.Register("g.screenshot.screenshotElement", SafeJanet(args =>
         {
             if (args.Length < 1) throw new JanetException("screenshotElement requires 1 argument: selector");
             var selector = args[0].AsString();
-            return Janet.From(_ctx.Browser.TakeScreenshotOfElementAsync(selector!).GetAwaiter().GetResult());
+            return Janet.From(_ctx.Browser.ScreenshotElementAsync(selector!).GetAwaiter().GetResult());
         }));
 
-        _janet.Register("g.screenshot.screenshotFullPage", SafeJanet(args => Janet.From(_ctx.Browser.TakeScreenshotFullPageAsync().GetAwaiter().GetResult())));
+        _janet.Register("g.screenshot.screenshotFullPage", SafeJanet(args => Janet.From(_ctx.Browser.ScreenshotFullPageAsync().GetAwaiter().GetResult())));
 
         _janet.Eval("(put g/screenshot :screenshot g.screenshot.screenshot)");
         _janet.Eval("(put g/screenshot :screenshotElement g.screenshot.screenshotElement)");
@@ -3628,13 +3608,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 return Janet.Nil;
 
             var key = args[0].AsString();
-            // Secrets are looked up for the origin of the active tab's URL, so the same key can
-            // resolve differently depending on which site is open.
-            var url = _ctx.TabManager.GetActiveUrl();
-            var origin = Talletix.Data.WorkspaceManager.GetOriginFromUrl(url);
-            var secret = _ctx.WorkspaceManager.GetSecret(key!, origin);
+            var secret = _ctx.Secrets?.GetSecretValue(key!);
             if (secret == null) return Janet.Nil;
-            return Janet.From(secret.Value);
+            return Janet.From(secret);
         }));
         _janet.Eval("(put g/secrets :getSecret g.secrets.getSecret)");
 
@@ -3843,8 +3819,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 throw new InvalidOperationException("STT service not available. Feature 'local.stt' is unavailable.");
 
             var path = args.Length > 0 ? args[0].AsString() : null;
-            var result = _ctx.Stt.LoadModel(path);
-            if (result is not bool b || !b)
+            _ctx.Stt.LoadModelAsync(path ?? throw new JanetException("loadModel requires a model path")).GetAwaiter().GetResult();
+            if (!_ctx.Stt.IsLoaded)
                 throw new InvalidOperationException("Failed to load Whisper model");
             return Janet.Nil;
         }));
@@ -3853,7 +3829,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (_ctx.Stt == null)
                 throw new InvalidOperationException("STT service not available. Feature 'local.stt' is unavailable.");
-            if (!_ctx.Stt.IsMicrophoneAvailable)
+            if (!_ctx.Stt.GetInputDevices().Any())
                 throw new InvalidOperationException("No microphone device available");
 
             double seconds = 5;
@@ -3864,10 +3840,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             else if (args.Length > 0 && args[0].Type == JanetType.Number)
                 seconds = args[0].AsNumber();
 
-            var result = _ctx.Stt.Listen(seconds);
-            if (result is not WhisperResult wr || wr.Text == null)
-                return Janet.Nil;
-            return ConvertToJanetValue(wr.Text);
+            var text = _ctx.Stt.ListenAsync(TimeSpan.FromSeconds(seconds), _ctx.CancellationToken).GetAwaiter().GetResult();
+            return string.IsNullOrEmpty(text) ? Janet.Nil : ConvertToJanetValue(text);
         }));
 
         _janet.Register("g.stt.transcribeFile", SafeJanet(args =>
@@ -3877,9 +3851,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
             // Indexes args directly, so a call without a path fails with an index error.
             var filepath = args[0].AsString()!;
-            var result = _ctx.Stt.TranscribeFile(filepath);
-            var text = result is WhisperResult wr ? wr.Text : null;
-            return text != null ? ConvertToJanetValue(text) : Janet.Nil;
+            using var audio = File.OpenRead(filepath);
+            var text = string.Join(" ", _ctx.Stt.TranscribeAsync(audio, _ctx.CancellationToken).GetAwaiter().GetResult().Select(r => r.Text)).Trim();
+            return text.Length > 0 ? ConvertToJanetValue(text) : Janet.Nil;
         }));
 
         _janet.Eval("(put g/stt :loadModel g.stt.loadModel)");
@@ -3918,7 +3892,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             var tabId = args[0].AsString();
             // The close is started but not awaited, so the tab may still be listed right after
             // this returns, and close errors never reach the script.
-            _ = _ctx.TabManager.CloseTabAsync(tabId!);
+            _ctx.TabManager.CloseTab(tabId!);
             return Janet.Nil;
         }));
         _janet.Eval("(put g/tabs :closeTab g.tabs.closeTab)");
@@ -3949,8 +3923,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("setActiveBrowserTab requires 1 argument: tabId");
             var tabId = args[0].AsString();
-            var result = _ctx.TabManager.SetActiveTabAsync(tabId!).GetAwaiter().GetResult();
-            return Janet.From(result);
+            _ctx.TabManager.SetActiveTab(tabId!);
+            return Janet.True;
         }));
         _janet.Eval("(put g/tabs :setActiveBrowserTab g.tabs.setActiveBrowserTab)");
 
@@ -4187,7 +4161,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Register("g.viewport.getViewport", SafeJanet(args =>
         {
             var arg = args.Length > 0 && args[0].Type is JanetType.Table or JanetType.Struct ? args[0] : Janet.Nil;
-            return ConvertToJanetValue((Dictionary<string, object?>)BrowserViewportScriptService.GetViewport(_ctx, arg));
+            var tabId = GetStringOpt(arg, "tabId") ?? _ctx.TabManager.ActiveTabId;
+            var viewport = tabId == null ? null : _ctx.TabManager.GetViewport(tabId);
+            return viewport == null ? Janet.Nil : ConvertToJanetValue(ToScriptValue(viewport));
         }));
 
         _janet.Register("g.viewport.getViewportPresets", SafeJanet(args =>
@@ -4528,9 +4504,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             var opts = args.Length > 1 ? args[1] : Janet.Nil;
             var run = GetWorkflowLedger().FinishRun(
                 args[0].AsString()!,
-                GetWorkflowString(opts, "status") ?? "succeeded",
-                GetWorkflowString(opts, "lastError"),
-                GetWorkflowMetadataJson(opts));
+                GetWorkflowMetadataJson(opts)!);
             return WorkflowRunToJanetTable(run);
         }));
         _janet.Eval("(put g/workflow/runs :finish g.workflow.runs.finish)");
@@ -4579,7 +4553,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Register("g.workflow.items.getById", SafeJanet(args =>
         {
             if (args.Length < 1) throw new JanetException("getById requires itemId");
-            var item = GetWorkflowLedger().GetItem(args[0].AsString()!);
+            var item = GetWorkflowLedger().GetItemById(args[0].AsString()!);
             return item == null ? Janet.Nil : WorkflowItemToJanetTable(item);
         }));
         _janet.Eval("(put g/workflow/items :getById g.workflow.items.getById)");
@@ -4597,11 +4571,12 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (args.Length < 1) throw new JanetException("setState requires itemRef");
             var itemId = ResolveWorkflowItemId(args[0]);
             var input = args.Length > 1 ? args[1] : Janet.Nil;
-            var item = GetWorkflowLedger().SetItemState(
-                itemId,
-                GetWorkflowString(input, "state") ?? "",
-                GetWorkflowString(input, "stage"),
-                GetWorkflowMetadataJson(input));
+            var item = GetWorkflowLedger().SetItemState(itemId, new WorkflowStateUpdate
+            {
+                State = GetWorkflowString(input, "state") ?? "",
+                Stage = GetWorkflowString(input, "stage"),
+                MetadataJson = GetWorkflowMetadataJson(input)
+            });
             return WorkflowItemToJanetTable(item);
         }));
         _janet.Eval("(put g/workflow/items :setState g.workflow.items.setState)");
@@ -4611,7 +4586,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (args.Length < 1) throw new JanetException("appendEvent requires itemRef");
             var itemId = ResolveWorkflowItemId(args[0]);
             var input = args.Length > 1 ? args[1] : Janet.Nil;
-            var evt = GetWorkflowLedger().AppendEvent(itemId, new WorkflowEventCreate
+            var evt = GetWorkflowLedger().AppendEvent(itemId, new WorkflowEventAppend
             {
                 EventType = GetWorkflowString(input, "eventType", "type"),
                 Stage = GetWorkflowString(input, "stage"),
@@ -4629,7 +4604,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("getEvents requires itemRef");
             var itemId = ResolveWorkflowItemId(args[0]);
-            var events = GetWorkflowLedger().GetEvents(itemId);
+            var events = GetWorkflowLedger().GetEventsForItem(itemId);
             return ToJanetArray(events, WorkflowEventToJanetTable);
         }));
         _janet.Eval("(put g/workflow/items :getEvents g.workflow.items.getEvents)");
@@ -4639,7 +4614,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (args.Length < 1) throw new JanetException("attachArtifact requires itemRef");
             var itemId = ResolveWorkflowItemId(args[0]);
             var input = args.Length > 1 ? args[1] : Janet.Nil;
-            var artifact = GetWorkflowLedger().AttachArtifact(itemId, new WorkflowArtifactCreate
+            var artifact = GetWorkflowLedger().AttachArtifact(itemId, new WorkflowArtifactAttach
             {
                 ArtifactKind = GetWorkflowString(input, "artifactKind", "kind"),
                 ArtifactRef = GetWorkflowString(input, "artifactRef", "ref"),
@@ -4703,7 +4678,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("getArtifacts requires itemRef");
             var itemId = ResolveWorkflowItemId(args[0]);
-            var artifacts = GetWorkflowLedger().GetArtifacts(itemId);
+            var artifacts = GetWorkflowLedger().GetArtifactsForItem(itemId);
             return ToJanetArray(artifacts, WorkflowArtifactToJanetTable);
         }));
         _janet.Eval("(put g/workflow/items :getArtifacts g.workflow.items.getArtifacts)");

@@ -22,6 +22,7 @@ public readonly struct Janet : IEquatable<Janet>
     public static Janet From(string? value) => value == null ? Nil : new(JanetType.String, value);
 
     public static implicit operator Janet(string value) => From(value);
+    public static implicit operator Janet(bool value) => From(value);
     public static implicit operator Janet(JanetArray value) => new(JanetType.Array, value);
     public static implicit operator Janet(JanetTuple value) => new(JanetType.Tuple, value);
     public static implicit operator Janet(JanetTable value) => new(JanetType.Table, value);

@@ -56,9 +56,9 @@ internal sealed class McpHostedApiWebHostModule : IHostedApiWebHostModule
                             if (!string.IsNullOrEmpty(url) && !whitelist.IsDomainAllowed(url))
                             {
                                 var approval = await whitelist.RequestDomainApprovalAsync(url, toolName ?? "Unknown", cancellationToken);
-                                // Only an explicit Denied blocks the call. Any other result lets
+                                // Only an explicit Block stops the call. Any other result lets
                                 // it continue to the approval filter.
-                                if (approval == DomainApprovalResult.Denied)
+                                if (approval == DomainApprovalResult.Block)
                                 {
                                     var domain = DomainWhitelistService.ExtractDomain(url) ?? url;
                                     var audit = context.Services?.GetService<McpAuditService>();

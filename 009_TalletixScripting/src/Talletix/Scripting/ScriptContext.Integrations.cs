@@ -14,4 +14,17 @@ public sealed partial class ScriptContext
     public ISearchIndexService? Search { get; init; }
     public IRobotsComplianceService? Robots { get; init; }
     public INetworkCaptureService? NetworkCapture { get; init; }
+    public IQueueWorkerService? Workers { get; init; }
+    /// <summary>The open workspace and its active workflow.</summary>
+    public IWorkspaceRuntimeContext? WorkspaceManager { get; init; }
+    /// <summary>Switches the host's active workflow (g.workflows.switch); null where the host has no UI to switch.</summary>
+    public IWorkflowBroker? WorkflowBroker { get; init; }
+}
+
+/// <summary>The workflow a switch made active, with its folder.</summary>
+public sealed record WorkflowSwitchResult(string Name, string Path);
+
+public interface IWorkflowBroker
+{
+    Task<WorkflowSwitchResult> SwitchWorkflowAsync(string name);
 }

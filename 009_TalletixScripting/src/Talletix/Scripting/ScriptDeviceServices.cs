@@ -37,11 +37,18 @@ public interface ITtsService
     void Stop();
 }
 
-/// <summary>Speech to text (Whisper).</summary>
+/// <summary>Speech to text (Whisper): a model file, the microphone and audio streams.</summary>
 public interface IWhisperService
 {
-    bool IsMicrophoneAvailable { get; }
-    string LoadModel(string path);
-    string Listen(int seconds);
-    string TranscribeFile(string path);
+    bool IsLoaded { get; }
+    /// <summary>The capture device to record from; null uses the system default.</summary>
+    string? DefaultDeviceId { get; set; }
+    IEnumerable<(string Id, string Name)> GetInputDevices();
+    Task LoadModelAsync(string modelPath, CancellationToken ct = default);
+    Task<IEnumerable<WhisperResult>> TranscribeAsync(Stream audioStream, CancellationToken ct = default);
+    /// <summary>Records for the duration and returns the transcribed text.</summary>
+    Task<string> ListenAsync(TimeSpan duration, CancellationToken ct = default);
 }
+
+/// <summary>One transcribed segment.</summary>
+public sealed record WhisperResult(string Text, float Probability, TimeSpan Start, TimeSpan End);

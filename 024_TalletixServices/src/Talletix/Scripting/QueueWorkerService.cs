@@ -134,7 +134,7 @@ public class QueueWorkerService(
                         continue;
                     }
 
-                    strategyRegistry.RegisterFile(id, strategyPath);
+                    strategyRegistry.Register(id, StrategyRegistry.StrategyKind.File, strategyPath);
                     strategiesRegistered++;
                 }
 
@@ -335,7 +335,7 @@ public class QueueWorkerService(
                 var tabInfo = CreateWorkerTabWithTimeout(
                     ctx.TabManager,
                     $"RunOne: {queueName}",
-                    TabOrigin.Manual,
+                    TabOrigin.User,
                     CancellationToken.None);
                 tabId = tabInfo.Id;
                 log.Log("INFO", $"[Workers] RunOne: created worker tab {tabId} for '{queueName}'");
@@ -776,8 +776,8 @@ public class QueueWorkerService(
                 }
 
                 var tabOrigin = origin == ScriptTaskOrigin.Automation
-                    ? TabOrigin.Workflow
-                    : TabOrigin.Manual;
+                    ? TabOrigin.Script
+                    : TabOrigin.User;
 
                 for (int i = 0; i < worker.Concurrency; i++)
                 {
@@ -879,7 +879,7 @@ public class QueueWorkerService(
             taskManager.CompleteExternalTask(
                 startupTask.Id,
                 ScriptTaskStatus.Cancelled,
-                error: ex.Message);
+                errorMessage: ex.Message);
             throw;
         }
         catch (Exception ex)
@@ -889,7 +889,7 @@ public class QueueWorkerService(
             taskManager.CompleteExternalTask(
                 startupTask.Id,
                 ScriptTaskStatus.Failed,
-                error: ex.Message);
+                errorMessage: ex.Message);
             throw;
         }
         finally
@@ -1170,8 +1170,8 @@ public class QueueWorkerService(
         {
             await dispatcher.InvokeAsync(() =>
             {
-                if (ctx.TabManager.GetAllTabIds().Count == 0)
-                    ctx.TabManager.CreateTabAsync(null, TabOrigin.Manual);
+                if (ctx.TabManager.GetAllTabIds().Any() is false)
+                    ctx.TabManager.CreateTabAsync(null, TabOrigin.User);
             }).ConfigureAwait(false);
         }
         catch { /* ignore */ }
@@ -1660,7 +1660,7 @@ public class QueueWorkerService(
                 else
                 {
                     taskManager.CompleteExternalTask(scriptTask.Id,
-                        ScriptTaskStatus.Failed, error: result.Error);
+                        ScriptTaskStatus.Failed, errorMessage: result.Error);
                     AbortLinkedQueueWork(
                         workflowLedger,
                         queueRepo,
@@ -1711,7 +1711,7 @@ public class QueueWorkerService(
             catch (Exception ex)
             {
                 taskManager.CompleteExternalTask(scriptTask.Id,
-                    ScriptTaskStatus.Failed, error: ex.Message);
+                    ScriptTaskStatus.Failed, errorMessage: ex.Message);
                 AbortLinkedQueueWork(
                     workflowLedger,
                     queueRepo,
@@ -1859,7 +1859,7 @@ public class QueueWorkerService(
                 continue;
             }
 
-            strategyRegistry.RegisterFile(id, strategyPath);
+            strategyRegistry.Register(id, StrategyRegistry.StrategyKind.File, strategyPath);
             registered++;
         }
 
