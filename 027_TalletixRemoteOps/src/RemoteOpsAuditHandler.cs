@@ -46,7 +46,7 @@ public sealed class RemoteOpsAuditHandler(IMcpAuditRepository repository)
         // non-remoteOps audit records.
         if (entry == null || !string.Equals(entry.Source, "remoteOps", StringComparison.Ordinal))
         {
-            throw new RemoteOpsRpcException(RemoteOpsRpcErrorCode.InvalidParams, $"Remote Ops audit entry '{id}' was not found.", new { entryId = id });
+            throw new RemoteOpsRpcException(RemoteOpsErrorCodes.InvalidParams, $"Remote Ops audit entry '{id}' was not found.", new { entryId = id });
         }
 
         return ToDetail(entry);

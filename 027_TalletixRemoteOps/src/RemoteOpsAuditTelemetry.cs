@@ -20,12 +20,12 @@ internal static class RemoteOpsAuditTelemetry
 
         return telemetry.CreateCustomEnvelope(
             new DateTimeOffset(DateTime.SpecifyKind(entry.Timestamp, DateTimeKind.Utc)),
-            type: "audit.recorded",
-            source: "remoteOps",
+            eventType: "audit.recorded",
+            category: "audit",
             severity: entry.IsError || entry.IsDenied || entry.IsDomainBlocked ? "warning" : "info",
-            component: "McpAuditService",
-            message: entry.ErrorMessage,
-            metadata: new Dictionary<string, object?>
+            source: "remoteOps",
+            message: entry.ErrorMessage ?? entry.ToolName,
+            data: new Dictionary<string, object?>
             {
                 ["id"] = entry.Id,
                 ["toolName"] = entry.ToolName,

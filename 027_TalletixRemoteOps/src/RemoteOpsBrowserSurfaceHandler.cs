@@ -347,12 +347,12 @@ public sealed class RemoteOpsBrowserSurfaceHandler
         var maxChars = RemoteOpsParameterReader.GetIntParam(parameters, "maxChars", DefaultMaxPageContentChars, 1, MaxPageContentChars);
 
         var result = await _browserAutomation.ExtractContentAsync(selector, selectorType, tabId).WaitAsync(cancellationToken);
-        var content = result.Content ?? string.Empty;
+        var content = result.content ?? string.Empty;
         var contentTruncated = content.Length > maxChars;
 
         return new RemoteOpsPageContentResult(
-            result.Success,
-            result.Error,
+            result.success,
+            result.error,
             ResolveTabId(tabId),
             selector,
             selectorType,
@@ -409,7 +409,7 @@ public sealed class RemoteOpsBrowserSurfaceHandler
         var timeoutMs = RemoteOpsParameterReader.GetIntParam(parameters, "timeoutMs", 15_000, 1, 120_000);
         var quietPeriodMs = RemoteOpsParameterReader.GetIntParam(parameters, "quietPeriodMs", 500, 1, 30_000);
         var result = await _browserAutomation.WaitForDomStableAsync(timeoutMs, quietPeriodMs, tabId).WaitAsync(cancellationToken);
-        return new RemoteOpsBrowserCommandResult(result.Success, result.Error);
+        return new RemoteOpsBrowserCommandResult(result.success, result.error);
     }
 
     private static RemoteOpsBrowserTabSummary CreateBrowserTabSummary(AutomationTabSnapshot tab)

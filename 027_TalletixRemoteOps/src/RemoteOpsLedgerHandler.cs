@@ -177,7 +177,7 @@ public sealed class RemoteOpsLedgerHandler
 
         var result = ledger.PruneRetention(options);
         return new RemoteOpsLedgerRetentionPruneResult(
-            Applied: true,
+            Success: true,
             preview.WorkflowName,
             preview.OlderThanUtc,
             preview.IncludeStandaloneTerminalItems,

@@ -56,7 +56,7 @@ public sealed class RemoteOpsValidationGateHandler
         // names are reported even when no workspace is open.
         EnsureWorkspace();
 
-        int skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, min: 0, max: MaxSkip);
+        int skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minValue: 0, maxValue: MaxSkip);
         int take = RemoteOpsParameterReader.GetTakeParam(parameters, DefaultPageSize, MaxPageSize);
         PipelineValidationGateReadResult catalog = _validationGates.ReadCurrentWorkspace();
         // The filtered array is materialized once so its length can be reported as the filtered
@@ -193,8 +193,8 @@ public sealed class RemoteOpsValidationGateHandler
             parameters,
             "maxDiagnostics",
             DefaultPageSize,
-            min: 1,
-            max: MaxSampleDiagnostics);
+            minValue: 1,
+            maxValue: MaxSampleDiagnostics);
         return _validationGates.CheckSample(
             new PipelineValidationSampleCheckRequest(
                 RemoteOpsParameterReader.GetStringParam(parameters, "id") ??

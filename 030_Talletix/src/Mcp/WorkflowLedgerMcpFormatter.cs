@@ -111,8 +111,8 @@ internal static class WorkflowLedgerMcpFormatter
         eventsSkipped = result.EventsSkipped,
         artifactsInserted = result.ArtifactsInserted,
         artifactsSkipped = result.ArtifactsSkipped,
-        errors = result.Errors,
-        errorMessages = result.ErrorMessages
+        errors = result.FailedCount,
+        errorMessages = result.Errors
     };
 
     /// <summary>

@@ -15,12 +15,15 @@ public sealed partial class ScriptTaskManager
     private readonly IOperationalEventBus? _events;
     private readonly Func<string, ScriptLanguage>? _detectLanguage;
     private readonly ConcurrentDictionary<string, ScriptTask> _tasks = new();
+    private readonly ICapturedResultRecorder? _capturedResults;
 
-    public ScriptTaskManager(ScriptRuntimeEngineFactory engineFactory, IOperationalEventBus? events = null, Func<string, ScriptLanguage>? language = null)
+    public ScriptTaskManager(ScriptRuntimeEngineFactory engineFactory, IOperationalEventBus? events = null, Func<string, ScriptLanguage>? language = null,
+        ICapturedResultRecorder? capturedResults = null)
     {
         _engineFactory = engineFactory;
         _events = events;
         _detectLanguage = language;
+        _capturedResults = capturedResults;
     }
 
     /// <summary>Raised on every status change, on the thread that made it.</summary>
@@ -168,6 +171,13 @@ public sealed partial class ScriptTaskManager
         }
         _events?.Publish(new ScriptTaskStatusChangedEvent(task.Id, task.Name, task.Origin, task.Status, task.Error,
             task.QueueName, task.QueueItemKey, task.WorkerIndex, task.McpToolName, task.TriggerEvent));
+        _capturedResults?.RecordTaskFinished(task);
         TaskStatusChanged?.Invoke(this, task);
     }
+}
+
+/// <summary>Keeps each finished task's outcome (status, error, return values) in the workspace's captured-result catalog.</summary>
+public interface ICapturedResultRecorder
+{
+    void RecordTaskFinished(ScriptTask task);
 }
