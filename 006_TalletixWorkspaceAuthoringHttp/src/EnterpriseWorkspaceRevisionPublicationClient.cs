@@ -53,7 +53,7 @@ public sealed class EnterpriseWorkspaceRevisionPublicationClient
         // one time and refused at another.
         WorkspaceRevisionRootTrustResult trustResult = new WorkspaceRevisionRootTrustStore(trust.Keys).VerifyRootEnvelope(envelope, DateTimeOffset.UtcNow);
         if (!trustResult.Accepted) throw new WorkspaceAuthoringConflictException("The signed release is not trusted (" + trustResult.FailureCode + ").");
-        return await WorkspaceRevisionPublicationGraphVerifier.VerifyAsync(envelope.Root, resolve, cancellationToken).ConfigureAwait(false);
+        return await WorkspaceRevisionPublicationGraphVerifier.VerifyAsync(envelope.Root, resolve.Invoke, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Stages the signed root, uploads each distinct verified artifact, and finalizes the publication.</summary>
