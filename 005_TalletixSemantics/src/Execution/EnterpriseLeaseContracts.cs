@@ -46,34 +46,5 @@ public sealed record EnterpriseLeaseHeartbeatRequest(EnterpriseLeaseAuthorizatio
 /// <summary>Ends a lease with its outcome; ItemCount counts the results delivered.</summary>
 public sealed record EnterpriseLeaseCompletionRequest(EnterpriseLeaseAuthorizationRequest Lease, bool Succeeded, string? FailureCode, long ItemCount);
 
-/// <summary>
-/// What the node cache needs to fetch and verify one lease's revision: the lease's identity, its
-/// revision key, the closure identity and the signed root bytes.
-/// </summary>
-public sealed record EnterpriseLeaseWorkspaceRevisionResolution(
-    string LeaseId,
-    string CampaignId,
-    string BatchId,
-    string WorkUnitId,
-    string ExtractorId,
-    string ExecutionFamily,
-    WorkspaceRevisionKey Key,
-    int AttemptNumber,
-    WorkspaceRevisionLeaseClosureIdentity Closure,
-    byte[] RootEnvelope)
-{
-    public void Validate()
-    {
-        foreach (string? value in new[] { LeaseId, CampaignId, BatchId, WorkUnitId, ExtractorId, ExecutionFamily })
-            WorkspaceRevisionText.RequireIdentity(value, 256);
-        if (Key is null || Key.Validate().Count != 0 || AttemptNumber < 1 || Closure is null || RootEnvelope is not { Length: > 0 })
-            throw new WorkspaceRevisionContractException(WorkspaceRevisionFailureCodes.Identity, "The lease revision resolution is incomplete.");
-        Closure.Validate();
-        // The root bytes must be the root the closure names.
-        if (WorkspaceRevisionCanonical.ComputeRootSha256(WorkspaceRevisionCanonical.ReadRootEnvelope(RootEnvelope).Root) != Closure.RevisionRootSha256)
-            throw new WorkspaceRevisionContractException(WorkspaceRevisionFailureCodes.Digest, "The root envelope is not the closure's root.");
-    }
-}
-
 /// <summary>How failed work is retried: attempts, exponential backoff bounds, multiplier and jitter.</summary>
 public sealed record CampaignRetryPolicy(int MaxAttempts, int InitialBackoffSeconds, int MaximumBackoffSeconds, double Multiplier, int JitterPercent);
