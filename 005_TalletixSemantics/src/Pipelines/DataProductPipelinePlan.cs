@@ -42,7 +42,7 @@ public sealed record DataProductPipelinePlan(
     public static bool IsValidMapper(PipelineMapperDefinition? mapper) =>
         mapper is { Rules: not null, Issues: not null } && mapper.Version == 1 && mapper.Mode is "object" or "items" &&
         mapper.Rules.Count <= DataProductPipelinePlanLimits.MaximumRules &&
-        mapper.Rules.All(static rule => !string.IsNullOrWhiteSpace(rule.To) && rule.Issues is { Count: 0 } && (rule.From is not null || rule.Constant is not null)) &&
+        mapper.Rules.All(static rule => !string.IsNullOrWhiteSpace(rule.To) && rule.Issues is { Count: 0 } && (rule.From is not null || rule.Constant is not null || rule.Default is not null)) &&
         mapper.Rules.Select(static rule => rule.To).Distinct(StringComparer.Ordinal).Count() == mapper.Rules.Count &&
         !mapper.Issues.Any(static issue => issue.Severity == PipelineDiagnosticSeverity.Error);
 }
