@@ -126,7 +126,7 @@ public class RevisionCanonicalTests
         Assert.Equal("id", rules.ItemRules.DedupeKey);
         Assert.True(DataProductPipelinePlan.IsValidValidation(rules));
 
-        using var mapper = JsonDocument.Parse("""{"mode":"ITEMS","rules":[{"to":"title","from":"$.name"}]}""");
+        using var mapper = JsonDocument.Parse("""{"mode":"ITEMS","rules":[{"to":"title","from":"name"}]}""");
         var mapped = PipelineRuleNormalizer.NormalizeMapper(mapper.RootElement, "p", 0, "map", 3, issues)!;
         Assert.Equal("items", mapped.Mode);
         Assert.True(DataProductPipelinePlan.IsValidMapper(mapped));
