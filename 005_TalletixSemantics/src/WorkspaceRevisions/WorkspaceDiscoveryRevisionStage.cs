@@ -222,6 +222,28 @@ public static class WorkspaceDiscoveryRevisionStageContract
         return bytes;
     }
 
+    /// <summary>
+    /// Reads a stage artifact for its signed catalog entry: the bytes must be the entry's exact
+    /// digest and length, sit at the path of the stage's own extractor, and be the bytes Write
+    /// gives for the stage read from them.
+    /// </summary>
+    public static WorkspaceDiscoveryRevisionStage Read(WorkspaceRevisionProjectedEntry entry, ReadOnlyMemory<byte> bytes)
+    {
+        if (entry is null || entry.Kind != EntryKind || !IsReservedPath(entry.Path) || bytes.Length is < 1 or > MaximumArtifactBytes ||
+            bytes.Length != entry.Length || WorkspaceRevisionHash.Sha256(bytes.Span) != entry.Sha256)
+            throw Invalid();
+        try
+        {
+            var stage = JsonSerializer.Deserialize<WorkspaceDiscoveryRevisionStage>(bytes.Span, JsonOptions) ?? throw Invalid();
+            if (entry.Path != EntryPath(stage.Definition?.CatalogEntry?.Id!) || !bytes.Span.SequenceEqual(Write(stage))) throw Invalid();
+            return stage;
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException or NullReferenceException)
+        {
+            throw Invalid();
+        }
+    }
+
     public static void VerifyBinding(
         WorkspaceDependencyFile expected,
         WorkspaceRevisionCatalogRecord actual)

@@ -62,7 +62,7 @@ public static class WorkspaceRevisionPublicationGraphVerifier
     }
 
     public static async ValueTask<WorkspaceRevisionPublicationVerification> VerifyAsync(WorkspaceRevisionRoot root,
-        Func<WorkspaceRevisionArtifactDescriptor, CancellationToken, ValueTask<ReadOnlyMemory<byte>>> resolve, CancellationToken cancellationToken = default)
+        WorkspaceRevisionArtifactAsyncResolver resolve, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(root); ArgumentNullException.ThrowIfNull(resolve);
         root.Validate();
