@@ -150,7 +150,7 @@ public partial class DiscoveryWorkerLifecycle:IDisposable
         var current=Path.Combine(_storage.WorkspaceRoot,"current");var temporary=Path.Combine(_storage.WorkspaceRoot,"preparing");if(Exists(current)&&Exists(temporary))throw Invalid();
         // The closure is written and verified under "preparing" and only then moved to "current",
         // so a "current" directory always holds a complete closure.
-        if(!Exists(current)){RemovePartialPreparation(temporary,prepared.Closure);_files.PrepareDirectory(temporary);await EnterpriseExactClosureMaterializer.MaterializeAsync(temporary,prepared.Closure,prepared.Artifacts,token);if(!await EnterpriseExactClosureMaterializer.VerifyDirectoryAsync(temporary,prepared.Closure,token))throw Invalid();_files.MoveDirectory(temporary,current);}
+        if(!Exists(current)){RemovePartialPreparation(temporary,prepared.Closure);_files.PrepareDirectory(temporary);await EnterpriseExactClosureMaterializer.MaterializeAsync(temporary,prepared.Closure,prepared.CachedArtifacts,token);if(!await EnterpriseExactClosureMaterializer.VerifyDirectoryAsync(temporary,prepared.Closure,token))throw Invalid();_files.MoveDirectory(temporary,current);}
         // "current" is verified again even when it already existed, because an earlier run may
         // have left it in place.
         if(!await EnterpriseExactClosureMaterializer.VerifyDirectoryAsync(current,prepared.Closure,token))throw Invalid();return current;
