@@ -38,6 +38,30 @@ public static class EnterpriseCaptureOutcomeContract{
  public const int MaximumSubmissionBytes=6*1024*1024;
  public const int MaximumReceiptBytes=16*1024;
  public const string TimestampFormat="yyyy-MM-dd'T'HH:mm:ss.fff'Z'";
+ /// <summary>
+ /// A submission is valid when its request is, its observation passes ValidateObservation, and the
+ /// body is exactly the bytes the observation describes.
+ /// </summary>
+ public static bool IsValid(EnterpriseHttpCaptureSubmission value){
+  if(value?.Request?.IsValid!=true||value.BodyUtf8 is null)return false;
+  try{ValidateObservation(value.Observation);}catch(Exception ex)when(ex is ArgumentException or WorkspaceRevisionContractException){return false;}
+  return value.BodyUtf8.Length==value.Observation.BodyLength&&WorkspaceRevisionHash.Sha256(value.BodyUtf8)==value.Observation.BodySha256;
+ }
+ /// <summary>
+ /// A receipt is valid when its work and identities are, its outcome is a known one, its digests
+ /// and timestamp are in their only accepted form, and ReceiptSha256 is its own identity.
+ /// </summary>
+ public static bool IsValid(EnterpriseCaptureOutcomeReceipt value){
+  try{
+   if(value is null||!EnterpriseCaptureWorkContract.IsValid(value.Work)||value.AttemptNumber<1||value.BodyLength<0||
+    value.Outcome is not("captured"or"http-error"or"capture-failed"or"capture-interrupted")||
+    !long.TryParse(value.EnrollmentGeneration,NumberStyles.None,CultureInfo.InvariantCulture,out var generation)||generation.ToString(CultureInfo.InvariantCulture)!=value.EnrollmentGeneration)return false;
+   WorkspaceRevisionText.RequireIdentity(value.LeaseId,128);WorkspaceRevisionText.RequireIdentity(value.NodeId,128);
+   WorkspaceRevisionHash.RequireSha256(value.OutcomeSha256);if(value.BodySha256 is not null)WorkspaceRevisionHash.RequireSha256(value.BodySha256);
+   ReadTimestamp(value.AcceptedAt);
+   return value.ReceiptSha256==ReceiptIdentity(value);
+  }catch(Exception ex)when(ex is ArgumentException or WorkspaceRevisionContractException or FormatException){return false;}
+ }
  public static bool IsFailure(string code)=>code is "capture-failed" or "capture-interrupted";
  /// <summary>
  /// Any status outside 200 to 299 counts as "http-error", even though the response itself was

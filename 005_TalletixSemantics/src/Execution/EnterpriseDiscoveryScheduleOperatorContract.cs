@@ -96,7 +96,7 @@ public static class EnterpriseDiscoveryScheduleOperatorContract
         }
         // Same paging rule as history: a continuation cursor only after exactly PageSize rows, and
         // it must equal the last row's key.
-        Cursor(value.NextCursor); if (value.NextCursor != null && (value.Sources.Count != PageSize || value.NextCursor != new(value.Sources[^1].RevisionId, value.Sources[^1].ExtractorId))) throw Invalid();
+        Cursor(value.NextCursor); if (value.NextCursor != null && (value.Sources.Count != PageSize || value.NextCursor != new EnterpriseDiscoveryScheduleSourceCursor(value.Sources[^1].RevisionId, value.Sources[^1].ExtractorId))) throw Invalid();
     }
     public static void HistoryCursor(EnterpriseDiscoveryScheduleHistoryCursor? value)
     { if (value == null)return; if (EnterpriseDiscoveryTransferContract.Position(value.DueUnixSeconds) > new DateTimeOffset(9998, 12, 31, 23, 59, 59, TimeSpan.Zero).ToUnixTimeSeconds()) throw Invalid(); WorkspaceRevisionHash.RequireSha256(value.OccurrenceSha256); }

@@ -33,6 +33,32 @@ public static class EnterpriseDiscoveryWorkContract
         && capabilities.Any(value =>
             string.Equals(value?.Trim(), Capability, StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>
+    /// A binding is valid when it names this operation, a normalized revision, sound digests and
+    /// identities, a supported family, a target domain inside its ordered, distinct, normalized
+    /// allowed domains, a stage artifact within bounds and a source input already in normal form.
+    /// </summary>
+    public static bool IsValid(EnterpriseDiscoveryWorkBinding? work)
+    {
+        if (work is null || work.Operation != Operation || work.Revision is null || work.Revision.Validate().Count != 0 ||
+            work.Revision != work.Revision.Normalize() || !EnterpriseExecutionFamilies.IsSupported(work.ExecutionFamily) ||
+            work.AllowedDomains is not { Count: > 0 and <= MaximumDomains } ||
+            work.StageArtifactLength is < 1 or > WorkspaceDiscoveryRevisionStageContract.MaximumArtifactBytes) return false;
+        try
+        {
+            foreach (var hash in new[] { work.RevisionRootSha256, work.StagePlanSha256, work.StageArtifactSha256 })
+                WorkspaceRevisionHash.RequireSha256(hash);
+            foreach (var identity in new[] { work.CampaignId, work.BatchId, work.WorkUnitId, work.ExtractorId })
+                WorkspaceRevisionText.RequireIdentity(identity, 256);
+        }
+        catch (WorkspaceRevisionContractException) { return false; }
+        return work.AllowedDomains.All(domain => CampaignTargetDomain.TryNormalize(domain, out var normalized) && normalized == domain)
+            && work.AllowedDomains.SequenceEqual(work.AllowedDomains.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal))
+            && work.AllowedDomains.Contains(work.TargetDomain, StringComparer.Ordinal)
+            && TryNormalizeSourceInput(work.SourceInput, out var input)
+            && input.GetRawText() == work.SourceInput.GetRawText();
+    }
+
     public static bool TryNormalizeSourceInput(JsonElement input, out JsonElement normalized)
     {
         normalized = default;

@@ -32,10 +32,10 @@ public sealed record EnterpriseLeaseAuthorizationRequest(string TenantId, string
 public sealed record EnterpriseLeaseMutationResult(
     string LeaseId,
     bool Accepted,
+    bool IdempotentReplay,
     string State,
     DateTimeOffset? ExpiresAt,
-    bool IdempotentReplay = false,
-    string? Reason = null);
+    string? Reason);
 
 /// <summary>A node asking for up to MaximumLeases units of work it has the capabilities for.</summary>
 public sealed record EnterpriseLeaseAcquireRequest(string TenantId, string NodeId, IReadOnlyList<string> Capabilities, int MaximumLeases);
@@ -47,4 +47,11 @@ public sealed record EnterpriseLeaseHeartbeatRequest(EnterpriseLeaseAuthorizatio
 public sealed record EnterpriseLeaseCompletionRequest(EnterpriseLeaseAuthorizationRequest Lease, bool Succeeded, string? FailureCode, long ItemCount);
 
 /// <summary>How failed work is retried: attempts, exponential backoff bounds, multiplier and jitter.</summary>
-public sealed record CampaignRetryPolicy(int MaxAttempts, int InitialBackoffSeconds, int MaximumBackoffSeconds, double Multiplier, int JitterPercent);
+public sealed record CampaignRetryPolicy(int MaxAttempts, int InitialBackoffSeconds, int MaximumBackoffSeconds, double Multiplier, int JitterPercent)
+{
+    /// <summary>1 to 100 attempts, backoff from 1 second up to a day and never shrinking, a multiplier of 1 to 10 and jitter of 0 to 100 percent.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsValid => MaxAttempts is >= 1 and <= 100 && InitialBackoffSeconds is >= 1 and <= 86_400 &&
+        MaximumBackoffSeconds >= InitialBackoffSeconds && MaximumBackoffSeconds <= 86_400 &&
+        double.IsFinite(Multiplier) && Multiplier is >= 1 and <= 10 && JitterPercent is >= 0 and <= 100;
+}
