@@ -1,58 +1,56 @@
-using System.Text;
 using System.Text.Json;
 
 namespace Talletix.Semantics.Execution;
 
 /// <summary>
-/// Rules for the caller input a campaign hands to an extractor: a bounded JSON object whose
-/// property names carry no credentials, kept in canonical form so it hashes alike wherever it is
-/// read.
+/// Rules for the input a unit of work carries: a small JSON object of plain values whose names
+/// do not suggest secrets, normalized to canonical JSON.
 /// </summary>
 public static class EnterpriseWorkInput
 {
-    public const int MaximumBytes = 65_536, MaximumDepth = 16, MaximumStringBytes = 8_192, MaximumValues = 4_096, MaximumProperties = 128, MaximumArrayItems = 1_024;
-    private static readonly string[] SecretWords =
-        ["password", "passwd", "secret", "token", "apikey", "credential", "cookie", "authorization", "privatekey", "sessionid", "bearer"];
+    public const int MaximumBytes = 16 * 1024;
+    public const int MaximumDepth = 4;
+    public const int MaximumProperties = 64;
+    private static readonly string[] SecretWords = ["password", "passwd", "secret", "token", "apikey", "credential", "authorization", "cookie", "session", "privatekey", "signature"];
 
-    /// <summary>
-    /// Problems with the input; empty when it may be sent. A missing input is allowed; anything
-    /// else must be an object within the bounds, with no credential-like property name at any depth.
-    /// </summary>
-    public static IReadOnlyList<string> Validate(JsonElement? input)
-    {
-        if (input is not { } value || value.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null) return [];
-        if (value.ValueKind != JsonValueKind.Object) return ["Input must be a JSON object."];
-        List<string> errors = [];
-        if (!EnterpriseDocumentJson.TryReadObject(Encoding.UTF8.GetBytes(value.GetRawText()), MaximumBytes, MaximumDepth, MaximumStringBytes, MaximumValues, MaximumProperties, MaximumArrayItems, out _))
-            errors.Add("Input exceeds the size, depth or count limits, or repeats a property.");
-        else if (Names(value).Any(LooksSecretBearing))
-            errors.Add("Input must not carry credentials.");
-        return errors;
-    }
-
-    /// <summary>The canonical copy of the input (properties in ordinal order, no whitespace); null for a missing input.</summary>
-    public static JsonElement? Normalize(JsonElement? input)
-    {
-        if (input is not { } value || value.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null) return null;
-        using var document = JsonDocument.Parse(EnterpriseDocumentJson.CanonicalBytes(value));
-        return document.RootElement.Clone();
-    }
-
-    /// <summary>
-    /// True when a name reads as a credential once case, '-', '_' and '.' are ignored: "api_key",
-    /// "X-Auth-Token" and "clientSecret" all do.
-    /// </summary>
+    /// <summary>Names such as "api_key", "X-Auth-Token" or "clientSecret" suggest a secret: separators and case are ignored.</summary>
     public static bool LooksSecretBearing(string? name)
     {
-        if (string.IsNullOrEmpty(name)) return false;
-        var folded = new string(name.Where(static c => c is not ('-' or '_' or '.' or ' ')).ToArray()).ToLowerInvariant();
-        return SecretWords.Any(word => folded.Contains(word, StringComparison.Ordinal));
+        if (string.IsNullOrWhiteSpace(name)) return false;
+        string folded = new(name.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        return folded is "key" or "auth" or "sig" || SecretWords.Any(word => folded.Contains(word, StringComparison.Ordinal));
     }
 
-    private static IEnumerable<string> Names(JsonElement value) => value.ValueKind switch
+    /// <summary>Returns the problems found; empty when the input may be carried.</summary>
+    public static IReadOnlyList<string> Validate(JsonElement input)
     {
-        JsonValueKind.Object => value.EnumerateObject().SelectMany(static property => Names(property.Value).Prepend(property.Name)),
-        JsonValueKind.Array => value.EnumerateArray().SelectMany(Names),
-        _ => []
-    };
+        List<string> problems = [];
+        if (input.ValueKind != JsonValueKind.Object) { problems.Add("input must be an object"); return problems; }
+        if (System.Text.Encoding.UTF8.GetByteCount(input.GetRawText()) > MaximumBytes) problems.Add("input is too large");
+        int properties = 0;
+        Visit(input, 0, "input");
+        return problems;
+
+        void Visit(JsonElement value, int depth, string path)
+        {
+            if (depth > MaximumDepth) { problems.Add(path + " is nested too deeply"); return; }
+            if (value.ValueKind == JsonValueKind.Object)
+                foreach (JsonProperty property in value.EnumerateObject())
+                {
+                    if (++properties > MaximumProperties) { problems.Add("input has too many properties"); return; }
+                    if (LooksSecretBearing(property.Name)) problems.Add(path + "." + property.Name + " looks secret-bearing");
+                    Visit(property.Value, depth + 1, path + "." + property.Name);
+                }
+            else if (value.ValueKind == JsonValueKind.Array)
+                foreach (JsonElement item in value.EnumerateArray()) Visit(item, depth + 1, path + "[]");
+        }
+    }
+
+    /// <summary>The input in canonical JSON (sorted properties), or null when it is not valid.</summary>
+    public static JsonElement? Normalize(JsonElement input)
+    {
+        if (Validate(input).Count != 0) return null;
+        using JsonDocument document = JsonDocument.Parse(EnterpriseDocumentJson.CanonicalBytes(input));
+        return document.RootElement.Clone();
+    }
 }
