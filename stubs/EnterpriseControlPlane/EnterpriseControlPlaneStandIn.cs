@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Talletix.Semantics.Execution;
 using Talletix.Semantics.WorkspaceRevisions;
 
 namespace Talletix.Stubs.EnterpriseControlPlane;
@@ -24,6 +25,9 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
     private readonly ConcurrentDictionary<string, (byte[] Root, byte[] Closure)> _leaseRevisions = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, byte[]> _roots = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, long> _eligibility = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _completed = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _failures = new(StringComparer.Ordinal);
+    private static readonly TimeSpan LeaseDuration = TimeSpan.FromSeconds(120);
 
     /// <summary>Every node heartbeat body, in arrival order.</summary>
     public ConcurrentQueue<JsonObject> Heartbeats { get; } = new();
@@ -52,7 +56,7 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         return standIn;
     }
 
-    /// <summary>Queues a lease grant (camelCase JSON as nodes receive it) for the next acquire of its execution family.</summary>
+    /// <summary>Queues a lease grant (camelCase JSON as nodes receive it) for the next acquire by a node holding all its required capabilities.</summary>
     public void OfferLease(JsonObject grant) { lock (_sync) _offered.Add(grant); }
     /// <summary>Binds a signed root envelope and exact closure to one lease.</summary>
     public void PutLeaseRevision(string tenantId, string leaseId, byte[] rootEnvelope, byte[] exactClosure) => _leaseRevisions[tenantId + "/" + leaseId] = (rootEnvelope, exactClosure);
@@ -70,55 +74,72 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
     private void Map(WebApplication app)
     {
         const string node = "/api/enterprise/tenants/{tenant}/nodes/{node}/";
+        // Node routes need a bearer token; any non-empty token is accepted.
+        app.Use(async (context, next) =>
+        {
+            string authorization = context.Request.Headers.Authorization.ToString();
+            if (context.Request.Path.Value?.Contains("/nodes/", StringComparison.Ordinal) == true &&
+                (!authorization.StartsWith("Bearer ", StringComparison.Ordinal) || authorization.Length == "Bearer ".Length))
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
+            await next(context);
+        });
         app.MapPost(node + "heartbeat", async (string tenant, string node, HttpRequest request) =>
         {
             var body = await ReadObjectAsync(request);
             Heartbeats.Enqueue(body);
             if (body["tenantId"]?.GetValue<string>() != tenant || body["nodeId"]?.GetValue<string>() != node) return Results.BadRequest();
-            return Results.Json(new { tenantId = tenant, nodeId = node, state = "online", protocolVersion = body["protocolVersion"]?.GetValue<int>() ?? 0, lastHeartbeatAt = DateTimeOffset.UtcNow });
+            return Results.Json(new EnterpriseNodeRecord(tenant, node, "online", body["protocolVersion"]?.GetValue<int>() ?? 0, DateTimeOffset.UtcNow));
         });
         app.MapPost(node + "leases/acquire", async (string tenant, string node, HttpRequest request) =>
         {
-            var body = await ReadObjectAsync(request);
-            var families = body["executionFamilies"]?.AsArray().Select(item => item!.GetValue<string>()).ToHashSet() ?? [];
-            int maximum = body["maximumLeases"]?.GetValue<int>() ?? 1;
-            int seconds = body["leaseSeconds"]?.GetValue<int>() ?? 120;
+            var acquire = await ReadAsync<EnterpriseLeaseAcquireRequest>(request);
+            if (acquire is null || acquire.TenantId != tenant || acquire.NodeId != node) return Results.BadRequest();
+            var capabilities = acquire.Capabilities.ToHashSet(StringComparer.Ordinal);
             List<JsonObject> granted = [];
             lock (_sync)
-                foreach (var grant in _offered.Where(grant => families.Contains(grant["executionFamily"]?.GetValue<string>() ?? "")).Take(maximum).ToArray())
+                foreach (var grant in _offered.Where(grant => grant["requiredCapabilities"]?.AsArray().All(item => capabilities.Contains(item!.GetValue<string>())) ?? true)
+                    .Take(Math.Max(0, acquire.MaximumLeases)).ToArray())
                 {
                     _offered.Remove(grant);
                     var now = DateTimeOffset.UtcNow;
                     grant["leaseToken"] ??= Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
-                    grant["acquiredAt"] = now; grant["expiresAt"] = now.AddSeconds(seconds);
-                    _active[grant["leaseId"]!.GetValue<string>()] = (grant, now.AddSeconds(seconds));
+                    grant["acquiredAt"] = now; grant["expiresAt"] = now.Add(LeaseDuration);
+                    _active[grant["leaseId"]!.GetValue<string>()] = (grant, now.Add(LeaseDuration));
                     granted.Add((JsonObject)grant.DeepClone());
                 }
             return Results.Json(new { tenantId = tenant, nodeId = node, grantedCount = granted.Count, leases = granted });
         });
         app.MapPost(node + "leases/{lease}/heartbeat", async (string lease, HttpRequest request) =>
         {
-            var body = await ReadObjectAsync(request);
+            var heartbeat = await ReadAsync<EnterpriseLeaseHeartbeatRequest>(request);
             lock (_sync)
             {
-                if (!_active.TryGetValue(lease, out var held) || held.Grant["leaseToken"]?.GetValue<string>() != body["leaseToken"]?.GetValue<string>() || held.ExpiresAt <= DateTimeOffset.UtcNow)
-                    return Results.Json(new { accepted = false, failureCode = "lease-not-active" });
-                var expires = DateTimeOffset.UtcNow.AddSeconds(body["leaseSeconds"]?.GetValue<int>() ?? 120);
+                if (!Holds(lease, heartbeat?.Lease, out var held) || held.ExpiresAt <= DateTimeOffset.UtcNow)
+                    return Results.Json(new EnterpriseLeaseMutationResult(lease, false, false, "unavailable", null, "lease-not-active"));
+                var expires = DateTimeOffset.UtcNow.Add(LeaseDuration);
                 _active[lease] = (held.Grant, expires);
-                return Results.Json(new { accepted = true, expiresAt = expires });
+                return Results.Json(new EnterpriseLeaseMutationResult(lease, true, false, "active", expires, null));
             }
         });
         app.MapPost(node + "leases/{lease}/complete", async (string lease, HttpRequest request) =>
         {
             var body = await ReadObjectAsync(request);
+            var completion = body.Deserialize<EnterpriseLeaseCompletionRequest>(JsonSerializerOptions.Web);
             lock (_sync)
             {
-                if (!_active.TryGetValue(lease, out var held) || held.Grant["leaseToken"]?.GetValue<string>() != body["leaseToken"]?.GetValue<string>())
-                    return Results.Json(new { accepted = false, failureCode = "lease-not-active" });
+                // A completion sent again with the same lease token is answered as a replay.
+                if (_completed.TryGetValue(lease, out string? token) && token == completion?.Lease?.LeaseToken)
+                    return Results.Json(new EnterpriseLeaseMutationResult(lease, true, true, "completed", null, null));
+                if (!Holds(lease, completion?.Lease, out _))
+                    return Results.Json(new EnterpriseLeaseMutationResult(lease, false, false, "unavailable", null, "lease-not-active"));
                 _active.Remove(lease);
+                _completed[lease] = completion!.Lease.LeaseToken;
             }
             Received[lease + "/complete"] = body;
-            return Results.Json(new { accepted = true });
+            return Results.Json(new EnterpriseLeaseMutationResult(lease, true, false, "completed", null, null));
         });
         app.MapPost(node + "leases/{lease}/materialize", async (string lease, HttpRequest request) =>
         {
@@ -139,13 +160,17 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
             Uploads[lease + "/" + artifact] = bytes;
             return Results.NoContent();
         });
-        // Discovery exchanges are recorded as sent; replies are built from the request itself.
+        // Discovery exchanges are recorded as sent and answered with the program's own reply types.
         foreach (string action in new[] { "discovery/failure", "discovery/completion", "discovery/retained-failure", "discovery/delivery-recovery/offer", "discovery/delivery-recovery/results" })
             app.MapPost(node + "leases/{lease}/" + action, async (string lease, HttpRequest request) =>
             {
                 var body = await ReadObjectAsync(request);
                 Received[lease + "/" + action] = body;
-                return Results.Json(DiscoveryReply(action, lease, body));
+                try { return Results.Json(DiscoveryReply(action, lease, body)); }
+                catch (Exception exception) when (exception is JsonException or ArgumentException or WorkspaceRevisionContractException or NullReferenceException)
+                {
+                    return Results.UnprocessableEntity();
+                }
             });
         app.MapGet("/api/enterprise/tenants/{tenant}/leases/{lease}/workspace-revision", (string tenant, string lease) =>
             _leaseRevisions.TryGetValue(tenant + "/" + lease, out var revision) ? Results.Json(new { rootEnvelope = revision.Root, exactClosure = revision.Closure }) : Results.NotFound());
@@ -210,14 +235,47 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         lock (_sync) return _active.TryGetValue(lease, out var held) && held.Grant["leaseToken"]?.GetValue<string>() == body["leaseToken"]?.GetValue<string>();
     }
 
-    private static object DiscoveryReply(string action, string lease, JsonObject body) => action switch
+    /// <summary>True when the authority names this active lease with its token; call under _sync.</summary>
+    private bool Holds(string lease, EnterpriseLeaseAuthorizationRequest? authority, out (JsonObject Grant, DateTimeOffset ExpiresAt) held) =>
+        _active.TryGetValue(lease, out held) && authority is not null && authority.LeaseId == lease
+        && held.Grant["leaseToken"]?.GetValue<string>() == authority.LeaseToken;
+
+    /// <summary>
+    /// A failure ends the lease (a second identical failure is a replay); completions and retained
+    /// failures stay pending because the stand-in reconciles nothing; recovery is unavailable.
+    /// </summary>
+    private object DiscoveryReply(string action, string lease, JsonObject body)
     {
-        "discovery/failure" => new { leaseId = lease, attemptNumber = body["attemptNumber"]?.GetValue<int>(), status = "accepted" },
-        "discovery/completion" => new { status = "pending", reconciled = false },
-        "discovery/retained-failure" => new { status = "pending" },
-        "discovery/delivery-recovery/offer" => new { status = "denied" },
-        _ => new { accepted = false, status = "rejected" }
-    };
+        switch (action)
+        {
+            case "discovery/failure":
+            {
+                var failure = body.Deserialize<EnterpriseDiscoveryFailureRequest>(JsonSerializerOptions.Web)!;
+                string identity = failure.ComputeIdentity();
+                string status;
+                lock (_sync)
+                    if (_failures.TryGetValue(lease, out string? previous)) status = previous == identity ? "replayed" : "conflict";
+                    else if (!Holds(lease, failure.Lease, out _)) status = "lease-denied";
+                    else { _active.Remove(lease); _failures[lease] = identity; status = "accepted"; }
+                return new EnterpriseDiscoveryFailureAcceptance(lease, EnterpriseDiscoveryWorkContract.ComputeWorkInputSha256(failure.Work), failure.AttemptNumber, identity, status);
+            }
+            case "discovery/completion":
+            {
+                var completion = body.Deserialize<EnterpriseDiscoveryCompletionRequest>(JsonSerializerOptions.Web)!;
+                lock (_sync) return EnterpriseDiscoveryCompletionReceipt.Create(completion, Holds(lease, completion.Lease, out _) ? "pending" : "lease-denied");
+            }
+            case "discovery/retained-failure":
+            {
+                var completion = body.Deserialize<EnterpriseDiscoveryCompletionRequest>(JsonSerializerOptions.Web)!;
+                lock (_sync) return new EnterpriseDiscoveryRetainedFailureReadResult(completion.ComputeIdentity(), Holds(lease, completion.Lease, out _) ? "pending" : "lease-denied");
+            }
+            case "discovery/delivery-recovery/offer":
+                return new EnterpriseDiscoveryDeliveryRecoveryAcceptance(body.Deserialize<EnterpriseDiscoveryDeliveryRecoveryOffer>(JsonSerializerOptions.Web)!.Identity(), "unavailable");
+            default:
+                // No recovery grant is ever issued here, so a recovered result has no lease behind it.
+                return new EnterpriseDiscoveryResultAcceptance("lease-denied");
+        }
+    }
 
     private static object Receipt(string tenant, string workspace, string revision, RootFacts facts, string state, long eligibility) => new
     {
@@ -231,6 +289,12 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         using var buffer = new MemoryStream();
         await request.Body.CopyToAsync(buffer);
         return buffer.ToArray();
+    }
+
+    private static async Task<T?> ReadAsync<T>(HttpRequest request) where T : class
+    {
+        try { return JsonSerializer.Deserialize<T>(await ReadBytesAsync(request), JsonSerializerOptions.Web); }
+        catch (JsonException) { return null; }
     }
 
     private static async Task<JsonObject> ReadObjectAsync(HttpRequest request) =>

@@ -46,9 +46,9 @@ public sealed class EnterpriseNodeControlPlaneClient(HttpClient httpClient, IEnt
     public Task<EnterpriseCampaignLeasePage> AcquireLeasesAsync(EnterpriseLeaseAcquireRequest request, CancellationToken cancellationToken = default)
         => PostAsync<EnterpriseCampaignLeasePage>("leases/acquire", request, cancellationToken);
     public Task<EnterpriseLeaseMutationResult> HeartbeatLeaseAsync(EnterpriseLeaseHeartbeatRequest request, CancellationToken cancellationToken = default)
-        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.LeaseId, "heartbeat"), request, cancellationToken);
+        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.Lease.LeaseId, "heartbeat"), request, cancellationToken);
     public Task<EnterpriseLeaseMutationResult> CompleteLeaseAsync(EnterpriseLeaseCompletionRequest request, CancellationToken cancellationToken = default)
-        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.LeaseId, "complete"), request, cancellationToken);
+        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.Lease.LeaseId, "complete"), request, cancellationToken);
     public Task<EnterpriseLeaseMaterializationResult> MaterializeAsync(EnterpriseLeaseMaterializationRequest request, CancellationToken cancellationToken = default)
         => PostAsync<EnterpriseLeaseMaterializationResult>(Lease(request.LeaseId, "materialize"), request, cancellationToken);
     public Task<EnterpriseDiscoveryFailureAcceptance> FailDiscoveryLeaseAsync(EnterpriseDiscoveryFailureRequest request, CancellationToken cancellationToken = default)
