@@ -6,17 +6,8 @@ namespace Talletix.Semantics.Execution;
 // audited change is previewed first; the preview's ConfirmationSha256 must come back in the
 // request, so the change applied is the change reviewed.
 
-/// <summary>A node's periodic report of what it can run and how much it is running.</summary>
-public sealed record EnterpriseNodeHeartbeat(string TenantId, string NodeId, IReadOnlyList<string> Capabilities, int ActiveLeases, DateTimeOffset ObservedAt);
-
-/// <summary>The control plane's record of an enrolled node after a heartbeat.</summary>
-public sealed record EnterpriseNodeRecord(string TenantId, string NodeId, long EnrollmentGeneration, string State, IReadOnlyList<string> Capabilities, DateTimeOffset LastHeartbeatAt);
-
 /// <summary>A created campaign; IdempotentReplay is true when the same request had created it before.</summary>
 public sealed record EnterpriseCampaignRecord(WorkspaceRevisionKey Key, string CampaignId, string Kind, string State, int WorkUnitCount, DateTimeOffset CreatedAt, bool IdempotentReplay);
-
-/// <summary>The leases granted to one acquire request.</summary>
-public sealed record EnterpriseCampaignLeasePage(IReadOnlyList<EnterpriseLeaseGrant> Leases);
 
 /// <summary>Work-unit counts of one campaign by state, with its dispatch state.</summary>
 public sealed record EnterpriseCampaignStatus(WorkspaceRevisionKey Key, string CampaignId, string State, string DispatchState,

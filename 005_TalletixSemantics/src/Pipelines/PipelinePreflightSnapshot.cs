@@ -1,9 +1,7 @@
-using System.Text.Json;
-
 namespace Talletix.Semantics.Pipelines;
 
-/// <summary>One pipeline's stored preflight report, as a revision projects it.</summary>
-public sealed record PipelinePreflightSnapshot(string PipelineId, JsonElement Report)
+/// <summary>Shared checks of stored pipeline preflight snapshots.</summary>
+public static class PipelinePreflightSnapshot
 {
     /// <summary>Adds a problem under name when value is not a trimmed, non-empty id of at most 256 characters.</summary>
     public static void AddRequiredId(IDictionary<string, string[]> problems, string name, string? value)
