@@ -10,25 +10,26 @@ namespace Talletix.Tests.Enterprise;
 
 public sealed class WorkspaceRevisionAuthoritativeProjectionReaderTests
 {
+    private const string ShardPath = ".talletix/enterprise/extractor-catalog/shard-0000.json";
     private readonly Dictionary<string, byte[]> _artifacts = new(StringComparer.Ordinal);
 
     [Fact]
     public async Task The_extractor_catalogue_is_read_from_the_signed_catalog_and_ordinary_files_are_skipped()
     {
-        var root = Revision(new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), WorkspaceRevisionExtractorCatalogShardConstants.Kind);
+        var root = Revision(new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), WorkspaceRevisionExtractorCatalogShardConstants.DeployableKind);
 
         var projections = await WorkspaceRevisionAuthoritativeProjectionReader.ReadAsync(root, ResolveAsync);
 
-        Assert.Equal(["alpha", "beta"], projections.ExtractorCatalog.Select(static entry => entry.Id));
-        Assert.Empty(projections.PipelinePreflight);
-        Assert.Empty(projections.LinkedCertificationPlanning);
+        Assert.Equal(["alpha", "beta"], projections.Extractors.Select(static entry => entry.Id));
+        Assert.Empty(projections.PipelinePreflights);
+        Assert.Empty(projections.LinkedCertificationPlans);
         Assert.Empty(projections.DiscoveryStages);
     }
 
     [Fact]
     public async Task A_shard_of_another_revision_or_a_reserved_path_under_an_ordinary_kind_is_refused()
     {
-        var copied = Revision(new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-0"), WorkspaceRevisionExtractorCatalogShardConstants.Kind);
+        var copied = Revision(new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-0"), WorkspaceRevisionExtractorCatalogShardConstants.DeployableKind);
         var foreign = await Assert.ThrowsAsync<WorkspaceRevisionContractException>(() => WorkspaceRevisionAuthoritativeProjectionReader.ReadAsync(copied, ResolveAsync).AsTask());
         Assert.Contains("different workspace revision", foreign.Message);
 
@@ -43,10 +44,9 @@ public sealed class WorkspaceRevisionAuthoritativeProjectionReaderTests
     /// <summary>Root tenant-a/workspace-a/rev-1 whose one content pack holds a catalogue shard (bound to shardRevision) and a script.</summary>
     private WorkspaceRevisionRoot Revision(WorkspaceRevisionKey shardRevision, string shardKind)
     {
-        var projected = Assert.Single(WorkspaceRevisionExtractorCatalogShardProjector.ProjectEntries(shardRevision, [Entry("beta"), Entry("alpha")]).Artifacts);
-        byte[] shard = projected.Content.ToArray();
+        byte[] shard = WorkspaceRevisionExtractorCatalogShardPublication.Write(new WorkspaceRevisionExtractorCatalogShard(1, shardRevision, [Entry("alpha"), Entry("beta")]));
         byte[] script = Encoding.UTF8.GetBytes("export function run() { return 1; }\n");
-        (string Path, string Kind, byte[] Bytes)[] files = [(projected.Entry.Path, shardKind, shard), ("scripts/main.js", "script-module", script)];
+        (string Path, string Kind, byte[] Bytes)[] files = [(ShardPath, shardKind, shard), ("scripts/main.js", "script-module", script)];
         byte[] pack = WorkspaceRevisionCanonical.WriteContentPack(new WorkspaceRevisionContentPack(
             files.Select(static file => new WorkspaceRevisionPackEntry(file.Path, WorkspaceRevisionHash.Sha256(file.Bytes), file.Bytes)).ToArray()));
         var packDescriptor = Store(WorkspaceRevisionArtifactKind.ContentPack, pack, files.Length);
