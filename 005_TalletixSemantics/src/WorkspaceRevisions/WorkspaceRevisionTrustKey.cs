@@ -1,6 +1,9 @@
 namespace Talletix.Semantics.WorkspaceRevisions;
 
-/// <summary>One trusted root-signing key: its id, base64 P-256 SubjectPublicKeyInfo, whether it is enabled, and its validity window.</summary>
+/// <summary>
+/// One trusted root-signing key: its id, base64 SubjectPublicKeyInfo, whether it is enabled and
+/// the window in which it may sign.
+/// </summary>
 public sealed record WorkspaceRevisionTrustKey(
     string KeyId,
     string PublicKeySpki,
@@ -8,33 +11,43 @@ public sealed record WorkspaceRevisionTrustKey(
     DateTimeOffset NotBefore,
     DateTimeOffset? NotAfter = null)
 {
-    /// <summary>Problems keyed by member name; empty when the key can be used.</summary>
-    public IReadOnlyDictionary<string, string[]> Validate()
+    /// <summary>Returns the problems found; an empty list means the key is usable.</summary>
+    public IReadOnlyList<string> Validate()
     {
-        Dictionary<string, string[]> problems = new(StringComparer.Ordinal);
-        try { WorkspaceRevisionText.RequireIdentity(KeyId?.Trim()); }
-        catch (WorkspaceRevisionContractException) { problems[nameof(KeyId)] = ["KeyId is required and bounded."]; }
+        List<string> errors = [];
+        try { WorkspaceRevisionText.RequireIdentity(KeyId, WorkspaceRevisionSafetyLimits.MaximumKeyIdUtf8Bytes); }
+        catch (WorkspaceRevisionContractException) { errors.Add("keyId"); }
         if (PublicKeySpki is null || PublicKeySpki.Length > WorkspaceRevisionTrustContract.MaximumPublicKeyTextUtf8Bytes || !TryReadPublicKey(PublicKeySpki, out _))
-            problems[nameof(PublicKeySpki)] = ["PublicKeySpki must be a base64 P-256 SubjectPublicKeyInfo."];
-        if (NotAfter is { } end && end <= NotBefore) problems[nameof(NotAfter)] = ["NotAfter must follow NotBefore."];
-        return problems;
+            errors.Add("publicKeySpki");
+        if (NotBefore == default || NotAfter is { } end && end <= NotBefore) errors.Add("validity");
+        return errors;
     }
 
-    public WorkspaceRevisionTrustKey Normalize() => this with { KeyId = KeyId.Trim(), PublicKeySpki = PublicKeySpki.Trim(), NotBefore = NotBefore.ToUniversalTime(), NotAfter = NotAfter?.ToUniversalTime() };
+    /// <summary>Times in UTC, so two spellings of one key compare equal.</summary>
+    public WorkspaceRevisionTrustKey Normalize() => this with { NotBefore = NotBefore.ToUniversalTime(), NotAfter = NotAfter?.ToUniversalTime() };
 
-    /// <summary>Decodes the base64 key text and checks that it imports as exactly one P-256 public key.</summary>
-    public static bool TryReadPublicKey(string? text, out byte[] spki)
+    public static bool TryReadPublicKey(string? text, out byte[] bytes)
     {
-        spki = [];
-        try
-        {
-            byte[] bytes = Convert.FromBase64String(text?.Trim() ?? "");
-            using var ecdsa = System.Security.Cryptography.ECDsa.Create();
-            ecdsa.ImportSubjectPublicKeyInfo(bytes, out int read);
-            if (read != bytes.Length || ecdsa.KeySize != 256) return false;
-            spki = bytes;
-            return true;
-        }
-        catch (Exception exception) when (exception is FormatException or System.Security.Cryptography.CryptographicException) { return false; }
+        bytes = [];
+        if (string.IsNullOrEmpty(text)) return false;
+        Span<byte> buffer = new byte[text.Length];
+        if (!Convert.TryFromBase64String(text, buffer, out int written) || written == 0) return false;
+        bytes = buffer[..written].ToArray();
+        return true;
+    }
+}
+
+/// <summary>The public trust document a node or author reads: the schema and the trusted keys.</summary>
+public sealed record WorkspaceRevisionTrustDocument(string Schema, IReadOnlyList<WorkspaceRevisionTrustKey> Keys)
+{
+    public IReadOnlyList<string> Validate()
+    {
+        List<string> errors = [];
+        if (Schema != WorkspaceRevisionTrustContract.SchemaDiscriminator) errors.Add("schema");
+        if (Keys is not { Count: > 0 and <= WorkspaceRevisionTrustContract.MaximumKeys }) { errors.Add("keys"); return errors; }
+        foreach (WorkspaceRevisionTrustKey key in Keys)
+            if (key is null || key.Validate().Count != 0) errors.Add("keys");
+        if (Keys.Where(static key => key is not null).Select(static key => key.KeyId).Distinct(StringComparer.Ordinal).Count() != Keys.Count) errors.Add("keys");
+        return errors.Distinct().ToArray();
     }
 }

@@ -57,7 +57,7 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
     {
         string inputSha = WorkspaceRevisionHash.Sha256("work-input"u8);
         var closure = new WorkspaceRevisionExactClosure(_revision.Envelope.Signature.RootSha256, inputSha,
-            [new WorkspaceRevisionClosureEntry("scripts/main.js", "script-module", WorkspaceRevisionHash.Sha256(_revision.Content), _revision.Content.Length, _revision.Blob, -1)],
+            [new WorkspaceRevisionClosureEntry("scripts/main.js", "script-module", WorkspaceRevisionHash.Sha256(_revision.Content), _revision.Content.Length, _revision.Blob, 0)],
             [_revision.Blob]);
         byte[] closureBytes = WorkspaceRevisionCanonical.WriteExactClosure(closure);
         _server.PutLeaseRevision("tenant-a", "lease-1", _revision.RootBytes, closureBytes);
@@ -71,7 +71,7 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
         var identity = new WorkspaceRevisionLeaseClosureIdentity(closure.RevisionRootSha256, inputSha, WorkspaceRevisionHash.Sha256(closureBytes),
             closureBytes.Length, 1, _revision.Content.Length, 1);
         return (cache, new EnterpriseLeaseWorkspaceRevisionResolution("lease-1", "campaign-1", "batch-1", "unit-1", "extractor-1", "api",
-            new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), 1, identity));
+            new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), 1, identity, RootEnvelope: []));
     }
 
     private sealed class StoreVerifier(WorkspaceRevisionRootTrustStore store) : IEnterpriseWorkspaceRevisionRootTrustVerifier
