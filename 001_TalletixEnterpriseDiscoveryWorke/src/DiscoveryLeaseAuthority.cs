@@ -10,7 +10,6 @@ namespace Talletix.Enterprise.DiscoveryWorker;
 /// </summary>
 internal sealed class DiscoveryLeaseAuthority : IDiscoveryInvocationAuthority, IDisposable
 {
-    private const int LeaseSeconds = 120;
     private readonly IEnterpriseNodeControlPlaneClient _client; private readonly EnterpriseLeaseAuthorizationRequest _lease;
     private readonly CancellationTokenSource _execution; private readonly SemaphoreSlim _gate = new(1, 1);
     private DateTimeOffset _renewedAt; private DateTimeOffset _expiresAt;
@@ -42,7 +41,7 @@ internal sealed class DiscoveryLeaseAuthority : IDiscoveryInvocationAuthority, I
             EnterpriseLeaseMutationResult result;
             try
             {
-                result = await _client.HeartbeatLeaseAsync(new(_lease.TenantId, _lease.NodeId, _lease.LeaseId, _lease.LeaseToken, LeaseSeconds), token).ConfigureAwait(false);
+                result = await _client.HeartbeatLeaseAsync(new(_lease), token).ConfigureAwait(false);
             }
             catch (HttpRequestException)
             {
