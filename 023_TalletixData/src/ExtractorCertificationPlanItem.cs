@@ -47,4 +47,5 @@ public sealed record ExtractorCertificationPlanItem(
     IReadOnlyList<string> RequiredCapabilities,
     IReadOnlyList<string> RequiredPolicyCategories,
     IReadOnlyList<ExtractorCertificationDiagnostic> Diagnostics,
-    IReadOnlyList<ExtractorCertificationLinkedPlanStage>? LinkedStages = null);
+    IReadOnlyList<ExtractorCertificationLinkedPlanStage>? LinkedStages = null,
+    IReadOnlyDictionary<string, JsonElement>? InputDefaults = null);

@@ -1,5 +1,7 @@
 #nullable enable
 
+using Talletix.Semantics.Processes;
+
 namespace Talletix.Services;
 
 public interface IWorkflowMapService

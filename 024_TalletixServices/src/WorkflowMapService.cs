@@ -1,6 +1,7 @@
 using Talletix.Data;
 using Talletix.Scripting;
 using System.Text.RegularExpressions;
+using Talletix.Semantics.Processes;
 
 namespace Talletix.Services;
 

@@ -57,7 +57,7 @@ public sealed class RemoteOpsStorageSearchHandler
         string sortBy = GetSortByParam(parameters);
         bool ascending = GetBoolParam(parameters, "ascending", false);
         int totalCount = store.Count(collection);
-        IReadOnlyList<StoreDocument> documents = store.List(collection, skip, take, sortBy, ascending);
+        IEnumerable<StoreDocument> documents = store.List(collection, skip, take, sortBy, ascending);
         // The store is asked for take rows, but the page is trimmed to take again so a store
         // returning extra rows cannot exceed the requested page size.
         RemoteOpsStoreDocumentSummary[] page = documents.Take(take).Select(CreateStoreDocumentSummary).ToArray();

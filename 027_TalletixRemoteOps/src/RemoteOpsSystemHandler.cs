@@ -251,7 +251,7 @@ public sealed class RemoteOpsSystemHandler
             MaxWorkspaceFileSearchResults: RemoteOpsWorkspaceFileHandler.MaxSearchResults,
             MaxWorkspaceFileSearchScannedFiles: RemoteOpsWorkspaceFileHandler.MaxSearchScannedFiles,
             MaxCapturedResultPageSize: RemoteOpsCapturedResultHandler.MaxResultPageSize,
-            MaxCapturedResultInlinePayloadBytes: Talletix.Semantics.Results.CapturedResultProjector.MaximumInlinePayloadBytes,
+            MaxCapturedResultInlinePayloadBytes: Talletix.Semantics.Results.CapturedResultProjectionLimits.MaximumInlinePayloadBytes,
             TelemetrySchemaVersion: OperationalTelemetryService.SchemaVersion,
             MaxTelemetryDataFields: OperationalTelemetryService.MaxDataFields,
             MaxPrometheusMetricSeries: OperationalTelemetryService.MaxPrometheusMetricSeries,

@@ -50,7 +50,7 @@ public sealed class RemoteOpsWorkerQueueHandler
     /// </summary>
     private RemoteOpsWorkerPoolsResult GetWorkerPools(IReadOnlySet<string> queueNames, bool runningOnly)
     {
-        var statuses = _workers.GetStatus(includeStatistics: true);
+        var statuses = _workers.GetStatus(includeQueueCounts: true);
         if (runningOnly && queueNames == null)
         {
             queueNames = statuses.Select(status => status.Queue).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -98,14 +98,14 @@ public sealed class RemoteOpsWorkerQueueHandler
         }
 
         return new RemoteOpsWorkerPoolsResult(
-            PoolCount: items.Count,
+            TotalCount: items.Count,
             DefinedCount: items.Count(item => string.Equals(item.State, "defined", StringComparison.OrdinalIgnoreCase)),
-            ActiveCount: items.Count(item => item.State.StartsWith("running", StringComparison.OrdinalIgnoreCase)
+            RunningCount: items.Count(item => item.State.StartsWith("running", StringComparison.OrdinalIgnoreCase)
                                              || string.Equals(item.State, "waiting", StringComparison.OrdinalIgnoreCase)),
             PausedCount: items.Count(item => string.Equals(item.State, "paused", StringComparison.OrdinalIgnoreCase)),
-            ActiveWorkers: items.Sum(item => item.ActiveWorkers),
+            ActiveWorkerCount: items.Sum(item => item.ActiveWorkers),
             ActiveRunOneCount: items.Sum(item => item.ActiveRunOneCount),
-            InFlightItems: items.Sum(item => item.InFlightItems),
+            InFlightItemCount: items.Sum(item => item.InFlightItems),
             Items: items.OrderBy(item => item.QueueName, StringComparer.OrdinalIgnoreCase).ToArray());
     }
 
@@ -180,11 +180,11 @@ public sealed class RemoteOpsWorkerQueueHandler
         return new RemoteOpsQueuesListResult(
             WorkspaceName: _workspaceServices.CurrentWorkspace?.Name,
             WorkspacePath: _workspaceServices.CurrentWorkspace?.RootPath,
-            ScriptPath: _workspaceServices.ActiveWorkflowName,
+            ActiveWorkflowName: _workspaceServices.ActiveWorkflowName,
             TotalCount: allowedQueueNames.Count,
             Skip: skip,
             Take: take,
-            Truncated: skip + queues.Length < allowedQueueNames.Count,
+            HasMore: skip + queues.Length < allowedQueueNames.Count,
             Items: queues);
     }
 
@@ -299,12 +299,12 @@ public sealed class RemoteOpsWorkerQueueHandler
         }
 
         return new RemoteOpsQueueItemDeleteResult(
-            Deleted: true,
+            Success: true,
             QueueName: queueName,
             ItemId: itemId,
             Reason: reason,
             PreviewHash: previewHash,
-            Queue: CreateQueueCountResult(repo, queueName));
+            Counts: CreateQueueCountResult(repo, queueName));
     }
 
     public RemoteOpsQueueEnqueueResult EnqueueQueueItem(JsonElement? parameters)
@@ -351,15 +351,15 @@ public sealed class RemoteOpsWorkerQueueHandler
         repo.Enqueue(queueName, payloadJson, priority, maxRetries, groupKey);
         var counts = GetQueueCountsByState(repo, queueName);
         return new RemoteOpsQueueEnqueueResult(
-            Enqueued: true,
+            Success: true,
             QueueName: queueName,
-            Key: key,
-            DeduplicationRequested: false,
+            ClientKey: key,
+            ClientKeyPersisted: false,
             Priority: priority,
             MaxRetries: maxRetries,
             GroupKey: groupKey,
             PayloadBytes: payloadBytes,
-            Queue: new RemoteOpsQueueCountResult(
+            Counts: new RemoteOpsQueueCountResult(
                 queueName,
                 counts,
                 CountQueueState(counts, "Pending"),
@@ -416,10 +416,10 @@ public sealed class RemoteOpsWorkerQueueHandler
         repo.RetryDeadLetterItem(itemKey);
         var counts = GetQueueCountsByState(repo, queueName);
         return new RemoteOpsQueueDeadLetterRetryResult(
-            Retried: true,
+            Success: true,
             QueueName: queueName,
             ItemKey: itemKey,
-            Queue: new RemoteOpsQueueCountResult(
+            Counts: new RemoteOpsQueueCountResult(
                 queueName,
                 counts,
                 CountQueueState(counts, "Pending"),
@@ -482,17 +482,17 @@ public sealed class RemoteOpsWorkerQueueHandler
             Scope: scope,
             State: state,
             Concurrency: concurrency,
-            Throttle: throttle,
+            ThrottleRequestsPerMinute: throttle,
             Layout: layout,
             ClearTabs: clearTabs,
-            DequeueDefinition: dequeueDefinition,
+            DequeueStrategy: dequeueDefinition,
             RequiresWorkflowEnvelope: requiresWorkflowEnvelope,
             RequiresBrowser: requiresBrowser,
             ActiveWorkers: activeWorkers,
             InFlightItems: inFlightItems,
             Processed: processed,
             Failed: failed,
-            QueueCount: queueCount2,
+            Remaining: queueCount2,
             RemainingKnown: remainingKnown,
             EligibleRemaining: eligibleRemaining,
             HeldItemCount: heldItemCount,
@@ -535,14 +535,14 @@ public sealed class RemoteOpsWorkerQueueHandler
     {
         var counts = GetQueueCountsByState(repo, queueName);
         return new RemoteOpsQueueSummary(
-            Name: queueName,
-            Declared: IsDeclaredWorkerQueue(queueName),
-            Counts: counts,
-            Pending: CountQueueState(counts, "Pending"),
-            CheckedOut: CountQueueState(counts, "CheckedOut"),
-            Completed: CountQueueState(counts, "Completed"),
-            DeadLetter: CountQueueState(counts, "DeadLetter"),
-            Total: counts.Values.Sum());
+            QueueName: queueName,
+            DeclaredWorkerPool: IsDeclaredWorkerQueue(queueName),
+            CountsByState: counts,
+            PendingCount: CountQueueState(counts, "Pending"),
+            CheckedOutCount: CountQueueState(counts, "CheckedOut"),
+            CompletedCount: CountQueueState(counts, "Completed"),
+            DeadLetterCount: CountQueueState(counts, "DeadLetter"),
+            TotalCount: counts.Values.Sum());
     }
 
     /// <summary>
@@ -677,13 +677,13 @@ public sealed class RemoteOpsWorkerQueueHandler
                 QueueName: queueName,
                 ItemId: itemId,
                 Reason: reason,
-                Available: false,
+                Found: false,
                 CanDelete: false,
                 DisabledReason: $"Pending queue item '{itemId}' was not found in queue '{queueName}'.",
                 PreviewHash: null,
                 Item: null,
-                Queue: currentState,
-                Message: null);
+                Counts: currentState,
+                ConfirmationText: null);
         }
 
         var previewHash = ComputeQueueItemDeletePreviewHash(queueName, item, reason);
@@ -691,13 +691,13 @@ public sealed class RemoteOpsWorkerQueueHandler
             QueueName: queueName,
             ItemId: itemId,
             Reason: reason,
-            Available: true,
+            Found: true,
             CanDelete: true,
             DisabledReason: null,
             PreviewHash: previewHash,
             Item: CreateQueueItemSummary(item),
-            Queue: currentState,
-            Message: $"Delete pending queue item '{itemId}' from '{queueName}'.");
+            Counts: currentState,
+            ConfirmationText: $"Delete pending queue item '{itemId}' from '{queueName}'.");
     }
 
     /// <summary>
@@ -774,7 +774,7 @@ public sealed class RemoteOpsWorkerQueueHandler
     {
         var payload = ParseQueuePayload(item.JsonData);
         return new RemoteOpsQueueItemSummary(
-            Id: item.Id,
+            ItemId: item.Id,
             State: item.State,
             Priority: item.Priority,
             GroupKey: item.GroupKey,
@@ -791,7 +791,7 @@ public sealed class RemoteOpsWorkerQueueHandler
     private static RemoteOpsQueueDeadLetterSummary CreateDeadLetterSummary(DeadLetterItem item)
     {
         return new RemoteOpsQueueDeadLetterSummary(
-            Id: item.Id,
+            ItemKey: item.Id,
             DeadLetteredAt: item.DeadLetteredAt,
             Item: CreateQueueItemSummary(item.Item));
     }

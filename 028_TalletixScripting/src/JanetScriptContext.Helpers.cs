@@ -13,7 +13,7 @@ public partial class JanetScriptContext
     /// <summary>True when args[index] is a non-empty string.</summary>
     private static bool TryGetRequiredString(ReadOnlySpan<Janet> args, int index, out string value)
     {
-        value = args.Length > index && args[index].Type == JanetType.String ? args[index].AsString() : "";
+        value = args.Length > index && args[index].Type == JanetType.String ? args[index].AsString()! : "";
         return value.Length > 0;
     }
 
@@ -35,7 +35,7 @@ public partial class JanetScriptContext
             return new S3ConnectionOptions(endpoint, endpoint, GetStringOpt(selector, "accessKey") ?? "",
                 GetStringOpt(selector, "secretKey") ?? "", GetStringOpt(selector, "region"), GetStringOpt(selector, "sessionToken"));
         }
-        var name = selector.Type == JanetType.String ? selector.AsString() : "default";
+        var name = selector.Type == JanetType.String ? selector.AsString()! : "default";
         var saved = (_ctx.Secrets ?? throw new InvalidOperationException("g.s3 requires the secret store for its connections."))
             .GetS3Connection(name) ?? throw new InvalidOperationException($"No S3 connection named '{name}' is saved.");
         return new S3ConnectionOptions(name, saved.Endpoint, saved.AccessKey, saved.SecretKey, saved.Region, saved.SessionToken);
@@ -44,7 +44,7 @@ public partial class JanetScriptContext
     /// <summary>A required, non-empty selector string under key.</summary>
     private string GetShadowSelector(Janet options, string key)
     {
-        var selector = GetRequiredShadowOption(options, key, JanetType.String).AsString();
+        var selector = GetRequiredShadowOption(options, key, JanetType.String).AsString()!;
         return string.IsNullOrWhiteSpace(selector) ? throw new JanetException($"waitForShadowReady option {key} must not be empty") : selector;
     }
 
@@ -73,7 +73,7 @@ public partial class JanetScriptContext
 
     /// <summary>The strings of an array or tuple; null for nil.</summary>
     private static string[]? GetJanetValueStringArray(Janet value) =>
-        value.Type == JanetType.Nil ? null : EnumerateJanetSequence(value).Select(v => v.AsString()).ToArray();
+        value.Type == JanetType.Nil ? null : EnumerateJanetSequence(value).Select(v => v.AsString()!).ToArray();
 }
 
 /// <summary>How g.dom waits around an interaction: for the element, on failure, and for a navigation.</summary>
@@ -158,8 +158,8 @@ internal static class ScriptMcpMethodDispatch
         if (args.Length < 1 || args[0].Type != JanetType.String) throw new JanetException("claudeCode requires a prompt string");
         var start = new System.Diagnostics.ProcessStartInfo("claude") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("-p");
-        start.ArgumentList.Add(args[0].AsString());
-        if (args.Length > 1 && args[1].Type == JanetType.String) start.WorkingDirectory = args[1].AsString();
+        start.ArgumentList.Add(args[0].AsString()!);
+        if (args.Length > 1 && args[1].Type == JanetType.String) start.WorkingDirectory = args[1].AsString()!;
         using var process = System.Diagnostics.Process.Start(start) ?? throw new InvalidOperationException("claude could not be started");
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();

@@ -388,8 +388,8 @@ internal static class Core
         Def("values", a => new JanetArray(Iterate(a[0], "each").ToList()));
         Def("pairs", a => new JanetArray(Iterate(a[0], "eachp").ToList()));
         Def("string", a => Janet.From(string.Concat(a.Select(x => x.ToString()))));
-        Def("string/join", a => Janet.From(string.Join(a.Length > 1 ? a[1].AsString() : "", Iterate(a[0], "each").Select(x => x.AsString()))));
-        Def("string/split", a => new JanetArray(a[1].AsString().Split(a[0].AsString()).Select(s => Janet.From(s)).ToList()));
+        Def("string/join", a => Janet.From(string.Join(a.Length > 1 ? a[1].AsString()! : "", Iterate(a[0], "each").Select(x => x.AsString()!))));
+        Def("string/split", a => new JanetArray(a[1].AsString()!.Split(a[0].AsString()!).Select(s => Janet.From(s)).ToList()));
         Def("string/format", a => Janet.From(Format(a)));
         Def("print", a => { Console.WriteLine(string.Concat(a.Select(x => x.ToString()))); return Janet.Nil; });
         Def("error", a => throw new JanetException(a.Length > 0 ? a[0] : Janet.Nil));
@@ -444,7 +444,7 @@ internal static class Core
         {
             var c = a[i].Type == JanetType.Number && a[i + 1].Type == JanetType.Number
                 ? a[i].AsNumber().CompareTo(a[i + 1].AsNumber())
-                : string.CompareOrdinal(a[i].AsString(), a[i + 1].AsString());
+                : string.CompareOrdinal(a[i].AsString()!, a[i + 1].AsString()!);
             if (!holds(c)) return Janet.False;
         }
         return Janet.True;
@@ -454,7 +454,7 @@ internal static class Core
     private static string Format(Janet[] a)
     {
         var next = 1;
-        return Regex.Replace(a[0].AsString(), @"%(?:\.(\d+))?([sdifgxvqp%])", m =>
+        return Regex.Replace(a[0].AsString()!, @"%(?:\.(\d+))?([sdifgxvqp%])", m =>
         {
             if (m.Groups[2].Value == "%") return "%";
             var v = a[next++];

@@ -30,8 +30,9 @@ public readonly struct Janet : IEquatable<Janet>
 
     internal bool IsTruthy => Type != JanetType.Nil && !(Type == JanetType.Boolean && !(bool)Value!);
 
-    public string AsString() => Type is JanetType.String or JanetType.Symbol or JanetType.Keyword
-        ? (string)Value! : throw new JanetException($"expected string, got {Describe()}");
+    /// <summary>The text of a string, symbol or keyword; null for nil.</summary>
+    public string? AsString() => Type is JanetType.String or JanetType.Symbol or JanetType.Keyword or JanetType.Nil
+        ? (string?)Value : throw new JanetException($"expected string, got {Describe()}");
     public double AsNumber() => Type == JanetType.Number ? (double)Value! : throw new JanetException($"expected number, got {Describe()}");
     public bool AsBoolean() => Type == JanetType.Boolean ? (bool)Value! : throw new JanetException($"expected boolean, got {Describe()}");
     public JanetArray AsArray() => Value as JanetArray ?? throw new JanetException($"expected array, got {Describe()}");
