@@ -1,4 +1,3 @@
-using System.IO;
 using Talletix.Semantics.Audit;
 
 namespace Talletix.Workspace.Authoring;
