@@ -1,17 +1,6 @@
 using System.Text.Json.Serialization;
-using Talletix.Runtime.Contracts;
 
 namespace Talletix.Data;
-
-/// <summary>
-/// The Runtime parameter uses the full namespace because the simple name would resolve to this
-/// record itself, not to the imported runtime contract.
-/// </summary>
-public sealed record PipelineExecutionRequest(
-    string TenantId,
-    string SyncId,
-    Talletix.Runtime.Contracts.PipelineExecutionRequest Runtime,
-    bool? ActivateDestinations = null);
 
 public sealed record PipelineExecutionEnvelopeSummary(
     string TenantId,

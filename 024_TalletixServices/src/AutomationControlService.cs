@@ -156,7 +156,7 @@ public sealed class AutomationControlService : IAutomationControlService
             {
                 lastError = "No active tab.";
             }
-            else if (!tab.IsWebViewReady)
+            else if (!tab.Ready)
             {
                 lastError = "Active tab WebView2 is not ready.";
             }

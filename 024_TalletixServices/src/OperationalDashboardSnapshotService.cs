@@ -47,7 +47,7 @@ public sealed class OperationalDashboardSnapshotService : IOperationalDashboardS
         IOperationalEventBus operationalEvents,
         TimeSpan? invalidationDelay = null,
         TimeSpan? snapshotFreshness = null,
-        IAppSettingsRepository? appSettings = null,
+        IAppSettingsRepository? appSettingsRepository = null,
         TalletixLaunchOptions? launchOptions = null)
     {
         _workspaceServices = workspaceServices;
@@ -55,7 +55,7 @@ public sealed class OperationalDashboardSnapshotService : IOperationalDashboardS
         _taskManager = taskManager;
         _notificationService = notificationService;
         _operationalEvents = operationalEvents;
-        _appSettings = appSettings;
+        _appSettings = appSettingsRepository;
         _launchOptions = launchOptions ?? TalletixLaunchOptions.Disabled;
         _snapshotFreshness = snapshotFreshness ?? TimeSpan.FromSeconds(2);
 

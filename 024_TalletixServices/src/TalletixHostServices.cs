@@ -1,13 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Talletix.Browser.AgentWorkflow;
-using Talletix.Data.Sqlite;
-using Talletix.Jobs;
-using Talletix.Networking;
-using Talletix.Pipelines;
-using Talletix.Storage.Disk;
-using IAgentStepRunner = Talletix.Browser.AgentWorkflow.IAgentStepRunner;
 
 namespace Talletix.Services
 {

@@ -2,6 +2,7 @@ using Talletix.Data;
 using Talletix.Scripting;
 using System.Text.RegularExpressions;
 using Talletix.Semantics.Processes;
+using WorkflowMapIssueSeverity = Talletix.Semantics.Processes.WorkflowMapIssueSeverity;
 
 namespace Talletix.Services;
 
@@ -109,6 +110,7 @@ public sealed class WorkflowMapService(
                         .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
                         .ToList();
                     var sample = matchedWorkflows.Take(ModuleSampleLimit).ToList();
+                    var pipelineDefinition = system.Pipelines.First(definition => definition.Id == pipeline.Id);
                     // An issue with a null PipelineId or OperationId applies system-wide, so it
                     // attaches to every operation in that system.
                     var relatedIssues = issues
@@ -129,9 +131,9 @@ public sealed class WorkflowMapService(
                         matchedWorkflows,
                         sample,
                         matchedWorkflows.Count > sample.Count,
-                        pipeline.Handoffs,
-                        pipeline.Queues,
-                        pipeline.Workers,
+                        pipelineDefinition.Handoffs,
+                        pipelineDefinition.Queues,
+                        pipelineDefinition.Workers,
                         relatedIssues);
                 }
             }
@@ -449,7 +451,7 @@ public sealed class WorkflowMapService(
     {
         try
         {
-            return _workerService.GetStatus(includeCounts: true) ?? [];
+            return _workerService.GetStatus(includeQueueCounts: true) ?? [];
         }
         catch
         {

@@ -605,9 +605,9 @@ public sealed class RemoteOpsWorkerQueueHandler
         // A concurrency of zero or below still allows one run-one job; with concurrency 3 and 3
         // active run-ones the request is refused.
         var capacity = Math.Max(1, definition.Concurrency);
-        // Statistics are not requested here because only run-one counts are needed, and counts for
+        // Queue counts are not requested here because only run-one counts are needed, and counts for
         // every status row sharing the queue name are summed.
-        var activeRunOneCount = _workers.GetStatus(includeStatistics: false)
+        var activeRunOneCount = _workers.GetStatus(includeQueueCounts: false)
             .Where(status => string.Equals(status.Queue, queueName, StringComparison.OrdinalIgnoreCase))
             .Sum(status => status.ActiveRunOneCount);
         if (activeRunOneCount < capacity)

@@ -29,7 +29,7 @@ namespace Talletix
         private readonly IViewportRuntimeService _viewportRuntime;
         private readonly WebViewViewportEmulationService _viewportEmulation;
         private readonly BrowserSurfaceFeatureOptions _features;
-        private ViewportMode _appliedCdpMode = ViewportMode.Stretch;
+        private ViewportMode _appliedCdpMode = ViewportMode.DesktopFit;
         private string? _lastDeviceEmulationKey;
         private int _viewportApplyVersion;
         private readonly CurrentNavigationGenerationState _navigationGeneration = new();
@@ -920,7 +920,8 @@ namespace Talletix
             {
                 // The rate comes straight from RateSlider, which is snapped to whole steps between
                 // -10 and 10.
-                await Tts.SpeakAsync(text, null, (int)RateSlider.Value);
+                var rate = (int)RateSlider.Value;
+                await Task.Run(() => Tts.Speak(text, null, rate));
             }
             catch
             {
@@ -1412,7 +1413,7 @@ namespace Talletix
                     var result = await domainPolicy.RequestDomainApprovalAsync(
                         pendingUri,
                         "IndirectNavigation");
-                    if (result == BrowserDomainApprovalResult.Denied)
+                    if (result == BrowserDomainApprovalResult.Block)
                     {
                         var domain = domainPolicy.ExtractDomain(pendingUri) ?? pendingUri;
                         DomainAudit?.RecordDomainBlock(
@@ -1723,14 +1724,14 @@ namespace Talletix
                 ApplyStretchPreview();
                 WebView.ZoomFactor = 1.0;
                 ScaleIndicator.Text = metricsResult.ScaleText;
-                UpdateViewportMetrics(metricsResult.VisualScale, metricsResult.InputWidth, metricsResult.InputHeight);
+                UpdateViewportMetrics(metricsResult.VisualScale, metricsResult.OuterWidth, metricsResult.OuterHeight);
                 if (version == _viewportApplyVersion)
                 {
                     await ClearDeviceEmulationIfNeeded(preset, forceCdp);
                 }
             }
             // Check if device frame mode (with or without emulation)
-            else if (preset.Mode == ViewportMode.DeviceFrame)
+            else if (preset.Mode == ViewportMode.DeviceEmulation)
             {
                 var containerWidth = WebViewContainer.ActualWidth;
                 var containerHeight = WebViewContainer.ActualHeight;
@@ -1743,7 +1744,7 @@ namespace Talletix
                 var metricsResult = _viewportRuntime.CalculateLayoutMetrics(preset, containerWidth, containerHeight);
                 ApplyDevicePreview(metricsResult);
                 WebView.ZoomFactor = 1.0;
-                UpdateViewportMetrics(metricsResult.VisualScale, metricsResult.InputWidth, metricsResult.InputHeight);
+                UpdateViewportMetrics(metricsResult.VisualScale, metricsResult.OuterWidth, metricsResult.OuterHeight);
                 ScaleIndicator.Text = metricsResult.ScaleText;
 
                 if (version == _viewportApplyVersion)
@@ -1764,7 +1765,7 @@ namespace Talletix
                 // Stretch mode scales the page through the WebView zoom factor rather than CDP
                 // emulation. This is why any leftover device emulation is cleared below.
                 WebView.ZoomFactor = metricsResult.VisualScale;
-                UpdateViewportMetrics(metricsResult.VisualScale, metricsResult.InputWidth, metricsResult.InputHeight);
+                UpdateViewportMetrics(metricsResult.VisualScale, metricsResult.OuterWidth, metricsResult.OuterHeight);
                 ScaleIndicator.Text = metricsResult.ScaleText;
 
                 if (version == _viewportApplyVersion)
@@ -1822,11 +1823,11 @@ namespace Talletix
 
             // The CDP call is skipped only when this same key was applied last while in
             // device-frame mode. A mode change or a forced reapply always re-sends it.
-            if (!force && _appliedCdpMode == ViewportMode.DeviceFrame && _lastDeviceEmulationKey == key)
+            if (!force && _appliedCdpMode == ViewportMode.DeviceEmulation && _lastDeviceEmulationKey == key)
                 return;
 
             await _viewportEmulation.ApplyAsync(WebView.CoreWebView2, preset, visualScale);
-            _appliedCdpMode = ViewportMode.DeviceFrame;
+            _appliedCdpMode = ViewportMode.DeviceEmulation;
             _lastDeviceEmulationKey = key;
         }
 
@@ -1838,7 +1839,7 @@ namespace Talletix
             // Clearing is needed only when device emulation was the last thing applied, unless
             // forced. When it runs, _appliedCdpMode is set to the new preset's mode and the key is
             // reset, so the next device-frame apply is never skipped.
-            if (!force && _appliedCdpMode != ViewportMode.DeviceFrame)
+            if (!force && _appliedCdpMode != ViewportMode.DeviceEmulation)
                 return;
 
             await _viewportEmulation.ClearAsync(WebView.CoreWebView2);

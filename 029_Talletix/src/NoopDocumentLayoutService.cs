@@ -1,5 +1,3 @@
-using Talletix.Automation.Services;
-
 namespace Talletix;
 
 /// <summary>

@@ -231,12 +231,12 @@ public class RequestInterceptionService : IDisposable, IRequestInterceptionServi
                     RequestIntercepted?.Invoke(url, method, "ModifyHeaders");
                     break;
 
-                case InterceptionAction.MockResponse:
+                case InterceptionAction.Mock:
                     await FulfillRequest(webView, requestId, rule);
                     RequestIntercepted?.Invoke(url, method, "Mock");
                     break;
 
-                case InterceptionAction.RunScript:
+                case InterceptionAction.Script:
                     await HandleScriptAction(webView, requestId, request, resourceType, rule);
                     RequestIntercepted?.Invoke(url, method, "Script");
                     break;

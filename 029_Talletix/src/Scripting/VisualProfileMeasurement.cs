@@ -96,11 +96,11 @@ internal static class VisualProfileMeasurement
             return new VisualProfileComparisonResult(
                 ContractVersion,
                 Algorithm,
-                IsCompatible: false,
-                Distance: null,
-                TileDistanceMedian: null,
-                TileDistanceP75: null,
-                TileDistanceMax: null,
+                Comparable: false,
+                FullDistance: null,
+                TileMedianDistance: null,
+                TileP75Distance: null,
+                TileMaxDistance: null,
                 MetricDeltas: null,
                 Diagnostics: diagnostics);
         }
@@ -129,7 +129,7 @@ internal static class VisualProfileMeasurement
         return new VisualProfileComparisonResult(
             ContractVersion,
             Algorithm,
-            IsCompatible: true,
+            Comparable: true,
             distance,
             tileMedian,
             tileP75,

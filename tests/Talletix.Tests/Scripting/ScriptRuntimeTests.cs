@@ -4,6 +4,8 @@ using Xunit;
 
 namespace Talletix.Tests.Scripting;
 
+// One collection: LiteDB maps StoreDocument on first use, and two stores opened at once race on it.
+[Collection("Script stores")]
 public class ScriptRuntimeTests
 {
     private static ScriptLanguageEngineRegistry Registry() =>
@@ -62,7 +64,8 @@ public class ScriptRuntimeTests
     {
         var registry = Registry();
         var host = new RecordingHost();
-        var manager = new ScriptTaskManager(new ScriptRuntimeEngineFactory(registry.Create), language: registry.DetectLanguage);
+        var results = new RecordedResults();
+        var manager = new ScriptTaskManager(new ScriptRuntimeEngineFactory(registry.Create), language: registry.DetectLanguage, capturedResults: results);
         host.Tasks = manager;
 
         var done = WaitForEnd(manager);
@@ -88,8 +91,15 @@ public class ScriptRuntimeTests
         Assert.Equal(ScriptTaskStatus.Failed, timedOut.Status);
         Assert.Contains("timed out", timedOut.Error);
 
+        Assert.Equal([ScriptTaskStatus.Completed, ScriptTaskStatus.Stopped, ScriptTaskStatus.Failed], results.Statuses);
         manager.ClearCompleted();
         Assert.Empty(manager.GetTasks());
+    }
+
+    private sealed class RecordedResults : ICapturedResultRecorder
+    {
+        public List<ScriptTaskStatus> Statuses { get; } = [];
+        public void RecordTaskFinished(ScriptTask task) { lock (Statuses) Statuses.Add(task.Status); }
     }
 
     private static Task<ScriptTask> WaitForEnd(ScriptTaskManager manager)

@@ -19,6 +19,10 @@ public sealed partial class ScriptContext
     public IWorkspaceRuntimeContext? WorkspaceManager { get; init; }
     /// <summary>Switches the host's active workflow (g.workflows.switch); null where the host has no UI to switch.</summary>
     public IWorkflowBroker? WorkflowBroker { get; init; }
+    /// <summary>Headers g.http adds to every request unless the script sets them itself.</summary>
+    public IReadOnlyDictionary<string, string>? DefaultHeaders { get; init; }
+    /// <summary>Sends g.http requests instead of the shared client's handler, e.g. through a host's proxy.</summary>
+    public HttpMessageHandler? HttpMessageHandler { get; init; }
 }
 
 /// <summary>The workflow a switch made active, with its folder.</summary>

@@ -26,7 +26,9 @@ public sealed class HttpNamespace(ScriptContext ctx, NavNamespace nav)
     {
         using var request = new HttpRequestMessage(new HttpMethod(options.Method.ToUpperInvariant()), nav.ResolveUrl(options.Url));
         string? contentType = null;
-        foreach (var (name, value) in options.Headers ?? [])
+        var requestHeaders = new Dictionary<string, string>(ctx.DefaultHeaders ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+        foreach (var (name, value) in options.Headers ?? []) requestHeaders[name] = value;
+        foreach (var (name, value) in requestHeaders)
         {
             if (name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = value;
             else request.Headers.TryAddWithoutValidation(name, value);
@@ -36,7 +38,8 @@ public sealed class HttpNamespace(ScriptContext ctx, NavNamespace nav)
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ctx.CancellationToken);
         timeout.CancelAfter(options.Timeout > 0 ? options.Timeout : 30000);
-        using var response = await Client.SendAsync(request, timeout.Token);
+        using var client = ctx.HttpMessageHandler is { } handler ? new HttpClient(handler, disposeHandler: false) { Timeout = Timeout.InfiniteTimeSpan } : null;
+        using var response = await (client ?? Client).SendAsync(request, timeout.Token);
         var headers = response.Headers.Concat(response.Content.Headers)
             .ToDictionary(h => h.Key, h => string.Join(", ", h.Value), StringComparer.OrdinalIgnoreCase);
         return new Dictionary<string, object?>

@@ -1,0 +1,197 @@
+using System.IO;
+using Microsoft.Extensions.DependencyInjection;
+using Talletix.Data;
+using Talletix.Scripting;
+using Talletix.Services;
+using Xunit;
+
+namespace Talletix.Tests.Services;
+
+// The test project also references Talletix.Workspace.*, whose namespace would hide the type.
+using Workspace = Talletix.Data.Workspace;
+
+/// <summary>
+/// Opening and closing workspaces, their stores and their events.json triggers, with the services
+/// built the way TalletixRuntimeServiceRegistration builds them.
+/// </summary>
+[Collection("WorkspaceStores")]
+public sealed class WorkspaceRuntimeTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "talletix-runtime-" + Guid.NewGuid().ToString("N"));
+    private readonly SqliteDatabase _historyDb;
+
+    public WorkspaceRuntimeTests()
+    {
+        Directory.CreateDirectory(_dir);
+        _historyDb = new SqliteDatabase(Path.Combine(_dir, "history.sqlite"));
+    }
+
+    public void Dispose()
+    {
+        (_historyDb as IDisposable)?.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private ConsoleLogger CreateLogger() =>
+        ConsoleLogger.CreateLazy(new TaskLogRepository(_historyDb), new ServiceCollection().BuildServiceProvider());
+
+    private Workspace NewWorkspace(string name)
+    {
+        var workspace = new Workspace(Path.Combine(_dir, name), new PhysicalFileSystem());
+        workspace.EnsureStructure();
+        return workspace;
+    }
+
+    [Fact]
+    public void WorkspaceServices_OpenSwitchAndCloseTheWorkspaceStores()
+    {
+        using var events = new OperationalEventBus();
+        var published = new List<IOperationalEvent>();
+        using var subscription = events.ObserveAll().Subscribe(published.Add);
+        var strategies = new StrategyRegistry();
+        var log = CreateLogger();
+        var tools = new WorkspaceToolRegistry(log, new PhysicalFileSystem());
+        using var factory = new WorkspaceServiceFactory(strategies, events);
+        using var manager = new WorkspaceServiceManager(tools, factory, strategies, log, events);
+
+        var first = NewWorkspace("first");
+        File.WriteAllText(first.GetAbsolutePath("tools.json"), """{"tools":[{"name":"greet","script":"greet.js"},{"name":"","script":"x.js"}]}""");
+        manager.OnWorkspaceChanged(first);
+
+        Assert.Same(first, manager.CurrentWorkspace);
+        Assert.NotNull(manager.Store);
+        Assert.NotNull(manager.Search);
+        Assert.NotNull(manager.WorkflowLedger);
+        Assert.NotNull(manager.CapturedResults);
+        Assert.NotNull(manager.Operations);
+        Assert.True(File.Exists(first.GetAbsolutePath("workflow-ledger.db")));
+        Assert.Equal("greet", Assert.Single(tools.GlobalTools).Name);
+
+        // A queues.json strategy script is compiled by the factory on first use.
+        strategies.Register("largest-n", StrategyRegistry.StrategyKind.Inline, """
+            function selectNext(state) {
+              var best = null;
+              state.pending.forEach(function (item) {
+                if (best === null || JSON.parse(item.payload).n > JSON.parse(best.payload).n) best = item;
+              });
+              return best === null ? null : best.id;
+            }
+            """);
+        var queue = manager.Queue!;
+        queue.Enqueue("jobs", """{"n":1}""");
+        queue.Enqueue("jobs", """{"n":3}""");
+        queue.Enqueue("jobs", """{"n":2}""");
+        Assert.Contains("\"n\":3", queue.Dequeue("jobs", "largest-n")!.Value.Item.JsonData);
+        Assert.Contains("\"n\":1", queue.Dequeue("jobs")!.Value.Item.JsonData);
+
+        manager.SetActiveWorkflow("orders");
+        var second = NewWorkspace("second");
+        manager.OnWorkspaceChanged(second);
+        Assert.Equal(0, manager.Queue!.Count("jobs"));
+        Assert.Empty(tools.GlobalTools);
+        Assert.Equal("orders", manager.ActiveWorkflowName);   // a workspace switch keeps the name
+
+        string? activeAfterClose = "unset";
+        manager.ActiveWorkflowChanged += name => activeAfterClose = name;
+        manager.OnWorkspaceClosed();
+        Assert.Null(manager.CurrentWorkspace);
+        Assert.Null(manager.Queue);
+        Assert.Null(manager.Operations);
+        Assert.Null(manager.ActiveWorkflowName);
+        Assert.Null(activeAfterClose);
+        Assert.Empty(strategies.Names);
+        Assert.Equal(2, published.OfType<WorkspaceOpenedEvent>().Count());
+        Assert.Single(published.OfType<WorkspaceClosedEvent>());
+        Assert.Throws<InvalidOperationException>(manager.ReloadWorkflowLedgerSchema);
+    }
+
+    [Fact]
+    public void WorkspaceServices_AStoreThatFailsToOpenLeavesTheOthersOpen()
+    {
+        var workspace = NewWorkspace("broken");
+        Directory.CreateDirectory(workspace.GetAbsolutePath("queue.db"));   // a folder where the file should be
+        using var manager = new WorkspaceServiceManager(null, new WorkspaceServiceFactory(), null, CreateLogger());
+
+        manager.OnWorkspaceChanged(workspace);
+
+        Assert.Null(manager.Queue);
+        Assert.NotNull(manager.Store);
+        Assert.NotNull(manager.WorkflowLedger);
+    }
+
+    [Fact]
+    public void Workspace_ResolvesScriptsInsideTheWorkspaceOnly()
+    {
+        var workspace = NewWorkspace("paths");
+        var workflow = Path.Combine(workspace.WorkflowsPath, "orders");
+        Directory.CreateDirectory(Path.Combine(workflow, "scripts"));
+        File.WriteAllText(Path.Combine(workflow, "scripts", "run.js"), "");
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "shared.js"), "");
+        File.WriteAllText(Path.Combine(_dir, "outside.js"), "");
+        Directory.CreateDirectory(Path.Combine(workspace.WorkflowsPath, "paused"));
+        File.WriteAllText(Path.Combine(workspace.WorkflowsPath, "paused", Workspace.DisabledMarkerFileName), "");
+
+        Assert.Equal(Path.Combine(workflow, "scripts", "run.js"), workspace.ResolveScriptPath("scripts/run.js", workflow));
+        Assert.Equal(Path.Combine(workspace.ScriptsPath, "shared.js"), workspace.ResolveScriptPath("shared.js", workflow));
+        Assert.Null(workspace.ResolveScriptPath("../outside.js"));
+        Assert.Null(workspace.ResolveScriptPath("missing.js", workflow));
+        Assert.Equal(["orders", "paused"], workspace.GetWorkflowNames());
+        var orders = workspace.GetWorkflows().First();
+        Assert.Equal((true, 1), (orders.Enabled, orders.ScriptCount));
+        Assert.False(workspace.IsWorkflowEnabled("paused"));
+    }
+
+    [Fact]
+    public async Task EventTriggers_RunTheScriptsOfMatchingEvents()
+    {
+        var workspace = NewWorkspace("events");
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "page.js"), "g.store.put('hits', 'page', { hit: true });");
+        File.WriteAllText(workspace.GetAbsolutePath("events.json"), """
+            {"triggers": [
+              {"event": "url-match", "pattern": "http://127.0.0.1:1/items/*", "script": "page.js"},
+              {"event": "dom-mutation", "script": "price.js", "selector": "#price", "pattern": "http://127.0.0.1:1/items/**"},
+              {"event": "dom-mutation", "script": "nothing.js"},
+              {"event": "dom-mutation", "script": "bad.js", "selector": "#a", "strategy": "buffer"}
+            ]}
+            """);
+        var workflow = Path.Combine(workspace.WorkflowsPath, "orders");
+        Directory.CreateDirectory(workflow);
+        File.WriteAllText(Path.Combine(workflow, "tab.js"), "g.store.put('hits', 'tab', { hit: true });");
+        File.WriteAllText(Path.Combine(workflow, "events.json"), """{"triggers": [{"event": "tab-created", "script": "tab.js"}]}""");
+
+        using var store = new ScriptStoreRepository(workspace.GetAbsolutePath("store.db"));
+        var registry = ScriptLanguageEngineRegistry.CreateDefault();
+        var tasks = new ScriptTaskManager(new ScriptRuntimeEngineFactory(registry.Create), language: registry.DetectLanguage);
+        var dispatcher = new ScriptEventDispatcher(tasks, new StoreContextFactory(store), CreateLogger(), new PhysicalFileSystem(), registry);
+
+        dispatcher.LoadGlobalConfig(workspace);
+        dispatcher.LoadWorkflowConfig(workflow);
+        Assert.Equal((2, 1), (dispatcher.GlobalTriggers.Count, dispatcher.WorkflowTriggers.Count));   // two invalid dom-mutation triggers skipped
+        Assert.Single(dispatcher.GetDomMutationTriggers("http://127.0.0.1:1/items/7/detail"));
+        Assert.Empty(dispatcher.GetDomMutationTriggers("http://127.0.0.1:1/other"));
+
+        dispatcher.HandleNavigationCompleted("http://127.0.0.1:1/items/7/detail", "tab-1");   // * stays inside one segment
+        dispatcher.HandleNavigationCompleted("http://127.0.0.1:1/items/7", "tab-1");
+        dispatcher.HandleTabCreated("tab-1");
+        await WaitUntil(() => store.GetByKey("hits", "page") is not null && store.GetByKey("hits", "tab") is not null);
+        Assert.Single(tasks.GetTasks(), t => t.TriggerEvent == "url-match" && t.TriggerPattern == "http://127.0.0.1:1/items/*");
+
+        dispatcher.UnloadWorkflow();
+        Assert.Empty(dispatcher.WorkflowTriggers);
+        dispatcher.UnloadAll();
+        Assert.Equal(0, dispatcher.TriggerCount);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    /// <summary>The script context a host gives trigger scripts: here only the workspace store.</summary>
+    private sealed class StoreContextFactory(IScriptStoreRepository store) : IScriptContextFactory
+    {
+        public ScriptContext Create() => new() { Store = store };
+    }
+}
