@@ -344,6 +344,8 @@ public static class TalletixRuntimeServiceRegistration
         services.AddSingleton<IExtractorPipelineExecutionService>(sp => sp.GetRequiredService<ExtractorPipelineExecutionService>());
         services.AddSingleton<WorkflowMapService>();
         services.AddSingleton<IWorkflowMapService>(sp => sp.GetRequiredService<WorkflowMapService>());
+        services.AddSingleton<ProcessProjectionService>();
+        services.AddSingleton<IProcessProjectionService>(sp => sp.GetRequiredService<ProcessProjectionService>());
         services.AddSingleton<WorkflowOperationsService>();
         services.AddSingleton<IWorkflowOperationsService>(sp => sp.GetRequiredService<WorkflowOperationsService>());
         services.AddSingleton<QueueLedgerConsistencyService>();
