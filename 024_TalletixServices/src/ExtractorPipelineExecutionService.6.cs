@@ -34,15 +34,6 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         IReadOnlyList<string> RequiredCapabilities,
         IReadOnlyList<string> RequiredPolicyCategories);
 
-    private sealed partial record QueueDestinationExecutionResult(
-        PipelineExecutionDestinationWriteSummary Destination,
-        PipelineExecutionCounts Counts,
-        IReadOnlyList<PipelineExecutionItemSummary> Items,
-        bool HasUnresolvedItems,
-        string WorkflowName,
-        string WorkflowStage,
-        string DedupeStrategy);
-
     /// <summary>
     /// Tallies of handed-off items by reconciliation outcome, with collected error messages.
     /// </summary>

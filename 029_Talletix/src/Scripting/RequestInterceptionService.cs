@@ -748,6 +748,13 @@ public class RequestInterceptionService : IDisposable, IRequestInterceptionServi
     private static async Task ContinueWithModifiedHeaders(
         CoreWebView2 webView, string requestId, JsonElement request, InterceptionRule rule)
     {
+        await webView.CallDevToolsProtocolMethodAsync(
+            "Fetch.continueRequest", BuildRuleHeadersParams(requestId, request, rule));
+    }
+
+    /// <summary>Fetch.continueRequest parameters for a ModifyHeaders rule.</summary>
+    internal static string BuildRuleHeadersParams(string requestId, JsonElement request, InterceptionRule rule)
+    {
         var headers = new List<object>();
 
         // Add existing headers (except removed ones)
@@ -772,53 +779,67 @@ public class RequestInterceptionService : IDisposable, IRequestInterceptionServi
             }
         }
 
-        await webView.CallDevToolsProtocolMethodAsync(
-            "Fetch.continueRequest",
-            JsonSerializer.Serialize(new
-            {
-                requestId,
-                headers
-            }));
+        return JsonSerializer.Serialize(new
+        {
+            requestId,
+            headers
+        });
     }
 
     private static async Task ContinueWithDecisionMods(
         CoreWebView2 webView, string requestId,
         Dictionary<string, string> originalHeaders, InterceptDecision decision)
     {
+        await webView.CallDevToolsProtocolMethodAsync(
+            "Fetch.continueRequest",
+            BuildContinueParams(requestId, originalHeaders, decision.ModifiedHeaders, decision.ModifiedUrl));
+    }
+
+    /// <summary>Fetch.continueRequest parameters for a Continue decision that changes headers or the URL.</summary>
+    internal static string BuildContinueParams(string requestId,
+        Dictionary<string, string> originalHeaders, Dictionary<string, string>? modifiedHeaders, string? modifiedUrl)
+    {
         var headers = new List<object>();
 
         // The merge ignores case, so a modified "content-type" replaces the original
         // "Content-Type" instead of adding a second header.
         var merged = new Dictionary<string, string>(originalHeaders, StringComparer.OrdinalIgnoreCase);
-        if (decision.ModifiedHeaders != null)
-            foreach (var (k, v) in decision.ModifiedHeaders)
+        if (modifiedHeaders != null)
+            foreach (var (k, v) in modifiedHeaders)
                 merged[k] = v;
 
         foreach (var (k, v) in merged)
             headers.Add(new { name = k, value = v });
 
-        if (decision.ModifiedUrl != null)
-        {
-            await webView.CallDevToolsProtocolMethodAsync(
-                "Fetch.continueRequest",
-                JsonSerializer.Serialize(new { requestId, url = decision.ModifiedUrl, headers }));
-        }
-        else
-        {
-            await webView.CallDevToolsProtocolMethodAsync(
-                "Fetch.continueRequest",
-                JsonSerializer.Serialize(new { requestId, headers }));
-        }
+        return modifiedUrl != null
+            ? JsonSerializer.Serialize(new { requestId, url = modifiedUrl, headers })
+            : JsonSerializer.Serialize(new { requestId, headers });
     }
 
     private static async Task FulfillRequestFromDecision(CoreWebView2 webView,
         string requestId, InterceptDecision decision)
     {
+        await webView.CallDevToolsProtocolMethodAsync(
+            "Fetch.fulfillRequest",
+            BuildFulfillParams(requestId, decision.StatusCode, decision.ResponseHeaders, decision.ResponseBody));
+    }
+
+    private static async Task FulfillRequest(CoreWebView2 webView, string requestId, InterceptionRule rule)
+    {
+        await webView.CallDevToolsProtocolMethodAsync(
+            "Fetch.fulfillRequest",
+            BuildFulfillParams(requestId, rule.MockStatusCode, rule.MockHeaders, rule.MockBody));
+    }
+
+    /// <summary>Fetch.fulfillRequest parameters: a reply made here instead of by the server.</summary>
+    internal static string BuildFulfillParams(string requestId, int statusCode,
+        Dictionary<string, string>? responseHeaders, string? responseBody)
+    {
         var headers = new List<object>();
 
-        if (decision.ResponseHeaders != null)
+        if (responseHeaders != null)
         {
-            foreach (var (k, v) in decision.ResponseHeaders)
+            foreach (var (k, v) in responseHeaders)
                 headers.Add(new { name = k, value = v });
         }
         else
@@ -829,49 +850,17 @@ public class RequestInterceptionService : IDisposable, IRequestInterceptionServi
         }
 
         // Fetch.fulfillRequest takes the body as base64; a null body becomes an empty body.
-        var body = decision.ResponseBody != null
-            ? Convert.ToBase64String(Encoding.UTF8.GetBytes(decision.ResponseBody))
+        var body = responseBody != null
+            ? Convert.ToBase64String(Encoding.UTF8.GetBytes(responseBody))
             : "";
 
-        await webView.CallDevToolsProtocolMethodAsync(
-            "Fetch.fulfillRequest",
-            JsonSerializer.Serialize(new
-            {
-                requestId,
-                responseCode = decision.StatusCode,
-                responseHeaders = headers,
-                body
-            }));
-    }
-
-    private static async Task FulfillRequest(CoreWebView2 webView, string requestId, InterceptionRule rule)
-    {
-        var headers = new List<object>();
-        if (rule.MockHeaders != null)
+        return JsonSerializer.Serialize(new
         {
-            foreach (var (key, value) in rule.MockHeaders)
-            {
-                headers.Add(new { name = key, value });
-            }
-        }
-        else
-        {
-            headers.Add(new { name = "Content-Type", value = "text/plain" });
-        }
-
-        var body = rule.MockBody != null
-            ? Convert.ToBase64String(Encoding.UTF8.GetBytes(rule.MockBody))
-            : "";
-
-        await webView.CallDevToolsProtocolMethodAsync(
-            "Fetch.fulfillRequest",
-            JsonSerializer.Serialize(new
-            {
-                requestId,
-                responseCode = rule.MockStatusCode,
-                responseHeaders = headers,
-                body
-            }));
+            requestId,
+            responseCode = statusCode,
+            responseHeaders = headers,
+            body
+        });
     }
 
     private InterceptionRule? FindMatchingRule(string url, string method)
