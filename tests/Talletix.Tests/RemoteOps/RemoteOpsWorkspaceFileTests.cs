@@ -25,6 +25,7 @@ public sealed class RemoteOpsWorkspaceFileTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_root, "workflows", "crawl", "scripts"));
         File.WriteAllText(Path.Combine(_root, "workflows", "crawl", "scripts", "fetch.lua"), "g.log(\"INFO\", \"fetch\")\n");
         _workspaceServices.OnWorkspaceChanged(new Talletix.Data.Workspace(_root));
+        _workspaceServices.SetActiveWorkflow("crawl");
         _files = new RemoteOpsWorkspaceFileHandler(_workspaceServices, _events);
     }
 
@@ -55,7 +56,7 @@ public sealed class RemoteOpsWorkspaceFileTests : IDisposable
         using var subscription = _events.Observe<WorkspaceFileWrittenEvent>().Subscribe(written.Add);
         var write = _files.WriteFile(Params(new { path = "workflows/crawl/queues.json", content = "{ \"pools\": [] }", expectedHash = read.Hash }));
         Assert.False(write.Created);
-        Assert.True(write.ReloadRecommended);
+        Assert.Equal((true, "activeWorkflow"), (write.ReloadRecommended, write.ReloadScope));
         Assert.Equal(read.Hash, write.OldHash);
         Assert.Equal("{ \"pools\": [] }", File.ReadAllText(Path.Combine(_root, "workflows", "crawl", "queues.json")));
         Assert.Equal("workflows/crawl/queues.json", Assert.Single(written).Path);
