@@ -13,6 +13,6 @@ public sealed record PipelinePreflightEdgeReport(
     bool Compatible,
     bool Checked,
     IReadOnlyList<string> Reasons,
-    ExtractorContractEndpointSummary SourceEndpoint,
-    ExtractorContractEndpointSummary TargetEndpoint,
+    ExtractorContractEndpointSummary? SourceEndpoint,
+    ExtractorContractEndpointSummary? TargetEndpoint,
     IReadOnlyList<PipelineDiagnostic> Diagnostics);

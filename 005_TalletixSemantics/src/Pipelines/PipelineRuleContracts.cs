@@ -7,10 +7,10 @@ public sealed record PipelineDiagnostic(
     PipelineDiagnosticSeverity Severity,
     string Message,
     string PipelineId,
-    int? PipelineIndex,
-    string StageId,
-    int? StageIndex,
-    string Field,
+    int? PipelineIndex = null,
+    string StageId = "",
+    int? StageIndex = null,
+    string Field = "",
     string? SchemaPath = null,
     string? SourcePath = null);
 
