@@ -30,6 +30,9 @@ public sealed record ProcessProjection
     public ProcessResourceVocabulary ResourceVocabulary { get; init; } =
         ProcessResourceVocabulary.Empty;
 
+    /// <summary>The declaration behind each subprocess node, in node order.</summary>
+    public IReadOnlyList<ProcessNodeDefinition> Definitions { get; init; } = [];
+
     /// <summary>Revision-scoped facts that define each workspace node and edge.</summary>
     public IReadOnlyList<ProcessDefinitionFact> DefinitionFacts { get; init; } = [];
 
@@ -59,20 +62,20 @@ public sealed record ProcessProjection
 }
 
 /// <summary>
-/// Strict, complete definition facts accepted by the workspace process projector.
-/// One completed per-revision snapshot may be shared by a whole streamed overlay.
+/// Pipeline definition facts handed to the workspace process projector. Unavailable means no
+/// pipeline catalogue could be read; PipelineFactsComplete is false when some named pipeline could
+/// not be preflighted or a bound was reached, so a missing pipeline is then not proof of absence.
 /// </summary>
-public sealed record ProcessProjectionDefinitionFacts
+public sealed record ProcessProjectionDefinitionFacts(
+    bool PipelineCatalogAvailable,
+    bool PipelineFactsComplete,
+    IReadOnlyList<ProcessPipelineDefinitionFacts> Pipelines)
 {
-    /// <summary>Exact workspace offset represented by the definition snapshot.</summary>
-    public long DefinitionOffset { get; init; }
-
-    /// <summary>Completed, normalized definition facts covering every declared map node and edge.</summary>
-    public IReadOnlyList<ProcessDefinitionFact> Facts { get; init; } = [];
-
-    /// <summary>
-    /// Canonical digest; validated against the facts before projection so a malformed snapshot
-    /// cannot be copied into an overlay envelope.
-    /// </summary>
-    public string Fingerprint { get; init; } = "";
+    public static ProcessProjectionDefinitionFacts Unavailable { get; } = new(false, false, []);
 }
+
+/// <summary>Where a workspace process node was declared: its workflow-map system and pipeline, and the pipelines.json id it names.</summary>
+public sealed record ProcessNodeDefinitionSource(string Kind, string SystemId, string PipelineId, string? PipelineDefinitionId);
+
+/// <summary>The declaration behind one subprocess node.</summary>
+public sealed record ProcessNodeDefinition(string NodeId, ProcessNodeDefinitionSource Source);

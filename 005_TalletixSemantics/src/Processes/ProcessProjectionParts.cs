@@ -15,7 +15,8 @@ public sealed record WorkerSummary(string Queue, int ActiveWorkers, int Remainin
 
 public sealed record ProcessActionHint(string Kind, string Title, string TargetId);
 
-public sealed record ProcessDiagnostic(string Severity, string Message, string? NodeId = null);
+/// <summary>One finding about the projection; Code is a ProcessDiagnosticCodes value and Source a ProcessDiagnosticSources value when set.</summary>
+public sealed record ProcessDiagnostic(string Severity, string Message, string? NodeId = null, string? Code = null, string? Source = null);
 
 public sealed record ProcessDefinitionFact(string Id, string Role, string Name, string Source);
 

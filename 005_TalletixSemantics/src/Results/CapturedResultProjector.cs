@@ -1,3 +1,6 @@
+using System.Text;
+using System.Text.Json;
+
 namespace Talletix.Semantics.Results;
 
 /// <summary>
@@ -11,6 +14,82 @@ public interface ICapturedResultProjector
     /// projected.
     /// </summary>
     CapturedResultProjectionOutcome Project(CapturedResultProjectionInput input);
+}
+
+/// <summary>
+/// Checks the core facts of one stored captured result within the projection limits and reports
+/// whether its inline payload is absent, available, oversized or invalid JSON. A payload is never
+/// decoded beyond the inline bound.
+/// </summary>
+public sealed class CapturedResultProjector : ICapturedResultProjector
+{
+    public const int MaximumInlinePayloadBytes = CapturedResultProjectionLimits.MaximumInlinePayloadBytes;
+
+    public CapturedResultProjectionOutcome Project(CapturedResultProjectionInput input)
+    {
+        if (input is null || !CoreFactsValid(input))
+            return new(null, CapturedResultProjectionRejectionCodes.CoreFactsInvalid);
+        long? inlineBytes = input.PayloadJson is null ? null : Encoding.UTF8.GetByteCount(input.PayloadJson);
+        string content = input.PayloadTooLarge || inlineBytes > MaximumInlinePayloadBytes ? CapturedResultContentStates.Oversized
+            : input.PayloadJson is null ? CapturedResultContentStates.Absent
+            : PayloadValid(input.PayloadJson) ? CapturedResultContentStates.Available
+            : CapturedResultContentStates.Invalid;
+        return new(new CapturedResultProjection(input.ResultId, input.Status, content, input.PayloadBytes ?? inlineBytes), null);
+    }
+
+    private static bool CoreFactsValid(CapturedResultProjectionInput input) =>
+        Text(input.ResultId, CapturedResultProjectionLimits.MaximumIdentifierLength) &&
+        Text(input.Status, CapturedResultProjectionLimits.MaximumIdentifierLength) &&
+        Text(input.SourceKind, CapturedResultProjectionLimits.MaximumIdentifierLength) &&
+        input.UpdatedAt >= input.CreatedAt &&
+        Bytes(input.IdempotencyKey, CapturedResultProjectionLimits.MaximumIdempotencyKeyBytes) &&
+        (input.ScriptPath is null || Text(input.ScriptPath, CapturedResultProjectionLimits.MaximumScriptPathLength)) &&
+        new[] { input.TaskId, input.ToolName, input.QueueName, input.QueueItemKey, input.WorkflowName, input.Stage, input.State, input.PayloadRef }
+            .All(static value => value is null || Text(value, CapturedResultProjectionLimits.MaximumCorrelationLength)) &&
+        input.RunId is null or > 0 && input.LedgerItemId is null or > 0 && input.Attempt is null or >= 0 &&
+        input.PayloadBytes is null or >= 0 and <= CapturedResultProjectionLimits.MaximumReportedPayloadBytes &&
+        Bytes(input.ErrorJson, CapturedResultProjectionLimits.MaximumErrorJsonBytes) &&
+        Bytes(input.SourceMetadataJson, CapturedResultProjectionLimits.MaximumSourceMetadataJsonBytes);
+
+    /// <summary>The payload must parse within the depth bound and stay within the node, name and string bounds.</summary>
+    private static bool PayloadValid(string json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = CapturedResultProjectionLimits.MaximumPayloadDepth });
+            int nodes = 0;
+            return Walk(document.RootElement, ref nodes);
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
+    private static bool Walk(JsonElement element, ref int nodes)
+    {
+        if (++nodes > CapturedResultProjectionLimits.MaximumPayloadNodes) return false;
+        switch (element.ValueKind)
+        {
+            case JsonValueKind.String:
+                return element.GetString()!.Length <= CapturedResultProjectionLimits.MaximumPayloadStringLength;
+            case JsonValueKind.Array:
+                foreach (var item in element.EnumerateArray())
+                    if (!Walk(item, ref nodes)) return false;
+                return true;
+            case JsonValueKind.Object:
+                foreach (var property in element.EnumerateObject())
+                    if (property.Name.Length > CapturedResultProjectionLimits.MaximumPayloadPropertyNameLength || !Walk(property.Value, ref nodes)) return false;
+                return true;
+            default:
+                return true;
+        }
+    }
+
+    private static bool Text(string? value, int maximum) =>
+        !string.IsNullOrWhiteSpace(value) && value.Length <= maximum && value.Trim().Length == value.Length && !value.Any(char.IsControl);
+
+    private static bool Bytes(string? value, int maximum) => value is null || Encoding.UTF8.GetByteCount(value) <= maximum;
 }
 
 /// <summary>
