@@ -131,7 +131,7 @@ public sealed class WorkspaceDiscoveryStageInventory
                     TargetDomains = entry.TargetDomains.ToArray().AsReadOnly(),
                     SideEffects = entry.SideEffects.ToArray().AsReadOnly(),
                     Tags = entry.Tags.ToArray().AsReadOnly(),
-                    LinkedCertificationRoles = (entry.LinkedCertificationRoles ?? []).ToArray().AsReadOnly()
+                    LinkedCertificationRoles = entry.LinkedCertificationRoles?.ToArray().AsReadOnly()
                 },
                 ExecutionFiles = value.Definition.ExecutionFiles
                     .Select(Freeze)

@@ -86,7 +86,7 @@ public sealed record WorkspaceDiscoveryRevisionStage(
         Definition.ExecutionFiles.Concat(Definition.DocumentTargets.SelectMany(target => target.Definition.ExecutionFiles))
             .Concat(Pipeline?.SourceFiles ?? Array.Empty<WorkspaceDependencyFile>());
 
-    private static void ValidateEntry(ExtractorCatalogEntry entry, bool document)
+    internal static void ValidateEntry(ExtractorCatalogEntry entry, bool document)
     {
         // The entry must round-trip unchanged through NormalizeImmutable, so a non-canonical entry
         // is rejected rather than silently normalized. Document extractors must declare no side
@@ -115,7 +115,7 @@ public sealed record WorkspaceDiscoveryRevisionStage(
         throw WorkspaceDiscoveryRevisionStageContract.Invalid();
     }
 
-    private static void ValidateFiles(
+    internal static void ValidateFiles(
         ExtractorCatalogEntry entry,
         IReadOnlyList<WorkspaceDependencyFile> files,
         int maximumFiles,
