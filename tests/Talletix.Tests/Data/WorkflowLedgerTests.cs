@@ -136,4 +136,20 @@ public sealed class WorkflowLedgerTests : IDisposable
         var graph = ledger.GetTransitionGraph(new WorkflowTransitionGraphQuery { WorkflowName = "crawl" });
         Assert.Equal(("active_schema", 1, 0), (graph.SchemaStatus, graph.AllowedTransitionCount, graph.UnexpectedTransitionCount));
     }
+
+    [Fact]
+    public void Ledger_DisplayConfigSuppliesOutcomePathsAndReportsInvalidFiles()
+    {
+        var provider = WorkflowLedgerDisplayConfigProvider.FromJsonByWorkflow(new Dictionary<string, string>
+        {
+            ["Crawl"] = """{ "outcome": { "reasonPaths": ["lastErrorType", "metadata.reason"], "cohortPaths": ["itemType"] } }""",
+            ["bad"] = """{ "outcome": { "reasonPaths": "x" } }"""
+        });
+        var query = WorkflowRunReconciliationQuery.Create("run-1", "crawl", provider, 25);
+        Assert.Equal(["lastErrorType", "metadata.reason"], query.ReasonPaths);
+        Assert.Equal(("run-1", 25, "itemType"), (query.RunId, query.MaxOutcomeGroups, query.CohortPaths.Single()));
+        Assert.Empty(WorkflowRunReconciliationQuery.Create("run-1", "bad", provider, 25).ReasonPaths);
+        Assert.True(provider.TryGetInvalidConfigError("bad", out _));
+        Assert.False(provider.TryGetInvalidConfigError("crawl", out _));
+    }
 }

@@ -1,0 +1,123 @@
+// Compiled once QueueWorkerService.cs is in Talletix.Core's build (it waits only for ScriptContext.WorkflowLedger):
+// then drop this #if and its #endif.
+#if TALLETIX_QUEUE_WORKERS_IN_BUILD
+using System.IO;
+using Microsoft.Extensions.DependencyInjection;
+using Talletix.Data;
+using Talletix.Scripting;
+using Talletix.Services;
+using Xunit;
+
+namespace Talletix.Tests.Services;
+
+// The test project also references Talletix.Workspace.*, whose namespace would hide the type.
+using Workspace = Talletix.Data.Workspace;
+
+/// <summary>
+/// Opening a workspace and switching its active workflow through the runtime controllers, wired
+/// as TalletixRuntimeServiceRegistration wires them.
+/// </summary>
+[Collection("WorkspaceStores")]
+public sealed class RuntimeControllerTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "talletix-controllers-" + Guid.NewGuid().ToString("N"));
+    private readonly SqliteDatabase _historyDb;
+    private readonly SettingsDatabase _settingsDb;
+    private readonly WorkspaceServiceManager _workspaceServices;
+    private readonly WorkspaceToolRegistry _tools;
+    private readonly ScriptEventDispatcher _events;
+    private readonly QueueWorkerService _workers;
+    private readonly RecordingDomMutationRuntime _domMutation = new();
+    private readonly AppSettingsRepository _appSettings;
+    private readonly RecentWorkspacesRepository _recent;
+    private readonly WorkflowRuntimeController _workflows;
+    private readonly WorkspaceRuntimeController _controller;
+
+    public RuntimeControllerTests()
+    {
+        Directory.CreateDirectory(_dir);
+        _historyDb = new SqliteDatabase(Path.Combine(_dir, "history.sqlite"));
+        _settingsDb = new SettingsDatabase(Path.Combine(_dir, "settings.db"));
+        var log = ConsoleLogger.CreateLazy(new TaskLogRepository(_historyDb), new ServiceCollection().BuildServiceProvider());
+        var fileSystem = new PhysicalFileSystem();
+        var strategies = new StrategyRegistry();
+        var bus = new OperationalEventBus();
+        _tools = new WorkspaceToolRegistry(log, fileSystem);
+        _workspaceServices = new WorkspaceServiceManager(_tools, new WorkspaceServiceFactory(strategies, bus), strategies, log, bus);
+        var registry = ScriptLanguageEngineRegistry.CreateDefault();
+        var tasks = new ScriptTaskManager(new ScriptRuntimeEngineFactory(registry.Create), bus, registry.DetectLanguage);
+        var contexts = new QueueContextFactory(_workspaceServices);
+        _events = new ScriptEventDispatcher(tasks, contexts, log, fileSystem, registry);
+        _workers = new QueueWorkerService(tasks, contexts, log, strategies, new InlineDispatcher(), bus, registry);
+        _appSettings = new AppSettingsRepository(_settingsDb);
+        _recent = new RecentWorkspacesRepository(_settingsDb);
+        _workflows = new WorkflowRuntimeController(_workspaceServices, _events, _workers, _tools, _domMutation, _appSettings, log);
+        _controller = new WorkspaceRuntimeController(_workspaceServices, _events, _workers, _domMutation, _workflows, _appSettings, _recent, fileSystem, log);
+    }
+
+    public void Dispose()
+    {
+        _workspaceServices.Dispose();
+        (_historyDb as IDisposable)?.Dispose();
+        (_settingsDb as IDisposable)?.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task OpeningAWorkspaceRestoresItsWorkflowAndSwitchingUnloadsIt()
+    {
+        var root = Path.Combine(_dir, "shop");
+        var workflow = Path.Combine(root, "workflows", "orders");
+        Directory.CreateDirectory(workflow);
+        File.WriteAllText(Path.Combine(workflow, "step.js"), "");
+        File.WriteAllText(Path.Combine(workflow, "tools.json"), """{"tools":[{"name":"refund","script":"step.js"}]}""");
+        File.WriteAllText(Path.Combine(workflow, "queues.json"), """{"pools":[{"queue":"orders","script":"step.js","requiresBrowser":false}]}""");
+        File.WriteAllText(Path.Combine(workflow, "events.json"), """{"triggers":[{"event":"dom-mutation","script":"step.js","selector":"#total"}]}""");
+        _appSettings.Set("ActiveWorkflow:shop", "orders");
+        var opened = new List<WorkspaceOpenResult>();
+        _controller.WorkspaceOpened += opened.Add;
+
+        var missing = await _controller.OpenWorkspaceAsync(Path.Combine(_dir, "nowhere"));
+        Assert.False(missing.Success);
+
+        var result = await _controller.OpenWorkspaceAsync(root);
+        Assert.True(result.Success, result.Error);
+        Assert.Equal([false, true], opened.Select(r => r.Success));
+        Assert.True(Directory.Exists(Path.Combine(root, "scripts")));
+        Assert.Equal("orders", _workspaceServices.ActiveWorkflowName);
+        Assert.Equal("refund", Assert.Single(_tools.WorkflowToolDefinitions).Name);
+        Assert.Equal("orders", Assert.Single(_workers.WorkflowDefinitions).Queue);
+        Assert.Equal("#total", Assert.Single(_domMutation.Triggers).Selector);
+        Assert.Contains(_recent.GetRecent(), w => w.Path == result.Workspace!.RootPath);
+
+        Talletix.Services.WorkflowSwitchResult? switched = null;
+        _workflows.WorkflowSwitched += r => switched = r;
+        await _workflows.SwitchWorkflowAsync("");
+        Assert.True(switched!.Success);
+        Assert.Empty(_tools.WorkflowToolDefinitions);
+        Assert.Empty(_workers.WorkflowDefinitions);
+        Assert.Empty(_domMutation.Triggers);
+        Assert.True(string.IsNullOrEmpty(_appSettings.Get("ActiveWorkflow:shop")));
+
+        var closed = false;
+        _controller.WorkspaceClosed += () => closed = true;
+        await _controller.CloseWorkspaceAsync();
+        Assert.True(closed);
+        Assert.Null(_controller.CurrentWorkspace);
+        Assert.False((await _workflows.SwitchWorkflowAsync("orders")).Success);
+    }
+
+    /// <summary>Keeps the dom-mutation triggers it is handed, as the browser-side service would.</summary>
+    private sealed class RecordingDomMutationRuntime : IDomMutationRuntimeService
+    {
+        public IReadOnlyList<EventTrigger> Triggers { get; private set; } = [];
+        public void ConfigureTriggers(IReadOnlyList<EventTrigger> domMutationTriggers, Workspace workspace) => Triggers = domMutationTriggers;
+    }
+
+    private sealed class QueueContextFactory(WorkspaceServiceManager services) : IScriptContextFactory
+    {
+        public ScriptContext Create() => new() { Store = services.Store, Queue = services.Queue };
+    }
+}
+#endif
