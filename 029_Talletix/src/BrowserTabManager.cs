@@ -16,7 +16,12 @@ public class BrowserTabManager : IBrowserTabManager, IBrowserSurfaceAccessor, IW
     /// dictionaries in step.
     /// </summary>
     private readonly ConcurrentDictionary<string, BrowserTabInfo> _tabs = new();
-	private readonly ConcurrentDictionary<string, BrowserTabControl> _surfaces = new();
+    /// <summary>
+    /// Made on first use rather than in the constructor: the surface type is a WPF control, so a
+    /// host without WPF (the Linux tests) can still build the manager and the services over it.
+    /// </summary>
+    private ConcurrentDictionary<string, BrowserTabControl>? _surfaceMap;
+    private ConcurrentDictionary<string, BrowserTabControl> _surfaces => LazyInitializer.EnsureInitialized(ref _surfaceMap);
     /// <summary>
     /// Only touched from code run through UIDispatcher (ActiveTabId setter, CloseTab), since List
     /// is not thread-safe unlike the two dictionaries above.
