@@ -44,9 +44,9 @@ public sealed class CapturedResultProjector : ICapturedResultProjector
         input.UpdatedAt >= input.CreatedAt &&
         Bytes(input.IdempotencyKey, CapturedResultProjectionLimits.MaximumIdempotencyKeyBytes) &&
         (input.ScriptPath is null || Text(input.ScriptPath, CapturedResultProjectionLimits.MaximumScriptPathLength)) &&
-        new[] { input.TaskId, input.ToolName, input.QueueName, input.QueueItemKey, input.WorkflowName, input.Stage, input.State, input.PayloadRef }
+        new[] { input.TaskId, input.ToolName, input.QueueName, input.QueueItemKey, input.WorkflowName, input.RunId, input.LedgerItemId, input.Stage, input.State, input.PayloadRef }
             .All(static value => value is null || Text(value, CapturedResultProjectionLimits.MaximumCorrelationLength)) &&
-        input.RunId is null or > 0 && input.LedgerItemId is null or > 0 && input.Attempt is null or >= 0 &&
+        input.Attempt is null or >= 0 &&
         input.PayloadBytes is null or >= 0 and <= CapturedResultProjectionLimits.MaximumReportedPayloadBytes &&
         Bytes(input.ErrorJson, CapturedResultProjectionLimits.MaximumErrorJsonBytes) &&
         Bytes(input.SourceMetadataJson, CapturedResultProjectionLimits.MaximumSourceMetadataJsonBytes);

@@ -21,7 +21,7 @@
       const walker = document.createTreeWalker(document.body || document.documentElement, NodeFilter.SHOW_TEXT);
       while (walker.nextNode()) {
         const el = walker.currentNode.parentElement;
-        const t = (el && el.textContent || '').trim();
+        const t = walker.currentNode.textContent.trim();
         if (el && (exact ? t === selector : t.includes(selector)) && !found.includes(el)) found.push(el);
       }
       return found;

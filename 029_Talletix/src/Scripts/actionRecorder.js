@@ -9,7 +9,7 @@
   let actions = [];
 
   function describe(el) {
-    const text = u.getText(el);
+    const text = isTextField(el) ? (el.getAttribute('aria-label') || el.name || el.id || '') : u.getText(el);
     return text ? text.substring(0, 60) : el.tagName.toLowerCase();
   }
 

@@ -3,18 +3,14 @@
 (function () {
   if (window.__domUtils) return;
 
-  function textMatches(el, text, exact) {
-    const own = (el.textContent || '').trim();
-    return exact ? own === text : own.includes(text);
-  }
-
-  // Text selectors match the innermost element whose text is (or contains) the selector.
+  // Text selectors match the elements holding a text node that is (or contains) the selector.
   function findByText(text, exact) {
     const found = [];
     const walker = document.createTreeWalker(document.body || document.documentElement, NodeFilter.SHOW_TEXT);
     while (walker.nextNode()) {
+      const own = walker.currentNode.textContent.trim();
       const parent = walker.currentNode.parentElement;
-      if (parent && textMatches(parent, text, exact) && !found.includes(parent)) found.push(parent);
+      if (parent && (exact ? own === text : own.includes(text)) && !found.includes(parent)) found.push(parent);
     }
     return found;
   }

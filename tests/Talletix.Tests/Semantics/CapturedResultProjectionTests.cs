@@ -7,7 +7,7 @@ public class CapturedResultProjectionTests
 {
     private static CapturedResultProjectionInput Input(string? payload, bool tooLarge = false, string resultId = "r-1") =>
         new(resultId, null, DateTimeOffset.UnixEpoch, DateTimeOffset.UnixEpoch.AddMinutes(1), "completed", "worker", null, null,
-            "workers/pages.js", "q.pages", "item-1", "crawl-wf", 7, 12, "fetch", "succeeded", 1, payload, tooLarge,
+            "workers/pages.js", "q.pages", "item-1", "crawl-wf", "7", "12", "fetch", "succeeded", 1, payload, tooLarge,
             tooLarge ? 10_000_000 : null, null, null, null);
 
     [Fact]
@@ -33,6 +33,6 @@ public class CapturedResultProjectionTests
 
         Assert.Equal(CapturedResultProjectionRejectionCodes.CoreFactsInvalid, projector.Project(Input("{}", resultId: " ")).RejectionCode);
         Assert.False(projector.Project(Input("{}") with { UpdatedAt = DateTimeOffset.UnixEpoch.AddDays(-1) }).IsAccepted);
-        Assert.False(projector.Project(Input("{}") with { RunId = 0 }).IsAccepted);
+        Assert.False(projector.Project(Input("{}") with { RunId = " 7" }).IsAccepted);
     }
 }

@@ -183,6 +183,31 @@ public sealed class WorkspaceRuntimeTests : IDisposable
         Assert.Equal(0, dispatcher.TriggerCount);
     }
 
+    [Fact]
+    public async Task EventBus_DeliversByTypeIsolatesFailingObserversAndCoalescesBursts()
+    {
+        var bus = new OperationalEventBus();
+        var opened = new List<WorkspaceOpenedEvent>();
+        var all = new List<IOperationalEvent>();
+        using var typed = bus.Observe<WorkspaceOpenedEvent>().Subscribe(opened.Add);
+        using var failing = bus.ObserveAll().Subscribe(_ => throw new InvalidOperationException("observer bug"));
+        using var any = bus.ObserveAll().Subscribe(all.Add);
+        var bursts = new List<IOperationalEvent>();
+        using var coalesced = bus.ObserveAll().CoalesceOperationalEvents(TimeSpan.FromMilliseconds(100)).Subscribe(bursts.Add);
+
+        bus.Publish(new WorkspaceOpenedEvent(DateTimeOffset.UtcNow, "ws", "/tmp/ws"));
+        for (var i = 0; i < 5; i++) bus.Publish(new WorkspaceClosedEvent(DateTimeOffset.UtcNow));
+        await Task.Delay(400);
+
+        Assert.Equal("ws", Assert.Single(opened).WorkspaceName);
+        Assert.Equal(6, all.Count);
+        Assert.InRange(bursts.Count, 1, 2);
+
+        bus.Dispose();
+        bus.Publish(new WorkspaceClosedEvent(DateTimeOffset.UtcNow));   // ignored once disposed
+        Assert.Equal(6, all.Count);
+    }
+
     private static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
