@@ -12,13 +12,15 @@ internal sealed class DiscoveryLeaseAuthority : IDiscoveryInvocationAuthority, I
 {
     private readonly IEnterpriseNodeControlPlaneClient _client; private readonly EnterpriseLeaseAuthorizationRequest _lease;
     private readonly CancellationTokenSource _execution; private readonly SemaphoreSlim _gate = new(1, 1);
-    private DateTimeOffset _renewedAt; private DateTimeOffset _expiresAt;
+    private DateTimeOffset _renewedAt; private DateTimeOffset _expiresAt; private readonly int _leaseSeconds;
     public DiscoveryLeaseAuthority(IEnterpriseNodeControlPlaneClient client, EnterpriseLeaseAuthorizationRequest lease, EnterpriseLeaseGrant grant, CancellationToken token)
     {
         _client = client; _lease = lease;
         WorkInputSha256 = EnterpriseDiscoveryWorkContract.ComputeWorkInputSha256(grant.Discovery!);
         LeaseId = grant.LeaseId; AttemptNumber = grant.AttemptNumber;
         _renewedAt = grant.AcquiredAt; _expiresAt = grant.ExpiresAt;
+        // Each renewal asks for the span the lease was granted with.
+        _leaseSeconds = (int)Math.Ceiling((grant.ExpiresAt - grant.AcquiredAt).TotalSeconds);
         _execution = CancellationTokenSource.CreateLinkedTokenSource(token);
     }
     public string WorkInputSha256 { get; }
@@ -41,7 +43,7 @@ internal sealed class DiscoveryLeaseAuthority : IDiscoveryInvocationAuthority, I
             EnterpriseLeaseMutationResult result;
             try
             {
-                result = await _client.HeartbeatLeaseAsync(new(_lease), token).ConfigureAwait(false);
+                result = await _client.HeartbeatLeaseAsync(new(_lease.TenantId, _lease.NodeId, _lease.LeaseId, _lease.LeaseToken, _leaseSeconds), token).ConfigureAwait(false);
             }
             catch (HttpRequestException)
             {

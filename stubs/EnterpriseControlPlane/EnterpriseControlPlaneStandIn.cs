@@ -27,7 +27,6 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
     private readonly ConcurrentDictionary<string, long> _eligibility = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _completed = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _failures = new(StringComparer.Ordinal);
-    private static readonly TimeSpan LeaseDuration = TimeSpan.FromSeconds(120);
 
     /// <summary>Every node heartbeat body, in arrival order.</summary>
     public ConcurrentQueue<JsonObject> Heartbeats { get; } = new();
@@ -96,7 +95,7 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         app.MapPost(node + "leases/acquire", async (string tenant, string node, HttpRequest request) =>
         {
             var acquire = await ReadAsync<EnterpriseLeaseAcquireRequest>(request);
-            if (acquire is null || acquire.TenantId != tenant || acquire.NodeId != node) return Results.BadRequest();
+            if (acquire is null || acquire.TenantId != tenant || acquire.NodeId != node || acquire.LeaseSeconds is < 1 or > 86_400) return Results.BadRequest();
             var capabilities = acquire.Capabilities.ToHashSet(StringComparer.Ordinal);
             List<JsonObject> granted = [];
             lock (_sync)
@@ -106,8 +105,9 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
                     _offered.Remove(grant);
                     var now = DateTimeOffset.UtcNow;
                     grant["leaseToken"] ??= Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
-                    grant["acquiredAt"] = now; grant["expiresAt"] = now.Add(LeaseDuration);
-                    _active[grant["leaseId"]!.GetValue<string>()] = (grant, now.Add(LeaseDuration));
+                    var expires = now.AddSeconds(acquire.LeaseSeconds);
+                    grant["acquiredAt"] = now; grant["expiresAt"] = expires;
+                    _active[grant["leaseId"]!.GetValue<string>()] = (grant, expires);
                     granted.Add((JsonObject)grant.DeepClone());
                 }
             return Results.Json(new { tenantId = tenant, nodeId = node, grantedCount = granted.Count, leases = granted });
@@ -117,9 +117,9 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
             var heartbeat = await ReadAsync<EnterpriseLeaseHeartbeatRequest>(request);
             lock (_sync)
             {
-                if (!Holds(lease, heartbeat?.Lease, out var held) || held.ExpiresAt <= DateTimeOffset.UtcNow)
+                if (heartbeat is null || !Holds(lease, heartbeat.LeaseId, heartbeat.LeaseToken, out var held) || held.ExpiresAt <= DateTimeOffset.UtcNow || heartbeat.LeaseSeconds < 1)
                     return Results.Json(new EnterpriseLeaseMutationResult(lease, false, false, "unavailable", null, "lease-not-active"));
-                var expires = DateTimeOffset.UtcNow.Add(LeaseDuration);
+                var expires = DateTimeOffset.UtcNow.AddSeconds(heartbeat.LeaseSeconds);
                 _active[lease] = (held.Grant, expires);
                 return Results.Json(new EnterpriseLeaseMutationResult(lease, true, false, "active", expires, null));
             }
@@ -130,13 +130,13 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
             var completion = body.Deserialize<EnterpriseLeaseCompletionRequest>(JsonSerializerOptions.Web);
             lock (_sync)
             {
-                // A completion sent again with the same lease token is answered as a replay.
-                if (_completed.TryGetValue(lease, out string? token) && token == completion?.Lease?.LeaseToken)
+                // A completion sent again with the same idempotency key is answered as a replay.
+                if (_completed.TryGetValue(lease, out string? key) && key == completion?.IdempotencyKey)
                     return Results.Json(new EnterpriseLeaseMutationResult(lease, true, true, "completed", null, null));
-                if (!Holds(lease, completion?.Lease, out _))
+                if (!Holds(lease, completion?.LeaseId, completion?.LeaseToken, out _))
                     return Results.Json(new EnterpriseLeaseMutationResult(lease, false, false, "unavailable", null, "lease-not-active"));
                 _active.Remove(lease);
-                _completed[lease] = completion!.Lease.LeaseToken;
+                _completed[lease] = completion!.IdempotencyKey;
             }
             Received[lease + "/complete"] = body;
             return Results.Json(new EnterpriseLeaseMutationResult(lease, true, false, "completed", null, null));
@@ -235,10 +235,11 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         lock (_sync) return _active.TryGetValue(lease, out var held) && held.Grant["leaseToken"]?.GetValue<string>() == body["leaseToken"]?.GetValue<string>();
     }
 
-    /// <summary>True when the authority names this active lease with its token; call under _sync.</summary>
+    /// <summary>True when the lease id and token name this active lease; call under _sync.</summary>
+    private bool Holds(string lease, string? leaseId, string? leaseToken, out (JsonObject Grant, DateTimeOffset ExpiresAt) held) =>
+        _active.TryGetValue(lease, out held) && leaseId == lease && held.Grant["leaseToken"]?.GetValue<string>() == leaseToken;
     private bool Holds(string lease, EnterpriseLeaseAuthorizationRequest? authority, out (JsonObject Grant, DateTimeOffset ExpiresAt) held) =>
-        _active.TryGetValue(lease, out held) && authority is not null && authority.LeaseId == lease
-        && held.Grant["leaseToken"]?.GetValue<string>() == authority.LeaseToken;
+        Holds(lease, authority?.LeaseId, authority?.LeaseToken, out held);
 
     /// <summary>
     /// A failure ends the lease (a second identical failure is a replay); completions and retained

@@ -37,14 +37,30 @@ public sealed record EnterpriseLeaseMutationResult(
     DateTimeOffset? ExpiresAt,
     string? Reason);
 
-/// <summary>A node asking for up to MaximumLeases units of work it has the capabilities for.</summary>
-public sealed record EnterpriseLeaseAcquireRequest(string TenantId, string NodeId, IReadOnlyList<string> Capabilities, int MaximumLeases);
+/// <summary>A node asking for up to MaximumLeases units of work it has the capabilities for, each leased for LeaseSeconds.</summary>
+public sealed record EnterpriseLeaseAcquireRequest(string TenantId, string NodeId, IReadOnlyList<string> Capabilities, int MaximumLeases, int LeaseSeconds);
 
-/// <summary>Extends an active lease.</summary>
-public sealed record EnterpriseLeaseHeartbeatRequest(EnterpriseLeaseAuthorizationRequest Lease);
+/// <summary>Extends an active lease, proven by its id and token, by LeaseSeconds from now.</summary>
+public sealed record EnterpriseLeaseHeartbeatRequest(string TenantId, string NodeId, string LeaseId, string LeaseToken, int LeaseSeconds);
 
-/// <summary>Ends a lease with its outcome; ItemCount counts the results delivered.</summary>
-public sealed record EnterpriseLeaseCompletionRequest(EnterpriseLeaseAuthorizationRequest Lease, bool Succeeded, string? FailureCode, long ItemCount);
+/// <summary>
+/// Ends a lease with its outcome. IdempotencyKey (also read as CompletionKey) makes a resent
+/// completion a replay; ResultDigest names the delivered result and ItemCount counts its items.
+/// </summary>
+public sealed record EnterpriseLeaseCompletionRequest(
+    string TenantId,
+    string NodeId,
+    string LeaseId,
+    string LeaseToken,
+    string IdempotencyKey,
+    bool Succeeded,
+    string ResultDigest,
+    long ItemCount,
+    string? Summary)
+{
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string CompletionKey { get => IdempotencyKey; init => IdempotencyKey = value; }
+}
 
 /// <summary>How failed work is retried: attempts, exponential backoff bounds, multiplier and jitter.</summary>
 public sealed record CampaignRetryPolicy(int MaxAttempts, int InitialBackoffSeconds, int MaximumBackoffSeconds, double Multiplier, int JitterPercent)

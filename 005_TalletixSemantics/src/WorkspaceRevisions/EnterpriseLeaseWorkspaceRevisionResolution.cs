@@ -4,7 +4,8 @@ namespace Talletix.Semantics.WorkspaceRevisions;
 
 /// <summary>
 /// What the node cache needs to fetch and verify one lease's revision: the lease's identity, its
-/// revision key, the closure identity and the signed root bytes.
+/// revision key, the closure identity and the signed root bytes (left out by the caller; the cache
+/// fills them in once it has downloaded them).
 /// </summary>
 public sealed record EnterpriseLeaseWorkspaceRevisionResolution(
     string LeaseId,
@@ -16,7 +17,7 @@ public sealed record EnterpriseLeaseWorkspaceRevisionResolution(
     WorkspaceRevisionKey Key,
     int AttemptNumber,
     WorkspaceRevisionLeaseClosureIdentity Closure,
-    byte[] RootEnvelope)
+    byte[]? RootEnvelope = null)
 {
     public void Validate()
     {

@@ -71,7 +71,7 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
         var identity = new WorkspaceRevisionLeaseClosureIdentity(closure.RevisionRootSha256, inputSha, WorkspaceRevisionHash.Sha256(closureBytes),
             closureBytes.Length, 1, _revision.Content.Length, 1);
         return (cache, new EnterpriseLeaseWorkspaceRevisionResolution("lease-1", "campaign-1", "batch-1", "unit-1", "extractor-1", "api",
-            new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), 1, identity, RootEnvelope: []));
+            new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), 1, identity));
     }
 
     private sealed class StoreVerifier(WorkspaceRevisionRootTrustStore store) : IEnterpriseWorkspaceRevisionRootTrustVerifier

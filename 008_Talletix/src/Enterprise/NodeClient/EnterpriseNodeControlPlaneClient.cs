@@ -11,9 +11,9 @@ public sealed record EnterpriseNodeControlPlaneOptions(Uri BaseUri, string Tenan
 /// <summary>
 /// The node's side of the control plane: heartbeats and leases, lease heartbeats and completions,
 /// materialization and artifact upload, and the discovery failure, completion and delivery-recovery
-/// exchanges.
+/// exchanges, and the downloads of a lease's workspace revision.
 /// </summary>
-public interface IEnterpriseNodeControlPlaneClient
+public interface IEnterpriseNodeControlPlaneClient : IEnterpriseWorkspaceRevisionSource
 {
     Task<EnterpriseNodeRecord> RecordHeartbeatAsync(EnterpriseNodeHeartbeat heartbeat, CancellationToken cancellationToken = default);
     Task<EnterpriseCampaignLeasePage> AcquireLeasesAsync(EnterpriseLeaseAcquireRequest request, CancellationToken cancellationToken = default);
@@ -38,17 +38,18 @@ public sealed class EnterpriseNodeControlPlaneClient(HttpClient httpClient, IEnt
     : IEnterpriseNodeControlPlaneClient
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private readonly string _base = options.BaseUri.AbsoluteUri.TrimEnd('/') + "/";
     private readonly string _root = options.BaseUri.AbsoluteUri.TrimEnd('/') + "/api/enterprise/tenants/" + Uri.EscapeDataString(options.TenantId)
         + "/nodes/" + Uri.EscapeDataString(options.NodeId) + "/";
 
     public Task<EnterpriseNodeRecord> RecordHeartbeatAsync(EnterpriseNodeHeartbeat heartbeat, CancellationToken cancellationToken = default)
-        => PostAsync<EnterpriseNodeRecord>("heartbeat", heartbeat, cancellationToken);
+        => PostAsync<EnterpriseNodeRecord>(_root + "heartbeat", heartbeat, cancellationToken);
     public Task<EnterpriseCampaignLeasePage> AcquireLeasesAsync(EnterpriseLeaseAcquireRequest request, CancellationToken cancellationToken = default)
-        => PostAsync<EnterpriseCampaignLeasePage>("leases/acquire", request, cancellationToken);
+        => PostAsync<EnterpriseCampaignLeasePage>(_root + "leases/acquire", request, cancellationToken);
     public Task<EnterpriseLeaseMutationResult> HeartbeatLeaseAsync(EnterpriseLeaseHeartbeatRequest request, CancellationToken cancellationToken = default)
-        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.Lease.LeaseId, "heartbeat"), request, cancellationToken);
+        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.LeaseId, "heartbeat"), request, cancellationToken);
     public Task<EnterpriseLeaseMutationResult> CompleteLeaseAsync(EnterpriseLeaseCompletionRequest request, CancellationToken cancellationToken = default)
-        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.Lease.LeaseId, "complete"), request, cancellationToken);
+        => PostAsync<EnterpriseLeaseMutationResult>(Lease(request.LeaseId, "complete"), request, cancellationToken);
     public Task<EnterpriseLeaseMaterializationResult> MaterializeAsync(EnterpriseLeaseMaterializationRequest request, CancellationToken cancellationToken = default)
         => PostAsync<EnterpriseLeaseMaterializationResult>(Lease(request.LeaseId, "materialize"), request, cancellationToken);
     public Task<EnterpriseDiscoveryFailureAcceptance> FailDiscoveryLeaseAsync(EnterpriseDiscoveryFailureRequest request, CancellationToken cancellationToken = default)
@@ -76,7 +77,20 @@ public sealed class EnterpriseNodeControlPlaneClient(HttpClient httpClient, IEnt
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    private static string Lease(string leaseId, string action) => "leases/" + Uri.EscapeDataString(leaseId) + "/" + action;
+    public async Task<EnterpriseLeaseWorkspaceRevisionPayload> ReadLeaseRevisionAsync(string tenantId, string leaseId, CancellationToken cancellationToken = default)
+    {
+        using var response = await SendAsync(HttpMethod.Get, _base + EnterpriseNodeClient.LeaseRevision(tenantId, leaseId), null, null, cancellationToken).ConfigureAwait(false);
+        return await EnterpriseNodeClient.ReadLeaseRevisionAsync(response, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<long> DownloadArtifactAsync(Talletix.Semantics.Catalog.WorkspaceRevisionKey key, Talletix.Semantics.WorkspaceRevisions.WorkspaceRevisionArtifactDescriptor descriptor,
+        Stream destination, CancellationToken cancellationToken = default)
+    {
+        using var response = await SendAsync(HttpMethod.Get, _base + EnterpriseNodeClient.Artifact(key, descriptor), null, null, cancellationToken).ConfigureAwait(false);
+        return await EnterpriseNodeClient.CopyAsync(response, destination, cancellationToken).ConfigureAwait(false);
+    }
+
+    private string Lease(string leaseId, string action) => _root + "leases/" + Uri.EscapeDataString(leaseId) + "/" + action;
 
     private async Task<T> PostAsync<T>(string route, object body, CancellationToken cancellationToken)
     {
@@ -91,10 +105,10 @@ public sealed class EnterpriseNodeControlPlaneClient(HttpClient httpClient, IEnt
         catch (JsonException) { throw new EnterpriseNodeProtocolException("The control plane returned a malformed response."); }
     }
 
-    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string route, HttpContent content, Action<HttpRequestMessage>? headers, CancellationToken cancellationToken)
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string uri, HttpContent? content, Action<HttpRequestMessage>? headers, CancellationToken cancellationToken)
     {
         string token = await tokens.GetAccessTokenAsync(cancellationToken).ConfigureAwait(false);
-        using var request = new HttpRequestMessage(method, new Uri(_root + route)) { Content = content };
+        using var request = new HttpRequestMessage(method, new Uri(uri)) { Content = content };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         headers?.Invoke(request);
         HttpResponseMessage response;

@@ -43,7 +43,15 @@ public sealed partial class EnterpriseNodeClient(HttpClient httpClient)
     public async Task<long> DownloadArtifactAsync(Talletix.Semantics.Catalog.WorkspaceRevisionKey key, WorkspaceRevisionArtifactDescriptor descriptor,
         Stream destination, CancellationToken cancellationToken = default)
     {
-        using var response = await GetAsync(Revision(key) + "artifacts/" + descriptor.Kind.ToString() + "/" + descriptor.Sha256, cancellationToken).ConfigureAwait(false);
+        using var response = await GetAsync(Artifact(key, descriptor), cancellationToken).ConfigureAwait(false);
+        return await CopyAsync(response, destination, cancellationToken).ConfigureAwait(false);
+    }
+
+    internal static string Artifact(Talletix.Semantics.Catalog.WorkspaceRevisionKey key, WorkspaceRevisionArtifactDescriptor descriptor) =>
+        Revision(key) + "artifacts/" + descriptor.Kind.ToString() + "/" + descriptor.Sha256;
+
+    internal static async Task<long> CopyAsync(HttpResponseMessage response, Stream destination, CancellationToken cancellationToken)
+    {
         await using var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
         long before = destination.Position;
         await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
