@@ -27,6 +27,7 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
     private readonly ConcurrentDictionary<string, long> _eligibility = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _completed = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _failures = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Delivery> _deliveries = new(StringComparer.Ordinal);
 
     /// <summary>Every node heartbeat body, in arrival order.</summary>
     public ConcurrentQueue<JsonObject> Heartbeats { get; } = new();
@@ -242,8 +243,11 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         Holds(lease, authority?.LeaseId, authority?.LeaseToken, out held);
 
     /// <summary>
-    /// A failure ends the lease (a second identical failure is a replay); completions and retained
-    /// failures stay pending because the stand-in reconciles nothing; recovery is unavailable.
+    /// A failure ends the lease (a second identical failure is a replay). A delivery offer for a held
+    /// lease is authorized with a grant, and results under that grant advance the stand-in's copy of
+    /// the stream by the program's own result contract. Once the stream is sealed its completion is
+    /// reconciled at once (every record counted as completed); before that it stays pending.
+    /// Retained failures stay pending because the stand-in retains none.
     /// </summary>
     private object DiscoveryReply(string action, string lease, JsonObject body)
     {
@@ -263,7 +267,18 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
             case "discovery/completion":
             {
                 var completion = body.Deserialize<EnterpriseDiscoveryCompletionRequest>(JsonSerializerOptions.Web)!;
-                lock (_sync) return EnterpriseDiscoveryCompletionReceipt.Create(completion, Holds(lease, completion.Lease, out _) ? "pending" : "lease-denied");
+                lock (_sync)
+                {
+                    if (_deliveries.TryGetValue(lease, out var delivery) && delivery.Checkpoint is { SealSha256: { } seal } head && seal == completion.SealSha256
+                        && EnterpriseDiscoveryTransferContract.Decimal(head.RecordCount) == completion.RecordCount)
+                    {
+                        string transfer = WorkspaceRevisionWorkInputDigest.Compute("stand-in-discovery-transfer", completion.ComputeIdentity());
+                        string done = EnterpriseDiscoveryReconciliationContract.Completion(transfer, seal, head.HeadSha256, head.RecordCount, 0, "completed");
+                        return EnterpriseDiscoveryCompletionReceipt.Create(completion, "reconciled", new EnterpriseDiscoveryCompletionOutcome(transfer, head.HeadSha256, done,
+                            "completed", completion.RecordCount, completion.RecordCount, "0"));
+                    }
+                    return EnterpriseDiscoveryCompletionReceipt.Create(completion, Holds(lease, completion.Lease, out _) ? "pending" : "lease-denied");
+                }
             }
             case "discovery/retained-failure":
             {
@@ -271,12 +286,45 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
                 lock (_sync) return new EnterpriseDiscoveryRetainedFailureReadResult(completion.ComputeIdentity(), Holds(lease, completion.Lease, out _) ? "pending" : "lease-denied");
             }
             case "discovery/delivery-recovery/offer":
-                return new EnterpriseDiscoveryDeliveryRecoveryAcceptance(body.Deserialize<EnterpriseDiscoveryDeliveryRecoveryOffer>(JsonSerializerOptions.Web)!.Identity(), "unavailable");
+            {
+                var offer = body.Deserialize<EnterpriseDiscoveryDeliveryRecoveryOffer>(JsonSerializerOptions.Web)!;
+                string identity = offer.Identity();
+                lock (_sync)
+                {
+                    _deliveries.TryGetValue(lease, out var delivery);
+                    if (delivery?.Checkpoint == offer.Expected) return new EnterpriseDiscoveryDeliveryRecoveryAcceptance(identity, "already-sealed", delivery.Checkpoint);
+                    if (offer.Completion.Lease.LeaseId != lease || !Holds(lease, offer.Completion.Lease, out var held))
+                        return new EnterpriseDiscoveryDeliveryRecoveryAcceptance(identity, "lease-denied", delivery?.Checkpoint);
+                    string grant = WorkspaceRevisionWorkInputDigest.Compute("stand-in-discovery-grant", identity, held.Grant["leaseToken"]!.GetValue<string>());
+                    _deliveries[lease] = delivery = new Delivery(identity, grant, delivery?.Checkpoint, delivery?.Receipts ?? []);
+                    return new EnterpriseDiscoveryDeliveryRecoveryAcceptance(identity, "authorized", delivery.Checkpoint, grant, held.ExpiresAt);
+                }
+            }
             default:
-                // No recovery grant is ever issued here, so a recovered result has no lease behind it.
-                return new EnterpriseDiscoveryResultAcceptance("lease-denied");
+            {
+                var submission = body.Deserialize<EnterpriseDiscoveryDeliveryRecoverySubmission>(JsonSerializerOptions.Web)!;
+                submission.Validate();
+                var result = submission.Result;
+                lock (_sync)
+                {
+                    if (!_deliveries.TryGetValue(lease, out var delivery) || delivery.Offer != submission.OfferSha256 || delivery.Grant != submission.GrantSha256
+                        || result.Lease.LeaseId != lease || !Holds(lease, result.Lease, out _))
+                        return new EnterpriseDiscoveryResultAcceptance("lease-denied");
+                    var checkpoint = delivery.Checkpoint ?? EnterpriseDiscoveryResultContract.Begin(EnterpriseDiscoveryWorkContract.ComputeWorkInputSha256(result.Work), result.AttemptNumber);
+                    var transition = result.Batch is { } batch
+                        ? EnterpriseDiscoveryResultContract.Append(checkpoint, batch, delivery.Receipts.GetValueOrDefault(batch.Sequence))
+                        : EnterpriseDiscoveryResultContract.Seal(checkpoint, result.Seal!);
+                    if (!transition.Accepted) return new EnterpriseDiscoveryResultAcceptance("result-conflict");
+                    if (transition.Receipt is { } receipt) delivery.Receipts[receipt.Sequence] = receipt;
+                    _deliveries[lease] = delivery with { Checkpoint = transition.Checkpoint };
+                    return new EnterpriseDiscoveryResultAcceptance(transition.IdempotentReplay ? "replayed" : "accepted", transition.Checkpoint, transition.Receipt);
+                }
+            }
         }
     }
+
+    /// <summary>One authorized delivery: the offer and grant it was authorized under and how far the stream has come.</summary>
+    private sealed record Delivery(string Offer, string Grant, EnterpriseDiscoveryResultCheckpoint? Checkpoint, Dictionary<long, EnterpriseDiscoveryResultReceipt> Receipts);
 
     private static object Receipt(string tenant, string workspace, string revision, RootFacts facts, string state, long eligibility) => new
     {
