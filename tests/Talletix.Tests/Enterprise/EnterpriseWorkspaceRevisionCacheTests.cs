@@ -32,7 +32,9 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
     [Fact]
     public async Task A_lease_revision_is_downloaded_into_the_cache_and_its_lease_names_the_verified_files()
     {
-        var (cache, resolution) = await PrepareAsync(_revision.Content);
+        // The discovery worker downloads through its control-plane client, with a bearer token per request.
+        var (cache, resolution) = await PrepareAsync(_revision.Content, new EnterpriseNodeControlPlaneClient(_http, new Token(),
+            new EnterpriseNodeControlPlaneOptions(new Uri(_server.BaseUrl), "tenant-a", "node-1")));
         var prepared = await cache.EnsureRevisionAsync(resolution, DateTimeOffset.UtcNow);
 
         string path = prepared.Lease.GetArtifactPath(_revision.Blob);
@@ -53,7 +55,7 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
         Assert.Empty(Directory.GetFiles(cache.ArtifactsDirectory));
     }
 
-    private async Task<(EnterpriseWorkspaceRevisionArtifactCache, EnterpriseLeaseWorkspaceRevisionResolution)> PrepareAsync(byte[] served)
+    private async Task<(EnterpriseWorkspaceRevisionArtifactCache, EnterpriseLeaseWorkspaceRevisionResolution)> PrepareAsync(byte[] served, IEnterpriseWorkspaceRevisionSource? source = null)
     {
         string inputSha = WorkspaceRevisionHash.Sha256("work-input"u8);
         var closure = new WorkspaceRevisionExactClosure(_revision.Envelope.Signature.RootSha256, inputSha,
@@ -65,13 +67,18 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
         if (served.SequenceEqual(_revision.Content)) _server.PutArtifact("tenant-a", "workspace-a", "rev-1", nameof(WorkspaceRevisionArtifactKind.StandaloneBlob), served);
         else _server.PutArtifactAs("tenant-a", "workspace-a", "rev-1", nameof(WorkspaceRevisionArtifactKind.StandaloneBlob), _revision.Blob.Sha256, served);
 
-        var cache = new EnterpriseWorkspaceRevisionArtifactCache(_root, new EnterpriseNodeClient(_http));
+        var cache = new EnterpriseWorkspaceRevisionArtifactCache(_root, source ?? new EnterpriseNodeClient(_http));
         var store = WorkspaceRevisionRootTrustStore.Load(_revision.TrustDocumentUtf8());
         await cache.InitializeAsync(new StoreVerifier(store), DateTimeOffset.UtcNow);
         var identity = new WorkspaceRevisionLeaseClosureIdentity(closure.RevisionRootSha256, inputSha, WorkspaceRevisionHash.Sha256(closureBytes),
             closureBytes.Length, 1, _revision.Content.Length, 1);
         return (cache, new EnterpriseLeaseWorkspaceRevisionResolution("lease-1", "campaign-1", "batch-1", "unit-1", "extractor-1", "api",
             new WorkspaceRevisionKey("tenant-a", "workspace-a", "rev-1"), 1, identity));
+    }
+
+    private sealed class Token : IEnterpriseNodeAccessTokenProvider
+    {
+        public ValueTask<string> GetAccessTokenAsync(CancellationToken cancellationToken = default) => ValueTask.FromResult("node-token");
     }
 
     private sealed class StoreVerifier(WorkspaceRevisionRootTrustStore store) : IEnterpriseWorkspaceRevisionRootTrustVerifier
