@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using ExtractorDescriptorManifest = Talletix.Semantics.Extractors.ExtractorDescriptorManifest;
 
 namespace Talletix.Data;
 

@@ -3,6 +3,17 @@ using System.Collections.Generic;
 namespace Talletix.Services
 {
     /// <summary>
+    /// What to reload: Scope is auto, all, workspace or activeWorkflow (null means auto); Path
+    /// names one workspace-relative file to reload for; IncludeWorkflow adds the active
+    /// workflow's files in the auto and all scopes; DryRun only plans.
+    /// </summary>
+    public sealed record WorkspaceRuntimeReloadRequest(
+        string? Scope = null,
+        string? Path = null,
+        bool IncludeWorkflow = true,
+        bool DryRun = false);
+
+    /// <summary>
     /// Reload outcome, dry run or applied. Record equality compares these lists by reference, not
     /// by contents.
     /// </summary>

@@ -51,7 +51,15 @@ namespace Talletix.Services
         public event Action<string?>? ActiveWorkflowChanged;
         public event Action? WorkflowRefreshRequested;
 
-        public void OnWorkspaceChanged(Workspace workspace)
+        public void OnWorkspaceChanged(Workspace workspace) => ActivateWorkspace(workspace, announce: true);
+
+        /// <summary>
+        /// Opens the stores of a workspace that is not the host's own (an enterprise lease's run
+        /// folder) the same way, but announces no workspace open on the operational event bus.
+        /// </summary>
+        public void OnEphemeralWorkspaceChanged(Workspace workspace) => ActivateWorkspace(workspace, announce: false);
+
+        private void ActivateWorkspace(Workspace workspace, bool announce)
         {
             // Each store below is opened in its own try block, so one failure leaves only that
             // property null and the rest still open; consumers must expect any of them to be null
@@ -151,7 +159,8 @@ namespace Talletix.Services
             // replaced, so a handler reading the properties sees the new workspace, including any
             // nulls from failed opens.
             WorkspaceServicesChanged?.Invoke();
-            _operationalEvents?.Publish(new WorkspaceOpenedEvent(DateTimeOffset.UtcNow, workspace.Name, workspace.RootPath));
+            if (announce)
+                _operationalEvents?.Publish(new WorkspaceOpenedEvent(DateTimeOffset.UtcNow, workspace.Name, workspace.RootPath));
         }
 
         public void OnWorkspaceClosed()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Talletix.Data;
+using Talletix.Scripting;
 using Talletix.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -58,6 +59,15 @@ public sealed class NodeActivityLogService : IDisposable
             lock (_lock) return _entries.ToList();
         }
     }
+
+    /// <summary>
+    /// The entries whose formatted line holds the query, ignoring case, so a search also hits
+    /// times, levels and sources. A blank query returns every entry.
+    /// </summary>
+    public IReadOnlyList<NodeActivityEntry> Search(string? query) => Entries.Where(entry => Matches(entry, query)).ToList();
+
+    public static bool Matches(NodeActivityEntry entry, string? query) =>
+        string.IsNullOrWhiteSpace(query) || entry.Format().Contains(query.Trim(), StringComparison.OrdinalIgnoreCase);
 
     public void Log(string message) => Info(message);
     public void Info(string message, string source = "Node") => Add("INFO", source, message);

@@ -33,13 +33,7 @@ public partial class NodeActivityLogWindow : Window
 
     private void Refresh()
     {
-        var query = SearchText.Text?.Trim();
-        var entries = _activity.Entries;
-        if (!string.IsNullOrWhiteSpace(query))
-        {
-            entries = entries.Where(entry => entry.Format().Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
-        }
-
+        var entries = _activity.Search(SearchText.Text);
         ActivityText.Text = string.Join(Environment.NewLine, entries.Select(entry => entry.Format()));
         ActivityText.ScrollToEnd();
     }
@@ -50,10 +44,9 @@ public partial class NodeActivityLogWindow : Window
         // dispatcher.
         Dispatcher.Invoke(() =>
         {
-            var query = SearchText.Text?.Trim();
             // The same case-insensitive filter as Refresh, so appended lines match what a full
             // refresh would show.
-            if (!string.IsNullOrWhiteSpace(query) && !entry.Format().Contains(query, StringComparison.OrdinalIgnoreCase))
+            if (!NodeActivityLogService.Matches(entry, SearchText.Text))
             {
                 return;
             }

@@ -425,13 +425,7 @@ namespace Talletix.Node
         /// </summary>
         private void RefreshActivity()
         {
-            var query = SearchText.Text?.Trim();
-            IReadOnlyList<NodeActivityEntry> entries = _activity.Entries;
-            if (!string.IsNullOrWhiteSpace(query))
-            {
-                entries = entries.Where(entry => entry.Format().Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
-            }
-
+            var entries = _activity.Search(SearchText.Text);
             ActivityText.Text = string.Join(Environment.NewLine, entries.Select(entry => entry.Format()));
             ActivityText.ScrollToEnd();
         }
@@ -450,10 +444,8 @@ namespace Talletix.Node
                     return;
                 }
 
-                var query = SearchText.Text?.Trim();
                 // The same filter as RefreshActivity, so live appends match a full refresh.
-                if (!string.IsNullOrWhiteSpace(query) &&
-                    !entry.Format().Contains(query, StringComparison.OrdinalIgnoreCase))
+                if (!NodeActivityLogService.Matches(entry, SearchText.Text))
                 {
                     return;
                 }

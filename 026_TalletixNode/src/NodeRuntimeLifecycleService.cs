@@ -71,7 +71,7 @@ public sealed class NodeRuntimeLifecycleService
             var sessions = _remoteView.GetStatus().Sessions.ToList();
             foreach (var session in sessions)
             {
-                await _remoteView.StopAsync(session.SessionId, "node shutting down");
+                await _remoteView.StopAsync(session.SessionId, "node shutting down", CancellationToken.None);
             }
         }
         catch (Exception ex)

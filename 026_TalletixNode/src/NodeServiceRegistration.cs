@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Talletix.HostedApi;
 using Talletix.Scripting;
 using Talletix.Services;
@@ -39,12 +40,27 @@ public static class NodeServiceRegistration
         // NodeBrowserVisualHost instance.
         services.AddSingleton<IBrowserVisualHost>(sp => sp.GetRequiredService<NodeBrowserVisualHost>());
         services.AddSingleton<IPaneManager, UnavailablePaneManager>();
+        // The windows need WPF, which only Windows has; elsewhere the runtime is registered alone.
+        if (OperatingSystem.IsWindows())
+        {
+            AddNodeWindows(services);
+        }
+
+        return services;
+    }
+
+    /// <summary>
+    /// Kept out of the method above and never inlined, so that method compiles where the WPF
+    /// assemblies cannot load.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void AddNodeWindows(IServiceCollection services)
+    {
         services.AddSingleton<NodeWindow>();
         // The browser-surface controller is the same singleton NodeWindow, not a second window.
         services.AddSingleton<INodeBrowserSurfaceController>(sp => sp.GetRequiredService<NodeWindow>());
         services.AddSingleton<NodeStatusWindow>();
         services.AddSingleton<NodeActivityLogWindow>();
         services.AddSingleton<NodeControlWindow>();
-        return services;
     }
 }

@@ -1,8 +1,4 @@
 using System.Text.Json;
-using Talletix.Data.Local;
-using Talletix.Data.Models.Local;
-using Talletix.Data.Models.Technical;
-using Talletix.Network;
 
 namespace Talletix.Node;
 

@@ -50,8 +50,9 @@ public sealed class NodeStatusService
         // Pool statuses from the normal mode; run-one activity is still summed separately from
         // each pool's ActiveRunOneCount.
         var workerStatuses = _workerService.GetStatus(runOneMode: false);
-        // Only tasks in the Queued state are counted, not running or finished ones.
-        var queuedTasks = _taskManager.GetTasks().Count(task => task.Status == ScriptTaskStatus.Queued);
+        // Only tasks in the Running state are counted, as the status views label it, not queued
+        // or finished ones.
+        var runningTasks = _taskManager.GetTasks().Count(task => task.Status == ScriptTaskStatus.Running);
         var remote = _remoteView.GetStatus(null);
         var settings = _settings.Load();
         var hostedApi = _hostedApi.GetStatus();
@@ -66,25 +67,25 @@ public sealed class NodeStatusService
             NodeName: settings.NodeName,
             NodeRole: settings.NodeRole,
             MachineName: settings.MachineName,
-            HostVersion: host.ApplicationVersion,
-            HostStartedAt: host.StartedAt,
-            OperationMode: host.Mode,
+            Version: host.ApplicationVersion,
+            ApplicationStartedAt: host.StartedAt,
+            HostMode: host.Mode,
             WorkspaceName: workspace?.Name,
-            WorkspaceRootPath: workspace?.RootPath,
+            WorkspacePath: workspace?.RootPath,
             ActiveWorkflowName: _workspaceServices.ActiveWorkflowName,
             RemoteOpsEnabled: hostedApi.RemoteOpsEnabled,
             RemoteOpsRunning: hostedApi.Running,
             RemoteOpsUrl: remoteOpsUrl,
-            WorkerRunning: _workerService.IsRunning,
+            WorkersRunning: _workerService.IsRunning,
             WorkersPaused: _workerService.IsPaused,
-            QueuedQueueTasks: queuedTasks,
-            PoolCount: workerStatuses.Count,
-            ActiveQueueWorkers: workerStatuses.Sum(status => status.ActiveWorkers),
-            ActiveRunOneQueueWorkers: workerStatuses.Sum(status => status.ActiveRunOneCount),
-            InFlightQueueItems: workerStatuses.Sum(status => status.InFlightItems),
-            ActiveRemoteViewSessions: remote.ActiveSessionCount,
-            BrowserVisible: _surfaceState.IsVisible,
-            HasActivity: !string.IsNullOrWhiteSpace(lastError),
-            LastActivityMessage: lastError);
+            RunningTaskCount: runningTasks,
+            WorkerPoolCount: workerStatuses.Count,
+            ActiveWorkerCount: workerStatuses.Sum(status => status.ActiveWorkers),
+            ActiveRunOneCount: workerStatuses.Sum(status => status.ActiveRunOneCount),
+            InFlightItemCount: workerStatuses.Sum(status => status.InFlightItems),
+            ActiveRemoteViewSessionCount: remote.ActiveSessionCount,
+            BrowserSurfacesVisible: _surfaceState.IsVisible,
+            Degraded: !string.IsNullOrWhiteSpace(lastError),
+            LastError: lastError);
     }
 }

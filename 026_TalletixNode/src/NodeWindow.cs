@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Talletix.Actions;
+using Talletix.Data;
 using Talletix.Scripting;
 using Talletix.Services;
 using Microsoft.Web.WebView2.Core;

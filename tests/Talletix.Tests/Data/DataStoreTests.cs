@@ -99,6 +99,20 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
+    public void CapturedResults_StoredRowProjectsThroughAdapter()
+    {
+        using ICapturedResultRepository results = new CapturedResultRepository(Path.Combine(_dir, "captured-results.db"));
+        var saved = results.Upsert(new CapturedResultUpsert { Status = "completed", SourceKind = "worker", RunId = "run-7", LedgerItemId = "item-3", PayloadJson = "{\"a\":1}" });
+
+        var input = results.GetById(saved.ResultId).ToProjectionInput();
+        var outcome = new Talletix.Semantics.Results.CapturedResultProjector().Project(input);
+
+        Assert.Equal(("run-7", "item-3", TimeSpan.Zero), (input.RunId, input.LedgerItemId, input.CreatedAt.Offset));
+        Assert.Equal(new Talletix.Semantics.Results.CapturedResultProjection(saved.ResultId, "completed", "available", 7), outcome.Projection);
+        Assert.False(new Talletix.Semantics.Results.CapturedResultProjector().Project(input with { SourceKind = "" }).IsAccepted);
+    }
+
+    [Fact]
     public void Settings_AppAiAndRecentWorkspaces()
     {
         using var settingsDb = new SettingsDatabase(Path.Combine(_dir, "settings.db"));

@@ -1,6 +1,3 @@
-// Compiled once QueueWorkerService.cs is in Talletix.Core's build (it waits only for ScriptContext.WorkflowLedger):
-// then drop this #if and its #endif.
-#if TALLETIX_QUEUE_WORKERS_IN_BUILD
 using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
@@ -120,4 +117,3 @@ public sealed class RuntimeControllerTests : IDisposable
         public ScriptContext Create() => new() { Store = services.Store, Queue = services.Queue };
     }
 }
-#endif

@@ -1,6 +1,3 @@
-// Compiled once QueueWorkerService.cs is in Talletix.Core's build (it waits only for ScriptContext.WorkflowLedger):
-// then drop this #if and its #endif.
-#if TALLETIX_QUEUE_WORKERS_IN_BUILD
 using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
@@ -222,4 +219,3 @@ public sealed class WorkerPoolTests : IDisposable
         };
     }
 }
-#endif

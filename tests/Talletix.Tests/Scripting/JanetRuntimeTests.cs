@@ -1,0 +1,50 @@
+using Talletix.Data;
+using Talletix.Scripting;
+using Xunit;
+
+namespace Talletix.Tests.Scripting;
+
+// One collection: LiteDB maps StoreDocument on first use, and two stores opened at once race on it.
+[Collection("Script stores")]
+public class JanetRuntimeTests
+{
+    internal static ScriptLanguageEngineRegistry Registry() =>
+        ScriptLanguageEngineRegistry.CreateDefault([new LuaScriptLanguageEngineFactory(), new JanetScriptLanguageEngineFactory()], new DefaultScriptEngineAvailabilityPolicy());
+
+    [Fact]
+    public async Task Janet_script_uses_store_queue_and_http()
+    {
+        using var temp = new TempFolder();
+        using var server = new EchoServer();
+        using var store = new ScriptStoreRepository(temp.File("store.db"));
+        using var queue = new ScriptQueueRepository(temp.File("queue.db"));
+        var context = new ScriptContext { ScriptExecutor = new RecordingHost(), Store = store, Queue = queue };
+
+        using var engine = Registry().Create(ScriptLanguage.Janet, context, TimeSpan.FromSeconds(30), CancellationToken.None);
+        var result = await engine.ExecuteAsync($$$"""
+            (def r (g.http.makeHttpRequest {:url "{{{server.Url}}}" :method "POST" :body "hi"}))
+            (g.store.put "home" {:collection "pages" :data {:status (r "status") :body (r "body")}})
+            (((g :queue) :enqueue) {:queue "jobs" :item {:n 7}})
+            (def item (g.queue.dequeue {:queue "jobs"}))
+            (g.queue.commit item)
+            [(r "body") ((item "data") "n") (g.queue.count {:queue "jobs"})]
+            """);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(new object[] { "echo:POST:hi", 7.0, 0.0 }, result.ReturnValues.ToArray());
+        Assert.Contains("201", StoreDocumentData.ToJson(store.GetByKey("pages", "home").BsonData));
+    }
+
+    [Fact]
+    public async Task Janet_errors_fail_the_run_unless_caught()
+    {
+        using var engine = Registry().Create(ScriptLanguage.Janet, new ScriptContext(), TimeSpan.FromSeconds(30), CancellationToken.None);
+
+        var caught = await engine.ExecuteAsync("""(try (g.store.count "x") ([err] (string "caught: " err)))""");
+        Assert.Equal("caught: g.store requires an open workspace", Assert.Single(caught.ReturnValues));
+
+        var failed = await engine.ExecuteAsync("""(defn check [n] (if (> n 2) (error "too big") n)) (check 5)""");
+        Assert.False(failed.Success);
+        Assert.Equal("too big", failed.Error);
+    }
+}
