@@ -1,6 +1,5 @@
 namespace Talletix.Enterprise.Node;
 
-using Talletix.Semantics.Contracts;
 using Talletix.Semantics.WorkspaceRevisions;
 using Talletix.Enterprise.NodeClient;
 using Talletix.Node;
@@ -27,10 +26,10 @@ public sealed class NodeEnterpriseExactClosureMaterializationService(NodeRuntime
     internal async Task<NodeEnterpriseExactClosureMaterializationResult> PrepareLeaseAsync(Talletix.Semantics.Execution.EnterpriseLeaseGrant lease, CancellationToken cancellationToken)
     {
         long started = Stopwatch.GetTimestamp();
-        NodeEnterpriseWorkspaceRevisionCacheOpenResult opened = await _cache.OpenAsync(lease, cancellationToken).ConfigureAwait(false);
+        NodeEnterpriseWorkspaceRevisionCacheOpenResult opened = await _cache.PrepareLeaseAsync(lease, cancellationToken).ConfigureAwait(false);
         // When the cache gives no failure code, every rejection here is reported as
         // cache.unavailable, including a lease hash that fails to normalise.
-        if (!opened.Accepted || opened.Lease is null || !WorkspaceRevisionSha256.TryNormalize(lease.Verification.RevisionRootSha256, out string? revisionRootSha256))
+        if (!opened.Accepted || opened.Lease is null || lease.WorkspaceRevisionClosure?.RevisionRootSha256 is not { } revisionRootSha256)
         {
             return Reject(opened.FailureCode ?? "cache.unavailable");
         }
@@ -39,7 +38,7 @@ public sealed class NodeEnterpriseExactClosureMaterializationService(NodeRuntime
         WorkspaceRevisionExactClosure closure = cacheLease.Closure;
         // Both the lease's expected root hash and the resolved closure hash must match what the
         // cache holds before anything touches disk.
-        if (closure.RevisionRootSha256 != revisionRootSha256 || closure.ClosureSha256 != cacheLease.Resolution.Closure.ClosureSha256)
+        if (closure.RevisionRootSha256 != revisionRootSha256 || WorkspaceRevisionHash.Sha256(WorkspaceRevisionCanonical.WriteExactClosure(closure)) != cacheLease.Resolution.Closure.ClosureSha256)
         {
             return Reject("materialization.identity_mismatch");
         }
@@ -52,8 +51,10 @@ public sealed class NodeEnterpriseExactClosureMaterializationService(NodeRuntime
         try
         {
             string root = ResolveRoot();
-            string destination = ResolveActivationRoot(root, lease.TenantId, closure.RevisionRootSha256);
-            string markerPath = Path.Combine(destination, closure.RevisionRootSha256 + "." + Talletix.Enterprise.Node.NodeEnterpriseWorkspaceRevisionIdempotency.FileExtension + ".json");
+            string destination = ResolveActivationRoot(root, cacheLease.Resolution.Key.TenantId, closure.RevisionRootSha256);
+            // The marker sits beside the activation, which must hold exactly the closure's files.
+            string markerPath = Path.Combine(Path.GetDirectoryName(destination)!, closure.RevisionRootSha256 + "." + Talletix.Enterprise.Node.NodeEnterpriseWorkspaceRevisionIdempotency.FileExtension + ".json");
+            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             RejectReparseAncestors(root, destination);
             EnsureOwnedMarker(root);
 
@@ -105,22 +106,17 @@ public sealed class NodeEnterpriseExactClosureMaterializationService(NodeRuntime
             await EnsureActivationMarkerAsync(markerPath, cacheLease.Resolution, closure, cancellationToken).ConfigureAwait(false);
             return Success(cacheLease, destination, false, started);
         }
-        catch (Exception exception) when (exception is InvalidDataException or ArgumentException or IOException or UnauthorizedAccessException or OptionalArtifactSpoolException or ActionArtifactException)
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentException or IOException or UnauthorizedAccessException)
         {
-            // Invalid data and argument errors map to closure_invalid, artifact errors keep their
-            // own code, and remaining IO or access errors map to io_unavailable. Other exceptions,
-            // including cancellation, propagate, and the finally block still runs.
-            string code = exception is InvalidDataException or ArgumentException ? "materialization.closure_invalid" : exception switch
-            {
-                ActionArtifactException actionFailure => actionFailure.ErrorCode,
-                OptionalArtifactSpoolException => Talletix.Enterprise.NodeClient.EnterpriseWorkspaceRevisionDownloadErrors.SpoolInvalid,
-                _ => "materialization.io_unavailable"
-            };
+            // Invalid data and argument errors map to closure_invalid, and remaining IO or access
+            // errors map to io_unavailable. Other exceptions, including cancellation, propagate,
+            // and the finally block still runs.
+            string code = exception is InvalidDataException or ArgumentException ? "materialization.closure_invalid" : "materialization.io_unavailable";
             return Reject(code);
         }
         finally
         {
-            DeleteTemporaryDirectory(_paths.AppDataPath, temporary);
+            DeleteTemporaryDirectory(temporary is null ? null : ResolveRoot(), temporary);
             _operationGate.Release();
         }
     }

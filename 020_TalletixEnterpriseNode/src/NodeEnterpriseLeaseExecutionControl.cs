@@ -238,7 +238,7 @@ namespace Talletix.Enterprise.Node
     /// </summary>
     internal sealed record NodeEnterpriseLeaseExecutionPreflight(
         NodeEnterpriseMaterializedWorkspaceRevision MaterializedRevision,
-        Talletix.Semantics.Extractors.ExtractorDescriptorRecord Descriptor,
+        Talletix.Data.ExtractorDescriptorRecord Descriptor,
         string ExecutionFamily,
         int DiagnosticCount,
         Talletix.Semantics.Pipelines.DataProductPipelinePlan? DataProductPipelinePlan = null);

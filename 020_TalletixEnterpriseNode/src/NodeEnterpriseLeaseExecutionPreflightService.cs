@@ -51,7 +51,7 @@ namespace Talletix.Enterprise.Node
             // Ids match ordinally. Two descriptors with the same id make SingleOrDefault throw
             // instead of returning a rejection.
             ExtractorDescriptorRecord? descriptor = descriptors.Extractors.SingleOrDefault(item => string.Equals(item.Id, lease.ExtractorId, StringComparison.Ordinal));
-            string family = descriptor is null ? string.Empty : ExtractorExecutionFamilyResolver.Resolve(descriptor);
+            string family = descriptor is null ? string.Empty : Talletix.Data.ExtractorExecutionFamilyResolver.Resolve(descriptor);
             ExtractorRevisionWorkQualification qualification = ExtractorRevisionWorkQualificationProjector.Project(new ExtractorRevisionWorkQualificationInput(
                 lease.ExtractorId,
                 lease.ExecutionFamily,
@@ -134,7 +134,7 @@ namespace Talletix.Enterprise.Node
             // something different is rejected, not rewritten.
             if (!CampaignTargetDomain.TryNormalize(lease.TargetDomain, out string? normalizedDomain) || !string.Equals(lease.TargetDomain, normalizedDomain, StringComparison.Ordinal))
                 return "target-domain-invalid";
-            if (EnterpriseWorkInput.Validate(lease.Input).Count > 0)
+            if (lease.Input is { } input && EnterpriseWorkInput.Validate(input).Count > 0)
                 return "caller-input-invalid";
             HashSet<string> requiredCapabilities = lease.RequiredCapabilities.ToHashSet(StringComparer.Ordinal);
             if (!EnterpriseExtractorCertificationCapabilities.TryResolveMode(requiredCapabilities, out _))

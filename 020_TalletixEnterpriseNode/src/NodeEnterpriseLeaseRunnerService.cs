@@ -294,11 +294,11 @@ public sealed class NodeEnterpriseLeaseRunnerService : IAsyncDisposable, IDispos
             // An accepted completion counts once as success or failure and copies the outcome's
             // code, which may be null and so clear the last failure. An unaccepted outcome counts
             // only when it carries a failure code.
-            if (outcome.CompletionAccepted)
+            if (outcome.Executed)
             {
                 _lastCompletionAt = DateTimeOffset.UtcNow;
                 _lastFailureCode = outcome.FailureCode;
-                if (outcome.Succeeded) _completedCount++;
+                if (outcome.ExecutionSucceeded) _completedCount++;
                 else _failedCount++;
             }
             else if (outcome.FailureCode is not null)

@@ -30,10 +30,26 @@ public sealed class NodeEnterprisePendingCompletionStore
     /// or processes are not coordinated by it.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly Func<byte[], byte[]> _protect;
+    private readonly Func<byte[], byte[]> _unprotect;
 
+    /// <summary>
+    /// With CurrentUser scope, only the same Windows user can decrypt the payload, and only with
+    /// the same entropy bytes. Changing OptionalEntropy makes every stored record unreadable.
+    /// </summary>
     public NodeEnterprisePendingCompletionStore(Talletix.Node.NodeRuntimePaths paths)
+        : this(paths,
+            json => ProtectedData.Protect(json, OptionalEntropy, DataProtectionScope.CurrentUser),
+            bytes => ProtectedData.Unprotect(bytes, OptionalEntropy, DataProtectionScope.CurrentUser))
+    {
+    }
+
+    /// <summary>The payload protection is given apart from the journal, which owns everything else.</summary>
+    internal NodeEnterprisePendingCompletionStore(Talletix.Node.NodeRuntimePaths paths, Func<byte[], byte[]> protect, Func<byte[], byte[]> unprotect)
     {
         _paths = paths;
+        _protect = protect;
+        _unprotect = unprotect;
     }
 
     internal async Task<NodeEnterprisePendingCompletion> SaveAsync(
@@ -84,10 +100,7 @@ public sealed class NodeEnterprisePendingCompletionStore
             byte[] protectedPayload;
             try
             {
-                // With CurrentUser scope, only the same Windows user can decrypt the payload, and
-                // only with the same entropy bytes. Changing OptionalEntropy makes every stored
-                // record unreadable.
-                protectedPayload = ProtectedData.Protect(json, OptionalEntropy, DataProtectionScope.CurrentUser);
+                protectedPayload = _protect(json);
             }
             finally
             {
@@ -242,7 +255,7 @@ public sealed class NodeEnterprisePendingCompletionStore
         byte[] plaintext;
         try
         {
-            plaintext = ProtectedData.Unprotect(protectedBytes, OptionalEntropy, DataProtectionScope.CurrentUser);
+            plaintext = _unprotect(protectedBytes);
         }
         catch (CryptographicException exception)
         {

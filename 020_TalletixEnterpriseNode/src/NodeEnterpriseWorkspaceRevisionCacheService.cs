@@ -4,6 +4,7 @@ using System.Text.Json;
 using Talletix.Enterprise.Bundles;
 using Talletix.Enterprise.NodeClient;
 using Talletix.Node;
+using Talletix.Semantics.Catalog;
 using Talletix.Semantics.Execution;
 using Talletix.Semantics.WorkspaceRevisions;
 
@@ -117,11 +118,7 @@ public sealed class NodeEnterpriseWorkspaceRevisionCacheService : IAsyncDisposab
             WorkspaceRevisionRootTrustStore trustStore =
                 WorkspaceRevisionRootTrustStore.Load(trustBytes);
 
-            var localSettings = _settings.Load();
-            httpClient =
-                _httpClientFactory.CreateClient(
-                    localSettings.EnterpriseConnection,
-                    localSettings.EnterpriseTrust);
+            httpClient = _httpClientFactory.CreateClient();
             // The token is read once at start and stays on this client until StopAsync.
             httpClient.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", token);
@@ -150,7 +147,7 @@ public sealed class NodeEnterpriseWorkspaceRevisionCacheService : IAsyncDisposab
                 // must stay set.
                 ready = true;
             }
-            _activity.Record(
+            _activity.Info(
                 "Enterprise workspace-revision trust cache is ready with " +
                 trustStore.TrustedKeyCount + " trusted exact keys.",
                 "Enterprise");
@@ -176,7 +173,7 @@ public sealed class NodeEnterpriseWorkspaceRevisionCacheService : IAsyncDisposab
     {
         if (string.IsNullOrWhiteSpace(lease.WorkspaceId) ||
             string.IsNullOrWhiteSpace(lease.RevisionId) ||
-            lease.WorkspaceRevisionClosure.Length != 64)
+            lease.WorkspaceRevisionClosure is null)
         {
             return Reject("workspace-revision-destination");
         }
@@ -204,8 +201,8 @@ public sealed class NodeEnterpriseWorkspaceRevisionCacheService : IAsyncDisposab
             lease.WorkUnitId!,
             lease.ExtractorId!,
             lease.ExecutionFamily!,
-            new WorkspaceRevisionKey(lease.WorkspaceId!, lease.RevisionId!),
-            lease.AttemptNumber!.Value,
+            new WorkspaceRevisionKey(_launchOptions.EnterpriseTenantId, lease.WorkspaceId, lease.RevisionId),
+            lease.AttemptNumber,
             lease.WorkspaceRevisionClosure);
         try
         {

@@ -14,7 +14,7 @@ public sealed record ExtractorDescriptorRecord
     public string? Domain { get; init; }
     public string? Description { get; init; }
     public bool Enabled { get; init; } = true;
-    public ExtractorSourceMetadata Source { get; init; } = new("workspace", null, null, null, null);
+    public ExtractorSourceMetadata Source { get; init; } = new(string.Empty, null, null, null, null);
     /// <summary>Named references to other extractors (role to extractor id).</summary>
     public IReadOnlyDictionary<string, string> ExtractorRefs { get; init; } = new Dictionary<string, string>();
     /// <summary>Linked certification roles to the extractor id each role certifies.</summary>
@@ -30,7 +30,7 @@ public sealed record ExtractorDescriptorRecord
     public IReadOnlyList<string> TargetDomains { get; init; } = [];
     public IReadOnlyList<string> SideEffects { get; init; } = [];
     public IReadOnlyList<string> Tags { get; init; } = [];
-    public string Maturity { get; init; } = "experimental";
+    public string Maturity { get; init; } = string.Empty;
     public bool Certifiable { get; init; }
     public string? DefaultCertificationMode { get; init; }
     public int? DefaultTimeoutMs { get; init; }

@@ -47,9 +47,9 @@ public sealed class NodeStatusService
     {
         var host = _hostInfo.Current;
         var workspace = _workspaceServices.CurrentWorkspace;
-        // Pool statuses from the normal mode; run-one activity is still summed separately from
-        // each pool's ActiveRunOneCount.
-        var workerStatuses = _workerService.GetStatus(runOneMode: false);
+        // Pool statuses without queue counts; run-one activity is summed separately from each
+        // pool's ActiveRunOneCount.
+        var workerStatuses = _workerService.GetStatus();
         // Only tasks in the Running state are counted, as the status views label it, not queued
         // or finished ones.
         var runningTasks = _taskManager.GetTasks().Count(task => task.Status == ScriptTaskStatus.Running);

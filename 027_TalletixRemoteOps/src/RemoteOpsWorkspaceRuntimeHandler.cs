@@ -39,7 +39,7 @@ public sealed class RemoteOpsWorkspaceRuntimeHandler
         {
             throw RemoteOpsParameterReader.InvalidParams(
                 "Parameter 'scope' must be one of: auto, workspace, activeWorkflow, all.",
-                ("scope", ["auto", "workspace", "activeWorkflow", "all"]));
+                new { parameter = "scope", allowed = new[] { "auto", "workspace", "activeWorkflow", "all" } });
         }
 
         // The workflow is included by default only for "auto" and "all"; an explicit value

@@ -37,7 +37,7 @@ public sealed record ProcessProjection
     public IReadOnlyList<ProcessDefinitionFact> DefinitionFacts { get; init; } = [];
 
     /// <summary>Workflow ledger run that produced the operational overlay.</summary>
-    public long RunId { get; init; }
+    public string? RunId { get; init; }
 
     /// <summary>Ledger status for the selected run.</summary>
     public string RunStatus { get; init; } = ProcessDisplayStates.Unavailable;

@@ -161,7 +161,7 @@ public sealed class ProcessProjector : IProcessProjector
                 References = references.Select(static item => new ProcessResourceReference { Kind = item.Kind, Role = item.Role, Name = item.Name }).ToArray(),
                 Resolution = new ProcessResourceResolutionFacts { Scope = ProcessResourceResolutionScopes.Definition, ResolvedCount = resolved, UnresolvedCount = unresolved }
             },
-            RunId = run?.LatestRunId ?? 0,
+            RunId = run?.LatestRunId,
             RunStatus = run?.LatestRunStatus ?? ProcessDisplayStates.Unavailable,
             LiveState = run?.LatestRunStatus is null || !state.RuntimeAvailable ? ProcessLiveStates.Unavailable
                 : run.LatestRunStatus == WorkflowRunStatuses.Running ? ProcessLiveStates.Live : ProcessLiveStates.Historical,

@@ -28,7 +28,7 @@ public sealed record WorkflowMapModuleGroupState(
 /// <summary>Latest-run ledger facts of one workflow; Error is set when the ledger could not be read.</summary>
 public sealed record WorkflowMapLedgerSummary(
     string WorkflowName,
-    long? LatestRunId,
+    string? LatestRunId,
     string? LatestRunStatus,
     int TotalRuns,
     int TotalItems,

@@ -13,7 +13,7 @@ public class ProcessProjectionTests
             [new WorkflowMapOperationLinkState("op-start", true, "Start", "crawl-wf"), new WorkflowMapOperationLinkState("op-gone", false, "Gone", "crawl-wf")],
             ["fetch"], [new WorkflowMapQueueState("q.pages", "q.pages", true, pending, 0, 3, 1)],
             [new WorkflowMapWorkerState("w.pages", "q.pages", true, "workers/pages.js", activeWorkers, pending, 0, 0)],
-            [], [], new WorkflowMapLedgerSummary("crawl-wf", runStatus is null ? null : 7, runStatus, 1, 10, 0, 0, 0, 0))
+            [], [], new WorkflowMapLedgerSummary("crawl-wf", runStatus is null ? null : "7", runStatus, 1, 10, 0, 0, 0, 0))
         { PipelineDefinitionId = definitionId };
         return new WorkflowMapState(true, "ws", "/ws", "crawl-wf", "workflow-map.json", true,
             [new WorkflowMapSystemState("sys", "System", "", [pipeline], [])], [], new Dictionary<string, WorkflowOperationMapContext>(), "");
@@ -46,7 +46,7 @@ public class ProcessProjectionTests
         Assert.Single(projection.WorkUnits);
         Assert.Equal("crawl", projection.Definitions.Single().Source.PipelineDefinitionId);
         Assert.Contains(projection.DefinitionFacts, fact => fact.Role == ProcessResourceRoles.StageExtractor && fact.Name == "acme.pages");
-        Assert.Equal((7L, "running", ProcessLiveStates.Live), (projection.RunId, projection.RunStatus, projection.LiveState));
+        Assert.Equal(("7", "running", ProcessLiveStates.Live), (projection.RunId, projection.RunStatus, projection.LiveState));
         Assert.NotNull(projection.DefinitionFingerprint);
         Assert.Empty(projection.Diagnostics);
     }

@@ -105,6 +105,34 @@ public sealed class RuntimeControllerTests : IDisposable
         Assert.False((await _workflows.SwitchWorkflowAsync("orders")).Success);
     }
 
+    [Fact]
+    public async Task RuntimeReload_ReappliesEditedWorkspaceConfigFiles()
+    {
+        var root = Path.Combine(_dir, "reload");
+        Directory.CreateDirectory(root);
+        Assert.True((await _controller.OpenWorkspaceAsync(root)).Success);
+        var workspace = _controller.CurrentWorkspace!;
+        var reload = new WorkspaceRuntimeReloadService(
+            _workspaceServices, _tools, _workers, _events, _domMutation,
+            new ExtractorDescriptorService(_workspaceServices, new ExtractorDescriptorManifestRepository()),
+            new SourceMonitorDescriptorService(_workspaceServices, new SourceMonitorManifestRepository()));
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "greet.js"), "");
+        File.WriteAllText(workspace.GetAbsolutePath("tools.json"), """{"tools":[{"name":"greet","script":"scripts/greet.js"}]}""");
+        File.WriteAllText(workspace.GetAbsolutePath("events.json"), """{"triggers":[{"event":"dom-mutation","script":"scripts/greet.js","selector":"#x"}]}""");
+
+        var planned = reload.Reload(new WorkspaceRuntimeReloadRequest(Path: "tools.json", DryRun: true));
+        Assert.False(planned.Applied);
+        Assert.Empty(_tools.GlobalTools);
+
+        var result = reload.Reload(new WorkspaceRuntimeReloadRequest(Scope: "workspace"));
+        Assert.True(result.Applied, string.Join("; ", result.Errors));
+        Assert.Equal("greet", Assert.Single(_tools.GlobalTools).Name);
+        Assert.Single(_events.GlobalTriggers);
+        Assert.Single(_domMutation.Triggers);
+        Assert.Contains(result.Targets, target => target.Kind == "tools" && target.Applied);
+        Assert.Throws<ArgumentException>(() => reload.Reload(new WorkspaceRuntimeReloadRequest(Scope: "everything")));
+    }
+
     /// <summary>Keeps the dom-mutation triggers it is handed, as the browser-side service would.</summary>
     private sealed class RecordingDomMutationRuntime : IDomMutationRuntimeService
     {

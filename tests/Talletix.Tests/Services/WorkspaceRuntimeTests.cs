@@ -143,6 +143,73 @@ public sealed class WorkspaceRuntimeTests : IDisposable
     }
 
     [Fact]
+    public void ExtractorDescriptors_LoadFromExtractorsJsonAndDescriptorFilesWithProfiles()
+    {
+        var workspace = NewWorkspace("extractors");
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "jobs.js"), "");
+        File.WriteAllText(workspace.GetAbsolutePath("extractors.json"), """
+            {"version": 1,
+             "profiles": {"browser-list": {"implementationKind": "script", "sideEffects": ["browser.navigate"], "certifiable": true}},
+             "extractors": [
+               {"id": "jobs", "name": "Job list", "profile": "browser-list", "implementationPath": "scripts/jobs.js", "targetDomains": ["jobs.example"]},
+               {"id": "jobs", "implementationPath": "scripts/jobs.js"},
+               {"id": "escape", "implementationPath": "../outside.js"},
+               {"name": "no id"}
+             ]}
+            """);
+        var workflow = Path.Combine(workspace.WorkflowsPath, "hr");
+        Directory.CreateDirectory(workflow);
+        File.WriteAllText(Path.Combine(workflow, "detail.extractor.json"), """{"id": "detail", "implementationPath": "detail.js"}""");
+        using var services = new WorkspaceServiceManager(null, new WorkspaceServiceFactory(), null, CreateLogger());
+        var descriptors = new ExtractorDescriptorService(services, new ExtractorDescriptorManifestRepository(new PhysicalFileSystem()), CreateLogger());
+        Assert.False(descriptors.LoadCurrentWorkspace().Exists);   // no workspace open
+
+        services.OnWorkspaceChanged(workspace);
+        var result = descriptors.ReloadCurrentWorkspace();
+
+        Assert.True(result.Exists);
+        Assert.Equal(["jobs", "escape", "detail"], result.Extractors.Select(e => e.Id));
+        var jobs = result.Extractors[0];
+        Assert.Equal(("Job list", "script", true, true, "jobs.example"), (jobs.Label, jobs.ImplementationKind, jobs.Certifiable, jobs.ImplementationPathExists, jobs.Domain));
+        Assert.Equal(["browser.navigate"], jobs.SideEffects);   // taken from the profile
+        Assert.False(result.Extractors[1].ImplementationPathIsSafe);
+        Assert.Equal("workflows/hr/detail.extractor.json", result.Extractors[2].SourcePath);
+        Assert.Equal(3, result.ErrorCount);                      // duplicate id, escaping path, missing id
+        Assert.Equal(1, result.WarningCount);                    // detail.js is missing
+        Assert.Same(result, descriptors.LoadCurrentWorkspace()); // cached until the workspace changes
+    }
+
+    [Fact]
+    public void SourceMonitors_LoadTargetsFromMonitorsJson()
+    {
+        var workspace = NewWorkspace("monitors");
+        using var services = new WorkspaceServiceManager(null, new WorkspaceServiceFactory(), null, CreateLogger());
+        var monitors = new SourceMonitorDescriptorService(services, new SourceMonitorManifestRepository(new PhysicalFileSystem()), CreateLogger());
+        services.OnWorkspaceChanged(workspace);
+        Assert.False(monitors.LoadCurrentWorkspace().Exists);
+
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "prices.js"), "");
+        File.WriteAllText(workspace.GetAbsolutePath("monitors.json"), """
+            {"version": 1, "targets": [
+              {"id": "prices", "label": "Price page", "implementationPath": "scripts/prices.js", "sideEffects": ["browser.navigate"],
+               "source": {"kind": "web", "url": "http://127.0.0.1:1/prices"}, "signalKeys": ["price"],
+               "monitoring": {"intervalMinutes": 60, "enabled": false}},
+              {"id": "feed", "implementationPath": "../feed.js"},
+              {"label": "no id"}
+            ]}
+            """);
+        var result = monitors.ReloadCurrentWorkspace();
+
+        Assert.Equal(["prices", "feed"], result.Targets.Select(t => t.Id));
+        var prices = result.Targets[0];
+        Assert.Equal(("browser", true, 60, false, "quick"), (prices.ExecutionFamily, prices.ImplementationPathExists, prices.MonitoringPolicy.IntervalMinutes, prices.MonitoringPolicy.Enabled, prices.MonitoringPolicy.Mode));
+        Assert.Equal(("http://127.0.0.1:1/prices", SourceMonitorManifestRepository.DefaultTimeoutMs), (prices.Source.Url, prices.TimeoutMs));
+        Assert.Equal("api", result.Targets[1].ExecutionFamily);
+        Assert.False(result.Targets[1].ImplementationPathIsSafe);
+        Assert.Equal((2, 0), (result.ErrorCount, result.WarningCount));   // the escaping path and the missing id
+    }
+
+    [Fact]
     public async Task EventTriggers_RunTheScriptsOfMatchingEvents()
     {
         var workspace = NewWorkspace("events");
