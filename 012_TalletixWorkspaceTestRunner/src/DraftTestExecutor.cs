@@ -48,11 +48,11 @@ public sealed class DraftTestExecutor(INodeEnterpriseApiLeaseRuntimeFactory apiR
                 runtime = opened.Session; certification = opened.Session.Certification;
             }
             else return Failed("draft-test-runtime", "This source requires an unsupported test runtime.");
-            var plan = certification.Plan(new([request.ExtractorId], request.Mode, RequestedItems: 1,
-                LeaseMs: leaseMilliseconds, RequestBodyBytes: 100, HeadersPerRequest: 5, HeaderBytes: 2048,
-                TotalHeaderBytes: 4096, ExecutorAttempts: 20, ScenariosPerExtractor: 1,
-                PaginationCaseLimit: 1, FirstPageLimit: previewOnly ? 50 : 1, ContinuationSubmissionLimit: previewOnly ? 50 : 1,
-                RequestFixtures: previewOnly, Input: request.Input));
+            var plan = certification.Plan(new([request.ExtractorId], request.Mode, MaxExtractors: 1,
+                TimeoutMs: leaseMilliseconds, MaxItems: 100, MaxSamples: 5, MaxSampleBytes: 2048,
+                MaxEvidenceBytes: 4096, MaxDiagnostics: 20, MaxApiConcurrency: 1,
+                MaxBrowserConcurrency: 1, MaxPages: previewOnly ? 50 : 1, MaxSections: previewOnly ? 50 : 1,
+                RequireTraversalComplete: previewOnly, Input: request.Input));
             // Exactly one runnable item is required because a single extractor id is requested;
             // zero or more than one means preflight rejected the draft.
             if (plan.RunnableCount != 1)
@@ -68,10 +68,10 @@ public sealed class DraftTestExecutor(INodeEnterpriseApiLeaseRuntimeFactory apiR
             // ExpectedPlanHash ties the start to the plan just checked; the limits here must stay
             // the same as those passed to Plan above.
             var start = certification.Start(new([request.ExtractorId], request.Mode,
-                FirstPageOnly: true, RequestedItems: 1, LeaseMs: leaseMilliseconds, RequestBodyBytes: 100, HeadersPerRequest: 5,
-                HeaderBytes: 2048, TotalHeaderBytes: 4096, ExecutorAttempts: 20, ScenariosPerExtractor: 1,
-                PaginationCaseLimit: 1, FirstPageLimit: previewOnly ? 50 : 1, ContinuationSubmissionLimit: previewOnly ? 50 : 1,
-                RequestFixtures: previewOnly, Input: request.Input, ExpectedPlanHash: plan.PlanHash));
+                Confirm: true, MaxExtractors: 1, TimeoutMs: leaseMilliseconds, MaxItems: 100, MaxSamples: 5,
+                MaxSampleBytes: 2048, MaxEvidenceBytes: 4096, MaxDiagnostics: 20, MaxApiConcurrency: 1,
+                MaxBrowserConcurrency: 1, MaxPages: previewOnly ? 50 : 1, MaxSections: previewOnly ? 50 : 1,
+                RequireTraversalComplete: previewOnly, Input: request.Input, PlanHash: plan.PlanHash));
             runId = start.RunId;
             await certification.WaitForCompletionAsync(runId, itemLimit: 0, subjectLimit: 1, cancellation.Token).ConfigureAwait(false);
             var execution = certification.GetExecutionResult(runId, request.ExtractorId);
@@ -87,8 +87,8 @@ public sealed class DraftTestExecutor(INodeEnterpriseApiLeaseRuntimeFactory apiR
                 execution.Status, execution.HealthState, Math.Clamp(execution.ItemCount ?? 0, 0, 100),
                 passed ? null : "draft-test-execution", evidence.TraversalComplete, evidence.Truncated), execution.ItemsTruncated,
                 execution.EvidenceSummary);
-            var preview = execution.ExecutionItems is null ? null :
-                EnterpriseExtractorPreviewArtifact.Create(request.ExtractorId, DateTimeOffset.UtcNow, artifact, execution.ExecutionItems);
+            var preview = execution.Items is null ? null :
+                EnterpriseExtractorPreviewArtifact.Create(request.ExtractorId, DateTimeOffset.UtcNow, artifact, execution.Items);
             // Takes at most 19 findings so that, with the optional error message put first, the
             // list holds no more than 20.
             var diagnostics = execution.Diagnostics.Take(19).Select(d => Diagnostic("draft-test-finding", d.Message)).ToList();

@@ -95,7 +95,7 @@ internal static class Program
                 inspector = new(sourcePreview, async () => inspectionEnvironment ??= await CoreWebView2Environment.CreateAsync(null,
                     Path.Combine(options.DataDirectory, "SourceInspection")), options.SourceInspection ?? new(), () => modes.SelectedIndex = 1);
                 server = await DraftTestHttpHost.StartAsync(options, provider.GetRequiredService<IWorkspaceDraftTestExecutor>(),
-                    provider.GetRequiredService<Data.IMcpAuditRepository>(), sourceInspector: inspector);
+                    provider.GetRequiredService<Data.IMcpAuditRepository>(), inspector: inspector);
                 status.Text = "Studio development runner connected · API and browser draft tests · Close this window to stop";
 
                 void Receive(object? sender, CoreWebView2WebMessageReceivedEventArgs e)

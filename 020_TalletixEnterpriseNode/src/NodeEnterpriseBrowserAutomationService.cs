@@ -36,40 +36,40 @@ internal sealed class NodeEnterpriseBrowserAutomationService : IBrowserAutomatio
     /// <summary>
     /// Tab resolution runs inside the lambda, so it happens under the guard, not before it.
     /// </summary>
-    public Task<(bool Ok, string Error)> ClickAsync(string selector, string selectorType = "css", string? tabId = null, CancellationToken cancellationToken = default, InputClickMode clickMode = InputClickMode.Real)
+    public Task<(bool success, string error)> ClickAsync(string selector, string selectorType = "css", string? tabId = null, CancellationToken cancellationToken = default, InputClickMode clickMode = InputClickMode.Real)
         => Run(() => _inner.ClickAsync(selector, selectorType, _tabs.ResolveOwnedTabId(tabId), cancellationToken, clickMode));
 
-    public Task<(bool Ok, string Error)> EnterTextAsync(string selector, string value, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> EnterTextAsync(string selector, string value, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.EnterTextAsync(selector, value, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> SelectOptionAsync(string selector, string? value = null, string? label = null, int? index = null, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> SelectOptionAsync(string selector, string? value = null, string? label = null, int? index = null, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.SelectOptionAsync(selector, value, label, index, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> PressKeyAsync(string key, string? selector = null, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> PressKeyAsync(string key, string? selector = null, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.PressKeyAsync(key, selector, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> ScrollToAsync(string selector, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> ScrollToAsync(string selector, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.ScrollToAsync(selector, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Content, string Error)> ExtractContentAsync(string selector, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error, string content)> ExtractContentAsync(string selector, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.ExtractContentAsync(selector, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> WaitForElementAsync(string selector, int timeoutMs = 10000, bool visible = false, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> WaitForElementAsync(string selector, int timeoutMs = 10000, bool visible = false, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.WaitForElementAsync(selector, timeoutMs, visible, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> WaitForDomStableAsync(int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null)
+    public Task<(bool success, string error)> WaitForDomStableAsync(int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null)
         => Run(() => _inner.WaitForDomStableAsync(timeoutMs, quietPeriodMs, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> WaitForReadyAsync(string selector, int timeoutMs = 15000, int quietPeriodMs = 500, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> WaitForReadyAsync(string selector, int timeoutMs = 15000, int quietPeriodMs = 500, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.WaitForReadyAsync(selector, timeoutMs, quietPeriodMs, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> WaitForShadowReadyAsync(IReadOnlyList<string> shadowPath, int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null)
+    public Task<(bool success, string error)> WaitForShadowReadyAsync(IReadOnlyList<string> shadowPath, int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null)
         => Run(() => _inner.WaitForShadowReadyAsync(shadowPath, timeoutMs, quietPeriodMs, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> WaitForClickableAsync(string selector, int timeoutMs = 5000, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> WaitForClickableAsync(string selector, int timeoutMs = 5000, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.WaitForClickableAsync(selector, timeoutMs, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
-    public Task<(bool Ok, string Error)> WaitForTextAsync(string selector, string expectedText, int timeoutMs = 5000, string selectorType = "css", string? tabId = null)
+    public Task<(bool success, string error)> WaitForTextAsync(string selector, string expectedText, int timeoutMs = 5000, string selectorType = "css", string? tabId = null)
         => Run(() => _inner.WaitForTextAsync(selector, expectedText, timeoutMs, selectorType, _tabs.ResolveOwnedTabId(tabId)));
 
     public Task<NavigationOperationResult> NavigateToUrlAsync(string url, bool waitForLoad = true, string? tabId = null, StealthOptions? stealth = null, bool detectRedirects = false, CancellationToken cancellationToken = default)

@@ -1,4 +1,4 @@
-using TalletixBrowserNavigationPolicy = Talletix.WebViewHost.IBrowserNavigationPolicy;
+using TalletixBrowserNavigationPolicy = Talletix.IBrowserNavigationPolicy;
 
 namespace Talletix.Enterprise.Node;
 

@@ -1,6 +1,7 @@
 using Talletix.Enterprise.NodeClient;
 using Talletix.Data;
 using Talletix.Scripting;
+using Talletix.Services;
 
 namespace Talletix.Enterprise.Node;
 

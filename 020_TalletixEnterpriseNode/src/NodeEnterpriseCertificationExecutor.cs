@@ -103,20 +103,16 @@ public sealed class NodeEnterpriseCertificationExecutor
 
             var selectedRequest = new ExtractorCertificationPlanRequest(
                 [lease.ExtractorId],
-                mode: mode,
-                maximumItems: 1,
-                timeoutMilliseconds: timeoutMilliseconds,
-                maximumItemsPerRun: MaximumItems,
-                maxAttempts: 5,
-                maximumLogCharacters: 2048,
-                maximumOutputCharacters: 4096,
-                planningBudget: 50,
-                attemptNumber: 1,
-                totalAttempts: 1,
-                maximumPages: requestedPages,
-                maximumSections: requestedSections,
-                navigation: executesCoverage,
-                input: lease.Input);
+                Mode: mode,
+                MaxExtractors: 1,
+                TimeoutMs: timeoutMilliseconds,
+                MaxItems: MaximumItems,
+                MaxSampleBytes: 4096,
+                MaxDiagnostics: 50,
+                MaxPages: requestedPages,
+                MaxSections: requestedSections,
+                RequireTraversalComplete: executesCoverage,
+                Input: lease.Input);
             var currentPlan = certification.Plan(selectedRequest);
             var selected = currentPlan.Items.SingleOrDefault(candidate =>
                 string.Equals(candidate.ExtractorId, lease.ExtractorId, StringComparison.Ordinal));
@@ -143,23 +139,19 @@ public sealed class NodeEnterpriseCertificationExecutor
             // passed the mismatch checks above.
             var start = certification.Start(new ExtractorCertificationStartRequest(
                 [lease.ExtractorId],
-                mode: mode,
-                confirmed: true,
-                maximumItems: 1,
-                timeoutMilliseconds: timeoutMilliseconds,
-                maximumItemsPerRun: MaximumItems,
-                maxAttempts: 5,
-                maximumLogCharacters: 2048,
-                maximumOutputCharacters: 4096,
-                planningBudget: 50,
-                attemptNumber: 1,
-                totalAttempts: 1,
-                maximumPages: requestedPages,
-                maximumSections: requestedSections,
-                navigation: executesCoverage,
-                input: lease.Input,
-                provenance: ExtractorCertificationProvenance.Standalone,
-                planHash: currentPlan.PlanHash));
+                Mode: mode,
+                Confirm: true,
+                MaxExtractors: 1,
+                TimeoutMs: timeoutMilliseconds,
+                MaxItems: MaximumItems,
+                MaxSampleBytes: 4096,
+                MaxDiagnostics: 50,
+                MaxPages: requestedPages,
+                MaxSections: requestedSections,
+                RequireTraversalComplete: executesCoverage,
+                Input: lease.Input,
+                Provenance: ExtractorCertificationProvenance.Standalone,
+                PlanHash: currentPlan.PlanHash));
             runId = start.RunId;
             await certification.WaitForCompletionAsync(
                     runId,
@@ -200,7 +192,7 @@ public sealed class NodeEnterpriseCertificationExecutor
             // no evidence.
             if (accepted && lease.OutputBinding is not null)
             {
-                if (execution.ExecutionItems is null)
+                if (execution.Items is null)
                 {
                     return Failure("materialization-execution-items-unavailable", mode);
                 }
@@ -217,7 +209,7 @@ public sealed class NodeEnterpriseCertificationExecutor
 
                 // The payload carries this raw batch even when a mapper runs below. The mapper
                 // result is used only for validity and the item count.
-                var rawBatch = JsonSerializer.SerializeToElement(execution.ExecutionItems);
+                var rawBatch = JsonSerializer.SerializeToElement(execution.Items);
                 var validation = PipelineValidationRuleExecutor.Execute(
                     preflight.DataProductPipelinePlan.Validation,
                     rawBatch,
@@ -229,7 +221,7 @@ public sealed class NodeEnterpriseCertificationExecutor
 
                 // From here the count comes from the items themselves and is not clamped to
                 // MaximumItems.
-                materializationItemCount = execution.ExecutionItems.Count;
+                materializationItemCount = execution.Items.Count;
                 if (preflight.DataProductPipelinePlan.Mapper is not null)
                 {
                     var mapped = PipelineMapperExecutor.Execute(
@@ -288,12 +280,12 @@ public sealed class NodeEnterpriseCertificationExecutor
                 materializationPayload,
                 evidence,
                 lease.RequiredCapabilities.Contains("extractor-output-preview-v1", StringComparer.Ordinal)
-                    && execution.ExecutionItems is not null
+                    && execution.Items is not null
                     ? EnterpriseExtractorPreviewArtifact.Create(
                         lease.ExtractorId,
                         DateTimeOffset.UtcNow,
                         evidence,
-                        execution.ExecutionItems)
+                        execution.Items)
                     : null);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -388,7 +380,7 @@ public sealed class NodeEnterpriseCertificationExecutor
     /// <summary>
     /// The id is deterministic. The same lease, attempt, work unit and pipeline always give the
     /// same batch id, while a new attempt number gives a new one. The parts are joined with '\n',
-    /// and a null pipeline id joins as an empty string.
+    /// and a missing pipeline artifact digest joins as an empty string.
     /// </summary>
     private static string CreateMaterializationBatchId(EnterpriseLeaseGrant lease)
     {
@@ -397,7 +389,7 @@ public sealed class NodeEnterpriseCertificationExecutor
             lease.LeaseId,
             lease.AttemptNumber.ToString(CultureInfo.InvariantCulture),
             lease.WorkUnitId,
-            lease.OutputBinding?.PipelineId,
+            lease.OutputBinding?.PipelineArtifact.Sha256,
         ];
         var inputJson = string.Join('\n', identity);
         return "materialization-" + Sha256(inputJson);

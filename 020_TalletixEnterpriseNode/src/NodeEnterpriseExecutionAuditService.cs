@@ -4,6 +4,7 @@ using Talletix.Data;
 using Talletix.Semantics.Audit;
 using Talletix.Semantics.Execution;
 using Talletix.Node;
+using Talletix.RemoteOps;
 
 namespace Talletix.Enterprise.Node;
 
@@ -40,8 +41,8 @@ public sealed class NodeEnterpriseExecutionAuditService
         var identity = _settings.Load().NodeId; var entry = new McpAuditEntry
         {
             Timestamp = DateTime.UtcNow, ToolName = "EnterpriseNode:lease.execute",
-            Parameters = OperationalAuditSanitizer.RedactJson(parameters, 4_000), Result = OperationalAuditSanitizer.RedactJson(result, 2_000),
-            IsError = isError, IsDenied = false, ErrorMessage = errorCode is null ? null : OperationalAuditSanitizer.Truncate(errorCode, 1_000),
+            Parameters = RemoteOpsAuditRedactor.RedactJson(parameters, 4_000), Result = RemoteOpsAuditRedactor.RedactJson(result, 2_000),
+            IsError = isError, IsDenied = false, ErrorMessage = errorCode is null ? null : RemoteOpsAuditRedactor.Truncate(errorCode, 1_000),
             DurationMs = Math.Max(0, durationMs), SessionId = _sessionId, Source = "enterpriseNode", RemoteOpsMethod = Action,
             RemoteOpsDomain = "enterprise-execution", RemoteOpsKind = kind, RemoteOpsRisk = "high", RemoteOpsEffectsJson = EffectsJson,
             HostMode = "node", NodeId = identity, WorkspaceName = lease.WorkspaceId

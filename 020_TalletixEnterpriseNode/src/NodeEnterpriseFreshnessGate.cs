@@ -5,7 +5,6 @@ using System.Text;
 using Talletix.Enterprise.NodeClient;
 using Microsoft.ClearScript;
 using Talletix.Node;
-using Talletix.Runtime;
 using Talletix.Semantics;
 using Talletix.Semantics.WorkspaceRevisions;
 

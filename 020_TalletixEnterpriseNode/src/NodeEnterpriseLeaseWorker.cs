@@ -619,7 +619,7 @@ public sealed class NodeEnterpriseLeaseWorker
             Succeeded: true,
             FailureCode: null,
             ResultDigest: result.BatchSha256!,
-            ItemCount: result.AcceptedCount,
+            ItemCount: checked((int)result.AcceptedCount),
             Summary: summary,
             Materialization: null,
             CertificationEvidence: certificationEvidence,

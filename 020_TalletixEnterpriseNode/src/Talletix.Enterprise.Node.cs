@@ -21,7 +21,6 @@ using Talletix.Data;
 using Talletix.Input;
 using Talletix.Node;
 using Talletix.Services;
-using Talletix.WebViewHost;
 using Talletix.Enterprise.Bundles;
 using Talletix.Enterprise.DiscoveryProcessing;
 using Microsoft.Web.WebView2.Core;
@@ -390,18 +389,18 @@ internal sealed class NodeEnterpriseApiBrowserTabManager : IBrowserTabManager
 internal sealed class NodeEnterpriseApiBrowserAutomationService : IBrowserAutomationService
 {
     public Task<StepResult> ExecuteCdpStepAsync(ActionStep step) => Failed<StepResult>();
-    public Task<(bool Ok, string Error)> ClickAsync(string selector, string selectorType = "css", string? tabId = null, CancellationToken cancellationToken = default, InputClickMode clickMode = InputClickMode.Standard) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> EnterTextAsync(string selector, string value, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> SelectOptionAsync(string selector, string? value = null, string? label = null, int? index = null, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> PressKeyAsync(string key, string? selector = null, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> ScrollToAsync(string selector, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error, string? InnerHtml)> ExtractContentAsync(string selector, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error, string? InnerHtml)>();
-    public Task<(bool Ok, string Error)> WaitForElementAsync(string selector, int timeoutMs = 10000, bool visible = false, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> WaitForDomStableAsync(int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> WaitForReadyAsync(string selector, int timeoutMs = 15000, int quietPeriodMs = 500, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> WaitForShadowReadyAsync(IReadOnlyList<string> shadowPath, int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> WaitForClickableAsync(string selector, int timeoutMs = 5000, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
-    public Task<(bool Ok, string Error)> WaitForTextAsync(string selector, string expectedText, int timeoutMs = 5000, string selectorType = "css", string? tabId = null) => Failed<(bool Ok, string Error)>();
+    public Task<(bool success, string error)> ClickAsync(string selector, string selectorType = "css", string? tabId = null, CancellationToken cancellationToken = default, InputClickMode clickMode = InputClickMode.Standard) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> EnterTextAsync(string selector, string value, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> SelectOptionAsync(string selector, string? value = null, string? label = null, int? index = null, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> PressKeyAsync(string key, string? selector = null, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> ScrollToAsync(string selector, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error, string content)> ExtractContentAsync(string selector, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error, string content)>();
+    public Task<(bool success, string error)> WaitForElementAsync(string selector, int timeoutMs = 10000, bool visible = false, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> WaitForDomStableAsync(int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> WaitForReadyAsync(string selector, int timeoutMs = 15000, int quietPeriodMs = 500, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> WaitForShadowReadyAsync(IReadOnlyList<string> shadowPath, int timeoutMs = 15000, int quietPeriodMs = 500, string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> WaitForClickableAsync(string selector, int timeoutMs = 5000, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
+    public Task<(bool success, string error)> WaitForTextAsync(string selector, string expectedText, int timeoutMs = 5000, string selectorType = "css", string? tabId = null) => Failed<(bool success, string error)>();
     public Task<NavigationOperationResult> NavigateToUrlAsync(string url, bool waitForLoad = true, string? tabId = null, StealthOptions? stealth = null, bool detectRedirects = false, CancellationToken cancellationToken = default) => Failed<NavigationOperationResult>();
     public Task<int> CountElementsAsync(string selector, string selectorType = "css", string? tabId = null) => Failed<int>();
     public Task<List<string>> GetElementXPathsAsync(string selector, string selectorType = "css", string? tabId = null) => Failed<List<string>>();

@@ -3,7 +3,6 @@ using Talletix.Enterprise.DiscoveryWorker;
 using Talletix.Enterprise.NodeClient;
 using Talletix.Semantics.Execution;
 using Talletix.Semantics.WorkspaceRevisions;
-using Talletix.WebViewHost;
 using Microsoft.Web.WebView2.Core;
 using System.Globalization;
 using System.IO;

@@ -1,6 +1,9 @@
 namespace Talletix.Services;
 
 using Talletix.Data;
+// The preflight family is Semantics'; Data's copies are other versions.
+using PipelineRecord = Talletix.Semantics.Pipelines.PipelineRecord;
+using PipelinePreflightReport = Talletix.Semantics.Pipelines.PipelinePreflightReport;
 
 public interface IPipelinePreflightService
 {

@@ -209,7 +209,7 @@ public sealed class WorkerPoolTests : IDisposable
     }
 
     /// <summary>The script context a host hands scripts: the open workspace's repositories.</summary>
-    private sealed class WorkspaceContextFactory(WorkspaceServiceManager services) : IScriptContextFactory
+    internal sealed class WorkspaceContextFactory(WorkspaceServiceManager services) : IScriptContextFactory
     {
         public ScriptContext Create() => new()
         {
