@@ -9,7 +9,7 @@ namespace Talletix.Enterprise.Node;
 /// </summary>
 internal sealed record NodeEnterpriseDiscoveryRuntime(int MaximumSeconds = 1800,int MaximumHeapMiB=256,
     int MaximumArrayBufferMiB=64,int MaximumResponseBytes=8_388_608,int MaximumTabs=4);
-internal sealed class NodeEnterpriseDiscoveryExecutor
+internal sealed partial class NodeEnterpriseDiscoveryExecutor
 {
     IBrowserTabManager _browserTabs;IBrowserAutomationService _browser;
     NodeEnterpriseDiscoveryRuntime _runtime;

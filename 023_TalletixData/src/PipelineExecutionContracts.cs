@@ -136,5 +136,12 @@ public enum PipelineExecutionErrorKind
 {
     InvalidRequest,
     Conflict,
-    NotFound
+    NotFound,
+    BadRequest,
+    InvalidInput,
+    InvalidParams,
+    PreviewStale,
+    StaleSource,
+    UnsupportedState,
+    Validation
 }

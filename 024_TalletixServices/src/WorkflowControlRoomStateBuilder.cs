@@ -1,8 +1,6 @@
 using Talletix.Browser;
 using Talletix.Data;
-using Talletix.Host.Startup;
 using Talletix.Scripting;
-using Talletix.Scripting.Workers;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 

@@ -1,3 +1,4 @@
+using Talletix.Semantics.Processes;
 namespace Talletix.Services;
 
 /// <summary>

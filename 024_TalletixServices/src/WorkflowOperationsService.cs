@@ -1,6 +1,7 @@
 using System.Linq;
 using Talletix.Data;
 using Talletix.Scripting;
+using Talletix.Semantics.Processes;
 
 namespace Talletix.Services;
 

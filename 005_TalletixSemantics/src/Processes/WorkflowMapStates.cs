@@ -54,4 +54,11 @@ public sealed record WorkflowOperationMapContext(
     IReadOnlyList<WorkflowMapHandoffDefinition> Handoffs,
     IReadOnlyList<string> Queues,
     IReadOnlyList<string> Workers,
-    IReadOnlyList<WorkflowMapIssue> Issues);
+    IReadOnlyList<WorkflowMapIssue> Issues)
+{
+    /// <summary>The workflows the module groups match are the operation's modules.</summary>
+    public int MatchedModuleCount => MatchedWorkflowCount;
+
+    /// <summary>True when more modules matched than the sample holds.</summary>
+    public bool HasMoreMatchedModules => SampleTruncated;
+}

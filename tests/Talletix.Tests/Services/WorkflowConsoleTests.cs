@@ -206,4 +206,59 @@ public sealed class WorkflowConsoleTests : IDisposable
         var rows = _workspaceServices.Queue!.List("orders_fetch", 0, 10).Select(row => row.JsonData).ToList();
         Assert.Contains(rows, row => QueueLedgerConsistencyHelper.ExtractWorkflowItemId(row) == missing && row.Contains("\"sku\":7"));
     }
+
+    private WorkflowOperationsService CreateOperations() => new(
+        _workspaceServices, _workers, _tasks, new WorkerPoolTests.WorkspaceContextFactory(_workspaceServices),
+        workflowMapService: new WorkflowMapService(_workspaceServices, _workers));
+
+    [Fact]
+    public async Task OperationsConsole_ShowsTheActiveWorkflowAndStartsAnOperation()
+    {
+        OpenWorkspace();
+        var operations = CreateOperations();
+        var ledger = _workspaceServices.WorkflowLedger!;
+        var run = ledger.StartRun("orders");
+        ledger.UpsertItem(new WorkflowItemUpsert { WorkflowName = "orders", ItemKey = "a", RunId = run.Id, Stage = "fetch", State = "retry_ready" });
+        _workspaceServices.Queue!.Enqueue("orders_fetch", "{}");
+
+        // Without the operation's workflow active, its start is blocked by preflight.
+        var blocked = operations.StartOperation("orders-start");
+        Assert.False(blocked.Started);
+        Assert.Contains("active workflow must be 'orders'", blocked.Message);
+
+        _workspaceServices.SetActiveWorkflow("orders");
+        var state = operations.GetState();
+        var operation = Assert.Single(state.Operations);
+        Assert.True(operation.CanStart);
+        Assert.Equal(WorkflowOperationStatus.NeedsAttention, operation.Status);   // the retry-ready item
+        Assert.Equal(("orders_fetch", 1), (operation.QueueStates.Single().Name, operation.QueueStates.Single().PendingCount));
+        Assert.Equal("shop", operation.MapContext.SystemId);
+        Assert.Equal(1, operation.MapContext.MatchedModuleCount);
+        Assert.Equal((run.Id, 1), (operation.LedgerState.LatestRunId, operation.LedgerState.RetryReadyCount));
+        Assert.Equal(["fetch"], operation.PhaseStates.Select(phase => phase.Id));
+        Assert.Contains(operation.ActionStates, action => action.Kind == "retry-ready" && action.TargetStage == "fetch");
+        var room = state.ControlRoom;
+        Assert.Equal(("orders", "orders-start", run.Id, 1), (room.ActiveWorkflowName, room.ActiveOperationId, room.LatestRunId, room.PendingQueueItems));
+        Assert.Contains(room.Hints, hint => hint.Title == "Retry-ready ledger items");
+
+        var started = operations.StartOperation("orders-start");
+        Assert.True(started.Started, started.Message);
+        for (var waited = 0; waited < 10000 && !_tasks.GetTask(started.TaskId!)!.IsFinished; waited += 50) await Task.Delay(50);
+        Assert.Equal(ScriptTaskStatus.Completed, _tasks.GetTask(started.TaskId!)!.Status);
+        Assert.Equal(1, _workspaceServices.Store!.Count("starts"));
+        Assert.False(operations.StartOperation("no-such-operation").Started);
+    }
+
+    [Fact]
+    public void OperationsConsole_WithoutWorkspaceOrActiveWorkflow()
+    {
+        var operations = CreateOperations();
+        var none = operations.GetState();
+        Assert.Equal((false, "No workspace is open.", "No workspace"), (none.WorkspaceOpen, none.EmptyStateText, none.ControlRoom.Status));
+
+        OpenWorkspace();
+        var state = operations.GetState();
+        Assert.Equal("No active workflow", state.ControlRoom.Status);
+        Assert.Equal(WorkflowOperationStatus.Blocked, Assert.Single(state.Operations).Status);
+    }
 }
