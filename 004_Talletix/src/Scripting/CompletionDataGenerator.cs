@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Talletix.Data.Models;
 
 namespace Talletix.Scripting;
 
