@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
 using Talletix.Actions;
+using Talletix.Data;
 using Talletix.Scripting;
 
 namespace Talletix;

@@ -36,8 +36,8 @@ public class LocalQueueSource : IQueueSource, IQueueSourceDiagnostics
     /// </summary>
     public Task<QueueItemRow?> DequeueAsync() => Task.Run(() =>
     {
-        // Process-independent claim.
-        var result = _repo.Dequeue(_queueName, processId: null);
+        // Claims with the queue's own strategy.
+        var result = _repo.Dequeue(_queueName);
         // The cast gives the lambda a nullable result type, so both branches compile to
         // Task<QueueItemRow?>.
         if (result == null) return (QueueItemRow?)null;

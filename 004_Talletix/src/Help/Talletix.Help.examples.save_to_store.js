@@ -1,0 +1,5 @@
+// Persist JSON documents in the workspace store and read them back.
+g.store.put('notes', 'first', { text: 'Remember the milk', at: new Date().toISOString() });
+const note = g.store.get('notes', 'first');
+g.log('INFO', 'Stored: ' + note.text);
+g.log('INFO', 'Notes in store: ' + g.store.count('notes'));
