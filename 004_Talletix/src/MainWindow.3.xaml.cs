@@ -11,19 +11,11 @@ using Talletix.Panels;
 using Talletix.Services;
 using Talletix.Scripting;
 using Talletix.Scripting.Ollama;
-using Talletix.Speech;
 using Talletix.Data;
-using Talletix.Playback;
-using Talletix.Backup;
-using Talletix.Companies;
-using Talletix.Controls;
-using Talletix.Engine;
 using Talletix.Models;
 using Talletix.Host;
-using Talletix.ComputerVision;
 using Talletix.Browser;
 using Talletix.RemoteOps;
-using Talletix.Jobs;
 using Talletix.Scripting.ScreenshotOcr;
 using Talletix.Scripting.AppKnowledge;
 using Talletix.Mcp;
@@ -55,8 +47,6 @@ using RectangleF = System.Drawing.RectangleF;
 using DrawPen = System.Drawing.Pen;
 using WinPen = System.Windows.Media.Pen;
 using Screen = System.Windows.Forms.Screen;
-using Talletix.Agents;
-using Talletix.Tasks;
 
 namespace Talletix;
 

@@ -9,7 +9,6 @@ using AvalonDock.Layout;
 using AvalonDock.Themes;
 using Talletix.Actions;
 using Talletix.Data;
-using Talletix.Licensing;
 using Talletix.Input;
 using Talletix.Models;
 using Talletix.Panels;

@@ -112,8 +112,8 @@ public partial class FirstRunWizard : Window
         _goals = UserGoals.None;
         if (GoalWebAutomation.IsChecked == true) _goals |= UserGoals.WebAutomation;
         if (GoalDataCollection.IsChecked == true) _goals |= UserGoals.DataCollection;
-        if (GoalAiBrowsing.IsChecked == true) _goals |= UserGoals.AiBrowsing;
-        if (GoalResearch.IsChecked == true) _goals |= UserGoals.Research;
+        if (GoalAiBrowsing.IsChecked == true) _goals |= UserGoals.AiAssistedBrowsing;
+        if (GoalResearch.IsChecked == true) _goals |= UserGoals.ResearchMonitoring;
         if (GoalExploring.IsChecked == true) _goals |= UserGoals.Exploring;
     }
 
@@ -133,8 +133,8 @@ public partial class FirstRunWizard : Window
         var goalDescriptions = new List<string>();
         if ((_goals & UserGoals.WebAutomation) != 0) goalDescriptions.Add("Web Automation");
         if ((_goals & UserGoals.DataCollection) != 0) goalDescriptions.Add("Data Collection");
-        if ((_goals & UserGoals.AiBrowsing) != 0) goalDescriptions.Add("AI-Assisted Browsing");
-        if ((_goals & UserGoals.Research) != 0) goalDescriptions.Add("Research & Monitoring");
+        if ((_goals & UserGoals.AiAssistedBrowsing) != 0) goalDescriptions.Add("AI-Assisted Browsing");
+        if ((_goals & UserGoals.ResearchMonitoring) != 0) goalDescriptions.Add("Research & Monitoring");
         if ((_goals & UserGoals.Exploring) != 0) goalDescriptions.Add("Exploring");
 
         // When no goals are chosen the summary reads "General exploration". This matches the
@@ -184,14 +184,14 @@ public partial class FirstRunWizard : Window
             shown.Add("searchIndex");
         }
 
-        if (goals.HasFlag(UserGoals.AiBrowsing))
+        if (goals.HasFlag(UserGoals.AiAssistedBrowsing))
         {
             shown.Add("llminsight");
             shown.Add("history");
             shown.Add("mcphistory");
         }
 
-        if (goals.HasFlag(UserGoals.Research))
+        if (goals.HasFlag(UserGoals.ResearchMonitoring))
         {
             shown.Add("workspace");
             shown.Add("history");

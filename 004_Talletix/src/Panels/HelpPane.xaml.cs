@@ -178,14 +178,14 @@ public partial class HelpPane : UserControl
         var articleIds = new HashSet<string>();
         var tourIds = new HashSet<string>();
 
-        if (goals.HasFlag(UserGoals.WriteScripts))
+        if (goals.HasFlag(UserGoals.WebAutomation))
         {
             articleIds.Add("write-first-script");
             articleIds.Add("scripting");
             tourIds.Add("your-first-script");
         }
 
-        if (goals.HasFlag(UserGoals.CollectData))
+        if (goals.HasFlag(UserGoals.DataCollection))
         {
             articleIds.Add("create-workspace");
             articleIds.Add("workspaces");
@@ -194,7 +194,7 @@ public partial class HelpPane : UserControl
             tourIds.Add("queue-workers");
         }
 
-        if (goals.HasFlag(UserGoals.DeployAi))
+        if (goals.HasFlag(UserGoals.AiAssistedBrowsing))
         {
             articleIds.Add("ai-setup-guide");
             articleIds.Add("mcp-overview");
@@ -203,7 +203,7 @@ public partial class HelpPane : UserControl
             tourIds.Add("security-safety");
         }
 
-        if (goals.HasFlag(UserGoals.BuildIntegrations))
+        if (goals.HasFlag(UserGoals.ResearchMonitoring))
         {
             articleIds.Add("create-workspace");
             articleIds.Add("workspaces");
@@ -211,7 +211,7 @@ public partial class HelpPane : UserControl
             tourIds.Add("data-pipeline");
         }
 
-        if (goals.HasFlag(UserGoals.ExploringAutomation))
+        if (goals.HasFlag(UserGoals.Exploring))
         {
             tourIds.Add("app-overview");
             tourIds.Add("security-safety");
