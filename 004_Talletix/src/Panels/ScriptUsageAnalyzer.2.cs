@@ -2,6 +2,7 @@ using System.IO;
 using System.Text.Json;
 using Talletix.Models;
 using Talletix.Scripting;
+using Talletix.Services;
 
 namespace Talletix.Panels;
 

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Talletix.Models;
 using Talletix.Scripting;
+using Talletix.Services;
 
 namespace Talletix.Panels;
 

@@ -49,6 +49,9 @@ public class OcrService : IOcrService, IDisposable
         });
     }
 
+    /// <summary>Script calls name no language for English.</summary>
+    Task<OcrResult> IOcrService.RecognizeAsync(byte[] image, string? lang) => PerformOcrAsync(image, lang ?? "eng");
+
     private async Task EnsureLanguageDataAsync(string lang)
     {
         // Handle multi-language codes like "eng+jpn"

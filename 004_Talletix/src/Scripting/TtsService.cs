@@ -63,6 +63,11 @@ public sealed class TtsService : ITtsService, IDisposable
         }
     }
 
+    /// <summary>Script calls speak without waiting; the interface's rate 0 is the normal rate.</summary>
+    void ITtsService.Speak(string text, string? voice, int rate) => _ = SpeakAsync(text, voice, rate);
+
+    IReadOnlyList<string> ITtsService.GetVoices() => GetVoices();
+
     /// <summary>
     /// Returns the names of all enabled TTS voices installed on the system.
     /// </summary>
