@@ -25,6 +25,8 @@ public partial class OmniParserPane : UserControl
     /// </summary>
     private byte[]? _currentImage;
     private OmniParserResult? _parsedResult;
+    /// <summary>The status line sits in the control template, so it is looked up there.</summary>
+    private TextBlock StatusText => (TextBlock)Template.FindName("StatusText", this);
     /// <summary>
     /// Indexed in parallel with _parsedResult.Elements, so it must be rebuilt or nulled whenever
     /// the element list changes.

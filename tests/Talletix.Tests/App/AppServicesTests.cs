@@ -159,6 +159,23 @@ public sealed class AppServicesTests : IDisposable
     }
 
     [Fact]
+    public void OmniParser_GroupsElementsByXYCutInReadingOrder()
+    {
+        static OmniParserElement Box(double x1, double y1, double x2, double y2) => new() { Type = "text", BoundingBox = [x1, y1, x2, y2] };
+        // A header row, then two columns below it separated by a wide vertical gap.
+        var elements = new List<OmniParserElement>
+        {
+            Box(0.60, 0.40, 0.90, 0.45), Box(0.05, 0.02, 0.95, 0.08),
+            Box(0.05, 0.40, 0.30, 0.45), Box(0.05, 0.50, 0.30, 0.55), new() { Type = "icon" },
+        };
+
+        var labels = OmniParserService.GroupByXYCut(elements, 0.05);
+        Assert.Equal([3, 1, 2, 2, 1], labels);
+        Assert.Equal(elements.Count, OmniParserService.GroupByXYCut(elements, 0.99).Count(l => l == 1));
+        Assert.Contains("== Group 2 ==", OmniParserService.FormatElementsGrouped(elements, labels));
+    }
+
+    [Fact]
     public async Task Workflows_QueuePortalsOldestFirstAndWalkJobsThroughVerifyAndArchive()
     {
         await using var api = await JobsApi.StartAsync();
