@@ -66,7 +66,10 @@ public class DockingManager : ContentControl
         set
         {
             if (Equals(_activeContent, value)) return;
+            var previous = _activeContent;
             _activeContent = value;
+            if (previous is LayoutContent old) old.IsActive = false;
+            if (value is LayoutContent content) content.IsActive = true;
             ActiveContentChanged?.Invoke(this, EventArgs.Empty);
         }
     }

@@ -19,6 +19,7 @@ public abstract class LayoutContent : LayoutElement
     public string? Title { get => _title; set { _title = value; NotifyChanged(); } }
     public string? ContentId { get; set; }
     public object? ToolTip { get; set; }
+    public System.Windows.Media.ImageSource? IconSource { get; set; }
     public bool CanClose { get; set; } = true;
     public bool CanFloat { get; set; } = true;
     public double FloatingWidth { get; set; }
@@ -48,6 +49,7 @@ public abstract class LayoutContent : LayoutElement
         {
             if (_isActive == value) return;
             _isActive = value;
+            IsActiveChanged?.Invoke(this, EventArgs.Empty);
             if (value)
             {
                 IsSelected = true;
@@ -63,11 +65,16 @@ public abstract class LayoutContent : LayoutElement
         for (ILayoutElement? x = e; x != null; x = x.Parent) yield return x;
     }
 
+    public event EventHandler? IsActiveChanged;
+    public event EventHandler<System.ComponentModel.CancelEventArgs>? Closing;
     public event EventHandler? Closed;
 
-    /// <summary>Takes the content out of the layout and raises Closed.</summary>
+    /// <summary>Asks Closing's handlers, then takes the content out of the layout and raises Closed.</summary>
     public virtual void Close()
     {
+        var args = new System.ComponentModel.CancelEventArgs();
+        Closing?.Invoke(this, args);
+        if (args.Cancel) return;
         var root = Root as LayoutRoot;
         Parent?.RemoveChild(this);
         Closed?.Invoke(this, EventArgs.Empty);
@@ -83,6 +90,7 @@ public class LayoutAnchorable : LayoutContent
 
     public bool CanHide { get; set; } = true;
     public bool CanAutoHide { get; set; } = true;
+    public bool CanDockAsTabbedDocument { get; set; } = true;
     public double AutoHideWidth { get; set; }
     public double AutoHideHeight { get; set; }
     public double AutoHideMinWidth { get; set; } = 100;

@@ -65,10 +65,10 @@ public static class QueueConsoleDisplayModelFactory
     }
 
     public static QueueItemDisplay CreatePendingItemDisplay(QueueItem item, int rowNumber)
-        => new(item, rowNumber, IsDeadLetter: false, null);
+        => new(item, rowNumber, isDeadLetter: false, null);
 
     public static QueueItemDisplay CreateDeadLetterDisplay(DeadLetterItem item, int rowNumber)
-        => new(item.Item, rowNumber, IsDeadLetter: true, item);
+        => new(item.Item, rowNumber, isDeadLetter: true, item);
 
     public static IReadOnlyList<QueueAttentionDisplay> CreateAttention(
         QueueOverviewDisplay overview,
