@@ -22,6 +22,7 @@ public sealed class QueueLedgerConsistencyService(WorkspaceServiceManager worksp
     public const string ReleasedPendingBackedEvent = "queue_ledger_released_pending_backed";
     public const string ReleasedExpiredEvent = "queue_ledger_released_expired";
 
+    private const int LedgerPageSize = 1000;
     private static readonly string[] WaitingStates = ["pending", "queued", "retry_ready"];
     private readonly WorkspaceServiceManager _workspaceServices = workspaceServices;
 
@@ -214,13 +215,22 @@ public sealed class QueueLedgerConsistencyService(WorkspaceServiceManager worksp
             }
         }
 
-        var ledgerItems = ledger.QueryItems(new WorkflowItemQuery
+        // The ledger returns at most LedgerPageSize items per query, so the scan reads pages.
+        var ledgerItems = new List<WorkflowItem>();
+        while (ledgerItems.Count <= ledgerLimit)
         {
-            WorkflowName = request.WorkflowName,
-            RunId = request.RunId,
-            Stage = request.Stage,
-            Take = ledgerLimit + 1
-        }).ToList();
+            var take = Math.Min(LedgerPageSize, ledgerLimit + 1 - ledgerItems.Count);
+            var page = ledger.QueryItems(new WorkflowItemQuery
+            {
+                WorkflowName = request.WorkflowName,
+                RunId = request.RunId,
+                Stage = request.Stage,
+                Skip = ledgerItems.Count,
+                Take = take
+            });
+            ledgerItems.AddRange(page);
+            if (page.Count < take) break;
+        }
         var ledgerTruncated = ledgerItems.Count > ledgerLimit;
         if (ledgerTruncated) ledgerItems = ledgerItems.Take(ledgerLimit).ToList();
         var scannedIds = ledgerItems.Select(item => item.Id).ToHashSet(StringComparer.Ordinal);

@@ -5017,8 +5017,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (_ctx.WorkflowBroker == null) throw new InvalidOperationException("Browser operations are not available within the MCP Server or in CLI mode.");
             var workflow = _ctx.WorkflowBroker.SwitchWorkflowAsync(name).GetAwaiter().GetResult();
             var table = JanetTable.Create(0);
-            table[(Janet)"name"] = Janet.From(workflow.Name);
-            table[(Janet)"path"] = Janet.From(workflow.Path);
+            table[(Janet)"name"] = Janet.From(workflow.WorkflowName);
+            table[(Janet)"path"] = Janet.From(workflow.WorkflowPath);
             return table;
         }));
 

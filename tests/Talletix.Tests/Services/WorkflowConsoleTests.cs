@@ -2,7 +2,6 @@ using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
 using Talletix.Scripting;
-using Talletix.Semantics.Processes;
 using Talletix.Services;
 using Xunit;
 

@@ -25,9 +25,6 @@ public sealed partial class ScriptContext
     public HttpMessageHandler? HttpMessageHandler { get; init; }
 }
 
-/// <summary>The workflow a switch made active, with its folder.</summary>
-public sealed record WorkflowSwitchResult(string Name, string Path);
-
 public interface IWorkflowBroker
 {
     Task<WorkflowSwitchResult> SwitchWorkflowAsync(string name);
