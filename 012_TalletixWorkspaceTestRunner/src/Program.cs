@@ -67,7 +67,7 @@ internal static class Program
                 // One environment is created on first use and shared by every tab.
                 manager.Initialize(async () => environment ??= await CoreWebView2Environment.CreateAsync(null, Path.Combine(options.DataDirectory, "WebView2")));
                 var scriptExecutor = provider.GetRequiredService<ScriptExecutorService>();
-                scriptExecutor.Initialize(manager, manager, null, provider.GetRequiredService<Actions.ActionSequenceStorage>(), provider.GetRequiredService<Actions.IActionPlayer>(), provider.GetRequiredService<IPaneManager>());
+                scriptExecutor.Initialize(manager, manager, null, provider.GetRequiredService<Data.ActionSequenceStorage>(), provider.GetRequiredService<Actions.IActionPlayer>(), provider.GetRequiredService<IPaneManager>());
                 var capture = provider.GetRequiredService<NetworkCaptureService>();
                 var interception = provider.GetRequiredService<RequestInterceptionService>();
                 manager.TabInitialized += tab =>

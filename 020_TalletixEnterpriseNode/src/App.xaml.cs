@@ -5,13 +5,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Node;
+using Talletix.Services;
 
 namespace Talletix.Enterprise.Node;
 
 public partial class App : Application
 {
     /// <summary>
-    /// Root passed to instance storage together with the instance id from the launch options.
+    /// Root passed to instance storage together with the instance name from the launch options.
     /// </summary>
     private static readonly string DefaultAppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalletixEnterpriseNode");
     private ServiceProvider? _serviceProvider;
@@ -22,9 +23,15 @@ public partial class App : Application
     private async void App_Startup(object sender, StartupEventArgs e)
     {
         EnterpriseNodeLaunchOptions options;
+        TalletixLaunchOptions nodeOptions;
         // Only ArgumentException from option parsing maps to exit code 2. Any other exception
-        // escapes this async void handler.
-        try { options = EnterpriseNodeLaunchOptions.Parse(e.Args); }
+        // escapes this async void handler. The switches left after the Enterprise ones are the
+        // ordinary node launch options.
+        try
+        {
+            options = EnterpriseNodeLaunchOptions.Parse(e.Args);
+            nodeOptions = TalletixLaunchOptions.Parse(EnterpriseNodeLaunchOptions.RemoveEnterpriseArguments(e.Args));
+        }
         catch (ArgumentException exception)
         {
             ReportStartupFailure(exception.Message, "Talletix Enterprise Node");
@@ -34,42 +41,28 @@ public partial class App : Application
         }
 
         EnterpriseNodeInstanceStorage storage;
-        try { storage = EnterpriseNodeInstanceStorage.Open(DefaultAppDataPath, options.InstanceId); }
+        try { storage = EnterpriseNodeInstanceStorage.Acquire(DefaultAppDataPath, options.EnterpriseInstanceName); }
         catch (Exception exception)
         {
-            ReportStartupFailure($"{exception.Message}\n\nSelect another local instance id or restore the node storage directory from backup before retrying.", "Talletix Enterprise Node");
+            ReportStartupFailure($"{exception.Message}\n\nSelect another local instance or restore the node storage directory from backup before retrying.", "Talletix Enterprise Node");
             Environment.ExitCode = 22;
             Shutdown(22);
             return;
         }
-        // Stored before settings are read so that OnExit still disposes the storage when
-        // LoadSettings fails and the host shuts down.
+        // Stored at once so that OnExit still disposes the storage when a later step fails and
+        // the host shuts down.
         _instanceStorage = storage;
-        NodeSettingsSnapshot settings;
-        try { settings = storage.LoadSettings(); }
-        catch (Exception exception)
-        {
-            // The exit code depends on matching this exact message text. Rewording that message
-            // where settings are validated turns code 23 into 22.
-            ReportStartupFailure(exception.Message.Contains("Remote node settings must remain inside", StringComparison.Ordinal)
-                ? "Remote node settings could not be loaded because stored web-storage paths or origin metadata failed integrity validation. Choose a different instance id or restore the instance directory from a trusted backup."
-                : exception.Message, "Talletix Enterprise Node");
-            Environment.ExitCode = exception.Message.Contains("Remote node settings must remain inside", StringComparison.Ordinal) ? 23 : 22;
-            Shutdown(Environment.ExitCode);
-            return;
-        }
         ServiceCollection services = new();
-        services.AddNodeRuntimeRoot(storage.RuntimeRoot, storage.ToolkitRoot, storage.ConfigurationPath,
-            storage.AuditLogPath, storage.ProtectedDataPath, storage.BrowserUserDataPath,
-            options.IgnoreUserPreferences, options.BrowserWindowStatePathOverride ?? storage.BrowserWindowStatePath);
-        services.AddSingleton(_ => storage);
-        services.AddTalletixNodeEnterprise(new EnterpriseNodeOptions(storage.EnterpriseRoot));
-        NodeWindow window = new(settings);
-        // Set only after storage and settings have loaded. Failures reported before this point
-        // always use a message box, even when a minimized start was requested.
-        _startMinimized = options.StartMinimized;
-        services.AddSingleton(window);
+        services.AddTalletixEnterpriseNodeHostServices(storage.AppDataPath, options, nodeOptions);
+        services.AddSingleton(storage);
+        // Set only after storage has been acquired. Failures reported before this point always use
+        // a message box, even when a minimized start was requested.
+        bool startMinimized = nodeOptions.StartMinimized == true;
+        _startMinimized = startMinimized;
         _serviceProvider = services.BuildServiceProvider();
+        Services = _serviceProvider;
+        NodeWindow window = _serviceProvider.GetRequiredService<NodeWindow>();
+        MainWindow = window;
         // On failure, ExitHostAsync runs the full stop sequence on the built provider before
         // shutting down.
         try { await _serviceProvider.GetRequiredService<EnterpriseNodeRuntimeLifecycleService>().StartAsync(); }
@@ -79,17 +72,24 @@ public partial class App : Application
             await ExitHostAsync();
             return;
         }
-        EnterpriseNodeStatusWindow statusWindow = new(_serviceProvider.GetRequiredService<NodeEnterpriseControlPlane>());
+        EnterpriseNodeStatusWindow statusWindow = _serviceProvider.GetRequiredService<EnterpriseNodeStatusWindow>();
         statusWindow.Owner = window; statusWindow.Closed += (_, _) => statusWindow.PrepareForShutdown();
+        statusWindow.ConfigureExit(ExitHostAsync);
+        statusWindow.ConfigureBrowserControl(() =>
+        {
+            window.Show();
+            window.WindowState = WindowState.Normal;
+            window.Activate();
+        });
         // True unless the main window starts minimized and is not already visible. With a
         // minimized start, the status window is never shown here.
         bool InitialOperationalWindowVisible()
         {
-            WindowState state = options.StartMinimized ? WindowState.Minimized : window.WindowState;
+            WindowState state = startMinimized ? WindowState.Minimized : window.WindowState;
             return state != WindowState.Minimized || window.IsVisible;
         }
         if (InitialOperationalWindowVisible()) statusWindow.Show();
-        if (options.StartMinimized) window.WindowState = WindowState.Minimized; else window.Show();
+        if (startMinimized) window.WindowState = WindowState.Minimized; else window.Show();
     }
 
     private void ReportStartupFailure(string message, string title)

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using LiteDB;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.Data;
 

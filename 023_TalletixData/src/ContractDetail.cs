@@ -1,30 +1,9 @@
 using System;
 using System.Collections.Generic;
+using Talletix.Semantics.Pipelines;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Data;
-
-/// <summary>
-/// Record equality compares Diagnostics by reference, so two summaries holding equal but separate
-/// lists are not equal.
-/// </summary>
-public sealed record PipelineValidationGateSummary(
-    string Id,
-    string PipelineId,
-    string StageId,
-    string Label,
-    string Description,
-    string WorkflowName,
-    string PipelineStatus,
-    PipelineValidationGateSchemaSummary Schema,
-    PipelineValidationGateRuleSummary Rules,
-    ExtractorContractEndpointSummary InputEndpoint,
-    ExtractorContractEndpointSummary OutputEndpoint,
-    bool ContractBacked,
-    bool PipelineReady,
-    string ValidationState,
-    int ErrorCount,
-    int WarningCount,
-    IReadOnlyList<PipelineValidationGateDiagnostic> Diagnostics);
 
 /// <summary>
 /// GateCount and PipelineReadyCount are stored as given; the record does not derive or check them

@@ -1,17 +1,7 @@
 using System.Text.Json;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Data;
-
-/// <summary>
-/// Blocker stops a run or execution before it starts; Error marks a failed part of it.
-/// </summary>
-public enum ExtractorCertificationDiagnosticSeverity
-{
-    Info = 0,
-    Warning,
-    Error,
-    Blocker
-}
 
 /// <summary>
 /// One certification finding; the optional fields locate it (extractor, run, stored record,
@@ -51,15 +41,3 @@ public sealed record ExtractorCertificationRunLimits(
     int MaxApiConcurrency,
     int MaxBrowserConcurrency);
 
-/// <summary>
-/// One side (input or output) of an extractor's or stage's data contract.
-/// </summary>
-public sealed record ExtractorContractEndpointSummary(
-    string? ExtractorId,
-    string Role,
-    string? SchemaPath,
-    string? Type,
-    string? ItemType,
-    string? CollectionType,
-    IReadOnlyList<string> Aliases,
-    bool SchemaValid);

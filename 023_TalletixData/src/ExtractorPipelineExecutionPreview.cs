@@ -1,3 +1,5 @@
+using Talletix.Semantics.Pipelines;
+
 namespace Talletix.Data;
 
 /// <summary>

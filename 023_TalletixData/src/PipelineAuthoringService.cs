@@ -1,4 +1,5 @@
 using Talletix.Actions;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.Data;
 

@@ -99,20 +99,6 @@ public static class PipelineExecutionWorkflowRunStrategies
     public const string Existing = "existing";
 }
 
-public enum PipelineDiagnosticSeverity
-{
-    Info,
-    Warning,
-    Error
-}
-
-public enum PipelineValidationGateDiagnosticSeverity
-{
-    Info,
-    Warning,
-    Error
-}
-
 /// <summary>
 /// No Info level here, so Warning is zero, unlike the other severity enums.
 /// </summary>

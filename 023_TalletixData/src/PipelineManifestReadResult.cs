@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.Data;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.Data;
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.Data;
 

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using Talletix.Data;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Services;
 

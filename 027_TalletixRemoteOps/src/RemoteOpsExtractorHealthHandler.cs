@@ -27,7 +27,7 @@ public sealed class RemoteOpsExtractorHealthHandler
         // Load runs before skip and take are read, so a bad staleAfterDays is only reported after
         // the workspace read.
         var load = Load(parameters);
-        var skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minimum: 0, maximum: MaxSkip);
+        var skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minValue: 0, maxValue: MaxSkip);
         var take = RemoteOpsParameterReader.GetTakeParam(parameters, DefaultPageSize, MaxPageSize);
         var includeDiagnostics = RemoteOpsParameterReader.GetBoolParam(parameters, "includeDiagnostics", false);
         // Filters run over the whole loaded set, and sorting by id comes before paging. This keeps
@@ -43,17 +43,15 @@ public sealed class RemoteOpsExtractorHealthHandler
             {
                 // A with-copy is used so the loaded item keeps its input summary, samples and
                 // evidence. Only the page entry loses them.
-                var summary = item with
+                // Diagnostics are cleared unless they were asked for, which keeps inventory pages
+                // small by default. The copy's other fields stay shared with the loaded item.
+                return item with
                 {
                     InputSummary = null,
                     ItemSamples = [],
-                    EvidenceSummary = null
+                    EvidenceSummary = null,
+                    Diagnostics = includeDiagnostics ? item.Diagnostics : Array.Empty<ExtractorCertificationDiagnostic>()
                 };
-                // Clears the list set by the with-copy unless diagnostics were asked for, which
-                // keeps inventory pages small by default. The copy's other fields stay shared with
-                // the loaded item.
-                summary.Diagnostics = includeDiagnostics ? item.Diagnostics : Array.Empty<ExtractorCertificationDiagnostic>();
-                return summary;
             })
             .ToArray();
 
@@ -113,7 +111,7 @@ public sealed class RemoteOpsExtractorHealthHandler
             "skip", "take", "extractorId", "runId", "sourceKind", "origin", "pipelineRunId", "pipelineId", "search",
             "includeDiagnostics", "staleAfterDays");
 
-        var skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minimum: 0, maximum: MaxSkip);
+        var skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minValue: 0, maxValue: MaxSkip);
         var take = RemoteOpsParameterReader.GetTakeParam(parameters, DefaultPageSize, MaxPageSize);
         // Filtering and paging for run history are left to the service. The echoed Skip and Take
         // come from its result, not from the request.
@@ -149,7 +147,7 @@ public sealed class RemoteOpsExtractorHealthHandler
             "skip", "take", "recordKind", "extractorId", "runId", "status", "healthState", "sourceKind", "origin",
             "pipelineRunId", "pipelineId", "eligibleForExtractorLatest", "search", "includeDiagnostics", "staleAfterDays");
 
-        var skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minimum: 0, maximum: MaxSkip);
+        var skip = RemoteOpsParameterReader.GetIntParam(parameters, "skip", 0, minValue: 0, maxValue: MaxSkip);
         var take = RemoteOpsParameterReader.GetTakeParam(parameters, DefaultPageSize, MaxPageSize);
         var history = _health.QueryResults(new ExtractorCertificationResultHistoryQuery(
             skip,
@@ -237,7 +235,7 @@ public sealed class RemoteOpsExtractorHealthHandler
     /// </summary>
     private static ExtractorCertificationHealthReadOptions GetReadOptions(JsonElement? parameters)
     {
-        var staleAfterDays = RemoteOpsParameterReader.GetNullableIntParam(parameters, "staleAfterDays", minimum: 1, maximum: 3650);
+        var staleAfterDays = RemoteOpsParameterReader.GetNullableIntParam(parameters, "staleAfterDays", minValue: 1, maxValue: 3650);
         return new ExtractorCertificationHealthReadOptions(
             TimeSpan.FromDays(staleAfterDays ?? (int)ExtractorCertificationHealthReadOptions.Default.StaleAfter.TotalDays),
             5000,

@@ -4,6 +4,7 @@ using Talletix.Scripting.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.RemoteOps
 {
