@@ -1,3 +1,7 @@
+using Talletix.Semantics.Pipelines;
+using Talletix.Semantics.Extractors;
+using Talletix.Semantics.Destinations;
+
 namespace Talletix.Services;
 
 using Talletix.Data;

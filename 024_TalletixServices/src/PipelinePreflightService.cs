@@ -1,4 +1,7 @@
 using Talletix.Data;
+using Talletix.Semantics.Pipelines;
+using Talletix.Semantics.Extractors;
+using Talletix.Semantics.Destinations;
 
 namespace Talletix.Services;
 

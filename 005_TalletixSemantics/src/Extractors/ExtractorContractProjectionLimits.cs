@@ -23,7 +23,8 @@ public enum ExtractorCertificationDiagnosticSeverity
 {
     Info = 0,
     Warning,
-    Error
+    Error,
+    Blocker
 }
 
 /// <summary>Certification runtime design states retained in immutable certification evidence.</summary>

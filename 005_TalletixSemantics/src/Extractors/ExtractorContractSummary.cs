@@ -6,9 +6,16 @@ namespace Talletix.Semantics.Extractors;
 /// </summary>
 public sealed record ExtractorContractSummary(
     string Id,
+    string Label,
+    string? Description,
+    string? WorkflowName,
+    string? WorkerQueueName,
+    string? Maturity,
+    bool Certifiable,
     ExtractorContractEndpointSummary? InputEndpoint,
     ExtractorContractEndpointSummary? OutputEndpoint,
-    bool PipelineReady);
+    bool PipelineReady,
+    int ErrorCount);
 
 /// <summary>
 /// One side (input or output) of an extractor's or stage's data contract.
