@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Talletix.Data;
+using ExtractorCertificationDiagnosticSeverity = Talletix.Semantics.Extractors.ExtractorCertificationDiagnosticSeverity;
 
 namespace Talletix.RemoteOps;
 
