@@ -129,9 +129,18 @@ internal sealed class WindowsDiscoveryWorkerService : IDisposable
         long spoolMaximumBytes = 1024L * 1024 * 1024, long auditMaximumBytes = 1024L * 1024 * 1024,
         long rejectedMaximumBytes = 1024L * 1024 * 1024, long cacheMaximumBytes = 256L * 1024 * 1024,
         long completedMaximumBytes = 1024L * 1024 * 1024)
+        : this(new WindowsDiscoveryRecoveryStorage(root, tenantId, nodeId), client, tenantId, nodeId, trustFile, tabs, browser, limits,
+            spoolMaximumBytes, auditMaximumBytes, rejectedMaximumBytes, cacheMaximumBytes, completedMaximumBytes)
     {
-        _storage = new WindowsDiscoveryRecoveryStorage(root, tenantId,
-            nodeId);
+    }
+
+    /// <summary>Takes over custody opened by the caller, which this worker disposes.</summary>
+    internal WindowsDiscoveryWorkerService(WindowsDiscoveryRecoveryStorage storage, IEnterpriseNodeControlPlaneClient client,
+        string tenantId, string nodeId, string trustFile, IBrowserTabManager tabs, Talletix.Scripting.IBrowserAutomationService browser,
+        NodeEnterpriseDiscoveryRuntime limits, long spoolMaximumBytes, long auditMaximumBytes, long rejectedMaximumBytes,
+        long cacheMaximumBytes, long completedMaximumBytes)
+    {
+        _storage = storage;
         // If the lifecycle constructor throws, this object is never returned and Dispose never
         // runs, so the storage is released here.
         try

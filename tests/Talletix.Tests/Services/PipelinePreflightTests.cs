@@ -1,0 +1,60 @@
+using System.IO;
+using Microsoft.Extensions.DependencyInjection;
+using Talletix.Data;
+using Talletix.Scripting;
+using Talletix.Services;
+using Xunit;
+
+namespace Talletix.Tests.Services;
+
+using Workspace = Talletix.Data.Workspace;
+
+/// <summary>
+/// Preflight of a pipeline read from the workspace's pipelines.json. The stages here need no
+/// extractor, destination, gate or mapper lookups, so those services are not given.
+/// </summary>
+[Collection("WorkspaceStores")]
+public sealed class PipelinePreflightTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "talletix-preflight-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void PreflightReadsTheManifestAndReportsUnknownEdgesAndMissingPipelines()
+    {
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(Path.Combine(_dir, "pipelines.json"), """
+            {"version":1,"pipelines":[{"id":"orders","label":"Orders","workflow":"shop","stages":[
+              {"id":"read","kind":"source","output":{"type":"order"}},
+              {"id":"push","kind":"queue","queueName":"orders"}]}]}
+            """);
+        var log = ConsoleLogger.CreateLazy(new TaskLogRepository(new SqliteDatabase(Path.Combine(_dir, "h.sqlite"))), new ServiceCollection().BuildServiceProvider());
+        var fileSystem = new PhysicalFileSystem();
+        var strategies = new StrategyRegistry();
+        var bus = new OperationalEventBus();
+        using var workspaces = new WorkspaceServiceManager(new WorkspaceToolRegistry(log, fileSystem), new WorkspaceServiceFactory(strategies, bus), strategies, log, bus);
+        workspaces.OnWorkspaceChanged(new Workspace(_dir, fileSystem));
+        var preflight = new PipelinePreflightService(workspaces, new PipelineManifestRepository(fileSystem), null!, null!, null!, null!);
+
+        var read = preflight.ReadCurrentWorkspace();
+        Assert.True(read.ManifestExists);
+        var pipeline = Assert.Single(read.Pipelines);
+        Assert.Equal(["read", "push"], pipeline.Stages.Select(s => s.Id));
+        Assert.Equal("orders", pipeline.Stages[1].QueueName);
+
+        var report = preflight.Preflight("ORDERS");
+        Assert.True(report.Found);
+        var edge = Assert.Single(report.Edges);
+        Assert.False(edge.Compatible);
+        Assert.False(report.PreflightReady);
+
+        var missing = preflight.Preflight("nope");
+        Assert.False(missing.Found);
+        Assert.True(missing.Diagnostics.HasErrors);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+    }
+}
