@@ -73,7 +73,7 @@ public sealed class DraftTestExecutor(INodeEnterpriseApiLeaseRuntimeFactory apiR
                 MaxBrowserConcurrency: 1, MaxPages: previewOnly ? 50 : 1, MaxSections: previewOnly ? 50 : 1,
                 RequireTraversalComplete: previewOnly, Input: request.Input, PlanHash: plan.PlanHash));
             runId = start.RunId;
-            await certification.WaitForCompletionAsync(runId, itemLimit: 0, subjectLimit: 1, cancellation.Token).ConfigureAwait(false);
+            await certification.WaitForCompletionAsync(runId, initialDelayMilliseconds: 0, pollMilliseconds: 1, cancellation.Token).ConfigureAwait(false);
             var execution = certification.GetExecutionResult(runId, request.ExtractorId);
             if (execution is null) return Failed("draft-test-result-missing", "The runtime did not return a result for this source.");
             var evidence = EnterpriseExtractorCertificationEvidenceProjector.Project(execution.EvidenceSummary);

@@ -220,7 +220,8 @@ public sealed class NodeEnterpriseExactClosureMaterializationService(NodeRuntime
         string normalizedRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         while (directory is not null)
         {
-            if (directory.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            // A folder that does not exist yet (the activation before its move) cannot be a link.
+            if (directory.Exists && directory.Attributes.HasFlag(FileAttributes.ReparsePoint))
             {
                 throw new InvalidDataException("A materialization directory is a reparse point.");
             }

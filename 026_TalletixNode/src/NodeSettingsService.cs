@@ -282,8 +282,8 @@ public sealed class NodeSettingsService
 
         var endpoint = FormatEndpoint(address, port);
         return IsPortFree(address, port)
-            ? new NodeRemoteOpsPortCheckResult(true, $"Port {endpoint} is available.")
-            : new NodeRemoteOpsPortCheckResult(false, $"Port {endpoint} is already in use or cannot be bound.");
+            ? new NodeRemoteOpsPortCheckResult(true, $"{endpoint} is available.")
+            : new NodeRemoteOpsPortCheckResult(false, $"{endpoint} is already in use or cannot be bound.");
     }
 
     /// <summary>
