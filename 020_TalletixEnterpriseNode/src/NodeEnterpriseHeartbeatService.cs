@@ -25,7 +25,7 @@ public sealed record NodeEnterpriseHeartbeatSnapshot(
 public sealed class NodeEnterpriseHeartbeatService : IAsyncDisposable
 {
     /// <summary>The node protocol this host speaks.</summary>
-    public const int ProtocolVersion = 1;
+    public const int ProtocolVersion = 3;
     private readonly EnterpriseNodeLaunchOptions _options;
     private readonly NodeSettingsService _settings;
     private readonly NodeEnterpriseCredentialProvider _credentials;
@@ -119,7 +119,7 @@ public sealed class NodeEnterpriseHeartbeatService : IAsyncDisposable
         {
             var record = await client.RecordHeartbeatAsync(new EnterpriseNodeHeartbeat(
                 _options.EnterpriseTenantId, nodeId, "talletix-enterprise-node/" + typeof(NodeEnterpriseHeartbeatService).Assembly.GetName().Version,
-                "enterprise-node", executes ? [family] : [], _options.EnterpriseCapabilities, _options.EnterpriseApiSlots, _options.EnterpriseBrowserSlots,
+                "node", executes ? [family] : [], _options.EnterpriseCapabilities, _options.EnterpriseApiSlots, _options.EnterpriseBrowserSlots,
                 DateTimeOffset.UtcNow, ProtocolVersion, family + "-leases", _executionControl.GetSnapshot().Accepting, true), cancellationToken).ConfigureAwait(false);
             lock (_sync)
             {
