@@ -42,7 +42,7 @@ namespace Talletix.Enterprise.Node
                 // Every early return after TryAdd must release the slot, otherwise the root would
                 // stay busy with no session to close it.
                 if(workspaceServices.Operations is null)return Task.FromResult(RejectAndClose(normalizedRoot,workspaceServices,browserTabs,certification));
-                ExtractorDescriptorManifestRepository manifests=new(_fileSystem); ExtractorDescriptorService descriptors=new(workspaceServices,manifests); ExtractorContractService contracts=new(workspaceServices,descriptors,_fileSystem); ExtractorCertificationHealthService health=new(workspaceServices,descriptors); ScriptTaskManager taskManager=new(new ScriptRuntimeEngineFactory(_engineRegistry.Create),language:_engineRegistry.DetectLanguage);
+                ExtractorDescriptorManifestRepository manifests=new(_fileSystem); ExtractorDescriptorService descriptors=new(workspaceServices,manifests); ExtractorContractService contracts=new(workspaceServices,descriptors); ExtractorCertificationHealthService health=new(workspaceServices,descriptors); ScriptTaskManager taskManager=new(new ScriptRuntimeEngineFactory(_engineRegistry.Create),language:_engineRegistry.DetectLanguage);
                 // The browser tab scope holds the target-domain navigation policy. Automation,
                 // script contexts and certification all share this one scope.
                 browserTabs=new NodeEnterpriseBrowserTabScope(_tabManager,new NodeEnterpriseTargetDomainNavigationPolicy(targetDomain));

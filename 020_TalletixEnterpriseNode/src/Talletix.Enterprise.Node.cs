@@ -128,7 +128,7 @@ internal sealed class NodeEnterpriseApiLeaseRuntimeFactory : INodeEnterpriseApiL
 
             ExtractorDescriptorManifestRepository manifests = new(_fileSystem);
             ExtractorDescriptorService descriptors = new(workspaceServices, manifests);
-            ExtractorContractService contracts = new(workspaceServices, descriptors, _fileSystem);
+            ExtractorContractService contracts = new(workspaceServices, descriptors);
             ExtractorCertificationHealthService health = new(workspaceServices, descriptors);
             NodeEnterpriseApiScriptContextFactory scriptContexts = new(workspaceServices, descriptors, health, _robots);
             // The engine registry is passed as delegates for creating engines and detecting a
