@@ -1,4 +1,5 @@
 using Talletix.Data;
+using Talletix.Semantics.Destinations;
 
 namespace Talletix.RemoteOps;
 

@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Talletix.Data;
 using Talletix.Services;
+using Talletix.Semantics.Destinations;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.RemoteOps;
 

@@ -1,4 +1,5 @@
 using Talletix.Data;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.RemoteOps;
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Talletix.Data;
 using Talletix.Services;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.RemoteOps;
 

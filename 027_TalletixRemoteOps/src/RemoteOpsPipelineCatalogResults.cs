@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Talletix.Data;
+using Talletix.Semantics.Pipelines;
 
 namespace Talletix.RemoteOps;
 

@@ -97,7 +97,7 @@ public sealed class RemoteOpsPipelineHandler(
             result.GeneratedDiagnostics.Where(item => pageExtractorIds.Contains(item.ExtractorId)).Take(take).ToArray());
     }
 
-    private static RemoteOpsPipelineInventoryItem CreateInventoryItem(Talletix.Data.PipelineRecord item)
+    private static RemoteOpsPipelineInventoryItem CreateInventoryItem(Talletix.Semantics.Pipelines.PipelineRecord item)
         => new(
             item.Id,
             item.Label,
@@ -164,7 +164,7 @@ public sealed class RemoteOpsPipelineHandler(
             result.GeneratedDiagnostics);
     }
 
-    public Talletix.Data.PipelinePreflightReport PreflightPipeline(System.Text.Json.JsonElement? parameters)
+    public Talletix.Semantics.Pipelines.PipelinePreflightReport PreflightPipeline(System.Text.Json.JsonElement? parameters)
     {
         RemoteOpsParameterReader.RejectUnknownParams(parameters, "id", "pipelineId");
         EnsureWorkspace();
@@ -668,8 +668,8 @@ public sealed class RemoteOpsPipelineHandler(
             limitations);
     }
 
-    private Talletix.Data.PipelineRecord[] ApplyPreflightFilters(
-        Talletix.Data.PipelineRecord[] pipelines,
+    private Talletix.Semantics.Pipelines.PipelineRecord[] ApplyPreflightFilters(
+        Talletix.Semantics.Pipelines.PipelineRecord[] pipelines,
         System.Text.Json.JsonElement? parameters)
     {
         // The ?? operator only falls back on null. An explicit false for preflightReady therefore
@@ -716,8 +716,8 @@ public sealed class RemoteOpsPipelineHandler(
         throw new RemoteOpsRpcException(-32004, "Workspace is not open.", new { workspaceOpen = false });
     }
 
-    private static IEnumerable<Talletix.Data.PipelineRecord> ApplyFilters(
-        IEnumerable<Talletix.Data.PipelineRecord> source,
+    private static IEnumerable<Talletix.Semantics.Pipelines.PipelineRecord> ApplyFilters(
+        IEnumerable<Talletix.Semantics.Pipelines.PipelineRecord> source,
         System.Text.Json.JsonElement? parameters)
     {
         var id = RemoteOpsParameterReader.GetStringParam(parameters, "id") ?? RemoteOpsParameterReader.GetStringParam(parameters, "pipelineId");
@@ -777,7 +777,7 @@ public sealed class RemoteOpsPipelineHandler(
         }
     }
 
-    private static bool MatchesSearch(Talletix.Data.PipelineRecord item, string? search)
+    private static bool MatchesSearch(Talletix.Semantics.Pipelines.PipelineRecord item, string? search)
     {
         if (string.IsNullOrWhiteSpace(search))
         {
@@ -878,7 +878,7 @@ public sealed class RemoteOpsPipelineHandler(
             GetNullableInt(bounds, "stopAfterFailures"));
     }
 
-    private static Talletix.Data.PipelineDefinition? ReadPipelineDefinition(System.Text.Json.JsonElement? parameters)
+    private static Talletix.Semantics.Pipelines.PipelineDefinition? ReadPipelineDefinition(System.Text.Json.JsonElement? parameters)
     {
         var root = RemoteOpsParameterReader.GetParamsObject(parameters);
         if (root is null || !root.Value.TryGetProperty("pipeline", out var pipeline) || pipeline.ValueKind is System.Text.Json.JsonValueKind.Null or System.Text.Json.JsonValueKind.Undefined)
@@ -895,7 +895,7 @@ public sealed class RemoteOpsPipelineHandler(
         {
             // Deserialisation uses default options, not the Web options, so property-name matching
             // follows the serializer defaults.
-            return System.Text.Json.JsonSerializer.Deserialize<Talletix.Data.PipelineDefinition>(pipeline);
+            return System.Text.Json.JsonSerializer.Deserialize<Talletix.Semantics.Pipelines.PipelineDefinition>(pipeline);
         }
         catch (System.Text.Json.JsonException ex)
         {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Talletix.Data;
+using Talletix.Semantics.Pipelines;
 using Talletix.Services;
 
 namespace Talletix.RemoteOps;
@@ -201,8 +202,7 @@ public sealed class RemoteOpsValidationGateHandler
                 RemoteOpsParameterReader.GetStringParam(parameters, "gateId"),
                 RemoteOpsParameterReader.GetStringParam(parameters, "pipelineId"),
                 RemoteOpsParameterReader.GetStringParam(parameters, "stageId"),
-                samplePayload,
-                maxDiagnostics),
+                samplePayload),
             new PipelineValidationSampleCheckOptions(65_536, maxDiagnostics));
     }
 
