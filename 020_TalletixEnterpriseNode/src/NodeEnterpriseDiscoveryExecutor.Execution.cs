@@ -112,12 +112,17 @@ internal sealed partial class NodeEnterpriseDiscoveryExecutor
             log: () => {}
           };
         })();
-        globalThis.__discoveryBegin = () => __discoveryHost.begin();
-        globalThis.__discoveryRecord = json => __discoveryHost.record(json);
-        globalThis.__discoveryHeader = json => __discoveryHost.header(json);
-        globalThis.__discoveryStop = () => __discoveryHost.stopped();
-        globalThis.__discoverySettleStop = () => __discoveryHost.settleStop();
-        globalThis.__discoveryAbort = () => __discoveryHost.abort();
+        (() => {
+          // The output host is reachable only through these hooks, which the invocation module takes and deletes.
+          const d = __discoveryHost;
+          delete globalThis.__discoveryHost;
+          globalThis.__discoveryBegin = () => d.begin();
+          globalThis.__discoveryRecord = json => d.record(json);
+          globalThis.__discoveryHeader = json => d.header(json);
+          globalThis.__discoveryStop = () => d.stopped();
+          globalThis.__discoverySettleStop = () => d.settleStop();
+          globalThis.__discoveryAbort = () => d.abort();
+        })();
         """;
 
     /// <summary>The browser calls an extractor may make, each through the invocation's owned tabs and guard.</summary>

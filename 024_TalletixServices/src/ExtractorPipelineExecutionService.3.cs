@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Talletix.Data;
-using Talletix.Runtime;
 using Talletix.Scripting;
 
 namespace Talletix.Services;

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Linq;
 using Talletix.Data;
-using Talletix.Scripting.PipelineExecution;
 
 namespace Talletix.Services;
 

@@ -2,16 +2,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Talletix.Data;
-using Talletix.Runtime;
-using JsonSchema.Net;
-using StratQueue.Core;
-using StratQueue.Core.Blueprints;
-using StratQueue.Core.Caching;
-using StratQueue.Core.CircuitBreaking;
-using StratQueue.Core.Destinations;
-using StratQueue.Core.Jobs;
-using StratQueue.Core.Observability;
-using StratQueue.Core.Policies;
+using Talletix.Semantics.Destinations;
 
 namespace Talletix.Services;
 

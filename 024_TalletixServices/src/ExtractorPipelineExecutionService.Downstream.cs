@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Talletix.Data;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Services;
 

@@ -10,8 +10,8 @@ namespace Talletix.Tests.Services;
 using Workspace = Talletix.Data.Workspace;
 
 /// <summary>
-/// Preflight of a pipeline read from the workspace's pipelines.json. The stages here need no
-/// extractor, destination, gate or mapper lookups, so those services are not given.
+/// Preflight of a pipeline read from the workspace's pipelines.json, with the contract, gate and
+/// mapper services the program wires.
 /// </summary>
 [Collection("WorkspaceStores")]
 public sealed class PipelinePreflightTests : IDisposable
@@ -38,7 +38,11 @@ public sealed class PipelinePreflightTests : IDisposable
         var bus = new OperationalEventBus();
         using var workspaces = new WorkspaceServiceManager(new WorkspaceToolRegistry(log, fileSystem), new WorkspaceServiceFactory(strategies, bus), strategies, log, bus);
         workspaces.OnWorkspaceChanged(new Workspace(_dir, fileSystem));
-        var preflight = new PipelinePreflightService(workspaces, new PipelineManifestRepository(fileSystem), null!, null!, null!, null!);
+        var repository = new PipelineManifestRepository(fileSystem);
+        var extractors = new ExtractorContractService(workspaces, new ExtractorDescriptorService(workspaces));
+        var preflight = new PipelinePreflightService(workspaces, repository, extractors,
+            new DestinationContractService(workspaces, new DestinationManifestRepository(fileSystem), extractors),
+            new PipelineValidationGateService(workspaces, repository), new PipelineMapperService(workspaces, repository));
 
         var read = preflight.ReadCurrentWorkspace();
         Assert.True(read.ManifestExists);
