@@ -41,15 +41,18 @@ internal sealed partial class NodeEnterpriseDiscoveryExecutor
             || !schema.ValidateInput(work) || catalog.ImplementationPath is not { } module || catalog.ImplementationExport is not { } export)
             return Result(false, "discovery-contract-invalid", 0, clock);
         var loader = await NodeEnterpriseDiscoveryModuleLoader.CreateAsync(directory, closure, token).ConfigureAwait(false);
-        await using var guard = new NodeEnterpriseDiscoveryInvocationGuard(authority, schema.WorkInputSha256, grant.LeaseId, grant.AttemptNumber,
-            work.TargetDomain, _runtime.MaximumSeconds, _runtime.MaximumTabs, _runtime.MaximumResponseBytes, token);
-        var tabs = new NodeEnterpriseBrowserTabScope(_browserTabs, guard, guard);
-        var browser = new NodeEnterpriseBrowserAutomationService(_browser, tabs, guard);
+        // The engine is declared first so it is disposed last, after the guard that may interrupt it.
         using var engine = new V8ScriptEngine(new V8RuntimeConstraints
         {
             MaxOldSpaceSize = _runtime.MaximumHeapMiB,
             MaxArrayBufferAllocation = (ulong)_runtime.MaximumArrayBufferMiB * 1024 * 1024
         }, V8ScriptEngineFlags.EnableTaskPromiseConversion);
+        await using var guard = new NodeEnterpriseDiscoveryInvocationGuard(authority, schema.WorkInputSha256, grant.LeaseId, grant.AttemptNumber,
+            work.TargetDomain, _runtime.MaximumSeconds, _runtime.MaximumTabs, _runtime.MaximumResponseBytes, token);
+        var tabs = new NodeEnterpriseBrowserTabScope(_browserTabs, guard, guard);
+        var browser = new NodeEnterpriseBrowserAutomationService(_browser, tabs, guard);
+        // The host objects are nested in this internal type, so script access is granted from here.
+        engine.AccessContext = typeof(NodeEnterpriseDiscoveryExecutor);
         engine.DocumentSettings.Loader = loader;
         engine.DocumentSettings.AccessFlags = DocumentAccessFlags.None;
         guard.SetInterrupt(engine.Interrupt);
@@ -61,7 +64,7 @@ internal sealed partial class NodeEnterpriseDiscoveryExecutor
         try
         {
             engine.Evaluate(loader.EntryDocument, Invocation(module, export, work) + "\nglobalThis.__discoveryMain = main;");
-            var main = (ScriptObject)engine.Script.__discoveryMain;
+            var main = (ScriptObject)engine.Evaluate("globalThis.__discoveryMain");
             engine.Execute("delete globalThis.__discoveryMain;");
             if (main.InvokeAsFunction() is Task running) await running.WaitAsync(guard.Token).ConfigureAwait(false);
             var transition = await output.SealAsync(guard.SourceObserved, token).ConfigureAwait(false);
