@@ -30,7 +30,8 @@ public sealed class DraftTestRunnerTests
             var options = DraftTestRunnerOptions.Read(config);
             var database = new AuditSqliteDatabase(Path.Combine(options.DataDirectory, "mcp-audit.sqlite"));
             var audit = new McpAuditRepository(database);
-            // TODO(runner): the executor from the Node registration once DraftTestExecutor compiles.
+            // No route tested here reaches the executor; the run job needs DraftTestExecutor from the
+            // Node registration, which is not yet in the build.
             var app = await DraftTestHttpHost.StartAsync(options, null!, audit);
             var client = new HttpClient { BaseAddress = new Uri(app.Urls.First().TrimEnd('/') + "/") };
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
