@@ -47,36 +47,13 @@ internal static class IntegrationServers
 
     /// <summary>
     /// The full desktop integrations, with the capability provider forwarded to the registry as the
-    /// runtime registration does. This repeats TalletixFullScriptIntegrationRegistration line for
-    /// line while that file is still out of the build (it names Talletix.Services.LlmProviderHolder);
-    /// once it compiles, call AddTalletixFullScriptIntegrations here instead.
+    /// runtime registration does.
     /// </summary>
     public static ServiceProvider DesktopServices(Action<IServiceCollection>? configure = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton<IScriptIntegrationCapabilityProvider>(sp => sp.GetRequiredService<ScriptIntegrationRegistry>());
-        services.AddSingleton<IScriptIntegrationAvailabilityPolicy, DefaultScriptIntegrationAvailabilityPolicy>();
-        services.AddSingleton(sp => new ScriptIntegrationRegistry(
-            new[]
-            {
-                ScriptIntegrationDescriptor.Create("html", "g.html", "HTML", typeof(IHtmlConversionService), typeof(ReverseMarkdownHtmlConversionService)),
-                ScriptIntegrationDescriptor.Create("mongodb", "g.mongodb", "MongoDB", typeof(IMongodbScriptService), typeof(MongodbScriptService)),
-                ScriptIntegrationDescriptor.Create("postgres", "g.postgres", "PostgreSQL", typeof(IPostgresScriptService), typeof(PostgresScriptService)),
-                ScriptIntegrationDescriptor.Create("elasticsearch", "g.elasticsearch", "Elasticsearch", typeof(IElasticsearchScriptService), typeof(ElasticsearchScriptService)),
-                ScriptIntegrationDescriptor.Create("s3", "g.s3", "S3", typeof(IS3ScriptService), typeof(S3ScriptService)),
-                ScriptIntegrationDescriptor.Create("llm", "g.llm", "LLM", typeof(ILlmProvider), typeof(OllamaClientWrapper)),
-            },
-            sp.GetRequiredService<IScriptIntegrationAvailabilityPolicy>()));
-        services.AddSingleton<ReverseMarkdownHtmlConversionService>();
-        services.AddSingleton<IHtmlConversionService>(sp => new PolicyAwareHtmlConversionService(sp.GetRequiredService<ReverseMarkdownHtmlConversionService>(), sp.GetRequiredService<IScriptIntegrationCapabilityProvider>()));
-        services.AddSingleton<MongodbScriptService>();
-        services.AddSingleton<IMongodbScriptService>(sp => new PolicyAwareMongodbScriptService(sp.GetRequiredService<MongodbScriptService>(), sp.GetRequiredService<IScriptIntegrationCapabilityProvider>()));
-        services.AddSingleton<PostgresScriptService>();
-        services.AddSingleton<IPostgresScriptService>(sp => new PolicyAwarePostgresScriptService(sp.GetRequiredService<PostgresScriptService>(), sp.GetRequiredService<IScriptIntegrationCapabilityProvider>()));
-        services.AddSingleton<ElasticsearchScriptService>();
-        services.AddSingleton<IElasticsearchScriptService>(sp => new PolicyAwareElasticsearchScriptService(sp.GetRequiredService<ElasticsearchScriptService>(), sp.GetRequiredService<IScriptIntegrationCapabilityProvider>()));
-        services.AddSingleton<S3ScriptService>();
-        services.AddSingleton<IS3ScriptService>(sp => new PolicyAwareS3ScriptService(sp.GetRequiredService<S3ScriptService>(), sp.GetRequiredService<IScriptIntegrationCapabilityProvider>()));
+        services.AddTalletixFullScriptIntegrations();
         configure?.Invoke(services);
         return services.BuildServiceProvider();
     }
