@@ -181,7 +181,7 @@ internal sealed partial class NodeEnterpriseDiscoveryExecutor
                     else tabs.SetViewportByDimensions(S(0) ?? tabs.ResolveOwnedTabId(null), I(1, 0), I(2, 0));
                 }),
                 "viewport.getViewport" => tabs.GetViewport(S(0)),
-                "viewport.getViewportPresets" => BrowserTabManager.GetViewportPresets(),
+                "viewport.getViewportPresets" => new Talletix.Services.ViewportRuntimeService().GetPresetNames(),
                 _ => throw Invalid()
             };
             return JsonSerializer.Serialize(value, JsonSerializerOptions.Web);

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Talletix.Data;
-using Talletix.HostedApi;
 using Talletix.RemoteOps;
 using Talletix.Services;
 
@@ -146,13 +145,10 @@ public sealed class NodeSettingsService
             errors.Add("Remote Ops port must be between 1 and 65535.");
         }
 
-        if (!TryResolveBindAddress(request.RemoteOpsBindAddress, out var address))
+        // Whether the address is loopback or private is the hosted API's own check when it starts.
+        if (!TryResolveBindAddress(request.RemoteOpsBindAddress, out _))
         {
             errors.Add("Remote Ops bind address must be an IP address or localhost.");
-        }
-        else if (!HostedApiServerService.IsAllowedBindAddress(address))
-        {
-            errors.Add("Remote Ops bind address must be loopback or a private/VPN address.");
         }
 
         var observerUrl = request.ObserverUrl?.Trim() ?? string.Empty;
