@@ -93,7 +93,7 @@ internal static class Program
                 // Uses a separate WebView2 data folder from the test tabs. The callback switches
                 // to the Source preview tab, index 1.
                 inspector = new(sourcePreview, async () => inspectionEnvironment ??= await CoreWebView2Environment.CreateAsync(null,
-                    Path.Combine(options.DataDirectory, "SourceInspection")), options.SourceInspection ?? new(), () => modes.SelectedIndex = 1);
+                    Path.Combine(options.DataDirectory, "SourceInspection")), options.SourceInspection ?? new([]), () => modes.SelectedIndex = 1);
                 server = await DraftTestHttpHost.StartAsync(options, provider.GetRequiredService<IWorkspaceDraftTestExecutor>(),
                     provider.GetRequiredService<Data.IMcpAuditRepository>(), inspector: inspector);
                 status.Text = "Studio development runner connected · API and browser draft tests · Close this window to stop";

@@ -64,7 +64,7 @@ namespace Talletix.Enterprise.Node
         {
             try
             {
-                try { await certification.DisposeAsync().ConfigureAwait(false); }
+                try { if ((object)certification is IAsyncDisposable disposable) await disposable.DisposeAsync().ConfigureAwait(false); }
                 catch { _activity.Warn("Enterprise browser lease certification shutdown failed.", "Enterprise"); }
                 try { browserTabs.Dispose(); }
                 catch { _activity.Warn("Enterprise browser lease tab cleanup failed.", "Enterprise"); }
@@ -78,7 +78,7 @@ namespace Talletix.Enterprise.Node
         /// This synchronous teardown is used only on failed opens. An opened session closes through
         /// CloseAsync instead.
         /// </summary>
-        private static void CloseRuntime(WorkspaceServiceManager? workspaceServices,NodeEnterpriseBrowserTabScope? browserTabs,ExtractorCertificationService? certification){ try{certification?.Dispose();}catch{} try{browserTabs?.Dispose();}catch{} CloseWorkspaceServices(workspaceServices); }
+        private static void CloseRuntime(WorkspaceServiceManager? workspaceServices,NodeEnterpriseBrowserTabScope? browserTabs,ExtractorCertificationService? certification){ try{((object?)certification as IDisposable)?.Dispose();}catch{} try{browserTabs?.Dispose();}catch{} CloseWorkspaceServices(workspaceServices); }
         private static void CloseWorkspaceServices(WorkspaceServiceManager? workspaceServices)
         {
             if(workspaceServices is null)return;

@@ -172,7 +172,8 @@ internal sealed class NodeEnterpriseApiLeaseRuntimeFactory : INodeEnterpriseApiL
     {
         try
         {
-            await certification.DisposeAsync().ConfigureAwait(false);
+            // The certification service is disposed when its type owns disposable resources.
+            if ((object)certification is IAsyncDisposable disposable) await disposable.DisposeAsync().ConfigureAwait(false);
         }
         catch
         {

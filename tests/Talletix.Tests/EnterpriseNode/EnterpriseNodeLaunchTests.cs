@@ -54,6 +54,23 @@ public sealed class EnterpriseNodeLaunchTests
     }
 
     [Fact]
+    public void Parse_AcceptsTheBrowserDiscoveryProfile_OnlyInItsOwnHost()
+    {
+        string[] discovery = ["--enterprise", "--enterprise-url", "https://control.example.com/", "--enterprise-tenant", "tenant-1",
+            "--enterprise-token-secret", "node-token", "--enterprise-instance", "d1", "--enterprise-run-browser-discovery", "--enterprise-browser-slots", "1",
+            "--enterprise-workspace-revision-trust-file", Trust, "--enterprise-discovery-tabs", "2",
+            "--enterprise-capability", "headed-browser-v1", "--enterprise-capability", "browser-domain-policy-v1", "--enterprise-capability", "discovery-execution-v1"];
+
+        var options = EnterpriseNodeLaunchOptions.Parse(discovery);
+        Assert.Equal((true, 2, 1800), (options.EnterpriseBrowserDiscoveryEnabled, options.Discovery.MaximumTabs, options.Discovery.MaximumSeconds));
+        Assert.Contains("own host process", Assert.Throws<ArgumentException>(() => EnterpriseNodeLaunchOptions.Parse([.. discovery, "--enterprise-run-api-leases"])).Message);
+        Assert.Contains("three discovery/browser capabilities", Assert.Throws<ArgumentException>(() =>
+            EnterpriseNodeLaunchOptions.Parse(discovery[..^2])).Message);
+        Assert.Contains("require --enterprise-run-browser-discovery", Assert.Throws<ArgumentException>(() =>
+            EnterpriseNodeLaunchOptions.Parse(Api("--enterprise-discovery-tabs", "2"))).Message);
+    }
+
+    [Fact]
     public void RemoveEnterpriseArguments_KeepsOnlyTheOtherSwitchesAndTheirValues()
     {
         Assert.Equal(["--minimized", "--workspace", "C:/ws"],
