@@ -8,7 +8,6 @@ using Talletix.Browser;
 using Talletix.Data;
 using Talletix.HostedApi;
 using Talletix.Input;
-using Talletix.WebViewHost;
 
 using Talletix.Panels;
 using Talletix.RemoteOps;

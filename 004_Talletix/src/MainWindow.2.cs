@@ -19,8 +19,6 @@ using System.Net.Http;         // For HttpClient
 using Microsoft.Extensions.DependencyInjection;
 using System.Linq;             // For Select, Where, etc.
 using Talletix.Scripting;         // For script execution
-using Talletix.Scripting.Llm;    // For LLM provider registry (ForceReload)
-using Talletix.Scripting.Ollama.Services; // For OllamaModelService
 using Talletix.Scripting.Html;   // For HtmlScriptPlugin
 using Talletix.Scripting.Postgres;        // For PostgresScriptPlugin
 using Talletix.Scripting.MongoDb;         // For MongoDbScriptPlugin
@@ -433,10 +431,10 @@ public partial class MainWindow
 
                 switch (state.Status)
                 {
-                    case Talletix.Actions.PlaybackStatus.Executing:
+                    case Talletix.Actions.PlaybackStatus.Running:
                         StatusBar.SetMode(Panels.AppMode.Playback, $"Executing step {state.CurrentStepIndex + 1}");
                         break;
-                    case Talletix.Actions.PlaybackStatus.WaitingForUser:
+                    case Talletix.Actions.PlaybackStatus.WaitingUser:
                         StatusBar.SetMode(Panels.AppMode.WaitingUser, "Press Space to continue, S to skip, R to retry");
                         break;
                     case Talletix.Actions.PlaybackStatus.Completed:
@@ -594,7 +592,7 @@ public partial class MainWindow
                     }
                     catch (Exception ex)
                     {
-                        LogToConsole("error", "[Whisper] Model load failed: " + ex.Message);
+                        AppendToConsole("ERROR", "[Whisper] Model load failed: " + ex.Message);
                     }
                 });
             }
@@ -777,17 +775,17 @@ public partial class MainWindow
 
         private void TriggerChip_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            ToggleAnchorable(WorkspaceAnchorable, forceShow: true);
+            ToggleAnchorable(WorkspaceAnchorable, show: true);
         }
 
         private void WorkerChip_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            ToggleAnchorable(WorkersAnchorable, forceShow: true);
+            ToggleAnchorable(WorkersAnchorable, show: true);
         }
 
         private void ViewChip_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            ToggleAnchorable(QueueProcessorAnchorable, forceShow: true);
+            ToggleAnchorable(QueueProcessorAnchorable, show: true);
         }
 
         private void UpdateMcpTooltip()
@@ -978,7 +976,7 @@ public partial class MainWindow
                         TabId = tabInfo.Id,
                         TabName = tabInfo.Name,
                         Timestamp = DateTime.UtcNow,
-                        HttpStatusCode = e.IsSuccess ? 200 : (int?)e.WebErrorStatus,
+                        HttpStatusCode = e.IsSuccess ? 200 : (int)e.WebErrorStatus,
                         NavigationType = Talletix.Data.NavigationType.Reload
                     });
                 }

@@ -163,7 +163,7 @@ namespace Talletix
         }
 
         private void ApprovalPendingBadge_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
-            => ToggleAnchorable(ApprovalCenterAnchorable, bringToFront: true);
+            => ToggleAnchorable(ApprovalCenterAnchorable, show: true);
 
         private void OnNotificationAdded(Models.AppNotification notification)
         {
@@ -305,7 +305,7 @@ namespace Talletix
         {
             var step = new ActionStep
             {
-                Type = ActionStepType.Script,
+                Type = ActionStepType.RunScript,
                 Description = "New script",
                 Script = "-- Enter your script here\n"
             };

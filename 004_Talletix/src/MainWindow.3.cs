@@ -11,7 +11,6 @@ using AvalonDock.Layout;
 using Talletix.Actions;
 using Talletix.Data;
 using Talletix.HostedApi;
-using Talletix.Hints;
 using Talletix.Panels;
 using Talletix.Scripting;
 using Talletix.Scripting.Namespaces;
@@ -438,7 +437,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
         // Apply Whisper microphone setting at startup.
         _whisperService.DefaultDeviceId = _appSettings.Get("WhisperMicDeviceId");
-        ApplyWhisperSettings(reinitializeIfLoaded: true);
+        ApplyWhisperSettings(isStartup: true);
 
         if (HostedApiServerService.ShouldRunHostedApiServer(_launchOptions, _appSettings))
         {

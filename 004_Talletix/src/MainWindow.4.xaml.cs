@@ -16,9 +16,7 @@ using MdXaml;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Actions;
 using Talletix.Data;
-using Talletix.Host;
 using Talletix.Models;
-using Talletix.Modals;
 using Talletix.Panels;
 using Talletix.Scripting;
 using Talletix.Scripting.Contracts;
@@ -423,12 +421,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
 
     private async void MenuBackupWorkspace_Click(object sender, RoutedEventArgs e)
     {
-        await BackupWorkspaceAsync(WorkspaceBackupScope.EntireWorkspace);
+        await BackupWorkspaceAsync(WorkspaceBackupScope.FullWorkspace);
     }
 
     private async void MenuBackupManagedWorkspaceFiles_Click(object sender, RoutedEventArgs e)
     {
-        await BackupWorkspaceAsync(WorkspaceBackupScope.ManagedFilesOnly);
+        await BackupWorkspaceAsync(WorkspaceBackupScope.ManagedFiles);
     }
 
     private async Task BackupWorkspaceAsync(WorkspaceBackupScope scope)
@@ -444,10 +442,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
         var workspaceName = _currentWorkspace.Name;
         var activeWorkflow = _activeWorkflowName;
         var workspaceClosed = false;
-        var title = scope == WorkspaceBackupScope.ManagedFilesOnly
+        var title = scope == WorkspaceBackupScope.ManagedFiles
             ? "Backup Managed Workspace Files"
             : "Backup Workspace";
-        var backupTarget = scope == WorkspaceBackupScope.ManagedFilesOnly
+        var backupTarget = scope == WorkspaceBackupScope.ManagedFiles
             ? "managed workspace files"
             : "workspace";
         string? dialogMessage = null;

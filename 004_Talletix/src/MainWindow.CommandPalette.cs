@@ -324,7 +324,7 @@ public partial class MainWindow
                 Shortcut = "Space",
                 ExecuteAsync = async () => await ExecuteNextStep(),
                 IsEnabled = () => _playbackManager.State.Status == PlaybackStatus.Idle ||
-                                  _playbackManager.State.Status == PlaybackStatus.Complete
+                                  _playbackManager.State.Status == PlaybackStatus.Completed
             },
             new PaletteCommand
             {
@@ -405,9 +405,7 @@ public partial class MainWindow
                     ApplyTtsSettings();
                     ApplyLlmSettings();
                     ApplyMcpSettings();
-                    // modelChanged is false, so this path does not act on a change of Whisper
-                    // model.
-                    ApplyWhisperSettings(modelChanged: false);
+                    ApplyWhisperSettings();
                 }
             },
 

@@ -14,7 +14,6 @@ using Talletix.Models;
 using Talletix.Panels;
 using Talletix.Scripting;
 using Talletix.Services;
-using Talletix.Theming;
 using Talletix.ViewModels;
 using Talletix.HostedApi;
 using Talletix.Scripting.Contracts;

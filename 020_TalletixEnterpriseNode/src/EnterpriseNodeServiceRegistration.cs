@@ -21,9 +21,14 @@ public static class EnterpriseNodeServiceRegistration
         services.AddTalletixNodePrototypeServices(appDataPath, effectiveNodeOptions);
         services.AddTalletixEnterpriseNodeServices(enterpriseLaunchOptions);
         services.AddSingleton<EnterpriseNodeRuntimeLifecycleService>();
-        services.AddSingleton<EnterpriseNodeStatusWindow>();
+        // The status window needs WPF, which only Windows has; elsewhere the host runs without it.
+        if (OperatingSystem.IsWindows()) AddStatusWindow(services);
         return services;
     }
+
+    /// <summary>Never inlined, so the method above compiles where the WPF assemblies cannot load.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void AddStatusWindow(IServiceCollection services) => services.AddSingleton<EnterpriseNodeStatusWindow>();
 
     /// <summary>
     /// Builds a new options object instead of passing the caller's one through. Only the window

@@ -2,7 +2,7 @@ using Talletix.Services;
 
 namespace Talletix.Enterprise.Node;
 
-internal static class NodeEnterpriseCertificationRunWaiting
+public static class NodeEnterpriseCertificationRunWaiting
 {
     /// <summary>
     /// Polls the run's status until it is completed, failed or cancelled. The caller's token bounds

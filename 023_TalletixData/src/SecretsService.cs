@@ -4,7 +4,7 @@ namespace Talletix.Data;
 
 /// <summary>
 /// Named secrets kept encrypted with Windows data protection in the secrets LiteDB file.
-/// Connection entries are secrets of their own Type ("s3", "mongodb", "postgres") holding the
+/// Connection entries are secrets of their own Type ("s3", "mongodb", "postgres", "elasticsearch") holding the
 /// connection as the secret value.
 /// </summary>
 [SupportedOSPlatform("windows")]
@@ -13,6 +13,7 @@ public class SecretsService : ISecretsService, IDisposable
     private const string S3Type = "s3";
     private const string MongoType = "mongodb";
     private const string PostgresType = "postgres";
+    private const string ElasticsearchType = "elasticsearch";
     private readonly SecretsRepository _repository;
 
     public SecretsService(string dbPath)
@@ -59,7 +60,36 @@ public class SecretsService : ISecretsService, IDisposable
 
     public string? GetPostgresConnectionString(string name) => GetTyped(name, PostgresType)?.GetDecryptedValue();
 
+    public void AddElasticsearchConnection(string? name, string? description, string? url, string? apiKey,
+        string? username, string? password, bool skipCertificateValidation) =>
+        Add(name ?? "", description, ElasticsearchType, secret => secret.SetValue(
+            ElasticsearchConfig(url, apiKey, username, password, skipCertificateValidation, null)));
+
+    /// <summary>An empty API key or password keeps the stored one, which the edit dialog never shows.</summary>
+    public void UpdateElasticsearchConnection(string id, string? name, string? description, string? url, string? apiKey,
+        string? username, string? password, bool skipCertificateValidation) =>
+        Update(id, name ?? "", description, secret => secret.SetValue(
+            ElasticsearchConfig(url, apiKey, username, password, skipCertificateValidation, secret.GetDecryptedValue())));
+
     public void Dispose() => _repository.Dispose();
+
+    /// <summary>The connection as the JSON the Elasticsearch dialog reads back: url, apiKey or username/password, skipCertificateValidation.</summary>
+    private static string ElasticsearchConfig(string? url, string? apiKey, string? username, string? password, bool skip, string? previousJson)
+    {
+        var previous = new Dictionary<string, string>();
+        try { if (!string.IsNullOrEmpty(previousJson)) previous = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(previousJson)!.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString() ?? ""); }
+        catch (System.Text.Json.JsonException) { }
+
+        var config = new Dictionary<string, object?> { ["url"] = url ?? "", ["skipCertificateValidation"] = skip };
+        if (apiKey != null)
+            config["apiKey"] = apiKey.Length > 0 ? apiKey : previous.GetValueOrDefault("apiKey", "");
+        else if (username != null)
+        {
+            config["username"] = username;
+            config["password"] = string.IsNullOrEmpty(password) ? previous.GetValueOrDefault("password", "") : password;
+        }
+        return System.Text.Json.JsonSerializer.Serialize(config);
+    }
 
     private void Add(string name, string? description, string type, Action<Secret> setValue)
     {

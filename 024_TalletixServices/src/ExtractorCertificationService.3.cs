@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Talletix.Data;
 using Talletix.Scripting;
+using Talletix.Semantics.Extractors;
 using Json.Schema;
 using NK = System.Text.Json.Nodes.JsonNode;
 using NO = System.Text.Json.Nodes.JsonObject;
@@ -21,7 +22,7 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
             return LinkedChildResult.Failed("implementation_missing", "Linked extractor implementation path is unavailable.");
         }
 
-        var scriptFile = new ScriptFile(scriptPath, readonlyFile: false, fileSystem: _fileSystem);
+        var scriptFile = new ScriptFile(scriptPath, isNew: false, fileSystem: _fileSystem);
         var processed = new ScriptPreprocessor(_fileSystem).Process(scriptFile, _workspaceServices.CurrentWorkspace);
         var inspectionItem = CreateLinkedInspectionItem(parent, stage);
         var inspection = CreateCertificationSource(processed.CombinedSource, inspectionItem);
@@ -229,13 +230,13 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
             parent.AvailableModes,
             true,
             parent.TimeoutMs,
-            Attempts: 1,
-            Concurrency: 1,
+            MaxItems: parent.MaxItems,
+            MaxSamples: parent.MaxSamples,
             MaxSampleBytes: parent.MaxSampleBytes,
             MaxEvidenceBytes: parent.MaxEvidenceBytes,
-            TotalBrowserStarts: 0,
-            RetainedBrowserCount: 0,
-            BrowserRequired: false,
+            MaxPages: 1,
+            MaxSections: 1,
+            RequireTraversalComplete: false,
             new ExtractorContractEndpointSummary(stage.TargetExtractorId, "input", stage.InputSchemaPath, null, null, null, [], true),
             new ExtractorContractEndpointSummary(stage.TargetExtractorId, "output", stage.OutputSchemaPath, null, null, null, [], true),
             true,

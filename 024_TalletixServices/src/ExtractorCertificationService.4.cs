@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Talletix.Data;
-using Talletix.Host.Certification.ExtractorEvidence;
-using Talletix.Runtime;
 using Talletix.Scripting;
 using Talletix.Scripting.Contracts;
 using Json.Schema;

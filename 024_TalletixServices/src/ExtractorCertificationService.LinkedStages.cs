@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Talletix.Data;
 using Talletix.Scripting;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Services;
 
@@ -307,7 +308,7 @@ public sealed partial class ExtractorCertificationService
         try
         {
             if (_tabManager is null || _browserAutomation is null) throw new InvalidOperationException("Linked certification requires browser automation.");
-            var tab = await _tabManager.CreateTabAsync($"Certification: {parent.Label} -> {stage.TargetLabel}", TabOrigin.Certification);
+            var tab = await _tabManager.CreateTabAsync($"Certification: {parent.Label} -> {stage.TargetLabel}", TabOrigin.Script);
             tabId = tab.Id;
             _tabManager.SetViewportByName(tabId, "Full HD");
             _tabManager.SetActiveTab(tabId);
@@ -350,10 +351,10 @@ public sealed partial class ExtractorCertificationService
                 ? _browserAutomation.WaitForShadowReadyAsync(stage.Readiness.ShadowPath, stage.NavigationTimeoutMs, AbsoluteMaxExtractors, tabId)
                 : _browserAutomation.WaitForReadyAsync(stage.Readiness.Selector, stage.NavigationTimeoutMs, AbsoluteMaxExtractors, "css", tabId))
                 .WaitAsync(TimeSpan.FromMilliseconds(stage.NavigationTimeoutMs + 1000), active.Cancellation.Token);
-            readinessObserved = readiness.Ready;
-            if (!readiness.Ready)
+            readinessObserved = readiness.success;
+            if (!readiness.success)
             {
-                return CreateInconclusiveSample(executionId, candidate.SampleId, parent.ExtractorId, stage, candidate.Url, navigation, navigationAttempts, readinessObserved, renderedDomBytes, "document_not_ready", readiness.Message ?? "Structured linked readiness was not observed.", startedAt, null, "inconclusive");
+                return CreateInconclusiveSample(executionId, candidate.SampleId, parent.ExtractorId, stage, candidate.Url, navigation, navigationAttempts, readinessObserved, renderedDomBytes, "document_not_ready", readiness.error ?? "Structured linked readiness was not observed.", startedAt, null, "inconclusive");
             }
             // The final URL prefers the navigation result, then asks the tab, then falls back to
             // the candidate URL, so it is never null past this point.

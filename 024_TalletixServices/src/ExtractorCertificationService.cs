@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Talletix.Data;
 using Talletix.Scripting;
-using TalletixScriptTaskSeverity = Talletix.Scripting.ScriptTaskDiagnosticSeverity;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Services;
 
@@ -222,7 +222,7 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
   public ExtractorCertificationRunStatusResult GetStatus(string runId, int skip = 0, int take = DefaultStatusTake) {
     // If the run is not in memory, it is looked up in persisted history. That lets status and
     // cancel work for runs rehydrated after a restart.
-    if (!_runs.TryGetValue(runId, out var state) && !TryRehydrateRun(runId, includeResults: false, out state)) {
+    if (!_runs.TryGetValue(runId, out var state) && !TryRehydrateRun(runId, resume: false, out state)) {
       throw new KeyNotFoundException($"Certification run '{runId}' was not found.");
     }
     return CreateStatus(state, skip, take);
@@ -262,7 +262,7 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
   }
 
   public ExtractorCertificationCancelResult Cancel(string runId, string? extractorId = null) {
-    if (!_runs.TryGetValue(runId, out var state) && !TryRehydrateRun(runId, includeResults: false, out state)) {
+    if (!_runs.TryGetValue(runId, out var state) && !TryRehydrateRun(runId, resume: false, out state)) {
       return new ExtractorCertificationCancelResult(runId, extractorId, false, false, false, null);
     }
 
@@ -362,7 +362,7 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
         state.Diagnostics.Add(new ExtractorCertificationDiagnostic(
           ExtractorCertificationDiagnosticSeverity.Error,
           "Certification run failed: " + ex.Message,
-          runId: state.RunId));
+          RunId: state.RunId));
       }
     } finally {
       PersistBatch(state);
@@ -379,7 +379,7 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
           state.Diagnostics.Add(new ExtractorCertificationDiagnostic(
             ExtractorCertificationDiagnosticSeverity.Warning,
             "Operations retention could not be applied: " + ex.Message,
-            runId: state.RunId));
+            RunId: state.RunId));
         }
       }
     }
@@ -437,21 +437,20 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
           continue;
         } catch (Exception ex) {
           result = new CertificationResultMaterial(
-              CertificationItemStates.Degraded,
-              CertificationItemStatuses.Failed,
-              CertificationHealthStates.Unavailable,
+              "failed",
+              ExtractorCertificationStatuses.Inconclusive,
+              ExtractorCertificationHealthStates.Inconclusive,
               0,
               Array.Empty<JsonElement>(),
-              EvidenceSummary: new { phase = CertificationModes.Smoke, reason = ex.Message },
+              EvidenceSummary: JsonSerializer.SerializeToElement(new { phase = item.Mode, reason = ex.Message }, JsonOptions),
               ErrorClass: ex.GetType().Name,
               ErrorMessage: ex.Message,
               Diagnostics: new List<ExtractorCertificationDiagnostic> {
                 new(
                   ExtractorCertificationDiagnosticSeverity.Error,
                   "Certification item failed.",
-                  exception: ex,
-                  runId: state.RunId,
-                  extractorId: item.ExtractorId)
+                  RunId: state.RunId,
+                  ExtractorId: item.ExtractorId)
               });
         } finally {
           // The slot is released whether the item succeeded, failed or was cancelled. Without

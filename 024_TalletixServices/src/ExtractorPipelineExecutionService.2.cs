@@ -1,5 +1,6 @@
 using Talletix.Data;
 using System.Text.Json;
+using Talletix.Semantics.Extractors;
 
 namespace Talletix.Services;
 
@@ -28,17 +29,17 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         var executionItems = certificationExecution?.Items ?? GetItemElements(sampleSummary);
         var classification = Classify(status, item);
         var llmSampleEvidence = new PipelineExecutionEvidenceSummary(
-            Present: evidenceSummary.HasValue,
-            BoundedSampleSummary: (item?.ItemCount ?? 0) == 0 && evidenceSummary.HasValue,
-            TotalSampleItems: totalSampleItems,
+            HasEvidence: evidenceSummary.HasValue,
+            EmptyResultHasEvidence: (item?.ItemCount ?? 0) == 0 && evidenceSummary.HasValue,
+            SampleCount: totalSampleItems,
             SamplesTruncated: PayloadContainsTruncation(sampleSummary) || certificationExecution?.ItemsTruncated == true,
-            Evidence: evidenceSummary,
-            Input: inputSummary);
+            EvidenceSummary: evidenceSummary,
+            InputSummary: inputSummary);
         var validation = new PipelineExecutionValidationSummary(
-            SchemaValid: item?.Status is "qualified" or "qualified_empty",
-            HealthSatisfied: item?.HealthState == "healthy",
-            GateDecision: classification,
-            Error: item?.ErrorMessage);
+            EnvelopeValid: item?.Status is "qualified" or "qualified_empty",
+            ContractValid: item?.HealthState == "healthy",
+            Classification: classification,
+            Reason: item?.ErrorMessage);
         var queueResult = IsQueueDestination(live.Destination)
             ? ExecuteQueueDestination(live, item, executionItems, classification)
             : QueueDestinationExecutionResult.Empty;
@@ -51,8 +52,9 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             : new PipelineExecutionDestinationWriteSummary(
             Kind: live.Destination.Kind,
             Collection: live.Destination.Collection,
-            DocumentKey: resultId,
-            Mapped: true);
+            Key: resultId,
+            Written: true,
+            Error: null);
         PipelineExecutionErrorSummary? error = !string.IsNullOrWhiteSpace(item?.ErrorClass) || !string.IsNullOrWhiteSpace(item?.ErrorMessage)
             ? new PipelineExecutionErrorSummary(item?.ErrorClass, item?.ErrorMessage)
             : null;
@@ -63,16 +65,16 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
 
         var handoff = new PipelineExecutionHandoffSummary(
             Status: statusOverride,
-            Attempted: true,
-            AnyFailure: HasHandoffFailures(queueResult.Counts),
-            CompletedAt: finishedAt,
+            Complete: true,
+            RequiresReconciliation: HasHandoffFailures(queueResult.Counts),
+            FinishedAt: finishedAt,
             Counts: queueResult.Counts,
-            Error: queueResult.FatalError ?? destination.Error);
-        var workflowLifecycle = EvaluateWorkflowLifecycle(live.RunId, executedWorkflowRunPreview, queueResult.WorkflowRunId, handoff, terminal: true);
+            Reason: queueResult.FatalError ?? destination.Error);
+        var workflowLifecycle = EvaluateWorkflowLifecycle(live.RunId, executedWorkflowRunPreview, queueResult.WorkflowRunId, handoff, allowTerminalMutation: true);
         var result = new
         {
             SchemaVersion = "pipeline-execution-result.v2",
-            EntityId = resultId,
+            ResultId = resultId,
             RunId = live.RunId,
             PipelineId = live.PipelineId,
             ExtractorId = live.ExtractorId,
@@ -80,22 +82,22 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             CertificationResultKey = certificationResultKey,
             CertificationProvenance = live.CertificationProvenance,
             Status = statusOverride,
-            ExtractorStatus = item?.Status,
+            CertificationStatus = item?.Status,
             HealthState = item?.HealthState,
             StartedAt = item?.StartedAt ?? status.StartedAt,
             FinishedAt = finishedAt,
             ItemCount = item?.ItemCount,
-            LlmSampleEvidence = llmSampleEvidence,
+            Evidence = llmSampleEvidence,
             Validation = validation,
             Destination = destination,
             Target = CreateTargetSummary(live.Target, live.Destination),
-            Metrics = queueResult.Counts,
+            Counts = queueResult.Counts,
             Items = queueResult.Items,
             HasMoreItems = queueResult.HasMoreItems,
-            ExecutedWorkflowRunId = queueResult.WorkflowRunId,
-            ExecutedWorkflowRun = executedWorkflowRunPreview,
+            WorkflowRunId = queueResult.WorkflowRunId,
+            WorkflowRun = executedWorkflowRunPreview,
             Handoff = handoff,
-            WorkflowLifecycle = workflowLifecycle,
+            Lifecycle = workflowLifecycle,
             Error = error,
             Diagnostics = item?.Diagnostics ?? [],
             UpdatedAt = DateTimeOffset.UtcNow
@@ -152,6 +154,15 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         // for handoff.
         var extracted = item?.ItemCount ?? executionItems.Count;
         var summaries = new List<PipelineExecutionItemSummary>();
+        // An exit before any handoff keeps only the extracted count, with the message as the fatal
+        // error.
+        QueueDestinationExecutionResult Failed(string error, string status) => new(
+            CreateQueueWriteSummary(live, null, null, false, error),
+            new PipelineExecutionCounts(extracted, 0, 0, 0, 0, 0, 0, 0, 0, 0),
+            summaries,
+            false,
+            FatalError: error,
+            StatusOverride: status);
         if (target is null)
         {
             return Failed(
@@ -252,19 +263,19 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             var validation = _validationGates.CheckSample(new PipelineValidationSampleCheckRequest(
                 target.ValidationGateId!,
                 target.PipelineId,
-                Sample: handoffSample,
-                MaxIssueCount: 100));
+                null,
+                handoffSample), new PipelineValidationSampleCheckOptions(MaxHandoffPayloadBytes, 100));
             if (!validation.Valid)
             {
                 // At most 100 issues are kept; the truncation flag records whether the gate
                 // reported more.
-                foreach (var issue in validation.Issues.Take(100))
+                foreach (var issue in validation.Diagnostics.Take(100))
                     summaries.Add(new PipelineExecutionItemSummary(null, queueName, null, "rejected", issue.Message));
                 return new QueueDestinationExecutionResult(
                     CreateQueueWriteSummary(live, workflowName, null, false, "Validation gate rejected extractor output."),
                     new PipelineExecutionCounts(extracted, 0, 0, 0, 0, 0, executionItems.Count, 0, 0, 0),
                     summaries,
-                    validation.Issues.Count > summaries.Count,
+                    validation.Diagnostics.Count > summaries.Count,
                     FatalError: "Validation gate rejected extractor output.",
                     StatusOverride: "failed");
             }
@@ -276,28 +287,29 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             var mapped = _mappers.TransformSample(new PipelineMapperSampleTransformRequest(
                 target.MapperId!,
                 target.PipelineId,
-                Sample: handoffSample,
-                MaxItemCount: executionItems.Count,
-                MaxIssueCount: 100,
-                IncludeSampleDocuments: true), new PipelineMapperSampleTransformOptions(
+                null,
+                handoffSample,
+                MaxItems: executionItems.Count,
+                MaxDiagnostics: 100,
+                IncludeOutputSample: true), new PipelineMapperSampleTransformOptions(
                 MaxHandoffPayloadBytes,
                 MaxHandoffPayloadBytes,
                 executionItems.Count,
                 100));
-            if (!mapped.Valid || mapped.OutputSample is null)
+            if (!mapped.Success || mapped.Output is null)
             {
-                foreach (var issue in mapped.Issues.Take(100))
+                foreach (var issue in mapped.Diagnostics.Take(100))
                     summaries.Add(new PipelineExecutionItemSummary(null, queueName, null, "failed", issue.Message));
                 return new QueueDestinationExecutionResult(
                     CreateQueueWriteSummary(live, workflowName, null, false, "Mapper failed to produce queue payloads."),
                     new PipelineExecutionCounts(extracted, executionItems.Count, 0, 0, 0, 0, 0, executionItems.Count, 0, 0),
                     summaries,
-                    mapped.Issues.Count > summaries.Count,
+                    mapped.Diagnostics.Count > summaries.Count,
                     FatalError: "Mapper failed to produce queue payloads.",
                     StatusOverride: "failed");
             }
 
-            mapperInput = mapped.OutputSample.Value;
+            mapperInput = mapped.Output.Value;
         }
 
         var mappedItems = GetItemElements(mapperInput);
@@ -432,7 +444,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         var result = new
         {
             SchemaVersion = "pipeline-execution-result.v1",
-            EntityId = resultId,
+            ResultId = resultId,
             RunId = live.RunId,
             PipelineId = live.PipelineId,
             ExtractorId = live.ExtractorId,
@@ -443,13 +455,13 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             StartedAt = live.StartedAt,
             FinishedAt = finishedAt,
             ItemCount = (int?)null,
-            LlmSampleEvidence = new PipelineExecutionEvidenceSummary(false, false, 0, false, null, null),
+            Evidence = new PipelineExecutionEvidenceSummary(false, false, 0, false, null, null),
             Validation = new PipelineExecutionValidationSummary(false, false, "failed", ex.Message),
             Destination = new PipelineExecutionDestinationWriteSummary(
             Kind: live.Destination.Kind,
             Collection: live.Destination.Collection,
-            DocumentKey: resultId,
-            Mapped: false,
+            Key: resultId,
+            Written: false,
             Error: ex.Message),
             Target = CreateTargetSummary(live.Target, live.Destination),
             Error = new PipelineExecutionErrorSummary(ex.GetType().Name, ex.Message),
@@ -507,32 +519,33 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             ExtractorId: live.ExtractorId,
             CertificationRunId: live.CertificationRunId,
             State: terminal ? "completed" : status.State,
-            Classification: terminal ? classification : "running",
+            Status: terminal ? classification : "running",
             StartedAt: live.StartedAt,
             FinishedAt: finishedAt,
             DurationMs: Math.Max(0, (long)((finishedAt ?? DateTimeOffset.UtcNow) - live.StartedAt).TotalMilliseconds),
             ItemCount: item?.ItemCount,
-            LlmSampleEvidence: new PipelineExecutionEvidenceSummary(
-                Present: item?.Status == "qualified_empty",
-                BoundedSampleSummary: item?.Status == "qualified_empty",
-                TotalSampleItems: 0,
+            Evidence: new PipelineExecutionEvidenceSummary(
+                HasEvidence: item?.Status == "qualified_empty",
+                EmptyResultHasEvidence: item?.Status == "qualified_empty",
+                SampleCount: 0,
                 SamplesTruncated: false,
-                Evidence: null,
-                Input: null),
+                EvidenceSummary: null,
+                InputSummary: null),
             Validation: new PipelineExecutionValidationSummary(
-                SchemaValid: item?.Status is "qualified" or "qualified_empty",
-                HealthSatisfied: item?.HealthState == "healthy",
-                GateDecision: terminal ? classification : "running",
-                Error: item?.ErrorMessage),
-            Destination: new PipelineExecutionDestinationWriteSummary(
+                EnvelopeValid: item?.Status is "qualified" or "qualified_empty",
+                ContractValid: item?.HealthState == "healthy",
+                Classification: terminal ? classification : "running",
+                Reason: item?.ErrorMessage),
+            DestinationWrite: new PipelineExecutionDestinationWriteSummary(
                 Kind: live.Destination.Kind,
                 Collection: live.Destination.Collection,
-                DocumentKey: terminal ? resultIds.FirstOrDefault() : null,
-                Mapped: terminal,
+                Key: terminal ? resultIds.FirstOrDefault() : null,
+                Written: terminal,
+                Error: null,
                 DestinationId: live.Destination.DestinationId,
                 QueueName: live.Destination.QueueName,
                 WorkflowName: live.Destination.WorkflowName,
-                TargetStage: live.Destination.WorkflowStage ?? live.Target?.WorkflowStage),
+                WorkflowStage: live.Destination.WorkflowStage ?? live.Target?.WorkflowStage),
             Error: !string.IsNullOrWhiteSpace(item?.ErrorClass) || !string.IsNullOrWhiteSpace(item?.ErrorMessage)
                 ? new PipelineExecutionErrorSummary(item?.ErrorClass, item?.ErrorMessage)
                 : null,
@@ -541,12 +554,12 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             null,
             null,
             false,
-            ExecutedWorkflowRunId: live.WorkflowRun?.Strategy == "existing" ? live.WorkflowRun.WorkflowRunId : null,
-            PrimaryResultId: resultIds.FirstOrDefault(),
-            Target: CreateTargetSummary(live.Target, live.Destination),
+            WorkflowRunId: live.WorkflowRun?.Strategy == "existing" ? live.WorkflowRun.WorkflowRunId : null,
+            ResultId: resultIds.FirstOrDefault(),
+            ExecutionTarget: CreateTargetSummary(live.Target, live.Destination),
             CertificationResultKey: CreateCertificationResultKey(live),
             CertificationProvenance: live.CertificationProvenance,
-            HandoffIntent: live.WorkflowRun,
+            WorkflowRun: live.WorkflowRun,
             "extracting",
             null,
             null);

@@ -121,11 +121,13 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         var projected = snapshot with { Phase = phase, State = state, Status = status, FinishedAt = finishedAt };
         // Unfinished runs are measured up to now, and negative spans become 0. Example: started
         // 12:00:00, finished 12:00:02.5 gives 2500.
-        projected.DurationMs = Math.Max(0L, (long)((projected.FinishedAt ?? DateTimeOffset.UtcNow) - snapshot.StartedAt).TotalMilliseconds);
-        projected.Handoff = handoff;
-        projected.Lifecycle = lifecycle;
-        projected.WorkflowRun = RefreshWorkflowRunProjection(snapshot.WorkflowRun, snapshot.WorkflowRunId ?? lifecycle?.WorkflowRunId);
-        return projected;
+        return projected with
+        {
+            DurationMs = Math.Max(0L, (long)((projected.FinishedAt ?? DateTimeOffset.UtcNow) - snapshot.StartedAt).TotalMilliseconds),
+            Handoff = handoff,
+            Lifecycle = lifecycle,
+            WorkflowRun = RefreshWorkflowRunProjection(snapshot.WorkflowRun, snapshot.WorkflowRunId ?? lifecycle?.WorkflowRunId)
+        };
     }
 
     private PipelineExecutionResultSummary ApplyWorkflowLifecycle(PipelineExecutionResultSummary result, bool allowTerminalMutation)
@@ -144,8 +146,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         }
 
         var projected = result with { Status = status, FinishedAt = finishedAt, Handoff = handoff, Lifecycle = lifecycle };
-        projected.WorkflowRun = RefreshWorkflowRunProjection(result.WorkflowRun, result.WorkflowRunId ?? lifecycle?.WorkflowRunId);
-        var canonical = projected;
+        var canonical = projected with { WorkflowRun = RefreshWorkflowRunProjection(result.WorkflowRun, result.WorkflowRunId ?? lifecycle?.WorkflowRunId) };
         // This overload saves its projection; the status overload leaves saving to its caller.
         PersistResultLifecycleSnapshot(canonical);
         return canonical;

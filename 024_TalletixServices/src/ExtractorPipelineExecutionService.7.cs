@@ -15,9 +15,9 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         PipelineExecutionCounts? Counts,
         IReadOnlyList<PipelineExecutionItemSummary> Items,
         bool HasMoreItems,
-        string? WorkflowRunId,
-        string? FatalError,
-        string? StatusOverride)
+        string? WorkflowRunId = null,
+        string? FatalError = null,
+        string? StatusOverride = null)
     {
         /// <summary>
         /// Shared single instance with no counts, no items and no error; Kind "store" and Source
@@ -26,7 +26,10 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         public static QueueDestinationExecutionResult Empty { get; } = new(
             new PipelineExecutionDestinationWriteSummary(
                 Kind: "store",
-                Source: "pipeline-execution-results"),
+                Collection: "pipeline-execution-results",
+                Key: null,
+                Written: false,
+                Error: null),
             Counts: null,
             Items: Array.Empty<PipelineExecutionItemSummary>(),
             HasMoreItems: false,

@@ -29,9 +29,9 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         return new ExtractorCertificationProvenance(
             sourceKind,
             recordKind,
-            SourceRunId: GetString(payload, "pipelineRunId") ?? GetString(fallbackRoot, "runId"),
-            SourcePipelineId: GetString(payload, "pipelineId") ?? GetString(fallbackRoot, "pipelineId"),
-            SourcePipelineStageId: GetString(payload, "pipelineStageId"),
+            PipelineRunId: GetString(payload, "pipelineRunId") ?? GetString(fallbackRoot, "runId"),
+            PipelineId: GetString(payload, "pipelineId") ?? GetString(fallbackRoot, "pipelineId"),
+            PipelineStageId: GetString(payload, "pipelineStageId"),
             EligibleForExtractorLatest: eligible,
             LatestRollupReason: GetString(payload, "latestRollupReason")
                 ?? (eligible
@@ -453,8 +453,8 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
                 return new PipelineDownstreamStartResult(
                     existingStatus.ActionId,
                     existingStatus.RunId,
-                    AcceptedNow: false,
-                    Duplicate: true,
+                    Created: false,
+                    Reused: true,
                     existingStatus.Status,
                     existingStatus.StartedAt,
                     existingStatus.Lifecycle);
@@ -518,7 +518,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             // after the start returns a document.
             WriteDownstreamStatus(status);
             StartDownstreamCoordinator(actionId, preview.Concurrency, status);
-            return new PipelineDownstreamStartResult(actionId, preview.RunId, AcceptedNow: true, Duplicate: false, status.Status, now, preview.Lifecycle);
+            return new PipelineDownstreamStartResult(actionId, preview.RunId, Created: true, Reused: false, status.Status, now, preview.Lifecycle);
         }
     }
 

@@ -233,7 +233,7 @@ public sealed partial class ExtractorPipelineExecutionService
                 // The queue write comes before the journal update. A crash between the two leaves
                 // "ledger_linked", and a rerun then finds the item through
                 // QueueContainsWorkflowItem instead of enqueuing it again.
-                queue.Enqueue(queueName, BuildQueueEnvelope(payloadJson, item), priority: 1, maxAttempts: 3, schedulingGroup: schedulingGroup);
+                queue.Enqueue(queueName, BuildQueueEnvelope(payloadJson, item), priority: 1, maxRetries: 3, groupKey: schedulingGroup);
                 _faultInjector?.AfterPersistenceBoundary("handoff.queue-item-written");
                 journal = journal with
                 {
@@ -701,14 +701,14 @@ public sealed partial class ExtractorPipelineExecutionService
         var destinationSummary = new PipelineExecutionDestinationWriteSummary(
             preview.Destination.Kind,
             preview.Destination.Collection,
-            origin: null,
-            skipped: false,
-            queueName: null,
-            destinationId: preview.Destination.DestinationId,
-            queue: preview.Destination.QueueName,
-            workflowName: preview.Destination.WorkflowName,
-            workflowRunId: null,
-            workflowStage: preview.Destination.WorkflowStage);
+            Key: null,
+            Written: false,
+            Error: null,
+            DestinationId: preview.Destination.DestinationId,
+            QueueName: preview.Destination.QueueName,
+            WorkflowName: preview.Destination.WorkflowName,
+            WorkflowRunId: null,
+            WorkflowStage: preview.Destination.WorkflowStage);
         var pipelineRun = new
         {
             schemaVersion = "pipeline-execution-run.v2",

@@ -155,15 +155,15 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         return new ExtractorCertificationPlanRequest(
             new[] { extractorId },
             request.Mode,
-            Repeat: 1,
+            MaxExtractors: 1,
             TimeoutMs: request.TimeoutMs,
             MaxItems: request.MaxItems,
             MaxSamples: request.MaxSamples,
             MaxSampleBytes: request.MaxSampleBytes,
             MaxEvidenceBytes: request.MaxEvidenceBytes,
             MaxDiagnostics: request.MaxDiagnostics,
-            MaxRequestProbes: 1,
-            MaxStateValidations: 1,
+            MaxApiConcurrency: 1,
+            MaxBrowserConcurrency: 1,
             MaxPages: request.MaxPages,
             MaxSections: request.MaxSections,
             RequireTraversalComplete: request.RequireTraversalComplete);
@@ -303,7 +303,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             return new PipelineExecutionDestination(DestinationStore, collection, false, "Only pipeline execution result collection is supported.");
         }
 
-        return new PipelineExecutionDestination(DestinationStore, collection, true);
+        return new PipelineExecutionDestination(DestinationStore, collection, true, null);
     }
 
     private static bool IsQueueDestination(PipelineExecutionDestination destination) => string.Equals(destination.Kind, DestinationQueue, StringComparison.OrdinalIgnoreCase);
@@ -430,7 +430,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
     {
         if (string.IsNullOrWhiteSpace(target.ValidationGateId)) return false;
         var gate = _validationGates.GetGate(target.ValidationGateId);
-        return string.Equals(gate?.Schema.SchemaType, "array", StringComparison.OrdinalIgnoreCase);
+        return string.Equals(gate?.InputEndpoint?.Type, "array", StringComparison.OrdinalIgnoreCase);
     }
 
     private static JsonElement CreateItemsArray(IReadOnlyList<JsonElement> items)

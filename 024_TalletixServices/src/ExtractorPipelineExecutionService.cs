@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Talletix.Data;
+using Talletix.Semantics.Extractors;
+using Talletix.Semantics.Pipelines;
 using Talletix.Scripting;
 using Talletix.Scripting.Contracts;
 
@@ -300,7 +302,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
                 var durable = _workspaceServices.Operations?.GetDocument("pipeline-execution-runs", runId);
                 if (durable is not null)
                 {
-                    var parsed = ApplyWorkflowLifecycle(ParseStatusDocument(durable), refreshFromLedger: true);
+                    var parsed = ApplyWorkflowLifecycle(ParseStatusDocument(durable), allowTerminalMutation: true);
                     PersistLifecycleSnapshot(parsed);
                     return parsed;
                 }
@@ -317,7 +319,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             throw new PipelineExecutionException(PipelineExecutionErrorKind.NotFound, "Pipeline execution run '" + runId + "' was not found.", new { runId });
         }
 
-        var result = ApplyWorkflowLifecycle(ParseStatusDocument(document), refreshFromLedger: true);
+        var result = ApplyWorkflowLifecycle(ParseStatusDocument(document), allowTerminalMutation: true);
         PersistLifecycleSnapshot(result);
         return result;
     }
@@ -341,7 +343,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         // false.
         var allItems = operations.ListDocuments("pipeline-execution-results", 0, Math.Max(total, 0), "updatedAt", false)
             .Select(ParseResultDocument)
-            .Select(item => ApplyWorkflowLifecycle(item, refreshFromLedger: true))
+            .Select(item => ApplyWorkflowLifecycle(item, allowTerminalMutation: true))
             .Where(item => Matches(item, request))
             .ToArray();
         var items = allItems.Skip(skip).Take(take).ToArray();
@@ -358,7 +360,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
         var document = _workspaceServices.Operations?.GetDocument("pipeline-execution-results", resultId.Trim());
         return document is null
             ? new PipelineExecutionResultDetail(false, resultId.Trim(), null)
-            : new PipelineExecutionResultDetail(true, resultId.Trim(), ApplyWorkflowLifecycle(ParseResultDocument(document), refreshFromLedger: true));
+            : new PipelineExecutionResultDetail(true, resultId.Trim(), ApplyWorkflowLifecycle(ParseResultDocument(document), allowTerminalMutation: true));
     }
 
     private async Task MonitorCertificationRunAsync(LiveRun live)
@@ -447,7 +449,7 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             }
         }
 
-        data = ApplyWorkflowLifecycle(data, refreshFromLedger: true);
+        data = ApplyWorkflowLifecycle(data, allowTerminalMutation: true);
         var document = new
         {
             schemaVersion = "pipeline-execution-run.v2",

@@ -1,5 +1,4 @@
 using System.IO;
-using Talletix.Runtime;
 using Talletix.Scripting;
 using Talletix.Services;
 using Talletix.RemoteOps;

@@ -176,10 +176,10 @@ namespace Talletix.Node
                 }
 
                 // Guarantees at least one tab exists, whether no workspace opened or the workspace
-                // opened none.
+                // opened none. The node opens it itself, under the default origin.
                 if (_tabManager.Count == 0)
                 {
-                    var tab = await _tabManager.CreateTabAsync("Tab #0", TabOrigin.System);
+                    var tab = await _tabManager.CreateTabAsync("Tab #0", TabOrigin.User);
                     _tabManager.GetWebViewForTab(tab.Id)?.Navigate("about:blank");
                 }
 

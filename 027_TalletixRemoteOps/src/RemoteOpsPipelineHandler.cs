@@ -996,7 +996,7 @@ public sealed class RemoteOpsPipelineHandler(
             0,
             Math.Min(operationCount, MaxSkip),
             "updatedAt",
-            descending: false);
+            ascending: true);
         foreach (var document in documents)
         {
             // Runs whose status lookup fails are silently skipped, not reported.
@@ -1045,7 +1045,7 @@ public sealed class RemoteOpsPipelineHandler(
             0,
             Math.Min(operationCount, MaxSkip),
             "updatedAt",
-            descending: false);
+            ascending: true);
         foreach (var document in documents)
         {
             // The resultId filter is checked against the document key before the result is loaded,

@@ -10,6 +10,8 @@ using Talletix.Semantics.Pipelines;
 using Talletix.Services;
 using Talletix.Services.RemoteView;
 using Talletix.Scripting;
+using DestinationInputContract = Talletix.Semantics.Destinations.DestinationInputContract;
+using ExtractorInputContract = Talletix.Semantics.Extractors.ExtractorInputContract;
 
 namespace Talletix.RemoteOps;
 
@@ -112,7 +114,6 @@ internal static class RemoteOpsSchemaRegistry
         AddType<ExtractorInputContract>(schemas);
         AddType<ExtractorOutputContract>(schemas);
         AddType<ExtractorResultEnvelopeContract>(schemas);
-        AddType<ExtractorSchemaReferenceSummary>(schemas);
         AddType<ExtractorContractEndpointSummary>(schemas);
         AddType<ExtractorContractDiagnosticsSummary>(schemas);
         AddType<ExtractorContractDiagnostic>(schemas);
@@ -125,7 +126,6 @@ internal static class RemoteOpsSchemaRegistry
         AddType<DestinationInputContract>(schemas);
         AddType<DestinationMutationContract>(schemas);
         AddType<DestinationSecretRequirement>(schemas);
-        AddType<DestinationSchemaReferenceSummary>(schemas);
         AddType<DestinationAvailabilitySummary>(schemas);
         AddType<DestinationContractDiagnosticsSummary>(schemas);
         AddType<DestinationContractDiagnostic>(schemas);
@@ -162,7 +162,7 @@ internal static class RemoteOpsSchemaRegistry
         AddType<MonitoringCampaignPlanItem>(schemas);
         AddType<MonitoringCampaignStartResult>(schemas);
         AddType<MonitoringCampaignStatusResult>(schemas);
-        AddType<MonitoringCampaignWorkItemStatus>(schemas);
+        AddType<MonitoringCampaignWorkItemRecord>(schemas);
         AddType<MonitoringCampaignCancelPreviewResult>(schemas);
         AddType<MonitoringCampaignCancelResult>(schemas);
         AddType<MonitoringCampaignSummaryRecord>(schemas);
@@ -212,8 +212,6 @@ internal static class RemoteOpsSchemaRegistry
         AddType<PipelineRequirement>(schemas);
         AddType<PipelineSecretRequirement>(schemas);
         AddType<PipelineExecutionPlan>(schemas);
-        AddType<PipelineExecutionPlanBounds>(schemas);
-        AddType<PipelineExecutionPlanStage>(schemas);
         AddType<PipelineExecutionPlanExtractorHealth>(schemas);
         AddType<PipelineExecutionPlanMapper>(schemas);
         AddType<PipelineExecutionPlanProvenanceRequirement>(schemas);
@@ -262,7 +260,6 @@ internal static class RemoteOpsSchemaRegistry
         AddType<PipelineValidationGateDiagnosticsSummary>(schemas);
         AddType<PipelineValidationGateDiagnostic>(schemas);
         AddType<PipelineValidationSampleCheckResult>(schemas);
-        AddType<PipelineValidationSampleDiagnostic>(schemas);
         AddType<RemoteOpsWorkerPoolsResult>(schemas);
         AddType<RemoteOpsWorkerCommandResult>(schemas);
         AddType<WorkerRunOneResult>(schemas);

@@ -74,6 +74,9 @@ public class DockingManager : ContentControl
         }
     }
 
+    /// <summary>Shown when a document's tab header is right-clicked.</summary>
+    public ContextMenu? DocumentContextMenu { get; set; }
+
     public event EventHandler? LayoutChanged;
     public event EventHandler? ActiveContentChanged;
     public event EventHandler<DocumentClosingEventArgs>? DocumentClosing;
@@ -203,6 +206,7 @@ public class DockingManager : ContentControl
                 header.Children.Add(close);
             }
             header.Children.Add(new TextBlock { Text = content.Title ?? "" });
+            if (content is LayoutDocument) { header.ContextMenu = DocumentContextMenu; header.PreviewMouseRightButtonDown += (_, _) => ActiveContent = content; }
             var host = new TabItem { Header = header, Content = content.Content, ToolTip = content.ToolTip };
             _hosts.Add(host);
             tabs.Items.Add(host);

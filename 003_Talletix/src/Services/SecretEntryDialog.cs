@@ -2,7 +2,7 @@ using System;
 
 namespace Talletix.Services;
 
-public record SecretAddResult(bool Completed, string? Error);
+public record SecretAddResult(bool Completed, string? Error = null);
 
 /// <summary>
 /// Component-owned secret dialog mediator. This only opens dialogs and forwards

@@ -113,31 +113,31 @@ public partial class ApprovalCenterPane : UserControl
     private void DomainAllowSession_Click(object sender, RoutedEventArgs e)
     {
         if (GetActiveSelection() is { } item)
-            _approvalQueue.ResolveDomainApproval(item.Id, DomainApprovalResult.AllowSession);
+            _approvalQueue.ResolveDomainApproval(item.Id, DomainApprovalResult.AllowForSession);
     }
 
     private void DomainWhitelist_Click(object sender, RoutedEventArgs e)
     {
         if (GetActiveSelection() is { } item)
-            _approvalQueue.ResolveDomainApproval(item.Id, DomainApprovalResult.Whitelist);
+            _approvalQueue.ResolveDomainApproval(item.Id, DomainApprovalResult.AddToWhitelist);
     }
 
     private void ToolDeny_Click(object sender, RoutedEventArgs e)
     {
         if (GetActiveSelection() is { } item)
-            _approvalQueue.ResolveToolApproval(item.Id, approved: false, sessionApproval: false);
+            _approvalQueue.ResolveToolApproval(item.Id, approved: false, sessionTrust: false);
     }
 
     private void ToolApprove_Click(object sender, RoutedEventArgs e)
     {
         if (GetActiveSelection() is { } item)
-            _approvalQueue.ResolveToolApproval(item.Id, approved: true, sessionApproval: false);
+            _approvalQueue.ResolveToolApproval(item.Id, approved: true, sessionTrust: false);
     }
 
     private void ToolApproveSession_Click(object sender, RoutedEventArgs e)
     {
         if (GetActiveSelection() is { } item)
-            _approvalQueue.ResolveToolApproval(item.Id, approved: true, sessionApproval: true);
+            _approvalQueue.ResolveToolApproval(item.Id, approved: true, sessionTrust: true);
     }
 
     /// <summary>

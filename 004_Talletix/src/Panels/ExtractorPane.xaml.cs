@@ -79,7 +79,7 @@ namespace Talletix.Panels
                 // rather than the service, so chunked mode relies on this setter having run with a
                 // non-null value at least once.
                 if (value != null)
-                    _vlmExtractionService = new VlmExtractionService(scaleFactor: 0.3);
+                    _vlmExtractionService = new VlmExtractionService(overlapFraction: 0.3);
                 // Availability depends on AiSettings. If this setter runs before AiSettings is
                 // assigned, the repository is still null and the pane is treated as supported.
                 UpdateProviderAvailability();
@@ -260,7 +260,7 @@ namespace Talletix.Panels
             {
                 // Vision models available in Ollama
                 return RecommendedModels.VisionModels
-                    .Select(m => new ModelInfo { Name = m.name, Description = m.description })
+                    .Select(m => new ModelInfo { Name = m.Name, Description = m.Description })
                     .ToList();
             }
             else
@@ -413,16 +413,15 @@ namespace Talletix.Panels
         {
             progress.Report("Capturing full page...");
             
-            // Full-page mode keeps the capture at scale 1, while chunked frames go through the
-            // service built with scaleFactor 0.3.
+            // Full-page mode takes one stitched capture at scale 1, while chunked frames go through
+            // the service built with a 30% overlap between frames.
             var captureService = new CleanFullPageCaptureService(20000);
             var result = await captureService.CaptureFullPageAsync(
                 webView, 
                 ct, 
-                scaleFactor: 1, 
-                maxScrollAttempts: 300,
-                rawProgress: new Progress<string>(msg => { progress.Report(msg); }),
-                true);
+                deviceScaleFactor: 1,
+                progress: new Progress<string>(msg => { progress.Report(msg); }),
+                nukeElements: true);
 
             // A failed capture becomes an exception so that the generic catch in ExtractAsync
             // reports result.Error in the status bar.
@@ -476,7 +475,7 @@ namespace Talletix.Panels
 
             var result = await _vlmExtractionService.ExtractWithCallbackAsync(
                 webView,
-                extractFunc: async (screenshot, frameNum, totalFrames) =>
+                extractFrame: async (screenshot, frameNum, totalFrames) =>
                 {
                     // Use the selected strategy to extract
                     var extractionResult = await _selectedStrategy.ExtractAsync(
@@ -506,7 +505,7 @@ namespace Talletix.Panels
                 {
                     VlmOutputBox.AppendText(token);
                 }),
-                onFrameScreenshot: (frameNum, imageData) => Dispatcher.Invoke(() =>
+                onFrameCaptured: (frameNum, imageData) => Dispatcher.Invoke(() =>
                 {
                     var thumbnail = new FrameThumbnail
                     {

@@ -177,7 +177,7 @@ namespace Talletix.Panels
             {
                 // The entry is looked up again by Id. If it is no longer found, the details stay
                 // as they were.
-                var entry = _service?.GetTrafficById(displayItem.Id);
+                var entry = _service?.GetById(displayItem.Id);
                 if (entry != null)
                 {
                     ShowRequestDetail(entry);
@@ -284,7 +284,7 @@ namespace Talletix.Panels
         private void SendToHttpClient_Click(object sender, RoutedEventArgs e)
         {
             if (NetListView.SelectedItem is not NetworkTrafficDisplayItem displayItem) return;
-            var entry = _service?.GetTrafficById(displayItem.Id);
+            var entry = _service?.GetById(displayItem.Id);
             if (entry == null) return;
             SendToHttpClient?.Invoke(entry);
         }
@@ -293,7 +293,7 @@ namespace Talletix.Panels
         {
             if (NetListView.SelectedItem is NetworkTrafficDisplayItem item)
             {
-                var entry = _service?.GetTrafficById(item.Id);
+                var entry = _service?.GetById(item.Id);
                 // If the entry is gone, an empty string is copied.
                 Clipboard.SetText(entry?.Url ?? "");
             }

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Talletix.Data;
 using Talletix.Services;
-using Talletix.Utilities;
 using Microsoft.Win32;
 
 namespace Talletix.Panels;
@@ -145,7 +144,7 @@ public partial class McpHistoryPane : UserControl
 
         // The list is capped at 1000 entries. Live additions from the timer can grow it past that
         // until the next refresh.
-        var entries = _repository.Search(toolName: null, search: search, isError: errorsOnly, limit: 1000);
+        var entries = _repository.Search(null, search, errorsOnly, null, null, null, 0, 1000);
 
         // Numbering restarts at 1 in the order the repository returns the entries.
         _rowCounter = 0;
@@ -235,7 +234,7 @@ public partial class McpHistoryPane : UserControl
 
         // Exports every stored entry regardless of the search box, the errors-only filter or the
         // 1000-row display cap.
-        var entries = _repository.Search(limit: int.MaxValue).ToList();
+        var entries = _repository.Search(null, null, null, null, null, null, 0, int.MaxValue).ToList();
         if (entries.Count == 0)
         {
             MessageBox.Show("No audit entries to export.", "Export", MessageBoxButton.OK);

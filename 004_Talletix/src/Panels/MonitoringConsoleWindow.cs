@@ -117,7 +117,7 @@ public partial class MonitoringConsoleWindow : Window
         var lifecycle = SelectedTag(TargetLifecycleCombo);
         var dueOnly = DueOnlyCheckBox.IsChecked == true;
         var query = new MonitoringTargetQuery(skip, TargetPageSize, Search: search,
-            TargetType: type, LifecycleState: lifecycle, DueOnly: dueOnly);
+            TargetKind: type, Lifecycle: lifecycle, DueOnly: dueOnly);
         var page = await Task.Run(() => service!.ReadCurrentWorkspace(query));
         TargetsGrid.ItemsSource = page.Items;
         // Previous and Next follow the page the service returned rather than the local skip, so
@@ -175,7 +175,7 @@ public partial class MonitoringConsoleWindow : Window
             var status = await Task.Run(() =>
                 _campaigns.GetStatus(selected.CampaignId, 0, TargetPageSize));
             CampaignWorkGrid.ItemsSource = status.Items;
-            CampaignDetailText.Text = $"{status.State} | {status.TerminalCount}/" +
+            CampaignDetailText.Text = $"{status.State} | {status.CompletedCount + status.FailedCount + status.CancelledCount + status.BlockedCount}/" +
                 $"{status.PlannedCount} terminal | {status.FailedCount} failed | " +
                 $"{status.BlockedCount} blocked";
         }

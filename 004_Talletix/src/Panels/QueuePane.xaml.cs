@@ -351,7 +351,7 @@ namespace Talletix.Panels
                 var row = 0;
                 // ToList runs the Select once, so row numbers are fixed at 1..n. Re-enumerating a
                 // lazy sequence would keep incrementing the captured counter.
-                ItemsListView.ItemsSource = items.Select(i => new QueueItemDisplay(i, ++row)).ToList();
+                ItemsListView.ItemsSource = items.Select(i => QueueConsoleDisplayModelFactory.CreatePendingItemDisplay(i, ++row)).ToList();
                 var total = _repo.Count(queueName);
                 ItemsCountLabel.Text = $"{total} pending";
             }
@@ -709,39 +709,6 @@ namespace Talletix.Panels
             }
         }
 
-        /// <summary>
-        /// Maps 0, 1 and 2 to names. Any other value is shown as its number.
-        /// </summary>
-        private static string PriorityToText(int priority) => priority switch
-        {
-            0 => "low",
-            1 => "normal",
-            2 => "high",
-            _ => priority.ToString()
-        };
-
-        private class QueueItemDisplay
-        {
-            public QueueItem Item { get; }
-            public int RowNumber { get; }
-            public string PriorityText => PriorityToText(Item.Priority);
-            /// <summary>
-            /// Shown as attempts over the retry limit, for example 2/5.
-            /// </summary>
-            public string AttemptsText => $"{Item.Attempts}/{Item.MaxRetries}";
-            public string EnqueuedText => QueueConsoleDisplayModelFactory.FormatLocalDateTime(Item.EnqueuedAt);
-            public string DataPreview { get; }
-
-            public QueueItemDisplay(QueueItem item, int rowNumber)
-            {
-                Item = item;
-                RowNumber = rowNumber;
-                // Longer data is cut to 77 characters plus "...", so a preview is at most 80
-                // characters. For example, 120 characters become 77 + 3 = 80.
-                DataPreview = item.JsonData.Length > 80 ? item.JsonData[..77] + "..." : item.JsonData;
-            }
-        }
-
         private class DeadLetterDisplay
         {
             public DeadLetterItem DeadLetter { get; }
@@ -756,7 +723,7 @@ namespace Talletix.Panels
             public DeadLetterDisplay(DeadLetterItem dl)
             {
                 DeadLetter = dl;
-                // Uses the same 80-character preview rule as QueueItemDisplay.
+                // Longer data is cut to 77 characters plus "...", at most 80 characters.
                 DataPreview = dl.Item.JsonData.Length > 80 ? dl.Item.JsonData[..77] + "..." : dl.Item.JsonData;
             }
         }

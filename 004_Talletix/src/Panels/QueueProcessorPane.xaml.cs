@@ -314,7 +314,7 @@ namespace Talletix.Panels
             ItemsGrid.ItemsSource = _syncService.Items;
             // The sync service polls the source every 2000 ms and updates the grid's items on this
             // dispatcher.
-            _syncService.Start(intervalMs: 2000);
+            _syncService.Start(pollIntervalMs: 2000);
 
             SetStatus($"Processing queue: {queueName}");
             Logger?.Log("info", $"Queue Processor started — view: {ViewDropdown.SelectedItem}, queue: {queueName}");
@@ -747,7 +747,7 @@ namespace Talletix.Panels
             // Start sync service
             _syncService = new QueueViewSyncService(source, Dispatcher);
             ItemsGrid.ItemsSource = _syncService.Items;
-            _syncService.Start(intervalMs: 2000);
+            _syncService.Start(pollIntervalMs: 2000);
 
             Logger?.Log("info", $"Review mode starting — view: {ViewDropdown.SelectedItem}, queue: {queueName}, tabs: {review.Tabs}");
 

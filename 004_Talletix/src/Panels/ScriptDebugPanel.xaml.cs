@@ -106,7 +106,7 @@ public partial class ScriptDebugPanel : UserControl
         ScriptEditor.SetCurrentLine(line);
     }
 
-    public void SetVariables(IReadOnlyList<ScriptVariable> variables)
+    public void SetVariables(IReadOnlyDictionary<string, object?>? variables)
     {
         VariablesList.ItemsSource = variables;
     }

@@ -56,18 +56,18 @@ public class StepDisplayConverter : IValueConverter
         return type switch
         {
             ActionStepType.Click => "👆",
-            ActionStepType.Type => "⌨",
-            ActionStepType.Press => "⎆",
-            ActionStepType.Extract => "📋",
+            ActionStepType.EnterText => "⌨",
+            ActionStepType.PressKey => "⎆",
+            ActionStepType.ExtractContent => "📋",
             ActionStepType.ScrollTo => "↕",
-            ActionStepType.WaitVisible => "👁",
-            ActionStepType.WaitClickable => "✋",
+            ActionStepType.WaitForVisible => "👁",
+            ActionStepType.WaitForClickable => "✋",
             ActionStepType.WaitForText => "🔤",
-            ActionStepType.WaitForCount => "#",
-            ActionStepType.WaitNetworkIdle => "🌐",
-            ActionStepType.WaitTime => "⏱",
+            ActionStepType.WaitForElementCount => "#",
+            ActionStepType.WaitForNetworkIdle => "🌐",
+            ActionStepType.WaitForTime => "⏱",
             ActionStepType.ForEach => "🔄",
-            ActionStepType.Script => "📜",
+            ActionStepType.RunScript => "📜",
             ActionStepType.RunSequence => "▶",
             _ => "•"
         };
@@ -79,18 +79,18 @@ public class StepDisplayConverter : IValueConverter
         return type switch
         {
             ActionStepType.Click => "Click",
-            ActionStepType.Type => "Enter Text",
-            ActionStepType.Press => "Press Key",
-            ActionStepType.Extract => "Extract",
+            ActionStepType.EnterText => "Enter Text",
+            ActionStepType.PressKey => "Press Key",
+            ActionStepType.ExtractContent => "Extract",
             ActionStepType.ScrollTo => "Scroll To",
-            ActionStepType.WaitVisible => "Wait Visible",
-            ActionStepType.WaitClickable => "Wait Clickable",
+            ActionStepType.WaitForVisible => "Wait Visible",
+            ActionStepType.WaitForClickable => "Wait Clickable",
             ActionStepType.WaitForText => "Wait for Text",
-            ActionStepType.WaitForCount => "Wait for Count",
-            ActionStepType.WaitNetworkIdle => "Wait Network",
-            ActionStepType.WaitTime => "Wait Time",
+            ActionStepType.WaitForElementCount => "Wait for Count",
+            ActionStepType.WaitForNetworkIdle => "Wait Network",
+            ActionStepType.WaitForTime => "Wait Time",
             ActionStepType.ForEach => "For Each",
-            ActionStepType.Script => "Script",
+            ActionStepType.RunScript => "Script",
             ActionStepType.RunSequence => "Run Sequence",
             _ => type?.ToString() ?? "Unknown"
         };
@@ -115,11 +115,11 @@ public class StepDisplayConverter : IValueConverter
         // For types without selectors, show meaningful info from the step
         return step.Type switch
         {
-            ActionStepType.Type => !string.IsNullOrEmpty(step.Value)
+            ActionStepType.EnterText => !string.IsNullOrEmpty(step.Value)
                 ? $"Type: \"{Truncate(step.Value, 30)}\""
                 : "Enter text into field",
 
-            ActionStepType.Press => !string.IsNullOrEmpty(step.Key)
+            ActionStepType.PressKey => !string.IsNullOrEmpty(step.Key)
                 ? $"Press {step.Key}"
                 : "Press key",
 
@@ -127,17 +127,17 @@ public class StepDisplayConverter : IValueConverter
                 ? $"Wait for: \"{Truncate(step.ExpectedText, 25)}\""
                 : "Wait for text content",
 
-            ActionStepType.WaitForCount => $"Wait for {step.ExpectedCount} element(s)",
+            ActionStepType.WaitForElementCount => $"Wait for {step.ExpectedCount} element(s)",
 
-            ActionStepType.WaitTime => $"Wait {step.TimeoutMs}ms",
+            ActionStepType.WaitForTime => $"Wait {step.TimeoutMs}ms",
 
-            ActionStepType.WaitNetworkIdle => $"Wait for network ({step.NetworkIdleMs}ms idle)",
+            ActionStepType.WaitForNetworkIdle => $"Wait for network ({step.NetworkIdleMs}ms idle)",
 
             ActionStepType.ForEach => step.ChildSteps?.Count > 0
                 ? $"Loop with {step.ChildSteps.Count} step(s)"
                 : "Loop over elements",
 
-            ActionStepType.Script => !string.IsNullOrEmpty(step.Script)
+            ActionStepType.RunScript => !string.IsNullOrEmpty(step.Script)
                 ? $"{step.ScriptLanguage} ({CountLines(step.Script)} lines)"
                 : "Empty script",
 

@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Talletix.Actions;
-using Talletix.Hosting.WebView;
 using Talletix.Input;
-using Talletix.Scripting.Javascript;
-using Talletix.Scripting.Javascript.Embedded;
 using Newtonsoft.Json;
 
 namespace Talletix.Panels
@@ -379,25 +376,25 @@ namespace Talletix.Panels
             TimeoutTextBox.Visibility = metadata.HasTimeout ? Visibility.Visible : Visibility.Collapsed;
 
             // Show specific fields based on step type
-            if (stepType == ActionStepType.Type)
+            if (stepType == ActionStepType.EnterText)
             {
                 ValueLabel.Visibility = Visibility.Visible;
                 ValueTextBox.Visibility = Visibility.Visible;
             }
 
-            if (stepType == ActionStepType.Key)
+            if (stepType == ActionStepType.PressKey)
             {
                 KeyLabel.Visibility = Visibility.Visible;
                 KeyComboBox.Visibility = Visibility.Visible;
             }
 
-            if (stepType == ActionStepType.FindText)
+            if (stepType == ActionStepType.WaitForText)
             {
                 ExpectedTextLabel.Visibility = Visibility.Visible;
                 ExpectedTextTextBox.Visibility = Visibility.Visible;
             }
 
-            if (stepType == ActionStepType.FindCount)
+            if (stepType == ActionStepType.WaitForElementCount)
             {
                 ExpectedCountLabel.Visibility = Visibility.Visible;
                 ExpectedCountTextBox.Visibility = Visibility.Visible;
@@ -413,7 +410,7 @@ namespace Talletix.Panels
                 ChildStepsInfo.Visibility = Visibility.Visible;
             }
 
-            if (stepType == ActionStepType.RunJs)
+            if (stepType == ActionStepType.RunScript)
             {
                 ScriptLabel.Visibility = Visibility.Visible;
                 ScriptHint.Visibility = Visibility.Visible;
@@ -434,7 +431,7 @@ namespace Talletix.Panels
 
             // Enable/disable test command (not available for steps that require JavaScript execution)
             TestButton.IsEnabled = stepType != ActionStepType.ForEach 
-                                && stepType != ActionStepType.RunJs 
+                                && stepType != ActionStepType.RunScript 
                                 && stepType != ActionStepType.RunSequence;
         }
 
@@ -566,7 +563,7 @@ namespace Talletix.Panels
             }
 
             // Validate step-specific fields
-            if (stepType == ActionStepType.FindCount)
+            if (stepType == ActionStepType.WaitForElementCount)
             {
                 if (!int.TryParse(ExpectedCountTextBox.Text, out var expectedCount) || expectedCount <= 0)
                 {
@@ -667,15 +664,14 @@ namespace Talletix.Panels
         }
         
         /// <summary>
-        /// Whether the step is an input step (Click, Type, Key, Pointer) that is executed using CDP directly
+        /// Whether the step is an input step (Click, EnterText, PressKey) that is executed using CDP directly
         /// CDP provides authentic input events (isTrusted=true) that websites accept
         /// </summary>
         private static bool IsInputStep(ActionStepType type) => type switch
         {
             ActionStepType.Click => true,
-            ActionStepType.Type => true,
-            ActionStepType.Key => true,
-            ActionStepType.Pointer => true,
+            ActionStepType.EnterText => true,
+            ActionStepType.PressKey => true,
             _ => false
         };
         

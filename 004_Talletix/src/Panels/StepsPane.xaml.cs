@@ -86,7 +86,7 @@ namespace Talletix.Panels
         {
             if (SelectedStep == null) return;
             
-            if (SelectedStep.Type == ActionStepType.InlineScript)
+            if (SelectedStep.Type == ActionStepType.RunScript)
             {
                 // The index passed to the script editor is one-based, e.g. the first item in the
                 // list is sent as 1.
@@ -111,7 +111,7 @@ namespace Talletix.Panels
         /// </summary>
         private void EditScript_Click(object sender, RoutedEventArgs e)
         {
-            if (SelectedStep != null && SelectedStep.Type == ActionStepType.InlineScript)
+            if (SelectedStep != null && SelectedStep.Type == ActionStepType.RunScript)
             {
                 var index = StepsListView.SelectedIndex + 1;
                 EditScriptRequested?.Invoke(this, (SelectedStep, index));
@@ -126,7 +126,7 @@ namespace Talletix.Panels
         {
             // Show/hide Edit Script based on step type
             EditScriptMenuItem.Visibility = 
-                SelectedStep?.Type == ActionStepType.InlineScript 
+                SelectedStep?.Type == ActionStepType.RunScript 
                     ? Visibility.Visible 
                     : Visibility.Collapsed;
         }

@@ -921,7 +921,7 @@ public partial class WorkflowLedgerConsoleWindow : Window
         // Items that did not succeed are the ones listed in the banner and selected first, so the
         // operator lands on what still needs attention.
         var resultItemIds = result.Items
-            .Where(static item => item.Status != WorkflowLedgerRequeueItemStatus.Succeeded)
+            .Where(static item => item.Status != WorkflowLedgerRequeueStatus.Requeued)
             .Select(static item => item.ItemId)
             .ToList();
         var firstRequeuedItem = result.Items
@@ -1501,10 +1501,9 @@ public partial class WorkflowLedgerConsoleWindow : Window
     {
         return status switch
         {
-            WorkflowLedgerRequeueEligibilityStatus.Eligible => (Brush)FindResource("AccentGreenText"),
+            WorkflowLedgerRequeueEligibilityStatus.Ready => (Brush)FindResource("AccentGreenText"),
             WorkflowLedgerRequeueEligibilityStatus.AlreadyQueued => (Brush)FindResource("AccentBlueText"),
             WorkflowLedgerRequeueEligibilityStatus.MissingMetadata => (Brush)FindResource("AccentOrangeText"),
-            WorkflowLedgerRequeueEligibilityStatus.CrossRunConflict => (Brush)FindResource("AccentRedText"),
             WorkflowLedgerRequeueEligibilityStatus.QueueUnavailable => (Brush)FindResource("AccentRedText"),
             _ => (Brush)FindResource("TextPrimary"),
         };

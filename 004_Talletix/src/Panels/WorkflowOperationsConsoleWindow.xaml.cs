@@ -3,6 +3,7 @@ using AvalonDock.Layout.Serialization;
 using Talletix.Actions;
 using Talletix.Data;
 using Talletix.Scripting;
+using Talletix.Semantics.Processes;
 using Talletix.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -1163,8 +1164,8 @@ public partial class WorkflowOperationsConsoleWindow : Window
             _workspaceServices.WorkflowLedger,
             _logger,
             runId,
-            displayConfig: _workspaceServices.WorkflowLedgerDisplayConfig,
-            queueService: _workspaceServices.Queue,
+            displayConfigProvider: _workspaceServices.WorkflowLedgerDisplayConfig,
+            queueRepository: _workspaceServices.Queue,
             operationalEvents: _operationalEvents,
             initialStageFilter: stageFilter,
             initialStateFilter: stateFilter,
@@ -2050,13 +2051,13 @@ public partial class WorkflowOperationsConsoleWindow : Window
     {
         MapSystemText.Text = context?.SystemTitle ?? "No Workflow Map context for this operation.";
         MapPipelineText.Text = context?.PipelineTitle ?? "";
-        MapPipelineWorkflowText.Text = context?.PipelineWorkflowName ?? "";
+        MapPipelineWorkflowText.Text = context?.WorkflowName ?? "";
         MapLedgerWorkflowText.Text = context?.LedgerWorkflowName ?? "";
-        MapModuleGroupsText.Text = context?.ModuleGroupNamesText ?? "";
-        MapModuleSummaryText.Text = context?.ModuleSummaryText ?? "";
-        MapModuleSampleText.Text = context?.ModuleSampleText ?? "";
-        MapQueueSummaryText.Text = context?.QueueSummaryText ?? "";
-        MapWorkerSummaryText.Text = context?.WorkerSummaryText ?? "";
+        MapModuleGroupsText.Text = context is null ? "" : string.Join(", ", context.ModuleGroups.Select(group => group.Title));
+        MapModuleSummaryText.Text = context is null ? "" : $"{context.MatchedModuleCount} module(s) in {context.ModuleGroups.Count} group(s)";
+        MapModuleSampleText.Text = context is null ? "" : string.Join(", ", context.SampleWorkflowNames) + (context.HasMoreMatchedModules ? ", ..." : "");
+        MapQueueSummaryText.Text = context is null ? "" : $"{context.Queues.Count} queue(s): {string.Join(", ", context.Queues)}";
+        MapWorkerSummaryText.Text = context is null ? "" : $"{context.Workers.Count} worker(s): {string.Join(", ", context.Workers)}";
         MapModuleGroupsGrid.ItemsSource = context?.ModuleGroups;
         MapHandoffsGrid.ItemsSource = context?.Handoffs;
         MapQueuesGrid.ItemsSource = context?.Queues;

@@ -684,7 +684,7 @@ public class ScriptEditor : UserControl
         var commentPrefix = _language switch
         {
             ScriptLanguage.JavaScript => "//",
-            ScriptLanguage.HostCommand => "#",
+            ScriptLanguage.Janet => "#",
             _ => "--",
         };
 

@@ -5,10 +5,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Talletix.Actions;
 using IScriptDebugger = Talletix.Scripting.IScriptDebugger;
-using ScriptLanguage = Talletix.Scripting.ScriptLanguage;
 using ScriptPauseInfo = Talletix.Scripting.ScriptPauseInfo;
-using ScriptSteppingMode = Talletix.Scripting.ScriptSteppingMode;
-using ScriptVariable = Talletix.Scripting.ScriptVariable;
 
 namespace Talletix.ViewModels;
 
@@ -33,7 +30,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
     private ScriptPauseInfo? _currentPauseInfo;
     private string? _currentScript;
     private ScriptLanguage _currentScriptLanguage;
-    private IReadOnlyList<ScriptVariable>? _scriptVariables;
+    private IReadOnlyDictionary<string, object?>? _scriptVariables;
     private IScriptDebugger? _currentDebugger;
     private string _statusText = "Add steps to begin";
     private bool _autoScrollEnabled = true;
@@ -607,7 +604,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
     /// <summary>
     /// Variables in scope at current pause point.
     /// </summary>
-    public IReadOnlyList<ScriptVariable>? ScriptVariables
+    public IReadOnlyDictionary<string, object?>? ScriptVariables
     {
         get => _scriptVariables;
         private set

@@ -131,6 +131,7 @@ public class ScriptContextFactory : IScriptContextFactory
         {
             Browser = browserAutomationService,
             ScriptExecutor = _scriptExecutor,
+            Panes = _scriptExecutor as IPaneManager,
             TabManager = _tabManager,
             Layout = _layoutService,
             Llm = _llmHolder.Current,

@@ -169,6 +169,14 @@ public sealed class Selection
     public int Length => _area.Box.SelectionLength;
     public ISegment SurroundingSegment => new TextSegment { StartOffset = _area.Box.SelectionStart, Length = _area.Box.SelectionLength };
     public string GetText() => _area.Box.SelectedText;
+    public TextViewPosition StartPosition => Position(_area.Box.SelectionStart);
+    public TextViewPosition EndPosition => Position(_area.Box.SelectionStart + _area.Box.SelectionLength);
+
+    TextViewPosition Position(int offset)
+    {
+        var location = _area.Document.GetLocation(Math.Min(offset, _area.Document.TextLength));
+        return new(location.Line, location.Column);
+    }
 }
 
 /// <summary>A margin left of the text; it knows the text view so it can draw per visual line.</summary>

@@ -44,6 +44,8 @@ public sealed partial class ScriptTask
 
     public ScriptLanguage Language { get; set; }
     public string? ScriptPath { get; set; }
+    /// <summary>The source text the task runs, as handed to the task manager.</summary>
+    public string? ScriptSource { get; set; }
     public string? WorkflowName { get; set; }
     public string? QueueName { get; set; }
     public string? QueueItemKey { get; set; }

@@ -63,6 +63,7 @@ public sealed partial class ScriptTaskManager
         var path = sourceFilePath ?? workingDirectory;
         var task = Register(name, cts, origin);
         task.ScriptPath = path;
+        task.ScriptSource = source;
         task.TimeoutMs = timeoutMs;
         task.McpToolName = mcpToolName;
         task.WorkflowName = workflowName ?? context.WorkflowName;
