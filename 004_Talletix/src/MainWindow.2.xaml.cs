@@ -266,7 +266,7 @@ namespace Talletix
 
         private void RefreshNotificationFlyout()
         {
-            NotificationFlyout.Populate(_notificationService.GetAll());
+            NotificationFlyout.Populate(_notificationService.GetAll().ToList());
         }
 
         // ── Achievement notifications ─────────────────────────────────────────────

@@ -230,9 +230,9 @@ private void InitializePaneControls()
 	};
 	_historyPane.OpenInNewTab = async (url) =>
 	{
-		// History entries opened this way create a Manual-origin tab, unlike the Scripted tabs the
+		// History entries opened this way create a User-origin tab, unlike the Scripted tabs the
 		// queue processor creates.
-		var tab = await _browserTabManager.CreateTabAsync(origin: TabOrigin.Manual);
+		var tab = await _browserTabManager.CreateTabAsync(origin: TabOrigin.User);
 		_browserTabManager.GetWebViewForTab(tab.Id)?.Navigate(url);
 	};
 	_historyPane.SendToHttpClient = (entry) =>
@@ -273,8 +273,6 @@ private void InitializePaneControls()
 
 	// Wire up workspace pane events
 	_workspacePane.FileOpened += OnWorkspaceFileOpened;
-	_workspacePane.WorkspaceChanged += OnWorkspaceChanged;
-	_workspacePane.WorkspaceClosed += OnWorkspaceClosed;
 	_workspacePane.NewScratchpadRequested += (s, e) => OpenNewScratchpad();
 	_workspacePane.TreeRefreshed += (s, e) =>
 	{

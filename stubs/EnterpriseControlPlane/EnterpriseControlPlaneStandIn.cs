@@ -31,7 +31,7 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
 
     /// <summary>Every node heartbeat body, in arrival order.</summary>
     public ConcurrentQueue<JsonObject> Heartbeats { get; } = new();
-    /// <summary>Lease completions, materializations and discovery requests by lease id and action.</summary>
+    /// <summary>Lease completions, materializations, renewals (the last one) and discovery requests by lease id and action.</summary>
     public ConcurrentDictionary<string, JsonObject> Received { get; } = new(StringComparer.Ordinal);
     /// <summary>Uploaded lease artifacts by "leaseId/artifactId".</summary>
     public ConcurrentDictionary<string, byte[]> Uploads { get; } = new(StringComparer.Ordinal);
@@ -122,6 +122,7 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
                     return Results.Json(new EnterpriseLeaseMutationResult(lease, false, false, "unavailable", null, "lease-not-active"));
                 var expires = DateTimeOffset.UtcNow.AddSeconds(heartbeat.LeaseSeconds);
                 _active[lease] = (held.Grant, expires);
+                Received[lease + "/heartbeat"] = new JsonObject { ["leaseSeconds"] = heartbeat.LeaseSeconds, ["expiresAt"] = expires };
                 return Results.Json(new EnterpriseLeaseMutationResult(lease, true, false, "active", expires, null));
             }
         });

@@ -18,5 +18,6 @@ public enum ScriptingSupportOutput { TypeScriptDefinitions, LuaGuide, JanetGuide
 /// <summary>Which part of the queue console gets focus when it opens.</summary>
 public enum QueueConsoleInitialFocus { Auto, Pending, Attention, DeadLetter }
 
-/// <summary>The ledger item list's quick filters.</summary>
-public enum WorkflowLedgerItemQuickFilter { None, Running, Leased, RetryReady, Problems, Terminal }
+/// <summary>The ledger item list's quick filters; several may be combined.</summary>
+[Flags]
+public enum WorkflowLedgerItemQuickFilter { None = 0, Running = 1, Leased = 2, RetryReady = 4, Problems = 8, Terminal = 16 }

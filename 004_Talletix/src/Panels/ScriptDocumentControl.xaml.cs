@@ -93,11 +93,11 @@ public partial class ScriptDocumentControl : UserControl, INotifyPropertyChanged
             {
                 "JavaScript" => ScriptLanguage.JavaScript,
                 "Janet" => ScriptLanguage.Janet,
-                _ => ScriptLanguage.CSharp
+                _ => ScriptLanguage.Lua
             };
         }
-        // No selection and unrecognized tags both read as CSharp.
-        return ScriptLanguage.CSharp;
+        // No selection and unrecognized tags both read as Lua.
+        return ScriptLanguage.Lua;
     }
 
     private void LanguageSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -431,7 +431,7 @@ namespace Talletix.Panels
                     Models.NotificationType.Error,
                     "Error",
                     "Script execution API not available. Make sure the browser is loaded.",
-                    Models.NotificationSeverity.Medium);
+                    Models.NotificationSeverity.Warning);
                 return;
             }
 
@@ -537,7 +537,7 @@ namespace Talletix.Panels
                         preprocessed.CombinedSource,
                         context,
                         timeoutMs > 0 ? timeoutMs : null,
-                        requiresPage: preprocessed.RequiresContext,
+                        requiresContext: preprocessed.RequiresContext,
                         language: scriptLanguage);
 
                     // Wait for task to complete while showing UI
@@ -570,15 +570,14 @@ namespace Talletix.Panels
 
                         // A stopped task reports a fixed message instead of whatever error it
                         // carried.
+                        var success = finalTask.Status == ScriptTaskStatus.Completed;
+                        var error = finalTask.Status == ScriptTaskStatus.Stopped ? "Script execution stopped" : finalTask.Error;
+                        // Translate error line numbers back to original sources
                         var result = new ScriptExecutionResult
                         {
-                            Success = finalTask.Status == ScriptTaskStatus.Completed,
-                            Error = finalTask.Status == ScriptTaskStatus.Stopped ? "Script execution stopped" : finalTask.Error
+                            Success = success,
+                            Error = !success && error != null ? TranslateErrorMessage(error, preprocessed) : error
                         };
-
-                        // Translate error line numbers back to original sources
-                        if (!result.Success && result.Error != null)
-                            result.Error = TranslateErrorMessage(result.Error, preprocessed);
 
                         if (result.Success)
                             StatusText.Text = "Completed successfully";
@@ -615,7 +614,7 @@ namespace Talletix.Panels
                     // Line numbers refer to the combined source, so they are mapped back only for
                     // failures.
                     if (!execResult.Success && execResult.Error != null)
-                        execResult.Error = TranslateErrorMessage(execResult.Error, preprocessed);
+                        execResult = new ScriptExecutionResult { Success = false, Error = TranslateErrorMessage(execResult.Error, preprocessed), ReturnValues = execResult.ReturnValues, Duration = execResult.Duration };
 
                     if (execResult.Success)
                     {

@@ -25,9 +25,10 @@ internal sealed class McpHostedApiWebHostModule : IHostedApiWebHostModule
 
         services.AddMcpServer()
             .WithHttpTransport()
-            .WithToolsFromAssembly()
-            .WithResourcesFromAssembly()
-            .WithPromptsFromAssembly()
+            // The tool and resource classes are named rather than scanned for: scanning reads every
+            // type of this assembly, and its WPF types do not load where WPF is absent.
+            .WithTools([typeof(Tools.BrowserMcpTools), typeof(Tools.WorkflowLedgerMcpTools)])
+            .WithResources<Resources.ApiResources>()
             .WithRequestFilters(filters =>
             {
                 // Runs first, so a blocked domain is rejected before the user is asked to approve

@@ -1,0 +1,69 @@
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
+using Talletix.Node;
+using Talletix.Services;
+using Xunit;
+
+namespace Talletix.Tests.Node;
+
+/// <summary>
+/// The Node as App_Startup wires it: AddTalletixNodePrototypeServices, the settings loaded before
+/// the hosted API starts, then Remote Ops on 127.0.0.1 and the status the Node shows of it.
+/// </summary>
+[Collection("WorkspaceStores")]
+public sealed class NodeRegistrationTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "talletix-node-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task Registration_StartsRemoteOps_AndStatusShowsTheRunningHost()
+    {
+        var services = new ServiceCollection();
+        services.AddTalletixNodePrototypeServices(_dir, TalletixLaunchOptions.Disabled);
+        // As the hosts do when no WPF application runs.
+        services.AddSingleton<IDispatcher, InlineDispatcher>();
+        await using var provider = services.BuildServiceProvider();
+
+        var settings = provider.GetRequiredService<NodeSettingsService>();
+        var port = FreePort();
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = true, RemoteOpsPort = port }).Success);
+        settings.Load();
+        var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
+        await hostedApi.StartIfEnabledAsync();
+        Assert.True(hostedApi.GetStatus().Running, hostedApi.GetStatus().LastStartError);
+
+        using var client = new HttpClient();
+        using var health = await client.GetAsync($"http://127.0.0.1:{port}/api/ops/health");
+        Assert.Equal(HttpStatusCode.OK, health.StatusCode);
+
+        var status = provider.GetRequiredService<NodeStatusService>().GetSnapshot();
+        Assert.Equal((true, true, $"http://127.0.0.1:{port}"), (status.RemoteOpsEnabled, status.RemoteOpsRunning, status.RemoteOpsUrl));
+        var setup = provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot();
+        Assert.Equal(("remoteOpsRunning", true, false), (setup.SetupState, setup.RemoteOpsReady, setup.RestartRequired));
+        Assert.Equal($"http://127.0.0.1:{port}/api/ops/health", setup.RemoteOpsHealthUrl);
+        // The port the running host holds is reported taken.
+        Assert.False(settings.CheckRemoteOpsPort("127.0.0.1", port).Available);
+
+        await provider.GetRequiredService<NodeRuntimeLifecycleService>().ShutdownAsync();
+        Assert.False(provider.GetRequiredService<NodeStatusService>().GetSnapshot().RemoteOpsRunning);
+        Assert.Equal("remoteOpsNotListening", provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot().SetupState);
+    }
+}
