@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Talletix.Enterprise.Node;
-using Talletix.Host;
 using Talletix.Node;
 using Talletix.Services;
 using Talletix.Scripting;

@@ -199,9 +199,9 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
 
     private static ExtractorCertificationPlanItem CreateLinkedInspectionItem(ExtractorCertificationPlanItem parent, ExtractorCertificationLinkedPlanStage stage)
     {
-        // The child is inspected as a single-attempt, single-concurrency module that needs no
-        // browser of its own. It carries the stage's schemas and capabilities and inherits the
-        // parent's mode, timeout and size limits.
+        // The child is inspected as a one-page, one-section module that needs no browser of its
+        // own. It carries the stage's schemas and capabilities and inherits the parent's mode,
+        // timeout, item and size limits.
         return new ExtractorCertificationPlanItem(
             stage.TargetExtractorId,
             stage.TargetLabel,

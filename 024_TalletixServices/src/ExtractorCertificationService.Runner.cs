@@ -117,19 +117,23 @@ public sealed partial class ExtractorCertificationService : IDisposable
     }
 
     /// <summary>
-    /// Waits for the task to finish. A cancelled token, or a task still running 5 s past its own
-    /// timeout, stops it; the task is then returned as it stands.
+    /// Waits for the task to finish. A task still running 5 s past its own timeout, or 250 ms after
+    /// the token was cancelled, is stopped unless a stop was already asked for (Cancel stops the
+    /// tasks it cancels itself); the task is then returned as it stands.
     /// </summary>
     private async Task<ScriptTask?> WaitForTaskCompletionAsync(string taskId, int timeoutMs, CancellationToken cancellationToken)
     {
         var deadline = DateTimeOffset.UtcNow.AddMilliseconds(timeoutMs + 5000);
+        DateTimeOffset? stopAt = null;
         while (true)
         {
             var task = _taskManager.GetTask(taskId);
             if (task is null || task.IsFinished) return task;
-            if (cancellationToken.IsCancellationRequested || DateTimeOffset.UtcNow > deadline)
+            var now = DateTimeOffset.UtcNow;
+            if (cancellationToken.IsCancellationRequested) stopAt ??= now.AddMilliseconds(250);
+            if (now > deadline || now >= stopAt)
             {
-                _taskManager.Stop(taskId);
+                if (!task.StopRequested) _taskManager.Stop(taskId);
                 return task;
             }
             await Task.Delay(25, CancellationToken.None);

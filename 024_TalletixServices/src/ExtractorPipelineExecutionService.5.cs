@@ -252,8 +252,15 @@ public sealed partial class ExtractorPipelineExecutionService : IExtractorPipeli
             // The run is failed only when the policy says FailOnAnyFailure and at least one item
             // failed. Otherwise it is finished even if some items failed. When total is 0 the
             // reason is recorded as "empty_or_deduped".
-            if (failed > 0 && policy.FailOnAnyFailure) run = ledger.FailRun(run.Id, $"Pipeline-owned workflow completed with {failed} failed item(s).", CreateLifecycleTransitionMetadata(pipelineRunId, "policy_failure"));
-            else run = ledger.FinishRun(run.Id, CreateLifecycleTransitionMetadata(pipelineRunId, total == 0 ? "empty_or_deduped" : "all_items_terminal"));
+            try
+            {
+                if (failed > 0 && policy.FailOnAnyFailure) run = ledger.FailRun(run.Id, $"Pipeline-owned workflow completed with {failed} failed item(s).", CreateLifecycleTransitionMetadata(pipelineRunId, "policy_failure"));
+                else run = ledger.FinishRun(run.Id, CreateLifecycleTransitionMetadata(pipelineRunId, total == 0 ? "empty_or_deduped" : "all_items_terminal"));
+            }
+            catch (InvalidOperationException)
+            {
+                // A concurrent status read closed the run first; the re-read below reports it.
+            }
             // This re-evaluates with mutation disabled, so the returned summary reads the ledger
             // after FinishRun or FailRun. It also means one call can close a run at most once and
             // never loops.

@@ -4,6 +4,8 @@ using System.Net.Http;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Node;
+using Talletix.RemoteOps;
+using Talletix.Scripting;
 using Talletix.Services;
 using Xunit;
 
@@ -41,6 +43,9 @@ public sealed class NodeRegistrationTests : IDisposable
         // As the hosts do when no WPF application runs.
         services.AddSingleton<IDispatcher, InlineDispatcher>();
         await using var provider = services.BuildServiceProvider();
+        // What App_Startup resolves before the window and the runtime start.
+        provider.GetRequiredService<ScriptContextFactory>().SetWhisperService(provider.GetRequiredService<IWhisperService>());
+        provider.GetRequiredService<IOperationalTelemetryEventRecorder>();
 
         var settings = provider.GetRequiredService<NodeSettingsService>();
         var port = FreePort();
@@ -61,6 +66,9 @@ public sealed class NodeRegistrationTests : IDisposable
         Assert.Equal($"http://127.0.0.1:{port}/api/ops/health", setup.RemoteOpsHealthUrl);
         // The port the running host holds is reported taken.
         Assert.False(settings.CheckRemoteOpsPort("127.0.0.1", port).Available);
+        // A saved endpoint other than the one listening asks for a restart.
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsPort = FreePort() }).Success);
+        Assert.Equal("restartRequired", provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot().SetupState);
 
         await provider.GetRequiredService<NodeRuntimeLifecycleService>().ShutdownAsync();
         Assert.False(provider.GetRequiredService<NodeStatusService>().GetSnapshot().RemoteOpsRunning);

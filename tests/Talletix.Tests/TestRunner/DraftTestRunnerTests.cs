@@ -2,8 +2,13 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
+using Talletix.Node;
+using Talletix.Enterprise.Node;
+using Talletix.Services;
 using Talletix.Workspace.Authoring;
 using Talletix.Workspace.TestRunner;
 using Xunit;
@@ -14,36 +19,47 @@ public sealed class DraftTestRunnerTests
 {
     private const string Token = "draft-runner-token-0123456789-abcdefghijklmnopqrstuvwxyz";
 
-    /// <summary>The runner as Program starts it: options read from a config file, a token file, plain HTTP on 127.0.0.1.</summary>
+    /// <summary>
+    /// The runner as Program starts it: options read from a config file, a token file, plain HTTP on 127.0.0.1,
+    /// the Node services with the isolated extractor runtimes and DraftTestExecutor, and the audit they hold.
+    /// </summary>
     private sealed class Runner : IAsyncDisposable
     {
         public required string Root { get; init; }
+        public required ServiceProvider Provider { get; init; }
         public required WebApplication App { get; init; }
         public required HttpClient Client { get; init; }
-        public required AuditSqliteDatabase AuditDatabase { get; init; }
-        public required McpAuditRepository Audit { get; init; }
+        public required IDisposable[] Owned { get; init; }
 
         public static async Task<Runner> StartAsync()
         {
             var root = Directory.CreateTempSubdirectory("talletix-runner-").FullName;
-            var config = WriteConfig(root, "http://127.0.0.1:0/");
-            var options = DraftTestRunnerOptions.Read(config);
-            var database = new AuditSqliteDatabase(Path.Combine(options.DataDirectory, "mcp-audit.sqlite"));
-            var audit = new McpAuditRepository(database);
-            // No route tested here reaches the executor; the run job needs DraftTestExecutor from the
-            // Node registration, which is not yet in the build.
-            var app = await DraftTestHttpHost.StartAsync(options, null!, audit);
+            var options = DraftTestRunnerOptions.Read(WriteConfig(root, "http://127.0.0.1:0/"));
+            Directory.CreateDirectory(options.DataDirectory);
+            var services = new ServiceCollection();
+            services.AddTalletixNodePrototypeServices(options.DataDirectory, new() { RemoteOpsEnabled = false, RemoteOpsEnabledOverride = false });
+            services.AddTalletixIsolatedExtractorRuntimes();
+            services.AddSingleton<IWorkspaceDraftTestExecutor, DraftTestExecutor>();
+            // As the hosts do when no WPF application runs.
+            services.AddSingleton<IDispatcher, InlineDispatcher>();
+            IDisposable[] owned = [.. services.Select(static d => d.ImplementationInstance).OfType<IDisposable>().Distinct()];
+            var provider = services.BuildServiceProvider();
+            var app = await DraftTestHttpHost.StartAsync(options, provider.GetRequiredService<IWorkspaceDraftTestExecutor>(),
+                provider.GetRequiredService<IMcpAuditRepository>());
             var client = new HttpClient { BaseAddress = new Uri(app.Urls.First().TrimEnd('/') + "/") };
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-            return new Runner { Root = root, App = app, Client = client, AuditDatabase = database, Audit = audit };
+            return new Runner { Root = root, Provider = provider, App = app, Client = client, Owned = owned };
         }
 
         public async ValueTask DisposeAsync()
         {
             Client.Dispose();
             await App.DisposeAsync();
-            AuditDatabase.Dispose();
-            Directory.Delete(Root, true);
+            await Provider.DisposeAsync();
+            // The container does not dispose the instances it was handed (the audit database among them), as in Program.
+            foreach (var item in Owned) item.Dispose();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 
@@ -127,11 +143,35 @@ public sealed class DraftTestRunnerTests
     }
 
     [Fact]
+    public async Task Run_ExecutesAnApiDraftThroughTheNodeRuntimeAndAuditsIt()
+    {
+        using var api = new ProductsApi();
+        await using var runner = await Runner.StartAsync();
+        var snapshot = Snapshot(api.Url);
+        var response = await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", snapshot);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var result = await response.Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
+        Assert.Equal(snapshot.SnapshotSha256, result!.SnapshotSha256);
+        Assert.Equal("succeeded", result.Execution.State);
+        Assert.Equal(["Kettle", "Teapot"], result.Execution.Output!.Items.Select(item => item.GetProperty("name").GetString()));
+        Assert.Equal(1, api.Requests);
+        var audit = runner.Provider.GetRequiredService<IMcpAuditRepository>().Search("Studio:draft-test", null!, null, null!, null, null, 0, 10).ToArray();
+        Assert.Equal(["intent", "outcome"], audit.Select(entry => entry.RemoteOpsKind).Order());
+        Assert.Contains(audit, entry => entry.Result == """{"state":"succeeded","count":2}""");
+
+        // A script error fails the run with the runtime's finding, and the runtime frees its workspace.
+        var broken = Snapshot(api.Url, "function run() { throw new Error(\"no products\"); }");
+        result = await (await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", broken)).Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
+        Assert.Equal("failed", result!.Execution.State);
+        Assert.Contains(result.Execution.Diagnostics, d => d.Message.Contains("no products"));
+    }
+
+    [Fact]
     public async Task AuditFailure_SuspendsRunsUntilRestart()
     {
         await using var runner = await Runner.StartAsync();
-        var snapshot = Snapshot();
-        runner.AuditDatabase.Dispose();
+        var snapshot = Snapshot("http://127.0.0.1:9/products");
+        runner.Provider.GetRequiredService<AuditSqliteDatabase>().Dispose();
         var run = await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", snapshot);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, run.StatusCode);
 
@@ -141,15 +181,60 @@ public sealed class DraftTestRunnerTests
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", snapshot)).StatusCode);
     }
 
-    private static WorkspaceDraftTestSnapshot Snapshot()
+    /// <summary>An API draft: its extractors.json and the script module that reads products from url.</summary>
+    private static WorkspaceDraftTestSnapshot Snapshot(string url, string? script = null)
     {
         WorkspaceDraftTestRequest request = new("products", "quick", "shop.example");
-        WorkspaceDraftTestSource source = new("api", "products.js");
+        WorkspaceDraftTestSource source = new("api", "extractors/products.js");
         WorkspaceDraftTestFile[] files =
         [
-            new("products.extractor.json", "extractor-descriptor", """{"id":"products","implementationPath":"products.js"}"""),
-            new("products.js", "script-module", "return [];")
+            new("extractors.json", "extractor-manifest", """{"version":1,"extractors":[{"id":"products","name":"Products API","certifiable":true,"implementationPath":"extractors/products.js","implementationExport":"run","sideEffects":["http.read"]}]}"""),
+            new("extractors/products.js", "script-module", script ?? $$"""
+                function run(input) {
+                  const products = JSON.parse(g.http.makeHttpRequest({ url: "{{url}}" }).body);
+                  return { status: "ok", items: products, evidence: { resultCount: products.length } };
+                }
+                """)
         ];
         return new(Scope, request, source, files, WorkspaceDraftTestSnapshot.ComputeSha256(Scope, request, source, files));
+    }
+
+    /// <summary>The product API the draft calls, on 127.0.0.1.</summary>
+    private sealed class ProductsApi : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private int _requests;
+
+        public ProductsApi()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}/products";
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        public string Url { get; }
+        public int Requests => Volatile.Read(ref _requests);
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
+                Interlocked.Increment(ref _requests);
+                var body = System.Text.Encoding.UTF8.GetBytes("""[{"name":"Kettle","price":25},{"name":"Teapot","price":18}]""");
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
     }
 }

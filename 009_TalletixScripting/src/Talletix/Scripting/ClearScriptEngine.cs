@@ -110,7 +110,9 @@ public sealed class ClearScriptEngine : IScriptEngine
         _ => value
     };
 
-    public void SetVariable(string name, object? value) => _engine.Script[name] = value;
+    /// <summary>Values cross as JSON, as in the Lua engine, so scripts read dictionaries as plain objects (args.handle).</summary>
+    public void SetVariable(string name, object? value) =>
+        _engine.Script[name] = value is null ? null : _engine.Script.JSON.parse(System.Text.Json.JsonSerializer.Serialize(value));
 
     public object? GetVariable(string name) => ToDotNet(_engine.Script[name]);
 

@@ -200,7 +200,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
         _settings.Set("McpToolApprovalEnabled", true);
         var call = client.CallToolAsync("ListWorkflowRuns").AsTask();
         var queue = _provider.GetRequiredService<IMcpApprovalQueueService>();
-        while (queue.PendingCount == 0)
+        for (var i = 0; queue.PendingCount == 0 && i < 500; i++)
         {
             await Task.Delay(20);
         }

@@ -1,0 +1,161 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Talletix.Data;
+using Talletix.Input;
+using Talletix.Scripting;
+using Talletix.Services;
+using Xunit;
+
+namespace Talletix.Tests.Browser;
+
+public sealed class RuntimeRegistrationTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("talletix-runtime-").FullName;
+
+    private ServiceCollection Register()
+    {
+        var services = new ServiceCollection();
+        services.AddTalletixRuntimeServices(Path.Combine(_root, "appdata"), TalletixLaunchOptions.Parse([]), TalletixHostMode.Node);
+        // As the hosts do when no WPF application runs.
+        services.AddSingleton<IDispatcher, InlineDispatcher>();
+        return services;
+    }
+
+    private global::Talletix.Data.Workspace OpenWorkspace(ServiceProvider provider)
+    {
+        var workspace = new global::Talletix.Data.Workspace(Path.Combine(_root, "ws"), provider.GetRequiredService<IFileSystem>());
+        workspace.EnsureStructure();
+        provider.GetRequiredService<WorkspaceServiceManager>().OnWorkspaceChanged(workspace);
+        return workspace;
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    [Fact]
+    public void Registration_ResolvesEveryServiceAndForwardsInterfacesToOneInstance()
+    {
+        var services = Register();
+        using var provider = services.BuildServiceProvider();
+
+        var failures = new List<string>();
+        foreach (var type in services.Select(d => d.ServiceType).Distinct())
+        {
+            try { Assert.NotNull(provider.GetRequiredService(type)); }
+            catch (Exception ex) { failures.Add($"{type.Name}: {ex.GetBaseException().Message}"); }
+        }
+        Assert.Empty(failures);
+
+        Assert.Same(provider.GetRequiredService<CdpInputService>(), provider.GetRequiredService<IInputService>());
+        Assert.Same(provider.GetRequiredService<BrowserTabManager>(), provider.GetRequiredService<IWebView2TabAccessor>());
+        Assert.Same(provider.GetRequiredService<ScriptExecutorService>(), provider.GetRequiredService<IScriptHost>());
+        Assert.Same(provider.GetRequiredService<WorkspaceCapturedResultRecorder>(), provider.GetRequiredService<ICapturedResultRecorder>());
+    }
+
+    [Fact]
+    public async Task Without_a_browser_page_calls_fail_and_automation_reports_the_failure()
+    {
+        using var provider = Register().BuildServiceProvider();
+        var executor = provider.GetRequiredService<ScriptExecutorService>();
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => executor.ExecuteScriptAsync("1"));
+        Assert.Contains("No browser tab", error.Message);
+        Assert.Throws<InvalidOperationException>(() => executor.ShowPane("console"));
+        executor.LogToConsole("INFO", "hello from a script");
+        Assert.Contains(provider.GetRequiredService<IConsoleLogger>().GetRecentLogs(), e => e.Message == "hello from a script");
+
+        var browser = provider.GetRequiredService<IScriptContextFactory>().Create().Browser;
+        Assert.Equal((false, "No browser tab is open."), await browser.ClickAsync("#go"));
+        var navigation = await browser.NavigateToUrlAsync("not a url");
+        Assert.False(navigation.Success);
+        Assert.Contains("Invalid URL", navigation.Error);
+    }
+
+    [Fact]
+    public async Task Dom_mutation_runs_the_trigger_script_through_the_registered_chain_and_records_its_result()
+    {
+        using var provider = Register().BuildServiceProvider();
+        var workspace = OpenWorkspace(provider);
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "on_change.lua"), "return 'changed'");
+
+        var mutations = provider.GetRequiredService<DomMutationService>();
+        var tasks = provider.GetRequiredService<ScriptTaskManager>();
+        mutations.ConfigureTriggers([new EventTrigger { Event = "dom-mutation", Selector = "#price", Script = "on_change.lua" }], workspace);
+        mutations.HandleMutation("tab_1", new MutationEvent("#other", "", "1", "", "childList", "", "", "tab_1", "t0"));
+        mutations.HandleMutation("tab_1", new MutationEvent("#price", "1", "2", "", "characterData", "price", "", "tab_1", "t1"));
+
+        ScriptTask? task = null;
+        for (var i = 0; i < 100 && task is not { IsFinished: true }; i++)
+        {
+            await Task.Delay(50);
+            task = tasks.GetTasks().SingleOrDefault(t => t.Origin == ScriptTaskOrigin.Event);
+        }
+        mutations.DisposeAll();
+        Assert.NotNull(task);
+        Assert.Equal(ScriptTaskStatus.Completed, task.Status);
+        Assert.Equal("changed", Assert.Single(task.ReturnValues)?.ToString());
+
+        // The task manager records the result just after the task reads as finished.
+        var results = provider.GetRequiredService<IMcpWorkspaceServices>().CapturedResults;
+        CapturedResult? row = null;
+        for (var i = 0; i < 40 && (row = results.GetByTaskId(task.Id)) is null; i++) await Task.Delay(50);
+        Assert.NotNull(row);
+        Assert.Equal(("completed", "event", "\"changed\""), (row.Status, row.SourceKind, row.PayloadJson));
+    }
+
+    [Fact]
+    public void Tool_trust_is_required_once_a_manifest_exists_and_holds_only_for_the_trusted_source()
+    {
+        using var provider = Register().BuildServiceProvider();
+        var workspace = OpenWorkspace(provider);
+        var trust = provider.GetRequiredService<IRemoteOpsToolTrustService>();
+        RemoteOpsToolTrustEvaluation Evaluate(string source) => trust.Evaluate(
+            new RemoteOpsToolTrustInput("fetch", "global", "", "fetch.lua", "scripts/fetch.lua", source, null, [], "{}"));
+
+        var open = Evaluate("return 1");
+        Assert.Equal((false, false, "not-required"), (open.Required, open.Trusted, open.Status));
+
+        var manifest = Path.Combine(workspace.RootPath, WorkspaceToolTrustService.ManifestFileName);
+        var fingerprint = "sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("return 1")));
+        File.WriteAllText(manifest, $$"""{ "entries": [ { "id": "t1", "toolName": "fetch", "fingerprint": "{{fingerprint}}", "trustedBy": "ops" } ] }""");
+        var trusted = Evaluate("return 1");
+        Assert.Equal((true, true, "trusted", "ops"), (trusted.Required, trusted.Trusted, trusted.Status, trusted.TrustedBy));
+        Assert.Equal(fingerprint, trusted.Fingerprint);
+        Assert.Equal(1, trust.GetPosture().TrustedEntryCount);
+        Assert.Equal((true, false, "changed"), (Evaluate("return 2").Required, Evaluate("return 2").Trusted, Evaluate("return 2").Status));
+
+        File.WriteAllText(manifest, $$"""{ "entries": [ { "toolName": "fetch", "fingerprint": "{{fingerprint}}", "expiresAt": "2020-01-01T00:00:00Z" } ] }""");
+        Assert.Equal("expired", Evaluate("return 1").Status);
+        File.WriteAllText(manifest, "{ not json");
+        var broken = Evaluate("return 1");
+        Assert.Equal((true, false, "manifest-invalid"), (broken.Required, broken.Trusted, broken.Status));
+        Assert.Single(broken.Errors);
+    }
+
+    [Fact]
+    public void Workspace_backup_archives_everything_or_only_the_managed_files()
+    {
+        var workspace = Path.Combine(_root, "ws");
+        Directory.CreateDirectory(Path.Combine(workspace, "scripts"));
+        Directory.CreateDirectory(Path.Combine(workspace, "search-index"));
+        File.WriteAllText(Path.Combine(workspace, "scripts", "a.lua"), "return 1");
+        File.WriteAllText(Path.Combine(workspace, "tools.json"), "[]");
+        File.WriteAllText(Path.Combine(workspace, "store.db"), "db");
+        File.WriteAllText(Path.Combine(workspace, "queue.db-wal"), "wal");
+        File.WriteAllText(Path.Combine(workspace, "search-index", "segments"), "ix");
+        var backups = new WorkspaceBackupService(Path.Combine(_root, "backups"));
+
+        var full = backups.CreateBackup(workspace, WorkspaceBackupScope.FullWorkspace);
+        Assert.Equal(5, full.Included.Count);
+        var managed = backups.CreateBackup(workspace, WorkspaceBackupScope.ManagedFiles);
+        Assert.Equal(["scripts/a.lua", "tools.json"], managed.Included);
+        Assert.Empty(managed.Skipped);
+        using var archive = ZipFile.OpenRead(managed.ArchivePath);
+        Assert.Equal("return 1", new StreamReader(archive.GetEntry("scripts/a.lua")!.Open()).ReadToEnd());
+    }
+}
