@@ -134,7 +134,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             string taskId = _scriptTaskManager.StartAsync(
                 taskLabel, preprocessed.CombinedSource, scriptCtx,
                 preprocessed.TimeoutMs, ScriptTaskOrigin.User,
-                filePath: scriptPath);
+                sourceFilePath: scriptPath);
 
             // The worker context is attached only after StartAsync has returned the task id. A
             // script that reads its item right at startup may run before this attach happens.

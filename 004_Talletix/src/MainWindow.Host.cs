@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Talletix.Data;
+using Talletix.HostedApi;
 using Talletix.Panels;
 using Talletix.Scripting;
 using Talletix.Services;

@@ -48,16 +48,42 @@ public static IServiceCollection AddTalletixDesktopServices(this IServiceCollect
         services.AddSingleton<Talletix.Scripting.IOcrService>(sp =>
             sp.GetRequiredService<Talletix.Scripting.OcrService>());
 
-        // TTS / Whisper: local audio services backed by Windows speech APIs and whisper.net.
-        services.AddSingleton<Talletix.Scripting.TtsService>();
-        services.AddSingleton<Talletix.Scripting.ITtsService>(sp =>
-            sp.GetRequiredService<Talletix.Scripting.TtsService>());
-
+        // Whisper: local speech recognition through whisper.net.
         services.AddSingleton<Talletix.Scripting.WhisperService>();
         services.AddSingleton<Talletix.Scripting.IWhisperService>(sp =>
             sp.GetRequiredService<Talletix.Scripting.WhisperService>());
 
         services.AddSingleton<Talletix.Scripting.VoiceCommandService>();
+
+        services.AddSingleton<ApiClient>();
+
+        // ---- Commands, workflows ---------------------------------------------------
+        services.AddSingleton<CommandRegistry>();
+        services.AddSingleton<ListingDiscoveryWorkflow>();
+        services.AddSingleton<JobValidationWorkflow>();
+
+        // ---- Guided panels / hints services ---------------------------------------
+        services.AddSingleton<Services.TourService>();
+        services.AddSingleton<Services.HintService>();
+
+        // The windows, panes, WPF hosts and Windows speech need Windows; elsewhere the services
+        // above are registered alone.
+        if (OperatingSystem.IsWindows())
+            AddTalletixDesktopWindows(services);
+        return services;
+    }
+
+/// <summary>
+/// Kept out of the method above and never inlined, so that method compiles where the WPF
+/// assemblies cannot load.
+/// </summary>
+[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+private static void AddTalletixDesktopWindows(IServiceCollection services)
+    {
+        // TTS through the Windows speech APIs.
+        services.AddSingleton<Talletix.Scripting.TtsService>();
+        services.AddSingleton<Talletix.Scripting.ITtsService>(sp =>
+            sp.GetRequiredService<Talletix.Scripting.TtsService>());
 
         services.AddSingleton<Services.DesktopSecretDialogMediator>();
         // Callers of the mediator interface reach the same desktop mediator instance that
@@ -82,12 +108,6 @@ public static IServiceCollection AddTalletixDesktopServices(this IServiceCollect
         services.AddSingleton<IDocumentLayoutService>(sp => sp.GetRequiredService<DocumentLayoutService>());
         services.AddSingleton<Talletix.Scripting.ScriptDocumentManager>();
         services.AddSingleton<WorkspaceSyncService>();
-        services.AddSingleton<ApiClient>();
-
-        // ---- Commands, workflows, panes -------------------------------------------
-        services.AddSingleton<CommandRegistry>();
-        services.AddSingleton<ListingDiscoveryWorkflow>();
-        services.AddSingleton<JobValidationWorkflow>();
 
         // Panes are registered by concrete type so callers resolve the same instance.
         services.AddSingleton<Panels.ConsolePane>();
@@ -110,11 +130,6 @@ public static IServiceCollection AddTalletixDesktopServices(this IServiceCollect
         services.AddSingleton<Panels.HelpPane>();
         services.AddSingleton<Panels.CommandPalette>();
         services.AddSingleton<Panels.TabSwitcher>();
-
-        // ---- Guided panels / hints services ---------------------------------------
-        services.AddSingleton<Services.TourService>();
-        services.AddSingleton<Services.HintService>();
         services.AddSingleton<ViewModels.PlaybackViewModel>();
-        return services;
     }
 }

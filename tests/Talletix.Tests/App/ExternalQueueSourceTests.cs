@@ -9,7 +9,7 @@ namespace Talletix.Tests.App;
 
 /// <summary>
 /// The queue processor's external source: list, count, dequeue, commit and abort run the
-/// workspace's own scripts through the script context factory the runtime registers.
+/// workspace's own scripts through the script context factory the desktop registers.
 /// </summary>
 public sealed class ExternalQueueSourceTests : IDisposable
 {
@@ -20,7 +20,7 @@ public sealed class ExternalQueueSourceTests : IDisposable
     public ExternalQueueSourceTests()
     {
         var services = new ServiceCollection();
-        services.AddTalletixRuntimeServices(Path.Combine(_root, "appdata"), TalletixLaunchOptions.Parse([]), TalletixHostMode.Desktop);
+        services.AddTalletixCompleteServices(Path.Combine(_root, "appdata"), TalletixLaunchOptions.Parse([]));
         services.AddSingleton<IDispatcher, InlineDispatcher>();
         _provider = services.BuildServiceProvider();
         _workspace = new Talletix.Data.Workspace(Path.Combine(_root, "ws"));
@@ -30,7 +30,7 @@ public sealed class ExternalQueueSourceTests : IDisposable
 
     public void Dispose()
     {
-        _provider.Dispose();
+        _provider.DisposeAsync().AsTask().GetAwaiter().GetResult();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }

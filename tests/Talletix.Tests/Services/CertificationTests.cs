@@ -83,7 +83,7 @@ public sealed class CertificationTests : IDisposable
               return { status: "ok", items: jobs, evidence: { resultCount: jobs.length }, finalUrl: "{{jobsUrl}}" };
             }
             """);
-        File.WriteAllText(Path.Combine(scripts, "slow.js"), "while (true) { g.wait(20); }");
+        File.WriteAllText(Path.Combine(scripts, "slow.js"), "while (true) { }");
         File.WriteAllText(Path.Combine(scripts, "empty.js"), "({ items: [] })");
         File.WriteAllText(Path.Combine(scripts, "empty-evidence.js"), """({ status: "empty", items: [], evidence: { noResults: true } })""");
         File.WriteAllText(Path.Combine(scripts, "bug.js"), """throw new Error("listing selector is undefined");""");

@@ -150,6 +150,21 @@ public sealed class PipelineExecutionTests : IDisposable
     }
 
     [Fact]
+    public void Start_WithoutAPipelineRecordsTheExtractorResultInHistoryOnly()
+    {
+        var preview = Pipelines.Preview(new(null!, "jobs"));
+        Assert.True(preview.ExecutionReady, string.Join(" | ", preview.Blockers));
+        Assert.Equal(("store", "pipeline-execution-results", null), (preview.Destination.Kind, preview.Destination.Collection, preview.Queue));
+        Assert.Contains("Workflow-run selection is supported only for queue destination execution.", Pipelines.Preview(new(null!, "jobs", WorkflowRunStrategy: "isolated")).Blockers);
+
+        var started = Pipelines.Start(new ExtractorPipelineExecutionStartRequest(null!, "jobs", preview.PreviewHash, true, IdempotencyKey: Key()));
+        var status = WaitHandedOff(started.RunId);
+        Assert.Equal(("terminal", "completed", "succeeded", true), (status.Phase, status.State, status.Status, status.DestinationWrite.Written));
+        Assert.Null(status.WorkflowRunId);
+        Assert.Equal(0, _provider.GetRequiredService<WorkspaceServiceManager>().Queue!.Count("jobs"));
+    }
+
+    [Fact]
     public void StatusAndResults_ReadTheRunBackFromOperationsHistory()
     {
         var runId = Start().RunId;

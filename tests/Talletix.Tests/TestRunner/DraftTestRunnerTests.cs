@@ -159,7 +159,7 @@ public sealed class DraftTestRunnerTests
         Assert.Equal(["intent", "outcome"], audit.Select(entry => entry.RemoteOpsKind).Order());
         Assert.Contains(audit, entry => entry.Result == """{"state":"succeeded","count":2}""");
 
-        // A script error fails the run with the runtime's finding, and the runtime frees its workspace.
+        // A script error fails the run with the runtime's finding.
         var broken = Snapshot(api.Url, "function run() { throw new Error(\"no products\"); }");
         result = await (await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", broken)).Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
         Assert.Equal("failed", result!.Execution.State);

@@ -1,0 +1,64 @@
+using Microsoft.Extensions.DependencyInjection;
+using Talletix.Actions;
+using Talletix.Data;
+using Talletix.HostedApi;
+using Talletix.RemoteOps;
+using Talletix.Scripting;
+using Talletix.Services;
+using Xunit;
+
+namespace Talletix.Tests.App;
+
+/// <summary>
+/// The desktop's complete registration, as App_Startup builds it: every service outside the
+/// desktop (WPF) group resolves, and so does each non-UI service the app start asks for.
+/// </summary>
+public sealed class AppRegistrationTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("talletix-app-reg-").FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    [Fact]
+    public async Task CompleteServices_ResolveEveryNonUiService()
+    {
+        var services = new ServiceCollection();
+        services.AddTalletixCompleteServices(Path.Combine(_root, "appdata"), TalletixLaunchOptions.Parse([]));
+        services.AddSingleton<IDispatcher, InlineDispatcher>(); // as when no WPF application runs
+
+        // Off Windows the desktop registers no windows, panes or WPF hosts: everything registered
+        // is a non-UI service. These are the ones App_Startup asks for besides the windows.
+        var appStart = new[]
+        {
+            typeof(SettingsDatabase), typeof(AppSettingsRepository), typeof(AiSettingsRepository), typeof(RecentWorkspacesRepository),
+            typeof(SecretsService), typeof(ConsoleLogger), typeof(WorkspaceServiceManager), typeof(IWorkspaceRuntimeController),
+            typeof(IWorkflowRuntimeController), typeof(WorkspaceBackupService), typeof(LlmProviderHolder), typeof(ScriptExecutorService),
+            typeof(ScriptTaskManager), typeof(HostedApiServerService), typeof(StepManager), typeof(ActionSequenceStorage),
+            typeof(NavigationHistoryRepository), typeof(NetworkTrafficRepository), typeof(ActionRecordingManager),
+            typeof(ActionPlaybackManager), typeof(ScriptContextFactory), typeof(ScriptEventDispatcher), typeof(QueueWorkerService),
+            typeof(AutomationControlService), typeof(WorkspaceToolRegistry), typeof(StrategyRegistry), typeof(McpAuditService),
+            typeof(McpToolApprovalService), typeof(ChecklistService), typeof(NotificationService), typeof(TalletixLaunchOptions),
+            typeof(IOperationalDashboardSnapshotService), typeof(IOperationalTelemetryEventRecorder), typeof(IHostedApiRuntimeService),
+            typeof(TaskLogRepository), typeof(IAppSettingsRepository), typeof(IMcpApprovalQueueService), typeof(CommandRegistry),
+            typeof(ListingDiscoveryWorkflow), typeof(JobValidationWorkflow), typeof(ApiClient), typeof(TourService), typeof(HintService),
+            typeof(ISecretDialogMediator), typeof(IOcrService), typeof(IWhisperService),
+        };
+
+        await using var provider = services.BuildServiceProvider(); // disposed async, as App.OnExit does
+        var failures = new List<string>();
+        foreach (var type in services.Select(d => d.ServiceType).Concat(appStart).Distinct())
+        {
+            try { Assert.NotNull(provider.GetRequiredService(type)); }
+            catch (Exception ex) { failures.Add($"{type.Name}: {ex.GetBaseException().Message}"); }
+        }
+        Assert.True(failures.Count == 0, string.Join("\n", failures));
+
+        // Interface keys forward to one instance of their service.
+        Assert.Same(provider.GetRequiredService<ScriptExecutorService>(), provider.GetRequiredService<IScriptHost>());
+        Assert.Same(provider.GetRequiredService<OcrService>(), provider.GetRequiredService<IOcrService>());
+    }
+}
