@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Node;
@@ -13,7 +12,8 @@ namespace Talletix.Tests.Node;
 
 /// <summary>
 /// The Node as App_Startup wires it: AddTalletixNodePrototypeServices, the settings loaded before
-/// the hosted API starts, then Remote Ops on 127.0.0.1 and the status the Node shows of it.
+/// the hosted API starts, then Remote Ops on 127.0.0.1 and the status the Node shows of it (its
+/// routes over HTTP are RemoteOpsHostTests' part).
 /// </summary>
 [Collection("WorkspaceStores")]
 public sealed class NodeRegistrationTests : IDisposable
@@ -54,10 +54,6 @@ public sealed class NodeRegistrationTests : IDisposable
         var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
         await hostedApi.StartIfEnabledAsync();
         Assert.True(hostedApi.GetStatus().Running, hostedApi.GetStatus().LastStartError);
-
-        using var client = new HttpClient();
-        using var health = await client.GetAsync($"http://127.0.0.1:{port}/api/ops/health");
-        Assert.Equal(HttpStatusCode.OK, health.StatusCode);
 
         var status = provider.GetRequiredService<NodeStatusService>().GetSnapshot();
         Assert.Equal((true, true, $"http://127.0.0.1:{port}"), (status.RemoteOpsEnabled, status.RemoteOpsRunning, status.RemoteOpsUrl));

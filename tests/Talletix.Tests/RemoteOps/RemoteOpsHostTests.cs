@@ -9,29 +9,32 @@ using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
 using Talletix.Data;
 using Talletix.HostedApi;
+using Talletix.Node;
 using Talletix.RemoteOps;
+using Talletix.Scripting;
 using Talletix.Services;
 using Xunit;
 
 namespace Talletix.Tests.RemoteOps;
 
 /// <summary>
-/// The Remote Ops web host started the way the Node program starts it (its registration groups,
-/// --remote-ops on 127.0.0.1 and a free port, InlineDispatcher since no WPF application runs),
-/// with the desktop's MCP group added, and called over HTTP on a workspace the test writes.
+/// The Remote Ops web host started the way the Node program starts it (AddTalletixNodePrototypeServices
+/// with --remote-ops on 127.0.0.1 and a free port, InlineDispatcher since no WPF application runs),
+/// and the MCP endpoint the way the desktop serves it (its complete registration with the setting
+/// McpServerEnabled on), each called over HTTP on a workspace the test writes.
 /// </summary>
 [Collection("WorkspaceStores")]
 public sealed class RemoteOpsHostTests : IAsyncLifetime
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "talletix-remoteops-host-" + Guid.NewGuid().ToString("N"));
-    private ServiceProvider _provider = null!;
-    private IHostedApiRuntimeService _host = null!;
+    private ServiceProvider? _provider;
+    private IHostedApiRuntimeService? _host;
     private IAppSettingsRepository _settings = null!;
     private HttpClient _http = null!;
 
     private string Workspace => Path.Combine(_dir, "workspace");
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
         Write("workflows/crawl/queues.json", """{ "pools": [{ "queue": "pages", "script": "page.js", "requiresBrowser": false }] }""");
         Write("workflows/crawl/page.js", "");
@@ -47,32 +50,54 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
                "mapper":{"version":1,"mode":"object","rules":[{"to":"name","from":"title","required":true}]}},
               {"id":"push","kind":"queue","destinationId":"rows","queueName":"rows"}]}]}
             """);
-        var launch = TalletixLaunchOptions.Parse(["--remote-ops", "--remote-ops-host", "127.0.0.1", "--remote-ops-port", FreePort().ToString()]);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Registers and starts as the program's App_Startup does: the Node with Remote Ops on the
+    /// command line, or the desktop with the MCP server switched on in its settings (as its MCP
+    /// setup wizard does), which runs the host on the MCP port.
+    /// </summary>
+    private async Task StartAsync(bool desktopMcp = false)
+    {
+        var port = FreePort();
         var appData = Path.Combine(_dir, "appdata");
         var services = new ServiceCollection();
-        services.AddTalletixRuntimeServices(appData, launch, TalletixHostMode.Node);
-        services.AddTalletixHostedApiServices();
-        services.AddTalletixOperationalServices(appData);
-        services.AddTalletixMcpServices(appData);
+        if (desktopMcp)
+            services.AddTalletixCompleteServices(appData, TalletixLaunchOptions.Parse([]));
+        else
+            services.AddTalletixNodePrototypeServices(appData, TalletixLaunchOptions.Parse(["--remote-ops", "--remote-ops-host", "127.0.0.1", "--remote-ops-port", port.ToString()]));
         services.AddSingleton<IDispatcher, InlineDispatcher>();
         _provider = services.BuildServiceProvider();
+        _provider.GetRequiredService<ScriptContextFactory>().SetWhisperService(_provider.GetRequiredService<IWhisperService>());
+        _provider.GetRequiredService<IOperationalTelemetryEventRecorder>();
         _settings = _provider.GetRequiredService<IAppSettingsRepository>();
-        _settings.Set("McpServerEnabled", true);
-        _settings.Set("McpToolApprovalEnabled", false);
-        _settings.Set("McpApprovalSound", false);
+        if (desktopMcp)
+        {
+            _settings.Set("McpServerEnabled", true);
+            _settings.Set("McpServerPort", port);
+            _settings.Set("McpToolApprovalEnabled", false);
+            _settings.Set("McpApprovalSound", false);
+        }
+        else
+        {
+            _provider.GetRequiredService<NodeSettingsService>().Load();
+        }
+
         _settings.Set("RemoteOpsMaxRequestBytes", 16 * 1024);
         _settings.Set("ActiveWorkflow:workspace", "crawl");
         Assert.True((await _provider.GetRequiredService<IWorkspaceRuntimeController>().OpenWorkspaceAsync(Workspace)).Success);
         _host = _provider.GetRequiredService<IHostedApiRuntimeService>();
         await _host.StartIfEnabledAsync();
+        Assert.True(_host.GetStatus().Running, _host.GetStatus().LastStartError);
         _http = new HttpClient { BaseAddress = new Uri(_host.GetStatus().Url) };
     }
 
     public async Task DisposeAsync()
     {
-        _http.Dispose();
-        await _host.StopAsync();
-        await _provider.DisposeAsync();
+        _http?.Dispose();
+        if (_host is not null) await _host.StopAsync();
+        if (_provider is not null) await _provider.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
@@ -107,8 +132,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
     [Fact]
     public async Task Health_schema_and_metrics_answer_over_http()
     {
-        var status = _host.GetStatus();
-        Assert.True(status.Running, status.LastStartError);
+        await StartAsync();
         var health = JsonDocument.Parse(await _http.GetStringAsync("/api/ops/health")).RootElement;
         Assert.True(health.GetProperty("ok").GetBoolean());
         Assert.Equal("Node", health.GetProperty("hostMode").GetString());
@@ -129,6 +153,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
     [Fact]
     public async Task One_call_per_method_domain_runs_on_the_open_workspace()
     {
+        await StartAsync();
         Assert.Equal(JsonValueKind.Object, (await Result("system.capabilities")).ValueKind);
         await Result("telemetry.events.summary");
         await Result("dashboard.status");
@@ -160,6 +185,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
     [Fact]
     public async Task Policy_denial_size_limit_and_unknown_methods_are_refused_and_audited()
     {
+        await StartAsync();
         // A high-risk write is refused in standard mode, and the refusal is audited as denied.
         var denied = await Rpc("workspace.files.write", new { path = "notes.txt", content = "x" });
         Assert.Equal(RemoteOpsRpcDispatcher.PolicyDeniedCode, denied.GetProperty("error").GetProperty("code").GetInt32());
@@ -180,11 +206,12 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
     [Fact]
     public async Task Mcp_endpoint_initializes_lists_tools_and_calls_one_through_its_filters()
     {
+        await StartAsync(desktopMcp: true);
         var recorded = new List<McpAuditEntry>();
         _provider.GetRequiredService<McpAuditService>().ToolCallRecorded += recorded.Add;
         await using var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
         {
-            Endpoint = new Uri(_host.GetStatus().Url),
+            Endpoint = new Uri(_host!.GetStatus().Url),
             TransportMode = HttpTransportMode.StreamableHttp
         }));
 

@@ -120,10 +120,12 @@ public sealed partial class ScriptTaskManager
         if (!_tasks.TryGetValue(taskId, out var task) || task.IsFinished)
             return false;
         task.StopRequested = true;
+        var engine = task.Engine;
         try { task.Cancellation?.Cancel(); } catch (ObjectDisposedException) { }
-        task.Engine?.Stop();
+        // Cancelling can let the task finish and dispose its engine before this line.
+        try { engine?.Stop(); } catch (ObjectDisposedException) { }
         // A task run by its caller has no engine here, so it is marked stopped now.
-        if (task.Engine is null)
+        if (engine is null)
             Finish(task, ScriptTaskStatus.Stopped, null);
         return true;
     }
