@@ -13,5 +13,7 @@ public sealed class TabActionButton
     public string? Script { get; set; }
     public string? WorkflowBasePath { get; set; }
     public string? OwnerTaskId { get; set; }
+    /// <summary>The payload a Script button hands its script as the worker item.</summary>
+    public Dictionary<string, object?>? Data { get; set; }
     public Action? OnClick { get; set; }
 }
