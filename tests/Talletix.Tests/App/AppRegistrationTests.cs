@@ -61,4 +61,20 @@ public sealed class AppRegistrationTests : IDisposable
         Assert.Same(provider.GetRequiredService<ScriptExecutorService>(), provider.GetRequiredService<IScriptHost>());
         Assert.Same(provider.GetRequiredService<OcrService>(), provider.GetRequiredService<IOcrService>());
     }
+
+    [Fact]
+    public void ShippedSchemas_CopyIntoTheWorkspaceAndCheckItsConfigFiles()
+    {
+        var events = Json.Schema.JsonSchema.FromText(File.ReadAllText(ScriptEventDispatcher.CopySchemaTo(_root)));
+        var tools = Json.Schema.JsonSchema.FromText(File.ReadAllText(WorkspaceToolRegistry.CopySchemaTo(_root)));
+        static bool Valid(Json.Schema.JsonSchema schema, string json) => schema.Evaluate(System.Text.Json.JsonDocument.Parse(json).RootElement).IsValid;
+
+        Assert.True(Valid(events, """{"triggers":[{"event":"url-match","script":"a.js","pattern":"*shop*"}]}"""));
+        Assert.False(Valid(events, """{"triggers":[{"event":"page-load","script":"a.js"}]}"""));   // not an event
+        Assert.False(Valid(events, """{"triggers":[{"event":"dom-mutation"}]}"""));                 // no script
+        Assert.True(Valid(tools, """{"tools":[{"name":"lookup","script":"lookup.js","inputSchema":{"type":"object"}}]}"""));
+        Assert.False(Valid(tools, """{"tools":[{"script":"lookup.js"}]}"""));                      // no name
+        foreach (var name in new[] { "queues", "queue-view" })
+            Assert.NotNull(Json.Schema.JsonSchema.FromFile(Path.Combine(AppContext.BaseDirectory, "Scripting", name + ".schema.json")));
+    }
 }
