@@ -188,6 +188,7 @@ namespace Talletix
             }));
 
             InitializeGridPicker();
+            HintPopup.CustomPopupPlacementCallback = HintPopup_Placement;
 
             // Timer to refresh worker chip status every 3s
             _workerChipTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };

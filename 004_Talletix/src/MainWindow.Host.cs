@@ -179,7 +179,7 @@ public partial class MainWindow
                     continue;
                 KeyGesture? gesture;
                 try { gesture = converter.ConvertFromInvariantString(text) as KeyGesture; }
-                catch (NotSupportedException) { continue; }
+                catch (Exception) { continue; } // a shortcut WPF cannot parse stays palette-only
                 if (gesture == null) continue;
                 var id = command.Id;
                 _keyboardManager.Register(gesture.Key, gesture.Modifiers, () => _ = _commandRegistry.ExecuteAsync(id));

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Talletix.Actions;
 using Talletix.Data;
 using Talletix.HostedApi;
+using Talletix.Input;
 using Talletix.RemoteOps;
 using Talletix.Scripting;
 using Talletix.Services;
@@ -31,7 +32,7 @@ public sealed class AppRegistrationTests : IDisposable
         services.AddSingleton<IDispatcher, InlineDispatcher>(); // as when no WPF application runs
 
         // Off Windows the desktop registers no windows, panes or WPF hosts: everything registered
-        // is a non-UI service. These are the ones App_Startup asks for besides the windows.
+        // is a non-UI service. These are the ones App_Startup and the main window ask for besides the windows.
         var appStart = new[]
         {
             typeof(SettingsDatabase), typeof(AppSettingsRepository), typeof(AiSettingsRepository), typeof(RecentWorkspacesRepository),
@@ -45,7 +46,11 @@ public sealed class AppRegistrationTests : IDisposable
             typeof(IOperationalDashboardSnapshotService), typeof(IOperationalTelemetryEventRecorder), typeof(IHostedApiRuntimeService),
             typeof(TaskLogRepository), typeof(IAppSettingsRepository), typeof(IMcpApprovalQueueService), typeof(CommandRegistry),
             typeof(ListingDiscoveryWorkflow), typeof(JobValidationWorkflow), typeof(ApiClient), typeof(TourService), typeof(HintService),
-            typeof(ISecretDialogMediator), typeof(IOcrService), typeof(IWhisperService),
+            typeof(ISecretDialogMediator), typeof(IOcrService), typeof(IWhisperService), typeof(CdpInputService),
+            typeof(NetworkCaptureService), typeof(RequestInterceptionService), typeof(DomMutationService), typeof(BrowserTabManager),
+            typeof(DomainWhitelistService), typeof(McpAuditRepository), typeof(IDispatcher), typeof(IOperationalEventBus),
+            typeof(ScriptLanguageEngineRegistry), typeof(IWorkflowOperationsService), typeof(IMonitoringTargetService),
+            typeof(IMonitoringCampaignService), typeof(IMonitoringHistoryService),
         };
 
         await using var provider = services.BuildServiceProvider(); // disposed async, as App.OnExit does
