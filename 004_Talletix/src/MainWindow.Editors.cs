@@ -77,21 +77,24 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Restores the saved layout and browser tabs from the workspace state file; when that fails
-    /// the panes still get their content and a blank tab opens.
+    /// Restores the saved layout and browser tabs from the workspace state file; without one, or
+    /// when that fails, the panes still get their content and a blank tab opens.
     /// </summary>
     private async void LoadWorkspaceState()
     {
         _workspaceSyncService.Initialize(DockingManager, GetContentForContentId, RegisterAnchorable);
         try
         {
+            // Null on the first start: the window's own layout stays and a blank tab opens.
             var workspaceState = WorkspaceManager.Load();
             _loadedWorkspaceState = workspaceState;
-            _workspaceSyncService.ApplyToLayout(workspaceState);
+            if (workspaceState != null)
+                _workspaceSyncService.ApplyToLayout(workspaceState);
             RefreshAnchorableReferences();
             EnsurePaneContent();
-            await RestoreTabsFromStateAsync(workspaceState.Tabs);
-            _tabSyncService.SetPaneAssignments(workspaceState.Tabs
+            var tabs = workspaceState?.Tabs ?? [];
+            await RestoreTabsFromStateAsync(tabs);
+            _tabSyncService.SetPaneAssignments(tabs
                 .Where(t => !string.IsNullOrEmpty(t.Id))
                 .GroupBy(t => t.Id)
                 .ToDictionary(g => g.Key, g => g.First().DocumentPaneIndex));
