@@ -31,7 +31,7 @@ public class ScriptRuntimeTests
     public async Task Script_uses_store_queue_and_http(ScriptLanguage language, string script)
     {
         using var temp = new TempFolder();
-        using var server = new EchoServer();
+        using var server = new LocalHttpServer((request, body) => (201, $"echo:{request.HttpMethod}:{body}"), "text/plain");
         using var store = new ScriptStoreRepository(temp.File("store.db"));
         using var queue = new ScriptQueueRepository(temp.File("queue.db"));
         var context = new ScriptContext { ScriptExecutor = new RecordingHost(), Store = store, Queue = queue };

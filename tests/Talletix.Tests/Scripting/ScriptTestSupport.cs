@@ -35,39 +35,6 @@ internal sealed class RecordingHost : IScriptHost
     }
 }
 
-/// <summary>An HTTP server on 127.0.0.1 that answers every request with "echo:" and the request body.</summary>
-internal sealed class EchoServer : IDisposable
-{
-    private readonly HttpListener _listener = new();
-
-    public EchoServer()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(Url);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); } catch { return; }
-                var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-                var bytes = Encoding.UTF8.GetBytes($"echo:{ctx.Request.HttpMethod}:{body}");
-                ctx.Response.StatusCode = 201;
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-                ctx.Response.Close();
-            }
-        });
-    }
-
-    public string Url { get; }
-    public void Dispose() => _listener.Close();
-}
-
 internal sealed class TempFolder : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("talletix-script-").FullName;

@@ -120,8 +120,9 @@ public sealed class CertificationTests : IDisposable
     [Fact]
     public async Task Certification_PlansStartsReportsAndCancelsApiExtractorRuns()
     {
-        using var api = new JobsApi();
-        var service = OpenWorkspace(api.Url);
+        using var api = new LocalHttpServer((_, _) => (200, """[{"title":"Engineer","url":"https://jobs.test/1"},{"title":"Designer","url":"https://jobs.test/2"}]"""));
+        var jobsUrl = api.Url + "jobs";
+        var service = OpenWorkspace(jobsUrl);
 
         var plan = service.Plan(new ExtractorCertificationPlanRequest(["jobs"]));
         var planned = Assert.Single(plan.Items);
@@ -143,7 +144,7 @@ public sealed class CertificationTests : IDisposable
         Assert.Equal(("qualified", "healthy", 2), (result.Status, result.HealthState, result.Items.Count));
         Assert.Equal("Engineer", result.Items[0].GetProperty("title").GetString());
         Assert.False(result.EvidenceSummary!.Value.GetProperty("truncated").GetBoolean());
-        Assert.Equal(api.Url, result.EvidenceSummary.Value.GetProperty("finalUrl").GetString());
+        Assert.Equal(jobsUrl, result.EvidenceSummary.Value.GetProperty("finalUrl").GetString());
         Assert.Null(service.GetExecutionResult(started.RunId, "other"));
         Assert.Equal("completed", WaitPersisted(started.RunId).State);
 
@@ -224,44 +225,5 @@ public sealed class CertificationTests : IDisposable
     private sealed class PlainContextFactory : IScriptContextFactory
     {
         public ScriptContext Create() => new();
-    }
-
-    /// <summary>A JSON jobs endpoint on 127.0.0.1 that counts its requests.</summary>
-    private sealed class JobsApi : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private int _requests;
-
-        public JobsApi()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/jobs";
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        public string Url { get; }
-        public int Requests => Volatile.Read(ref _requests);
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-                Interlocked.Increment(ref _requests);
-                var body = Encoding.UTF8.GetBytes("""[{"title":"Engineer","url":"https://jobs.test/1"},{"title":"Designer","url":"https://jobs.test/2"}]""");
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }

@@ -42,7 +42,7 @@ public sealed class ServicesTests : IDisposable
     [Fact]
     public async Task RobotsCompliance_FollowsTheTalletixGroupAndReportsCrawlDelay()
     {
-        using var site = new RobotsSite(200, """
+        using var site = RobotsSite(200, """
             User-agent: *
             Disallow: /
 
@@ -55,29 +55,29 @@ public sealed class ServicesTests : IDisposable
         var settings = new AppSettingsRepository(_settingsDb);
         var robots = new RobotsComplianceService(settings, CreateLogger());
 
-        var (allowed, delay) = await robots.CheckAsync(site.Url("/admin/users"));
+        var (allowed, delay) = await robots.CheckAsync(site.Url + "admin/users");
         Assert.False(allowed);
         Assert.Equal(TimeSpan.FromSeconds(1), delay);
-        Assert.True((await robots.CheckAsync(site.Url("/admin/public/page"))).allowed);   // longer Allow wins
-        Assert.True((await robots.CheckAsync(site.Url("/news"))).allowed);                // the * group does not apply
-        Assert.False((await robots.CheckAsync(site.Url("/files/a.pdf"))).allowed);
-        Assert.True((await robots.CheckAsync(site.Url("/files/a.pdf?x=1"))).allowed);      // $ anchors the end
+        Assert.True((await robots.CheckAsync(site.Url + "admin/public/page")).allowed);   // longer Allow wins
+        Assert.True((await robots.CheckAsync(site.Url + "news")).allowed);                // the * group does not apply
+        Assert.False((await robots.CheckAsync(site.Url + "files/a.pdf")).allowed);
+        Assert.True((await robots.CheckAsync(site.Url + "files/a.pdf?x=1")).allowed);      // $ anchors the end
         Assert.Equal(1, site.Requests);                                                      // fetched once, then cached
 
         robots.Enabled = false;
         Assert.Equal("false", settings.Get("RobotsCompliance"));
-        Assert.True((await robots.CheckAsync(site.Url("/admin/users"))).allowed);
+        Assert.True((await robots.CheckAsync(site.Url + "admin/users")).allowed);
     }
 
     [Fact]
     public async Task RobotsCompliance_ServerErrorDisallowsAndClientErrorAllows()
     {
-        using var failing = new RobotsSite(503, "");
-        using var missing = new RobotsSite(404, "");
+        using var failing = RobotsSite(503, "");
+        using var missing = RobotsSite(404, "");
         var robots = new RobotsComplianceService(new AppSettingsRepository(_settingsDb), CreateLogger());
 
-        Assert.False((await robots.CheckAsync(failing.Url("/page"))).allowed);
-        Assert.True((await robots.CheckAsync(missing.Url("/page"))).allowed);
+        Assert.False((await robots.CheckAsync(failing.Url + "page")).allowed);
+        Assert.True((await robots.CheckAsync(missing.Url + "page")).allowed);
         Assert.True((await robots.CheckAsync("file:///etc/passwd")).allowed);
     }
 
@@ -190,41 +190,7 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal(0, reopened.Count(null));
     }
 
-    /// <summary>A site on 127.0.0.1 that serves one robots.txt answer and counts its requests.</summary>
-    private sealed class RobotsSite : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private readonly int _port;
-        private int _requests;
-
-        public RobotsSite(int status, string body)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); }
-                    catch { return; }
-                    Interlocked.Increment(ref _requests);
-                    context.Response.StatusCode = context.Request.Url!.AbsolutePath == "/robots.txt" ? status : 404;
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public int Requests => _requests;
-
-        public string Url(string path) => $"http://127.0.0.1:{_port}{path}";
-
-        public void Dispose() => _listener.Close();
-    }
+    /// <summary>A site on 127.0.0.1 that serves one robots.txt answer.</summary>
+    private static LocalHttpServer RobotsSite(int status, string body) =>
+        new((request, _) => (request.Url!.AbsolutePath == "/robots.txt" ? status : 404, body), "text/plain");
 }

@@ -145,9 +145,10 @@ public sealed class DraftTestRunnerTests
     [Fact]
     public async Task Run_ExecutesAnApiDraftThroughTheNodeRuntimeAndAuditsIt()
     {
-        using var api = new ProductsApi();
+        using var api = new LocalHttpServer((_, _) => (200, """[{"name":"Kettle","price":25},{"name":"Teapot","price":18}]"""));
+        var productsUrl = api.Url + "products";
         await using var runner = await Runner.StartAsync();
-        var snapshot = Snapshot(api.Url);
+        var snapshot = Snapshot(productsUrl);
         var response = await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", snapshot);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var result = await response.Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
@@ -160,7 +161,7 @@ public sealed class DraftTestRunnerTests
         Assert.Contains(audit, entry => entry.Result == """{"state":"succeeded","count":2}""");
 
         // A script error fails the run with the runtime's finding.
-        var broken = Snapshot(api.Url, "function run() { throw new Error(\"no products\"); }");
+        var broken = Snapshot(productsUrl, "function run() { throw new Error(\"no products\"); }");
         result = await (await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", broken)).Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
         Assert.Equal("failed", result!.Execution.State);
         Assert.Contains(result.Execution.Diagnostics, d => d.Message.Contains("no products"));
@@ -197,44 +198,5 @@ public sealed class DraftTestRunnerTests
                 """)
         ];
         return new(Scope, request, source, files, WorkspaceDraftTestSnapshot.ComputeSha256(Scope, request, source, files));
-    }
-
-    /// <summary>The product API the draft calls, on 127.0.0.1.</summary>
-    private sealed class ProductsApi : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private int _requests;
-
-        public ProductsApi()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/products";
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        public string Url { get; }
-        public int Requests => Volatile.Read(ref _requests);
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-                Interlocked.Increment(ref _requests);
-                var body = System.Text.Encoding.UTF8.GetBytes("""[{"name":"Kettle","price":25},{"name":"Teapot","price":18}]""");
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }
