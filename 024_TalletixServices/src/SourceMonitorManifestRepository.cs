@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Talletix.Data;
 using FamilyResolver = Talletix.Semantics.Extractors.ExtractorExecutionFamilyResolver;
+using static Talletix.Services.WorkspaceManifestJson;
 
 namespace Talletix.Services;
 
@@ -137,20 +138,4 @@ public sealed class SourceMonitorManifestRepository(IFileSystem? fileSystem = nu
 
     private static int? PositiveInt(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) && number > 0 ? number : null;
-
-    private static string? Text(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object
-           && element.TryGetProperty(name, out var value)
-           && value.ValueKind == JsonValueKind.String
-           && !string.IsNullOrWhiteSpace(value.GetString())
-            ? value.GetString()!.Trim()
-            : null;
-
-    private static IReadOnlyList<string> List(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Array
-            ? value.EnumerateArray()
-                .Where(item => item.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(item.GetString()))
-                .Select(item => item.GetString()!.Trim())
-                .ToList()
-            : [];
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Talletix.Data;
 using Talletix.Semantics.Processes;
 using WorkflowMapIssueSeverity = Talletix.Semantics.Processes.WorkflowMapIssueSeverity;
+using static Talletix.Services.WorkspaceManifestJson;
 
 namespace Talletix.Services;
 
@@ -114,20 +115,4 @@ public sealed class WorkflowMapManifestRepository(IFileSystem? fileSystem = null
     }
 
     private static WorkflowMapIssue Error(string message, string code) => new(WorkflowMapIssueSeverity.Error, message, Code: code);
-
-    private static string? Text(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object
-           && element.TryGetProperty(name, out var value)
-           && value.ValueKind == JsonValueKind.String
-           && !string.IsNullOrWhiteSpace(value.GetString())
-            ? value.GetString()!.Trim()
-            : null;
-
-    private static IReadOnlyList<string> List(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Array
-            ? value.EnumerateArray()
-                .Where(item => item.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(item.GetString()))
-                .Select(item => item.GetString()!.Trim())
-                .ToList()
-            : [];
 }

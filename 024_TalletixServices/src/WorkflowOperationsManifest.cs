@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Talletix.Data;
+using static Talletix.Services.WorkspaceManifestJson;
 
 namespace Talletix.Services;
 
@@ -135,22 +136,4 @@ public sealed class WorkflowOperationsManifestRepository(IFileSystem? fileSystem
             List(entry, "preflightChecks"),
             help);
     }
-
-    private static string? Text(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object
-           && element.TryGetProperty(name, out var value)
-           && value.ValueKind == JsonValueKind.String
-           && !string.IsNullOrWhiteSpace(value.GetString())
-            ? value.GetString()!.Trim()
-            : null;
-
-    private static IReadOnlyList<string> List(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object
-           && element.TryGetProperty(name, out var value)
-           && value.ValueKind == JsonValueKind.Array
-            ? value.EnumerateArray()
-                .Where(item => item.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(item.GetString()))
-                .Select(item => item.GetString()!.Trim())
-                .ToList()
-            : [];
 }
