@@ -41,7 +41,8 @@ public sealed class LeaseRunnerTests : IAsyncLifetime
         OfferLease("lease-1", new()
         {
             ["extractors.json"] = $$"""{"version":1,"extractors":[{"id":"{{ExtractorId}}","name":"Jobs API","certifiable":true,"implementationPath":"extractors/jobs.js","implementationExport":"run","targetDomains":["jobs.example"],"sideEffects":["http.read"]}]}""",
-            ["extractors/jobs.js"] = """function run() { return { items: [{ title: "Engineer" }, { title: "Designer" }], evidence: { resultCount: 2 } }; }""",
+            // The run lasts 400 ms, so the 50 ms renewal sends heartbeats while it runs.
+            ["extractors/jobs.js"] = """function run() { const end = Date.now() + 400; while (Date.now() < end) { } return { items: [{ title: "Engineer" }, { title: "Designer" }], evidence: { resultCount: 2 } }; }""",
         });
         await using var provider = Host();
         var lifecycle = provider.GetRequiredService<EnterpriseNodeRuntimeLifecycleService>();
