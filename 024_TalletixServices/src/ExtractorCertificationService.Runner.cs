@@ -104,7 +104,7 @@ public sealed partial class ExtractorCertificationService : IDisposable
 
     /// <summary>
     /// A JavaScript module implementation names the function to call: a call of it with the
-    /// certification input (g.tool.getArgs().input where the engine offers it) is appended, so the
+    /// certification input (g.tool.getArgs().input) is appended, so the
     /// script's value is the extractor's result. Plain scripts and other languages run as written
     /// and return their result themselves.
     /// </summary>
@@ -113,7 +113,7 @@ public sealed partial class ExtractorCertificationService : IDisposable
         var export = TrimToNull(item.ImplementationExport);
         var javaScript = string.IsNullOrWhiteSpace(item.Language) || item.Language.Trim().ToLowerInvariant() is "javascript" or "js";
         if (export is null || !javaScript || !ExportNamePattern().IsMatch(export)) return source;
-        return source + $"\n;(async () => await {export}(globalThis.g?.tool?.getArgs?.()?.input ?? null))();\n";
+        return source + $"\n;(async () => await {export}(g.tool.getArgs()?.input ?? null))();\n";
     }
 
     /// <summary>

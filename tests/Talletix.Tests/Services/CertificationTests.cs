@@ -57,7 +57,7 @@ public sealed class CertificationTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private IExtractorCertificationService OpenWorkspace(string jobsUrl = "http://127.0.0.1:9/jobs")
+    private IExtractorCertificationService OpenWorkspace()
     {
         var workspace = new Workspace(Path.Combine(_dir, "ws"), new PhysicalFileSystem());
         workspace.EnsureStructure();
@@ -76,11 +76,11 @@ public sealed class CertificationTests : IDisposable
             ]}
             """);
         var scripts = Directory.CreateDirectory(workspace.GetAbsolutePath("extractors")).FullName;
-        File.WriteAllText(Path.Combine(scripts, "jobs.js"), $$"""
+        File.WriteAllText(Path.Combine(scripts, "jobs.js"), """
             function run(input) {
-              const response = g.http.makeHttpRequest({ url: "{{jobsUrl}}" });
+              const response = g.http.makeHttpRequest({ url: input.url });
               const jobs = JSON.parse(response.body);
-              return { status: "ok", items: jobs, evidence: { resultCount: jobs.length }, finalUrl: "{{jobsUrl}}" };
+              return { status: "ok", items: jobs, evidence: { resultCount: jobs.length }, finalUrl: input.url };
             }
             """);
         File.WriteAllText(Path.Combine(scripts, "slow.js"), "while (true) { }");
@@ -122,7 +122,7 @@ public sealed class CertificationTests : IDisposable
     {
         using var api = new LocalHttpServer((_, _) => (200, """[{"title":"Engineer","url":"https://jobs.test/1"},{"title":"Designer","url":"https://jobs.test/2"}]"""));
         var jobsUrl = api.Url + "jobs";
-        var service = OpenWorkspace(jobsUrl);
+        var service = OpenWorkspace();
 
         var plan = service.Plan(new ExtractorCertificationPlanRequest(["jobs"]));
         var planned = Assert.Single(plan.Items);
@@ -132,7 +132,8 @@ public sealed class CertificationTests : IDisposable
         Assert.Equal(plan.PlanHash, service.Plan(new ExtractorCertificationPlanRequest(["jobs"])).PlanHash);
         Assert.Throws<InvalidOperationException>(() => service.Start(new ExtractorCertificationStartRequest(["jobs"])));
 
-        var started = service.Start(new ExtractorCertificationStartRequest(["jobs"], Confirm: true));
+        // The run's input reaches the module's export through g.tool.getArgs().
+        var started = service.Start(new ExtractorCertificationStartRequest(["jobs"], Confirm: true, Input: JsonSerializer.SerializeToElement(new { url = jobsUrl })));
         Assert.StartsWith("cert-", started.RunId);
         var status = await WaitAsync(service, started.RunId);
         Assert.Equal(("completed", 1, 1), (status.State, status.CompletedCount, status.TerminalCount));

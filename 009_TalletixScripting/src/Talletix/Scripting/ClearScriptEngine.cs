@@ -41,7 +41,8 @@ public sealed class ClearScriptEngine : IScriptEngine
               enqueue: (q, v, priority) => h.queueEnqueue(q, j(v), priority ?? 1), dequeue: q => p(h.queueDequeue(q)),
               commit: id => h.queueCommit(id), release: id => h.queueRelease(id), count: q => h.queueCount(q)
             },
-            http: { makeHttpRequest: o => p(h.http(j(o))) }
+            http: { makeHttpRequest: o => p(h.http(j(o))) },
+            tool: { getArgs: () => p(h.toolArgs()) }
           };
         })();
         """;

@@ -50,6 +50,7 @@ public sealed class LuaScriptEngine : IScriptEngine
             ("release", a => { api.queueRelease(Str(a, 0)); return LuaValue.Nil; }),
             ("count", a => api.queueCount(Str(a, 0))));
         g["http"] = Table(("makeHttpRequest", a => FromJson(api.http(ToJson(a[0])))));
+        g["tool"] = Table(("getArgs", a => FromJson(api.toolArgs())));
         _state.Environment["g"] = g;
     }
 
