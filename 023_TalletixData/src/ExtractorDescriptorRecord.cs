@@ -25,6 +25,9 @@ public sealed record ExtractorDescriptorRecord
     public string? ImplementationPath { get; init; }
     public string? ImplementationExport { get; init; }
     public string? Language { get; init; }
+    /// <summary>Workspace-relative JSON schemas of the extractor's input and output, when declared.</summary>
+    public string? InputSchemaPath { get; init; }
+    public string? OutputSchemaPath { get; init; }
     public bool ImplementationPathIsSafe { get; init; }
     public bool ImplementationPathExists { get; init; }
     public IReadOnlyList<string> TargetDomains { get; init; } = [];

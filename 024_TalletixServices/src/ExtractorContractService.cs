@@ -130,6 +130,7 @@ public sealed class ExtractorContractService : IExtractorContractService
                 issue.Field));
         }
 
+        var workspace = _workspaceServices.CurrentWorkspace;
         var contracts = new List<ExtractorContractSummary>();
         foreach (var extractor in load.Extractors)
         {
@@ -145,13 +146,21 @@ public sealed class ExtractorContractService : IExtractorContractService
                 extractor.WorkerQueueName,
                 extractor.Maturity,
                 extractor.Certifiable,
-                new ExtractorContractEndpointSummary(extractor.Id, "input", null, null, null, null, [], false),
-                new ExtractorContractEndpointSummary(extractor.Id, "output", null, null, null, null, [], false),
+                Endpoint(workspace, extractor.Id, "input", extractor.InputSchemaPath),
+                Endpoint(workspace, extractor.Id, "output", extractor.OutputSchemaPath),
                 extractor.Enabled && errors == 0,
                 errors));
         }
 
         return (load, contracts, issues);
+    }
+
+    /// <summary>An endpoint's schema counts as valid when its file lies inside the workspace and is there.</summary>
+    private static ExtractorContractEndpointSummary Endpoint(Workspace? workspace, string extractorId, string role, string? schemaPath)
+    {
+        var fullPath = workspace is null || string.IsNullOrEmpty(schemaPath) || Path.IsPathRooted(schemaPath) ? null : workspace.GetAbsolutePath(schemaPath);
+        var valid = fullPath is not null && workspace!.ContainsPath(fullPath) && File.Exists(fullPath);
+        return new ExtractorContractEndpointSummary(extractorId, role, schemaPath, null, null, null, [], valid);
     }
 
     private static ExtractorContractDiagnosticsSummary Summary(IReadOnlyList<ExtractorContractDiagnostic> issues)

@@ -30,8 +30,13 @@ public sealed class PipelinePreflightTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "pipelines.json"), """
             {"version":1,"pipelines":[{"id":"orders","label":"Orders","workflow":"shop","stages":[
               {"id":"read","kind":"source","output":{"type":"order"}},
-              {"id":"push","kind":"queue","queueName":"orders"}]}]}
+              {"id":"push","kind":"queue","queueName":"orders"}]},
+             {"id":"jobs","stages":[{"id":"extract","kind":"extractor","extractorId":"jobs"},
+              {"id":"push","kind":"queue","queueName":"jobs","input":{"schemaPath":"schemas/job.json"}}]}]}
             """);
+        File.WriteAllText(Path.Combine(_dir, "extractors.json"), """{"version":1,"extractors":[{"id":"jobs","outputSchemaPath":"schemas/job.json"}]}""");
+        Directory.CreateDirectory(Path.Combine(_dir, "schemas"));
+        File.WriteAllText(Path.Combine(_dir, "schemas", "job.json"), """{"type":"object"}""");
         var log = ConsoleLogger.CreateLazy(new TaskLogRepository(new SqliteDatabase(Path.Combine(_dir, "h.sqlite"))), new ServiceCollection().BuildServiceProvider());
         var fileSystem = new PhysicalFileSystem();
         var strategies = new StrategyRegistry();
@@ -46,7 +51,8 @@ public sealed class PipelinePreflightTests : IDisposable
 
         var read = preflight.ReadCurrentWorkspace();
         Assert.True(read.ManifestExists);
-        var pipeline = Assert.Single(read.Pipelines);
+        Assert.Equal(2, read.Pipelines.Count);
+        var pipeline = read.Pipelines[0];
         Assert.Equal(["read", "push"], pipeline.Stages.Select(s => s.Id));
         Assert.Equal("orders", pipeline.Stages[1].QueueName);
 
@@ -55,6 +61,10 @@ public sealed class PipelinePreflightTests : IDisposable
         var edge = Assert.Single(report.Edges);
         Assert.False(edge.Compatible);
         Assert.False(report.PreflightReady);
+
+        // An extractor stage's output is the schema its descriptor declares.
+        var jobs = Assert.Single(preflight.Preflight("jobs").Edges);
+        Assert.Equal(("compatible", "schema", true), (jobs.Compatibility, jobs.Confidence, jobs.Compatible));
 
         var missing = preflight.Preflight("nope");
         Assert.False(missing.Found);
