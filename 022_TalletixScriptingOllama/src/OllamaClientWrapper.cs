@@ -478,10 +478,30 @@ public sealed class OllamaClientWrapper : ILlmProvider, ILlmGenerationOptionsPro
                 NumPredict = request.MaxTokens
             }
         };
-        var reply = new System.Text.StringBuilder();
-        await foreach (var chunk in _client.ChatAsync(chat, cancellationToken).ConfigureAwait(false))
-            reply.Append(chunk?.Message?.Content);
-        return reply.ToString();
+        // Reported through RequestCompleted once, as the generate calls are.
+        var info = new LlmRequestInfo { RequestId = Guid.NewGuid().ToString("N")[..8], Model = model, Prompt = request.Prompt, Timestamp = DateTime.Now };
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        try
+        {
+            var reply = new System.Text.StringBuilder();
+            await foreach (var chunk in _client.ChatAsync(chat, cancellationToken).ConfigureAwait(false))
+                reply.Append(chunk?.Message?.Content);
+            info.Response = reply.ToString();
+            info.Success = true;
+            info.PromptTokens = LlmRequestInfo.EstimateTokens(request.Prompt);
+            info.ResponseTokens = LlmRequestInfo.EstimateTokens(info.Response);
+            return info.Response;
+        }
+        catch (Exception ex)
+        {
+            info.Error = ex.Message;
+            throw;
+        }
+        finally
+        {
+            info.Duration = sw.Elapsed;
+            RequestCompleted?.Invoke(this, info);
+        }
     }
 
     public void Dispose()

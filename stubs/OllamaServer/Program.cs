@@ -1,9 +1,9 @@
 // Stands in for an Ollama server for the integration tests: the REST calls OllamaSharp makes for
 // OllamaClientWrapper (GET / liveness, /api/tags, /api/pull streaming progress, /api/generate
-// streamed or whole, /api/delete). Models are kept in memory: a pull installs one, and generation
-// needs an installed model. The "model" answers by a fixed rule on the prompt: it counts the
-// prompt's words and repeats the prompt back reversed word by word, so answers are computed from
-// the request.
+// streamed or whole, /api/chat whole, /api/delete). Models are kept in memory: a pull installs one,
+// and generation needs an installed model. The "model" answers by a fixed rule on the prompt (for
+// chat, the last user message): it counts the prompt's words and repeats the prompt back reversed
+// word by word, so answers are computed from the request.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -81,6 +81,29 @@ app.MapPost("/api/generate", async (HttpContext context) =>
     foreach (var piece in pieces)
         await Line(context, Chunk(piece, false));
     await Line(context, Chunk("", true));
+});
+
+// One chat turn, answered whole (the wrapper sends stream false).
+app.MapPost("/api/chat", async (HttpContext context) =>
+{
+    var body = await Body(context.Request);
+    var model = Normalize(body["model"]?.GetValue<string>() ?? "");
+    if (!models.ContainsKey(model))
+    {
+        context.Response.StatusCode = 404;
+        await context.Response.WriteAsJsonAsync(new { error = $"model '{model}' not found, try pulling it first" });
+        return;
+    }
+    var prompt = (body["messages"] as JsonArray)?.LastOrDefault(m => m?["role"]?.GetValue<string>() == "user")?["content"]?.GetValue<string>() ?? "";
+    var words = prompt.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    var answer = $"{words.Length} words: {string.Join(' ', words.Reverse())}";
+    context.Response.ContentType = "application/json";
+    await Line(context, new JsonObject
+    {
+        ["model"] = model, ["created_at"] = DateTime.UtcNow.ToString("o"),
+        ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = answer },
+        ["done"] = true, ["done_reason"] = "stop", ["prompt_eval_count"] = words.Length, ["eval_count"] = answer.Split(' ').Length
+    });
 });
 
 app.MapDelete("/api/delete", async (HttpRequest request) =>

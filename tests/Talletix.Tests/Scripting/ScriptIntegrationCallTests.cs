@@ -103,6 +103,21 @@ public sealed class ScriptIntegrationCallTests : IDisposable
     }
 
     [Fact]
+    public async Task Llm_chat_from_a_script()
+    {
+        using var llm = new OllamaClientWrapper(IntegrationServers.Ollama);
+        var model = IntegrationServers.Unique("chat") + ":latest";
+        await llm.PullModelAsync(model);
+        var reports = new List<LlmRequestInfo>();
+        llm.RequestCompleted += (_, info) => reports.Add(info);
+
+        var answer = await RunAsync($"""(g.llm.promptLocalLlm "red green blue" "be brief" "{model}" nil nil nil nil)""", llm);
+
+        Assert.Equal("3 words: blue green red", answer);
+        Assert.Equal((model, true, "3 words: blue green red"), (reports.Single().Model, reports[0].Success, reports[0].Response));
+    }
+
+    [Fact]
     public async Task Html_to_markdown_from_a_script()
     {
         var markdown = await RunAsync("(g.html.toMarkdown \"<h2>Pens</h2><b>in stock</b>\")");
