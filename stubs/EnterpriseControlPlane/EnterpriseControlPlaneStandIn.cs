@@ -25,6 +25,7 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
     private readonly ConcurrentDictionary<string, (byte[] Root, byte[] Closure)> _leaseRevisions = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, byte[]> _roots = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, long> _eligibility = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, string[]> _nodeCapabilities = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _completed = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _failures = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Delivery> _deliveries = new(StringComparer.Ordinal);
@@ -56,16 +57,19 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
         return standIn;
     }
 
-    /// <summary>Queues a lease grant (camelCase JSON as nodes receive it) for the next acquire by a node holding all its required capabilities.</summary>
+    /// <summary>
+    /// Queues a lease grant (camelCase JSON as nodes receive it) for the next acquire by a node holding
+    /// all its required capabilities: those the acquire names and those the node's last heartbeat advertised.
+    /// </summary>
     public void OfferLease(JsonObject grant) { lock (_sync) _offered.Add(grant); }
     /// <summary>Binds a signed root envelope and exact closure to one lease.</summary>
     public void PutLeaseRevision(string tenantId, string leaseId, byte[] rootEnvelope, byte[] exactClosure) => _leaseRevisions[tenantId + "/" + leaseId] = (rootEnvelope, exactClosure);
-    /// <summary>Makes one revision artifact downloadable.</summary>
+    /// <summary>Makes one revision artifact downloadable; kind is the enum name or its route token.</summary>
     public void PutArtifact(string tenantId, string workspaceId, string revisionId, string kind, byte[] bytes) =>
-        _artifacts[ArtifactKey(tenantId, workspaceId, revisionId, kind, Convert.ToHexStringLower(SHA256.HashData(bytes)))] = bytes;
+        _artifacts[ArtifactKey(tenantId, workspaceId, revisionId, RootFacts.KindToken(kind), Convert.ToHexStringLower(SHA256.HashData(bytes)))] = bytes;
     /// <summary>Serves bytes under a name that need not be their hash, to stand for a damaged store.</summary>
     public void PutArtifactAs(string tenantId, string workspaceId, string revisionId, string kind, string sha256, byte[] bytes) =>
-        _artifacts[ArtifactKey(tenantId, workspaceId, revisionId, kind, sha256)] = bytes;
+        _artifacts[ArtifactKey(tenantId, workspaceId, revisionId, RootFacts.KindToken(kind), sha256)] = bytes;
     public bool IsLeaseActive(string leaseId) { lock (_sync) return _active.ContainsKey(leaseId); }
     public IReadOnlyCollection<JsonObject> ReceivedFor(string leaseId) => Received.Where(pair => pair.Key.StartsWith(leaseId + "/", StringComparison.Ordinal)).Select(pair => pair.Value).ToArray();
 
@@ -91,13 +95,15 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
             var body = await ReadObjectAsync(request);
             Heartbeats.Enqueue(body);
             if (body["tenantId"]?.GetValue<string>() != tenant || body["nodeId"]?.GetValue<string>() != node) return Results.BadRequest();
+            // The node holds the capabilities its last heartbeat advertised.
+            _nodeCapabilities[tenant + "/" + node] = [.. body["capabilities"]?.AsArray().Select(item => item!.GetValue<string>()) ?? []];
             return Results.Json(new EnterpriseNodeRecord(tenant, node, "online", body["protocolVersion"]?.GetValue<int>() ?? 0, DateTimeOffset.UtcNow));
         });
         app.MapPost(node + "leases/acquire", async (string tenant, string node, HttpRequest request) =>
         {
             var acquire = await ReadAsync<EnterpriseLeaseAcquireRequest>(request);
             if (acquire is null || acquire.TenantId != tenant || acquire.NodeId != node || acquire.LeaseSeconds is < 1 or > 86_400) return Results.BadRequest();
-            var capabilities = acquire.Capabilities.ToHashSet(StringComparer.Ordinal);
+            var capabilities = acquire.Capabilities.Concat(_nodeCapabilities.GetValueOrDefault(tenant + "/" + node) ?? []).ToHashSet(StringComparer.Ordinal);
             List<JsonObject> granted = [];
             lock (_sync)
                 foreach (var grant in _offered.Where(grant => grant["requiredCapabilities"]?.AsArray().All(item => capabilities.Contains(item!.GetValue<string>())) ?? true)
@@ -367,6 +373,8 @@ public sealed class EnterpriseControlPlaneStandIn : IAsyncDisposable
 
         /// <summary>Accepts the enum name in any case, with or without dashes ("content-pack", "ContentPack").</summary>
         public static int KindNumber(string token) => Enum.TryParse<WorkspaceRevisionArtifactKind>(token.Replace("-", ""), true, out var kind) ? (int)kind : 0;
+        /// <summary>The route token ("standalone-blob") under which artifacts are published and downloaded.</summary>
+        public static string KindToken(string kind) => WorkspaceRevisionArtifactStorageContract.KindToken((WorkspaceRevisionArtifactKind)KindNumber(kind));
     }
 
     public async ValueTask DisposeAsync() { await _app.StopAsync(); await _app.DisposeAsync(); }

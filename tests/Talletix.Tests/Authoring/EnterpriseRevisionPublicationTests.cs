@@ -43,6 +43,13 @@ public sealed class EnterpriseRevisionPublicationTests
 
         var receipt = await client.PublishAsync(scope, release.Envelope.Signature.RootSha256, release.Envelope, trust, Resolver(release));
         Assert.Equal(("eligible", 1L), (receipt.State, receipt.EligibilityRevision));
+        // A node downloads the published artifact under the route it was published to.
+        using (var node = new HttpClient { BaseAddress = new Uri(plane.BaseUrl) })
+        using (var blob = new MemoryStream())
+        {
+            await new Talletix.Enterprise.NodeClient.EnterpriseNodeClient(node).DownloadArtifactAsync(new("tenant-a", "workspace-a", "rev-1"), release.Blob, blob);
+            Assert.Equal(release.Content, blob.ToArray());
+        }
 
         // Publishing the eligible root again returns its receipt without uploading.
         Assert.Equal(receipt, await client.PublishAsync(scope, release.Envelope.Signature.RootSha256, release.Envelope, trust, Resolver(release)));

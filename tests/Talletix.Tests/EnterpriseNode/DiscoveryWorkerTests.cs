@@ -84,6 +84,32 @@ public sealed class DiscoveryWorkerTests : IAsyncLifetime
         Assert.Empty(_server.Heartbeats);
     }
 
+    [Fact]
+    public async Task Worker_ClaimsTheDiscoveryLeaseForTheCapabilitiesItsHeartbeatAdvertises()
+    {
+        var (work, _, closure, _, _) = BrowserStage();
+        Offer(work, closure);
+        using var revision = new Talletix.Tests.Enterprise.EnterpriseRevisionFixture();
+        string trust = Path.Combine(_root, "trust.json");
+        File.WriteAllBytes(trust, revision.TrustDocumentUtf8());
+        using var storage = new WindowsDiscoveryRecoveryStorage(Path.Combine(_root, "discovery"), "tenant-1", "node-1", bytes => [.. bytes.Reverse()], bytes => [.. bytes.Reverse()]);
+        using var worker = new DiscoveryWorkerLifecycle(_client, storage, new Runtime(), storage.StateFiles, "tenant-1", "node-1", trust);
+
+        // The worker asks for work of its family; the stand-in holds no revision for the lease, so
+        // preparing its source fails after the claim is retained in custody.
+        await Assert.ThrowsAsync<EnterpriseNodeClientException>(() => worker.RunOnceAsync());
+        Assert.Equal("acquired", storage.Read("tenant-1", "node-1")!.Stage);
+        Assert.True(_server.IsLeaseActive("lease-1"));
+    }
+
+    private sealed class Runtime : IDiscoveryWorkerRuntime
+    {
+        public string ExecutionFamily => "browser";
+        public string ComputeRuntimeIdentity() => "test-discovery-runtime";
+        public Task<DiscoveryInvocationResult> ExecuteAsync(string directory, WorkspaceRevisionExactClosure closure, EnterpriseLeaseGrant grant,
+            IDiscoveryInvocationAuthority authority, DiscoveryResultSpool spool, CancellationToken token) => throw new InvalidOperationException();
+    }
+
     private sealed class Hosted(WindowsDiscoveryWorkerService worker) : INodeDiscoveryHostedWorker
     {
         public NodeDiscoveryCustodySnapshot Custody => worker.Custody;
@@ -93,14 +119,19 @@ public sealed class DiscoveryWorkerTests : IAsyncLifetime
 
     private async Task<EnterpriseLeaseGrant> AcquireAsync(EnterpriseDiscoveryWorkBinding work, WorkspaceRevisionExactClosure closure)
     {
+        Offer(work, closure);
+        var page = await _client.AcquireLeasesAsync(new("tenant-1", "node-1", [.. EnterpriseDiscoveryWorkContract.RequiredCapabilities("browser")], 1, 120));
+        return Assert.Single(page.Leases);
+    }
+
+    private void Offer(EnterpriseDiscoveryWorkBinding work, WorkspaceRevisionExactClosure closure)
+    {
         var now = DateTimeOffset.UtcNow;
         var offered = new EnterpriseLeaseGrant("lease-1", null!, "campaign-1", "batch-1", "unit-1", "workspace-1", "revision-1", ExtractorId, "browser",
             EnterpriseDiscoveryWorkContract.RequiredCapabilities("browser"), null, "example.com", null, null, work, null,
             new WorkspaceRevisionLeaseClosureIdentity(work.RevisionRootSha256, closure.WorkInputSha256, new string('d', 64), 1024, closure.FileCount,
                 closure.ExpandedBytes, closure.Artifacts.Count), 1, now, now);
         _server.OfferLease(JsonSerializer.SerializeToNode(offered, JsonSerializerOptions.Web)!.AsObject());
-        var page = await _client.AcquireLeasesAsync(new("tenant-1", "node-1", [.. EnterpriseDiscoveryWorkContract.RequiredCapabilities("browser")], 1, 120));
-        return Assert.Single(page.Leases);
     }
 
     /// <summary>One signed browser discovery stage with its exact closure and the work bound to both.</summary>

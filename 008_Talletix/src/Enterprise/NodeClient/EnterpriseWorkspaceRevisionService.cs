@@ -48,7 +48,7 @@ public sealed partial class EnterpriseNodeClient(HttpClient httpClient)
     }
 
     internal static string Artifact(Talletix.Semantics.Catalog.WorkspaceRevisionKey key, WorkspaceRevisionArtifactDescriptor descriptor) =>
-        Revision(key) + "artifacts/" + descriptor.Kind.ToString() + "/" + descriptor.Sha256;
+        Revision(key) + "artifacts/" + WorkspaceRevisionArtifactStorageContract.KindToken(descriptor.Kind) + "/" + descriptor.Sha256;
 
     internal static async Task<long> CopyAsync(HttpResponseMessage response, Stream destination, CancellationToken cancellationToken)
     {
