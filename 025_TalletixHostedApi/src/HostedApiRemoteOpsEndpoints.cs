@@ -25,6 +25,8 @@ internal static class HostedApiRemoteOpsEndpoints
             schema.GetMethodSchema(method) is { } document
                 ? Results.Json(document, JsonOptions)
                 : Results.Json(new { error = $"Remote Ops method '{method}' was not found.", method }, JsonOptions, statusCode: StatusCodes.Status404NotFound));
+        // The status URL the Node's setup view gives operators.
+        app.MapGet("/api/dashboard/status", (IOperationalDashboardSnapshotService dashboard) => Results.Json(dashboard.GetAppWorkspaceStatus(), JsonOptions));
         app.MapPost("/api/ops/rpc", (HttpContext context, RemoteOpsRpcDispatcher dispatcher) => dispatcher.DispatchHttpAsync(context));
         app.MapGet("/api/ops/events", StreamEventsAsync);
         app.MapGet("/api/ops/metrics", (IOperationalTelemetryService telemetry) =>

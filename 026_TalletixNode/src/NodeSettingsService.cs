@@ -54,8 +54,9 @@ public sealed class NodeSettingsService
     }
 
     /// <summary>
-    /// Reads every setting. The saved Remote Ops endpoint is also copied into the shared settings
-    /// the hosted API reads, so loading before the API starts makes it listen where the node says.
+    /// Reads every setting. The saved Remote Ops endpoint and node identity are also copied into the
+    /// shared settings the hosted API reads, so loading before the API starts makes it listen where
+    /// the node says and report the node's name.
     /// </summary>
     public NodeSettingsSnapshot Load()
     {
@@ -381,6 +382,20 @@ public sealed class NodeSettingsService
         if (_appSettings.Get(RemoteOpsPortKey, 0) != saved.RemoteOps.Port)
         {
             _appSettings.Set(RemoteOpsPortKey, saved.RemoteOps.Port);
+        }
+
+        // The node identity and Control URL that system.health, audit and telemetry report.
+        SyncSetting(OperationalDashboardSnapshotService.DashboardNodeIdSettingKey, saved.NodeId);
+        SyncSetting(OperationalDashboardSnapshotService.DashboardNodeNameSettingKey, saved.NodeName);
+        SyncSetting(OperationalDashboardSnapshotService.DashboardNodeRoleSettingKey, saved.NodeRole);
+        SyncSetting(OperationalDashboardSnapshotService.NodeObserverUrlSettingKey, saved.ObserverUrl);
+    }
+
+    private void SyncSetting(string key, string value)
+    {
+        if (!string.Equals(_appSettings.Get(key), value, StringComparison.Ordinal))
+        {
+            _appSettings.Set(key, value);
         }
     }
 

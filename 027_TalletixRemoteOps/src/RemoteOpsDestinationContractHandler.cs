@@ -244,7 +244,7 @@ public sealed class RemoteOpsDestinationContractHandler
                 continue;
             if (pipelineReady.HasValue && item.PipelineReady != pipelineReady.Value)
                 continue;
-            if (unavailable.HasValue && item.Availability.Available != unavailable.Value)
+            if (unavailable.HasValue && item.Availability.Available == unavailable.Value)
                 continue;
             if (!MatchesSearch(item, search))
                 continue;

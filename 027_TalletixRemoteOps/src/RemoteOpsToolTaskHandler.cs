@@ -232,7 +232,7 @@ public sealed class RemoteOpsToolTaskHandler
             task.WorkerIndex,
             task.McpToolName,
             task.TriggerEvent,
-            null,
+            task.TriggerPattern,
             logs);
     }
 }

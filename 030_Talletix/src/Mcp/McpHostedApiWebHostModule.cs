@@ -24,7 +24,13 @@ internal sealed class McpHostedApiWebHostModule : IHostedApiWebHostModule
         services.AddSingleton(appServices.GetRequiredService<DomainWhitelistService>());
 
         services.AddMcpServer()
-            .WithHttpTransport()
+            // The /sse endpoint the MCP setup wizard gives clients needs sessions; the SDK maps it
+            // only when legacy SSE is switched on.
+            .WithHttpTransport(options =>
+            {
+                options.Stateless = false;
+                options.EnableLegacySse = true;
+            })
             // The tool and resource classes are named rather than scanned for: scanning reads every
             // type of this assembly, and its WPF types do not load where WPF is absent.
             .WithTools([typeof(Tools.BrowserMcpTools), typeof(Tools.WorkflowLedgerMcpTools)])

@@ -71,6 +71,8 @@ public sealed class NodeSettingsTests : IDisposable
         // The endpoint the hosted API reads and the policy Remote Ops enforces follow the save.
         Assert.Equal((true, 9700), (_appSettings.Get("RemoteOpsEnabled", false), _appSettings.Get("RemoteOpsPort", 0)));
         Assert.Equal("readOnly", new RemoteOpsPolicyService(_appSettings).GetSnapshot().Mode);
+        // The identity Remote Ops health reports is the node's saved one.
+        Assert.Equal(("Crawler 1", defaults.NodeId), (_appSettings.Get(OperationalDashboardSnapshotService.DashboardNodeNameSettingKey), _appSettings.Get(OperationalDashboardSnapshotService.DashboardNodeIdSettingKey)));
 
         var invalid = settings.Save(NodeSettingsService.CreateSaveRequest(saved) with { NodeName = "Other", RemoteOpsPort = 0, RemoteOpsBindAddress = "node.example" });
         Assert.False(invalid.Success);

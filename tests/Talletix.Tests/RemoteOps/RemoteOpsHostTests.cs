@@ -148,6 +148,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
 
         await Result("system.health");
         Assert.Contains("talletix_node_up", await _http.GetStringAsync("/api/ops/metrics"));
+        Assert.Equal("workspace", JsonDocument.Parse(await _http.GetStringAsync("/api/dashboard/status")).RootElement.GetProperty("workspaceName").GetString());
     }
 
     [Fact]
@@ -164,6 +165,10 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
         await Result("worker.results.list");
         Assert.Contains((await Result("tools.list")).GetProperty("items").EnumerateArray(), tool => tool.GetProperty("name").GetString() == "echo");
         await Result("tasks.list");
+        var tasks = _provider!.GetRequiredService<ScriptTaskManager>();
+        var taskId = tasks.StartAsync("event", "", _provider!.GetRequiredService<IScriptContextFactory>().Create());
+        tasks.GetTask(taskId)!.TriggerPattern = "*.example.com";
+        Assert.Equal("*.example.com", (await Result("tasks.get", new { taskId })).GetProperty("triggerPattern").GetString());
         await Result("ledger.runs.list");
         await Result("store.collections");
         await Result("search.collections");
@@ -176,6 +181,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
         await Result("workspace.extractors.certification.plan", new { extractorIds = new[] { "jobs" } });
         Assert.Equal(1, (await Result("workspace.monitoring.targets.list")).GetProperty("sourceMonitorCount").GetInt32());
         Assert.True((await Result("workspace.destinations.get", new { id = "rows" })).GetProperty("found").GetBoolean());
+        Assert.Equal(0, (await Result("workspace.destinations.list", new { unavailableOnly = true })).GetProperty("filteredCount").GetInt32());
         Assert.Equal(1, (await Result("workspace.pipelines.validate")).GetProperty("pipelineCount").GetInt32());
         Assert.Equal(1, (await Result("workspace.mappers.list")).GetProperty("totalCount").GetInt32());
         await Result("workspace.validationGates.list");
@@ -218,6 +224,16 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
         var tools = await client.ListToolsAsync();
         Assert.Contains(tools, tool => tool.Name == "ListWorkflowRuns");
         Assert.Contains(tools, tool => tool.Name == "Navigate");
+
+        // The SSE endpoint the MCP setup wizard hands to clients.
+        await using (var sseClient = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+        {
+            Endpoint = new Uri(_host.GetStatus().Url + "/sse"),
+            TransportMode = HttpTransportMode.Sse
+        })))
+        {
+            Assert.Contains(await sseClient.ListToolsAsync(), tool => tool.Name == "ListWorkflowRuns");
+        }
 
         var result = await client.CallToolAsync("ListWorkflowRuns", new Dictionary<string, object?> { ["take"] = 5 });
         Assert.NotEqual(true, result.IsError);
