@@ -50,7 +50,7 @@ public static class DefaultHintRules
         {
             Id = "search-index-suggestion", Title = "Search your store",
             Body = "The store holds many documents now. The Search pane indexes them so you can find records by their text.",
-            TargetContentId = "search",
+            TargetContentId = "searchIndex",
         });
         hints.Register(new HintRule
         {
@@ -68,7 +68,7 @@ public static class DefaultHintRules
         {
             Id = "tool-approval-tip", Title = "Approving tool calls",
             Body = "Tools that change things ask before they run. Approve once, or allow the tool for this session; the Approval Center keeps the record.",
-            TargetContentId = "approvals",
+            TargetContentId = "approvalcenter",
         });
     }
 }

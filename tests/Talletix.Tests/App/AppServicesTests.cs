@@ -101,6 +101,9 @@ public sealed class AppServicesTests : IDisposable
         hints.HintRequested += rule => shown.Add(rule.Id);
 
         Assert.Contains("127.0.0.1:9631", hints.GetRule("mcp-connect-ai")!.Body);
+        // Hint cards point at panes by the content ids the main window's panes carry.
+        Assert.Equal("searchIndex", hints.GetRule("search-index-suggestion")!.TargetContentId);
+        Assert.Equal("approvalcenter", hints.GetRule("tool-approval-tip")!.TargetContentId);
         hints.TriggerHint("console-first-open");
         Assert.Equal(["console-first-open"], shown);
         hints.RecordShown("console-first-open");
