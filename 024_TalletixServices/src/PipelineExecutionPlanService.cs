@@ -5,15 +5,18 @@ namespace Talletix.Services;
 
 /// <summary>
 /// Builds a pipeline's execution plan from its preflight: the mappers it runs, the provenance each
-/// extractor stage must carry, how a failed run is recovered and what blocks it.
+/// extractor stage must carry, the extractors' certification health when asked, how a failed run is
+/// recovered and what blocks it.
 /// </summary>
 public sealed class PipelineExecutionPlanService : IPipelineExecutionPlanService
 {
     private readonly IPipelinePreflightService _preflight;
+    private readonly IExtractorCertificationHealthService? _health;
 
-    public PipelineExecutionPlanService(IPipelinePreflightService preflight)
+    public PipelineExecutionPlanService(IPipelinePreflightService preflight, IExtractorCertificationHealthService? health = null)
     {
         _preflight = preflight;
+        _health = health;
     }
 
     public PipelineExecutionPlan CreatePlan(PipelineExecutionPlanRequest request)
@@ -25,7 +28,7 @@ public sealed class PipelineExecutionPlanService : IPipelineExecutionPlanService
         if (request.MaxItems is <= 0) blockers.Add("maxItems must be positive.");
         if (request.MaxConcurrency is <= 0) blockers.Add("maxConcurrency must be positive.");
         if (request.StopAfterFailures is < 0) blockers.Add("stopAfterFailures must not be negative.");
-        if (request.IncludeHealth) warnings.Add("Extractor health is not part of this plan.");
+        if (request.IncludeHealth && _health is null) warnings.Add("Extractor health is not part of this plan.");
 
         var stages = request.IncludeStageDetails ? report.Stages : [];
         var mappers = stages.Where(stage => stage.Mapper is not null)
@@ -36,6 +39,14 @@ public sealed class PipelineExecutionPlanService : IPipelineExecutionPlanService
             .Select(stage => new PipelineExecutionPlanProvenanceRequirement(stage.StageId, ["pipelineRunId", "pipelineId", "extractorId"],
                 $"Items from stage '{stage.StageId}' carry the run, pipeline and extractor they came from."))
             .ToArray();
+        var extractorIds = report.Stages.Where(stage => stage.Kind == "extractor" && !string.IsNullOrWhiteSpace(stage.ExtractorId))
+            .Select(stage => stage.ExtractorId!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var health = request.IncludeHealth && _health is not null
+            ? _health.ReadCurrentWorkspace().Items.Where(item => extractorIds.Contains(item.Id))
+                .Select(item => new PipelineExecutionPlanExtractorHealth(item.Id, item.HealthState, item.LastStatus, item.LastTestedAt, item.LastValidatedAt,
+                    item.LastBrokenAt, item.LatestItemCount, item.LatestActionNeeded, item.LatestErrorClass, item.Diagnostics.Count))
+                .ToArray()
+            : [];
         var recovery = new PipelineExecutionPlanRecoveryModel(
             "item",
             ["item", "stage"],
@@ -49,7 +60,7 @@ public sealed class PipelineExecutionPlanService : IPipelineExecutionPlanService
             ready,
             ready ? "ready" : report.Found ? "blocked" : "not-found",
             preflight,
-            [],
+            health,
             mappers,
             provenance,
             recovery,

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Json.Schema;
 using Talletix.Data;
 using Talletix.Semantics.Extractors;
 using Talletix.Semantics.Pipelines;
@@ -7,7 +8,7 @@ namespace Talletix.Services;
 
 /// <summary>
 /// Projects the validator stages of the open workspace's pipelines.json into validation gates and
-/// checks samples against them. A gate's id is "pipelineId/stageId".
+/// checks samples against their schema and "validation" rules. A gate's id is "pipelineId/stageId".
 /// </summary>
 public sealed class PipelineValidationGateService : IPipelineValidationGateService
 {
@@ -65,7 +66,7 @@ public sealed class PipelineValidationGateService : IPipelineValidationGateServi
             && string.Equals(gate.StageId, stageId, StringComparison.OrdinalIgnoreCase))!;
 
     public PipelineValidationGateSummary GetGate(PipelineRecord pipeline, PipelineStageRecord stage, PipelineValidationGateReadOptions? options = null)
-        => stage.Kind == "validator" ? CreateGate(pipeline, stage, options ?? new PipelineValidationGateReadOptions()) : null!;
+        => stage.Kind == "validator" ? CreateGate(_repository.Load(_workspaceServices.CurrentWorkspace), pipeline, stage, options ?? new PipelineValidationGateReadOptions()) : null!;
 
     public PipelineValidationSampleCheckResult CheckSample(PipelineValidationSampleCheckRequest request, PipelineValidationSampleCheckOptions? options = null)
     {
@@ -97,21 +98,38 @@ public sealed class PipelineValidationGateService : IPipelineValidationGateServi
         return Result(gate.Id, gate.PipelineId, gate.StageId, diagnostics.Take(Math.Max(1, options.MaxDiagnostics)).ToArray());
     }
 
-    private static void CheckRules(PipelineValidationGateSummary gate, JsonElement sample, List<PipelineValidationGateDiagnostic> diagnostics)
+    /// <summary>
+    /// The whole sample is evaluated against the gate's schema file; the rules run over its items: the
+    /// sample array, the "items" array of a wrapped sample ({"items": [...]}), else the sample itself.
+    /// </summary>
+    private void CheckRules(PipelineValidationGateSummary gate, JsonElement sample, List<PipelineValidationGateDiagnostic> diagnostics)
     {
-        var rules = gate.Rules;
-        foreach (var field in rules.RequiredFields)
+        var schemaPath = gate.Schema.SchemaPath;
+        var workspace = _workspaceServices.CurrentWorkspace;
+        if (workspace is not null && !string.IsNullOrWhiteSpace(schemaPath) && !Path.IsPathRooted(schemaPath)
+            && workspace.GetAbsolutePath(schemaPath) is var fullPath && workspace.ContainsPath(fullPath) && File.Exists(fullPath))
         {
-            if (sample.ValueKind != JsonValueKind.Object || !sample.TryGetProperty(field, out _))
+            try
             {
-                diagnostics.Add(new PipelineValidationGateDiagnostic(PipelineValidationGateDiagnosticSeverity.Error, $"Required field '{field}' is missing.", gate.PipelineId, gate.StageId, field));
+                var schema = JsonSchema.FromText(File.ReadAllText(fullPath), new BuildOptions { SchemaRegistry = new SchemaRegistry() });
+                if (!schema.Evaluate(sample, new EvaluationOptions { OutputFormat = OutputFormat.Flag }).IsValid)
+                    diagnostics.Add(new PipelineValidationGateDiagnostic(PipelineValidationGateDiagnosticSeverity.Error, $"The sample does not satisfy schema '{schemaPath}'.", gate.PipelineId, gate.StageId, "schemaPath", schemaPath));
+            }
+            catch (Exception ex) when (ex is JsonException or JsonSchemaException or ArgumentException)
+            {
+                diagnostics.Add(new PipelineValidationGateDiagnostic(PipelineValidationGateDiagnosticSeverity.Error, $"Schema '{schemaPath}' could not be read: {ex.Message}", gate.PipelineId, gate.StageId, "schemaPath", schemaPath));
             }
         }
 
-        var items = sample.ValueKind == JsonValueKind.Array ? sample.EnumerateArray().ToArray() : [sample];
-        if (rules.MinItems is { } minItems && items.Length < minItems)
+        var rules = gate.Rules;
+        var items = sample.ValueKind == JsonValueKind.Object && sample.TryGetProperty("items", out var wrapped) && wrapped.ValueKind == JsonValueKind.Array ? wrapped : sample;
+        var result = PipelineValidationRuleExecutor.Execute(
+            new PipelineValidationRuleSet(rules.RequiredFields, rules.MinItems, new PipelineValidationItemRules(rules.ItemRequiredFields, rules.ItemUrlFields, rules.ItemDedupeKey, rules.ItemKeyFields), rules.BusinessRules, []),
+            items,
+            new PipelineValidationRuleExecutionOptions(int.MaxValue, int.MaxValue));
+        foreach (var failure in result.Failures)
         {
-            diagnostics.Add(new PipelineValidationGateDiagnostic(PipelineValidationGateDiagnosticSeverity.Error, $"The sample has {items.Length} item(s), fewer than {minItems}.", gate.PipelineId, gate.StageId, "minItems"));
+            diagnostics.Add(new PipelineValidationGateDiagnostic(PipelineValidationGateDiagnosticSeverity.Error, $"The sample fails validation rule '{failure}'.", gate.PipelineId, gate.StageId, failure));
         }
     }
 
@@ -127,16 +145,21 @@ public sealed class PipelineValidationGateService : IPipelineValidationGateServi
         options ??= new PipelineValidationGateReadOptions();
         var load = _repository.Load(_workspaceServices.CurrentWorkspace);
         var gates = load.Pipelines
-            .SelectMany(pipeline => pipeline.Stages.Where(stage => stage.Kind == "validator").Select(stage => CreateGate(pipeline, stage, options)))
+            .SelectMany(pipeline => pipeline.Stages.Where(stage => stage.Kind == "validator").Select(stage => CreateGate(load, pipeline, stage, options)))
             .ToArray();
         return (load, gates);
     }
 
-    private static PipelineValidationGateSummary CreateGate(PipelineRecord pipeline, PipelineStageRecord stage, PipelineValidationGateReadOptions options)
+    private static PipelineValidationGateSummary CreateGate(PipelineManifestLoadResult load, PipelineRecord pipeline, PipelineStageRecord stage, PipelineValidationGateReadOptions options)
     {
         var schemaPath = stage.SchemaPath ?? stage.Input?.SchemaPath;
         var diagnostics = new List<PipelineValidationGateDiagnostic>();
-        foreach (var issue in stage.Issues)
+        // The stage's "validation" object as pipelines.json declares it, normalized into rules.
+        var ruleIssues = new List<PipelineDiagnostic>();
+        var rawValidation = load.Manifest?.Pipelines.FirstOrDefault(item => string.Equals(item.Id?.Trim(), pipeline.Id, StringComparison.OrdinalIgnoreCase))
+            ?.Stages?.FirstOrDefault(item => string.Equals(item.Id?.Trim(), stage.Id, StringComparison.OrdinalIgnoreCase))?.Validation;
+        var rules = PipelineRuleNormalizer.NormalizeValidationRules(rawValidation, pipeline.Id, Math.Max(0, load.Pipelines.ToList().IndexOf(pipeline)), stage.Id, Math.Max(0, pipeline.Stages.ToList().IndexOf(stage)), ruleIssues);
+        foreach (var issue in stage.Issues.Concat(ruleIssues))
         {
             diagnostics.Add(new PipelineValidationGateDiagnostic(
                 issue.Severity switch
@@ -171,7 +194,9 @@ public sealed class PipelineValidationGateService : IPipelineValidationGateServi
             pipeline.WorkflowName ?? string.Empty,
             pipeline.Status,
             new PipelineValidationGateSchemaSummary(schemaPath, !string.IsNullOrWhiteSpace(schemaPath)),
-            new PipelineValidationGateRuleSummary([], null, [], [], null, [], []),
+            rules is null
+                ? new PipelineValidationGateRuleSummary([], null, [], [], null, [], [])
+                : new PipelineValidationGateRuleSummary(rules.RequiredFields, rules.MinItems, rules.ItemRules.RequiredFields, rules.ItemRules.UrlFields, rules.ItemRules.DedupeKey, rules.ItemRules.KeyFields, rules.BusinessRules),
             input,
             output,
             contractBacked,

@@ -70,4 +70,31 @@ public sealed class PipelineContractServicesTests : IDisposable
         Assert.False(mappers.TransformSample(new PipelineMapperSampleTransformRequest(mapper.Id, "orders", "map", bad.RootElement)).Success);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
     }
+
+    [Fact]
+    public void ValidationGateChecksSampleAgainstSchemaAndRules()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "schemas"));
+        File.WriteAllText(Path.Combine(_dir, "schemas", "batch.json"), """{"type":"object","required":["items"]}""");
+        File.WriteAllText(Path.Combine(_dir, "pipelines.json"), """
+            {"version":1,"pipelines":[{"id":"jobs","stages":[
+              {"id":"check","kind":"validator","schemaPath":"schemas/batch.json","validation":{"itemRules":{"requiredFields":["url"],"urlFields":["url"],"dedupeKey":"url"}}}]}]}
+            """);
+        var fileSystem = new PhysicalFileSystem();
+        using var workspaces = new WorkspaceServiceManager();
+        workspaces.OnWorkspaceChanged(new Workspace(_dir, fileSystem));
+        var gates = new PipelineValidationGateService(workspaces, new PipelineManifestRepository(fileSystem));
+        bool Valid(string json)
+        {
+            using var sample = JsonDocument.Parse(json);
+            return gates.CheckSample(new PipelineValidationSampleCheckRequest("jobs/check", null, null, sample.RootElement.Clone())).Valid;
+        }
+
+        Assert.Equal("url", gates.GetGate("jobs/check").Rules.ItemDedupeKey);
+        Assert.True(Valid("""{"items":[{"url":"https://example.test/1"},{"url":"https://example.test/2"}]}"""));
+        Assert.False(Valid("""{"items":[{"url":"https://example.test/1"},{"title":"no url"}]}"""));
+        Assert.False(Valid("""{"items":[{"url":"https://example.test/1"},{"url":"https://example.test/1"}]}"""));
+        Assert.False(Valid("""[{"url":"https://example.test/1"}]"""));
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+    }
 }

@@ -66,6 +66,11 @@ public sealed class PipelinePreflightTests : IDisposable
         var jobs = Assert.Single(preflight.Preflight("jobs").Edges);
         Assert.Equal(("compatible", "schema", true), (jobs.Compatibility, jobs.Confidence, jobs.Compatible));
 
+        // The execution plan carries the certification health of the pipeline's extractors when asked.
+        var plans = new PipelineExecutionPlanService(preflight, new ExtractorCertificationHealthService(workspaces, new ExtractorDescriptorService(workspaces)));
+        var health = Assert.Single(plans.CreatePlan(new PipelineExecutionPlanRequest("jobs", IncludeHealth: true)).ExtractorHealth);
+        Assert.Equal(("jobs", "not_certifiable"), (health.ExtractorId, health.HealthState));
+
         var missing = preflight.Preflight("nope");
         Assert.False(missing.Found);
         Assert.True(missing.Diagnostics.HasErrors);
