@@ -14,6 +14,9 @@ public static class LuaCodeGenerator
     /// </summary>
     private static readonly string apiPrefix = "g.";
 
+    /// <summary>Stands for a quote that closes and reopens a string around a Lua variable; Quote turns it into '"' after escaping.</summary>
+    private const char ConcatQuote = '\u0001';
+
     /// <summary>
     /// Generates Lua code for a single action step.
     /// </summary>
@@ -217,13 +220,15 @@ public static class LuaCodeGenerator
         if (value == null)
             return "\"\"";
 
-        // Escape quotes and backslashes
+        // Escape quotes and backslashes; the concatenation marks SubstituteVariable left become
+        // real quotes only after that.
         var escaped = value
             .Replace("\\", "\\\\")
             .Replace("\"", "\\\"")
             .Replace("\n", "\\n")
             .Replace("\r", "\\r")
-            .Replace("\t", "\\t");
+            .Replace("\t", "\\t")
+            .Replace(ConcatQuote, '"');
 
         return $"\"{escaped}\"";
     }
@@ -268,7 +273,7 @@ public static class LuaCodeGenerator
         {
             // The replacement closes the surrounding quotes that Quote adds later, e.g.
             // "#row{{item}}" becomes "#row" .. item .. "".
-            return input.Replace($"{{{{{varName}}}}}", $"\" .. {varName} .. \"");
+            return input.Replace($"{{{{{varName}}}}}", $"{ConcatQuote} .. {varName} .. {ConcatQuote}");
         }
 
         // {{index}} -> " .. varName_index .. "  (zero-based)
@@ -276,7 +281,7 @@ public static class LuaCodeGenerator
         {
             // The early return above means a string holding both placeholders only has
             // "{{varName}}" replaced; "{{index}}" stays literal.
-            return input.Replace("{{index}}", $"\" .. {varName}_index .. \"");
+            return input.Replace("{{index}}", $"{ConcatQuote} .. {varName}_index .. {ConcatQuote}");
         }
 
         return input;

@@ -43,13 +43,17 @@ public sealed class WorkspaceCapturedResultRecorder : ICapturedResultRecorder
             QueueName = task.QueueName,
             QueueItemKey = task.QueueItemKey,
             WorkflowName = task.WorkflowName,
+            RunId = task.RunId,
+            LedgerItemId = task.LedgerItemId,
+            Stage = task.WorkflowStage,
+            State = task.WorkflowState,
             Attempt = task.Attempt,
             PayloadJson = payload,
             ErrorJson = task.Error is null ? null : JsonSerializer.Serialize(new { message = task.Error }),
         });
         var payloadBytes = payload is null ? 0 : System.Text.Encoding.UTF8.GetByteCount(payload);
         _events.Publish(new CapturedResultChangedEvent(DateTimeOffset.UtcNow, saved.ResultId, saved.Created ? "created" : "updated",
-            status, sourceKind, task.Id, task.QueueName, task.QueueItemKey, task.WorkflowName, null, null, false, payloadBytes));
+            status, sourceKind, task.Id, task.QueueName, task.QueueItemKey, task.WorkflowName, task.RunId, task.LedgerItemId, false, payloadBytes));
     }
 
     /// <summary>Script values are plain lists, maps and scalars; anything JSON cannot hold is kept as its text.</summary>

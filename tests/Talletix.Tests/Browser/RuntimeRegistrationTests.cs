@@ -81,7 +81,7 @@ public sealed class RuntimeRegistrationTests : IDisposable
     {
         using var provider = Register().BuildServiceProvider();
         var workspace = OpenWorkspace(provider);
-        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "on_change.lua"), "return 'changed'");
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "on_change.lua"), "return 'changed:' .. g.trigger.getContext().newValue");
 
         var mutations = provider.GetRequiredService<DomMutationService>();
         var tasks = provider.GetRequiredService<ScriptTaskManager>();
@@ -98,14 +98,28 @@ public sealed class RuntimeRegistrationTests : IDisposable
         mutations.DisposeAll();
         Assert.NotNull(task);
         Assert.Equal(ScriptTaskStatus.Completed, task.Status);
-        Assert.Equal("changed", Assert.Single(task.ReturnValues)?.ToString());
+        Assert.Equal("changed:2", Assert.Single(task.ReturnValues)?.ToString());
 
         // The task manager records the result just after the task reads as finished.
         var results = provider.GetRequiredService<IMcpWorkspaceServices>().CapturedResults;
         CapturedResult? row = null;
         for (var i = 0; i < 40 && (row = results.GetByTaskId(task.Id)) is null; i++) await Task.Delay(50);
         Assert.NotNull(row);
-        Assert.Equal(("completed", "event", "\"changed\""), (row.Status, row.SourceKind, row.PayloadJson));
+        Assert.Equal(("completed", "event", "\"changed:2\""), (row.Status, row.SourceKind, row.PayloadJson));
+    }
+
+    [Fact]
+    public void Captured_result_of_a_worker_task_keeps_its_workflow_run_and_ledger_item()
+    {
+        using var provider = Register().BuildServiceProvider();
+        OpenWorkspace(provider);
+        var tasks = provider.GetRequiredService<ScriptTaskManager>();
+        var task = tasks.RegisterExternalTask("worker", new CancellationTokenSource(), ScriptTaskOrigin.QueueProcessor);
+        (task.WorkflowName, task.RunId, task.LedgerItemId) = ("orders", "run-1", "item-1");
+        tasks.CompleteExternalTask(task.Id, ScriptTaskStatus.Completed);
+
+        var row = provider.GetRequiredService<IMcpWorkspaceServices>().CapturedResults.GetByTaskId(task.Id);
+        Assert.Equal(("worker", "run-1", "item-1"), (row!.SourceKind, row.RunId, row.LedgerItemId));
     }
 
     [Fact]

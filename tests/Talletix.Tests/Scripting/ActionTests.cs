@@ -57,6 +57,13 @@ public class ActionTests
         Assert.Contains("g.click(\"#go\", \"css\")", lua);
         Assert.Contains("g.enterText(\"#q\", \"shoes\", \"css\")", lua);
         Assert.Contains("g.pressKey(\"Enter\")", lua);
+
+        var loop = LuaCodeGenerator.GenerateFromStep(new ActionStep
+        {
+            Type = ActionStepType.ForEach, Selector = "li", SelectorType = "css",
+            ChildSteps = [new ActionStep { Type = ActionStepType.Click, Selector = "{{item}}/a", SelectorType = "xpath" }]
+        });
+        Assert.Contains("g.click(\"\" .. item .. \"/a\", \"xpath\")", loop);
     }
 
     [Fact]

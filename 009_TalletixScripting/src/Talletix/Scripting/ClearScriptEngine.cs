@@ -42,7 +42,8 @@ public sealed class ClearScriptEngine : IScriptEngine
               commit: id => h.queueCommit(id), release: id => h.queueRelease(id), count: q => h.queueCount(q)
             },
             http: { makeHttpRequest: o => p(h.http(j(o))) },
-            tool: { getArgs: () => p(h.toolArgs()) }
+            tool: { getArgs: () => p(h.toolArgs()) },
+            trigger: { getContext: () => p(h.triggerContext()) }
           };
         })();
         """;

@@ -51,6 +51,7 @@ public sealed class LuaScriptEngine : IScriptEngine
             ("count", a => api.queueCount(Str(a, 0))));
         g["http"] = Table(("makeHttpRequest", a => FromJson(api.http(ToJson(a[0])))));
         g["tool"] = Table(("getArgs", a => FromJson(api.toolArgs())));
+        g["trigger"] = Table(("getContext", a => FromJson(api.triggerContext())));
         _state.Environment["g"] = g;
     }
 

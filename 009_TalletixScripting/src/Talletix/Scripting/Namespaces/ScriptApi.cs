@@ -4,7 +4,7 @@ using Talletix.Data;
 namespace Talletix.Scripting.Namespaces;
 
 /// <summary>
-/// The g.* calls the Lua and JavaScript engines share (log, wait, store, queue, http, tool). Values cross
+/// The g.* calls the Lua and JavaScript engines share (log, wait, store, queue, http, tool, trigger). Values cross
 /// as JSON text so each engine only converts its own values to and from JSON.
 /// </summary>
 public sealed class ScriptApi(ScriptContext ctx)
@@ -36,6 +36,9 @@ public sealed class ScriptApi(ScriptContext ctx)
 
     /// <summary>The arguments a tool call or certification run handed the script (ToolArgsJson), or "null".</summary>
     public string toolArgs() => string.IsNullOrEmpty(ctx.ToolArgsJson) ? "null" : ctx.ToolArgsJson;
+
+    /// <summary>The event data of a triggered script (TriggerContext) as JSON; outside a trigger it fails, as in Janet.</summary>
+    public string triggerContext() => JsonSerializer.Serialize(ctx.TriggerContext ?? throw new InvalidOperationException("Not running in a trigger context"));
 
     private IScriptStoreRepository Store => ctx.Store ?? throw new InvalidOperationException("No workspace store is open.");
     private IScriptQueueRepository Queue => ctx.Queue ?? throw new InvalidOperationException("No workspace queue is open.");
