@@ -4502,9 +4502,14 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("finish requires runId");
             var opts = args.Length > 1 ? args[1] : Janet.Nil;
-            var run = GetWorkflowLedger().FinishRun(
-                args[0].AsString()!,
-                GetWorkflowMetadataJson(opts)!);
+            // The status option picks how the run closes: "failed" and "cancelled" keep lastError,
+            // anything else completes it.
+            var run = GetWorkflowString(opts, "status") switch
+            {
+                "failed" => GetWorkflowLedger().FailRun(args[0].AsString()!, GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts)),
+                "cancelled" => GetWorkflowLedger().CancelRun(args[0].AsString()!, GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts)),
+                _ => GetWorkflowLedger().FinishRun(args[0].AsString()!, GetWorkflowMetadataJson(opts)!)
+            };
             return WorkflowRunToJanetTable(run);
         }));
         _janet.Eval("(put g/workflow/runs :finish g.workflow.runs.finish)");

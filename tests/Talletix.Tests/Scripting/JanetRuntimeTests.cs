@@ -36,6 +36,25 @@ public class JanetRuntimeTests
     }
 
     [Fact]
+    public async Task Janet_finishes_a_workflow_run_with_the_status_it_names()
+    {
+        using var temp = new TempFolder();
+        using var ledger = new WorkflowLedgerRepository(temp.File("ledger.db"));
+        using var engine = Registry().Create(ScriptLanguage.Janet, new ScriptContext { WorkflowLedger = ledger }, TimeSpan.FromSeconds(30), CancellationToken.None);
+
+        var result = await engine.ExecuteAsync("""
+            (def done (g.workflow.runs.start {:workflowName "crawl"}))
+            (def broken (g.workflow.runs.start {:workflowName "crawl"}))
+            (g.workflow.runs.finish (done "id"))
+            (g.workflow.runs.finish (broken "id") {:status "failed" :lastError "site down"})
+            """);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal([("completed", null), ("failed", "site down")],
+            ledger.ListRuns("crawl").OrderBy(run => run.Status).Select(run => (run.Status, run.LastError)).ToArray());
+    }
+
+    [Fact]
     public async Task Janet_errors_fail_the_run_unless_caught()
     {
         using var engine = Registry().Create(ScriptLanguage.Janet, new ScriptContext(), TimeSpan.FromSeconds(30), CancellationToken.None);
