@@ -116,7 +116,11 @@ public sealed class ExtractorDescriptorManifestRepository(IFileSystem? fileSyste
             TargetDomains = definition.TargetDomains ?? profile.TargetDomains,
             SideEffects = definition.SideEffects ?? profile.SideEffects,
             Tags = definition.Tags ?? profile.Tags,
-            DocumentTargets = definition.DocumentTargets ?? profile.DocumentTargets
+            DocumentTargets = definition.DocumentTargets ?? profile.DocumentTargets,
+            Description = definition.Description ?? profile.Description,
+            WorkflowName = definition.WorkflowName ?? profile.WorkflowName,
+            WorkerQueueName = definition.WorkerQueueName ?? profile.WorkerQueueName,
+            Maturity = definition.Maturity ?? profile.Maturity
         };
     }
 
@@ -151,6 +155,10 @@ public sealed class ExtractorDescriptorManifestRepository(IFileSystem? fileSyste
             SourcePath = sourcePath,
             Profile = definition.Profile,
             Domain = targetDomains.FirstOrDefault(),
+            Description = definition.Description,
+            WorkflowName = definition.WorkflowName,
+            WorkerQueueName = definition.WorkerQueueName,
+            Maturity = definition.Maturity ?? string.Empty,
             Enabled = definition.Enabled ?? true,
             Certifiable = definition.Certifiable ?? false,
             Source = new ExtractorSourceMetadata(definition.SourceKind ?? "workspace", null, null, null, null),

@@ -26,7 +26,11 @@ public sealed record ExtractorDescriptorDefinition(
     IReadOnlyList<string>? SideEffects = null,
     IReadOnlyList<string>? Tags = null,
     IReadOnlyList<string>? LinkedCertificationRoles = null,
-    IReadOnlyList<ExtractorDescriptorDocumentTarget>? DocumentTargets = null);
+    IReadOnlyList<ExtractorDescriptorDocumentTarget>? DocumentTargets = null,
+    string? Description = null,
+    string? WorkflowName = null,
+    string? WorkerQueueName = null,
+    string? Maturity = null);
 
 /// <summary>A document extractor a discovery extractor launches, and the role its items play ("detail").</summary>
 public sealed record ExtractorDescriptorDocumentTarget(string? Role = null, string? ExtractorId = null);

@@ -40,7 +40,7 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
         Write("workflows/crawl/page.js", "");
         Write("workflows/crawl/tools.json", """{ "tools": [{ "name": "echo", "script": "page.js" }] }""");
         Write("scripts/jobs.js", "");
-        Write("extractors.json", """{ "version": 1, "extractors": [{ "id": "jobs", "name": "Jobs", "implementationPath": "scripts/jobs.js" }] }""");
+        Write("extractors.json", """{ "version": 1, "extractors": [{ "id": "jobs", "name": "Jobs", "implementationPath": "scripts/jobs.js", "workerQueueName": "pages", "maturity": "beta" }] }""");
         Write("monitors.json", """{ "version": 1, "targets": [{ "id": "prices", "implementationPath": "scripts/jobs.js", "source": { "kind": "web", "url": "http://127.0.0.1:1/" } }] }""");
         Write("destinations.json", """{ "version": 1, "destinations": [{ "id": "rows", "kind": "queue", "label": "Rows", "input": { "type": "row" }, "mutation": { "kind": "enqueue" } }] }""");
         Write("pipelines.json", """
@@ -175,6 +175,8 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
         Assert.Contains("\"pools\"", (await Result("workspace.files.read", new { path = "workflows/crawl/queues.json" })).GetProperty("content").GetString());
         await Result("workspace.runtime.reload");
         Assert.Equal(1, (await Result("workspace.extractors.list")).GetProperty("totalCount").GetInt32());
+        Assert.Equal(1, (await Result("workspace.extractors.list", new { queue = "pages", maturity = "beta" })).GetProperty("filteredCount").GetInt32());
+        Assert.Equal(0, (await Result("workspace.extractors.list", new { maturity = "stable" })).GetProperty("filteredCount").GetInt32());
         await Result("workspace.extractors.contracts.list");
         await Result("workspace.extractors.stats.list");
         await Result("workspace.extractors.health.list");
