@@ -79,7 +79,7 @@ public static class WorkspaceRevisionCanonical
         var records = new WorkspaceRevisionCatalogRecord[reader.Count(WorkspaceRevisionSafetyLimits.MaximumCatalogRecordsPerLeaf)];
         for (int i = 0; i < records.Length; i++)
             records[i] = new WorkspaceRevisionCatalogRecord(reader.String(), reader.String(), reader.Sha(), reader.Int64(),
-                reader.Descriptor(), reader.Count(int.MaxValue, 0), reader.Edges());
+                reader.Descriptor(), reader.Count(int.MaxValue, -1), reader.Edges());
         return Canonical(bytes, reader, new WorkspaceRevisionCatalogLeaf(records), WriteCatalogLeaf);
     }
 
@@ -209,7 +209,7 @@ public static class WorkspaceRevisionCanonical
         for (int i = 0; i < artifacts.Length; i++) artifacts[i] = reader.Descriptor();
         var entries = new WorkspaceRevisionClosureEntry[reader.Count(WorkspaceRevisionSafetyLimits.MaximumClosureFiles)];
         for (int i = 0; i < entries.Length; i++)
-            entries[i] = new WorkspaceRevisionClosureEntry(reader.String(), reader.String(), reader.Sha(), reader.Int64(), reader.Descriptor(), reader.Count(int.MaxValue, 0), reader.Edges());
+            entries[i] = new WorkspaceRevisionClosureEntry(reader.String(), reader.String(), reader.Sha(), reader.Int64(), reader.Descriptor(), reader.Count(int.MaxValue, -1), reader.Edges());
         return Canonical(bytes, reader, new WorkspaceRevisionExactClosure(root, work, entries, artifacts), WriteExactClosure);
     }
 

@@ -24,10 +24,10 @@ public sealed record WorkspaceRevisionCatalogRecord(
         if (ContentLength < 0) throw new WorkspaceRevisionContractException(WorkspaceRevisionFailureCodes.Length, "A content length is negative.");
         ArgumentNullException.ThrowIfNull(ContentArtifact);
         ContentArtifact.Validate();
-        // Pack members name their entry; raw content is the whole artifact and uses index 0.
+        // Pack members name their entry; raw content is the whole artifact and has index -1.
         if (ContentArtifact.Kind is not (WorkspaceRevisionArtifactKind.ContentPack or WorkspaceRevisionArtifactKind.StandaloneBlob))
             throw new WorkspaceRevisionContractException(WorkspaceRevisionFailureCodes.ArtifactKind, "A catalog record must reference content.");
-        if (PackEntryIndex < 0 || ContentArtifact.Kind == WorkspaceRevisionArtifactKind.StandaloneBlob && PackEntryIndex != 0)
+        if (ContentArtifact.Kind == WorkspaceRevisionArtifactKind.StandaloneBlob ? PackEntryIndex != -1 : PackEntryIndex < 0)
             throw new WorkspaceRevisionContractException(WorkspaceRevisionFailureCodes.PackReference, "A pack entry index is invalid.");
         if (Dependencies is { } edges)
         {

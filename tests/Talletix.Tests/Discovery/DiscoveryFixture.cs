@@ -55,7 +55,7 @@ internal sealed class DiscoveryFixture
         {
             var sha = WorkspaceRevisionHash.Sha256(file.Value.Bytes);
             return new WorkspaceRevisionClosureEntry(file.Key, file.Value.Kind, sha, file.Value.Bytes.Length,
-                new WorkspaceRevisionArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, sha, file.Value.Bytes.Length), 0);
+                new WorkspaceRevisionArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, sha, file.Value.Bytes.Length), -1);
         }).ToArray();
         Closure = new WorkspaceRevisionExactClosure(root, EnterpriseDiscoveryWorkContract.ComputeWorkInputSha256(Work), entries,
             entries.Select(static item => item.ContentArtifact).ToArray());

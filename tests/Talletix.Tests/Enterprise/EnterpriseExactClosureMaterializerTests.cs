@@ -48,7 +48,7 @@ public sealed class EnterpriseExactClosureMaterializerTests : IDisposable
         var pack = WorkspaceRevisionCanonical.CreateArtifactDescriptor(WorkspaceRevisionArtifactKind.ContentPack, packBytes, 2);
         var blob = WorkspaceRevisionCanonical.CreateArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, manifest, 1);
         var closure = new WorkspaceRevisionExactClosure(new string('a', 64), new string('b', 64), [
-            new("extractors.json", "extractor-manifest", WorkspaceRevisionHash.Sha256(manifest), manifest.Length, blob, 0),
+            new("extractors.json", "extractor-manifest", WorkspaceRevisionHash.Sha256(manifest), manifest.Length, blob, -1),
             new("scripts/a.js", "script-module", WorkspaceRevisionHash.Sha256(a), a.Length, pack, 0),
             new("scripts/b.js", "script-module", WorkspaceRevisionHash.Sha256(b), b.Length, pack, 1)], [blob, pack]);
         string cache = Directory.CreateDirectory(Path.Combine(_root, "cache")).FullName;

@@ -19,7 +19,7 @@ public sealed class EnterpriseRevisionFixture : IDisposable
     {
         Blob = WorkspaceRevisionCanonical.CreateArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, Content, 1);
         LeafBytes = WorkspaceRevisionCanonical.WriteCatalogLeaf(new WorkspaceRevisionCatalogLeaf([
-            new WorkspaceRevisionCatalogRecord("scripts/main.js", "script-module", WorkspaceRevisionHash.Sha256(Content), Content.Length, Blob, 0, [])]));
+            new WorkspaceRevisionCatalogRecord("scripts/main.js", "script-module", WorkspaceRevisionHash.Sha256(Content), Content.Length, Blob, -1, [])]));
         Leaf = WorkspaceRevisionCanonical.CreateArtifactDescriptor(WorkspaceRevisionArtifactKind.CatalogLeaf, LeafBytes, 1);
         var root = new WorkspaceRevisionRoot(WorkspaceRevisionContract.SchemaDiscriminator, "tenant-a", "workspace-a", "rev-1", "release-1",
             WorkspaceRevisionContract.ProjectionContractId, DateTimeOffset.UtcNow.AddMinutes(-1), null, Leaf,

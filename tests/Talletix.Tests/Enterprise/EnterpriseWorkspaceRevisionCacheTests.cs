@@ -59,7 +59,7 @@ public sealed class EnterpriseWorkspaceRevisionCacheTests : IAsyncLifetime
     {
         string inputSha = WorkspaceRevisionHash.Sha256("work-input"u8);
         var closure = new WorkspaceRevisionExactClosure(_revision.Envelope.Signature.RootSha256, inputSha,
-            [new WorkspaceRevisionClosureEntry("scripts/main.js", "script-module", WorkspaceRevisionHash.Sha256(_revision.Content), _revision.Content.Length, _revision.Blob, 0)],
+            [new WorkspaceRevisionClosureEntry("scripts/main.js", "script-module", WorkspaceRevisionHash.Sha256(_revision.Content), _revision.Content.Length, _revision.Blob, -1)],
             [_revision.Blob]);
         byte[] closureBytes = WorkspaceRevisionCanonical.WriteExactClosure(closure);
         _server.PutLeaseRevision("tenant-a", "lease-1", _revision.RootBytes, closureBytes);

@@ -160,7 +160,7 @@ public sealed class DiscoveryWorkerTests : IAsyncLifetime
             ExtractorId, "browser", "example.com", ["example.com"], stage.PlanSha256, projected.Sha256, projected.Length, source.RootElement.Clone());
         contents[projected.Path] = (projected.Kind, stageBytes);
         var entries = contents.Select(file => new WorkspaceRevisionClosureEntry(file.Key, file.Value.Kind, WorkspaceRevisionHash.Sha256(file.Value.Bytes), file.Value.Bytes.Length,
-            new WorkspaceRevisionArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, WorkspaceRevisionHash.Sha256(file.Value.Bytes), file.Value.Bytes.Length), 0)).ToArray();
+            new WorkspaceRevisionArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, WorkspaceRevisionHash.Sha256(file.Value.Bytes), file.Value.Bytes.Length), -1)).ToArray();
         var closure = new WorkspaceRevisionExactClosure(new string('a', 64), EnterpriseDiscoveryWorkContract.ComputeWorkInputSha256(work), entries, [.. entries.Select(entry => entry.ContentArtifact)]);
         return (work, new WorkspaceDiscoveryRevisionStageRecord(projected, stage), closure, input, output);
     }

@@ -115,7 +115,7 @@ public sealed class LeaseRunnerTests : IAsyncLifetime
     {
         var blobs = files.ToDictionary(file => file.Key, file => Encoding.UTF8.GetBytes(file.Value));
         var records = blobs.OrderBy(file => file.Key, StringComparer.Ordinal).Select(file => new WorkspaceRevisionCatalogRecord(file.Key, file.Key.EndsWith(".js") ? "script-module" : "extractor-manifest",
-            WorkspaceRevisionHash.Sha256(file.Value), file.Value.Length, WorkspaceRevisionCanonical.CreateArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, file.Value, 1), 0, [])).ToArray();
+            WorkspaceRevisionHash.Sha256(file.Value), file.Value.Length, WorkspaceRevisionCanonical.CreateArtifactDescriptor(WorkspaceRevisionArtifactKind.StandaloneBlob, file.Value, 1), -1, [])).ToArray();
         byte[] leaf = WorkspaceRevisionCanonical.WriteCatalogLeaf(new WorkspaceRevisionCatalogLeaf(records));
         long expanded = records.Sum(record => record.ContentLength);
         var root = new WorkspaceRevisionRoot(WorkspaceRevisionContract.SchemaDiscriminator, "tenant-1", "workspace-1", "revision-1", "release-1",
@@ -126,7 +126,7 @@ public sealed class LeaseRunnerTests : IAsyncLifetime
         byte[] rootBytes = WorkspaceRevisionCanonical.WriteRootEnvelope(new WorkspaceRevisionRootEnvelope(root,
             new WorkspaceRevisionRootSignature(Key, WorkspaceRevisionContract.SignatureAlgorithm, WorkspaceRevisionCanonical.ComputeRootSha256(root), signature)));
         var closure = new WorkspaceRevisionExactClosure(WorkspaceRevisionCanonical.ComputeRootSha256(root), WorkspaceRevisionHash.Sha256(Encoding.UTF8.GetBytes(leaseId)),
-            [.. records.Select(record => new WorkspaceRevisionClosureEntry(record.Path, record.DeployableKind, record.ContentSha256, record.ContentLength, record.ContentArtifact, 0))],
+            [.. records.Select(record => new WorkspaceRevisionClosureEntry(record.Path, record.DeployableKind, record.ContentSha256, record.ContentLength, record.ContentArtifact, record.PackEntryIndex))],
             [.. records.Select(record => record.ContentArtifact)]);
         byte[] closureBytes = WorkspaceRevisionCanonical.WriteExactClosure(closure);
         _server.PutLeaseRevision("tenant-1", leaseId, rootBytes, closureBytes);
