@@ -9,14 +9,15 @@ namespace Talletix.Services;
 /// <summary>
 /// Offers recovery actions for the open workspace and its active workflow's latest run: the
 /// queue/ledger consistency repairs, retrying dead-lettered queue rows, starting a pool whose queue
-/// has work and resuming paused workers. Action ids are stable for the same target, so a preview
-/// and an execute find the action again in a fresh plan; the preview hash covers the items an
-/// execute would touch, so a stale preview is refused.
+/// has work, resuming paused workers and requeueing an operation module's retry-ready items. Action
+/// ids are stable for the same target, so a preview and an execute find the action again in a fresh
+/// plan; the preview hash covers the items an execute would touch, so a stale preview is refused.
 /// </summary>
 public sealed class WorkflowRecoveryActionService(
     WorkspaceServiceManager workspaceServices,
     IQueueWorkerService workerService,
-    QueueLedgerConsistencyService consistency) : IWorkflowRecoveryActionService
+    QueueLedgerConsistencyService consistency,
+    IWorkflowOperationsService? operations = null) : IWorkflowRecoveryActionService
 {
     public const int SchemaVersion = 1;
     private const int DefaultLimit = 100;
@@ -59,6 +60,17 @@ public sealed class WorkflowRecoveryActionService(
                     inspectOnly ? [] : [EffectOf(recommended.ActionKind)]));
             }
         }
+
+        // The operations console requeues a module's retry-ready items through these actions.
+        if (ledger is not null && operations is not null)
+            foreach (var operation in operations.GetState(WorkflowOperationsStateOptions.Full).Operations)
+                foreach (var module in operation.ModuleProgressRows.Where(module => module.RetryReadyCount > 0))
+                    actions.Add(Action(WorkflowRecoveryActionKinds.RequeueLedgerRetryReady,
+                        $"{WorkflowRecoveryActionKinds.RequeueLedgerRetryReady}:{operation.Id}:{module.ModuleName}:{operation.LedgerState.LatestRunId}",
+                        $"Requeue retry-ready items of '{module.ModuleName}'", $"{module.RetryReadyCount} retry-ready item(s) of module '{module.ModuleName}'.",
+                        "warning", operation.WorkflowName, null, operation.LedgerState.LatestRunId, module.RetryReadyCount, null,
+                        ["Retry-ready items get their queue work back."])
+                        with { OperationId = operation.Id, SourceModuleId = module.ModuleName, TargetSearchText = module.ModuleName, TargetState = "retry_ready" });
 
         if (queue is not null)
         {
@@ -116,6 +128,18 @@ public sealed class WorkflowRecoveryActionService(
                     QueueLedgerConsistencyHelper.ExtractWorkflowItemId(row.Item.JsonData) ?? "", "", action.TargetQueue!, "eligible",
                     row.Item.LastError ?? "Dead-lettered.", "dead_letter", row.Id)));
                 break;
+            case WorkflowRecoveryActionKinds.RequeueLedgerRetryReady:
+                var ledger = _workspaceServices.WorkflowLedger
+                    ?? throw new WorkflowRecoveryException(WorkflowRecoveryErrorKind.WorkspaceUnavailable, "The workflow ledger is not open.");
+                var page = ledger.QueryItemsPage(new WorkflowItemPageQuery
+                {
+                    WorkflowName = action.WorkflowName, RunId = action.TargetRunId, SearchText = action.TargetSearchText, RetryReady = true, Take = limit
+                });
+                requested = page.FilteredCount;
+                items.AddRange(WorkflowLedgerQueueRecoveryHelper.BuildRequeuePreview(ledger, _workspaceServices.Queue, page.Items).Items.Select(item =>
+                    new WorkflowRecoveryPreviewItem(item.Item.Id, item.Item.ItemKey, item.Linkage.QueueName, item.CanRequeue ? "eligible" : "blocked",
+                        item.ReasonText, action.Kind, item.Linkage.MatchingQueueItemId)));
+                break;
         }
 
         var affected = items.Count == 0 ? (action.Enabled ? 1 : 0) : items.Count(item => item.Status == "eligible");
@@ -168,6 +192,15 @@ public sealed class WorkflowRecoveryActionService(
                     results.Add(new(item.LedgerItemId, item.ItemKey, item.QueueName, "executed", "Moved back to pending.", item.SourceEvent, item.QueueItemId));
                 }
                 message = $"{results.Count} dead-lettered row(s) of '{preview.TargetQueue}' retried.";
+                break;
+            case WorkflowRecoveryActionKinds.RequeueLedgerRetryReady:
+                var workflowLedger = _workspaceServices.WorkflowLedger!;
+                var requeued = WorkflowLedgerQueueRecoveryHelper.RequeueAndMarkRetryReady(workflowLedger, _workspaceServices.Queue,
+                    eligible.Select(item => workflowLedger.GetItemById(item.LedgerItemId)).ToList());
+                results.AddRange(requeued.Items.Select(item => new WorkflowRecoveryResultItem(item.ItemId ?? "", item.ItemKey, item.QueueName ?? "",
+                    item.Status == WorkflowLedgerRequeueStatus.Requeued ? "executed" : "failed", item.Message, preview.Kind, "")));
+                errors.AddRange(results.Where(item => item.Status == "failed").Select(item => $"{item.ItemKey}: {item.Message}"));
+                message = WorkflowLedgerQueueRecoveryHelper.FormatRequeueResultForOperator(requeued);
                 break;
             case WorkflowRecoveryActionKinds.StartWorkerPool:
                 _workers.StartPool(preview.TargetQueue);

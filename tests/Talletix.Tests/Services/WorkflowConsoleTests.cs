@@ -249,6 +249,29 @@ public sealed class WorkflowConsoleTests : IDisposable
     }
 
     [Fact]
+    public void OperationsConsole_RequeuesAModulesRetryReadyItemsThroughRecovery()
+    {
+        OpenWorkspace();
+        _workspaceServices.SetActiveWorkflow("orders");
+        var ledger = _workspaceServices.WorkflowLedger!;
+        var run = ledger.StartRun("orders");
+        var item = ledger.UpsertItem(new WorkflowItemUpsert { WorkflowName = "orders", ItemKey = "a", RunId = run.Id, Stage = "fetch", State = "retry_ready",
+            MetadataJson = """{"queueName": "orders_fetch", "queuePayload": {"sku": 3}}""" });
+        var recovery = new WorkflowRecoveryActionService(_workspaceServices, _workers, new QueueLedgerConsistencyService(_workspaceServices), CreateOperations());
+
+        // The console looks the action up by operation and module name.
+        var module = Assert.Single(CreateOperations().GetState().Operations.Single().ModuleProgressRows);
+        var action = recovery.GetPlan().Actions.Single(action => action.Kind == "requeue-ledger-retry-ready" &&
+            action.OperationId == "orders-start" && action.SourceModuleId == module.ModuleName);
+        var preview = recovery.Preview(new WorkflowRecoveryPreviewRequest(action.ActionId, action.MaxLimit));
+        Assert.True(preview.CanExecute, preview.DisabledReason);
+        Assert.Equal(item.Id, Assert.Single(preview.Items).LedgerItemId);
+        Assert.True(recovery.Execute(new WorkflowRecoveryExecuteRequest(action.ActionId, preview.PreviewHash, action.MaxLimit)).Success);
+        var row = Assert.Single(_workspaceServices.Queue!.List("orders_fetch", 0, 10));
+        Assert.Equal(item.Id, QueueLedgerConsistencyHelper.ExtractWorkflowItemId(row.JsonData));
+    }
+
+    [Fact]
     public void OperationsConsole_WithoutWorkspaceOrActiveWorkflow()
     {
         var operations = CreateOperations();
