@@ -218,12 +218,19 @@ internal static class WorkflowQueueEnqueueHelper
     /// <summary>
     /// Upserts the ledger item, records the enqueue event and enqueues the payload in the linked
     /// envelope {"payload", "workflow": {itemId, workflowName, itemKey, runId}}. An event whose
-    /// idempotency key was already recorded is a replay: nothing is enqueued again.
+    /// idempotency key was already recorded is a replay: nothing is enqueued again. The item's metadata
+    /// keeps the queue work (queueName, queuePayload, queue options), as pipeline execution writes it,
+    /// so recovery can requeue the item.
     /// </summary>
     public static WorkflowQueueEnqueueResult Enqueue(IWorkflowLedgerRepository ledger, IScriptQueueRepository queue, WorkflowQueueEnqueueRequest request)
     {
         var queueName = string.IsNullOrWhiteSpace(request.QueueName) ? throw new ArgumentException("queueName is required.") : request.QueueName;
-        var item = ledger.UpsertItem(request.Item);
+        var metadata = (string.IsNullOrWhiteSpace(request.Item.MetadataJson) ? null : System.Text.Json.Nodes.JsonNode.Parse(request.Item.MetadataJson) as System.Text.Json.Nodes.JsonObject)
+            ?? new System.Text.Json.Nodes.JsonObject();
+        metadata["queueName"] = queueName;
+        metadata["queuePayload"] = System.Text.Json.Nodes.JsonNode.Parse(request.PayloadJson);
+        metadata["queue"] = new System.Text.Json.Nodes.JsonObject { ["priority"] = request.QueuePriority ?? 1, ["maxRetries"] = request.QueueMaxRetries ?? 3, ["group"] = request.QueueGroup };
+        var item = ledger.UpsertItem(request.Item with { MetadataJson = metadata.ToJsonString() });
         var previous = request.EventIdempotencyKey == null ? null : ledger.GetEventByIdempotencyKey(item.Id, request.EventIdempotencyKey);
         if (previous != null)
             return new WorkflowQueueEnqueueResult(queueName, item, previous, false, true);

@@ -1,5 +1,6 @@
 using Talletix.Data;
 using Talletix.Scripting;
+using Talletix.Services;
 using Xunit;
 
 namespace Talletix.Tests.Scripting;
@@ -36,13 +37,15 @@ public class JanetRuntimeTests
     }
 
     [Fact]
-    public async Task Janet_finishes_a_workflow_run_with_the_status_it_names()
+    public async Task Janet_enqueues_workflow_items_and_finishes_runs_with_the_status_it_names()
     {
         using var temp = new TempFolder();
         using var ledger = new WorkflowLedgerRepository(temp.File("ledger.db"));
-        using var engine = Registry().Create(ScriptLanguage.Janet, new ScriptContext { WorkflowLedger = ledger }, TimeSpan.FromSeconds(30), CancellationToken.None);
+        using var queue = new ScriptQueueRepository(temp.File("queue.db"));
+        using var engine = Registry().Create(ScriptLanguage.Janet, new ScriptContext { WorkflowLedger = ledger, Queue = queue }, TimeSpan.FromSeconds(30), CancellationToken.None);
 
         var result = await engine.ExecuteAsync("""
+            (g.workflow.items.enqueue {:queueName "pages" :payload {:url "https://a.test/"} :item {:workflowName "crawl" :itemKey "a" :stage "fetch" :state "queued"}})
             (def done (g.workflow.runs.start {:workflowName "crawl"}))
             (def broken (g.workflow.runs.start {:workflowName "crawl"}))
             (g.workflow.runs.finish (done "id"))
@@ -52,6 +55,9 @@ public class JanetRuntimeTests
         Assert.True(result.Success, result.Error);
         Assert.Equal([("completed", null), ("failed", "site down")],
             ledger.ListRuns("crawl").OrderBy(run => run.Status).Select(run => (run.Status, run.LastError)).ToArray());
+        // The enqueued item keeps its queue work, so recovery can requeue it.
+        var requeue = WorkflowLedgerQueueRecoveryHelper.BuildRequeuePreview(ledger, queue, [ledger.GetItem("crawl", "a")!]).Items.Single();
+        Assert.Equal("pages", requeue.Linkage.QueueName);
     }
 
     [Fact]
