@@ -54,13 +54,7 @@ app.MapPost("/api/pull", async (HttpContext context) =>
 app.MapPost("/api/generate", async (HttpContext context) =>
 {
     var body = await Body(context.Request);
-    var model = Normalize(body["model"]?.GetValue<string>() ?? "");
-    if (!models.ContainsKey(model))
-    {
-        context.Response.StatusCode = 404;
-        await context.Response.WriteAsJsonAsync(new { error = $"model '{model}' not found, try pulling it first" });
-        return;
-    }
+    if (await InstalledModel(context, body) is not { } model) return;
     var prompt = body["prompt"]?.GetValue<string>() ?? "";
     var words = prompt.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     var images = body["images"] is JsonArray array ? array.Count : 0;
@@ -87,13 +81,7 @@ app.MapPost("/api/generate", async (HttpContext context) =>
 app.MapPost("/api/chat", async (HttpContext context) =>
 {
     var body = await Body(context.Request);
-    var model = Normalize(body["model"]?.GetValue<string>() ?? "");
-    if (!models.ContainsKey(model))
-    {
-        context.Response.StatusCode = 404;
-        await context.Response.WriteAsJsonAsync(new { error = $"model '{model}' not found, try pulling it first" });
-        return;
-    }
+    if (await InstalledModel(context, body) is not { } model) return;
     var prompt = (body["messages"] as JsonArray)?.LastOrDefault(m => m?["role"]?.GetValue<string>() == "user")?["content"]?.GetValue<string>() ?? "";
     var words = prompt.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     var answer = $"{words.Length} words: {string.Join(' ', words.Reverse())}";
@@ -114,6 +102,16 @@ app.MapDelete("/api/delete", async (HttpRequest request) =>
 });
 
 app.Run();
+
+// The request's model when it is pulled; otherwise a 404 is written and null returned.
+async Task<string?> InstalledModel(HttpContext context, JsonObject body)
+{
+    var model = Normalize(body["model"]?.GetValue<string>() ?? "");
+    if (models.ContainsKey(model)) return model;
+    context.Response.StatusCode = 404;
+    await context.Response.WriteAsJsonAsync(new { error = $"model '{model}' not found, try pulling it first" });
+    return null;
+}
 
 // "llama3" and "llama3:latest" name the same model.
 static string Normalize(string name) => name.Length == 0 || name.Contains(':') ? name : name + ":latest";
