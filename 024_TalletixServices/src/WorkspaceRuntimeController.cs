@@ -19,6 +19,7 @@ public sealed class WorkspaceRuntimeController : IWorkspaceRuntimeController
     private readonly IRecentWorkspacesRepository _recentWorkspaces;
     private readonly IFileSystem _fileSystem;
     private readonly IConsoleLogger _log;
+    private readonly IRequestInterceptionRuntimeService? _interception;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public WorkspaceRuntimeController(
@@ -30,7 +31,8 @@ public sealed class WorkspaceRuntimeController : IWorkspaceRuntimeController
         IAppSettingsRepository appSettings,
         IRecentWorkspacesRepository recentWorkspaces,
         IFileSystem fileSystem,
-        IConsoleLogger log)
+        IConsoleLogger log,
+        IRequestInterceptionRuntimeService? interception = null)
     {
         _workspaceServices = workspaceServices;
         _eventDispatcher = eventDispatcher;
@@ -41,6 +43,7 @@ public sealed class WorkspaceRuntimeController : IWorkspaceRuntimeController
         _recentWorkspaces = recentWorkspaces;
         _fileSystem = fileSystem;
         _log = log;
+        _interception = interception;
     }
 
     public Workspace? CurrentWorkspace => _workspaceServices.CurrentWorkspace;
@@ -72,6 +75,8 @@ public sealed class WorkspaceRuntimeController : IWorkspaceRuntimeController
                 workspace.EnsureStructure();
                 _workspaceServices.OnWorkspaceChanged(workspace);
                 _workers.SetWorkspace(workspace);
+                // Intercept scripts given by a relative path resolve against the open workspace.
+                _interception?.SetWorkspace(workspace);
                 _workers.LoadGlobalConfig(workspace);
                 _eventDispatcher.LoadGlobalConfig(workspace);
                 _domMutationRuntime.ConfigureTriggers(_eventDispatcher.GetDomMutationTriggers(null), workspace);

@@ -25,6 +25,7 @@ public sealed class RuntimeControllerTests : IDisposable
     private readonly ScriptEventDispatcher _events;
     private readonly QueueWorkerService _workers;
     private readonly RecordingDomMutationRuntime _domMutation = new();
+    private readonly RecordingInterceptionRuntime _interception = new();
     private readonly AppSettingsRepository _appSettings;
     private readonly RecentWorkspacesRepository _recent;
     private readonly WorkflowRuntimeController _workflows;
@@ -49,7 +50,7 @@ public sealed class RuntimeControllerTests : IDisposable
         _appSettings = new AppSettingsRepository(_settingsDb);
         _recent = new RecentWorkspacesRepository(_settingsDb);
         _workflows = new WorkflowRuntimeController(_workspaceServices, _events, _workers, _tools, _domMutation, _appSettings, log);
-        _controller = new WorkspaceRuntimeController(_workspaceServices, _events, _workers, _domMutation, _workflows, _appSettings, _recent, fileSystem, log);
+        _controller = new WorkspaceRuntimeController(_workspaceServices, _events, _workers, _domMutation, _workflows, _appSettings, _recent, fileSystem, log, _interception);
     }
 
     public void Dispose()
@@ -86,6 +87,7 @@ public sealed class RuntimeControllerTests : IDisposable
         Assert.Equal("refund", Assert.Single(_tools.WorkflowToolDefinitions).Name);
         Assert.Equal("orders", Assert.Single(_workers.WorkflowDefinitions).Queue);
         Assert.Equal("#total", Assert.Single(_domMutation.Triggers).Selector);
+        Assert.Equal(result.Workspace!.RootPath, _interception.Workspace?.RootPath);
         Assert.Contains(_recent.GetRecent(), w => w.Path == result.Workspace!.RootPath);
 
         Talletix.Services.WorkflowSwitchResult? switched = null;
@@ -138,6 +140,15 @@ public sealed class RuntimeControllerTests : IDisposable
     {
         public IReadOnlyList<EventTrigger> Triggers { get; private set; } = [];
         public void ConfigureTriggers(IReadOnlyList<EventTrigger> domMutationTriggers, Workspace workspace) => Triggers = domMutationTriggers;
+    }
+
+    private sealed class RecordingInterceptionRuntime : IRequestInterceptionRuntimeService
+    {
+        public Workspace? Workspace { get; private set; }
+        public void AttachToTab(Microsoft.Web.WebView2.Core.CoreWebView2 webView, string tabId) { }
+        public void DetachFromTab(Microsoft.Web.WebView2.Core.CoreWebView2 webView) { }
+        public void SetScriptServices(ScriptTaskManager taskManager, IScriptContextFactory contextFactory) { }
+        public void SetWorkspace(Workspace workspace) => Workspace = workspace;
     }
 
     private sealed class QueueContextFactory(WorkspaceServiceManager services) : IScriptContextFactory
