@@ -2,7 +2,7 @@ namespace Talletix.Data;
 
 /// <summary>
 /// A work queue item as scripts and panes see it. Id may be null when the queue library does not
-/// expose one; State is the library state name (Pending, CheckedOut, DeadLettered).
+/// expose one; State is the library state name (Pending, CheckedOut, DeadLetter, Completed).
 /// </summary>
 public sealed class QueueItem
 {

@@ -5,7 +5,9 @@ public enum ItemState
 {
     Pending,
     CheckedOut,
-    DeadLettered
+    DeadLetter,
+    // Committed items are removed, so no item is stored in this state.
+    Completed
 }
 
 public sealed class QueueItem

@@ -99,7 +99,7 @@ public sealed class StratQueueClient : IDisposable
                     state = CASE WHEN attempts + 1 >= max_retries THEN $dead ELSE $pending END
                 WHERE checkout_id = $checkout AND state = $state
                 """,
-                ("$error", error), ("$dead", (int)ItemState.DeadLettered), ("$pending", (int)ItemState.Pending),
+                ("$error", error), ("$dead", (int)ItemState.DeadLetter), ("$pending", (int)ItemState.Pending),
                 ("$checkout", checkoutId), ("$state", (int)ItemState.CheckedOut));
     }
 
@@ -134,14 +134,14 @@ public sealed class StratQueueClient : IDisposable
     }
 
     public IEnumerable<QueueItem> GetDeadLetterItems(string queueName, int limit, int offset) =>
-        List(queueName, new ListOptions { State = ItemState.DeadLettered, Limit = limit, Offset = offset });
+        List(queueName, new ListOptions { State = ItemState.DeadLetter, Limit = limit, Offset = offset });
 
     /// <summary>Returns a dead-lettered item to pending with its attempts reset.</summary>
     public void Retry(string itemId)
     {
         lock (_lock)
             Execute("UPDATE items SET state = $pending, attempts = 0 WHERE id = $id AND state = $dead",
-                ("$pending", (int)ItemState.Pending), ("$id", itemId), ("$dead", (int)ItemState.DeadLettered));
+                ("$pending", (int)ItemState.Pending), ("$id", itemId), ("$dead", (int)ItemState.DeadLetter));
     }
 
     public void Purge(string queueName)

@@ -157,7 +157,7 @@ public sealed class WorkerPoolTests : IDisposable
 
         Assert.False(result.Started);
         Assert.Contains("workflow envelope", result.Message);
-        Assert.Equal(1, queue.CountByState("strict")["DeadLettered"]);
+        Assert.Equal(1, queue.CountByState("strict")["DeadLetter"]);
     }
 
     [Fact]
