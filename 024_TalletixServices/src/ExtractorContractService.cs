@@ -158,8 +158,7 @@ public sealed class ExtractorContractService : IExtractorContractService
     /// <summary>An endpoint's schema counts as valid when its file lies inside the workspace and is there.</summary>
     private static ExtractorContractEndpointSummary Endpoint(Workspace? workspace, string extractorId, string role, string? schemaPath)
     {
-        var fullPath = workspace is null || string.IsNullOrEmpty(schemaPath) || Path.IsPathRooted(schemaPath) ? null : workspace.GetAbsolutePath(schemaPath);
-        var valid = fullPath is not null && workspace!.ContainsPath(fullPath) && File.Exists(fullPath);
+        var valid = workspace?.ResolveExistingFile(schemaPath) is not null;
         return new ExtractorContractEndpointSummary(extractorId, role, schemaPath, null, null, null, [], valid);
     }
 

@@ -105,9 +105,7 @@ public sealed class PipelineValidationGateService : IPipelineValidationGateServi
     private void CheckRules(PipelineValidationGateSummary gate, JsonElement sample, List<PipelineValidationGateDiagnostic> diagnostics)
     {
         var schemaPath = gate.Schema.SchemaPath;
-        var workspace = _workspaceServices.CurrentWorkspace;
-        if (workspace is not null && !string.IsNullOrWhiteSpace(schemaPath) && !Path.IsPathRooted(schemaPath)
-            && workspace.GetAbsolutePath(schemaPath) is var fullPath && workspace.ContainsPath(fullPath) && File.Exists(fullPath))
+        if (!string.IsNullOrWhiteSpace(schemaPath) && _workspaceServices.CurrentWorkspace?.ResolveExistingFile(schemaPath) is { } fullPath)
         {
             try
             {

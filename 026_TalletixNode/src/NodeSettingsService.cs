@@ -374,10 +374,7 @@ public sealed class NodeSettingsService
             _appSettings.Set(RemoteOpsEnabledKey, saved.RemoteOps.Enabled);
         }
 
-        if (!string.Equals(_appSettings.Get(RemoteOpsBindAddressKey), saved.RemoteOps.BindAddress, StringComparison.Ordinal))
-        {
-            _appSettings.Set(RemoteOpsBindAddressKey, saved.RemoteOps.BindAddress);
-        }
+        SyncSetting(RemoteOpsBindAddressKey, saved.RemoteOps.BindAddress);
 
         if (_appSettings.Get(RemoteOpsPortKey, 0) != saved.RemoteOps.Port)
         {
