@@ -1,8 +1,6 @@
 using System.IO;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
-using Talletix.Scripting;
 using Talletix.Services;
 using Xunit;
 
@@ -39,11 +37,8 @@ public sealed class PipelineContractServicesTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "destinations.json"), """
             {"version":1,"destinations":[{"id":"rows","kind":"queue","label":"Rows","input":{"type":"row"},"mutation":{"kind":"enqueue"}}]}
             """);
-        var log = ConsoleLogger.CreateLazy(new TaskLogRepository(new SqliteDatabase(Path.Combine(_dir, "h.sqlite"))), new ServiceCollection().BuildServiceProvider());
         var fileSystem = new PhysicalFileSystem();
-        var strategies = new StrategyRegistry();
-        var bus = new OperationalEventBus();
-        using var workspaces = new WorkspaceServiceManager(new WorkspaceToolRegistry(log, fileSystem), new WorkspaceServiceFactory(strategies, bus), strategies, log, bus);
+        using var workspaces = new WorkspaceServiceManager();
         workspaces.OnWorkspaceChanged(new Workspace(_dir, fileSystem));
         var repository = new PipelineManifestRepository(fileSystem);
         var extractors = new ExtractorContractService(workspaces, new ExtractorDescriptorService(workspaces));

@@ -1,7 +1,5 @@
 using System.IO;
-using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
-using Talletix.Scripting;
 using Talletix.Services;
 using Xunit;
 
@@ -37,11 +35,8 @@ public sealed class PipelinePreflightTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "extractors.json"), """{"version":1,"extractors":[{"id":"jobs","outputSchemaPath":"schemas/job.json"}]}""");
         Directory.CreateDirectory(Path.Combine(_dir, "schemas"));
         File.WriteAllText(Path.Combine(_dir, "schemas", "job.json"), """{"type":"object"}""");
-        var log = ConsoleLogger.CreateLazy(new TaskLogRepository(new SqliteDatabase(Path.Combine(_dir, "h.sqlite"))), new ServiceCollection().BuildServiceProvider());
         var fileSystem = new PhysicalFileSystem();
-        var strategies = new StrategyRegistry();
-        var bus = new OperationalEventBus();
-        using var workspaces = new WorkspaceServiceManager(new WorkspaceToolRegistry(log, fileSystem), new WorkspaceServiceFactory(strategies, bus), strategies, log, bus);
+        using var workspaces = new WorkspaceServiceManager();
         workspaces.OnWorkspaceChanged(new Workspace(_dir, fileSystem));
         var repository = new PipelineManifestRepository(fileSystem);
         var extractors = new ExtractorContractService(workspaces, new ExtractorDescriptorService(workspaces));
