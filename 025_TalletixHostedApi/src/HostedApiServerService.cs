@@ -24,6 +24,9 @@ public sealed class HostedApiServerService : IHostedApiRuntimeService, IAsyncDis
     private WebApplication? _app;
     private string _bindAddress = IPAddress.Loopback.ToString();
     private string? _lastStartError;
+    // The Remote Ops mode of this run, fixed by the last start (or by StartIfEnabledAsync leaving
+    // the host off) until a stop; null means the status follows the settings.
+    private bool? _remoteOpsEnabled;
 
     public HostedApiServerService(
         IServiceProvider appServices,
@@ -83,18 +86,28 @@ public sealed class HostedApiServerService : IHostedApiRuntimeService, IAsyncDis
     {
         var running = IsRunning;
         var bindAddress = running ? _bindAddress : TryResolveBindAddress() ?? _bindAddress;
+        var port = running ? Port : HostedApiEndpointResolver.ResolveServerPort(_launchOptions, _appSettings);
         return new HostedApiStatus(
             running || ShouldRunHostedApiServer(_launchOptions, _appSettings),
-            HostedApiEndpointResolver.IsRemoteOpsEnabled(_launchOptions, _appSettings),
+            _remoteOpsEnabled ?? HostedApiEndpointResolver.IsRemoteOpsEnabled(_launchOptions, _appSettings),
             running,
             bindAddress,
-            Port,
-            FormatUrl(bindAddress, Port),
+            port,
+            FormatUrl(bindAddress, port),
             _lastStartError!);
     }
 
-    public Task StartIfEnabledAsync(CancellationToken cancellationToken = default) =>
-        ShouldRunHostedApiServer(_launchOptions, _appSettings) ? StartAsync(cancellationToken) : Task.CompletedTask;
+    public Task StartIfEnabledAsync(CancellationToken cancellationToken = default)
+    {
+        if (ShouldRunHostedApiServer(_launchOptions, _appSettings))
+        {
+            return StartAsync(cancellationToken);
+        }
+
+        // Left off, Remote Ops stays off until the next start, whatever is saved meanwhile.
+        _remoteOpsEnabled = false;
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// Starts the host when it is not running. A failure is logged and kept as the status's last
@@ -129,7 +142,8 @@ public sealed class HostedApiServerService : IHostedApiRuntimeService, IAsyncDis
 
             app = builder.Build();
             app.UseWebSockets();
-            if (HostedApiEndpointResolver.IsRemoteOpsEnabled(_launchOptions, _appSettings))
+            var remoteOpsEnabled = HostedApiEndpointResolver.IsRemoteOpsEnabled(_launchOptions, _appSettings);
+            if (remoteOpsEnabled)
             {
                 app.MapRemoteOpsEndpoints();
             }
@@ -141,6 +155,7 @@ public sealed class HostedApiServerService : IHostedApiRuntimeService, IAsyncDis
 
             await app.StartAsync(cancellationToken);
             _app = app;
+            _remoteOpsEnabled = remoteOpsEnabled;
             Port = port;
             _bindAddress = address.ToString();
             _lastStartError = null;
@@ -178,6 +193,7 @@ public sealed class HostedApiServerService : IHostedApiRuntimeService, IAsyncDis
         {
             var app = _app;
             _app = null;
+            _remoteOpsEnabled = null;
             if (app is null)
             {
                 return;

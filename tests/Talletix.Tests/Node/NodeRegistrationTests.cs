@@ -70,4 +70,46 @@ public sealed class NodeRegistrationTests : IDisposable
         Assert.False(provider.GetRequiredService<NodeStatusService>().GetSnapshot().RemoteOpsRunning);
         Assert.Equal("remoteOpsNotListening", provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot().SetupState);
     }
+
+    [Fact]
+    public async Task RemoteOpsSavedOff_WhileListening_AsksForRestart()
+    {
+        await using var provider = BuildNode();
+        var settings = provider.GetRequiredService<NodeSettingsService>();
+        var port = FreePort();
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = true, RemoteOpsPort = port }).Success);
+        settings.Load();
+        var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
+        await hostedApi.StartIfEnabledAsync();
+        Assert.True(hostedApi.GetStatus().Running, hostedApi.GetStatus().LastStartError);
+
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = false }).Success);
+        // The host still serves Remote Ops on the endpoint it started with.
+        Assert.True(hostedApi.GetStatus().Running);
+        Assert.Equal("restartRequired", provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot().SetupState);
+    }
+
+    [Fact]
+    public async Task RemoteOpsSavedOn_AfterStartingWithItOff_AsksForRestart()
+    {
+        await using var provider = BuildNode();
+        var settings = provider.GetRequiredService<NodeSettingsService>();
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = false }).Success);
+        settings.Load();
+        var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
+        await hostedApi.StartIfEnabledAsync();
+        Assert.False(hostedApi.GetStatus().Running);
+        Assert.Equal("remoteOpsDisabled", provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot().SetupState);
+
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = true, RemoteOpsPort = FreePort() }).Success);
+        Assert.Equal("restartRequired", provider.GetRequiredService<NodeSetupStatusService>().GetSnapshot().SetupState);
+    }
+
+    private ServiceProvider BuildNode()
+    {
+        var services = new ServiceCollection();
+        services.AddTalletixNodePrototypeServices(_dir, TalletixLaunchOptions.Disabled);
+        services.AddSingleton<IDispatcher, InlineDispatcher>();
+        return services.BuildServiceProvider();
+    }
 }
