@@ -21,9 +21,11 @@ public static class WorkspaceSourceEvidenceProjection
             {
                 text = Regex.Replace(text, "<!--.*?-->|<(script|style|template|noscript)\\b.*?</\\1\\s*>", " ",
                     RegexOptions.Singleline | RegexOptions.IgnoreCase, TimeSpan.FromSeconds(2));
+                // The address goes in as entities, so the tag stripping below leaves it and the
+                // final decode gives back "<address>".
                 text = Regex.Replace(text, "<a\\b[^>]*?\\bhref\\s*=\\s*\"([^\"]*)\"[^>]*>(.*?)</a\\s*>", match =>
                     Uri.TryCreate(baseUri, WebUtility.HtmlDecode(match.Groups[1].Value), out var link) && link.Scheme is "http" or "https"
-                        ? match.Groups[2].Value + " <" + link.AbsoluteUri + ">" : match.Groups[2].Value,
+                        ? match.Groups[2].Value + " &lt;" + WebUtility.HtmlEncode(link.AbsoluteUri) + "&gt;" : match.Groups[2].Value,
                     RegexOptions.Singleline | RegexOptions.IgnoreCase, TimeSpan.FromSeconds(2));
                 text = Regex.Replace(text, "<(br|/p|/div|/li|/tr|/h[1-6]|/section|/article|/header|/footer)\\b[^>]*>", "\n",
                     RegexOptions.IgnoreCase, TimeSpan.FromSeconds(2));

@@ -88,7 +88,8 @@ public sealed class DraftTestExecutor(INodeEnterpriseApiLeaseRuntimeFactory apiR
                 passed ? null : "draft-test-execution", evidence.TraversalComplete, evidence.Truncated), execution.ItemsTruncated,
                 execution.EvidenceSummary);
             var preview = execution.Items is null ? null :
-                EnterpriseExtractorPreviewArtifact.Create(request.ExtractorId, DateTimeOffset.UtcNow, artifact, execution.Items);
+                EnterpriseExtractorPreviewArtifact.Create(request.ExtractorId, DateTimeOffset.UtcNow, artifact, execution.Items,
+                    execution.ItemCount ?? execution.Items.Count);
             // Takes at most 19 findings so that, with the optional error message put first, the
             // list holds no more than 20.
             var diagnostics = execution.Diagnostics.Take(19).Select(d => Diagnostic("draft-test-finding", d.Message)).ToList();

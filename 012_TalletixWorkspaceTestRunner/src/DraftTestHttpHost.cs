@@ -219,7 +219,7 @@ public static class DraftTestHttpHost
                 execution.Validate(snapshot.Request);
                 // Item count falls back to 0 when the execution has no output, so the audit row
                 // always has a number.
-                Record(snapshot.Scope, "outcome", execution.State, execution.Output?.ItemCount ?? 0);
+                Record(snapshot.Scope, "outcome", execution.State, execution.Output?.AvailableItemCount ?? 0);
                 return Results.Json(new WorkspaceDraftTestExecutionResponse(snapshot.SnapshotSha256, execution));
             }
             catch (Exception ex) when (Invalid(ex))

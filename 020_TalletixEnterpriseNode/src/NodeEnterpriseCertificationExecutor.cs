@@ -285,7 +285,8 @@ public sealed class NodeEnterpriseCertificationExecutor
                         lease.ExtractorId,
                         DateTimeOffset.UtcNow,
                         evidence,
-                        execution.Items)
+                        execution.Items,
+                        execution.ItemCount ?? execution.Items.Count)
                     : null);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)

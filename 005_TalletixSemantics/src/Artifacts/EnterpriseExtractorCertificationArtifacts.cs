@@ -52,18 +52,23 @@ public sealed record EnterpriseExtractorCertificationEvidenceArtifact(
     public string Sha256() => Convert.ToHexStringLower(SHA256.HashData(SerializeToUtf8Bytes()));
 }
 
-/// <summary>The output items of one execution, bound to the evidence they were certified with.</summary>
+/// <summary>
+/// The output items of one execution, bound to the evidence they were certified with. ItemCount
+/// counts the items held here; AvailableItemCount the items the run made available before they
+/// were capped.
+/// </summary>
 public sealed record EnterpriseExtractorPreviewArtifact(
     int SchemaVersion,
     string ExtractorId,
     DateTimeOffset CreatedAt,
     string EvidenceSha256,
     int ItemCount,
+    int AvailableItemCount,
     IReadOnlyList<JsonElement> Items)
 {
     public static EnterpriseExtractorPreviewArtifact Create(string extractorId, DateTimeOffset createdAt,
-        EnterpriseExtractorCertificationEvidenceArtifact evidence, IReadOnlyList<JsonElement> items) =>
-        new(1, extractorId, createdAt, evidence.Sha256(), items.Count, items.Select(static item => item.Clone()).ToArray());
+        EnterpriseExtractorCertificationEvidenceArtifact evidence, IReadOnlyList<JsonElement> items, int availableItemCount) =>
+        new(1, extractorId, createdAt, evidence.Sha256(), items.Count, availableItemCount, items.Select(static item => item.Clone()).ToArray());
 
     public byte[] Serialize() => JsonSerializer.SerializeToUtf8Bytes(this, JsonSerializerOptions.Web);
 }

@@ -91,6 +91,20 @@ public sealed class WorkspaceOperatorHttpTests
     }
 
     [Fact]
+    public void EvidenceProjection_KeepsEachLinksAbsoluteAddressAfterItsText()
+    {
+        const string html = """
+            <nav><a href="/shop">Shop</a> / <a class="item" href="kettle?size=1&amp;colour=red"><b>Kettle</b></a> / <a href="javascript:void(0)">Tea</a></nav>
+            <script>document.title = "<a href='/hidden'>x</a>";</script>
+            """;
+        var (fingerprint, text, truncated) = WorkspaceSourceEvidenceHttpFetcher.Project(html, "text/html; charset=utf-8",
+            new Uri("https://shop.example/products/"), false);
+        Assert.Equal("Shop <https://shop.example/shop> / Kettle <https://shop.example/products/kettle?size=1&colour=red> / Tea", text);
+        Assert.False(truncated);
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))), fingerprint);
+    }
+
+    [Fact]
     public void SourceBrowserResources_RequireHttpsOutsideDevelopmentOrigins()
     {
         var selection = new WorkspaceSourceInspectionSelection(new("tenant-a", "workspace-a"), new("browser"), "http://127.0.0.1:9/page");

@@ -160,6 +160,16 @@ public sealed class DraftTestRunnerTests
         Assert.Equal(["intent", "outcome"], audit.Select(entry => entry.RemoteOpsKind).Order());
         Assert.Contains(audit, entry => entry.Result == """{"state":"succeeded","count":2}""");
 
+        // The preview holds at most 100 items; the audit counts every item the run made available.
+        using var many = new LocalHttpServer((_, _) => (200, JsonSerializer.Serialize(
+            Enumerable.Range(1, 150).Select(i => new { name = "Item " + i, price = i }))));
+        result = await (await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", Snapshot(many.Url + "products")))
+            .Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
+        Assert.Equal(100, result!.Execution.Output!.Items.Count);
+        Assert.Equal(150, result.Execution.Output.AvailableItemCount);
+        audit = runner.Provider.GetRequiredService<IMcpAuditRepository>().Search("Studio:draft-test", null!, null, null!, null, null, 0, 10).ToArray();
+        Assert.Contains(audit, entry => entry.Result == """{"state":"succeeded","count":150}""");
+
         // A script error fails the run with the runtime's finding.
         var broken = Snapshot(productsUrl, "function run() { throw new Error(\"no products\"); }");
         result = await (await runner.Client.PostAsJsonAsync("api/studio-draft-tests/run", broken)).Content.ReadFromJsonAsync<WorkspaceDraftTestExecutionResponse>();
