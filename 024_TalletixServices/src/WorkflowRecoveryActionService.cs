@@ -142,14 +142,17 @@ public sealed class WorkflowRecoveryActionService(
                 break;
         }
 
+        // An action that changes no items (starting a pool, resuming workers) affects itself once
+        // when enabled; it skips nothing and lists nothing that could be cut short.
         var affected = items.Count == 0 ? (action.Enabled ? 1 : 0) : items.Count(item => item.Status == "eligible");
+        var skipped = items.Count(item => item.Status != "eligible");
         var canExecute = action.Enabled && affected > 0;
         var hash = Hash(action.ActionId, items);
         return new WorkflowRecoveryPreview(
             action.ActionId, action.Kind, canExecute ? "ready" : "blocked", canExecute, action.DisabledReason ?? (affected == 0 ? "Nothing is eligible." : null)!,
-            hash, requested, affected, items.Count - affected, 0, items.Count - affected,
+            hash, requested, affected, skipped, 0, skipped,
             action.TargetQueue!, action.TargetRunId!, action.TargetStage!, action.TargetState!, items,
-            requested > items.Count ? [$"Only the first {items.Count} of {requested} item(s) are included."] : [],
+            items.Count > 0 && requested > items.Count ? [$"Only the first {items.Count} of {requested} item(s) are included."] : [],
             $"{action.Title}: {affected} item(s) will be changed. Continue?");
     }
 

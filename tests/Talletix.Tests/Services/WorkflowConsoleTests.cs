@@ -179,6 +179,10 @@ public sealed class WorkflowConsoleTests : IDisposable
         var inspect = plan.Actions.Single(action => action.Kind == "inspect-malformed-queue-items");
         Assert.False(inspect.Enabled);
         Assert.False(recovery.Preview(new WorkflowRecoveryPreviewRequest(inspect.ActionId)).CanExecute);
+        // Starting the idle pool changes no items: nothing is skipped and nothing is cut short.
+        var pool = recovery.Preview(new WorkflowRecoveryPreviewRequest(plan.Actions.Single(action => action.Kind == "start-worker-pool").ActionId));
+        Assert.Equal((true, 1, 0, 0), (pool.CanExecute, pool.AffectedCount, pool.SkippedCount, pool.FailedEligibilityCount));
+        Assert.Empty(pool.Warnings);
 
         var preview = recovery.Preview(new WorkflowRecoveryPreviewRequest(release.ActionId));
         Assert.True(preview.CanExecute);
