@@ -6,24 +6,30 @@ namespace Talletix.Services;
 /// <summary>
 /// Plans monitoring campaigns over the workspace's monitoring targets and records them, with one
 /// work item per planned target, in the operations store. A start needs the confirmation hash of
-/// the plan it was reviewed from; a cancel needs the hash of its preview. Started campaigns stay
-/// queued in the store (resumable) for the campaign runner to take up.
+/// the plan it was reviewed from; a cancel needs the hash of its preview. With the certification
+/// service (as the registration wires it) a runner takes each started campaign up, and the
+/// resumable ones of a workspace when it opens; without it started campaigns stay queued.
 /// </summary>
-public sealed class MonitoringCampaignService : IMonitoringCampaignService
+public sealed partial class MonitoringCampaignService : IMonitoringCampaignService
 {
     private const int TargetPageSize = 1000;
     private const int MaxPlanTargets = 500;
     private const int MaxTake = 1000;
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    private readonly IMcpWorkspaceServices _workspaceServices;
+    private readonly WorkspaceServiceManager _workspaceServices;
     private readonly IMonitoringTargetService _targets;
+    private readonly IExtractorCertificationService? _certification;
     private readonly object _sync = new();
 
-    public MonitoringCampaignService(IMcpWorkspaceServices workspaceServices, IMonitoringTargetService targets)
+    public MonitoringCampaignService(WorkspaceServiceManager workspaceServices, IMonitoringTargetService targets, IExtractorCertificationService? certification = null)
     {
         _workspaceServices = workspaceServices;
         _targets = targets;
+        _certification = certification;
+        if (certification is null) return;
+        _workspaceServices.WorkspaceServicesChanged += ResumeCampaigns;
+        ResumeCampaigns();
     }
 
     public MonitoringCampaignPlanResult Plan(MonitoringCampaignPlanRequest request)
@@ -132,6 +138,7 @@ public sealed class MonitoringCampaignService : IMonitoringCampaignService
                     FinishedAt = item.Runnable ? null : now
                 });
             }
+            if (_certification is not null) Run(operations, campaignId);
             return new(campaignId, true, false, MonitoringCampaignStates.Queued,
                 $"Monitoring campaign queued with {plan.RunnableCount} runnable target(s) and {plan.BlockedCount} blocked.", now, GetStatus(campaignId));
         }
@@ -183,28 +190,15 @@ public sealed class MonitoringCampaignService : IMonitoringCampaignService
             var now = DateTimeOffset.UtcNow;
             var items = ReadWorkItems(operations!, campaign.CampaignId);
             foreach (var item in items.Where(item => item.State == MonitoringCampaignWorkItemStates.Queued))
-            {
-                operations!.UpsertMonitoringCampaignWorkItem(new MonitoringCampaignWorkItemUpsert
+                WriteWorkItem(operations!, item with
                 {
-                    CampaignId = item.CampaignId, TargetId = item.TargetId, TargetKind = item.TargetKind, Ordinal = item.Ordinal,
-                    ExecutionFamily = item.ExecutionFamily, State = MonitoringCampaignWorkItemStates.Cancelled, Attempt = item.Attempt,
-                    PlanItemJson = item.PlanItemJson, StatusJson = JsonSerializer.Serialize(new { state = MonitoringCampaignWorkItemStates.Cancelled }, JsonOptions),
-                    ObservationId = item.ObservationId, CertificationRunId = item.CertificationRunId, TaskId = item.TaskId, TabId = item.TabId,
-                    StartedAt = item.StartedAt, FinishedAt = now
+                    State = MonitoringCampaignWorkItemStates.Cancelled,
+                    StatusJson = JsonSerializer.Serialize(new { state = MonitoringCampaignWorkItemStates.Cancelled }, JsonOptions),
+                    FinishedAt = now
                 });
-            }
             var running = items.Any(item => item.State == MonitoringCampaignWorkItemStates.Running);
-            operations!.UpsertMonitoringCampaign(new MonitoringCampaignUpsert
-            {
-                CampaignId = campaign.CampaignId,
-                State = running ? MonitoringCampaignStates.Cancelling : MonitoringCampaignStates.Cancelled,
-                PlanJson = campaign.PlanJson,
-                ConfirmationHash = campaign.ConfirmationHash,
-                IdempotencyKey = campaign.IdempotencyKey,
-                CancellationRequested = true,
-                StartedAt = campaign.StartedAt,
-                FinishedAt = running ? null : now
-            });
+            WriteCampaign(operations!, campaign with { CancellationRequested = true },
+                running ? MonitoringCampaignStates.Cancelling : MonitoringCampaignStates.Cancelled, running ? null : now);
             return new(campaign.CampaignId, true, true, GetStatus(campaign.CampaignId));
         }
     }

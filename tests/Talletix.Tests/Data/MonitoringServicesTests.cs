@@ -1,5 +1,7 @@
 using System.IO;
+using Microsoft.Extensions.DependencyInjection;
 using Talletix.Data;
+using Talletix.Scripting;
 using Talletix.Services;
 using Xunit;
 
@@ -125,6 +127,49 @@ public sealed class MonitoringServicesTests : IDisposable
 
         var history = new MonitoringHistoryService(_workspace);
         Assert.Equal(MonitoringCampaignStates.Cancelled, history.QueryCampaignSummaries(new MonitoringCampaignQuery()).Items.Single().State);
+    }
+
+    /// <summary>
+    /// The campaign service as the runtime registration wires it, over a workspace whose extractor
+    /// reads a local source that changes between two campaigns.
+    /// </summary>
+    [Fact]
+    public async Task Started_campaign_observes_its_extractor_and_the_next_one_sees_the_source_change()
+    {
+        var page = """[{"title":"Engineer"}]""";
+        using var source = new LocalHttpServer((_, _) => (200, page));
+        var services = new ServiceCollection();
+        services.AddTalletixRuntimeServices(Path.Combine(_dir, "appdata"), TalletixLaunchOptions.Parse([]), TalletixHostMode.Node);
+        services.AddSingleton<IDispatcher, InlineDispatcher>();
+        await using var provider = services.BuildServiceProvider();
+        var workspace = new Talletix.Data.Workspace(Path.Combine(_dir, "ws"), new PhysicalFileSystem());
+        workspace.EnsureStructure();
+        File.WriteAllText(workspace.GetAbsolutePath("extractors.json"),
+            """{"version": 1, "extractors": [{"id": "jobs", "certifiable": true, "implementationPath": "jobs.js"}]}""");
+        File.WriteAllText(workspace.GetAbsolutePath("jobs.js"), $$"""({ items: JSON.parse(g.http.makeHttpRequest({ url: "{{source.Url}}" }).body), finalUrl: "{{source.Url}}" })""");
+        var workspaces = provider.GetRequiredService<WorkspaceServiceManager>();
+        workspaces.OnWorkspaceChanged(workspace);
+        var campaigns = provider.GetRequiredService<IMonitoringCampaignService>();
+
+        async Task<MonitoringObservationRecord> Campaign()
+        {
+            var plan = campaigns.Plan(new MonitoringCampaignPlanRequest(["jobs"], IncludeNotDue: true));
+            var start = campaigns.Start(new MonitoringCampaignStartRequest(["jobs"], IncludeNotDue: true, Confirm: true, ConfirmationHash: plan.ConfirmationHash));
+            for (var waited = 0; waited < 30_000 && !MonitoringCampaignStates.IsTerminal(campaigns.GetStatus(start.CampaignId).State); waited += 50) await Task.Delay(50);
+            var status = campaigns.GetStatus(start.CampaignId);
+            Assert.Equal((MonitoringCampaignStates.Completed, 1), (status.State, status.CompletedCount));
+            var observation = workspaces.Operations!.GetMonitoringLatest("jobs").Observation;
+            Assert.Equal((start.CampaignId, "completed", "qualified", source.Url), (observation.CampaignId, observation.State, observation.Status, observation.FinalUrl));
+            return observation;
+        }
+
+        var first = await Campaign();
+        Assert.Equal((1, null, "[]"), (first.ItemCount, first.PreviousFingerprint, first.ChangedSignalsJson));
+        page = """[{"title":"Engineer"},{"title":"Designer"}]""";
+        var second = await Campaign();
+        Assert.Equal((2, first.Fingerprint), (second.ItemCount, second.PreviousFingerprint));
+        Assert.NotEqual(first.Fingerprint, second.Fingerprint);
+        Assert.Contains("\"itemCount\"", second.ChangedSignalsJson);
     }
 
     [Fact]
