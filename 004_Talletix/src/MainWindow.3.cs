@@ -774,8 +774,6 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             return;
         }
 
-        // The UI is updated with the name the controller returns, which may differ from the one
-        // requested.
-        ApplyWorkflowUiState(result.WorkflowName);
+        // The window's panes follow the switch through the controller's WorkflowSwitched.
     }
 }

@@ -61,6 +61,11 @@ public static IServiceCollection AddTalletixDesktopServices(this IServiceCollect
         services.AddSingleton<CommandRegistry>();
         services.AddSingleton<ListingDiscoveryWorkflow>();
         services.AddSingleton<JobValidationWorkflow>();
+        // Scripts' g.workflows.switch goes through the workflow runtime controller, as the studio's
+        // workflow dropdown does, and the main window follows its WorkflowSwitched. The script context
+        // factory gets it through an accessor, as the controller's script services need that factory.
+        services.AddSingleton<Func<Talletix.Scripting.IWorkflowBroker>>(sp =>
+            () => (Talletix.Scripting.IWorkflowBroker)sp.GetRequiredService<Services.IWorkflowRuntimeController>());
 
         // ---- Guided panels / hints services ---------------------------------------
         services.AddSingleton<Services.TourService>();

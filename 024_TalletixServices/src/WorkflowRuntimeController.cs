@@ -7,7 +7,7 @@ using Talletix.Scripting;
 
 namespace Talletix.Services
 {
-public sealed class WorkflowRuntimeController : IWorkflowRuntimeController
+public sealed class WorkflowRuntimeController : IWorkflowRuntimeController, IWorkflowBroker
 {
 private readonly WorkspaceServiceManager _workspaceServices;
 private readonly IScriptEventDispatcher _scriptEventDispatcher;

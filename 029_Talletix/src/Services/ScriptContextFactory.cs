@@ -39,6 +39,7 @@ public class ScriptContextFactory : IScriptContextFactory
     private readonly ChecklistService _checklistService;
     private readonly RequestInterceptionService _interceptionService;
     private readonly StrategyRegistry _strategyRegistry;
+    private readonly Func<IWorkflowBroker>? _workflowBroker;
     private QueueWorkerService? _queueWorkerService;
     private IWhisperService? _whisperService;
 
@@ -72,7 +73,11 @@ public class ScriptContextFactory : IScriptContextFactory
         IS3ScriptService s3ScriptService,
         ChecklistService checklistService,
         RequestInterceptionService interceptionService,
-        StrategyRegistry strategyRegistry)
+        StrategyRegistry strategyRegistry,
+        // Only the desktop registers a broker, as an accessor: its broker, the workflow runtime
+        // controller, is built from services that need this factory. Other hosts keep none, so
+        // g.workflows.switch fails there.
+        Func<IWorkflowBroker>? workflowBroker = null)
     {
         _scriptExecutor = scriptExecutor;
         _tabManager = tabManager;
@@ -104,6 +109,7 @@ public class ScriptContextFactory : IScriptContextFactory
         _checklistService = checklistService;
         _interceptionService = interceptionService;
         _strategyRegistry = strategyRegistry;
+        _workflowBroker = workflowBroker;
     }
 
     public void SetWorkerService(QueueWorkerService workerService)
@@ -162,6 +168,7 @@ public class ScriptContextFactory : IScriptContextFactory
             WorkflowName = workflowName,
             WorkflowPath = workflowPath,
             WorkspaceManager = _workspaceServices,
+            WorkflowBroker = _workflowBroker?.Invoke(),
             Interception = _interceptionService,
             StrategyRegistry = _strategyRegistry,
             WhisperService = _whisperService

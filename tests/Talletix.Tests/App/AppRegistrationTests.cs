@@ -12,8 +12,10 @@ namespace Talletix.Tests.App;
 
 /// <summary>
 /// The desktop's complete registration, as App_Startup builds it: every service outside the
-/// desktop (WPF) group resolves, and so does each non-UI service the app start asks for.
+/// desktop (WPF) group resolves, and so does each non-UI service the app start asks for; a
+/// script's g.workflows.switch switches through the workflow runtime controller.
 /// </summary>
+[Collection("WorkspaceStores")]
 public sealed class AppRegistrationTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("talletix-app-reg-").FullName;
@@ -65,6 +67,26 @@ public sealed class AppRegistrationTests : IDisposable
         // Interface keys forward to one instance of their service.
         Assert.Same(provider.GetRequiredService<ScriptExecutorService>(), provider.GetRequiredService<IScriptHost>());
         Assert.Same(provider.GetRequiredService<OcrService>(), provider.GetRequiredService<IOcrService>());
+    }
+
+    [Fact]
+    public async Task ScriptsWorkflowSwitch_SwitchesTheActiveWorkflowThroughTheRuntimeController()
+    {
+        var services = new ServiceCollection();
+        services.AddTalletixCompleteServices(Path.Combine(_root, "appdata"), TalletixLaunchOptions.Parse([]));
+        services.AddSingleton<IDispatcher, InlineDispatcher>();
+        await using var provider = services.BuildServiceProvider();
+        var workflowPath = Path.Combine(_root, "ws", "workflows", "other");
+        Directory.CreateDirectory(workflowPath);
+        Assert.True((await provider.GetRequiredService<IWorkspaceRuntimeController>().OpenWorkspaceAsync(Path.Combine(_root, "ws"))).Success);
+
+        using var engine = provider.GetRequiredService<ScriptLanguageEngineRegistry>().Create(
+            ScriptLanguage.Janet, provider.GetRequiredService<ScriptContextFactory>().Create(), TimeSpan.FromSeconds(30), CancellationToken.None);
+        var result = await engine.ExecuteAsync("""(def w (g.workflows.switch "other")) [(w "name") (w "path")]""");
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(new object[] { "other", workflowPath }, result.ReturnValues.ToArray());
+        Assert.Equal("other", provider.GetRequiredService<IWorkflowRuntimeController>().ActiveWorkflowName);
     }
 
     [Fact]

@@ -25,7 +25,8 @@ public sealed partial class ScriptContext
     public HttpMessageHandler? HttpMessageHandler { get; init; }
 }
 
+/// <summary>The desktop's workflow runtime controller is its broker.</summary>
 public interface IWorkflowBroker
 {
-    Task<WorkflowSwitchResult> SwitchWorkflowAsync(string name);
+    Task<WorkflowSwitchResult> SwitchWorkflowAsync(string workflowName, CancellationToken cancellationToken = default);
 }
