@@ -774,6 +774,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             return;
         }
 
-        // The window's panes follow the switch through the controller's WorkflowSwitched.
+        // The UI is updated with the name the controller returns, which may differ from the one
+        // requested.
+        ApplyWorkflowUiState(result.WorkflowName);
     }
 }

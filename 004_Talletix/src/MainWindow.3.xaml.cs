@@ -66,10 +66,9 @@ private void InitializePaneControls()
 	// handler on the UI thread and blocks the raising thread until it finishes.
 	_workspaceRuntimeController.WorkspaceOpened += result => Dispatcher.Invoke(() => OnWorkspaceRuntimeOpened(result));
 	_workspaceRuntimeController.WorkspaceClosed += () => Dispatcher.Invoke(OnWorkspaceRuntimeClosed);
-	// Every switch of the runtime controller shows in the views, status bar, workspace pane and
-	// dropdown, the window's own and a script's g.workflows.switch alike, with the name the
-	// controller returns. The one a workspace open restores shows once the window takes up that
-	// workspace.
+	// A script's g.workflows.switch shows in the views, status bar, workspace pane and dropdown as
+	// the window's own switch does, with the name the controller returns. The one a workspace open
+	// restores shows once the window takes up that workspace.
 	_workflowRuntimeController.WorkflowSwitched += result => Dispatcher.Invoke(() =>
 	{
 		if (result.Workspace == _currentWorkspace) ApplyWorkflowUiState(result.WorkflowName);
