@@ -26,25 +26,17 @@ public sealed class ClearScriptLanguageEngineFactory : IScriptLanguageEngineFact
 /// </summary>
 public sealed class ClearScriptEngine : IScriptEngine
 {
-    // g.* in JavaScript, forwarding to the shared ScriptApi through JSON.
+    // g.* in JavaScript: one function per name the shared ScriptApi lists, called through JSON.
     private const string Prelude = """
         globalThis.g = (() => {
-          const h = __talletixHostApi, j = v => JSON.stringify(v === undefined ? null : v), p = s => JSON.parse(s);
-          return {
-            log: (level, message) => h.log(String(level), message === undefined ? '' : String(message)),
-            wait: ms => h.wait(ms | 0),
-            store: {
-              put: (c, k, v) => h.storePut(c, k, j(v)), get: (c, k) => p(h.storeGet(c, k)),
-              delete: (c, k) => h.storeDelete(c, k), count: c => h.storeCount(c)
-            },
-            queue: {
-              enqueue: (q, v, priority) => h.queueEnqueue(q, j(v), priority ?? 1), dequeue: q => p(h.queueDequeue(q)),
-              commit: id => h.queueCommit(id), release: id => h.queueRelease(id), count: q => h.queueCount(q)
-            },
-            http: { makeHttpRequest: o => p(h.http(j(o))) },
-            tool: { getArgs: () => p(h.toolArgs()) },
-            trigger: { getContext: () => p(h.triggerContext()) }
-          };
+          const h = __talletixHostApi, g = {};
+          for (const name of JSON.parse(h.FunctionNames())) {
+            const path = name.split('.'), last = path.pop();
+            let table = g;
+            for (const key of path) table = table[key] ??= {};
+            table[last] = (...args) => JSON.parse(h.Call(name, JSON.stringify(args)));
+          }
+          return g;
         })();
         """;
 
@@ -84,7 +76,15 @@ public sealed class ClearScriptEngine : IScriptEngine
         using var stop = _cancellationToken.Register(Stop);
         try
         {
-            var value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), script);
+            object value;
+            try
+            {
+                value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), script);
+            }
+            catch (ScriptEngineException ex) when (ex.Message.Contains("await is only valid", StringComparison.Ordinal))
+            {
+                value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), AsyncBody(script));
+            }
             if (value is Task task)
             {
                 await task.WaitAsync(_promiseTimeout, _cancellationToken);
@@ -103,6 +103,48 @@ public sealed class ClearScriptEngine : IScriptEngine
             var message = ex is ScriptEngineException see ? see.ErrorDetails ?? see.Message : ex.Message;
             return new ScriptExecutionResult { Success = false, Error = message, Duration = DateTime.UtcNow - started };
         }
+    }
+
+    /// <summary>
+    /// A script that awaits at its top level, as the body of an async function that returns the
+    /// script's last expression statement, so the run's result is still the script's last value.
+    /// </summary>
+    internal static string AsyncBody(string script)
+    {
+        int start = 0, next = 0, lastCode = -1, depth = 0;
+        for (var i = 0; i < script.Length; i++)
+        {
+            var c = script[i];
+            var following = i + 1 < script.Length ? script[i + 1] : '\0';
+            if (c == '/' && following == '/') { i = script.IndexOf('\n', i) is var nl && nl < 0 ? script.Length : nl - 1; continue; }
+            if (c == '/' && following == '*') { i = script.IndexOf("*/", i + 2, StringComparison.Ordinal) is var close && close < 0 ? script.Length : close + 1; continue; }
+            if (c is '"' or '\'' or '`')
+            {
+                for (i++; i < script.Length && script[i] != c; i++) if (script[i] == '\\') i++;
+            }
+            else if (c is '(' or '[' or '{') depth++;
+            else if (c is ')' or ']' or '}') depth--;
+            else if (depth == 0 && (c == ';' || c == '\n' && lastCode >= start && !Continues(script, lastCode, i))) { next = i + 1; continue; }
+            if (char.IsWhiteSpace(c)) continue;
+            // The first code after a statement's end starts the next statement.
+            if (next > start) start = next;
+            lastCode = Math.Min(i, script.Length - 1);
+        }
+
+        var last = lastCode >= start ? script[start..(lastCode + 1)].Trim() : "";
+        var statement = System.Text.RegularExpressions.Regex.IsMatch(last, @"^(const|let|var|if|for|while|do|switch|try|function|async\s+function|class|return|throw|import|export)\b|^[{}]");
+        return last.Length == 0 || statement
+            ? "(async () => {\n" + script + "\n})()"
+            : "(async () => {\n" + script[..start] + "\nreturn (" + last + ");\n})()";
+    }
+
+    /// <summary>Whether the line ending at a newline carries on into the next (a trailing operator or a leading one).</summary>
+    private static bool Continues(string script, int lastCode, int newline)
+    {
+        var nextCode = newline + 1;
+        while (nextCode < script.Length && char.IsWhiteSpace(script[nextCode])) nextCode++;
+        return ",([{.+-*/%=&|^!?:<>".Contains(script[lastCode])
+            || nextCode < script.Length && ".)]?:,+-*/%=&|^<>".Contains(script[nextCode]) && !script.AsSpan(nextCode).StartsWith("//");
     }
 
     private object? ToDotNet(object? value) => value switch

@@ -21,7 +21,7 @@ public sealed class LuaScriptLanguageEngineFactory : IScriptLanguageEngineFactor
 }
 
 /// <summary>
-/// Runs Lua with the g.* API (g.log, g.wait, g.store, g.queue, g.http). The chunk's return values
+/// Runs Lua with the g.* API of the shared ScriptApi. The chunk's return values
 /// become the result's ReturnValues.
 /// </summary>
 public sealed class LuaScriptEngine : IScriptEngine
@@ -36,22 +36,17 @@ public sealed class LuaScriptEngine : IScriptEngine
         _state.OpenStandardLibraries();
         var api = new ScriptApi(ctx);
         var g = new LuaTable();
-        g["log"] = Fn(a => { api.log(Str(a, 0), a.Length > 1 ? Str(a, 1) : ""); return LuaValue.Nil; });
-        g["wait"] = Fn(a => { api.wait((int)a[0].Read<double>()); return LuaValue.Nil; });
-        g["store"] = Table(
-            ("put", a => { api.storePut(Str(a, 0), Str(a, 1), ToJson(a[2])); return LuaValue.Nil; }),
-            ("get", a => FromJson(api.storeGet(Str(a, 0), Str(a, 1)))),
-            ("delete", a => api.storeDelete(Str(a, 0), Str(a, 1))),
-            ("count", a => api.storeCount(Str(a, 0))));
-        g["queue"] = Table(
-            ("enqueue", a => { api.queueEnqueue(Str(a, 0), ToJson(a[1]), a.Length > 2 ? (int)a[2].Read<double>() : 1); return LuaValue.Nil; }),
-            ("dequeue", a => FromJson(api.queueDequeue(Str(a, 0)))),
-            ("commit", a => { api.queueCommit(Str(a, 0)); return LuaValue.Nil; }),
-            ("release", a => { api.queueRelease(Str(a, 0)); return LuaValue.Nil; }),
-            ("count", a => api.queueCount(Str(a, 0))));
-        g["http"] = Table(("makeHttpRequest", a => FromJson(api.http(ToJson(a[0])))));
-        g["tool"] = Table(("getArgs", a => FromJson(api.toolArgs())));
-        g["trigger"] = Table(("getContext", a => FromJson(api.triggerContext())));
+        foreach (var name in JsonSerializer.Deserialize<string[]>(api.FunctionNames())!)
+        {
+            var path = name.Split('.');
+            var table = g;
+            foreach (var key in path[..^1])
+            {
+                if (!table[key].TryRead<LuaTable>(out var child)) table[key] = child = new LuaTable();
+                table = child;
+            }
+            table[path[^1]] = Fn(a => FromJson(api.Call(name, "[" + string.Join(",", a.Select(ToJson)) + "]")));
+        }
         _state.Environment["g"] = g;
     }
 
@@ -95,22 +90,12 @@ public sealed class LuaScriptEngine : IScriptEngine
 
     public void Dispose() => _run?.Dispose();
 
-    private static string Str(LuaValue[] args, int index)
-        => index < args.Length && args[index].Type != LuaValueType.Nil ? args[index].ToString() : "";
-
     private static LuaFunction Fn(Func<LuaValue[], LuaValue> body) => new((context, _) =>
     {
         var args = new LuaValue[context.ArgumentCount];
         for (var i = 0; i < args.Length; i++) args[i] = context.GetArgument(i);
         return new(context.Return(body(args)));
     });
-
-    private static LuaTable Table(params (string Name, Func<LuaValue[], LuaValue> Body)[] functions)
-    {
-        var table = new LuaTable();
-        foreach (var (name, body) in functions) table[name] = Fn(body);
-        return table;
-    }
 
     /// <summary>A Lua value as JSON: tables with only 1..n keys become arrays, other tables objects.</summary>
     private static string ToJson(LuaValue value) => (ToNode(value)?.ToJsonString()) ?? "null";

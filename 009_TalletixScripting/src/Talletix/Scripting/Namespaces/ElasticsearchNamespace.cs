@@ -6,6 +6,7 @@ namespace Talletix.Scripting.Namespaces;
 /// g.elasticsearch: a cluster addressed by URL with optional basic credentials, over the host's
 /// IElasticsearchScriptService. Documents and queries cross as plain .NET values.
 /// </summary>
+[ScriptNamespace("elasticsearch", "An Elasticsearch cluster addressed by URL with optional basic credentials.")]
 public sealed class ElasticsearchNamespace(ScriptContext ctx, string? connectionName)
 {
     private IElasticsearchScriptService Service => ctx.Elasticsearch ?? throw new InvalidOperationException("g.elasticsearch requires an Elasticsearch script service.");

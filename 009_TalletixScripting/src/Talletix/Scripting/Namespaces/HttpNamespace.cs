@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.Http;
 using System.Text;
 
@@ -17,13 +18,16 @@ public sealed class HttpRequestOptions
 /// g.http: plain HTTP requests from scripts, outside the browser. Relative URLs are taken against
 /// the active page.
 /// </summary>
+[ScriptNamespace("http", "Plain HTTP requests outside the browser; relative URLs resolve against the active page.")]
 public sealed class HttpNamespace(ScriptContext ctx, NavNamespace nav)
 {
     private static readonly HttpClient Client = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     /// <summary>Returns status, statusText, body and headers; HTTP error codes are not exceptions.</summary>
+    [Description("Sends the request; returns status, statusText, body and headers. HTTP error codes are returned, not thrown.")]
     public async Task<Dictionary<string, object?>> makeHttpRequest(HttpRequestOptions options)
     {
+        if (string.IsNullOrEmpty(options.Url)) throw new InvalidOperationException("url is required");
         using var request = new HttpRequestMessage(new HttpMethod(options.Method.ToUpperInvariant()), nav.ResolveUrl(options.Url));
         string? contentType = null;
         var requestHeaders = new Dictionary<string, string>(ctx.DefaultHeaders ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);

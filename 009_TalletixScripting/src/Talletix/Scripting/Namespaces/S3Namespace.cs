@@ -4,6 +4,7 @@ namespace Talletix.Scripting.Namespaces;
 /// g.s3: S3-compatible storage over the host's IS3ScriptService. Bytes cross as base64 text;
 /// every call takes its connection first.
 /// </summary>
+[ScriptNamespace("s3", "S3-compatible object storage; every call takes its connection first.")]
 public sealed class S3Namespace(ScriptContext ctx)
 {
     private IS3ScriptService S3 => ctx.S3 ?? throw new InvalidOperationException("g.s3 requires an S3 script service.");

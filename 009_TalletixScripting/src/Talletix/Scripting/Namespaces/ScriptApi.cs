@@ -1,24 +1,121 @@
+using System.ComponentModel;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
-using Talletix.Data;
 
 namespace Talletix.Scripting.Namespaces;
 
 /// <summary>
-/// The g.* calls the Lua and JavaScript engines share (log, wait, store, queue, http, tool, trigger). Values cross
-/// as JSON text so each engine only converts its own values to and from JSON.
+/// The g.* API the Lua and JavaScript engines share. Each namespace is a class whose public camelCase
+/// instance methods are its functions, in Janet's argument order; ScriptApi itself holds the functions
+/// called on g (log, wait). Values cross as JSON text, so each engine only converts its own values to
+/// and from JSON.
 /// </summary>
-public sealed class ScriptApi(ScriptContext ctx)
+public sealed class ScriptApi
 {
-    private readonly HttpNamespace _http = new(ctx, new NavNamespace(ctx));
+    /// <summary>Every g.* namespace by its path under g ("" for g itself) and the class serving it, in path order.</summary>
+    public static IReadOnlyList<(string Path, Type Type)> Namespaces { get; } =
+        LoadableTypes()
+            .Select(type => (Path: type.GetCustomAttribute<ScriptNamespaceAttribute>()?.Path!, Type: type))
+            .Where(n => n.Path != null)
+            .Prepend((Path: "", Type: typeof(ScriptApi)))
+            .OrderBy(n => n.Path, StringComparer.Ordinal)
+            .ToList();
 
-    public void log(string level, string message)
+    /// <summary>The assembly's types that load: where no WPF runs, types built on WPF do not.</summary>
+    private static IEnumerable<Type> LoadableTypes()
     {
-        if (ctx.TaskId != null) ctx.ScriptExecutor.LogToConsole(level, message, ctx.TaskId);
-        else ctx.ScriptExecutor.LogToConsole(level, message);
+        try { return typeof(ScriptApi).Assembly.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { return ex.Types.OfType<Type>(); }
+    }
+
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    private readonly ScriptContext _ctx;
+    private readonly Dictionary<string, (object Target, MethodInfo Method)> _functions = new(StringComparer.Ordinal);
+
+    public ScriptApi(ScriptContext ctx)
+    {
+        _ctx = ctx;
+        var instances = new Dictionary<Type, object> { [typeof(ScriptApi)] = this };
+        foreach (var (path, type) in Namespaces)
+            foreach (var method in Functions(type))
+                _functions[path.Length == 0 ? method.Name : path + "." + method.Name] = (Instance(type, instances), method);
+    }
+
+    /// <summary>A namespace's functions: its public instance methods named in camelCase.</summary>
+    public static IEnumerable<MethodInfo> Functions(Type type) =>
+        type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+            .Where(method => !method.IsSpecialName && char.IsLower(method.Name[0]))
+            .OrderBy(method => method.Name, StringComparer.Ordinal);
+
+    /// <summary>One instance of each namespace per engine; constructors take the context, other namespaces or their defaults.</summary>
+    private object Instance(Type type, Dictionary<Type, object> instances)
+    {
+        if (instances.TryGetValue(type, out var existing)) return existing;
+        var constructor = type.GetConstructors().Single();
+        var arguments = constructor.GetParameters().Select(p =>
+            p.ParameterType == typeof(ScriptContext) ? _ctx
+            : Namespaces.Any(n => n.Type == p.ParameterType) ? Instance(p.ParameterType, instances)
+            : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
+        return instances[type] = constructor.Invoke(arguments);
+    }
+
+    /// <summary>The full names of every function ("log", "store.put", "workflow.items.get", ...) as a JSON array.</summary>
+    public string FunctionNames() => JsonSerializer.Serialize(_functions.Keys);
+
+    /// <summary>
+    /// Calls a function with its arguments as a JSON array and returns its result as JSON. Arguments
+    /// left off take their defaults; failures are thrown with the function's own message.
+    /// </summary>
+    public string Call(string name, string argumentsJson)
+    {
+        var (target, method) = _functions[name];
+        var given = JsonDocument.Parse(argumentsJson).RootElement.EnumerateArray().ToArray();
+        var parameters = method.GetParameters();
+        var arguments = new object?[parameters.Length];
+        for (var i = 0; i < parameters.Length; i++)
+        {
+            var parameter = parameters[i];
+            if (i < given.Length && given[i].ValueKind != JsonValueKind.Null) arguments[i] = FromJson(given[i], parameter.ParameterType);
+            else if (parameter.HasDefaultValue) arguments[i] = parameter.DefaultValue;
+            else
+                throw new InvalidOperationException($"{name} requires {parameters.Count(p => !p.IsOptional)} argument(s): {string.Join(", ", parameters.Where(p => !p.IsOptional).Select(p => p.Name))}");
+        }
+
+        object? result;
+        try
+        {
+            result = method.Invoke(target, arguments);
+            if (result is Task task)
+            {
+                task.GetAwaiter().GetResult();
+                result = method.ReturnType.IsGenericType ? method.ReturnType.GetProperty("Result")!.GetValue(task) : null;
+            }
+        }
+        catch (TargetInvocationException ex) when (ex.InnerException != null)
+        {
+            ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            throw;
+        }
+        return method.ReturnType == typeof(void) || result is null ? "null" : JsonSerializer.Serialize(result, Json);
+    }
+
+    private static object? FromJson(JsonElement value, Type type) =>
+        type == typeof(object) || type == typeof(Dictionary<string, object?>) || type == typeof(List<object?>)
+            ? FromElement(value)
+            : value.Deserialize(type, Json);
+
+    [Description("Writes a line to the console, tagged with the running task.")]
+    public void log(string level, string? message = null)
+    {
+        if (_ctx.TaskId != null) _ctx.ScriptExecutor.LogToConsole(level, message ?? "", _ctx.TaskId);
+        else _ctx.ScriptExecutor.LogToConsole(level, message ?? "");
     }
 
     /// <summary>Sleeps, waking early (with an error) when the run is stopped.</summary>
-    public void wait(int ms) => Task.Delay(ms, ctx.CancellationToken).GetAwaiter().GetResult();
+    [Description("Sleeps for the given milliseconds; wakes early with an error when the run is stopped.")]
+    public void wait(int ms) => Task.Delay(ms, _ctx.CancellationToken).GetAwaiter().GetResult();
 
     /// <summary>JSON text as plain .NET values: dictionaries, lists, strings, doubles, bools, null.</summary>
     public static object? FromJson(string json) => FromElement(JsonDocument.Parse(json).RootElement);
@@ -33,53 +130,12 @@ public sealed class ScriptApi(ScriptContext ctx)
         JsonValueKind.False => false,
         _ => null
     };
+}
 
-    /// <summary>The arguments a tool call or certification run handed the script (ToolArgsJson), or "null".</summary>
-    public string toolArgs() => string.IsNullOrEmpty(ctx.ToolArgsJson) ? "null" : ctx.ToolArgsJson;
-
-    /// <summary>The event data of a triggered script (TriggerContext) as JSON; outside a trigger it fails, as in Janet.</summary>
-    public string triggerContext() => JsonSerializer.Serialize(ctx.TriggerContext ?? throw new InvalidOperationException("Not running in a trigger context"));
-
-    private IScriptStoreRepository Store => ctx.Store ?? throw new InvalidOperationException("No workspace store is open.");
-    private IScriptQueueRepository Queue => ctx.Queue ?? throw new InvalidOperationException("No workspace queue is open.");
-
-    public void storePut(string collection, string key, string json) => Store.Upsert(collection, key, json);
-
-    /// <summary>The document's JSON, or "null" when the key is not stored.</summary>
-    public string storeGet(string collection, string key)
-    {
-        var doc = Store.GetByKey(collection, key);
-        return doc is null ? "null" : StoreDocumentData.ToJson(doc.BsonData);
-    }
-
-    public bool storeDelete(string collection, string key) => Store.Delete(collection, key);
-    public int storeCount(string collection) => Store.Count(collection);
-
-    public void queueEnqueue(string name, string json, int priority = 1) => Queue.Enqueue(name, json, priority);
-
-    /// <summary>{"checkoutId": ..., "data": ...} for the next item, or "null" when the queue is empty.</summary>
-    public string queueDequeue(string name)
-    {
-        var next = Queue.Dequeue(name);
-        if (next is not { } item) return "null";
-        return JsonSerializer.Serialize(new Dictionary<string, object?>
-        {
-            ["checkoutId"] = item.CheckoutId,
-            ["id"] = item.Item.Id,
-            ["data"] = JsonDocument.Parse(item.Item.JsonData).RootElement
-        });
-    }
-
-    public void queueCommit(string checkoutId) => Queue.Commit(checkoutId);
-    public void queueRelease(string checkoutId) => Queue.Release(checkoutId);
-    public int queueCount(string name) => Queue.Count(name);
-
-    /// <summary>Takes HttpRequestOptions as JSON (url, method, body, timeout, headers), returns the response as JSON.</summary>
-    public string http(string optionsJson)
-    {
-        var options = JsonSerializer.Deserialize<HttpRequestOptions>(optionsJson, new JsonSerializerOptions(JsonSerializerDefaults.Web))
-            ?? throw new InvalidOperationException("Options argument required");
-        if (string.IsNullOrEmpty(options.Url)) throw new InvalidOperationException("url is required");
-        return JsonSerializer.Serialize(_http.makeHttpRequest(options).GetAwaiter().GetResult());
-    }
+/// <summary>Marks a class whose camelCase public methods are the g.* functions under Path ("store", "workflow.items").</summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class ScriptNamespaceAttribute(string path, string description) : Attribute
+{
+    public string Path => path;
+    public string Description => description;
 }
