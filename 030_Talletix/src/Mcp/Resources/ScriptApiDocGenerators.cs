@@ -6,27 +6,12 @@ namespace Talletix.Mcp.Resources;
 
 /// <summary>
 /// The g.* surface read by reflection from the script API classes: ScriptApi holds the top-level
-/// g functions and each XxxNamespace class the functions of g.xxx.
+/// g functions and each [ScriptNamespace] class the functions under its path.
 /// </summary>
 internal static class ScriptApiSurface
 {
-    public static IReadOnlyList<(string Path, IReadOnlyList<MethodInfo> Methods)> Read()
-    {
-        var namespaces = typeof(ScriptApi).Assembly.GetTypes()
-            .Where(type => type.IsPublic && type.Namespace == typeof(ScriptApi).Namespace && type.Name.EndsWith("Namespace", StringComparison.Ordinal))
-            .OrderBy(type => type.Name, StringComparer.Ordinal)
-            .Select(type => ("g." + char.ToLowerInvariant(type.Name[0]) + type.Name[1..^"Namespace".Length], Methods(type)));
-        return [("g", Methods(typeof(ScriptApi))), .. namespaces];
-    }
-
-    /// <summary>
-    /// Script-callable functions are the public instance methods named in camelCase.
-    /// </summary>
-    private static IReadOnlyList<MethodInfo> Methods(Type type) =>
-        type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-            .Where(method => !method.IsSpecialName && char.IsLower(method.Name[0]))
-            .OrderBy(method => method.Name, StringComparer.Ordinal)
-            .ToArray();
+    public static IReadOnlyList<(string Path, IReadOnlyList<MethodInfo> Methods)> Read() =>
+        ScriptApi.Namespaces.Select(n => (n.Path.Length == 0 ? "g" : "g." + n.Path, (IReadOnlyList<MethodInfo>)ScriptApi.Functions(n.Type).ToArray())).ToList();
 }
 
 public static class TypeScriptGenerator
@@ -55,7 +40,7 @@ public static class TypeScriptGenerator
         return text.ToString();
     }
 
-    private static string ToTypeScript(Type type)
+    public static string ToTypeScript(Type type)
     {
         type = Nullable.GetUnderlyingType(type) ?? type;
         if (type == typeof(void) || type == typeof(Task)) return "void";
