@@ -94,7 +94,15 @@ public sealed class LuaScriptEngine : IScriptEngine
     {
         var args = new LuaValue[context.ArgumentCount];
         for (var i = 0; i < args.Length; i++) args[i] = context.GetArgument(i);
-        return new(context.Return(body(args)));
+        try
+        {
+            return new(context.Return(body(args)));
+        }
+        catch (Exception ex) when (ex is not LuaRuntimeException and not OperationCanceledException)
+        {
+            // A Lua error carrying the host's message, as error(message) raises one.
+            throw new LuaRuntimeException(context.State, ex.Message, 1);
+        }
     });
 
     /// <summary>A Lua value as JSON: tables with only 1..n keys become arrays, other tables objects.</summary>
