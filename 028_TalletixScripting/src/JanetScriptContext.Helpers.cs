@@ -29,16 +29,7 @@ public partial class JanetScriptContext
     private S3ConnectionOptions ResolveScriptS3ConnectionSelector(ReadOnlySpan<Janet> args, int index = 0)
     {
         var selector = args.Length > index ? args[index] : Janet.Nil;
-        if (selector.Type is JanetType.Table or JanetType.Struct)
-        {
-            var endpoint = GetStringOpt(selector, "endpoint") ?? throw new JanetException("S3 connection requires :endpoint");
-            return new S3ConnectionOptions(endpoint, endpoint, GetStringOpt(selector, "accessKey") ?? "",
-                GetStringOpt(selector, "secretKey") ?? "", GetStringOpt(selector, "region"), GetStringOpt(selector, "sessionToken"));
-        }
-        var name = selector.Type == JanetType.String ? selector.AsString()! : "default";
-        var saved = (_ctx.Secrets ?? throw new InvalidOperationException("g.s3 requires the secret store for its connections."))
-            .GetS3Connection(name) ?? throw new InvalidOperationException($"No S3 connection named '{name}' is saved.");
-        return new S3ConnectionOptions(name, saved.Endpoint, saved.AccessKey, saved.SecretKey, saved.Region, saved.SessionToken);
+        return Namespaces.S3Namespace.ResolveConnection(_ctx, selector.Type is JanetType.Table or JanetType.Struct or JanetType.String ? ConvertJanetValueToObject(selector) : null);
     }
 
     /// <summary>A required, non-empty selector string under key.</summary>
@@ -59,17 +50,11 @@ public partial class JanetScriptContext
 
     /// <summary>A tuple of byte values (0-255) as base64.</summary>
     private static string JanetTupleToBase64(Janet tuple) =>
-        Convert.ToBase64String(EnumerateJanetSequence(tuple).Select(b => b.Type == JanetType.Number && b.AsNumber() is >= 0 and <= 255 and var n && n == Math.Floor(n)
-            ? (byte)n : throw new JanetException("putObject bytes must be integers from 0 to 255")).ToArray());
+        Namespaces.S3Namespace.BytesToBase64(EnumerateJanetSequence(tuple).Select(ConvertJanetValueToObject));
 
     /// <summary>Like ReadOptionalLlmNumber, but the number must be whole.</summary>
-    private int? ReadOptionalLlmInteger(Janet options, string name)
-    {
-        var number = ReadOptionalLlmNumber(options, name);
-        if (number is { } n && (n != Math.Floor(n) || n < int.MinValue || n > int.MaxValue))
-            throw new ArgumentException($"Option '{name}' must be an integer.", name);
-        return (int?)number;
-    }
+    private int? ReadOptionalLlmInteger(Janet options, string name) =>
+        Namespaces.LlmNamespace.WholeOption(ReadOptionalLlmNumber(options, name), name);
 
     /// <summary>The strings of an array or tuple; null for nil.</summary>
     private static string[]? GetJanetValueStringArray(Janet value) =>
@@ -156,15 +141,7 @@ internal static class ScriptMcpMethodDispatch
     public static Janet ClaudeAsync(ReadOnlySpan<Janet> args)
     {
         if (args.Length < 1 || args[0].Type != JanetType.String) throw new JanetException("claudeCode requires a prompt string");
-        var start = new System.Diagnostics.ProcessStartInfo("claude") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add("-p");
-        start.ArgumentList.Add(args[0].AsString()!);
-        if (args.Length > 1 && args[1].Type == JanetType.String) start.WorkingDirectory = args[1].AsString()!;
-        using var process = System.Diagnostics.Process.Start(start) ?? throw new InvalidOperationException("claude could not be started");
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode == 0 ? Janet.From(output.Trim()) : throw new InvalidOperationException($"claude exited with {process.ExitCode}: {error.Result.Trim()}");
+        return Janet.From(Namespaces.LlmNamespace.RunClaude(args[0].AsString()!, args.Length > 1 && args[1].Type == JanetType.String ? args[1].AsString()! : null));
     }
 }
 
