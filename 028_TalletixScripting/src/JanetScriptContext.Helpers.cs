@@ -258,8 +258,100 @@ internal static class WorkflowQueueEnqueueHelper
     }
 }
 
+internal static class WorkflowLedgerScriptHelper
+{
+    /// <summary>
+    /// The item an itemRef table names: its id, or when that is blank the item under workflowName
+    /// and itemKey, which costs an extra ledger read.
+    /// </summary>
+    public static string ResolveItemId(Func<IWorkflowLedgerRepository> ledger, string? id, string? workflowName, string? itemKey)
+    {
+        if (!string.IsNullOrWhiteSpace(id))
+            return id;
+
+        if (!string.IsNullOrWhiteSpace(workflowName) && !string.IsNullOrWhiteSpace(itemKey))
+        {
+            var item = ledger().GetItem(workflowName, itemKey);
+            if (item == null)
+                throw new InvalidOperationException($"Workflow item '{workflowName}/{itemKey}' was not found.");
+            return item.Id;
+        }
+
+        throw new ArgumentException("itemRef must be an item ID, { id }, or { workflowName, itemKey }.");
+    }
+
+    /// <summary>
+    /// The status option picks how the run closes: "failed" and "cancelled" keep lastError,
+    /// anything else completes it.
+    /// </summary>
+    public static WorkflowRun FinishRun(IWorkflowLedgerRepository ledger, string runId, string? status, string? lastError, string? metadataJson) => status switch
+    {
+        "failed" => ledger.FailRun(runId, lastError, metadataJson),
+        "cancelled" => ledger.CancelRun(runId, lastError, metadataJson),
+        _ => ledger.FinishRun(runId, metadataJson!)
+    };
+}
+
+internal static class NetworkCaptureScriptHelper
+{
+    /// <summary>
+    /// Waits for the first captured request whose URL contains the pattern (case-insensitive
+    /// substring, not a regex) and whose method matches when one is given.
+    /// </summary>
+    public static NetworkTrafficEntry WaitForRequest(INetworkCaptureService capture, string urlPattern, string? method, int timeoutMs)
+    {
+        var tcs = new TaskCompletionSource<NetworkTrafficEntry>();
+
+        void Handler(NetworkTrafficEntry entry)
+        {
+            if (!entry.Url.Contains(urlPattern, StringComparison.OrdinalIgnoreCase))
+                return;
+            if (method != null && !entry.Method.Equals(method, StringComparison.OrdinalIgnoreCase))
+                return;
+            tcs.TrySetResult(entry);
+        }
+
+        // Only requests captured after this point can match; traffic that arrived earlier is
+        // not searched.
+        capture.TrafficCaptured += Handler;
+
+        try
+        {
+            // When the timeout elapses, the wait fails with a TimeoutException instead of
+            // returning nil.
+            using var timeout = new CancellationTokenSource(timeoutMs);
+            using var registration = timeout.Token.Register(() =>
+                tcs.TrySetException(new TimeoutException($"No matching request for '{urlPattern}' within {timeoutMs}ms")));
+
+            // Blocks the script's thread. The handler runs on whichever thread raises
+            // RequestCaptured.
+            return tcs.Task.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            // Always unsubscribed, even on timeout, so handlers do not pile up across calls.
+            capture.TrafficCaptured -= Handler;
+        }
+    }
+
+    public static string BodyToString(byte[] body, string? contentType)
+    {
+        // The content type is matched by substring, case-sensitive, so "text/html" and
+        // "application/json" decode as UTF-8. "TEXT/HTML" or an unknown type is returned as
+        // base64.
+        if (contentType != null && (
+            contentType.Contains("text") || contentType.Contains("json") ||
+            contentType.Contains("xml") || contentType.Contains("html") ||
+            contentType.Contains("javascript") || contentType.Contains("css")))
+        {
+            return System.Text.Encoding.UTF8.GetString(body);
+        }
+        return Convert.ToBase64String(body);
+    }
+}
+
 /// <summary>The reply g.intercept.respond gives a paused request.</summary>
-internal sealed class InterceptMockResponse
+public sealed class InterceptMockResponse
 {
     public int Status { get; set; } = 200;
     public string? Body { get; set; }

@@ -2291,43 +2291,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (args.Length > 2 && args[2].Type == JanetType.Number)
                 timeoutMs = (int)args[2].AsNumber();
 
-            var capture = GetNetworkCapture();
-            // Completed by the first captured request whose URL contains the pattern
-            // (case-insensitive substring, not a regex) and whose method matches when one is
-            // given.
-            var tcs = new TaskCompletionSource<NetworkTrafficEntry>();
-
-            void Handler(NetworkTrafficEntry entry)
-            {
-                if (!entry.Url.Contains(urlPattern, StringComparison.OrdinalIgnoreCase))
-                    return;
-                if (method != null && !entry.Method.Equals(method, StringComparison.OrdinalIgnoreCase))
-                    return;
-                tcs.TrySetResult(entry);
-            }
-
-            // Only requests captured after this point can match; traffic that arrived earlier is
-            // not searched.
-            capture.TrafficCaptured += Handler;
-
-            try
-            {
-                // Defaults to 10000 ms. When it elapses, the wait fails with a TimeoutException
-                // instead of returning nil.
-                using var timeout = new CancellationTokenSource(timeoutMs);
-                using var registration = timeout.Token.Register(() =>
-                    tcs.TrySetException(new TimeoutException($"No matching request for '{urlPattern}' within {timeoutMs}ms")));
-
-                // Blocks the Janet thread. The handler runs on whichever thread raises
-                // RequestCaptured.
-                var entry = tcs.Task.GetAwaiter().GetResult();
-                return TrafficEntryToJanetTable(entry, summary: false);
-            }
-            finally
-            {
-                // Always unsubscribed, even on timeout, so handlers do not pile up across calls.
-                capture.TrafficCaptured -= Handler;
-            }
+            var entry = NetworkCaptureScriptHelper.WaitForRequest(GetNetworkCapture(), urlPattern, method, timeoutMs);
+            return TrafficEntryToJanetTable(entry, summary: false);
         }));
 
         _janet.Eval("(put g/network :search g.network.search)");
@@ -2382,20 +2347,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         return table;
     }
 
-    private static string BodyToString(byte[] body, string? contentType)
-    {
-        // The content type is matched by substring, case-sensitive, so "text/html" and
-        // "application/json" decode as UTF-8. "TEXT/HTML" or an unknown type is returned as
-        // base64.
-        if (contentType != null && (
-            contentType.Contains("text") || contentType.Contains("json") ||
-            contentType.Contains("xml") || contentType.Contains("html") ||
-            contentType.Contains("javascript") || contentType.Contains("css")))
-        {
-            return System.Text.Encoding.UTF8.GetString(body);
-        }
-        return Convert.ToBase64String(body);
-    }
+    private static string BodyToString(byte[] body, string? contentType) => NetworkCaptureScriptHelper.BodyToString(body, contentType);
     private void RegisterPageNamespace()
     {
         _janet.Eval("(def g/page @{})");
@@ -4502,14 +4454,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("finish requires runId");
             var opts = args.Length > 1 ? args[1] : Janet.Nil;
-            // The status option picks how the run closes: "failed" and "cancelled" keep lastError,
-            // anything else completes it.
-            var run = GetWorkflowString(opts, "status") switch
-            {
-                "failed" => GetWorkflowLedger().FailRun(args[0].AsString()!, GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts)),
-                "cancelled" => GetWorkflowLedger().CancelRun(args[0].AsString()!, GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts)),
-                _ => GetWorkflowLedger().FinishRun(args[0].AsString()!, GetWorkflowMetadataJson(opts)!)
-            };
+            var run = WorkflowLedgerScriptHelper.FinishRun(GetWorkflowLedger(), args[0].AsString()!,
+                GetWorkflowString(opts, "status"), GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts));
             return WorkflowRunToJanetTable(run);
         }));
         _janet.Eval("(put g/workflow/runs :finish g.workflow.runs.finish)");
@@ -4802,21 +4748,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         if (itemRef.Type != JanetType.Table && itemRef.Type != JanetType.Struct)
             throw new ArgumentException("itemRef must be an item ID, { id }, or { workflowName, itemKey }.");
 
-        var id = GetWorkflowString(itemRef, "id");
-        if (!string.IsNullOrWhiteSpace(id))
-            return id;
-
-        var workflowName = GetWorkflowString(itemRef, "workflowName");
-        var itemKey = GetWorkflowString(itemRef, "itemKey", "key");
-        if (!string.IsNullOrWhiteSpace(workflowName) && !string.IsNullOrWhiteSpace(itemKey))
-        {
-            var item = GetWorkflowLedger().GetItem(workflowName, itemKey);
-            if (item == null)
-                throw new InvalidOperationException($"Workflow item '{workflowName}/{itemKey}' was not found.");
-            return item.Id;
-        }
-
-        throw new ArgumentException("itemRef must be an item ID, { id }, or { workflowName, itemKey }.");
+        return WorkflowLedgerScriptHelper.ResolveItemId(GetWorkflowLedger, GetWorkflowString(itemRef, "id"),
+            GetWorkflowString(itemRef, "workflowName"), GetWorkflowString(itemRef, "itemKey", "key"));
     }
 
     /// <summary>
