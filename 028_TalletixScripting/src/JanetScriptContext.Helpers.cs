@@ -77,7 +77,7 @@ public partial class JanetScriptContext
 }
 
 /// <summary>How g.dom waits around an interaction: for the element, on failure, and for a navigation.</summary>
-internal sealed class InteractionOptions
+public sealed class InteractionOptions
 {
     public bool WaitForNavigation { get; set; }
     public int NavigationTimeout { get; set; } = 30000;
@@ -85,7 +85,7 @@ internal sealed class InteractionOptions
     public int Retries { get; set; }
 }
 
-internal sealed class ContentOptions
+public sealed class ContentOptions
 {
     /// <summary>Kept for scripts that pass it; extracted text has no links to resolve.</summary>
     public string? BaseUri { get; set; }

@@ -2162,30 +2162,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Eval("(put g :nav g/nav)");
     }
 
-    private async Task<string?> CheckRobotsAsync(string url, CancellationToken cancellationToken = default)
-    {
-        var robots = _ctx.Robots;
-        if (robots == null || !robots.Enabled)
-            return null;
-        // Only false disables the check. The null value set by g.robots.enable defers to the
-        // service's own Enabled flag. No code path stores true.
-        if (_robotsOverride is false)
-            return null;
-
-        // An explicit token takes precedence, then the current run's token, then the context's
-        // token.
-        var ct = cancellationToken.CanBeCanceled ? cancellationToken : _cts?.Token ?? _ctx.CancellationToken;
-        var (allowed, crawlDelay) = await robots.CheckAsync(url, ct);
-        if (!allowed)
-            return $"Blocked by robots.txt: {url}";
-
-        // The crawl delay is applied only to URLs that are allowed. Blocked URLs return before any
-        // waiting.
-        if (crawlDelay is { } delay)
-            await robots.ApplyCrawlDelayAsync(url, delay, ct);
-
-        return null;
-    }
+    // An explicit token takes precedence, then the current run's token, then the context's token.
+    private Task<string?> CheckRobotsAsync(string url, CancellationToken cancellationToken = default) =>
+        Namespaces.RobotsNamespace.CheckAsync(_ctx.Robots, _robotsOverride, url, cancellationToken.CanBeCanceled ? cancellationToken : _cts?.Token ?? _ctx.CancellationToken);
     private void RegisterNetworkNamespace()
     {
         _janet.Eval("(def g/network @{})");
@@ -2609,23 +2588,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Eval("(put g :pane g/pane)");
     }
 
-    private void RequirePanes(string paneName)
-    {
-        // With no feature policy at all, pane calls are allowed to proceed.
-        if (_ctx.HostFeatures is null)
-            return;
-
-        var availability = _ctx.HostFeatures.GetFeature("desktop.panes");
-        if (availability.Available)
-            return;
-
-        var requestedPane = string.IsNullOrWhiteSpace(paneName) ? "(unknown)" : paneName;
-        var host = _ctx.HostInfo?.Mode.ToString() ?? "this host";
-        throw new InvalidOperationException(
-            $"Pane operations are not available in Talletix {host}. " +
-            $"Requested pane '{requestedPane}' requires feature 'desktop.panes'. " +
-            $"{availability.UnavailableReason} Use Talletix Complete or talletix-observer for pane UI.");
-    }
+    private void RequirePanes(string paneName) => Namespaces.PaneNamespace.RequirePanes(_ctx, paneName);
     private void RegisterPostgresNamespace()
     {
         _janet.Eval("(def g/postgres @{})");
@@ -3960,24 +3923,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Eval("(put g :tabs g/tabs)");
     }
 
-    private BrowserTabInfo? FindTab(string pattern, Func<BrowserTabInfo, string> fieldSelector)
-    {
-        System.Text.RegularExpressions.Regex? regex = null;
-        // The pattern is tried as a case-insensitive regex. If it does not compile, the search
-        // falls back to a plain case-insensitive substring match. The first matching tab in
-        // enumeration order is returned.
-        try { regex = new System.Text.RegularExpressions.Regex(pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase); } catch { }
-
-        foreach (var tab in _ctx.TabManager.GetAllTabs())
-        {
-            var value = fieldSelector(tab);
-            bool match = regex != null
-                ? regex.IsMatch(value)
-                : value.Contains(pattern, StringComparison.OrdinalIgnoreCase);
-            if (match) return tab;
-        }
-        return null;
-    }
+    private BrowserTabInfo? FindTab(string pattern, Func<BrowserTabInfo, string> fieldSelector) =>
+        Namespaces.TabsNamespace.FindTab(_ctx.TabManager!, pattern, fieldSelector);
 
     private JanetTable JanetTabToTable(BrowserTabInfo tab)
     {

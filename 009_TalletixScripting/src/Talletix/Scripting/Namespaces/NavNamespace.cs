@@ -1,8 +1,10 @@
+using System.ComponentModel;
+
 namespace Talletix.Scripting.Namespaces;
 
 /// <summary>g.nav: the active page's address and navigation.</summary>
 [ScriptNamespace("nav", "Navigation of the active browser tab.")]
-public sealed class NavNamespace(ScriptContext ctx)
+public sealed class NavNamespace(ScriptContext ctx, RobotsNamespace? robots = null)
 {
     /// <summary>The active page's URL, or "" without a browser.</summary>
     public string GetUrl() => ctx.ScriptExecutor.GetCurrentUrl();
@@ -17,6 +19,21 @@ public sealed class NavNamespace(ScriptContext ctx)
         throw new InvalidOperationException($"'{url}' is not an absolute URL and there is no page to resolve it against.");
     }
 
-    public NavigationOperationResult navigateToUrl(string url, bool waitForLoad = true)
-        => ctx.Browser.NavigateToUrlAsync(ResolveUrl(url), waitForLoad, cancellationToken: ctx.CancellationToken).GetAwaiter().GetResult();
+    /// <summary>
+    /// Robots rules are checked first (which may wait out the site's crawl delay); a blocked URL is an
+    /// error. Returns whether the navigation succeeded.
+    /// </summary>
+    [Description("Opens the URL in the active tab after the robots.txt check; returns whether the navigation succeeded.")]
+    public bool navigateToUrl(string url)
+    {
+        var blockedReason = (robots?.CheckAsync(url) ?? RobotsNamespace.CheckAsync(ctx.Robots, null, url, ctx.CancellationToken)).GetAwaiter().GetResult();
+        if (blockedReason != null) throw new InvalidOperationException(blockedReason);
+        return ctx.Browser.NavigateToUrlAsync(url, cancellationToken: ctx.CancellationToken).GetAwaiter().GetResult().Success;
+    }
+
+    [Description("Blocks redirects in the browser tabs.")]
+    public void blockRedirects() => ctx.TabManager!.RedirectsBlocked = true;
+
+    [Description("Allows redirects in the browser tabs again.")]
+    public void allowRedirects() => ctx.TabManager!.RedirectsBlocked = false;
 }
