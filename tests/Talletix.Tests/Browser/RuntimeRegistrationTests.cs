@@ -108,6 +108,69 @@ public sealed class RuntimeRegistrationTests : IDisposable
         Assert.Equal(("completed", "event", "\"changed:2\""), (row.Status, row.SourceKind, row.PayloadJson));
     }
 
+    private static async Task<ScriptTask> RunToEndAsync(ScriptTaskManager tasks, string id)
+    {
+        for (var i = 0; i < 200 && tasks.GetTask(id) is not { IsFinished: true }; i++) await Task.Delay(50);
+        return tasks.GetTask(id)!;
+    }
+
+    [Fact]
+    public async Task JavaScript_starts_a_worker_pool_whose_script_commits_its_item_and_page_calls_fail_with_the_hosts_error()
+    {
+        using var provider = Register().BuildServiceProvider();
+        var workspace = OpenWorkspace(provider);
+        File.WriteAllText(Path.Combine(workspace.ScriptsPath, "worker.js"), """
+            const ctx = g.worker.getContext();
+            g.store.put('done', ctx.queueName, { n: ctx.item.data.n });
+            g.queue.commit(ctx.item.id);
+            """);
+        // As the node host does at startup: worker scripts reach their pool through the context factory.
+        var workers = provider.GetRequiredService<QueueWorkerService>();
+        provider.GetRequiredService<ScriptContextFactory>().SetWorkerService(workers);
+        workers.SetWorkspace(workspace);
+        var tasks = provider.GetRequiredService<ScriptTaskManager>();
+        var id = tasks.StartAsync("main", """
+            g.queue.enqueue('jobs', { n: 7 });
+            await g.workers.start({ queue: 'jobs', script: 'scripts/worker.js', concurrency: 1, requiresBrowser: false });
+            let error = '';
+            try { await g.dom.click('#go'); } catch (e) { error = e.message; }
+            error
+            """, provider.GetRequiredService<IScriptContextFactory>().Create(), sourceFilePath: "main.js");
+
+        var main = await RunToEndAsync(tasks, id);
+        Assert.True(main.Status == ScriptTaskStatus.Completed, main.Error);
+        Assert.Contains("No browser tab is open.", Assert.Single(main.ReturnValues)?.ToString());
+        var store = provider.GetRequiredService<IMcpWorkspaceServices>().Store!;
+        for (var i = 0; i < 200 && store.GetByKey("done", "jobs") is null; i++) await Task.Delay(50);
+        workers.Stop();
+        Assert.Contains("\"n\":7", StoreDocumentData.ToJson(store.GetByKey("done", "jobs")!.BsonData));
+        Assert.Equal(0, provider.GetRequiredService<IMcpWorkspaceServices>().Queue!.Count("jobs"));
+    }
+
+    [Fact]
+    public async Task Lua_indexes_and_reads_back_through_elasticsearch_and_page_calls_raise_the_hosts_error()
+    {
+        // The integrations as the desktop registers them after the runtime services.
+        using var provider = Register().AddTalletixFullScriptIntegrations().BuildServiceProvider();
+        var tasks = provider.GetRequiredService<ScriptTaskManager>();
+        var index = Integrations.IntegrationServers.Unique("lua-");
+        var id = tasks.StartAsync("es", $$"""
+            local url = '{{Integrations.IntegrationServers.Elasticsearch}}'
+            g.elasticsearch.createIndex(url, '{{index}}')
+            g.elasticsearch.index(url, '{{index}}', { title = 'Kettle' }, nil, nil, 'k1')
+            local doc = g.elasticsearch.get(url, '{{index}}', 'k1')
+            local ok, err = pcall(g.page.getPageSource)
+            g.elasticsearch.deleteIndex(url, '{{index}}')
+            return doc.title, ok, err
+            """, provider.GetRequiredService<IScriptContextFactory>().Create(), sourceFilePath: "es.lua");
+
+        var task = await RunToEndAsync(tasks, id);
+        Assert.True(task.Status == ScriptTaskStatus.Completed, task.Error);
+        Assert.Equal("Kettle", task.ReturnValues[0]);
+        Assert.Equal(false, task.ReturnValues[1]);
+        Assert.Contains("No browser tab is open.", task.ReturnValues[2]?.ToString());
+    }
+
     [Fact]
     public void Captured_result_of_a_worker_task_keeps_its_workflow_run_and_ledger_item()
     {
