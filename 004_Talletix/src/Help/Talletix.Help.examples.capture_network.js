@@ -1,5 +1,6 @@
 // Monitor HTTP requests made by the browser during navigation.
-g.network.startCapture();
+g.network.enable();
 await g.nav.navigateToUrl('https://example.com');
-const requests = g.network.stopCapture();
-for (const r of requests) g.log('INFO', r.method + ' ' + r.status + ' ' + r.url);
+g.network.disable();
+const requests = g.network.search();
+for (const r of requests) g.log('INFO', r.method + ' ' + r.responseStatusCode + ' ' + r.url);

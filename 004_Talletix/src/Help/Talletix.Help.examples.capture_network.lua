@@ -1,5 +1,6 @@
 -- Monitor HTTP requests made by the browser during navigation.
-g.network.startCapture()
+g.network.enable()
 g.nav.navigateToUrl("https://example.com")
-local requests = g.network.stopCapture()
-for _, r in ipairs(requests) do g.log("INFO", r.method .. " " .. r.status .. " " .. r.url) end
+g.network.disable()
+local requests = g.network.search()
+for _, r in ipairs(requests) do g.log("INFO", r.method .. " " .. r.responseStatusCode .. " " .. r.url) end

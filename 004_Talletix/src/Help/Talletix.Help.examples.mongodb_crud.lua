@@ -1,7 +1,7 @@
 -- Insert, find, update, and delete MongoDB documents in one script.
-local conn = g.secrets.get("MONGODB_URL")
-g.mongodb.insertOne(conn, "shop", "products", { sku = "A1", name = "Lamp", price = 20 })
-local found = g.mongodb.find(conn, "shop", "products", { sku = "A1" })
+local conn = "main" -- the name of a MongoDB connection saved in Secrets; its connection string names the database
+g.mongodb.insertOne(conn, "products", { sku = "A1", name = "Lamp", price = 20 })
+local found = g.mongodb.find(conn, "products", { sku = "A1" })[1]
 g.log("INFO", "Found " .. #found)
-g.mongodb.updateOne(conn, "shop", "products", { sku = "A1" }, { ["$set"] = { price = 25 } })
-g.mongodb.deleteOne(conn, "shop", "products", { sku = "A1" })
+g.mongodb.updateOne(conn, "products", { sku = "A1" }, { ["$set"] = { price = 25 } })
+g.mongodb.deleteOne(conn, "products", { sku = "A1" })

@@ -7,7 +7,7 @@ for (const url of urls) {
   tabs.push(tab);
 }
 for (const tab of tabs) {
-  await g.tabs.switchTo(tab);
+  await g.tabs.setActiveBrowserTab(tab);
   g.log('INFO', (await g.page.getUrl()) + ': ' + await g.dom.extractContent('h1'));
-  await g.tabs.close(tab);
+  await g.tabs.closeTab(tab);
 }

@@ -7,7 +7,7 @@ for _, url in ipairs(urls) do
   tabs[#tabs + 1] = tab
 end
 for _, tab in ipairs(tabs) do
-  g.tabs.switchTo(tab)
+  g.tabs.setActiveBrowserTab(tab)
   g.log("INFO", g.page.getUrl() .. ": " .. g.dom.extractContent("h1"))
-  g.tabs.close(tab)
+  g.tabs.closeTab(tab)
 end

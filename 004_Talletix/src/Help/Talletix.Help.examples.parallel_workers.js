@@ -4,4 +4,5 @@ const url = ctx.item.data.url;
 await g.nav.navigateToUrl(url);
 const title = await g.dom.extractContent('title');
 g.store.put('pages', url, { title });
-g.log('INFO', '[' + ctx.workerId + '] ' + url + ' -> ' + title);
+g.log('INFO', '[' + ctx.tabId + '] ' + url + ' -> ' + title);
+g.queue.commit(ctx.item.id);

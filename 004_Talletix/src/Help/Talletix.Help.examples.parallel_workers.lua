@@ -4,4 +4,5 @@ local url = ctx.item.data.url
 g.nav.navigateToUrl(url)
 local title = g.dom.extractContent("title")
 g.store.put("pages", url, { title = title })
-g.log("INFO", "[" .. ctx.workerId .. "] " .. url .. " -> " .. title)
+g.log("INFO", "[" .. ctx.tabId .. "] " .. url .. " -> " .. title)
+g.queue.commit(ctx.item.id)

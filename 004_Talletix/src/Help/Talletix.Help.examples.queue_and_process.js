@@ -6,6 +6,6 @@ while ((item = g.queue.dequeue('numbers')) !== null) {
     g.log('INFO', 'Square of ' + item.data.n + ' is ' + item.data.n * item.data.n);
     g.queue.commit(item.checkoutId);
   } catch (e) {
-    g.queue.release(item.checkoutId);
+    g.queue.abort(item.checkoutId);
   }
 }

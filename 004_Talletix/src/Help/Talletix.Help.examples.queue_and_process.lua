@@ -5,6 +5,6 @@ while item do
   local ok = pcall(function()
     g.log("INFO", "Square of " .. item.data.n .. " is " .. item.data.n * item.data.n)
   end)
-  if ok then g.queue.commit(item.checkoutId) else g.queue.release(item.checkoutId) end
+  if ok then g.queue.commit(item.checkoutId) else g.queue.abort(item.checkoutId) end
   item = g.queue.dequeue("numbers")
 end

@@ -5,6 +5,6 @@ for (const url of urls) {
   const title = await g.dom.extractContent('h1');
   const body = await g.dom.extractContent('main');
   g.store.put('articles', url, { url, title, body });
+  g.search.index({ _collection: 'articles', _key: url, url, title, body });
 }
-g.search.index('articles');
 g.log('INFO', 'Stored and indexed ' + urls.length + ' articles');

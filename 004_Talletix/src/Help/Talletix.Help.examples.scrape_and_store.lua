@@ -5,6 +5,6 @@ for _, url in ipairs(urls) do
   local title = g.dom.extractContent("h1")
   local body = g.dom.extractContent("main")
   g.store.put("articles", url, { url = url, title = title, body = body })
+  g.search.index({ _collection = "articles", _key = url, url = url, title = title, body = body })
 end
-g.search.index("articles")
 g.log("INFO", "Stored and indexed " .. #urls .. " articles")

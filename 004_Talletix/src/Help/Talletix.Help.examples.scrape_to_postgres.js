@@ -1,5 +1,5 @@
 // Navigate to a page, extract data, and INSERT into PostgreSQL.
-const conn = g.secrets.get('POSTGRES_URL');
+const conn = 'main'; // the name of a PostgreSQL connection saved in Secrets
 await g.nav.navigateToUrl('https://example.com');
 const title = await g.dom.extractContent('h1');
 await g.postgres.execute(conn, 'CREATE TABLE IF NOT EXISTS pages (url text PRIMARY KEY, title text)');

@@ -1,5 +1,5 @@
 -- Navigate to a page, extract data, and INSERT into PostgreSQL.
-local conn = g.secrets.get("POSTGRES_URL")
+local conn = "main" -- the name of a PostgreSQL connection saved in Secrets
 g.nav.navigateToUrl("https://example.com")
 local title = g.dom.extractContent("h1")
 g.postgres.execute(conn, "CREATE TABLE IF NOT EXISTS pages (url text PRIMARY KEY, title text)")

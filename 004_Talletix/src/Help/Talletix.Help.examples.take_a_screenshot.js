@@ -1,5 +1,5 @@
 // Capture the viewport or a specific element as a PNG.
 await g.nav.navigateToUrl('https://example.com');
-const page = await g.page.screenshot();
-const header = await g.page.screenshot({ selector: 'h1' });
+const page = await g.screenshot.screenshot();
+const header = await g.screenshot.screenshotElement('h1');
 g.log('INFO', 'Screenshots: ' + page.length + ' and ' + header.length + ' bytes (base64)');

@@ -101,7 +101,7 @@ public static class AppOverviewTour
                 Title = "Secrets",
                 Body = "Store API keys and credentials securely. Values are encrypted with Windows DPAPI and " +
                        "never exposed to external AI tools.\n\n" +
-                       "Scripts access secrets at runtime via g.secrets.get(name). Toggle with F10.",
+                       "Scripts access secrets at runtime via g.secrets.getSecret(name). Toggle with F10.",
                 EnsureVisible = true,
                 PreferredPosition = HintPosition.Left
             },

@@ -49,7 +49,8 @@ public sealed class ClearScriptEngine : IScriptEngine
     public ClearScriptEngine(ScriptContext context, TimeSpan promiseTimeout, string? workspacePath = null, int debugPort = 0, CancellationToken cancellationToken = default)
     {
         _ctx = context;
-        _promiseTimeout = promiseTimeout;
+        // A wait longer than a timer allows (the worker pools pass 365 days for none) has no limit.
+        _promiseTimeout = promiseTimeout.TotalMilliseconds > uint.MaxValue - 1 ? Timeout.InfiniteTimeSpan : promiseTimeout;
         _cancellationToken = cancellationToken;
         var flags = V8ScriptEngineFlags.EnableTaskPromiseConversion;
         if (debugPort > 0) flags |= V8ScriptEngineFlags.EnableDebugging | V8ScriptEngineFlags.AwaitDebuggerAndPauseOnStart;
@@ -81,7 +82,9 @@ public sealed class ClearScriptEngine : IScriptEngine
             {
                 value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), script);
             }
-            catch (ScriptEngineException ex) when (ex.Message.Contains("await is only valid", StringComparison.Ordinal))
+            // V8 names a top-level await in some positions (!await x, of await x) only as a syntax error.
+            catch (ScriptEngineException ex) when (ex.Message.Contains("await is only valid", StringComparison.Ordinal)
+                || ex.Message.StartsWith("SyntaxError", StringComparison.Ordinal) && script.Contains("await", StringComparison.Ordinal))
             {
                 value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), AsyncBody(script));
             }
