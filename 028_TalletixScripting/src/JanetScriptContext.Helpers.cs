@@ -29,16 +29,7 @@ public partial class JanetScriptContext
     private S3ConnectionOptions ResolveScriptS3ConnectionSelector(ReadOnlySpan<Janet> args, int index = 0)
     {
         var selector = args.Length > index ? args[index] : Janet.Nil;
-        if (selector.Type is JanetType.Table or JanetType.Struct)
-        {
-            var endpoint = GetStringOpt(selector, "endpoint") ?? throw new JanetException("S3 connection requires :endpoint");
-            return new S3ConnectionOptions(endpoint, endpoint, GetStringOpt(selector, "accessKey") ?? "",
-                GetStringOpt(selector, "secretKey") ?? "", GetStringOpt(selector, "region"), GetStringOpt(selector, "sessionToken"));
-        }
-        var name = selector.Type == JanetType.String ? selector.AsString()! : "default";
-        var saved = (_ctx.Secrets ?? throw new InvalidOperationException("g.s3 requires the secret store for its connections."))
-            .GetS3Connection(name) ?? throw new InvalidOperationException($"No S3 connection named '{name}' is saved.");
-        return new S3ConnectionOptions(name, saved.Endpoint, saved.AccessKey, saved.SecretKey, saved.Region, saved.SessionToken);
+        return Namespaces.S3Namespace.ResolveConnection(_ctx, selector.Type is JanetType.Table or JanetType.Struct or JanetType.String ? ConvertJanetValueToObject(selector) : null);
     }
 
     /// <summary>A required, non-empty selector string under key.</summary>
@@ -59,17 +50,11 @@ public partial class JanetScriptContext
 
     /// <summary>A tuple of byte values (0-255) as base64.</summary>
     private static string JanetTupleToBase64(Janet tuple) =>
-        Convert.ToBase64String(EnumerateJanetSequence(tuple).Select(b => b.Type == JanetType.Number && b.AsNumber() is >= 0 and <= 255 and var n && n == Math.Floor(n)
-            ? (byte)n : throw new JanetException("putObject bytes must be integers from 0 to 255")).ToArray());
+        Namespaces.S3Namespace.BytesToBase64(EnumerateJanetSequence(tuple).Select(ConvertJanetValueToObject));
 
     /// <summary>Like ReadOptionalLlmNumber, but the number must be whole.</summary>
-    private int? ReadOptionalLlmInteger(Janet options, string name)
-    {
-        var number = ReadOptionalLlmNumber(options, name);
-        if (number is { } n && (n != Math.Floor(n) || n < int.MinValue || n > int.MaxValue))
-            throw new ArgumentException($"Option '{name}' must be an integer.", name);
-        return (int?)number;
-    }
+    private int? ReadOptionalLlmInteger(Janet options, string name) =>
+        Namespaces.LlmNamespace.WholeOption(ReadOptionalLlmNumber(options, name), name);
 
     /// <summary>The strings of an array or tuple; null for nil.</summary>
     private static string[]? GetJanetValueStringArray(Janet value) =>
@@ -77,7 +62,7 @@ public partial class JanetScriptContext
 }
 
 /// <summary>How g.dom waits around an interaction: for the element, on failure, and for a navigation.</summary>
-internal sealed class InteractionOptions
+public sealed class InteractionOptions
 {
     public bool WaitForNavigation { get; set; }
     public int NavigationTimeout { get; set; } = 30000;
@@ -85,7 +70,7 @@ internal sealed class InteractionOptions
     public int Retries { get; set; }
 }
 
-internal sealed class ContentOptions
+public sealed class ContentOptions
 {
     /// <summary>Kept for scripts that pass it; extracted text has no links to resolve.</summary>
     public string? BaseUri { get; set; }
@@ -156,15 +141,7 @@ internal static class ScriptMcpMethodDispatch
     public static Janet ClaudeAsync(ReadOnlySpan<Janet> args)
     {
         if (args.Length < 1 || args[0].Type != JanetType.String) throw new JanetException("claudeCode requires a prompt string");
-        var start = new System.Diagnostics.ProcessStartInfo("claude") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add("-p");
-        start.ArgumentList.Add(args[0].AsString()!);
-        if (args.Length > 1 && args[1].Type == JanetType.String) start.WorkingDirectory = args[1].AsString()!;
-        using var process = System.Diagnostics.Process.Start(start) ?? throw new InvalidOperationException("claude could not be started");
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode == 0 ? Janet.From(output.Trim()) : throw new InvalidOperationException($"claude exited with {process.ExitCode}: {error.Result.Trim()}");
+        return Janet.From(Namespaces.LlmNamespace.RunClaude(args[0].AsString()!, args.Length > 1 && args[1].Type == JanetType.String ? args[1].AsString()! : null));
     }
 }
 
@@ -258,8 +235,100 @@ internal static class WorkflowQueueEnqueueHelper
     }
 }
 
+internal static class WorkflowLedgerScriptHelper
+{
+    /// <summary>
+    /// The item an itemRef table names: its id, or when that is blank the item under workflowName
+    /// and itemKey, which costs an extra ledger read.
+    /// </summary>
+    public static string ResolveItemId(Func<IWorkflowLedgerRepository> ledger, string? id, string? workflowName, string? itemKey)
+    {
+        if (!string.IsNullOrWhiteSpace(id))
+            return id;
+
+        if (!string.IsNullOrWhiteSpace(workflowName) && !string.IsNullOrWhiteSpace(itemKey))
+        {
+            var item = ledger().GetItem(workflowName, itemKey);
+            if (item == null)
+                throw new InvalidOperationException($"Workflow item '{workflowName}/{itemKey}' was not found.");
+            return item.Id;
+        }
+
+        throw new ArgumentException("itemRef must be an item ID, { id }, or { workflowName, itemKey }.");
+    }
+
+    /// <summary>
+    /// The status option picks how the run closes: "failed" and "cancelled" keep lastError,
+    /// anything else completes it.
+    /// </summary>
+    public static WorkflowRun FinishRun(IWorkflowLedgerRepository ledger, string runId, string? status, string? lastError, string? metadataJson) => status switch
+    {
+        "failed" => ledger.FailRun(runId, lastError, metadataJson),
+        "cancelled" => ledger.CancelRun(runId, lastError, metadataJson),
+        _ => ledger.FinishRun(runId, metadataJson!)
+    };
+}
+
+internal static class NetworkCaptureScriptHelper
+{
+    /// <summary>
+    /// Waits for the first captured request whose URL contains the pattern (case-insensitive
+    /// substring, not a regex) and whose method matches when one is given.
+    /// </summary>
+    public static NetworkTrafficEntry WaitForRequest(INetworkCaptureService capture, string urlPattern, string? method, int timeoutMs)
+    {
+        var tcs = new TaskCompletionSource<NetworkTrafficEntry>();
+
+        void Handler(NetworkTrafficEntry entry)
+        {
+            if (!entry.Url.Contains(urlPattern, StringComparison.OrdinalIgnoreCase))
+                return;
+            if (method != null && !entry.Method.Equals(method, StringComparison.OrdinalIgnoreCase))
+                return;
+            tcs.TrySetResult(entry);
+        }
+
+        // Only requests captured after this point can match; traffic that arrived earlier is
+        // not searched.
+        capture.TrafficCaptured += Handler;
+
+        try
+        {
+            // When the timeout elapses, the wait fails with a TimeoutException instead of
+            // returning nil.
+            using var timeout = new CancellationTokenSource(timeoutMs);
+            using var registration = timeout.Token.Register(() =>
+                tcs.TrySetException(new TimeoutException($"No matching request for '{urlPattern}' within {timeoutMs}ms")));
+
+            // Blocks the script's thread. The handler runs on whichever thread raises
+            // RequestCaptured.
+            return tcs.Task.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            // Always unsubscribed, even on timeout, so handlers do not pile up across calls.
+            capture.TrafficCaptured -= Handler;
+        }
+    }
+
+    public static string BodyToString(byte[] body, string? contentType)
+    {
+        // The content type is matched by substring, case-sensitive, so "text/html" and
+        // "application/json" decode as UTF-8. "TEXT/HTML" or an unknown type is returned as
+        // base64.
+        if (contentType != null && (
+            contentType.Contains("text") || contentType.Contains("json") ||
+            contentType.Contains("xml") || contentType.Contains("html") ||
+            contentType.Contains("javascript") || contentType.Contains("css")))
+        {
+            return System.Text.Encoding.UTF8.GetString(body);
+        }
+        return Convert.ToBase64String(body);
+    }
+}
+
 /// <summary>The reply g.intercept.respond gives a paused request.</summary>
-internal sealed class InterceptMockResponse
+public sealed class InterceptMockResponse
 {
     public int Status { get; set; } = 200;
     public string? Body { get; set; }

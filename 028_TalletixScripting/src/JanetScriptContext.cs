@@ -2162,30 +2162,9 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Eval("(put g :nav g/nav)");
     }
 
-    private async Task<string?> CheckRobotsAsync(string url, CancellationToken cancellationToken = default)
-    {
-        var robots = _ctx.Robots;
-        if (robots == null || !robots.Enabled)
-            return null;
-        // Only false disables the check. The null value set by g.robots.enable defers to the
-        // service's own Enabled flag. No code path stores true.
-        if (_robotsOverride is false)
-            return null;
-
-        // An explicit token takes precedence, then the current run's token, then the context's
-        // token.
-        var ct = cancellationToken.CanBeCanceled ? cancellationToken : _cts?.Token ?? _ctx.CancellationToken;
-        var (allowed, crawlDelay) = await robots.CheckAsync(url, ct);
-        if (!allowed)
-            return $"Blocked by robots.txt: {url}";
-
-        // The crawl delay is applied only to URLs that are allowed. Blocked URLs return before any
-        // waiting.
-        if (crawlDelay is { } delay)
-            await robots.ApplyCrawlDelayAsync(url, delay, ct);
-
-        return null;
-    }
+    // An explicit token takes precedence, then the current run's token, then the context's token.
+    private Task<string?> CheckRobotsAsync(string url, CancellationToken cancellationToken = default) =>
+        Namespaces.RobotsNamespace.CheckAsync(_ctx.Robots, _robotsOverride, url, cancellationToken.CanBeCanceled ? cancellationToken : _cts?.Token ?? _ctx.CancellationToken);
     private void RegisterNetworkNamespace()
     {
         _janet.Eval("(def g/network @{})");
@@ -2291,43 +2270,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
             if (args.Length > 2 && args[2].Type == JanetType.Number)
                 timeoutMs = (int)args[2].AsNumber();
 
-            var capture = GetNetworkCapture();
-            // Completed by the first captured request whose URL contains the pattern
-            // (case-insensitive substring, not a regex) and whose method matches when one is
-            // given.
-            var tcs = new TaskCompletionSource<NetworkTrafficEntry>();
-
-            void Handler(NetworkTrafficEntry entry)
-            {
-                if (!entry.Url.Contains(urlPattern, StringComparison.OrdinalIgnoreCase))
-                    return;
-                if (method != null && !entry.Method.Equals(method, StringComparison.OrdinalIgnoreCase))
-                    return;
-                tcs.TrySetResult(entry);
-            }
-
-            // Only requests captured after this point can match; traffic that arrived earlier is
-            // not searched.
-            capture.TrafficCaptured += Handler;
-
-            try
-            {
-                // Defaults to 10000 ms. When it elapses, the wait fails with a TimeoutException
-                // instead of returning nil.
-                using var timeout = new CancellationTokenSource(timeoutMs);
-                using var registration = timeout.Token.Register(() =>
-                    tcs.TrySetException(new TimeoutException($"No matching request for '{urlPattern}' within {timeoutMs}ms")));
-
-                // Blocks the Janet thread. The handler runs on whichever thread raises
-                // RequestCaptured.
-                var entry = tcs.Task.GetAwaiter().GetResult();
-                return TrafficEntryToJanetTable(entry, summary: false);
-            }
-            finally
-            {
-                // Always unsubscribed, even on timeout, so handlers do not pile up across calls.
-                capture.TrafficCaptured -= Handler;
-            }
+            var entry = NetworkCaptureScriptHelper.WaitForRequest(GetNetworkCapture(), urlPattern, method, timeoutMs);
+            return TrafficEntryToJanetTable(entry, summary: false);
         }));
 
         _janet.Eval("(put g/network :search g.network.search)");
@@ -2382,20 +2326,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         return table;
     }
 
-    private static string BodyToString(byte[] body, string? contentType)
-    {
-        // The content type is matched by substring, case-sensitive, so "text/html" and
-        // "application/json" decode as UTF-8. "TEXT/HTML" or an unknown type is returned as
-        // base64.
-        if (contentType != null && (
-            contentType.Contains("text") || contentType.Contains("json") ||
-            contentType.Contains("xml") || contentType.Contains("html") ||
-            contentType.Contains("javascript") || contentType.Contains("css")))
-        {
-            return System.Text.Encoding.UTF8.GetString(body);
-        }
-        return Convert.ToBase64String(body);
-    }
+    private static string BodyToString(byte[] body, string? contentType) => NetworkCaptureScriptHelper.BodyToString(body, contentType);
     private void RegisterPageNamespace()
     {
         _janet.Eval("(def g/page @{})");
@@ -2609,23 +2540,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Eval("(put g :pane g/pane)");
     }
 
-    private void RequirePanes(string paneName)
-    {
-        // With no feature policy at all, pane calls are allowed to proceed.
-        if (_ctx.HostFeatures is null)
-            return;
-
-        var availability = _ctx.HostFeatures.GetFeature("desktop.panes");
-        if (availability.Available)
-            return;
-
-        var requestedPane = string.IsNullOrWhiteSpace(paneName) ? "(unknown)" : paneName;
-        var host = _ctx.HostInfo?.Mode.ToString() ?? "this host";
-        throw new InvalidOperationException(
-            $"Pane operations are not available in Talletix {host}. " +
-            $"Requested pane '{requestedPane}' requires feature 'desktop.panes'. " +
-            $"{availability.UnavailableReason} Use Talletix Complete or talletix-observer for pane UI.");
-    }
+    private void RequirePanes(string paneName) => Namespaces.PaneNamespace.RequirePanes(_ctx, paneName);
     private void RegisterPostgresNamespace()
     {
         _janet.Eval("(def g/postgres @{})");
@@ -3960,24 +3875,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         _janet.Eval("(put g :tabs g/tabs)");
     }
 
-    private BrowserTabInfo? FindTab(string pattern, Func<BrowserTabInfo, string> fieldSelector)
-    {
-        System.Text.RegularExpressions.Regex? regex = null;
-        // The pattern is tried as a case-insensitive regex. If it does not compile, the search
-        // falls back to a plain case-insensitive substring match. The first matching tab in
-        // enumeration order is returned.
-        try { regex = new System.Text.RegularExpressions.Regex(pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase); } catch { }
-
-        foreach (var tab in _ctx.TabManager.GetAllTabs())
-        {
-            var value = fieldSelector(tab);
-            bool match = regex != null
-                ? regex.IsMatch(value)
-                : value.Contains(pattern, StringComparison.OrdinalIgnoreCase);
-            if (match) return tab;
-        }
-        return null;
-    }
+    private BrowserTabInfo? FindTab(string pattern, Func<BrowserTabInfo, string> fieldSelector) =>
+        Namespaces.TabsNamespace.FindTab(_ctx.TabManager!, pattern, fieldSelector);
 
     private JanetTable JanetTabToTable(BrowserTabInfo tab)
     {
@@ -4502,14 +4401,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         {
             if (args.Length < 1) throw new JanetException("finish requires runId");
             var opts = args.Length > 1 ? args[1] : Janet.Nil;
-            // The status option picks how the run closes: "failed" and "cancelled" keep lastError,
-            // anything else completes it.
-            var run = GetWorkflowString(opts, "status") switch
-            {
-                "failed" => GetWorkflowLedger().FailRun(args[0].AsString()!, GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts)),
-                "cancelled" => GetWorkflowLedger().CancelRun(args[0].AsString()!, GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts)),
-                _ => GetWorkflowLedger().FinishRun(args[0].AsString()!, GetWorkflowMetadataJson(opts)!)
-            };
+            var run = WorkflowLedgerScriptHelper.FinishRun(GetWorkflowLedger(), args[0].AsString()!,
+                GetWorkflowString(opts, "status"), GetWorkflowString(opts, "lastError"), GetWorkflowMetadataJson(opts));
             return WorkflowRunToJanetTable(run);
         }));
         _janet.Eval("(put g/workflow/runs :finish g.workflow.runs.finish)");
@@ -4802,21 +4695,8 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
         if (itemRef.Type != JanetType.Table && itemRef.Type != JanetType.Struct)
             throw new ArgumentException("itemRef must be an item ID, { id }, or { workflowName, itemKey }.");
 
-        var id = GetWorkflowString(itemRef, "id");
-        if (!string.IsNullOrWhiteSpace(id))
-            return id;
-
-        var workflowName = GetWorkflowString(itemRef, "workflowName");
-        var itemKey = GetWorkflowString(itemRef, "itemKey", "key");
-        if (!string.IsNullOrWhiteSpace(workflowName) && !string.IsNullOrWhiteSpace(itemKey))
-        {
-            var item = GetWorkflowLedger().GetItem(workflowName, itemKey);
-            if (item == null)
-                throw new InvalidOperationException($"Workflow item '{workflowName}/{itemKey}' was not found.");
-            return item.Id;
-        }
-
-        throw new ArgumentException("itemRef must be an item ID, { id }, or { workflowName, itemKey }.");
+        return WorkflowLedgerScriptHelper.ResolveItemId(GetWorkflowLedger, GetWorkflowString(itemRef, "id"),
+            GetWorkflowString(itemRef, "workflowName"), GetWorkflowString(itemRef, "itemKey", "key"));
     }
 
     /// <summary>
