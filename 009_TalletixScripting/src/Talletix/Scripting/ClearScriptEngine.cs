@@ -82,9 +82,9 @@ public sealed class ClearScriptEngine : IScriptEngine
             {
                 value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), script);
             }
-            // V8 names a top-level await in some positions (!await x, of await x) only as a syntax error.
-            catch (ScriptEngineException ex) when (ex.Message.Contains("await is only valid", StringComparison.Ordinal)
-                || ex.Message.StartsWith("SyntaxError", StringComparison.Ordinal) && script.Contains("await", StringComparison.Ordinal))
+            // A top-level await is a syntax error to V8: "await is only valid ...", or in some positions
+            // (!await x, of await x) another one.
+            catch (ScriptEngineException ex) when (ex.Message.StartsWith("SyntaxError", StringComparison.Ordinal) && script.Contains("await", StringComparison.Ordinal))
             {
                 value = _engine.Evaluate(new DocumentInfo(Path.GetFileName(_scriptPath)), AsyncBody(script));
             }

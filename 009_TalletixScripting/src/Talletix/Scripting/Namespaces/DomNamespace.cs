@@ -9,9 +9,6 @@ namespace Talletix.Scripting.Namespaces;
 [ScriptNamespace("dom", "Elements of the active page: click, type, select, read, wait for and highlight them.")]
 public sealed class DomNamespace(ScriptContext ctx)
 {
-    /// <summary>A number option, truncated; absent or of another type is null.</summary>
-    private static int? Number(Dictionary<string, object?>? options, string key) => options?.GetValueOrDefault(key) is double d ? (int)d : null;
-
     /// <summary>Only the element timeout, and the retries where the call takes them, of the given options.</summary>
     private static InteractionOptions ElementWait(InteractionOptions? options, bool retries)
     {
@@ -55,14 +52,14 @@ public sealed class DomNamespace(ScriptContext ctx)
     [Description("Waits until the DOM stops changing; options { timeout (15000), quietPeriod (500) } in ms.")]
     public void waitForDomStable(Dictionary<string, object?>? options = null)
     {
-        var (success, error) = ctx.Browser.WaitForDomStableAsync(Number(options, "timeout") ?? 15000, Number(options, "quietPeriod") ?? 500).GetAwaiter().GetResult();
+        var (success, error) = ctx.Browser.WaitForDomStableAsync(ScriptApi.Number(options, "timeout") ?? 15000, ScriptApi.Number(options, "quietPeriod") ?? 500).GetAwaiter().GetResult();
         if (!success) throw new InvalidOperationException(error ?? "Wait for DOM stable failed");
     }
 
     [Description("Waits until the page is ready; options { timeout (15000), quietPeriod (500) } in ms.")]
     public void waitForReady(Dictionary<string, object?>? options = null)
     {
-        var (success, error) = ctx.Browser.WaitForReadyAsync(null!, Number(options, "timeout") ?? 15000, Number(options, "quietPeriod") ?? 500).GetAwaiter().GetResult();
+        var (success, error) = ctx.Browser.WaitForReadyAsync(null!, ScriptApi.Number(options, "timeout") ?? 15000, ScriptApi.Number(options, "quietPeriod") ?? 500).GetAwaiter().GetResult();
         if (!success) throw new InvalidOperationException(error ?? "Wait for ready failed");
     }
 
@@ -102,7 +99,7 @@ public sealed class DomNamespace(ScriptContext ctx)
         }
         ShadowOption<bool>(options, "actionable", "boolean");
 
-        var (success, error) = ctx.Browser.WaitForShadowReadyAsync([documentSelector, .. shadowPath, selector], Number(options, "timeout") ?? 15_000).GetAwaiter().GetResult();
+        var (success, error) = ctx.Browser.WaitForShadowReadyAsync([documentSelector, .. shadowPath, selector], ScriptApi.Number(options, "timeout") ?? 15_000).GetAwaiter().GetResult();
         if (!success) throw new InvalidOperationException(error ?? "Wait for shadow-aware readiness failed");
     }
 
@@ -129,5 +126,5 @@ public sealed class DomNamespace(ScriptContext ctx)
     /// <summary>The browser draws its own highlight colour, so color is accepted but not applied.</summary>
     [Description("Highlights the element for a while; options { duration (2000 ms), color }.")]
     public void highlight(string selector, Dictionary<string, object?>? options = null) =>
-        ctx.Browser.HighlightAsync(selector, Number(options, "duration") ?? 2000).GetAwaiter().GetResult();
+        ctx.Browser.HighlightAsync(selector, ScriptApi.Number(options, "duration") ?? 2000).GetAwaiter().GetResult();
 }

@@ -28,7 +28,7 @@ public sealed class QueueNamespace(ScriptContext ctx)
             item = table.GetValueOrDefault("item");
         }
         if (item == null) throw new InvalidOperationException("item is required in options");
-        Queue.Enqueue(QueueName(queue), JsonSerializer.Serialize(item), Number(options, "priority") ?? 0, Number(options, "maxRetries") ?? 0,
+        Queue.Enqueue(QueueName(queue), JsonSerializer.Serialize(item), ScriptApi.Number(options, "priority") ?? 0, ScriptApi.Number(options, "maxRetries") ?? 0,
             (options?.GetValueOrDefault("group") as string)!);
         return true;
     }
@@ -96,7 +96,7 @@ public sealed class QueueNamespace(ScriptContext ctx)
     public List<Dictionary<string, object?>> list(object? options = null)
     {
         var table = options as Dictionary<string, object?>;
-        return Queue.GetDeadLetterItems(QueueName(options), Number(table, "skip") ?? 0, Number(table, "take") ?? 100).Select(dl =>
+        return Queue.GetDeadLetterItems(QueueName(options), ScriptApi.Number(table, "skip") ?? 0, ScriptApi.Number(table, "take") ?? 100).Select(dl =>
         {
             var item = ItemDictionary(null, dl.Item);
             item["deadLetterId"] = dl.Id;
@@ -117,9 +117,9 @@ public sealed class QueueNamespace(ScriptContext ctx)
         var queueItem = new QueueItem
         {
             JsonData = JsonSerializer.Serialize(table.GetValueOrDefault("data")),
-            Priority = Number(table, "priority") ?? 0,
+            Priority = ScriptApi.Number(table, "priority") ?? 0,
             GroupKey = table.GetValueOrDefault("groupKey") as string,
-            MaxRetries = Number(table, "maxRetries") ?? 0
+            MaxRetries = ScriptApi.Number(table, "maxRetries") ?? 0
         };
         Queue.DeadLetterCheckedOutItem(table.GetValueOrDefault("queue") as string ?? DefaultQueue, CheckoutId(item), queueItem, reason);
         return true;
@@ -155,7 +155,7 @@ public sealed class QueueNamespace(ScriptContext ctx)
         {
             case "grouped":
                 // The queue library has no per-group concurrency limit to register.
-                throw new InvalidOperationException($"Grouped strategies (defaultMax {Number(options, "defaultMax") ?? 1}) are not supported by the workspace queue.");
+                throw new InvalidOperationException($"Grouped strategies (defaultMax {ScriptApi.Number(options, "defaultMax") ?? 1}) are not supported by the workspace queue.");
             case "fair":
                 registry.RegisterInstance(name, new StratQueue.RoundRobinStrategy());
                 break;
@@ -192,7 +192,4 @@ public sealed class QueueNamespace(ScriptContext ctx)
         if (id == null) dictionary.Remove("id");
         return dictionary;
     }
-
-    private static int? Number(Dictionary<string, object?>? options, string name) =>
-        options != null && options.TryGetValue(name, out var value) && value is double number ? (int)number : null;
 }

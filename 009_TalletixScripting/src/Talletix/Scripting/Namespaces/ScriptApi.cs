@@ -117,6 +117,10 @@ public sealed class ScriptApi
     [Description("Sleeps for the given milliseconds; wakes early with an error when the run is stopped.")]
     public void wait(int ms) => Task.Delay(ms, _ctx.CancellationToken).GetAwaiter().GetResult();
 
+    /// <summary>A number option of a script's options object, truncated; absent or of another type is null.</summary>
+    internal static int? Number(Dictionary<string, object?>? options, string name) =>
+        options != null && options.TryGetValue(name, out var value) && value is double number ? (int)number : null;
+
     /// <summary>JSON text as plain .NET values: dictionaries, lists, strings, doubles, bools, null.</summary>
     public static object? FromJson(string json) => FromElement(JsonDocument.Parse(json).RootElement);
 

@@ -29,7 +29,7 @@ public sealed class StoreNamespace(ScriptContext ctx)
     /// <summary>Options: collection, skip (0) and take (100); newest updates first.</summary>
     [Description("Documents of a collection, newest first: options collection, skip (0) and take (100). Each has key, createdAt, updatedAt and data.")]
     public List<Dictionary<string, object?>> list(Dictionary<string, object?>? options = null) =>
-        Store.List(Text(options, "collection") ?? DefaultCollection, Number(options, "skip") ?? 0, Number(options, "take") ?? 100, "updatedAt", false)
+        Store.List(Text(options, "collection") ?? DefaultCollection, ScriptApi.Number(options, "skip") ?? 0, ScriptApi.Number(options, "take") ?? 100, "updatedAt", false)
             .Select(ToDictionary).ToList();
 
     /// <summary>Options: collection, filter (required; each field must equal the document's value at that dotted path), skip and take.</summary>
@@ -42,8 +42,8 @@ public sealed class StoreNamespace(ScriptContext ctx)
         return Store.Query(Text(options, "collection") ?? DefaultCollection, StoreDocumentQuery.Empty with
         {
             EqualsTo = filter.ToDictionary(field => field.Key, field => field.Value),
-            Skip = Number(options, "skip") ?? 0,
-            Take = Number(options, "take") ?? 100
+            Skip = ScriptApi.Number(options, "skip") ?? 0,
+            Take = ScriptApi.Number(options, "take") ?? 100
         }).Select(ToDictionary).ToList();
     }
 
@@ -69,7 +69,4 @@ public sealed class StoreNamespace(ScriptContext ctx)
 
     private static string? Text(Dictionary<string, object?>? options, string name) =>
         options != null && options.TryGetValue(name, out var value) ? value as string : null;
-
-    private static int? Number(Dictionary<string, object?>? options, string name) =>
-        options != null && options.TryGetValue(name, out var value) && value is double number ? (int)number : null;
 }
