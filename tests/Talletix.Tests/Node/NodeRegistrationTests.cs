@@ -38,22 +38,13 @@ public sealed class NodeRegistrationTests : IDisposable
     [Fact]
     public async Task Registration_StartsRemoteOps_AndStatusShowsTheRunningHost()
     {
-        var services = new ServiceCollection();
-        services.AddTalletixNodePrototypeServices(_dir, TalletixLaunchOptions.Disabled);
-        // As the hosts do when no WPF application runs.
-        services.AddSingleton<IDispatcher, InlineDispatcher>();
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = BuildNode();
         // What App_Startup resolves before the window and the runtime start.
         provider.GetRequiredService<ScriptContextFactory>().SetWhisperService(provider.GetRequiredService<IWhisperService>());
         provider.GetRequiredService<IOperationalTelemetryEventRecorder>();
 
         var settings = provider.GetRequiredService<NodeSettingsService>();
-        var port = FreePort();
-        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = true, RemoteOpsPort = port }).Success);
-        settings.Load();
-        var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
-        await hostedApi.StartIfEnabledAsync();
-        Assert.True(hostedApi.GetStatus().Running, hostedApi.GetStatus().LastStartError);
+        var port = await StartListeningAsync(provider);
 
         var status = provider.GetRequiredService<NodeStatusService>().GetSnapshot();
         Assert.Equal((true, true, $"http://127.0.0.1:{port}"), (status.RemoteOpsEnabled, status.RemoteOpsRunning, status.RemoteOpsUrl));
@@ -76,12 +67,8 @@ public sealed class NodeRegistrationTests : IDisposable
     {
         await using var provider = BuildNode();
         var settings = provider.GetRequiredService<NodeSettingsService>();
-        var port = FreePort();
-        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = true, RemoteOpsPort = port }).Success);
-        settings.Load();
         var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
-        await hostedApi.StartIfEnabledAsync();
-        Assert.True(hostedApi.GetStatus().Running, hostedApi.GetStatus().LastStartError);
+        await StartListeningAsync(provider);
 
         Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = false }).Success);
         // The host still serves Remote Ops on the endpoint it started with.
@@ -109,7 +96,21 @@ public sealed class NodeRegistrationTests : IDisposable
     {
         var services = new ServiceCollection();
         services.AddTalletixNodePrototypeServices(_dir, TalletixLaunchOptions.Disabled);
+        // As the hosts do when no WPF application runs.
         services.AddSingleton<IDispatcher, InlineDispatcher>();
         return services.BuildServiceProvider();
+    }
+
+    /// <summary>Saves Remote Ops on at a free port and starts the host as the Node's start does; returns the port.</summary>
+    private static async Task<int> StartListeningAsync(ServiceProvider provider)
+    {
+        var settings = provider.GetRequiredService<NodeSettingsService>();
+        var port = FreePort();
+        Assert.True(settings.Save(NodeSettingsService.CreateSaveRequest(settings.Load()) with { RemoteOpsEnabled = true, RemoteOpsPort = port }).Success);
+        settings.Load();
+        var hostedApi = provider.GetRequiredService<IHostedApiRuntimeService>();
+        await hostedApi.StartIfEnabledAsync();
+        Assert.True(hostedApi.GetStatus().Running, hostedApi.GetStatus().LastStartError);
+        return port;
     }
 }
