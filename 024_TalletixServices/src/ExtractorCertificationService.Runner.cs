@@ -109,12 +109,20 @@ public sealed partial class ExtractorCertificationService : IDisposable
     /// and return their result themselves.
     /// </summary>
     private static string CreateCertificationSource(string source, ExtractorCertificationPlanItem item)
+        => CreateCertificationSource(source, item.ImplementationExport, item.Language);
+
+    /// <summary>The same for any implementation (a source monitor's too) given its export and language.</summary>
+    internal static string CreateCertificationSource(string source, string? implementationExport, string? language)
     {
-        var export = TrimToNull(item.ImplementationExport);
-        var javaScript = string.IsNullOrWhiteSpace(item.Language) || item.Language.Trim().ToLowerInvariant() is "javascript" or "js";
+        var export = TrimToNull(implementationExport);
+        var javaScript = string.IsNullOrWhiteSpace(language) || language.Trim().ToLowerInvariant() is "javascript" or "js";
         if (export is null || !javaScript || !ExportNamePattern().IsMatch(export)) return source;
         return source + $"\n;(async () => await {export}(g.tool.getArgs()?.input ?? null))();\n";
     }
+
+    /// <summary>A completed task's result as the judging reads it: its return value, a one-value array unwrapped.</summary>
+    internal static JsonElement? ReadTaskResult(ScriptTask task)
+        => CreatePayloadElement(task.ReturnValues) is { } payload ? UnwrapSingleReturnArray(payload) : null;
 
     /// <summary>
     /// Waits for the task to finish. A task still running 5 s past its own timeout, or 250 ms after
@@ -161,10 +169,9 @@ public sealed partial class ExtractorCertificationService : IDisposable
             return FailedMaterial("failed", "timeout", "timeout", task.Error ?? $"Extractor did not finish within {item.TimeoutMs} ms.", item.ExtractorId);
         if (task.Status != ScriptTaskStatus.Completed)
             return FailedMaterial("failed", "script_bug", "script_error", task.Error ?? "Extractor script failed.", item.ExtractorId);
-        if (CreatePayloadElement(task.ReturnValues) is not { } payload)
+        if (ReadTaskResult(task) is not { } root)
             return FailedMaterial("failed", "script_bug", "result_missing", "Extractor returned no result.", item.ExtractorId);
 
-        var root = UnwrapSingleReturnArray(payload);
         var itemsElement = root.ValueKind == JsonValueKind.Array ? root : ReadElement(root, "items", "jobs", "results");
         var items = itemsElement is { ValueKind: JsonValueKind.Array } array ? array.EnumerateArray().Select(element => element.Clone()).ToArray() : null;
         var evidence = ReadElement(root, "evidence", "evidenceSummary");

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Talletix.Data;
+using Talletix.Scripting;
 
 namespace Talletix.Services;
 
@@ -7,8 +8,9 @@ namespace Talletix.Services;
 /// Plans monitoring campaigns over the workspace's monitoring targets and records them, with one
 /// work item per planned target, in the operations store. A start needs the confirmation hash of
 /// the plan it was reviewed from; a cancel needs the hash of its preview. With the certification
-/// service (as the registration wires it) a runner takes each started campaign up, and the
-/// resumable ones of a workspace when it opens; without it started campaigns stay queued.
+/// service and the script runtime (as the registration wires them) a runner takes each started
+/// campaign up, and the resumable ones of a workspace when it opens; without the certification
+/// service started campaigns stay queued.
 /// </summary>
 public sealed partial class MonitoringCampaignService : IMonitoringCampaignService
 {
@@ -20,13 +22,21 @@ public sealed partial class MonitoringCampaignService : IMonitoringCampaignServi
     private readonly WorkspaceServiceManager _workspaceServices;
     private readonly IMonitoringTargetService _targets;
     private readonly IExtractorCertificationService? _certification;
+    private readonly ISourceMonitorDescriptorService? _sources;
+    private readonly IScriptContextFactory? _contextFactory;
+    private readonly ScriptTaskManager? _taskManager;
+    private readonly IFileSystem _fileSystem;
+    private readonly IBrowserTabManager? _tabManager;
     private readonly object _sync = new();
 
-    public MonitoringCampaignService(WorkspaceServiceManager workspaceServices, IMonitoringTargetService targets, IExtractorCertificationService? certification = null)
+    public MonitoringCampaignService(WorkspaceServiceManager workspaceServices, IMonitoringTargetService targets, IExtractorCertificationService? certification = null,
+        ISourceMonitorDescriptorService? sources = null, IScriptContextFactory? contextFactory = null, ScriptTaskManager? taskManager = null,
+        IFileSystem? fileSystem = null, IBrowserTabManager? tabManager = null)
     {
         _workspaceServices = workspaceServices;
         _targets = targets;
         _certification = certification;
+        (_sources, _contextFactory, _taskManager, _fileSystem, _tabManager) = (sources, contextFactory, taskManager, fileSystem ?? new PhysicalFileSystem(), tabManager);
         if (certification is null) return;
         _workspaceServices.WorkspaceServicesChanged += ResumeCampaigns;
         ResumeCampaigns();

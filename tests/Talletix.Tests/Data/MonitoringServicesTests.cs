@@ -138,38 +138,72 @@ public sealed class MonitoringServicesTests : IDisposable
     {
         var page = """[{"title":"Engineer"}]""";
         using var source = new LocalHttpServer((_, _) => (200, page));
-        var services = new ServiceCollection();
-        services.AddTalletixRuntimeServices(Path.Combine(_dir, "appdata"), TalletixLaunchOptions.Parse([]), TalletixHostMode.Node);
-        services.AddSingleton<IDispatcher, InlineDispatcher>();
-        await using var provider = services.BuildServiceProvider();
-        var workspace = new Talletix.Data.Workspace(Path.Combine(_dir, "ws"), new PhysicalFileSystem());
-        workspace.EnsureStructure();
-        File.WriteAllText(workspace.GetAbsolutePath("extractors.json"),
-            """{"version": 1, "extractors": [{"id": "jobs", "certifiable": true, "implementationPath": "jobs.js"}]}""");
-        File.WriteAllText(workspace.GetAbsolutePath("jobs.js"), $$"""({ items: JSON.parse(g.http.makeHttpRequest({ url: "{{source.Url}}" }).body), finalUrl: "{{source.Url}}" })""");
-        var workspaces = provider.GetRequiredService<WorkspaceServiceManager>();
-        workspaces.OnWorkspaceChanged(workspace);
-        var campaigns = provider.GetRequiredService<IMonitoringCampaignService>();
+        await using var provider = RuntimeWorkspace(("extractors.json", """{"version": 1, "extractors": [{"id": "jobs", "certifiable": true, "implementationPath": "jobs.js"}]}"""),
+            ("jobs.js", $$"""({ items: JSON.parse(g.http.makeHttpRequest({ url: "{{source.Url}}" }).body), finalUrl: "{{source.Url}}" })"""));
 
-        async Task<MonitoringObservationRecord> Campaign()
-        {
-            var plan = campaigns.Plan(new MonitoringCampaignPlanRequest(["jobs"], IncludeNotDue: true));
-            var start = campaigns.Start(new MonitoringCampaignStartRequest(["jobs"], IncludeNotDue: true, Confirm: true, ConfirmationHash: plan.ConfirmationHash));
-            for (var waited = 0; waited < 30_000 && !MonitoringCampaignStates.IsTerminal(campaigns.GetStatus(start.CampaignId).State); waited += 50) await Task.Delay(50);
-            var status = campaigns.GetStatus(start.CampaignId);
-            Assert.Equal((MonitoringCampaignStates.Completed, 1), (status.State, status.CompletedCount));
-            var observation = workspaces.Operations!.GetMonitoringLatest("jobs").Observation;
-            Assert.Equal((start.CampaignId, "completed", "qualified", source.Url), (observation.CampaignId, observation.State, observation.Status, observation.FinalUrl));
-            return observation;
-        }
-
-        var first = await Campaign();
+        var first = await RunCampaignAsync(provider, "jobs");
+        Assert.Equal(("qualified", source.Url), (first.Status, first.FinalUrl));
         Assert.Equal((1, null, "[]"), (first.ItemCount, first.PreviousFingerprint, first.ChangedSignalsJson));
         page = """[{"title":"Engineer"},{"title":"Designer"}]""";
-        var second = await Campaign();
+        var second = await RunCampaignAsync(provider, "jobs");
         Assert.Equal((2, first.Fingerprint), (second.ItemCount, second.PreviousFingerprint));
         Assert.NotEqual(first.Fingerprint, second.Fingerprint);
         Assert.Contains("\"itemCount\"", second.ChangedSignalsJson);
+    }
+
+    /// <summary>
+    /// A source monitor's script reads its source from the tool arguments; only its signal key is a
+    /// signal, and the moved fingerprint opens a finding that can be acknowledged.
+    /// </summary>
+    [Fact]
+    public async Task Campaigns_observe_a_source_monitor_and_its_change_opens_a_finding()
+    {
+        var price = "10";
+        using var source = new LocalHttpServer((_, _) => (200, price));
+        await using var provider = RuntimeWorkspace(("monitors.json", $$"""
+            {"version": 1, "targets": [{"id": "prices", "implementationPath": "prices.js", "source": {"kind": "web", "url": "{{source.Url}}"}, "signalKeys": ["price"]}]}
+            """), ("prices.js", "({ price: g.http.makeHttpRequest({ url: g.tool.getArgs().input.url }).body, checkedAt: Date.now(), evidence: { read: true } })"));
+
+        var first = await RunCampaignAsync(provider, "prices");
+        Assert.Equal(("""{"price":"10"}""", """{"read":true}"""), (first.SignalsJson, first.EvidenceJson));
+        price = "12";
+        var second = await RunCampaignAsync(provider, "prices");
+        Assert.Equal((first.Fingerprint, """["price"]"""), (second.PreviousFingerprint, second.ChangedSignalsJson));
+
+        var history = provider.GetRequiredService<IMonitoringHistoryService>();
+        var finding = history.QueryFindings(new MonitoringFindingQuery()).Items.Single();
+        Assert.Equal((MonitoringFindingStates.Open, second.ObservationId, "warning"), (finding.State, finding.ObservationId, finding.Severity));
+        var preview = history.PreviewFindingUpdate(new MonitoringFindingUpdateRequest(finding.FindingId, "acknowledged", "ann"));
+        history.UpdateFinding(new MonitoringFindingUpdateRequest(finding.FindingId, "acknowledged", "ann", true, preview.PreviewHash));
+        Assert.Equal(MonitoringFindingStates.Acknowledged, history.GetFinding(finding.FindingId).State);
+    }
+
+    /// <summary>The runtime registration's services with a new workspace holding the given files open.</summary>
+    private ServiceProvider RuntimeWorkspace(params (string Path, string Text)[] files)
+    {
+        var services = new ServiceCollection();
+        services.AddTalletixRuntimeServices(Path.Combine(_dir, "appdata"), TalletixLaunchOptions.Parse([]), TalletixHostMode.Node);
+        services.AddSingleton<IDispatcher, InlineDispatcher>();
+        var provider = services.BuildServiceProvider();
+        var workspace = new Talletix.Data.Workspace(Path.Combine(_dir, "ws"), new PhysicalFileSystem());
+        workspace.EnsureStructure();
+        foreach (var (path, text) in files) File.WriteAllText(workspace.GetAbsolutePath(path), text);
+        provider.GetRequiredService<WorkspaceServiceManager>().OnWorkspaceChanged(workspace);
+        return provider;
+    }
+
+    /// <summary>Plans and starts a campaign over the target, waits for it to complete and returns the target's latest observation.</summary>
+    private static async Task<MonitoringObservationRecord> RunCampaignAsync(ServiceProvider provider, string targetId)
+    {
+        var campaigns = provider.GetRequiredService<IMonitoringCampaignService>();
+        var plan = campaigns.Plan(new MonitoringCampaignPlanRequest([targetId], IncludeNotDue: true));
+        var start = campaigns.Start(new MonitoringCampaignStartRequest([targetId], IncludeNotDue: true, Confirm: true, ConfirmationHash: plan.ConfirmationHash));
+        for (var waited = 0; waited < 30_000 && !MonitoringCampaignStates.IsTerminal(campaigns.GetStatus(start.CampaignId).State); waited += 50) await Task.Delay(50);
+        var status = campaigns.GetStatus(start.CampaignId);
+        Assert.Equal((MonitoringCampaignStates.Completed, 1), (status.State, status.CompletedCount));
+        var observation = provider.GetRequiredService<WorkspaceServiceManager>().Operations!.GetMonitoringLatest(targetId).Observation;
+        Assert.Equal((start.CampaignId, "completed"), (observation.CampaignId, observation.State));
+        return observation;
     }
 
     [Fact]
