@@ -129,19 +129,23 @@ public sealed partial class ExtractorCertificationService : IDisposable
     /// the token was cancelled, is stopped unless a stop was already asked for (Cancel stops the
     /// tasks it cancels itself); the task is then returned as it stands.
     /// </summary>
-    private async Task<ScriptTask?> WaitForTaskCompletionAsync(string taskId, int timeoutMs, CancellationToken cancellationToken)
+    private Task<ScriptTask?> WaitForTaskCompletionAsync(string taskId, int timeoutMs, CancellationToken cancellationToken)
+        => WaitForTaskCompletionAsync(_taskManager, taskId, timeoutMs, cancellationToken);
+
+    /// <summary>The same wait for a task of any task manager (a monitoring campaign's too).</summary>
+    internal static async Task<ScriptTask?> WaitForTaskCompletionAsync(ScriptTaskManager taskManager, string taskId, int timeoutMs, CancellationToken cancellationToken)
     {
         var deadline = DateTimeOffset.UtcNow.AddMilliseconds(timeoutMs + 5000);
         DateTimeOffset? stopAt = null;
         while (true)
         {
-            var task = _taskManager.GetTask(taskId);
+            var task = taskManager.GetTask(taskId);
             if (task is null || task.IsFinished) return task;
             var now = DateTimeOffset.UtcNow;
             if (cancellationToken.IsCancellationRequested) stopAt ??= now.AddMilliseconds(250);
             if (now > deadline || now >= stopAt)
             {
-                if (!task.StopRequested) _taskManager.Stop(taskId);
+                if (!task.StopRequested) taskManager.Stop(taskId);
                 return task;
             }
             await Task.Delay(25, CancellationToken.None);

@@ -277,17 +277,12 @@ public sealed partial class MonitoringCampaignService : IDisposable
             var taskId = _taskManager!.StartAsync($"Monitoring: {source.Label}",
                 ExtractorCertificationService.CreateCertificationSource(processed.CombinedSource, source.ImplementationExport, source.Language), context,
                 source.TimeoutMs, ScriptTaskOrigin.ToolCall, processed.RequiresContext, null, source.ResolvedImplementationPath, "workspace.monitoring.campaign.start");
-            using var stop = token.Register(() => _taskManager.Stop(taskId));
-            // A task still running 5 s past its own timeout is stopped and judged a timeout.
-            var deadline = DateTimeOffset.UtcNow.AddMilliseconds(source.TimeoutMs + 5000);
-            while (_taskManager.GetTask(taskId) is { IsFinished: false } && DateTimeOffset.UtcNow < deadline)
-                await Task.Delay(25, token);
-            var task = _taskManager.GetTask(taskId);
+            // A task still running 5 s past its own timeout is stopped and judged a timeout; a
+            // stopped runner's task is stopped and nothing is written.
+            var task = await ExtractorCertificationService.WaitForTaskCompletionAsync(_taskManager, taskId, source.TimeoutMs, token);
+            token.ThrowIfCancellationRequested();
             if (task is not { IsFinished: true } || task.Error?.Contains("timed out", StringComparison.OrdinalIgnoreCase) == true)
-            {
-                if (task is { IsFinished: false }) _taskManager.Stop(taskId);
                 return new(false, null, "{}", ErrorClass: "timeout", ErrorMessage: task?.Error ?? $"Source monitor did not finish within {source.TimeoutMs} ms.");
-            }
             if (task.Status != ScriptTaskStatus.Completed)
                 return new(false, null, "{}", ErrorClass: "script_error", ErrorMessage: task.Error ?? "Source monitor script failed.");
             if (ExtractorCertificationService.ReadTaskResult(task) is not { ValueKind: JsonValueKind.Object } result)
