@@ -231,10 +231,11 @@ public partial class App: System.Windows.Application
     }
     
     /// <summary>
-    /// Being async void, this handler returns to WPF at the first await; the remaining cleanup and
-    /// base.OnExit run only if the process is still alive when the awaited work completes.
+    /// This handler blocks until the hosted API has stopped and the provider is disposed, so the
+    /// cleanup and base.OnExit run before the process ends. The awaited work runs on the thread pool,
+    /// since a continuation posted back to the blocked UI thread would never run.
     /// </summary>
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         // Stop all running tasks before cleanup
         try
@@ -255,7 +256,7 @@ public partial class App: System.Windows.Application
             // The listener must stop before the provider is disposed, or in-flight requests could
             // reach disposed services.
             if (hostedApi != null)
-                await hostedApi.StopAsync();
+                Task.Run(() => hostedApi.StopAsync()).GetAwaiter().GetResult();
         }
         catch
         {
@@ -266,7 +267,8 @@ public partial class App: System.Windows.Application
         {
             // DisposeAsync disposes every singleton the provider created, including the panes and
             // repositories resolved at startup.
-            await _serviceProvider.DisposeAsync();
+            var provider = _serviceProvider;
+            Task.Run(() => provider.DisposeAsync().AsTask()).GetAwaiter().GetResult();
         }
 
         base.OnExit(e);
