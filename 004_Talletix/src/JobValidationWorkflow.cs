@@ -154,9 +154,11 @@ public class JobValidationWorkflow
         if (success)
         {
             _archivedJobIds.Add(job.Id);
-            // Removing the job shifts later items down, so the index already points at the next
-            // job and is not incremented.
+            // Removing the current job shifts later items down, so the index already points at the
+            // next job and is not incremented; removing an earlier job moves the index back by one.
+            var removedIndex = _jobs.IndexOf(job);
             _jobs.Remove(job);
+            if (removedIndex >= 0 && removedIndex < _currentJobIndex) _currentJobIndex--;
             RaiseProgressChanged();
 
             if (_isQueueActive)
