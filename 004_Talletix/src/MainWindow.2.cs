@@ -208,10 +208,12 @@ public partial class MainWindow
             try
             {
                 // This runs as a self-contained script rather than calling
-                // window.disablePickerMode. The bare return means the code is evaluated as a
-                // function body. It also clears every element whose inline box-shadow contains
+                // window.disablePickerMode. The code is wrapped in a function so that its
+                // return is valid. It also clears every element whose inline box-shadow contains
                 // 'rgba', which can strip page styles that were not set by the picker.
                 var cleanupScript = @"
+
+                    (function () {
 
                     // Disable picker mode
 
@@ -279,9 +281,11 @@ public partial class MainWindow
 
 
 
-                    g.log('Picker mode force-disabled with full cleanup');
+                    console.log('Picker mode force-disabled with full cleanup');
 
                     return true;
+
+                    })();
 
                 ";
 
