@@ -141,6 +141,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             _queueWorkerService.SetWorkerContext(taskId, workerContext);
 
             // Subscribe to task end so we can remove the action button when this execution finishes.
+            _scriptTaskManager.TaskStatusChanged -= OnScriptTaskEnded;
             _scriptTaskManager.TaskStatusChanged += OnScriptTaskEnded;
         }
         catch (Exception ex)
