@@ -61,6 +61,8 @@ namespace Talletix.Panels
                 ? Visibility.Visible : Visibility.Collapsed;
             NetworkPanel.Visibility = SegNetwork.IsChecked == true
                 ? Visibility.Visible : Visibility.Collapsed;
+            if (SegNavigation.IsChecked == true) RefreshNavigationList();
+            else if (SegNetwork.IsChecked == true) RefreshNetworkList();
         }
 
         // --- Navigation tab ---
@@ -358,6 +360,23 @@ namespace Talletix.Panels
             // Refresh Network tab if active — append new items to existing list
             if (newTraffic.Count > 0 && SegNetwork.IsChecked == true)
             {
+                var resourceTypeFilter = GetSelectedComboText(ResourceTypeFilter);
+                if (GetSelectedComboText(MethodFilter) != "All"
+                    || GetStatusRange(GetSelectedComboText(StatusFilter)).min != null
+                    || (resourceTypeFilter != "All" && !string.IsNullOrEmpty(resourceTypeFilter))
+                    || !string.IsNullOrWhiteSpace(NetSearchBox?.Text))
+                {
+                    // With a filter active, the list is re-queried so new rows obey the filters.
+                    var keepId = (NetListView.SelectedItem as NetworkTrafficDisplayItem)?.Id;
+                    RefreshNetworkList();
+                    if (keepId != null && NetListView.ItemsSource is List<NetworkTrafficDisplayItem> filtered)
+                    {
+                        var keep = filtered.FirstOrDefault(i => i.Id == keepId);
+                        if (keep != null) NetListView.SelectedItem = keep;
+                    }
+                    return;
+                }
+
                 // ItemsSource is null after a clear or before the first refresh. In that case a
                 // fresh list is started and numbering continues from _networkRowCounter.
                 var existing = NetListView.ItemsSource as List<NetworkTrafficDisplayItem>
