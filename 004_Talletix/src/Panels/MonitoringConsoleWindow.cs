@@ -188,29 +188,41 @@ public partial class MonitoringConsoleWindow : Window
 
     async void Refresh_Click(object sender, RoutedEventArgs e) => await RefreshAllAsync();
 
+    async Task RunLoadAsync(System.Func<Task> load)
+    {
+        try
+        {
+            await load();
+        }
+        catch (System.Exception ex)
+        {
+            StatusText.Text = ex.Message;
+        }
+    }
+
     async void ApplyTargetFilter_Click(object sender, RoutedEventArgs e)
     {
         _targetSkip = 0;
-        await LoadTargetsAsync();
+        await RunLoadAsync(LoadTargetsAsync);
     }
 
     async void ApplyCampaignFilter_Click(object sender, RoutedEventArgs e)
     {
         _campaignSkip = 0;
-        await LoadCampaignsAsync();
+        await RunLoadAsync(LoadCampaignsAsync);
     }
 
     async void ApplyFindingFilter_Click(object sender, RoutedEventArgs e)
     {
         _findingSkip = 0;
-        await LoadFindingsAsync();
+        await RunLoadAsync(LoadFindingsAsync);
     }
 
     async void TargetsPrevious_Click(object sender, RoutedEventArgs e)
     {
         // Clamped at zero so Previous never asks for a negative offset.
         _targetSkip = System.Math.Max(0, _targetSkip - TargetPageSize);
-        await LoadTargetsAsync();
+        await RunLoadAsync(LoadTargetsAsync);
     }
 
     async void TargetsNext_Click(object sender, RoutedEventArgs e)
@@ -218,31 +230,31 @@ public partial class MonitoringConsoleWindow : Window
         // Next adds a full page with no upper bound; the Next button is enabled only when the last
         // page reported HasMore.
         _targetSkip += TargetPageSize;
-        await LoadTargetsAsync();
+        await RunLoadAsync(LoadTargetsAsync);
     }
 
     async void CampaignsPrevious_Click(object sender, RoutedEventArgs e)
     {
         _campaignSkip = System.Math.Max(0, _campaignSkip - CampaignPageSize);
-        await LoadCampaignsAsync();
+        await RunLoadAsync(LoadCampaignsAsync);
     }
 
     async void CampaignsNext_Click(object sender, RoutedEventArgs e)
     {
         _campaignSkip += CampaignPageSize;
-        await LoadCampaignsAsync();
+        await RunLoadAsync(LoadCampaignsAsync);
     }
 
     async void FindingsPrevious_Click(object sender, RoutedEventArgs e)
     {
         _findingSkip = System.Math.Max(0, _findingSkip - FindingPageSize);
-        await LoadFindingsAsync();
+        await RunLoadAsync(LoadFindingsAsync);
     }
 
     async void FindingsNext_Click(object sender, RoutedEventArgs e)
     {
         _findingSkip += FindingPageSize;
-        await LoadFindingsAsync();
+        await RunLoadAsync(LoadFindingsAsync);
     }
 
     /// <summary>
