@@ -154,10 +154,12 @@ public static class QueueConsoleDisplayModelFactory
             .OrderBy(item => item.Item.EnqueuedAt)
             .FirstOrDefault();
 
-        // Unspecified or local enqueue times are converted to UTC here, so now must be UTC for the
-        // one-hour comparison to hold.
+        // Unspecified enqueue times are taken as UTC and local ones are converted to UTC here, so
+        // now must be UTC for the one-hour comparison to hold.
         if (oldestPending is not null
-            && now - oldestPending.Item.EnqueuedAt.ToUniversalTime() > TimeSpan.FromHours(1))
+            && now - (oldestPending.Item.EnqueuedAt.Kind == DateTimeKind.Unspecified
+                ? DateTime.SpecifyKind(oldestPending.Item.EnqueuedAt, DateTimeKind.Utc)
+                : oldestPending.Item.EnqueuedAt.ToUniversalTime()) > TimeSpan.FromHours(1))
         {
             items.Add(new QueueAttentionDisplay(
                 "warning",

@@ -52,9 +52,10 @@ public sealed class QueueItemDisplay
         {
             // An unset enqueue time shows no age rather than an age measured from year one.
             if (Item.EnqueuedAt == default) return "";
-            // ToUniversalTime treats an Unspecified kind as local time, so the age depends on how
-            // the stored timestamp was tagged.
-            var age = DateTime.UtcNow - Item.EnqueuedAt.ToUniversalTime();
+            // Unspecified enqueue times are taken as UTC, as the oldest-pending check does.
+            var age = DateTime.UtcNow - (Item.EnqueuedAt.Kind == DateTimeKind.Unspecified
+                ? DateTime.SpecifyKind(Item.EnqueuedAt, DateTimeKind.Utc)
+                : Item.EnqueuedAt.ToUniversalTime());
             if (age.TotalDays >= 1) return $"{age.TotalDays:0.0}d old";
             if (age.TotalHours >= 1) return $"{age.TotalHours:0.0}h old";
             // Clamped at zero so a timestamp slightly in the future, from clock skew, never shows
