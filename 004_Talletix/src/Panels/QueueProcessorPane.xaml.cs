@@ -1043,7 +1043,6 @@ namespace Talletix.Panels
                             return;
                         }
 
-                        slot.IsProcessing = false;
                         Logger?.Log("info", $"Review: {action.Label} skipped item on tab {tabId}");
                         await RefillReviewSlotAsync(tabId, sessionId);
                         break;
@@ -1084,14 +1083,15 @@ namespace Talletix.Panels
             var review = _activeConfig.Review;
             // Tabs are refilled one item at a time. When the queue runs dry, each tab closes as
             // its current item finishes, and review ends when the last tab goes.
-            var nextItem = await _source.DequeueAsync();
+            var source = _source;
+            var nextItem = await source.DequeueAsync();
             // If the session ended while the dequeue was pending, the item is released so it never
             // stays claimed with no tab showing it.
             if (!IsCurrentReviewSession(sessionId))
             {
                 if (nextItem != null)
                 {
-                    await ReleaseReviewItemAsync(_source, nextItem, "Review stopped");
+                    await ReleaseReviewItemAsync(source, nextItem, "Review stopped");
                 }
 
                 return;
