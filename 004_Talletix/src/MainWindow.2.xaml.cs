@@ -639,7 +639,7 @@ namespace Talletix
                     if (existing != null)
                     {
                         var oldName = existing.Name;
-                        var connection = dialog.BuildConnection();
+                        var connection = dialog.BuildConnection(_secretsService.GetS3Connection(oldName));
                         _secretsService.UpdateS3Connection(
                             existing.Id,
                             dialog.ConnectionName,

@@ -51,10 +51,10 @@ public partial class S3ConnectionDialog : Window
     /// In edit mode, returns null when both keys are left empty so that the
     /// caller can keep the existing credentials.
     /// </summary>
-    public S3Connection? BuildConnection()
+    public S3Connection? BuildConnection(S3Connection? current = null)
     {
         // Edit mode with both keys empty returns null so the caller keeps the stored credentials.
-        // If only one key is typed, a connection is still built and the other key is empty.
+        // If only one key is typed, the other key is kept from the current connection.
         if (IsEditMode && string.IsNullOrEmpty(AccessKey) && string.IsNullOrEmpty(SecretKey))
         {
             return null;
@@ -65,8 +65,8 @@ public partial class S3ConnectionDialog : Window
         return new S3Connection
         {
             Endpoint = Endpoint,
-            AccessKey = AccessKey,
-            SecretKey = SecretKey,
+            AccessKey = string.IsNullOrEmpty(AccessKey) ? current?.AccessKey ?? "" : AccessKey,
+            SecretKey = string.IsNullOrEmpty(SecretKey) ? current?.SecretKey ?? "" : SecretKey,
             Region = string.IsNullOrEmpty(Region) ? null : Region,
             SessionToken = string.IsNullOrEmpty(SessionToken) ? null : SessionToken
         };
