@@ -194,7 +194,7 @@ public partial class ScriptDebugPanel : UserControl
         if (!ContinueButton.IsEnabled)
             return;
 
-        switch (e.Key)
+        switch (e.Key == Key.System ? e.SystemKey : e.Key)
         {
             // Plain F5 continues and Shift+F5 stops. F5 with any other modifier is left unhandled,
             // while F10 and F11 ignore modifiers.
