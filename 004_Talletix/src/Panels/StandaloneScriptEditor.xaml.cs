@@ -553,7 +553,7 @@ namespace Talletix.Panels
                         // it.
                         void OnTaskEnd(object? s, ScriptTask t)
                         {
-                            if (t.Id == _activeTaskId)
+                            if (t.Id == task.Id)
                                 tcs.TrySetResult(t);
                         }
 
