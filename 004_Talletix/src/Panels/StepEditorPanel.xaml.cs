@@ -270,6 +270,7 @@ namespace Talletix.Panels
             MatchByUrlCheckBox.IsChecked = _step.MatchByUrl;
             
             // Set sequence type filter dropdown
+            SequenceTypeFilterComboBox.SelectedItem = null;
             if (_step.SequenceTypeFilter.HasValue)
             {
                 var filterValue = _step.SequenceTypeFilter.Value.ToString();
@@ -284,6 +285,7 @@ namespace Talletix.Panels
             }
             
             // Set sequence to run dropdown
+            SequenceIdComboBox.SelectedItem = null;
             if (!string.IsNullOrEmpty(_step.SequenceId))
             {
                 // SelectedValue matches on Id; an Id not in the available sequences leaves nothing
