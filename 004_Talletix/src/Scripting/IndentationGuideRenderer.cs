@@ -63,8 +63,8 @@ public class IndentationGuideRenderer : IBackgroundRenderer
             for (int indent = indentSize; indent <= effectiveIndent; indent += indentSize)
             {
                 // Rounding then adding 0.5 puts the 1-pixel line on a pixel centre so it renders
-                // sharp. With indent 4 and width 7.2, x = Round(28.8) + 0.5 = 29.5.
-                double x = Math.Round(indent * wideW) + 0.5;
+                // sharp. With indent 4, width 7.2 and no horizontal scroll, x = Round(28.8) + 0.5 = 29.5.
+                double x = Math.Round(indent * wideW - textView.ScrollOffset.X) + 0.5;
                 drawingContext.DrawLine(GuidePen, new Point(x, yTop), new Point(x, yBottom));
             }
         }
