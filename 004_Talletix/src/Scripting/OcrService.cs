@@ -11,6 +11,7 @@ public class OcrService : IOcrService, IDisposable
     private TesseractEngine? _engine;
     private bool _disposed;
     private string _currentLanguage = "";
+    private readonly SemaphoreSlim _engineLock = new(1, 1);
 
     public OcrService()
     {
@@ -26,27 +27,36 @@ public class OcrService : IOcrService, IDisposable
         // construction.
         await EnsureLanguageDataAsync(lang);
 
-        // Reuses the engine while the language string is unchanged; any different code, including
-        // a reordered "eng+jpn", loads a new engine.
-        if (_engine == null || _currentLanguage != lang)
+        await _engineLock.WaitAsync();
+        try
         {
-            _engine?.Dispose();
-            _engine = new TesseractEngine(_tessdataPath, lang, EngineMode.TesseractAndLstm);
-            _currentLanguage = lang;
-        }
-
-        // Recognition runs on a pool thread using the shared engine, so two overlapping calls
-        // share one engine instance.
-        return await Task.Run(() =>
-        {
-            using var pix = Pix.LoadFromMemory(imageData);
-            using var page = _engine.Process(pix);
-            return new OcrResult
+            // Reuses the engine while the language string is unchanged; any different code, including
+            // a reordered "eng+jpn", loads a new engine.
+            if (_engine == null || _currentLanguage != lang)
             {
-                Text = page.GetText().Trim(),
-                Confidence = page.GetMeanConfidence() * 100
-            };
-        });
+                _engine?.Dispose();
+                _engine = new TesseractEngine(_tessdataPath, lang, EngineMode.TesseractAndLstm);
+                _currentLanguage = lang;
+            }
+
+            // Recognition runs on a pool thread using the shared engine, so overlapping calls
+            // take turns on one engine instance.
+            var engine = _engine;
+            return await Task.Run(() =>
+            {
+                using var pix = Pix.LoadFromMemory(imageData);
+                using var page = engine.Process(pix);
+                return new OcrResult
+                {
+                    Text = page.GetText().Trim(),
+                    Confidence = page.GetMeanConfidence() * 100
+                };
+            });
+        }
+        finally
+        {
+            _engineLock.Release();
+        }
     }
 
     /// <summary>Script calls name no language for English.</summary>
