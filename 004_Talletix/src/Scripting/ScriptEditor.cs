@@ -54,6 +54,10 @@ public class ScriptEditor : UserControl
     /// Index into _searchMatches, or -1 when there is no current match.
     /// </summary>
     private int _currentMatchIndex = -1;
+    /// <summary>
+    /// Document version that _searchMatches was computed for.
+    /// </summary>
+    private ITextSourceVersion? _searchVersion;
     private int _highlightedLine = -1;
     private bool _isReadOnly;
     /// <summary>
@@ -392,9 +396,11 @@ public class ScriptEditor : UserControl
                     if (offset < _editor.Document.TextLength && _editor.Document.GetCharAt(offset) == '}')
                     {
                         // For example, with indent "" and unit "  ", "{|}" becomes "{\n  |\n}".
-                        var extra = newIndent + "\n" + indent;
+                        var braceIndent = GetLeadingWhitespace(_editor.Document.GetText(_editor.Document.GetLineByNumber(currentLine)));
+                        var added = newIndent.Length > braceIndent.Length ? newIndent.Substring(braceIndent.Length) : string.Empty;
+                        var extra = added + "\n" + indent;
                         _editor.Document.Insert(offset, extra);
-                        _editor.CaretOffset = offset + newIndent.Length;
+                        _editor.CaretOffset = offset + added.Length;
                     }
                     else
                     {
@@ -697,11 +703,14 @@ public class ScriptEditor : UserControl
         }
         else
         {
-            startLine = selection.StartPosition.Line;
-            endLine = selection.EndPosition.Line;
+            startLine = Math.Min(selection.StartPosition.Line, selection.EndPosition.Line);
+            endLine = Math.Max(selection.StartPosition.Line, selection.EndPosition.Line);
+            var endColumn = selection.StartPosition.Line > selection.EndPosition.Line
+                ? selection.StartPosition.Column
+                : selection.EndPosition.Column;
             // A selection ending at column 1 of a later line leaves that line out. This matches
             // selecting whole lines with their line breaks.
-            if (selection.EndPosition.Column == 1 && endLine > startLine)
+            if (endColumn == 1 && endLine > startLine)
                 endLine--;
         }
 
@@ -853,6 +862,7 @@ public class ScriptEditor : UserControl
         // A new search starts at the first match at or after the caret, and wraps to the first
         // match when none lies past the caret.
         _searchMatches = FindMatches(pattern, matchCase, useRegex);
+        _searchVersion = _editor.Document.Version;
         _searchHighlighter.Matches = _searchMatches;
         if (_searchMatches.Count > 0)
         {
@@ -997,11 +1007,19 @@ public class ScriptEditor : UserControl
     {
         if (_currentMatchIndex < 0 || _currentMatchIndex >= _searchMatches.Count) return;
         var (offset, length) = _searchMatches[_currentMatchIndex];
-        // Replaces only when the selection still matches the current match exactly. The match list
-        // is not refreshed afterwards, so later offsets may have shifted.
+        // Replaces only when the selection still matches the current match exactly. The replaced
+        // match is dropped and later offsets are shifted by the change in length.
         if (_editor.SelectionStart == offset && _editor.SelectionLength == length)
         {
             _editor.Document.Replace(offset, length, replacement);
+            var delta = replacement.Length - length;
+            _searchMatches.RemoveAt(_currentMatchIndex);
+            for (int i = _currentMatchIndex; i < _searchMatches.Count; i++)
+                _searchMatches[i] = (_searchMatches[i].Offset + delta, _searchMatches[i].Length);
+            _currentMatchIndex--;
+            _searchVersion = _editor.Document.Version;
+            _searchHighlighter.Matches = _searchMatches;
+            _searchHighlighter.CurrentMatchIndex = _currentMatchIndex;
             _findReplacePanel.UpdateMatchCount(_currentMatchIndex, _searchMatches.Count);
         }
     }
@@ -1009,6 +1027,9 @@ public class ScriptEditor : UserControl
     private void ReplaceAll(string replacement)
     {
         if (_searchMatches.Count == 0) return;
+        var version = _editor.Document.Version;
+        if (_searchVersion == null || version == null || !_searchVersion.BelongsToSameDocumentAs(version)
+            || version.CompareAge(_searchVersion) != 0) return;
         _editor.Document.BeginUpdate();
         // Replaces from last to first so the earlier offsets stay valid while the text length
         // changes.

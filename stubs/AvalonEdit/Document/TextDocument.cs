@@ -48,12 +48,23 @@ public class DocumentChangeEventArgs(int offset, string removedText, string inse
     public int InsertionLength => InsertedText.Length;
 }
 
+/// <summary>A checkpoint of a document's text: every change after it makes a newer version.</summary>
+public interface ITextSourceVersion
+{
+    bool BelongsToSameDocumentAs(ITextSourceVersion other);
+
+    /// <summary>Negative when this version is older than other, 0 when both are the same version, positive when newer.</summary>
+    int CompareAge(ITextSourceVersion other);
+}
+
 public sealed class TextDocument
 {
     readonly StringBuilder _text = new();
     List<DocumentLine>? _lines;
     int _updateDepth;
     bool _changedInUpdate;
+    int _changeCount;
+    Checkpoint? _version;
 
     public TextDocument() { }
     public TextDocument(string text) => _text.Append(text);
@@ -67,6 +78,9 @@ public sealed class TextDocument
     public int TextLength => _text.Length;
     public int LineCount => Lines.Count;
     public IReadOnlyList<DocumentLine> Lines => _lines ??= BuildLines();
+
+    /// <summary>The current version; it stays the same object until the text changes.</summary>
+    public ITextSourceVersion Version => _version ??= new Checkpoint(this, _changeCount);
 
     public event EventHandler<DocumentChangeEventArgs>? Changing;
     public event EventHandler<DocumentChangeEventArgs>? Changed;
@@ -151,6 +165,8 @@ public sealed class TextDocument
         Changing?.Invoke(this, args);
         _text.Remove(offset, length).Insert(offset, text);
         _lines = null;
+        _changeCount++;
+        _version = null;
         Changed?.Invoke(this, args);
         if (_updateDepth > 0) _changedInUpdate = true;
         else TextChanged?.Invoke(this, EventArgs.Empty);
@@ -170,6 +186,20 @@ public sealed class TextDocument
     public IDisposable RunUpdate() { BeginUpdate(); return new Update(this); }
 
     sealed class Update(TextDocument doc) : IDisposable { public void Dispose() => doc.EndUpdate(); }
+
+    sealed class Checkpoint(TextDocument document, int changeCount) : ITextSourceVersion
+    {
+        TextDocument Document { get; } = document;
+        int ChangeCount { get; } = changeCount;
+
+        public bool BelongsToSameDocumentAs(ITextSourceVersion other) => other is Checkpoint c && c.Document == Document;
+
+        public int CompareAge(ITextSourceVersion other)
+        {
+            if (!BelongsToSameDocumentAs(other)) throw new ArgumentException("The versions belong to different documents.", nameof(other));
+            return ChangeCount.CompareTo(((Checkpoint)other).ChangeCount);
+        }
+    }
 
     void CheckOffset(int offset)
     {
