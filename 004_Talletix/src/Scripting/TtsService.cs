@@ -12,6 +12,7 @@ public sealed class TtsService : ITtsService, IDisposable
 {
     private readonly SpeechSynthesizer _synth = new();
     private TaskCompletionSource<bool>? _speakTcs;
+    private Prompt? _speakPrompt;
     private bool _disposed;
 
     public string? DefaultVoice { get; set; }
@@ -19,10 +20,12 @@ public sealed class TtsService : ITtsService, IDisposable
 
     public TtsService()
     {
-        // A single handler completes whichever task is current; a cancelled utterance cancels its
-        // own awaiting caller.
+        // A single handler completes the task of the current prompt; completions of earlier
+        // prompts are ignored.
         _synth.SpeakCompleted += (_, e) =>
         {
+            if (!ReferenceEquals(e.Prompt, _speakPrompt))
+                return;
             if (e.Cancelled)
                 _speakTcs?.TrySetCanceled();
             else if (e.Error != null)
@@ -40,8 +43,9 @@ public sealed class TtsService : ITtsService, IDisposable
     {
         if (string.IsNullOrWhiteSpace(text)) return;
 
-        // Cancelling first raises SpeakCompleted with Cancelled for the previous call, ending its
-        // await before _speakTcs is replaced.
+        // The previous call's await is ended here, before _speakTcs is replaced; its late
+        // SpeakCompleted event is ignored.
+        _speakTcs?.TrySetCanceled();
         _synth.SpeakAsyncCancelAll();
 
         var useVoice = voice ?? DefaultVoice;
@@ -50,12 +54,13 @@ public sealed class TtsService : ITtsService, IDisposable
 
         _synth.Rate = rate ?? DefaultRate;
 
-        _speakTcs = new TaskCompletionSource<bool>();
-        _synth.SpeakAsync(text);
+        var tcs = new TaskCompletionSource<bool>();
+        _speakTcs = tcs;
+        _speakPrompt = _synth.SpeakAsync(text);
         try
         {
             // Errors from the synthesizer are rethrown here; only cancellation is swallowed.
-            await _speakTcs.Task;
+            await tcs.Task;
         }
         catch (TaskCanceledException)
         {
