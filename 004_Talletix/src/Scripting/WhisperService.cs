@@ -138,10 +138,13 @@ public sealed class WhisperService : IWhisperService, IDisposable, IAsyncDisposa
             LoadingStarted?.Invoke();
             _logger?.Log("INFO", $"[Whisper] Loading model: {Path.GetFileName(modelPath)}...");
 
-            // Old instances are released before the new load; if FromPath or Build throws, the
-            // fields may still reference disposed objects.
+            // Old instances are released and cleared before the new load; if FromPath or Build
+            // throws, no model is left loaded.
             _processor?.Dispose();
+            _processor = null;
             _factory?.Dispose();
+            _factory = null;
+            _loadedModelPath = null;
 
             _factory = WhisperFactory.FromPath(modelPath);
             _processor = _factory.CreateBuilder()
