@@ -33,12 +33,12 @@ public class QueueViewSyncService : IDisposable
         // Stop existing subscription (this also clears Items) so Start can safely restart.
         Stop();
 
-        // StartWith(0L) triggers one poll immediately rather than waiting a full interval.
-        // SelectMany lets polls overlap when ListAsync takes longer than the interval.
+        // The first poll runs immediately rather than waiting a full interval.
+        // Each later poll starts one interval after the previous one finishes, so polls never overlap.
         _subscription = Observable
-            .Interval(TimeSpan.FromMilliseconds(pollIntervalMs))
-            .StartWith(0L)
-            .SelectMany(_ => Observable.FromAsync(() => PollQueueAsync()))
+            .FromAsync(() => PollQueueAsync())
+            .Concat(Observable.Timer(TimeSpan.FromMilliseconds(pollIntervalMs)).IgnoreElements().Select(_ => new List<QueueItemRow>()))
+            .Repeat()
             .ObserveOn(new SynchronizationContextScheduler(new DispatcherSynchronizationContext(_dispatcher)))
             .Subscribe(entries => DiffAndUpdate(entries));
     }
@@ -101,9 +101,11 @@ public class QueueViewSyncService : IDisposable
             else
             {
                 var existing = Items.FirstOrDefault(i => i.EntryId == row.EntryId);
-                // Only a JsonData change triggers replacement; changes to State or Attempts with
-                // identical JSON leave the old row in place.
-                if (existing != null && existing.JsonData != row.JsonData)
+                // A change to JsonData, State, Attempts or Priority triggers replacement.
+                if (existing != null && (existing.JsonData != row.JsonData
+                    || !Equals(existing.State, row.State)
+                    || !Equals(existing.Attempts, row.Attempts)
+                    || !Equals(existing.Priority, row.Priority)))
                 {
                     // Replace in-place so the DataGrid keeps its scroll position.
                     var idx = Items.IndexOf(existing);
