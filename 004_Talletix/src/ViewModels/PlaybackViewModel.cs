@@ -34,6 +34,9 @@ public class PlaybackViewModel : INotifyPropertyChanged
     private IScriptDebugger? _currentDebugger;
     private string _statusText = "Add steps to begin";
     private bool _autoScrollEnabled = true;
+    private bool _isStepping;
+    private StepPlaybackAttempt? _passBreakpointStep;
+    private int _runId;
 
     public PlaybackViewModel(IActionPlayer player)
     {
@@ -646,7 +649,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
 
     private bool CanStep()
     {
-        return HasSequence && Mode != PlaybackMode.Playing;
+        return HasSequence && Mode != PlaybackMode.Playing && !_isStepping;
     }
 
     private bool CanStop()
@@ -667,14 +670,16 @@ public class PlaybackViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Order matters: the player is resynced first, then Mode becomes Playing, then a fresh token
+    /// Order matters: from Idle the player is resynced first, then Mode becomes Playing, then a fresh token
     /// is created before the loop reads it.
     /// </summary>
     private async void ExecutePlay()
     {
         if (!CanPlay()) return;
 
-        await EnsurePlayerSequenceAsync();
+        _passBreakpointStep = Mode == PlaybackMode.Idle ? null : CurrentStep;
+        if (Mode == PlaybackMode.Idle)
+            await EnsurePlayerSequenceAsync();
         Mode = PlaybackMode.Playing;
         _playCts = new CancellationTokenSource();
         StatusText = "Playing...";
@@ -697,10 +702,21 @@ public class PlaybackViewModel : INotifyPropertyChanged
     {
         if (!CanStep()) return;
 
-        await EnsurePlayerSequenceAsync();
+        _isStepping = true;
+        RefreshCommandStates();
+        try
+        {
+            if (Mode == PlaybackMode.Idle)
+                await EnsurePlayerSequenceAsync();
 
-        Mode = PlaybackMode.StepByStep;
-        await ExecuteSingleStepAsync();
+            Mode = PlaybackMode.StepByStep;
+            await ExecuteSingleStepAsync();
+        }
+        finally
+        {
+            _isStepping = false;
+            RefreshCommandStates();
+        }
     }
 
     private void ExecuteStop()
@@ -710,6 +726,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
         // The loop is cancelled before the player and the wrappers are reset, then Mode returns to
         // Idle and CurrentStep goes back to the first step.
         _playCts?.Cancel();
+        _runId++;
         _player.Reset();
         ResetSteps();
         Mode = PlaybackMode.Idle;
@@ -736,11 +753,14 @@ public class PlaybackViewModel : INotifyPropertyChanged
     {
         if (!CanSkip()) return;
 
-        // The wrapper is marked Skipped first; the player is then told to skip, and CurrentStep is
-        // not advanced here.
+        // The wrapper is marked Skipped first; the player is then told to skip, and CurrentStep
+        // advances to the next step when the player moved on and there is one.
         if (CurrentStep != null)
             CurrentStep.Status = AttemptStatus.Skipped;
+        var playerIndex = _player.State.CurrentStepIndex;
         _player.SkipCurrentStep();
+        if (CurrentStep != null && _player.State.CurrentStepIndex > playerIndex && CurrentStepIndex + 1 < Steps.Count)
+            CurrentStep = Steps[CurrentStepIndex + 1];
     }
 
     /// <summary>
@@ -856,8 +876,8 @@ public class PlaybackViewModel : INotifyPropertyChanged
         // SAFEGUARD: sync player with current workbench steps before playing
         if (_boundSteps == null || _boundSteps.Count == 0) return;
 
-        // A new Id is generated on every call, so each Play or Step loads the player with a new
-        // sequence built from a snapshot of the bound steps.
+        // A new Id is generated on every call, so each Play or Step started from Idle loads the
+        // player with a new sequence built from a snapshot of the bound steps.
         var seq = new ActionSequence
         {
             Id = Guid.NewGuid().ToString(),
@@ -869,6 +889,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
 
     private async Task RunContinuousPlayAsync(CancellationToken token)
     {
+        var runId = _runId;
         try
         {
             while (!token.IsCancellationRequested)
@@ -882,7 +903,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
                 }
 
                 // IMPORTANT: Check breakpoint BEFORE executing the step
-                if (CurrentStep?.IsBreakpoint == true && CurrentStep.Status == AttemptStatus.Pending)
+                if (CurrentStep?.IsBreakpoint == true && CurrentStep.Status == AttemptStatus.Pending && CurrentStep != _passBreakpointStep)
                 {
                     Mode = PlaybackMode.Paused;
                     StatusText = $"Paused at breakpoint (step {CurrentStepIndex + 1})";
@@ -891,12 +912,20 @@ public class PlaybackViewModel : INotifyPropertyChanged
 
                 var result = await ExecuteSingleStepAsync();
 
+                // A Stop during the step has already reset playback, so the loop ends here.
+                if (runId != _runId) return;
+
                 // Step failed = also pause
                 if (!result.Success && CurrentStep?.Step.Optional != true)
                 {
                     Mode = PlaybackMode.Paused;
                     StatusText = $"Failed: {result.Error}";
                     return;
+                }
+
+                if (!result.Success && CurrentStepIndex + 1 < Steps.Count)
+                {
+                    CurrentStep = Steps[CurrentStepIndex + 1];
                 }
 
                 // The delay takes the token, so pausing during the wait throws
@@ -941,7 +970,15 @@ public class PlaybackViewModel : INotifyPropertyChanged
             IsScriptDebugPanelVisible = true;
         }
 
+        var runId = _runId;
         var result = await _player.ExecuteNextStepAsync();
+
+        // A Stop during the call has already reset the wrappers, so the outcome is not recorded.
+        if (runId != _runId)
+        {
+            if (isScriptStep) CloseScriptDebugPanel();
+            return result;
+        }
 
         // The timer is stopped before the result is examined, so Elapsed covers only the player
         // call and the setup before it.
