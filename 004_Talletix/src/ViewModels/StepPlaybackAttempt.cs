@@ -117,6 +117,7 @@ public class StepPlaybackAttempt : INotifyPropertyChanged
             // value is already null.
             _startedAt = value;
             OnPropertyChanged(nameof(StartedAt));
+            OnPropertyChanged(nameof(StartedAtText));
         }
     }
 
@@ -130,6 +131,7 @@ public class StepPlaybackAttempt : INotifyPropertyChanged
         {
             _completedAt = value;
             OnPropertyChanged(nameof(CompletedAt));
+            OnPropertyChanged(nameof(CompletedAtText));
             // Elapsed is raised with CompletedAt because a running stopwatch is not observable;
             // the UI refreshes the duration only when the completion time is set. While a step
             // runs, ElapsedText stays stale unless something else re-reads it.
