@@ -51,8 +51,16 @@ foreach (var path in new[] { GeneratorSourcePath, TemplateSourcePath })
 /// <summary>Stable UTF-8 JSON boundary for pipeline bindings; the record remains the single executable shape.</summary>
 public sealed class WorkspaceDiscoveryPipelineBindingJsonConverter : JsonConverter<WorkspaceDiscoveryPipelineBinding>
 {
+private static readonly ConditionalWeakTable<JsonSerializerOptions, JsonSerializerOptions> InnerOptions = new();
+private static JsonSerializerOptions WithoutSelf(JsonSerializerOptions source)
+{
+    var inner = new JsonSerializerOptions(source);
+    for (var i = inner.Converters.Count - 1; i >= 0; i--)
+        if (inner.Converters[i] is WorkspaceDiscoveryPipelineBindingJsonConverter) inner.Converters.RemoveAt(i);
+    return inner;
+}
 public override WorkspaceDiscoveryPipelineBinding Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    => JsonSerializer.Deserialize<WorkspaceDiscoveryPipelineBinding>(ref reader, options);
+    => JsonSerializer.Deserialize<WorkspaceDiscoveryPipelineBinding>(ref reader, InnerOptions.GetValue(options, WithoutSelf));
 public override void Write(Utf8JsonWriter writer, WorkspaceDiscoveryPipelineBinding value, JsonSerializerOptions options)
     => writer.WriteRawValue(value.WriteCanonical(), false);
 }
