@@ -11,7 +11,7 @@ namespace Talletix.Workspace.Authoring.Http;
 /// <summary>Authenticated OpenAI-compatible Chat Completions SSE transport.</summary>
 public sealed class WorkspaceInferenceHttpTransport : IWorkspaceInferenceTransport
 {
-    public WorkspaceInferenceHttpTransport() : this(() =>
+    private static readonly Lazy<HttpClient> SharedClient = new(() =>
     {
         // Redirects are never followed automatically, and cookies and proxies are not used; only
         // the connect phase is bounded, and MaxResponseHeadersLength is measured in kilobytes.
@@ -27,7 +27,11 @@ public sealed class WorkspaceInferenceHttpTransport : IWorkspaceInferenceTranspo
         // request through the cancellation token instead.
         client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
         return client;
-    })
+    });
+
+    private static readonly JsonElement EmptyDelta = JsonSerializer.Deserialize<JsonElement>("{}");
+
+    public WorkspaceInferenceHttpTransport() : this(() => SharedClient.Value)
     {
     }
 
@@ -113,7 +117,8 @@ public sealed class WorkspaceInferenceHttpTransport : IWorkspaceInferenceTranspo
                 if (System.Text.Encoding.UTF8.GetByteCount(data) > 64 * 1024)
                     throw Invalid();
                 var root = JsonSerializer.Deserialize<JsonElement>(data);
-                var delta = root.GetProperty("choices")[0].GetProperty("delta");
+                var delta = root.TryGetProperty("choices", out var choices) && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0
+                    && choices[0].ValueKind == JsonValueKind.Object && choices[0].TryGetProperty("delta", out var d) && d.ValueKind == JsonValueKind.Object ? d : EmptyDelta;
                 // onFirstDelta fires on the first non-empty content fragment; it can fire again if
                 // text is still empty, which requires a later non-empty fragment to arrive after
                 // an empty one.
