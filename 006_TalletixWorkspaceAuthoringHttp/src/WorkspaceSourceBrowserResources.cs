@@ -38,12 +38,13 @@ public sealed class WorkspaceSourceBrowserResources : IDisposable
             { return Denied(); }
             using HttpRequestMessage request = new(method == "HEAD" ? HttpMethod.Head : HttpMethod.Get, target);
             request.Headers.Add("DNT", "1");
+            // Document reads allow 150 requests and other reads allow 500.
+            if (Interlocked.Increment(ref _requests) > (document ? 150 : 500)) { return Denied(); }
             using HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
             MediaTypeHeaderValue? media = response.Content.Headers.ContentType;
             long? remaining = response.Content.Headers.ContentLength;
             // Declared lengths over 262144 bytes (256 KiB) are refused before any body is read.
-            // Document reads allow 150 requests and other reads allow 500.
-            if (remaining > 262144 || Interlocked.Increment(ref _requests) > (document ? 150 : 500)) { return Denied(); }
+            if (remaining > 262144) { return Denied(); }
             await using Stream stream = await response.Content.ReadAsStreamAsync(token);
             using MemoryStream memory = new(); byte[] buffer = new byte[16384];
             // _bytes accumulates across every read, so 262144 bounds the whole session, not one
