@@ -250,6 +250,7 @@ public sealed class PostgresScriptService : IPostgresScriptService
         await using var connection = await dataSource.OpenConnectionAsync(cancellationToken);
         var copyCommand = $"COPY {qualifiedTable} {columnList} FROM STDIN (FORMAT text)";
         var writer = await connection.BeginTextImportAsync(copyCommand, cancellationToken);
+        var cancelled = false;
         try
         {
             var rowCount = 0;
@@ -264,9 +265,18 @@ public sealed class PostgresScriptService : IPostgresScriptService
             // reaches the caller.
             return new Dictionary<string, object?> { ["rowsCopied"] = (double)rowCount };
         }
+        catch
+        {
+            // Cancelling ends the COPY without committing it, so the writer is not flushed into it
+            // again below.
+            cancelled = true;
+            await writer.CancelAsync();
+            throw;
+        }
         finally
         {
-            await writer.DisposeAsync();
+            if (!cancelled)
+                await writer.DisposeAsync();
         }
     }
 
@@ -505,10 +515,16 @@ public sealed class PostgresScriptService : IPostgresScriptService
         /// </summary>
         public async ValueTask DisposeAsync()
         {
-            if (!_completed)
-                await RollbackAsync();
-            await _transaction.DisposeAsync();
-            await _connection.DisposeAsync();
+            try
+            {
+                if (!_completed)
+                    await RollbackAsync();
+            }
+            finally
+            {
+                await _transaction.DisposeAsync();
+                await _connection.DisposeAsync();
+            }
         }
     }
 }
