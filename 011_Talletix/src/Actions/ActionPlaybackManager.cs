@@ -402,7 +402,16 @@ return result || {{ success: false, error: 'No result' }};";
             // Execute each child step with iteration context
             foreach (var childStep in forEachStep.ChildSteps)
             {
-                var childResult = await ExecuteChildStepAsync(childStep, context);
+                StepResult childResult;
+                try
+                {
+                    childResult = await ExecuteChildStepAsync(childStep, context);
+                }
+                catch
+                {
+                    _iterationStack.Pop();
+                    throw;
+                }
                 
                 // An optional child step's failure is ignored. A required child step's failure
                 // ends the whole loop at once unless the ForEach itself is optional, in which case
@@ -487,15 +496,21 @@ if (!window.__actionPlayer || !window.__actionPlayer.executeStep) {{
 const result = await window.__actionPlayer.executeStep({stepJson});
 return result || {{ success: false, error: 'No result' }};";
         
-        var resultJson = await _scriptExecutor.ExecuteAsyncScriptAsync(script, step.TimeoutMs > 0 ? step.TimeoutMs + 5000 : 30000);
+        string? resultJson;
+        try
+        {
+            resultJson = await _scriptExecutor.ExecuteAsyncScriptAsync(script, step.TimeoutMs > 0 ? step.TimeoutMs + 5000 : 30000);
+        }
+        finally
+        {
+            // Restore original step values
+            step.Selector = originalSelector;
+            step.Value = originalValue;
+        }
         if (resultJson == null)
         {
             resultJson = "{}";
         }
-        
-        // Restore original step values
-        step.Selector = originalSelector;
-        step.Value = originalValue;
         
         StepResult result;
         try
@@ -674,7 +689,13 @@ return result || {{ success: false, error: 'No result' }};";
             else if (subStep.Type == ActionStepType.RunSequence)
             {
                 // Allow nested RunSequence
+                var savedIndex = _state.CurrentStepIndex;
+                var savedStatus = _state.Status;
+                var savedResultCount = _state.StepResults.Count;
                 subResult = await ExecuteRunSequenceStepAsync(subStep);
+                _state.CurrentStepIndex = savedIndex;
+                _state.Status = savedStatus;
+                _state.StepResults.RemoveRange(savedResultCount, _state.StepResults.Count - savedResultCount);
             }
             else
             {
@@ -861,7 +882,16 @@ return result || {{ success: false, error: 'No result' }};";
             
             foreach (var childStep in forEachStep.ChildSteps)
             {
-                var childResult = await ExecuteChildStepAsync(childStep, context);
+                StepResult childResult;
+                try
+                {
+                    childResult = await ExecuteChildStepAsync(childStep, context);
+                }
+                catch
+                {
+                    _iterationStack.Pop();
+                    throw;
+                }
                 
                 if (!childResult.Success && !childStep.Optional)
                 {
