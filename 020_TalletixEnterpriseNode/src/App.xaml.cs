@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Talletix.Node;
 using Talletix.Services;
@@ -119,21 +120,29 @@ public partial class App : Application
         Shutdown();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
-        // Each step runs only when its service is registered. A fault ends the remaining steps in
-        // this block, but disposal below still runs.
-        try
+        async Task StopServicesAsync()
         {
-            EnterpriseNodeRuntimeLifecycleService? enterprise = _serviceProvider?.GetService<EnterpriseNodeRuntimeLifecycleService>();
-            if (enterprise is not null) await enterprise.StopAsync();
-            _serviceProvider?.GetService<INodeBrowserSurfaceController>()?.PrepareForShutdown();
-            NodeRuntimeLifecycleService? lifecycle = _serviceProvider?.GetService<NodeRuntimeLifecycleService>();
-            if (lifecycle is not null) await lifecycle.ShutdownAsync();
+            // Each step runs only when its service is registered. A fault ends the remaining steps in
+            // this block, but disposal below still runs.
+            try
+            {
+                EnterpriseNodeRuntimeLifecycleService? enterprise = _serviceProvider?.GetService<EnterpriseNodeRuntimeLifecycleService>();
+                if (enterprise is not null) await enterprise.StopAsync();
+                _serviceProvider?.GetService<INodeBrowserSurfaceController>()?.PrepareForShutdown();
+                NodeRuntimeLifecycleService? lifecycle = _serviceProvider?.GetService<NodeRuntimeLifecycleService>();
+                if (lifecycle is not null) await lifecycle.ShutdownAsync();
+            }
+            catch { /* Exit must not be blocked by a faulted protected operation. */ }
+            try { if (_serviceProvider is not null) await _serviceProvider.DisposeAsync(); else _serviceProvider?.Dispose(); }
+            finally { _instanceStorage?.Dispose(); }
         }
-        catch { /* Exit must not be blocked by a faulted protected operation. */ }
-        try { if (_serviceProvider is not null) await _serviceProvider.DisposeAsync(); else _serviceProvider?.Dispose(); }
-        finally { _instanceStorage?.Dispose(); }
+        Task stopping = StopServicesAsync();
+        DispatcherFrame frame = new();
+        stopping.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+        Dispatcher.PushFrame(frame);
+        stopping.GetAwaiter().GetResult();
         base.OnExit(e);
     }
 }
