@@ -74,7 +74,7 @@ namespace Talletix.Enterprise.Node
                 // A new drain signal is created only when the first run arrives after an idle
                 // period. A task handed out by BeginDrain or Suspend while runs are active stays
                 // the same one until the last Release completes it.
-                if (_active.Count == 0 && _drained.Task.IsCompleted)
+                if (_active.Count == 0)
                 {
                     _drained = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 }
