@@ -59,11 +59,12 @@ internal sealed class NodeEnterpriseLeaseRenewal
     {
         try
         {
+            TimeSpan delay = timing.RenewalInterval;
             while (!_execution.IsCancellationRequested)
             {
                 // The delay comes first, so the first heartbeat is sent one interval after the
                 // claim. Cancellation ends the loop through the outer catch.
-                await Task.Delay(timing.RenewalInterval, _execution.Token).ConfigureAwait(false);
+                await Task.Delay(delay, _execution.Token).ConfigureAwait(false);
                 try
                 {
                     var result = await client.HeartbeatLeaseAsync(
@@ -73,15 +74,18 @@ internal sealed class NodeEnterpriseLeaseRenewal
                     // new deadline.
                     if (!result.Accepted || result.ExpiresAt is null) { Reject("lease-heartbeat-rejected"); return; }
                     lock (_sync) { _expiresAt = result.ExpiresAt.Value; }
+                    delay = timing.RenewalInterval;
                 }
                 catch (EnterpriseNodeClientException)
                 {
                     // Client failures are retried until 15 s before the last known expiry. With
-                    // expiry at T, a failure at T-16s waits for the next interval; one at T-14s
-                    // rejects.
+                    // expiry at T, a failure at T-16s retries at T-15s or the next interval,
+                    // whichever comes first; one at T-14s rejects.
                     var expiresAt = GetSnapshot().ExpiresAt;
                     // Do not treat an unavoidable probe delay as lease loss; keep a conservative strict-expiry margin.
                     if (DateTimeOffset.UtcNow >= expiresAt.AddSeconds(-15)) { Reject("lease-heartbeat-unavailable"); return; }
+                    var untilMargin = expiresAt.AddSeconds(-15) - DateTimeOffset.UtcNow;
+                    delay = TimeSpan.FromTicks(Math.Clamp(untilMargin.Ticks, 0, timing.RenewalInterval.Ticks));
                 }
             }
         }
