@@ -146,17 +146,23 @@ public sealed class NodeEnterpriseLeaseRunnerService : IAsyncDisposable, IDispos
         // teardown.
         var drained = _executionControl.BeginDrain();
         cancellation.Cancel();
-        if (_loop is not null)
+        try
         {
-            // Cancellation is the expected way the loop ends. Any other exception reaches the
-            // caller.
-            try { await _loop.ConfigureAwait(false); }
-            catch (OperationCanceledException) { }
+            if (_loop is not null)
+            {
+                // Cancellation is the expected way the loop ends. Any other exception reaches the
+                // caller.
+                try { await _loop.ConfigureAwait(false); }
+                catch (OperationCanceledException) { }
+            }
         }
-        cancellation.Dispose();
-        _httpClient?.Dispose(); _cancellation = null; _loop = null; _httpClient = null;
-        await drained.ConfigureAwait(false);
-        Volatile.Write(ref _started, 0);
+        finally
+        {
+            cancellation.Dispose();
+            _httpClient?.Dispose(); _cancellation = null; _loop = null; _httpClient = null;
+            await drained.ConfigureAwait(false);
+            Volatile.Write(ref _started, 0);
+        }
     }
 
 
