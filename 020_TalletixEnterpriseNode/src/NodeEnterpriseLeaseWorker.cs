@@ -389,9 +389,9 @@ public sealed class NodeEnterpriseLeaseWorker
         NodeEnterpriseLeaseRenewal renewal,
         CancellationToken cancellationToken)
     {
-        if (!lease.RequiredCapabilities.Contains(
+        if (lease.RequiredCapabilities?.Contains(
             "extractor-output-preview-v1",
-            StringComparer.Ordinal))
+            StringComparer.Ordinal) != true)
         {
             return result;
         }
