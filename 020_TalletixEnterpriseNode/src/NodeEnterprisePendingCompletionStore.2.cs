@@ -149,9 +149,9 @@ public sealed class NodeEnterprisePendingCompletionStore
         {
             if (temporaryPath is not null)
             {
-                // Only IOException is swallowed here. Other failures still surface, but the gate
-                // below is released either way.
-                try { File.Delete(temporaryPath); } catch (IOException) { }
+                // IOException and UnauthorizedAccessException are swallowed here, so the original
+                // failure surfaces and the gate below is released.
+                try { File.Delete(temporaryPath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
 
             _gate.Release();
