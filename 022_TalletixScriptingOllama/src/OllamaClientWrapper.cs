@@ -374,7 +374,8 @@ public sealed class OllamaClientWrapper : ILlmProvider, ILlmGenerationOptionsPro
                 sw.Stop();
                 info.Response = response.ToString();
                 info.Duration = sw.Elapsed;
-                info.Success = true;
+                info.Success = false;
+                info.Error = "The response stream did not complete.";
                 info.PromptTokens = LlmRequestInfo.EstimateTokens(prompt);
                 info.ResponseTokens = LlmRequestInfo.EstimateTokens(info.Response);
             }
@@ -439,7 +440,8 @@ public sealed class OllamaClientWrapper : ILlmProvider, ILlmGenerationOptionsPro
                 sw.Stop();
                 info.Response = response.ToString();
                 info.Duration = sw.Elapsed;
-                info.Success = true;
+                info.Success = false;
+                info.Error = "The response stream did not complete.";
                 info.PromptTokens = LlmRequestInfo.EstimateTokens(prompt);
                 info.ResponseTokens = LlmRequestInfo.EstimateTokens(info.Response);
             }
