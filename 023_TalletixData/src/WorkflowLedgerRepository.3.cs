@@ -183,7 +183,8 @@ public partial class WorkflowLedgerRepository : IWorkflowLedgerRepository, IDisp
         try
         {
             using var document = JsonDocument.Parse(metadataJson);
-            return document.RootElement.TryGetProperty("queueName", out var queueName)
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                   && document.RootElement.TryGetProperty("queueName", out var queueName)
                    && queueName.ValueKind == JsonValueKind.String
                 ? TrimToNull(queueName.GetString())
                 : null;
