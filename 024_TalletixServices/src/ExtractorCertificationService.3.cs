@@ -57,10 +57,10 @@ public sealed partial class ExtractorCertificationService : IExtractorCertificat
         UpdateItemExecutionResources(state, parent.ExtractorId, null, active.TabId);
         var material = await CreateResultMaterialAsync(task, inspectionItem, active.Cancellation.IsCancellationRequested);
         var schema = ValidateLinkedOutputSchema(task, stage);
-        if (!schema.Valid)
+        if (!schema.Valid && material.State == "completed")
         {
-            // A schema failure turns the sample into a script bug and marks it broken, even if the
-            // task itself completed.
+            // A schema failure turns a completed sample into a script bug and marks it broken;
+            // cancelled, timed-out or failed outcomes keep their own classification.
             material = material with { State = "failed", Status = "script_bug", HealthState = "broken", ErrorClass = "linked_output_schema_invalid", ErrorMessage = schema.Error };
         }
         return new LinkedChildResult(material, schema);
