@@ -320,8 +320,8 @@ public sealed partial class ExtractorPipelineExecutionService
                 queueWriteMayHaveOccurred: true,
                 queueDurabilityUnknown: true,
                 payloadRejectedBeforeDurability: false,
-                requiresReconciliation: false,
-                ledgerRollbackProven: true,
+                requiresReconciliation: true,
+                ledgerRollbackProven: false,
                 ledgerWriteMayHaveOccurred: true);
         }
 
