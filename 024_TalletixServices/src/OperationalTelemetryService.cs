@@ -937,8 +937,11 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
         if (series >= MaxPrometheusMetricSeries)
             return;
 
-        output.Append("# HELP ").Append(name).Append(' ').Append(help).AppendLine();
-        output.Append("# TYPE ").Append(name).AppendLine(" gauge");
+        if (!output.ToString().Contains("# TYPE " + name + " gauge", StringComparison.Ordinal))
+        {
+            output.Append("# HELP ").Append(name).Append(' ').Append(help).AppendLine();
+            output.Append("# TYPE ").Append(name).AppendLine(" gauge");
+        }
         output.Append(name);
         AppendLabels(output, labels);
         // The invariant culture keeps the decimal point a '.' whatever the host locale, which the
