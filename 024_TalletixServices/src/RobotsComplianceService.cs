@@ -133,22 +133,20 @@ namespace Talletix.Services
             var domain = uri.Host;
             var now = DateTime.UtcNow;
 
-            // The first request to a host never waits. It only records the time.
-            if (_lastRequestTime.TryGetValue(domain, out var lastTime))
+            // The first request to a host never waits. It only records the time. Each later
+            // request takes the next free slot in one atomic step, so callers on one host are
+            // spaced by the delay.
+            var slot = _lastRequestTime.AddOrUpdate(domain, now,
+                (_, lastTime) => lastTime + crawlDelay > now ? lastTime + crawlDelay : now);
+            var wait = slot - now;
+            if (wait > TimeSpan.Zero)
             {
-                var elapsed = now - lastTime;
-                if (elapsed < crawlDelay)
-                {
-                    // Example: with a 5 s delay and the last request 2 s ago, this waits 3 s.
-                    var wait = crawlDelay - elapsed;
-                    _logger.Log("INFO", $"[Robots] Crawl-delay: waiting {wait.TotalMilliseconds:F0}ms for {domain} before {url}");
-                    await Task.Delay(wait, cancellationToken);
-                }
+                // Example: with a 5 s delay and the last request 2 s ago, this waits 3 s.
+                _logger.Log("INFO", $"[Robots] Crawl-delay: waiting {wait.TotalMilliseconds:F0}ms for {domain} before {url}");
+                await Task.Delay(wait, cancellationToken);
             }
 
-            // The clock is read again after waiting, so the next delay counts from this request
-            // and not from before the wait.
-            _lastRequestTime[domain] = DateTime.UtcNow;
+            // The stored time is the slot taken by this request, so the next delay counts from it.
         }
         // ── Internals ──
 
