@@ -247,6 +247,20 @@ public class QueueWorkerService(
 
         var ws = _workspace;
 
+        var scriptPath = ws.ResolveScriptPath(definition.Script, definition.BasePath);
+        if (scriptPath is null)
+        {
+            var attemptedPath = Path.GetFullPath(Path.Combine(definition.BasePath ?? ws.RootPath, definition.Script));
+            throw new FileNotFoundException(
+                $"Worker script not found: '{definition.Script}'. Tried: {attemptedPath}");
+        }
+
+        // Debug mode is only accepted for JavaScript, because the DevTools port is handed to the
+        // engine.
+        if (debug && _engineRegistry.DetectLanguage(scriptPath) != ScriptLanguage.JavaScript)
+            throw new InvalidOperationException(
+                "DevTools debugging is only supported for JavaScript worker scripts.");
+
         // One-shot context — not tracked in _pools, runs independently
         var ctx = contextFactory.Create();
         IWorkflowLedgerRepository? workflowLedger = ctx.WorkflowLedger;
@@ -364,20 +378,6 @@ public class QueueWorkerService(
         {
             log.Log("INFO", $"[Workers] RunOne: '{queueName}' is browserless; no worker tab was created.");
         }
-
-        var scriptPath = ws.ResolveScriptPath(definition.Script, definition.BasePath);
-        if (scriptPath is null)
-        {
-            var attemptedPath = Path.GetFullPath(Path.Combine(definition.BasePath ?? ws.RootPath, definition.Script));
-            throw new FileNotFoundException(
-                $"Worker script not found: '{definition.Script}'. Tried: {attemptedPath}");
-        }
-
-        // Debug mode is only accepted for JavaScript, because the DevTools port is handed to the
-        // engine.
-        if (debug && _engineRegistry.DetectLanguage(scriptPath) != ScriptLanguage.JavaScript)
-            throw new InvalidOperationException(
-                "DevTools debugging is only supported for JavaScript worker scripts.");
 
         var scriptFile = new ScriptFile(scriptPath);
         var preprocessed = new ScriptPreprocessor().Process(scriptFile, ws);
