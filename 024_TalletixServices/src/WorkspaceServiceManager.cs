@@ -29,7 +29,7 @@ namespace Talletix.Services
             IOperationalEventBus? operationalEvents = null)
         {
             _toolRegistry = toolRegistry;
-            _factory = factory ?? new WorkspaceServiceFactory(null, null);
+            _factory = factory ?? new WorkspaceServiceFactory(strategyRegistry, operationalEvents);
             _strategyRegistry = strategyRegistry;
             _log = log;
             _operationalEvents = operationalEvents;
