@@ -71,7 +71,7 @@ public partial class App : System.Windows.Application
         }
     }
 
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         try
         {
@@ -81,7 +81,7 @@ public partial class App : System.Windows.Application
             var runtime = _serviceProvider?.GetService<NodeRuntimeLifecycleService>();
             if (runtime is not null)
             {
-                await runtime.ShutdownAsync();
+                WaitWithDispatcher(runtime.ShutdownAsync());
             }
 
             // The tray is disposed after the runtime has shut down.
@@ -93,7 +93,7 @@ public partial class App : System.Windows.Application
 
         if (_serviceProvider is not null)
         {
-            await _serviceProvider.DisposeAsync();
+            WaitWithDispatcher(_serviceProvider.DisposeAsync().AsTask());
         }
         else
         {
@@ -101,5 +101,17 @@ public partial class App : System.Windows.Application
         }
 
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Blocks until the task ends while the dispatcher keeps running, so work the task marshals
+    /// back to the UI thread still completes during exit.
+    /// </summary>
+    private static void WaitWithDispatcher(Task task)
+    {
+        var frame = new System.Windows.Threading.DispatcherFrame();
+        task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+        System.Windows.Threading.Dispatcher.PushFrame(frame);
+        task.GetAwaiter().GetResult();
     }
 }
