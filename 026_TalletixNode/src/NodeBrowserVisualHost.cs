@@ -76,7 +76,10 @@ public sealed class NodeBrowserVisualHost : IBrowserVisualHost
         _dispatcher.Invoke(() =>
         {
             // A close for an id that was never added is ignored, but it is still logged below.
-            if (_items.Remove(tabId, out var item)) ((ItemCollection)_tabControl.Items).Remove(item);
+            if (!_items.Remove(tabId, out var item)) return;
+            _suppressSelection = true;
+            try { ((ItemCollection)_tabControl.Items).Remove(item); }
+            finally { _suppressSelection = false; }
         });
         _activity.Log($"Tab closed: {tabId}");
     }
