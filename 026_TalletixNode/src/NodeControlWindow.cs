@@ -518,7 +518,14 @@ namespace Talletix.Node
             // nothing.
             if (snapshot.RemoteOpsRunning)
             {
-                Clipboard.SetText(snapshot.RemoteOpsUrl);
+                try
+                {
+                    Clipboard.SetText(snapshot.RemoteOpsUrl);
+                }
+                catch (System.Runtime.InteropServices.ExternalException ex)
+                {
+                    _activity.Warn("Remote Ops URL was not copied because the clipboard is unavailable: " + ex.Message, "Node");
+                }
             }
         }
 

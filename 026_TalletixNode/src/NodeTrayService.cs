@@ -123,7 +123,16 @@ public sealed class NodeTrayService : IDisposable
         {
             var snapshot = _status.GetSnapshot();
             if (snapshot.RemoteOpsRunning)
-                System.Windows.Clipboard.SetText(snapshot.RemoteOpsUrl);
+            {
+                try
+                {
+                    System.Windows.Clipboard.SetText(snapshot.RemoteOpsUrl);
+                }
+                catch (System.Runtime.InteropServices.ExternalException ex)
+                {
+                    _activity.Warn("Remote Ops URL was not copied because the clipboard is unavailable: " + ex.Message, "Node");
+                }
+            }
             else
                 _activity.Warn("Remote Ops URL was not copied because Remote Ops is not running.", "Node");
         });
