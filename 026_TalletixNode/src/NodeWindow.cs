@@ -259,6 +259,12 @@ namespace Talletix.Node
 
         private async Task OpenWorkspaceForAutomationAsync(string path)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                await Dispatcher.InvokeAsync(() => OpenWorkspaceAsync(path)).Task.Unwrap();
+                return;
+            }
+
             await OpenWorkspaceAsync(path);
         }
 
