@@ -40,9 +40,9 @@ public static class RemoteOpsAuditRedactor
     public static object? RedactValue(JsonElement value) =>
         value.ValueKind switch
         {
-            JsonValueKind.Object => value.EnumerateObject().ToDictionary(
-                property => property.Name,
-                property => IsSensitiveProperty(property.Name) ? (object?)"[redacted]" : RedactValue(property.Value),
+            JsonValueKind.Object => value.EnumerateObject().GroupBy(property => property.Name, StringComparer.Ordinal).ToDictionary(
+                group => group.Key,
+                group => IsSensitiveProperty(group.Key) ? (object?)"[redacted]" : RedactValue(group.Last().Value),
                 StringComparer.Ordinal),
             JsonValueKind.Array => value.EnumerateArray().Select(RedactValue).ToArray(),
             JsonValueKind.String => value.GetString(),
