@@ -223,12 +223,12 @@ public sealed class RemoteOpsLedgerHandler
         {
             // Both failures use code -32004. The data flags tell callers whether a workspace must
             // be opened first or only the ledger is missing.
-            throw new RemoteOpsRpcException(-32004, "Workspace is not open.", new { workspaceRequired = false, ledgerAvailable = false });
+            throw new RemoteOpsRpcException(-32004, "Workspace is not open.", new { workspaceRequired = true, ledgerAvailable = false });
         }
 
         if (_workspaceServices.WorkflowLedger is null)
         {
-            throw new RemoteOpsRpcException(-32004, "Workflow ledger repository is not open.", new { workspaceRequired = true, ledgerAvailable = false });
+            throw new RemoteOpsRpcException(-32004, "Workflow ledger repository is not open.", new { workspaceRequired = false, ledgerAvailable = false });
         }
 
         return _workspaceServices.WorkflowLedger;
