@@ -528,7 +528,7 @@ public sealed class RemoteOpsRpcDispatcher
             : null;
 
     private static JsonElement? TryCloneProperty(JsonElement root, string propertyName)
-        => root.TryGetProperty(propertyName, out var element) ? element.Clone() : null;
+        => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(propertyName, out var element) ? element.Clone() : null;
 
     private static RemoteOpsJsonRpcSuccess CreateSuccess(JsonElement? id, object? result)
         => new("2.0", id, result ?? new { });
