@@ -783,7 +783,7 @@ public sealed class RemoteOpsWorkerQueueHandler
             EnqueuedAt: item.EnqueuedAt,
             LastAttemptAt: item.LastAttemptAt,
             LastError: item.LastError,
-            PayloadBytes: Encoding.UTF8.GetByteCount(item.JsonData),
+            PayloadBytes: Encoding.UTF8.GetByteCount(item.JsonData ?? string.Empty),
             Payload: payload,
             PayloadText: payload == null ? item.JsonData : null);
     }
