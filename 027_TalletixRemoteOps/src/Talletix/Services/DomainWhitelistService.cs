@@ -185,7 +185,7 @@ public class DomainWhitelistService : IDomainWhitelistRuntimeService, Talletix.R
         switch (result)
         {
             case DomainApprovalResult.AllowForSession:
-                _sessionDomains.Add(domain);
+                lock (_sessionDomains) _sessionDomains.Add(domain);
                 SessionDomainChanged?.Invoke(domain);
                 break;
             case DomainApprovalResult.AddToWhitelist:
@@ -262,8 +262,9 @@ public class DomainWhitelistService : IDomainWhitelistRuntimeService, Talletix.R
     private bool IsWhitelistedDomain(string domain)
     {
         // Checked in the order session, workspace, persisted; the first match allows.
-        foreach (var pattern in _sessionDomains)
-            if (DomainMatches(domain, pattern)) return true;
+        lock (_sessionDomains)
+            foreach (var pattern in _sessionDomains)
+                if (DomainMatches(domain, pattern)) return true;
         foreach (var pattern in _workspaceDomains)
             if (DomainMatches(domain, pattern)) return true;
         foreach (var pattern in GetWhitelist())
@@ -294,13 +295,13 @@ public class DomainWhitelistService : IDomainWhitelistRuntimeService, Talletix.R
     // Session-only domains (not persisted)
     public void AddSessionDomain(string domain)
     {
-        _sessionDomains.Add(domain);
+        lock (_sessionDomains) _sessionDomains.Add(domain);
         SessionDomainChanged?.Invoke(domain);
     }
 
     public void ClearSessionDomains()
     {
-        _sessionDomains.Clear();
+        lock (_sessionDomains) _sessionDomains.Clear();
         // An empty string tells listeners the whole session set changed.
         SessionDomainChanged?.Invoke("");
     }
@@ -308,7 +309,10 @@ public class DomainWhitelistService : IDomainWhitelistRuntimeService, Talletix.R
     /// <summary>
     /// Returns a copy, so the caller does not see later changes to the session set.
     /// </summary>
-    public IReadOnlyCollection<string> GetSessionDomains() => _sessionDomains.ToList().AsReadOnly();
+    public IReadOnlyCollection<string> GetSessionDomains()
+    {
+        lock (_sessionDomains) return _sessionDomains.ToList().AsReadOnly();
+    }
 
     /// <summary>Load domains from the workspace root's domains.json file.</summary>
     public void LoadWorkspaceDomains(string workspaceRootPath)
