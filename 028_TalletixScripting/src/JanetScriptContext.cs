@@ -737,10 +737,10 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
 
         _janet.Register("g.dom.waitForShadowReady", SafeJanet(args =>
         {
-            // At least four arguments are needed: the options table plus hops. Hops passed as
+            // At least two arguments are needed: the options table plus hops. Hops passed as
             // extra arguments come first, followed by the options' shadowRootPath entries, so (f
             // opts "a" "b" "c") with shadowRootPath ["d"] gives the path a, b, c, d.
-            if (args.Length < 4)
+            if (args.Length < 2)
             {
                 throw new JanetException("waitForShadowReady requires options and at least one shadow hop");
             }
@@ -783,7 +783,7 @@ public partial class JanetScriptContext : IScriptEngine, IDisposable
                 AppendShadowPathEntry(entry);
             }
             // The combined path must hold between 1 and 16 entries. A non-empty path is already
-            // guaranteed by the four-argument check above, so this mainly restates the range.
+            // guaranteed by the two-argument check above, so this mainly restates the range.
             if (shadowPath.Count is <= 0 or > 16)
             {
                 throw new JanetException("waitForShadowReady accepts 1 through 16 shadow path entries");

@@ -75,14 +75,14 @@ public sealed class DomNamespace(ScriptContext ctx)
 
     /// <summary>
     /// Options: selector, document { selector, frameUrl }, shadowRootPath (a list), actionable and
-    /// timeout (15000 ms). The hops (at least three) come first in the path, then shadowRootPath's
+    /// timeout (15000 ms). The hops (at least one) come first in the path, then shadowRootPath's
     /// entries, 16 at most; the browser waits along document selector, path, selector. The frame URL
     /// and actionable flag are validated only.
     /// </summary>
     [Description("Waits for an element inside shadow roots: options { selector, document: { selector, frameUrl }, shadowRootPath, actionable, timeout }, hops a list of host selectors.")]
     public void waitForShadowReady(Dictionary<string, object?> options, List<object?>? hops = null)
     {
-        if (hops is not { Count: >= 3 })
+        if (hops is not { Count: >= 1 })
             throw new InvalidOperationException("waitForShadowReady requires options and at least one shadow hop");
         var selector = ShadowSelector(options, "selector");
         var document = ShadowOption<Dictionary<string, object?>>(options, "document", "table");
