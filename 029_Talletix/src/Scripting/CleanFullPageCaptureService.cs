@@ -68,54 +68,58 @@ namespace Talletix.Scripting
             {
                 // Step 1: Get document dimensions
                 progress?.Report("Measuring page...");
-                // Measured once, before sticky elements are hidden or removed. Every later step
-                // uses these numbers.
+                // Measured here for the viewport, and again after sticky elements are hidden or
+                // removed, since that can shorten the page.
                 var dims = await GetDocumentDimensions(webView);
 
                 result.OriginalViewportWidth = dims.ViewportWidth;
                 result.OriginalViewportHeight = dims.ViewportHeight;
 
-                // Step 2: Handle fixed/sticky elements ONCE
-                // Option A: Hide them (works for most cases)
-                // Option B: Nuke them (catches !important overrides, but loses frames)
-                if (nukeElements)
-                {
-                    progress?.Report("Removing sticky elements from DOM...");
-                    await NukeStickyElements(webView);
-                }
-                else
-                {
-                    progress?.Report("Hiding sticky elements...");
-                    await HideStickyElements(webView);
-                }
-
-                // Step 3: Calculate capture dimensions
-                int captureHeight = Math.Min(dims.ScrollHeight, _maxHeight);
-                // Example: a 30000px page with the default cap gives captureHeight 20000 and
-                // WasTruncated true.
-                if (dims.ScrollHeight > _maxHeight)
-                {
-                    result.WasTruncated = true;
-                }
-
-                // Step 4: Preserve original scroll position
-                var originalScroll = await GetScrollPosition(webView);
-
-                // Step 5: Apply DPI scaling if requested
-                if (deviceScaleFactor > 1)
-                {
-                    progress?.Report($"Applying {deviceScaleFactor}x DPI emulation...");
-                    // Emulation keeps the CSS viewport size but multiplies device pixels, so each
-                    // screenshot is deviceScaleFactor times wider and taller than the viewport.
-                    // Stitching scales its overlap by the same factor.
-                    await ApplyEmulation(webView, dims.ViewportWidth, dims.ViewportHeight, deviceScaleFactor);
-                }
+                ScrollPosition? originalScroll = null;
 
                 // The finally below runs on success, on the cancellation return and on exceptions,
                 // so emulation, scroll and sticky elements are put back. If one restore step
                 // throws, the later ones are skipped and the exception reaches the outer catch.
                 try
                 {
+                    // Step 2: Handle fixed/sticky elements ONCE
+                    // Option A: Hide them (works for most cases)
+                    // Option B: Nuke them (catches !important overrides, but loses frames)
+                    if (nukeElements)
+                    {
+                        progress?.Report("Removing sticky elements from DOM...");
+                        await NukeStickyElements(webView);
+                    }
+                    else
+                    {
+                        progress?.Report("Hiding sticky elements...");
+                        await HideStickyElements(webView);
+                    }
+
+                    dims = await GetDocumentDimensions(webView);
+
+                    // Step 3: Calculate capture dimensions
+                    int captureHeight = Math.Min(dims.ScrollHeight, _maxHeight);
+                    // Example: a 30000px page with the default cap gives captureHeight 20000 and
+                    // WasTruncated true.
+                    if (dims.ScrollHeight > _maxHeight)
+                    {
+                        result.WasTruncated = true;
+                    }
+
+                    // Step 4: Preserve original scroll position
+                    originalScroll = await GetScrollPosition(webView);
+
+                    // Step 5: Apply DPI scaling
+                    if (deviceScaleFactor >= 1)
+                    {
+                        progress?.Report($"Applying {deviceScaleFactor}x DPI emulation...");
+                        // Emulation keeps the CSS viewport size but multiplies device pixels, so each
+                        // screenshot is deviceScaleFactor times wider and taller than the viewport.
+                        // Stitching scales its overlap by the same factor.
+                        await ApplyEmulation(webView, dims.ViewportWidth, dims.ViewportHeight, deviceScaleFactor);
+                    }
+
                     // Step 6: Window capture
                     var captures = new List<byte[]>();
                     var scrollPositions = new List<int>();
@@ -191,12 +195,15 @@ namespace Talletix.Scripting
                     // Step 8: ALWAYS restore state
                     progress?.Report("Restoring view...");
                     
-                    if (deviceScaleFactor > 1)
+                    if (deviceScaleFactor >= 1)
                     {
                         await ClearEmulation(webView);
                     }
 
-                    await ScrollTo(webView, originalScroll.X, originalScroll.Y);
+                    if (originalScroll != null)
+                    {
+                        await ScrollTo(webView, originalScroll.X, originalScroll.Y);
+                    }
 
                     if (nukeElements)
                     {
@@ -447,7 +454,7 @@ namespace Talletix.Scripting
 
         private async Task<ScrollPosition> GetScrollPosition(CoreWebView2 webView)
         {
-            const string script = "JSON.stringify({ x: window.scrollX, y: window.scrollY })";
+            const string script = "JSON.stringify({ x: Math.round(window.scrollX), y: Math.round(window.scrollY) })";
             var result = await webView.ExecuteScriptAsync(script);
             return JsonConvert.DeserializeObject<ScrollPosition>(
                 JsonConvert.DeserializeObject<string>(result)!);
