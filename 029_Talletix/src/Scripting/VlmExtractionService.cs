@@ -107,12 +107,12 @@ namespace Talletix.Scripting
             progress?.Report("Measuring page...");
             var dimensions = await GetDocumentDimensions(webView);
 
-            // Step 2: Nuke sticky/fixed elements (store them for restoration later)
+            // Step 2: Save original scroll position
+            var originalScroll = await GetScrollPosition(webView);
+
+            // Step 3: Nuke sticky/fixed elements (store them for restoration later)
             progress?.Report("Removing sticky elements...");
             await NukeStickyElements(webView);
-
-            // Step 3: Save original scroll position
-            var originalScroll = await GetScrollPosition(webView);
 
             // Step 4: Calculate scroll positions
             int step = (int)(dimensions.ViewportHeight * (1 - _overlapFraction));
@@ -398,7 +398,7 @@ namespace Talletix.Scripting
 
         private async Task<ScrollPosition> GetScrollPosition(CoreWebView2 webView)
         {
-            string script = "JSON.stringify({ x: window.scrollX, y: window.scrollY })";
+            string script = "JSON.stringify({ x: Math.round(window.scrollX), y: Math.round(window.scrollY) })";
             var result = await webView.ExecuteScriptAsync(script);
             string jsonString = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(result);
             return Newtonsoft.Json.JsonConvert.DeserializeObject<ScrollPosition>(jsonString);
