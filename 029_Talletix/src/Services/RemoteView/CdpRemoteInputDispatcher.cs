@@ -350,10 +350,10 @@ public sealed class CdpRemoteInputDispatcher(
 
     private static int InferWindowsVirtualKeyCode(string key)
     {
-        if (key.Length == 1)
+        if (key.Length == 1 && (char.IsLetterOrDigit(key[0]) || key[0] == ' '))
         {
-            // A single character's virtual key is its upper-cased character value, e.g. "a" gives
-            // 0x41. The same code is also sent as the native code.
+            // A single letter, digit or space has its upper-cased character value as its virtual
+            // key, e.g. "a" gives 0x41. The same code is also sent as the native code.
             return char.ToUpperInvariant(key[0]);
         }
 
