@@ -222,6 +222,21 @@ public sealed class AppServicesTests : IDisposable
         Assert.False(await new JobValidationWorkflow(client).LoadJobsAsync()); // no API configured
     }
 
+    [Fact]
+    public async Task JobValidation_ArchivingAnEarlierJobKeepsTheQueueOnItsCurrentJob()
+    {
+        await using var api = await JobsApi.StartAsync();
+        var settings = new AppSettingsRepository(_settingsDb);
+        settings.Set("ApiBaseUrl", api.Url);
+        var validation = new JobValidationWorkflow(new ApiClient(settings));
+        Assert.True(await validation.LoadJobsAsync());
+
+        validation.StartQueue();
+        validation.SkipCurrentJob();                                       // on to j2
+        Assert.True(await validation.ArchiveJobAsync(validation.Jobs[0])); // j1, before the current job
+        Assert.Equal("j2", validation.CurrentJob?.Id);
+    }
+
     /// <summary>The jobs back end the ApiClient calls, on 127.0.0.1 with in-memory data.</summary>
     private sealed class JobsApi : IAsyncDisposable
     {
