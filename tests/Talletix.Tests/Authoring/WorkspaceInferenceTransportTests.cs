@@ -63,4 +63,24 @@ public sealed class WorkspaceInferenceTransportTests
             await foreach (var _ in WorkspaceInferenceHttpTransport.ReadLinesAsync(body, CancellationToken.None)) { }
         });
     }
+
+    [Fact]
+    public async Task Complete_ReadsUsageFromAChunkWithoutChoices()
+    {
+        const string body = "data: {\"choices\":[{\"index\":0,\"delta\":{\"content\":\"hello\"}}]}\n\n"
+            + "data: {\"choices\":[],\"usage\":{\"prompt_tokens\":2,\"completion_tokens\":1,\"cost\":0.0003}}\n\n"
+            + "data: [DONE]\n\n";
+        using var client = new HttpClient(new StreamHandler(body));
+        var completion = await new WorkspaceInferenceHttpTransport(() => client).CompleteAsync(
+            new WorkspaceInferenceGateway(new Uri("https://gateway.test/v1/chat/completions")), new WorkspaceInferenceModel("studio-model"), "gateway-key",
+            [new("user", "hello")], [], 8, null, CancellationToken.None);
+
+        Assert.Equal(("hello", 0.0003m), (completion.Text, completion.Cost));
+    }
+
+    private sealed class StreamHandler(string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body, System.Text.Encoding.UTF8, "text/event-stream") });
+    }
 }

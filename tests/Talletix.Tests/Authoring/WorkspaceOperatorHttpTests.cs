@@ -91,6 +91,27 @@ public sealed class WorkspaceOperatorHttpTests
     }
 
     [Fact]
+    public async Task SourceBrowserResources_SendNoRequestPastTheLimit()
+    {
+        var hits = 0;
+        var (app, address) = await StartAsync(app => app.MapGet("/page", () =>
+        {
+            Interlocked.Increment(ref hits);
+            return Results.Text("ok", "text/plain");
+        }));
+        await using var _ = app;
+        var selection = new WorkspaceSourceInspectionSelection(new("tenant-a", "workspace-a"), new("browser"), new Uri(address, "page").AbsoluteUri);
+        var options = new WorkspaceSourceInspectionOptions([new("tenant-a", "workspace-a", address.AbsoluteUri)]);
+        options.Validate();
+        using var resources = new WorkspaceSourceBrowserResources(selection, options);
+
+        for (var i = 0; i < 150; i++)
+            Assert.Equal(200, (await resources.ReadAsync(selection.Url, "GET", true, CancellationToken.None)).StatusCode);
+        Assert.Equal(403, (await resources.ReadAsync(selection.Url, "GET", true, CancellationToken.None)).StatusCode);
+        Assert.Equal(150, Volatile.Read(ref hits));
+    }
+
+    [Fact]
     public void EvidenceProjection_KeepsEachLinksAbsoluteAddressAfterItsText()
     {
         const string html = """

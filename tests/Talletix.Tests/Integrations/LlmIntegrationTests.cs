@@ -65,4 +65,16 @@ public sealed class LlmIntegrationTests : IDisposable
         Assert.False(report!.Success);
         Assert.NotNull(report.Error);
     }
+
+    [Fact]
+    public async Task GenerateStream_WithAMissingModel_ReportsTheFailure()
+    {
+        LlmRequestInfo? report = null;
+        _llm.RequestCompleted += (_, info) => report = info;
+
+        await Assert.ThrowsAnyAsync<Exception>(async () => await _llm.GenerateStreamAsync(IntegrationServers.Unique("absent"), "hi").ToListAsync());
+
+        Assert.False(report!.Success);
+        Assert.NotNull(report.Error);
+    }
 }

@@ -103,4 +103,28 @@ public class ActionTests
         Assert.Contains("broken", failed.Error);
         Assert.Equal(PlaybackStatus.Failed, player.State.Status);
     }
+
+    [Fact]
+    public async Task Nested_run_sequence_counts_as_one_outer_step()
+    {
+        using var temp = new TempFolder();
+        using var storage = new ActionSequenceStorage(temp.File("sequences.db"));
+        storage.AddSequence(new ActionSequence { Id = "outer-ref", Steps = [new ActionStep { Type = ActionStepType.RunSequence, SequenceId = "inner" }] });
+        storage.AddSequence(new ActionSequence { Id = "inner", Steps = [new ActionStep { Type = ActionStepType.Click, Selector = "#go" }] });
+        var host = new RecordingHost { PageScript = _ => "{\"success\":true}" };
+        var registry = ScriptLanguageEngineRegistry.CreateDefault([new LuaScriptLanguageEngineFactory()]);
+        var player = new ActionPlaybackManager(host, new ActionScriptRuntime(registry, host)) { SequenceRepository = storage.Repository };
+        await player.LoadSequenceAsync(new ActionSequence
+        {
+            Steps =
+            [
+                new ActionStep { Type = ActionStepType.RunSequence, SequenceId = "outer-ref" },
+                new ActionStep { Type = ActionStepType.Click, Selector = "#next" }
+            ]
+        });
+
+        Assert.True((await player.ExecuteNextStepAsync()).Success);
+        Assert.Equal((1, PlaybackStatus.Paused), (player.State.CurrentStepIndex, player.State.Status));
+        Assert.Single(player.State.StepResults);
+    }
 }
