@@ -88,6 +88,32 @@ public sealed class LeaseRunnerTests : IAsyncLifetime
         Assert.Empty(_server.Uploads);
     }
 
+    [Fact]
+    public async Task Renewal_RetriesAtTheStrictMargin_WhenAHeartbeatFailsJustOutsideIt()
+    {
+        // The control plane cannot be reached. The first heartbeat, 3 s in, fails 0.5 s before the
+        // 15 s margin; the retry at the margin fails too, so the lease is given up there and not one
+        // 3 s interval later.
+        await using var provider = Host();
+        var client = new Talletix.Enterprise.NodeClient.EnterpriseNodeControlPlaneClient(new HttpClient(), provider.GetRequiredService<NodeEnterpriseCredentialProvider>(),
+            new(new Uri("http://127.0.0.1:1"), "tenant-1", "node-1"));
+        var control = new NodeEnterpriseLeaseExecutionControl();
+        control.StartRun();
+        using var registration = control.TryRegister(CancellationToken.None)!;
+        var margin = DateTimeOffset.UtcNow.AddSeconds(3.5);
+        var lease = new EnterpriseLeaseGrant("lease-3", "token-3", "campaign-1", "batch-1", "unit-1", "workspace-1", "revision-1", ExtractorId, "api",
+            [EnterpriseExtractorCertificationCapabilities.Quick], null, "jobs.example", null, null, null, null, null, 1, DateTimeOffset.UtcNow, margin.AddSeconds(15));
+        var renewal = new NodeEnterpriseLeaseRenewalService(new NodeEnterpriseLeaseRunnerTiming(60, TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(3)))
+            .Start(client, "tenant-1", "node-1", lease, registration);
+
+        while (renewal.GetSnapshot().Valid && DateTimeOffset.UtcNow < margin.AddSeconds(4)) await Task.Delay(50);
+        var givenUpAt = DateTimeOffset.UtcNow;
+        await renewal.StopAsync();
+
+        Assert.Equal("lease-heartbeat-unavailable", renewal.GetSnapshot().FailureCode);
+        Assert.True(givenUpAt < margin.AddSeconds(1), $"given up {(givenUpAt - margin).TotalSeconds:F1} s after the margin");
+    }
+
     /// <summary>The host with its trust file and credential profile; renewal runs every 50 ms so a lease is renewed while it runs.</summary>
     private ServiceProvider Host()
     {
