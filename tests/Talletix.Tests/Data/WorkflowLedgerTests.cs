@@ -111,6 +111,17 @@ public sealed class WorkflowLedgerTests : IDisposable
     }
 
     [Fact]
+    public void Ledger_FlowEvidenceSkipsEventMetadataThatIsNotAnObject()
+    {
+        using var ledger = new WorkflowLedgerRepository(Path.Combine(_dir, "evidence.db"));
+        var run = ledger.StartRun("crawl", new WorkflowRunOptions { Source = "test" });
+        var item = Upsert(ledger, run.Id, "a");
+        ledger.AppendEvent(item.Id, new WorkflowEventAppend { EventType = "note", MetadataJson = "[1,2]" });
+
+        Assert.Equal(1, ledger.GetFlowEvidence(new WorkflowFlowEvidenceQuery { WorkflowName = "crawl" }).TotalItems);
+    }
+
+    [Fact]
     public void Ledger_SchemaRejectsUndeclaredMovesAndSuppliesCompletionPolicy()
     {
         var schema = WorkflowLedgerSchemaValidator.FromJsonByWorkflow(new Dictionary<string, string>
