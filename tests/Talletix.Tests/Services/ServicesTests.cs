@@ -94,6 +94,17 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task RobotsCompliance_CrawlDelaySpacesConcurrentRequests()
+    {
+        var robots = new RobotsComplianceService(new AppSettingsRepository(_settingsDb), CreateLogger());
+        var delay = TimeSpan.FromMilliseconds(300);
+        await robots.ApplyCrawlDelayAsync("http://127.0.0.1:1/a", delay);
+        var started = DateTime.UtcNow;
+        await Task.WhenAll(robots.ApplyCrawlDelayAsync("http://127.0.0.1:1/b", delay), robots.ApplyCrawlDelayAsync("http://127.0.0.1:1/c", delay));
+        Assert.True(DateTime.UtcNow - started >= 2 * delay - TimeSpan.FromMilliseconds(20));
+    }
+
+    [Fact]
     public void Checklists_FollowGoalsFlagsAndDismissal()
     {
         var settings = new AppSettingsRepository(_settingsDb);
