@@ -147,6 +147,18 @@ public sealed class WorkerPoolTests : IDisposable
     }
 
     [Fact]
+    public void RunOne_LeavesTheItemPendingWhenTheScriptIsGone()
+    {
+        var workspace = OpenWorkspace();
+        var queue = _workspaceServices.Queue!;
+        queue.Enqueue("jobs", "{}");
+        File.Delete(Path.Combine(workspace.ScriptsPath, "work.js"));
+
+        Assert.Throws<FileNotFoundException>(() => _workers.RunOneDetailed("jobs"));
+        Assert.Equal(1, queue.Count("jobs"));
+    }
+
+    [Fact]
     public void RunOne_RejectsItemsWithoutTheRequiredWorkflowEnvelope()
     {
         OpenWorkspace();
