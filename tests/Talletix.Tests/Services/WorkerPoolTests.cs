@@ -220,6 +220,25 @@ public sealed class WorkerPoolTests : IDisposable
         Assert.Equal(("worker.item.failed", "worker", "error"), (failed.EventType, failed.Category, failed.Severity));
     }
 
+    [Fact]
+    public void Telemetry_WritesOneTypeLinePerMetricAcrossQueues()
+    {
+        OpenWorkspace();
+        _workspaceServices.Queue!.Enqueue("jobs", "{}");
+        _workspaceServices.Queue!.Enqueue("broken", "{}");
+        using var dashboard = new OperationalDashboardSnapshotService(
+            _workspaceServices, _workers, _tasks, new NotificationService(_events), _events,
+            appSettingsRepository: new AppSettingsRepository(_settingsDb),
+            launchOptions: TalletixLaunchOptions.Disabled);
+        var telemetry = new OperationalTelemetryService(
+            dashboard, _workspaceServices, new TalletixHostInfoProvider(TalletixHostMode.Desktop), new AppSettingsRepository(_settingsDb), TalletixLaunchOptions.Disabled);
+
+        var metrics = telemetry.GetPrometheusMetricsText();
+
+        Assert.Single(metrics.Split('\n'), line => line.TrimEnd() == "# TYPE talletix_queue_pending gauge");
+        Assert.Matches(@"talletix_queue_pending\{[^}]*queue=""broken""[^}]*\} 1", metrics);
+    }
+
     /// <summary>The script context a host hands scripts: the open workspace's repositories.</summary>
     internal sealed class WorkspaceContextFactory(WorkspaceServiceManager services) : IScriptContextFactory
     {
