@@ -1,3 +1,4 @@
+using System.Reflection;
 using Talletix.Data;
 using Talletix.Scripting;
 using Talletix.Services;
@@ -71,5 +72,30 @@ public class JanetRuntimeTests
         var failed = await engine.ExecuteAsync("""(defn check [n] (if (> n 2) (error "too big") n)) (check 5)""");
         Assert.False(failed.Success);
         Assert.Equal("too big", failed.Error);
+    }
+
+    [Fact]
+    public async Task Janet_waits_for_shadow_ready_through_one_hop()
+    {
+        var browser = DispatchProxy.Create<IBrowserAutomationService, ShadowPathBrowser>();
+        using var engine = Registry().Create(ScriptLanguage.Janet, new ScriptContext { Browser = browser }, TimeSpan.FromSeconds(30), CancellationToken.None);
+
+        var result = await engine.ExecuteAsync("""
+            (g.dom.waitForShadowReady @{:selector "button" :document @{:selector "app-root" :frameUrl ""} :shadowRootPath [] :actionable true} "x-panel")
+            """);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(["app-root", "x-panel", "button"], ((ShadowPathBrowser)(object)browser).Path);
+    }
+
+    public class ShadowPathBrowser : DispatchProxy
+    {
+        public IReadOnlyList<string>? Path { get; private set; }
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Path = (IReadOnlyList<string>)args![0]!;
+            return Task.FromResult((true, (string)null!));
+        }
     }
 }
