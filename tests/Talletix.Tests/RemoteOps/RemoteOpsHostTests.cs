@@ -212,6 +212,34 @@ public sealed class RemoteOpsHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Batch_bodies_and_repeated_param_names_get_a_json_rpc_answer()
+    {
+        await StartAsync();
+        using var batch = new StringContent("""[{"jsonrpc":"2.0","id":1,"method":"system.health"}]""", Encoding.UTF8, "application/json");
+        using var batchResponse = await _http.PostAsync("/api/ops/rpc", batch);
+        var invalid = JsonDocument.Parse(await batchResponse.Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal(RemoteOpsRpcDispatcher.InvalidRequestCode, invalid.GetProperty("error").GetProperty("code").GetInt32());
+
+        // A sensitive name given twice is still masked in the audit entry.
+        using var repeated = new StringContent("""{"jsonrpc":"2.0","id":2,"method":"workspace.files.write","params":{"path":"notes.txt","content":"draft","content":"final"}}""", Encoding.UTF8, "application/json");
+        using var repeatedResponse = await _http.PostAsync("/api/ops/rpc", repeated);
+        var denied = JsonDocument.Parse(await repeatedResponse.Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal(RemoteOpsRpcDispatcher.PolicyDeniedCode, denied.GetProperty("error").GetProperty("code").GetInt32());
+        var entry = Assert.Single((await Result("audit.entries.list", new { method = "workspace.files.write" })).GetProperty("items").EnumerateArray());
+        Assert.DoesNotContain("final", entry.GetRawText());
+    }
+
+    [Fact]
+    public async Task Ledger_calls_without_a_workspace_say_a_workspace_is_required()
+    {
+        await StartAsync();
+        await _provider!.GetRequiredService<IWorkspaceRuntimeController>().CloseWorkspaceAsync();
+        var error = (await Rpc("ledger.runs.list")).GetProperty("error");
+        Assert.Equal(RemoteOpsErrorCodes.WorkspaceUnavailable, error.GetProperty("code").GetInt32());
+        Assert.True(error.GetProperty("data").GetProperty("workspaceRequired").GetBoolean());
+    }
+
+    [Fact]
     public async Task Mcp_endpoint_initializes_lists_tools_and_calls_one_through_its_filters()
     {
         await StartAsync(desktopMcp: true);
