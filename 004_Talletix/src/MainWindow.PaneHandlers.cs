@@ -639,7 +639,9 @@ namespace Talletix
                     if (existing != null)
                     {
                         var oldName = existing.Name;
-                        var connection = dialog.BuildConnection(_secretsService.GetS3Connection(oldName));
+                        // Both keys left empty keep the stored connection.
+                        var current = _secretsService.GetS3Connection(oldName);
+                        var connection = dialog.BuildConnection(current) ?? current;
                         _secretsService.UpdateS3Connection(
                             existing.Id,
                             dialog.ConnectionName,
