@@ -126,7 +126,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
     private readonly TabSwitcher _tabSwitcher;
     private readonly DomainWhitelistService _domainWhitelistService;
 
-    // ── Security Center: PDP (AUTH-MCP-01-R06 P-M08) ──
+    // ── Security Center: PDP ──
     private readonly McpAuditService _mcpAuditService;
     private readonly McpAuditRepository _mcpAuditRepo;
     private readonly McpToolApprovalService _mcpToolApproval;
@@ -180,7 +180,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
         // The owner window lets the palette position itself over this window and close along with
         // it.
         _commandPalette.SetOwnerWindow(this);
-        // UX-007: mark the "open the command palette" checklist step the moment
+        // Mark the "open the command palette" checklist step the moment
         // the palette is actually shown.
         _commandPalette.OnShown = () => _checklistService.SetFlag("Checklist_PaletteOpened");
     }

@@ -98,7 +98,7 @@ public static class TalletixRuntimeServiceRegistration
         services.AddSingleton<WorkspaceServiceManager>();
         services.AddSingleton<IMcpWorkspaceServices>(sp => sp.GetRequiredService<WorkspaceServiceManager>());
 
-        // Captured-result observation recorder (B2): persists [Captured] lifecycle rows into the
+        // Captured-result observation recorder: persists [Captured] lifecycle rows into the
         // workspace captured_result catalog; consumed by both the runtime executor and the validate pass.
         services.AddSingleton<WorkspaceCapturedResultRecorder>();
         // The runtime executor and the validate pass both resolve this interface. Forwarding to
@@ -110,7 +110,7 @@ public static class TalletixRuntimeServiceRegistration
             Path.Combine(appDataPath, "backups")
         ));
 
-        // LLM provider holder (LR3) and robots.txt compliance facade (RC), host-owned so we can
+        // LLM provider holder and robots.txt compliance facade, host-owned so we can
         // replace them in tests or alternate hosts.
         services.AddSingleton<LlmProviderHolder>();
         // Forwarding lets tests or alternate hosts swap the interface registration while code that
@@ -119,7 +119,7 @@ public static class TalletixRuntimeServiceRegistration
         services.AddSingleton<RobotsComplianceService>();
         services.AddSingleton<IRobotsComplianceService>(sp => sp.GetRequiredService<RobotsComplianceService>());
 
-        // Foundation substrate integration registry (R2B Q3): the DSL grammar source of truth.
+        // Foundation substrate integration registry: the DSL grammar source of truth.
         // Availability defaults to "all unavailable" until host integration backings register
         // concrete policies in later foundation pieces; the descriptors themselves are complete.
         services.AddSingleton<IScriptIntegrationAvailabilityPolicy, UnavailableScriptIntegrationAvailabilityPolicy>();
@@ -199,7 +199,7 @@ public static class TalletixRuntimeServiceRegistration
         services.AddSingleton<StepManager>();
         services.AddSingleton<IStepManager>(sp => sp.GetRequiredService<StepManager>());
 
-        // CDP input backend (EXECUTOR576). Owns the named-profile dispatch seam
+        // CDP input backend. Owns the named-profile dispatch seam
         // and a default "cdp" profile record. Replaces the Win32 SendInput stack.
         services.AddSingleton<CdpInputService>();
         // Both input interfaces forward to the single CdpInputService. Playback and browser
@@ -208,7 +208,7 @@ public static class TalletixRuntimeServiceRegistration
         services.AddSingleton<IWebViewInputService>(sp => sp.GetRequiredService<CdpInputService>());
 
         services.AddSingleton<ViewportEmulationService>();
-        // CDP-backed implementation (EXECUTOR576) layers device emulation
+        // CDP-backed implementation layers device emulation
         // (deviceMetricsOverride + userAgent + touchEnabled) over ViewportEmulationService.
         services.AddSingleton<WebViewViewportEmulationService>();
         services.AddSingleton<IViewportRuntimeService, ViewportRuntimeService>();
@@ -281,15 +281,15 @@ public static class TalletixRuntimeServiceRegistration
         services.AddSingleton<ScriptContextFactory>();
         services.AddSingleton<IScriptContextFactory>(sp => sp.GetRequiredService<ScriptContextFactory>());
 
-        // BUILD-FND-03: Script event dispatcher (routes on_open_browser, on_navigated to scripts)
+        // Script event dispatcher (routes on_open_browser, on_navigated to scripts)
         services.AddSingleton<ScriptEventDispatcher>();
         services.AddSingleton<IScriptEventDispatcher>(sp => sp.GetRequiredService<ScriptEventDispatcher>());
 
-        // BUILD-FND-04: Queue worker service (wires IQueueDefinition to concrete queue instances)
+        // Queue worker service (wires IQueueDefinition to concrete queue instances)
         services.AddSingleton<QueueWorkerService>();
         services.AddSingleton<IQueueWorkerService>(sp => sp.GetRequiredService<QueueWorkerService>());
 
-        // BUILD-FND-05: DOM mutation service (wires [MutationObserver] to DOM changes)
+        // DOM mutation service (wires [MutationObserver] to DOM changes)
         services.AddSingleton<DomMutationService>();
         services.AddSingleton<IDomMutationRuntimeService>(sp => sp.GetRequiredService<DomMutationService>());
 

@@ -5,7 +5,7 @@ using Talletix.Semantics.Catalog;
 
 namespace Talletix.Semantics.Execution;
 
-/// <summary>Validated identical-input discovery schedule policy(s33v).</summary>
+/// <summary>Validated identical-input discovery schedule policy.</summary>
 public sealed record EnterpriseDiscoverySchedulePolicy(
     int SchemaVersion,
     WorkspaceRevisionKey Revision,
@@ -28,12 +28,12 @@ public sealed record EnterpriseDiscoverySchedulePolicy(
     public override string ToString() => "Discovery source schedule (input omitted)";
 }
 
-/// <summary>One due internal schedule root execution(s33v).</summary>
+/// <summary>One due internal schedule root execution.</summary>
 public sealed record EnterpriseDiscoveryScheduleJob(
     string TenantId, string WorkspaceId, string ExtractorId, string Version,
     string PolicySha256, DateTimeOffset DueAt);
 
-/// <summary>Confirmation-gated durable schedule operator command(s33v).</summary>
+/// <summary>Confirmation-gated durable schedule operator command.</summary>
 public sealed record EnterpriseDiscoveryScheduleCommand(
     EnterpriseDiscoverySchedulePolicy Policy, bool Enabled, string ExpectedVersion,
     string Confirmation, string RequestId)
