@@ -154,12 +154,10 @@ public static class QueueConsoleDisplayModelFactory
             .OrderBy(item => item.Item.EnqueuedAt)
             .FirstOrDefault();
 
-        // Unspecified enqueue times are taken as UTC and local ones are converted to UTC here, so
-        // now must be UTC for the one-hour comparison to hold.
+        // The enqueue time is compared in UTC, so now must be UTC for the one-hour comparison to
+        // hold.
         if (oldestPending is not null
-            && now - (oldestPending.Item.EnqueuedAt.Kind == DateTimeKind.Unspecified
-                ? DateTime.SpecifyKind(oldestPending.Item.EnqueuedAt, DateTimeKind.Utc)
-                : oldestPending.Item.EnqueuedAt.ToUniversalTime()) > TimeSpan.FromHours(1))
+            && now - oldestPending.EnqueuedAtUtc > TimeSpan.FromHours(1))
         {
             items.Add(new QueueAttentionDisplay(
                 "warning",

@@ -46,16 +46,18 @@ public sealed class QueueItemDisplay
         }
     }
 
+    /// <summary>Unspecified enqueue times are taken as UTC; local ones are converted.</summary>
+    public DateTime EnqueuedAtUtc => Item.EnqueuedAt.Kind == DateTimeKind.Unspecified
+        ? DateTime.SpecifyKind(Item.EnqueuedAt, DateTimeKind.Utc)
+        : Item.EnqueuedAt.ToUniversalTime();
+
     public string AgeText
     {
         get
         {
             // An unset enqueue time shows no age rather than an age measured from year one.
             if (Item.EnqueuedAt == default) return "";
-            // Unspecified enqueue times are taken as UTC, as the oldest-pending check does.
-            var age = DateTime.UtcNow - (Item.EnqueuedAt.Kind == DateTimeKind.Unspecified
-                ? DateTime.SpecifyKind(Item.EnqueuedAt, DateTimeKind.Utc)
-                : Item.EnqueuedAt.ToUniversalTime());
+            var age = DateTime.UtcNow - EnqueuedAtUtc;
             if (age.TotalDays >= 1) return $"{age.TotalDays:0.0}d old";
             if (age.TotalHours >= 1) return $"{age.TotalHours:0.0}h old";
             // Clamped at zero so a timestamp slightly in the future, from clock skew, never shows
