@@ -90,7 +90,7 @@ public partial class QueueConsoleWindow : Window
 
         PendingList.ItemsSource = pending;
         DeadLetterList.ItemsSource = dead;
-        AttentionList.ItemsSource = QueueConsoleDisplayModelFactory.CreateAttention(overview, pending, dead, status, definition, DateTime.Now);
+        AttentionList.ItemsSource = QueueConsoleDisplayModelFactory.CreateAttention(overview, pending, dead, status, definition, DateTime.UtcNow);
         OverviewText.Text = $"{overview.PendingCount} pending, {overview.CheckedOutCount} checked out, {overview.DeadLetterCount} dead-lettered  |  workers: {overview.WorkerText}"
             + (string.IsNullOrWhiteSpace(overview.ScriptName) ? "" : $"  |  script: {overview.ScriptName}");
         DetailText.Text = "";
