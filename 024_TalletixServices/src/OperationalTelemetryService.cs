@@ -211,23 +211,25 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
         };
 
         var count = 0;
-        AppendGauge(output, "talletix_node_up", "Whether the Talletix node telemetry surface is up.", labels, snapshot.Health.Up ? 1 : 0, ref count);
-        AppendGauge(output, "talletix_node_degraded", "Whether the Talletix node reports degraded health.", labels, snapshot.Degraded ? 1 : 0, ref count);
-        AppendGauge(output, "talletix_workers_running", "Number of running worker pools.", labels, snapshot.Workers.RunningCount, ref count);
-        AppendGauge(output, "talletix_workers_paused", "Number of paused worker pools.", labels, snapshot.Workers.PausedCount, ref count);
-        AppendGauge(output, "talletix_worker_loops_active", "Number of live worker pool polling loops.", labels, snapshot.Workers.ActiveWorkerCount, ref count);
-        AppendGauge(output, "talletix_worker_items_in_flight", "Number of queue items currently executing in worker contexts.", labels, snapshot.Workers.InFlightItemCount, ref count);
-        AppendGauge(output, "talletix_tasks_running", "Number of running script or worker tasks.", labels, snapshot.Tasks.RunningCount, ref count);
+        // Metric names whose HELP and TYPE lines are written; each is written once.
+        var described = new HashSet<string>(StringComparer.Ordinal);
+        AppendGauge(output, described, "talletix_node_up", "Whether the Talletix node telemetry surface is up.", labels, snapshot.Health.Up ? 1 : 0, ref count);
+        AppendGauge(output, described, "talletix_node_degraded", "Whether the Talletix node reports degraded health.", labels, snapshot.Degraded ? 1 : 0, ref count);
+        AppendGauge(output, described, "talletix_workers_running", "Number of running worker pools.", labels, snapshot.Workers.RunningCount, ref count);
+        AppendGauge(output, described, "talletix_workers_paused", "Number of paused worker pools.", labels, snapshot.Workers.PausedCount, ref count);
+        AppendGauge(output, described, "talletix_worker_loops_active", "Number of live worker pool polling loops.", labels, snapshot.Workers.ActiveWorkerCount, ref count);
+        AppendGauge(output, described, "talletix_worker_items_in_flight", "Number of queue items currently executing in worker contexts.", labels, snapshot.Workers.InFlightItemCount, ref count);
+        AppendGauge(output, described, "talletix_tasks_running", "Number of running script or worker tasks.", labels, snapshot.Tasks.RunningCount, ref count);
         // This reads the dashboard status again, apart from the snapshot. If that call throws, the
         // gauge reports 0 and adds no warning.
-        AppendGauge(output, "talletix_notifications_unread", "Number of unread local notifications.", labels, TryReadUnreadNotificationCount(), ref count);
-        AppendGauge(output, "talletix_queue_pending_total", "Total pending queue items across bounded queue summaries.", labels, snapshot.Queues.PendingCount, ref count);
-        AppendGauge(output, "talletix_queue_dead_letter_total", "Total dead-letter queue items across bounded queue summaries.", labels, snapshot.Queues.DeadLetterCount, ref count);
-        AppendGauge(output, "talletix_ledger_active_run", "Whether an active workflow run is known.", labels, snapshot.Workspace.ActiveRunId != null ? 1 : 0, ref count);
-        AppendGauge(output, "talletix_captured_results_total", "Captured result records for the active workflow or workspace.", labels, snapshot.CapturedResults.TotalCount, ref count);
+        AppendGauge(output, described, "talletix_notifications_unread", "Number of unread local notifications.", labels, TryReadUnreadNotificationCount(), ref count);
+        AppendGauge(output, described, "talletix_queue_pending_total", "Total pending queue items across bounded queue summaries.", labels, snapshot.Queues.PendingCount, ref count);
+        AppendGauge(output, described, "talletix_queue_dead_letter_total", "Total dead-letter queue items across bounded queue summaries.", labels, snapshot.Queues.DeadLetterCount, ref count);
+        AppendGauge(output, described, "talletix_ledger_active_run", "Whether an active workflow run is known.", labels, snapshot.Workspace.ActiveRunId != null ? 1 : 0, ref count);
+        AppendGauge(output, described, "talletix_captured_results_total", "Captured result records for the active workflow or workspace.", labels, snapshot.CapturedResults.TotalCount, ref count);
 
         if (snapshot.RemoteOps.AuditTotalCount is { } auditCount)
-            AppendGauge(output, "talletix_remote_ops_audit_total", "Remote Ops audit entries.", labels, auditCount, ref count);
+            AppendGauge(output, described, "talletix_remote_ops_audit_total", "Remote Ops audit entries.", labels, auditCount, ref count);
 
         foreach (var queue in snapshot.Queues.Items)
         {
@@ -240,8 +242,8 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
             // shared node labels used by the other gauges.
             var queueLabels = labels.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
             queueLabels["queue"] = queue.QueueName;
-            AppendGauge(output, "talletix_queue_pending", "Pending items by queue.", queueLabels, queue.PendingCount, ref count);
-            AppendGauge(output, "talletix_queue_dead_letter", "Dead-letter items by queue.", queueLabels, queue.DeadLetterCount, ref count);
+            AppendGauge(output, described, "talletix_queue_pending", "Pending items by queue.", queueLabels, queue.PendingCount, ref count);
+            AppendGauge(output, described, "talletix_queue_dead_letter", "Dead-letter items by queue.", queueLabels, queue.DeadLetterCount, ref count);
         }
 
         return output.ToString();
@@ -925,6 +927,7 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
 
     private static void AppendGauge(
         StringBuilder output,
+        ISet<string> described,
         string name,
         string help,
         IReadOnlyDictionary<string, string> labels,
@@ -937,7 +940,7 @@ public sealed class OperationalTelemetryService : IOperationalTelemetryService
         if (series >= MaxPrometheusMetricSeries)
             return;
 
-        if (!output.ToString().Contains("# TYPE " + name + " gauge", StringComparison.Ordinal))
+        if (described.Add(name))
         {
             output.Append("# HELP ").Append(name).Append(' ').Append(help).AppendLine();
             output.Append("# TYPE ").Append(name).AppendLine(" gauge");
