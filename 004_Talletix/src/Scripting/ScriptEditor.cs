@@ -1028,7 +1028,7 @@ public class ScriptEditor : UserControl
     {
         if (_searchMatches.Count == 0) return;
         var version = _editor.Document.Version;
-        if (_searchVersion == null || version == null || !_searchVersion.BelongsToSameDocumentAs(version)
+        if (_searchVersion == null || !_searchVersion.BelongsToSameDocumentAs(version)
             || version.CompareAge(_searchVersion) != 0) return;
         _editor.Document.BeginUpdate();
         // Replaces from last to first so the earlier offsets stay valid while the text length

@@ -64,7 +64,6 @@ public sealed class TextDocument
     int _updateDepth;
     bool _changedInUpdate;
     int _changeCount;
-    Checkpoint? _version;
 
     public TextDocument() { }
     public TextDocument(string text) => _text.Append(text);
@@ -79,8 +78,8 @@ public sealed class TextDocument
     public int LineCount => Lines.Count;
     public IReadOnlyList<DocumentLine> Lines => _lines ??= BuildLines();
 
-    /// <summary>The current version; it stays the same object until the text changes.</summary>
-    public ITextSourceVersion Version => _version ??= new Checkpoint(this, _changeCount);
+    /// <summary>The current version; it compares as the same age until the text changes.</summary>
+    public ITextSourceVersion Version => new Checkpoint(this, _changeCount);
 
     public event EventHandler<DocumentChangeEventArgs>? Changing;
     public event EventHandler<DocumentChangeEventArgs>? Changed;
@@ -166,7 +165,6 @@ public sealed class TextDocument
         _text.Remove(offset, length).Insert(offset, text);
         _lines = null;
         _changeCount++;
-        _version = null;
         Changed?.Invoke(this, args);
         if (_updateDepth > 0) _changedInUpdate = true;
         else TextChanged?.Invoke(this, EventArgs.Empty);
