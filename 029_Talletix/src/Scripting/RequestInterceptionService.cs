@@ -141,13 +141,8 @@ public class RequestInterceptionService : IDisposable, IRequestInterceptionServi
     {
         try
         {
-            // Both stages are requested for every URL, so each request raises Fetch.requestPaused
-            // twice; the response pause is released straight away unless its id was marked with
-            // MarkForResponseIntercept.
-            await webView.CallDevToolsProtocolMethodAsync(
-                "Fetch.enable",
-                "{\"patterns\": [{\"urlPattern\":\"*\",\"requestStage\":\"Request\"},{\"urlPattern\":\"*\",\"requestStage\":\"Response\"}]}");
-
+            // The handler is hooked before Fetch.enable, so a request paused as soon as the enable
+            // completes is still handled and continued.
             var receiver = webView.GetDevToolsProtocolEventReceiver("Fetch.requestPaused");
             EventHandler<CoreWebView2DevToolsProtocolEventReceivedEventArgs> handler =
                 (_, e) => OnRequestPaused(webView, e);
@@ -156,6 +151,13 @@ public class RequestInterceptionService : IDisposable, IRequestInterceptionServi
             // and Dispose can unhook this exact delegate.
             _receivers[webView] = receiver;
             _handlers[webView] = handler;
+
+            // Both stages are requested for every URL, so each request raises Fetch.requestPaused
+            // twice; the response pause is released straight away unless its id was marked with
+            // MarkForResponseIntercept.
+            await webView.CallDevToolsProtocolMethodAsync(
+                "Fetch.enable",
+                "{\"patterns\": [{\"urlPattern\":\"*\",\"requestStage\":\"Request\"},{\"urlPattern\":\"*\",\"requestStage\":\"Response\"}]}");
         }
         catch
         {
