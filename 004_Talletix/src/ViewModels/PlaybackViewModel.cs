@@ -738,7 +738,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
         if (!CanRetry()) return;
 
         // The wrapper is returned to Pending with its error cleared before the player retries, and
-        // its attempt count is incremented.
+        // its attempt count is incremented. The retry's result is then recorded like a step's.
         if (CurrentStep != null)
         {
             CurrentStep.IncrementAttempt();
@@ -746,7 +746,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
             CurrentStep.ErrorMessage = null;
             CurrentStep.ErrorDetails = null;
         }
-        await _player.RetryCurrentStepAsync();
+        await ExecuteSingleStepAsync(_player.RetryCurrentStepAsync);
     }
 
     private void ExecuteSkip()
@@ -939,7 +939,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
         }
     }
 
-    private async Task<StepResult> ExecuteSingleStepAsync()
+    private async Task<StepResult> ExecuteSingleStepAsync(Func<Task<StepResult>>? runStep = null)
     {
         // With no current step this reports failure without touching the player. In the continuous
         // loop that failure pauses playback.
@@ -971,7 +971,7 @@ public class PlaybackViewModel : INotifyPropertyChanged
         }
 
         var runId = _runId;
-        var result = await _player.ExecuteNextStepAsync();
+        var result = await (runStep ?? _player.ExecuteNextStepAsync)();
 
         // A Stop during the call has already reset the wrappers, so the outcome is not recorded.
         if (runId != _runId)
