@@ -131,14 +131,11 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
             var scriptCtx = _scriptContextFactory.Create();
             string taskLabel = $"Button: {btn.Label}";
-            string taskId = _scriptTaskManager.StartAsync(
+            _scriptTaskManager.StartAsync(
                 taskLabel, preprocessed.CombinedSource, scriptCtx,
                 preprocessed.TimeoutMs, ScriptTaskOrigin.User,
-                sourceFilePath: scriptPath);
-
-            // The worker context is attached only after StartAsync has returned the task id. A
-            // script that reads its item right at startup may run before this attach happens.
-            _queueWorkerService.SetWorkerContext(taskId, workerContext);
+                sourceFilePath: scriptPath,
+                beforeRun: id => _queueWorkerService.SetWorkerContext(id, workerContext));
 
             // Subscribe to task end so we can remove the action button when this execution finishes.
             _scriptTaskManager.TaskStatusChanged -= OnScriptTaskEnded;

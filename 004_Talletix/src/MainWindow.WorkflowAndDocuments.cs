@@ -238,11 +238,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
             taskName, preprocessed.CombinedSource,
             ctx, preprocessed.TimeoutMs,
             ScriptTaskOrigin.QueueProcessor,
-            sourceFilePath: scriptPath);
-
-        // The worker context is attached after StartAsync returns the id. It is keyed by task id,
-        // so it is only available once the task exists.
-        _queueWorkerService.SetWorkerContext(taskId, workerCtx);
+            sourceFilePath: scriptPath,
+            beforeRun: id => _queueWorkerService.SetWorkerContext(id, workerCtx));
 
         // The handler acts only on its own task id and detaches on the first terminal status:
         // Completed, Failed or Stopped. onComplete is called exactly once and receives true only
@@ -276,9 +273,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
             taskName, preprocessed.CombinedSource,
             ctx, preprocessed.TimeoutMs,
             ScriptTaskOrigin.QueueProcessor,
-            sourceFilePath: scriptPath);
-
-        _queueWorkerService.SetWorkerContext(taskId, workerCtx);
+            sourceFilePath: scriptPath,
+            beforeRun: id => _queueWorkerService.SetWorkerContext(id, workerCtx));
 
         void OnStatusChanged(object? sender, ScriptTask task)
         {
@@ -308,9 +304,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IPaneManager, 
             "QueueProcessor: onSelect", preprocessed.CombinedSource,
             ctx, preprocessed.TimeoutMs,
             ScriptTaskOrigin.QueueProcessor,
-            sourceFilePath: scriptPath);
-
-        _queueWorkerService.SetWorkerContext(taskId, workerCtx);
+            sourceFilePath: scriptPath,
+            beforeRun: id => _queueWorkerService.SetWorkerContext(id, workerCtx));
 
         void OnStatusChanged(object? sender, ScriptTask task)
         {

@@ -41,7 +41,8 @@ public sealed partial class ScriptTaskManager
 
     /// <summary>
     /// Starts the script in the background and returns its task id at once. The language comes
-    /// from the argument, else from the source file's name, else JavaScript.
+    /// from the argument, else from the source file's name, else JavaScript. beforeRun gets the
+    /// task id before the script starts, so state the script reads at once is attached in time.
     /// </summary>
     public string StartAsync(
         string name,
@@ -56,7 +57,8 @@ public sealed partial class ScriptTaskManager
         string? workflowName = null,
         string? workspaceRoot = null,
         string? workflowDirectory = null,
-        string? workingDirectory = null)
+        string? workingDirectory = null,
+        Action<string>? beforeRun = null)
     {
         var cts = new CancellationTokenSource();
         if (timeoutMs is > 0) cts.CancelAfter(timeoutMs.Value);
@@ -73,6 +75,7 @@ public sealed partial class ScriptTaskManager
         context.Origin = origin;
         context.CancellationToken = cts.Token;
         var promiseTimeout = PromiseTimeoutMinutes > 0 ? TimeSpan.FromMinutes(PromiseTimeoutMinutes) : TimeSpan.FromDays(365);
+        beforeRun?.Invoke(task.Id);
 
         _ = Task.Run(async () =>
         {
