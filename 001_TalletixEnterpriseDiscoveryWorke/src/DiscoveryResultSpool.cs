@@ -340,7 +340,7 @@ CREATE TABLE streams(work_sha TEXT NOT NULL CHECK(length(work_sha)=64),attempt I
   checkpoint BLOB NOT NULL CHECK(length(checkpoint) BETWEEN 1 AND 2048),checkpoint_sha TEXT NOT NULL CHECK(length(checkpoint_sha)=64),
   seal BLOB NULL CHECK(seal IS NULL OR length(seal) BETWEEN 1 AND 2048),PRIMARY KEY(work_sha,attempt)) WITHOUT ROWID;
 CREATE TABLE packets(work_sha TEXT NOT NULL,attempt INTEGER NOT NULL,sequence INTEGER NOT NULL CHECK(sequence>=0),
-  packet BLOB NOT NULL CHECK(length(packet) BETWEEN 1 AND 526336),receipt BLOB NOT NULL CHECK(length(receipt) BETWEEN 1 AND 1024),
+  packet BLOB NOT NULL CHECK(length(packet) BETWEEN 1 AND 528384),receipt BLOB NOT NULL CHECK(length(receipt) BETWEEN 1 AND 1024),
   PRIMARY KEY(work_sha,attempt,sequence),FOREIGN KEY(work_sha,attempt) REFERENCES streams(work_sha,attempt)) WITHOUT ROWID;
 PRAGMA user_version=1;
 """, token);

@@ -45,6 +45,22 @@ public class DiscoveryWorkerStorageTests
     }
 
     [Fact]
+    public async Task Spool_stores_a_full_batch_whose_escaped_packet_exceeds_the_batch_limit()
+    {
+        using var directory = new TemporaryDirectory();
+        var fixture = new DiscoveryFixture(Listing);
+        var schema = fixture.Validator();
+        using var spool = new DiscoveryResultSpool(Path.Combine(directory.Path, "spool"), new LocalStateFiles());
+        var writer = await DiscoveryResultStreamWriter.CreateAsync(spool, schema, fixture.Work, 1);
+        // 128 records of 4094 canonical bytes fill one batch; each '&' packs as \u0026, so the packet is 527032 bytes, over 512 KiB + 2 KiB.
+        var record = Encoding.UTF8.GetBytes($$"""{"url":"https://example.com/?a=1&b=2&c=3&d=4&e={{new string('x', 4045)}}"}""");
+        for (var i = 0; i < 128; i++) await writer.AppendAsync(record);
+        Assert.True((await writer.FinishAsync(DiscoveryFixture.Header(128), sourceObserved: true)).Accepted);
+        var batch = (await spool.ReadBatchAsync(schema.WorkInputSha256, 1, 0))!;
+        Assert.Equal(128, batch.Records.Count);
+    }
+
+    [Fact]
     public async Task Audit_store_keeps_one_entry_per_audit_id_and_refuses_a_changed_repeat()
     {
         using var directory = new TemporaryDirectory();
