@@ -91,9 +91,11 @@ public sealed class FolderWorkspaceImportInspector
                 }
 
                 // Entries that are neither flagged Normal/Archive nor seen as regular files by
-                // File.Exists (devices, sockets, pipes) are blocked rather than opened.
+                // File.Exists are blocked rather than opened; off Windows, where devices, sockets
+                // and pipes pass both checks, so is every entry that is not a regular file.
                 if ((attributes & (FileAttributes.Normal | FileAttributes.Archive)) == 0
-                    && !File.Exists(fullPath))
+                    && !File.Exists(fullPath)
+                    || !OperatingSystem.IsWindows() && !new Mono.Unix.UnixFileInfo(fullPath).IsRegularFile)
                 {
                     accumulator.AddBlocked("folder-import-non-file-rejected", relative, length: 0);
                     continue;

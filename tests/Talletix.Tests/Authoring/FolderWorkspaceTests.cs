@@ -62,6 +62,19 @@ public sealed class FolderWorkspaceTests : IDisposable
     }
 
     [Fact]
+    public async Task Preview_BlocksANamedPipe_InsteadOfOpeningIt()
+    {
+        WriteWorkspace();
+        System.Diagnostics.Process.Start("mkfifo", [Path.Combine(_root, "source", "scripts", "pipe.js")])!.WaitForExit();
+        // Run off the test thread: opening a pipe with no writer blocks, so a regression times out.
+        var preview = await Task.Run(() => new FolderWorkspaceImportInspector().PreviewAsync(Path.Combine(_root, "source")).AsTask())
+            .WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.False(preview.CanApply);
+        Assert.Contains(new FolderImportIssue("folder-import-non-file-rejected", "scripts/pipe.js"), preview.Issues);
+    }
+
+    [Fact]
     public async Task Apply_WritesConfirmedFilesAsOneMutation_AndRefusesAChangedFolder()
     {
         WriteWorkspace();
